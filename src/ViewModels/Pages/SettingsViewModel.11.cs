@@ -1,0 +1,184 @@
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using System.Collections.ObjectModel;
+using System.Windows;
+using Microsoft.VisualBasic;
+using System.Windows.Controls;
+using PraxismanagerV2.Core.Models;
+using System.Net.Http;
+using System.Text.Json;
+using Google.Apis.Auth.OAuth2;
+using Google.Apis.Calendar.v3;
+using Google.Apis.Calendar.v3.Data;
+using Google.Apis.Services;
+using Google.Apis.Upload;
+using Google.Apis.Util;
+using QRCoder;
+using Velopack;
+using Velopack.Sources;
+using PraxismanagerV2.Data;
+using PraxismanagerV2.Data.Repositories;
+using PraxismanagerV2.Services;
+using VisibilityAlias = System.Windows.Visibility;
+using PraxismanagerV2.Core.Services;
+using Microsoft.Win32;
+using System.Windows.Media.Effects;
+using ClosedXML.Excel;
+using System.Security.Principal;
+using Google.Apis.Auth;
+using static System.Net.WebRequestMethods;
+using PraxismanagerV2.Domain.Entities;
+using PraxismanagerV2.ViewModels;
+using Wpf.Ui.Appearance;
+using PraxismanagerV2.Features.Therapy.Helpers;
+using PraxismanagerV2.Features.Therapy.ViewModels.Browser;
+using TagItem = PraxismanagerV2.Core.Models.TagItem;
+using Application = System.Windows.Application;
+using ComboBox = System.Windows.Controls.ComboBox;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using MessageBox = System.Windows.MessageBox;
+using MessageBoxButton = System.Windows.MessageBoxButton;
+using MessageBoxImage = System.Windows.MessageBoxImage;
+using MessageBoxResult = System.Windows.MessageBoxResult;
+
+namespace PraxismanagerV2.ViewModels.Pages
+{
+    public partial class SettingsViewModel : ObservableObject
+    {
+        // States
+        [ObservableProperty]
+        private System.Collections.ObjectModel.ObservableCollection<TagItem> _patientTagsList = new();
+        /// <summary>
+        /// As with every field here, the toolkit generates a public property named without the
+        /// underscore. For collections, its setter notifies only when the whole collection is
+        /// replaced; item changes are reported by the ObservableCollection itself.
+        /// </summary>
+        [ObservableProperty]
+        private System.Collections.ObjectModel.ObservableCollection<PraxismanagerV2.Core.Models.DocumentTemplateItem> _documentTemplatesList = new();
+
+        /// <summary>
+        /// Nullable: null means no template is selected.
+        /// </summary>
+        [ObservableProperty]
+        private PraxismanagerV2.Core.Models.DocumentTemplateItem? _selectedDocumentTemplate;
+
+        /// <summary>
+        /// The generated setter raises PropertyChanged only when the new value differs from the
+        /// current one, so setting false twice notifies once.
+        /// </summary>
+        [ObservableProperty]
+        private bool _hasUnsavedTemplateChanges = false;
+
+        [ObservableProperty]
+        private bool _isPremium = false;
+
+        [ObservableProperty]
+        private bool _isUltra = false;
+
+        [ObservableProperty]
+        private bool _isCloudDatabaseActive = false;
+
+        // ==========================================
+        // BILLING & GOOGLE CALENDAR
+        // ==========================================
+        [ObservableProperty]
+        private ObservableCollection<PraxismanagerV2.Core.Models.StammdatenProfil> _zusatzProfileList = new();
+
+        /// <summary>
+        /// Nullable: null means no additional billing profile is selected.
+        /// </summary>
+        [ObservableProperty]
+        private PraxismanagerV2.Core.Models.StammdatenProfil? _selectedZusatzProfil;
+
+        [ObservableProperty]
+        private bool _isGoogleCalendarConnected;
+
+        // Passwort-Felder (Anmeldedaten-Kachel)
+        [ObservableProperty]
+        private string _oldPassword = string.Empty;
+
+        [ObservableProperty]
+        private string _newPassword = string.Empty;
+
+        [ObservableProperty]
+        private string _confirmNewPassword = string.Empty;
+
+        // Timeout & Sperrbildschirm-Einstellungen
+        [ObservableProperty]
+        private string _selectedAutoLogoutOption = "AutoLogoutOption_10Minutes";
+
+        /// <summary>
+        /// The default is an option key, not a number, so any value assigned here has to use the
+        /// same key form as the offered options.
+        /// </summary>
+        [ObservableProperty]
+        private string _selectedInactivityShieldOption = "InactivityShield_60";
+
+        [ObservableProperty]
+        private string _feedbackText = "";
+
+        [ObservableProperty]
+        private bool _includeLogFile = false;
+
+        /// <summary>
+        /// "---" is the placeholder for license status and expiry until real license details are
+        /// assigned.
+        /// </summary>
+        [ObservableProperty]
+        private string _licenseStatusDisplay = "---";
+
+        [ObservableProperty]
+        private string _licenseExpiryDisplay = "---";
+
+        [ObservableProperty]
+        private string _licenseColor = "#1677FF";
+
+        [ObservableProperty]
+        private string _licenseKeyInput = "";
+
+        /// <summary>
+        /// Import and PDF upload have separate busy flags, and both start false.
+        /// </summary>
+        [ObservableProperty]
+        private bool _isImporting = false;
+
+        [ObservableProperty]
+        private bool _isUploadingPdf = false;
+
+        [ObservableProperty]
+        private int _importProgressValue = 0;
+
+        [ObservableProperty]
+        private string _importProgressMessage = "";
+
+        // Preise
+        [ObservableProperty]
+        private System.Collections.ObjectModel.ObservableCollection<PraxismanagerV2.Core.Models.PriceProfileModel> _priceProfilesList = new();
+
+        /// <summary>
+        /// Nullable: null means no price profile is selected.
+        /// </summary>
+        [ObservableProperty]
+        private PraxismanagerV2.Core.Models.PriceProfileModel? _selectedPriceProfile;
+
+        [ObservableProperty]
+        private System.Collections.ObjectModel.ObservableCollection<ProfileLeistungItem> _selectedProfileLeistungen = new();
+
+        // Benutzerverwaltung
+        [ObservableProperty]
+        private System.Collections.ObjectModel.ObservableCollection<PraxismanagerV2.Core.Models.UserEntity> _usersList = new();
+
+        /// <summary>
+        /// Nullable: null means no user is selected for editing.
+        /// </summary>
+        [ObservableProperty]
+        private PraxismanagerV2.Core.Models.UserEntity? _selectedEditUser;
+
+        [ObservableProperty]
+        private string _newUserPassword = string.Empty;
+
+        // Standort-Verwaltung
+        [ObservableProperty]
+        private System.Collections.ObjectModel.ObservableCollection<PraxismanagerV2.Core.Models.PracticeLocation> _locationsList;
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PraxismanagerV2.Views.Controls.Settings;
+
+public partial class SettingsAutomatisierungTab : UserControl
+{
+    /// <summary>
+    /// No DataContext is set here, so it inherits the host's.
+    /// </summary>
+    public SettingsAutomatisierungTab()
+    {
+        InitializeComponent();
+    }
+}
