@@ -9,7 +9,6 @@ using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using PraxismanagerV2.Core.Models;
 
-using PraxismanagerV2.Core.Database;
 using PraxismanagerV2.Core.Interfaces;
 
 namespace PraxismanagerV2.Services

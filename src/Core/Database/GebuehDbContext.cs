@@ -3,7 +3,7 @@ using PraxismanagerV2.Core.Models;
 using System;
 using System.IO;
 
-namespace PraxismanagerV2.Core.Database;
+namespace PraxismanagerV2.Core.Models;
 
 public class GebuehDbContext : DbContext
 {

@@ -26,11 +26,11 @@ namespace PraxismanagerV2.Core.Interfaces
         string GetEventCalendarId(string eventId);
         bool LastFetchSucceeded { get; }
         bool WasCalendarFetched(string calendarId);
-        List<PraxismanagerV2.Core.Models.GoogleCalendarConfig> GetCalendarConfigs();
-        void SaveCalendarConfigs(List<PraxismanagerV2.Core.Models.GoogleCalendarConfig> configs);
-        PraxismanagerV2.Core.Models.GoogleCalendarConfig GetCalendarConfig(string calendarId);
+        List<GoogleCalendarConfig> GetCalendarConfigs();
+        void SaveCalendarConfigs(List<GoogleCalendarConfig> configs);
+        GoogleCalendarConfig GetCalendarConfig(string calendarId);
         
-        Task<List<PraxismanagerV2.Core.Models.GoogleCalendarConfig>> RefreshAndGetCalendarConfigsAsync();
+        Task<List<GoogleCalendarConfig>> RefreshAndGetCalendarConfigsAsync();
         
         string GetWriteCalendar();
         void SaveWriteCalendar(string calendarId);

@@ -130,7 +130,7 @@ namespace PraxismanagerV2.Core.Models
         public static PracticeSettingsModel GetCurrentLicense()
         {
             var appData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            var settingsPath = Path.Combine(appData, "PraxismanagerV2", PraxismanagerV2.Core.Models.AppSession.SettingsFileName);
+            var settingsPath = Path.Combine(appData, "PraxismanagerV2", PraxismanagerV2.Core.AppSession.SettingsFileName);
             if (File.Exists(settingsPath))
             {
                 try
@@ -258,13 +258,13 @@ namespace PraxismanagerV2.Core.Models
 
         public static bool IsLicenseValid()
         {
-            if (string.Equals(PraxismanagerV2.Core.Models.AppSession.SettingsFileName, "sandbox_settings.json", System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(PraxismanagerV2.Core.AppSession.SettingsFileName, "sandbox_settings.json", System.StringComparison.OrdinalIgnoreCase))
             {
                 return IsSandboxAllowed(out _, out _);
             }
 
             var appData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            var settingsPath = Path.Combine(appData, "PraxismanagerV2", PraxismanagerV2.Core.Models.AppSession.SettingsFileName);
+            var settingsPath = Path.Combine(appData, "PraxismanagerV2", PraxismanagerV2.Core.AppSession.SettingsFileName);
 
             if (File.Exists(settingsPath))
             {
@@ -499,7 +499,7 @@ namespace PraxismanagerV2.Core.Models
             await System.Threading.Tasks.Task.Delay(600);
 
             var appData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            var settingsPath = Path.Combine(appData, "PraxismanagerV2", PraxismanagerV2.Core.Models.AppSession.SettingsFileName);
+            var settingsPath = Path.Combine(appData, "PraxismanagerV2", PraxismanagerV2.Core.AppSession.SettingsFileName);
 
             if (!File.Exists(settingsPath)) return (false, "Einstellungen nicht gefunden.");
 
@@ -641,7 +641,7 @@ namespace PraxismanagerV2.Core.Models
 
                     settings.Praxis.LastOnlineCheck = DateTime.Now;
 
-                    Helpers.SafeFile.WriteAllText(settingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+                    PraxismanagerV2.Helpers.SafeFile.WriteAllText(settingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
                     return (true, "Lizenz aktualisiert.");
                 }
 
@@ -655,7 +655,7 @@ namespace PraxismanagerV2.Core.Models
 
                 // Lizenz nicht gültig/abgelaufen -> fallback FREE
                 settings.Praxis.LicenseTier = "FREE";
-                Helpers.SafeFile.WriteAllText(settingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+                PraxismanagerV2.Helpers.SafeFile.WriteAllText(settingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
                 return (false, result?.message ?? "Lizenz ungültig oder abgelaufen.");
             }
             catch (Exception ex)
@@ -664,7 +664,7 @@ namespace PraxismanagerV2.Core.Models
                 if ((DateTime.Now - settings.Praxis.LastOnlineCheck).TotalDays > 14 && settings.Praxis.LastOnlineCheck != DateTime.MinValue)
                 {
                     settings.Praxis.LicenseTier = "FREE";
-                    Helpers.SafeFile.WriteAllText(settingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+                    PraxismanagerV2.Helpers.SafeFile.WriteAllText(settingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
                     return (false, "Aus Sicherheitsgründen gesperrt (14 Tage ohne Online-Check). Grund: " + ex.Message);
                 }
                 return (true, "Offline-Modus aktiv. Fehler: " + ex.Message);

@@ -117,4 +117,26 @@ namespace PraxismanagerV2.Core.Models
         [JsonPropertyName("supps")] public List<MedicationDto> Supps { get; set; } = new();
         [JsonPropertyName("note")] public string Note { get; set; } = string.Empty;
     }
+    public class SportsDto
+    {
+        [JsonPropertyName("types")] public List<string> Types { get; set; } = new();
+        [JsonPropertyName("other")] public string Other { get; set; } = string.Empty;
+        [JsonPropertyName("freq")] public string Freq { get; set; } = string.Empty;
+        [JsonPropertyName("duration")] public string Duration { get; set; } = string.Empty;
+    }
+
+    public class AlcoholDto
+    {
+        [JsonPropertyName("type")] public string Type { get; set; } = string.Empty;
+        [JsonPropertyName("amount")] public string Amount { get; set; } = string.Empty;
+        [JsonPropertyName("freq")] public string Freq { get; set; } = string.Empty;
+    }
+
+    public class MedicationDto
+    {
+        [JsonPropertyName("name")] public string Name { get; set; } = string.Empty;
+        [JsonPropertyName("dose")] public string Dose { get; set; } = string.Empty;
+        [JsonPropertyName("from")] public string From { get; set; } = string.Empty;
+        [JsonPropertyName("to")] public string To { get; set; } = string.Empty;
+    }
 }

@@ -122,4 +122,22 @@ namespace PraxismanagerV2.Core.Models
         protected void OnPropertyChanged(string propertyName) =>
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
+    /// <summary>Progress of the analysis and of the import: percent 0-100 and a status text.</summary>
+    public class ImportProgress
+    {
+        public int Percentage { get; set; }
+        public string Message { get; set; } = string.Empty;
+    }
+
+    /// <summary>What an import created, and the errors it met on the way.</summary>
+    public class ImportReport
+    {
+        public int PatientsCreated { get; set; }
+        public int TreatmentsCreated { get; set; }
+        public int PrescriptionsImported { get; set; }
+        public int DocumentsImported { get; set; }
+        public int AppointmentsImported { get; set; }
+        public List<string> ErrorLogs { get; set; } = new();
+        public bool HasErrors => ErrorLogs.Count > 0;
+    }
 }

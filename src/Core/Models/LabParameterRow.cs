@@ -599,7 +599,7 @@ namespace PraxismanagerV2.Core.Models
 
                 var eval = Evaluate(v, row.NormMin, row.NormMax, row.OptMin, row.OptMax, row.Unit);
                 // One non-optimal value in any visible column keeps the row visible.
-                if (eval.Status == LabValueStatus.OutOfRange || eval.Status == LabValueStatus.Suboptimal || eval.Status == LabValueStatus.Unknown)
+                if (eval.Status == LabValueStatus.OutOfRange || eval.Status == LabValueStatus.Suboptimal || eval.Status == LabValueStatus.Neutral)
                 {
                     return false;
                 }

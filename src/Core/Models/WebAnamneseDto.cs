@@ -374,4 +374,13 @@ namespace PraxismanagerV2.Core.Models
         [JsonPropertyName("note")]
         public string Note { get; set; } = string.Empty;
     }
+    /// <summary>A life event from the web form; start and end are an age or a year.</summary>
+    public class AnamneseEventDto
+    {
+        [JsonPropertyName("description")] public string Description { get; set; } = string.Empty;
+        [JsonPropertyName("timeValue")] public string TimeValue { get; set; } = string.Empty;
+        [JsonPropertyName("endTimeValue")] public string EndTimeValue { get; set; } = string.Empty;
+        [JsonPropertyName("notes")] public string Notes { get; set; } = string.Empty;
+        [JsonPropertyName("parentCategory")] public string ParentCategory { get; set; } = string.Empty;
+    }
 }

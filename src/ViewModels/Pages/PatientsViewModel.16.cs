@@ -16,7 +16,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using PraxismanagerV2.Core;
-using PraxismanagerV2.Core.Database;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Helpers;

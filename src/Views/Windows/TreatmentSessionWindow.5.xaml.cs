@@ -13,7 +13,6 @@ using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Converters;
-using PraxismanagerV2.Core.Database;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Helpers;

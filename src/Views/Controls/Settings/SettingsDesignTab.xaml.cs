@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
+using PraxismanagerV2.ViewModels;
 using PraxismanagerV2.ViewModels.Pages;
 using WpfColor = System.Windows.Media.Color;
 using Microsoft.Extensions.DependencyInjection;
