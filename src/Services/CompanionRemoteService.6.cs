@@ -17,7 +17,6 @@ using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using PraxismanagerV2.Core.Configuration;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Data;
 using PraxismanagerV2.Services.Vault;
 using PraxismanagerV2.ViewModels;
 using SolreTo.Services.TriageEngine;

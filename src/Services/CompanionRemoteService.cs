@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PraxismanagerV2.Core.Enums;
 using PraxismanagerV2.Core.Interfaces;
 
 namespace PraxismanagerV2.Services;

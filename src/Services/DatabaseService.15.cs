@@ -12,7 +12,6 @@ using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Helpers;
 using CommunityToolkit.Mvvm.Messaging;
-using PraxismanagerV2.Messages;
 
 namespace PraxismanagerV2.Services
 {

@@ -10,8 +10,6 @@ using Npgsql;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Views;
 using static PraxismanagerV2.Models.AppModels;
-using PraxismanagerV2.Models;
-using PraxismanagerV2.Data;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;

@@ -7,7 +7,6 @@ using PraxismanagerV2.Helpers;
 using PraxismanagerV2.Services.Outlook;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Infrastructure.Repositories;
-using PraxismanagerV2.Models;
 using PraxismanagerV2.ViewModels;
 using Tesseract;
 using Wpf.Ui.Controls;

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using OpenCvSharp;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Helpers;
 using Sdcb.PaddleOCR;
 using Sdcb.PaddleOCR.Models;

@@ -4,7 +4,6 @@ using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using PraxismanagerV2.Core.Interfaces;
-using PraxismanagerV2.Core.Constants;
 using PraxismanagerV2.Core.Models;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using PraxismanagerV2.Data;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using QuestPDF.Fluent;

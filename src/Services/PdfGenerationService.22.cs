@@ -7,7 +7,6 @@ using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core.Interfaces;
-using PraxismanagerV2.Core.Utils;
 using Microsoft.Extensions.Logging;
 using ClosedXML.Excel;
 

@@ -1,6 +1,5 @@
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Utils;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

@@ -5,7 +5,6 @@ using System.Windows;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core.License;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Services;
 
 namespace PraxismanagerV2.ViewModels;

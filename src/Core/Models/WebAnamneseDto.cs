@@ -378,6 +378,7 @@ namespace PraxismanagerV2.Core.Models
     public class AnamneseEventDto
     {
         [JsonPropertyName("description")] public string Description { get; set; } = string.Empty;
+        [JsonPropertyName("timeType")] public string TimeType { get; set; } = string.Empty;
         [JsonPropertyName("timeValue")] public string TimeValue { get; set; } = string.Empty;
         [JsonPropertyName("endTimeValue")] public string EndTimeValue { get; set; } = string.Empty;
         [JsonPropertyName("notes")] public string Notes { get; set; } = string.Empty;

@@ -5,7 +5,6 @@ using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
-using PraxismanagerV2.Models;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Views.Windows;
 using System;

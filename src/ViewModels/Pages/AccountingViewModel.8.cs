@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Core.Localization;
 using PraxismanagerV2.Core.Processing;
 using Microsoft.Win32;

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Views.Windows;
 
 namespace PraxismanagerV2.ViewModels.Pages

@@ -1,12 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PraxismanagerV2.Core.Enums;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Services.SoapAi;
-using PraxismanagerV2.Views.Dialogs;
-using PraxismanagerV2.Views.Editors;
 using PraxismanagerV2.Views.Pages;
 using PraxismanagerV2.Views.Windows;
 using System;

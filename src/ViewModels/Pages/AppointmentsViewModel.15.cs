@@ -14,8 +14,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Wpf.Ui.Controls;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
-using PraxismanagerV2.Core.Data;
 using PraxismanagerV2.ViewModels;
 using PraxismanagerV2.Helpers;
 using Appointment = PraxismanagerV2.Core.Models.AppointmentEntity;

@@ -17,7 +17,6 @@ using System.Text.Json;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using PraxismanagerV2.Resources;
-using PraxismanagerV2.Views.Dialogs;
 using PraxismanagerV2.Documents;
 using System.Windows.Controls;
 using PraxismanagerV2.Services.Save;

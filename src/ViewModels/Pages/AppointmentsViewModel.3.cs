@@ -12,7 +12,6 @@ using Microsoft.Data.Sqlite;
 
 using Wpf.Ui;
 using Wpf.Ui.Controls;
-using PraxismanagerV2.Core.Data;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Services;

@@ -1,6 +1,5 @@
 using System;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Views.Dialogs;
 using PraxismanagerV2.Views.Pages;
 using System.Globalization;
 using System.Linq;
@@ -9,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Services.Calendar;
 using PraxismanagerV2.Services.Exchange;

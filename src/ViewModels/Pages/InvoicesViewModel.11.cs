@@ -10,7 +10,6 @@ using PdfSharp.Pdf;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using System.Collections.ObjectModel;
 
 namespace PraxismanagerV2.ViewModels.Pages

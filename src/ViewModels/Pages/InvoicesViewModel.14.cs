@@ -12,8 +12,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Web.WebView2.Wpf;
 using Npgsql;
-using PraxismanagerV2.Core.Data;
-using PraxismanagerV2.Core.Data.Repositories;
 using PraxismanagerV2.Core.Models;
 using Wpf.Ui.Controls;
 

@@ -15,7 +15,6 @@ using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Views.Dialogs;
 using PraxismanagerV2.Views.Windows;
 
 namespace PraxismanagerV2.ViewModels.Pages;

@@ -7,8 +7,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Data;
-using PraxismanagerV2.Messages;
 using PraxismanagerV2.Services;
 
 namespace PraxismanagerV2.ViewModels.Pages;

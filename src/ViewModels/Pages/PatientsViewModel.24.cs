@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.App;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.DevTools;
 using PraxismanagerV2.Core.Validation;
 using System.Collections;

@@ -7,7 +7,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Utils;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.Views.Windows;
 using Wpf.Ui.Appearance;

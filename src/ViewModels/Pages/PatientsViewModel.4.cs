@@ -14,8 +14,6 @@ using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.ViewModels.Dialogs;
-using PraxismanagerV2.Views.Dialogs;
 
 using Wpf.Ui;
 

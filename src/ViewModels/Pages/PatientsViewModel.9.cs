@@ -14,7 +14,6 @@ using PraxismanagerV2.Views.Pages;
 using PraxismanagerV2.Views.Windows;
 
 using PraxismanagerV2.Core;
-using PraxismanagerV2.Core.Security;
 
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PraxismanagerV2.Security;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Core.Models;
 using System.IO;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using PraxismanagerV2.Core.Data;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Views.Windows;

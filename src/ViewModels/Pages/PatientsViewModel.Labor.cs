@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using WpfApplication = System.Windows.Application;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PraxismanagerV2.Core.Data;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Views.Windows;

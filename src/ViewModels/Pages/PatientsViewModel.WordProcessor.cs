@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using Wpf.Ui.Controls;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Converters;
 using PraxismanagerV2.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

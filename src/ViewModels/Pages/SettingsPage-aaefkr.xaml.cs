@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using Npgsql;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Security;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Views.Windows;
 using System;

@@ -1,7 +1,6 @@
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

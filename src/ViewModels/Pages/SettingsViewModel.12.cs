@@ -6,8 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Security;
-using PraxismanagerV2.Core.Services;
 using Wpf.Ui.Controls;
 
 namespace PraxismanagerV2.ViewModels.Pages

@@ -27,7 +27,6 @@ using PraxismanagerV2.Services.Auth;
 using PraxismanagerV2.Services.Documents;
 using PraxismanagerV2.Services.Updates;
 using PraxismanagerV2.ViewModels.Backup;
-using PraxismanagerV2.Views.Dialogs;
 using QRCoder;
 using ClosedXML.Excel;
 using PraxismanagerV2.Views.Pages;

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using PraxismanagerV2.Models;
 using PraxismanagerV2.Services;
 
 namespace PraxismanagerV2.ViewModels.Pages;

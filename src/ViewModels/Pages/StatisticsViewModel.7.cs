@@ -8,7 +8,6 @@ using System.Windows;
 using Microsoft.Win32;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
-using PraxismanagerV2.Models;
 using PraxismanagerV2.Services;
 
 namespace PraxismanagerV2.ViewModels.Pages

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using PraxismanagerV2.Core.Services;
 using Wpf.Ui.Controls;
 using WpfBox = Wpf.Ui.Controls.TextBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;

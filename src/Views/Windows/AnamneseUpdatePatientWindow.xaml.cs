@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
-using PraxismanagerV2.Core.Services;
 using Wpf.Ui.Controls;
 
 namespace PraxismanagerV2.Views.Windows

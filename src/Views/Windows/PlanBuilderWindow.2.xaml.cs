@@ -13,7 +13,6 @@ using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Converters;
 using PraxismanagerV2.ViewModels.Pages;
 namespace PraxismanagerV2.Views.Windows;
 

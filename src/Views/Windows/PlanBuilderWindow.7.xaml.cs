@@ -11,7 +11,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;

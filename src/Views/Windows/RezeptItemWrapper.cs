@@ -5,7 +5,6 @@ using Microsoft.Data.Sqlite;
 using Wpf.Ui.Controls;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Core.Data;
 
 namespace PraxismanagerV2.Views.Windows
 {

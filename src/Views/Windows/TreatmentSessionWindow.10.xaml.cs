@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Input;
 using PraxismanagerV2.Core.Models;
 using Microsoft.Win32;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.ViewModels.Pages;
 using PraxismanagerV2.ViewModels;
 using Wpf.Ui.Controls;
@@ -17,7 +16,6 @@ using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Text.Json;
-using PraxismanagerV2.ViewModels.Dialogs;
 
 namespace PraxismanagerV2.Views.Windows;
 

@@ -14,7 +14,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using PraxismanagerV2.Helpers;
-using PraxismanagerV2.Services.Interfaces;
 using MessageBox = System.Windows.MessageBox;
 
 namespace PraxismanagerV2.Views.Windows

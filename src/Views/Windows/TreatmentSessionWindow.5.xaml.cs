@@ -14,7 +14,6 @@ using Microsoft.EntityFrameworkCore;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Converters;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.ViewModels.Pages;
 using Brushes = System.Windows.Media.Brushes;

@@ -26,9 +26,7 @@ using Microsoft.Win32;
 using Npgsql;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Core.ViewModels;
-using PraxismanagerV2.Data;
 using Wpf.Ui.Controls;
 
 namespace PraxismanagerV2.Views.Windows

@@ -33,7 +33,6 @@ using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using DatePicker = System.Windows.Controls.DatePicker;
 using UiTextBox = Wpf.Ui.Controls.TextBox;
 using WpfUiXmlReader = System.Windows.Markup.XamlReader;
-using PraxismanagerV2.Data;
 using PraxismanagerV2.ViewModels;
 using PraxismanagerV2.ViewModels.Pages;
 namespace PraxismanagerV2.Views.Windows

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using PraxismanagerV2.Core.Interfaces;
+using PraxismanagerV2.Core.Models;
+
+namespace PraxismanagerV2.Views.Windows;
+
+/// <summary>
+/// The pass cards (e.g. 10-session cards) of one patient: lists them, creates a card, stamps a
+/// session (for the given appointment, when one is handed in) and takes the last stamp back. In
+/// the tour demo nothing is written.
+/// </summary>
+public class PatientPassCardWindow : Window
+{
+    private readonly PatientEntity _patient;
+    private readonly IDatabaseService _db;
+    private readonly AppointmentEntity? _appointment;
+    private readonly bool _isTourDemo;
+    private readonly ListBox _cardList = new() { MinHeight = 180, DisplayMemberPath = nameof(PassCardRow.Text) };
+    private readonly TextBox _txtTitle = new() { Text = "10er-Karte", MinWidth = 160 };
+    private readonly TextBox _txtSessions = new() { Text = "10", Width = 50 };
+    private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+    private List<PassCardModel> _cards = new();
+
+    private sealed record PassCardRow(PassCardModel Card, string Text);
+
+    public PatientPassCardWindow(PatientEntity patient, IDatabaseService db, AppointmentEntity? appointment = null, bool isTourDemo = false)
+    {
+        _patient = patient;
+        _db = db;
+        _appointment = appointment;
+        _isTourDemo = isTourDemo;
+
+        Title = "Karten von " + patient.DisplayName;
+        Width = 520;
+        SizeToContent = SizeToContent.Height;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+
+        var root = new StackPanel { Margin = new Thickness(16) };
+        root.Children.Add(new TextBlock
+        {
+            Text = appointment != null
+                ? $"Termin: {appointment.Titel} am {appointment.StartTime:dd.MM.yyyy HH:mm}"
+                : "Sammel- und Vorkasse-Karten",
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, 0, 0, 8)
+        });
+        root.Children.Add(_cardList);
+
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
+        actions.Children.Add(MakeButton("Sitzung einlösen", async () => await RedeemAsync()));
+        actions.Children.Add(MakeButton("Letzte Einlösung zurücknehmen", async () => await UndoAsync()));
+        root.Children.Add(actions);
+
+        var create = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
+        create.Children.Add(new TextBlock { Text = "Neue Karte:", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) });
+        create.Children.Add(_txtTitle);
+        create.Children.Add(new TextBlock { Text = "Sitzungen:", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 4, 0) });
+        create.Children.Add(_txtSessions);
+        create.Children.Add(MakeButton("Anlegen", async () => await CreateAsync()));
+        root.Children.Add(create);
+
+        root.Children.Add(_status);
+        var close = new Button { Content = "Schließen", IsCancel = true, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0), MinWidth = 90 };
+        close.Click += (_, _) => Close();
+        root.Children.Add(close);
+        Content = root;
+
+        Loaded += async (_, _) => await LoadCardsAsync();
+    }
+
+    private Button MakeButton(string text, Func<Task> action)
+    {
+        var b = new Button { Content = text, Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(10, 3, 10, 3), IsEnabled = !_isTourDemo };
+        b.Click += async (_, _) =>
+        {
+            try { await action(); }
+            catch (Exception ex) { _status.Text = "Fehler: " + ex.Message; }
+        };
+        return b;
+    }
+
+    private PassCardModel? SelectedCard => (_cardList.SelectedItem as PassCardRow)?.Card;
+
+    private async Task LoadCardsAsync()
+    {
+        if (_isTourDemo)
+        {
+            _status.Text = "Demo: Karten werden in der Tour nicht gespeichert.";
+            return;
+        }
+        _cards = await PassCardService.GetPassCardsForPatientAsync(_db, _patient.Id);
+        var rows = new List<PassCardRow>();
+        foreach (var c in _cards)
+            rows.Add(new PassCardRow(c, $"{c.Title} · {c.CodeDisplayText} · {c.ProgressText} · {c.RemainingText}"));
+        _cardList.ItemsSource = rows;
+        if (rows.Count > 0) _cardList.SelectedIndex = 0;
+        if (rows.Count == 0) _status.Text = "Noch keine Karte angelegt.";
+    }
+
+    private async Task CreateAsync()
+    {
+        if (!int.TryParse(_txtSessions.Text, NumberStyles.Integer, CultureInfo.CurrentCulture, out int sessions) || sessions <= 0)
+        {
+            _status.Text = "Bitte eine gültige Zahl an Sitzungen eingeben.";
+            return;
+        }
+        var card = new PassCardModel
+        {
+            PatientId = _patient.Id,
+            Title = string.IsNullOrWhiteSpace(_txtTitle.Text) ? "10er-Karte" : _txtTitle.Text.Trim(),
+            TotalSessions = sessions
+        };
+        await PassCardService.SavePassCardAsync(_db, card);
+        _status.Text = $"Karte „{card.Title}“ ({card.Code}) angelegt.";
+        await LoadCardsAsync();
+    }
+
+    private async Task RedeemAsync()
+    {
+        var card = SelectedCard;
+        if (card == null) { _status.Text = "Bitte zuerst eine Karte wählen."; return; }
+        var date = _appointment?.StartTime ?? DateTime.Now;
+        var (success, message, _) = await PassCardService.RedeemSessionAsync(_db, card, _patient, date, _appointment);
+        _status.Text = string.IsNullOrWhiteSpace(message) ? (success ? "Sitzung eingelöst." : "Einlösen nicht möglich.") : message;
+        await LoadCardsAsync();
+    }
+
+    private async Task UndoAsync()
+    {
+        var card = SelectedCard;
+        if (card == null) { _status.Text = "Bitte zuerst eine Karte wählen."; return; }
+        bool ok = await PassCardService.UndoLastSessionAsync(_db, card);
+        _status.Text = ok ? "Letzte Einlösung zurückgenommen." : "Es gibt keine Einlösung zum Zurücknehmen.";
+        await LoadCardsAsync();
+    }
+}
