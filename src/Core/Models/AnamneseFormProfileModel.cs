@@ -18,6 +18,10 @@ public partial class AnamneseFormProfileModel : ObservableObject
     [ObservableProperty]
     private bool _isEnabled;
 
+    /// <summary>The profile a new request link starts with.</summary>
+    [ObservableProperty]
+    private bool _isSelected;
+
     [ObservableProperty]
     private string _introTitle = string.Empty;
 

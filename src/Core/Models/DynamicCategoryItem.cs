@@ -13,6 +13,8 @@ public class DynamicCategoryItem
     /// <summary>The configured category id, or the title of a custom or deleted category.</summary>
     public string OriginalId { get; set; } = string.Empty;
     public string CategoryId { get; set; } = string.Empty;
+    /// <summary>The key a category note is stored under: the same as OriginalId.</summary>
+    public string Category => OriginalId;
     public string Note { get; set; } = string.Empty;
     public ObservableCollection<DynamicQuestionItem> Questions { get; set; } = new();
 }

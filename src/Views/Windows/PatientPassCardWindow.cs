@@ -23,10 +23,19 @@ public class PatientPassCardWindow : Window
     private readonly ListBox _cardList = new() { MinHeight = 180, DisplayMemberPath = nameof(PassCardRow.Text) };
     private readonly TextBox _txtTitle = new() { Text = "10er-Karte", MinWidth = 160 };
     private readonly TextBox _txtSessions = new() { Text = "10", Width = 50 };
+    private readonly CheckBox _chkPrepaid = new() { Content = "Vorkasse", IsChecked = true, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
     private readonly TextBlock _status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
     private List<PassCardModel> _cards = new();
 
     private sealed record PassCardRow(PassCardModel Card, string Text);
+
+    /// <summary>Set when the window closes to have the prepaid invoice of CreatedCardForInvoice made.</summary>
+    public bool OpenPrepaidInvoiceRequested { get; private set; }
+    public PassCardModel? CreatedCardForInvoice { get; private set; }
+    /// <summary>Set when the window closes to have the collective invoice of the patient made.</summary>
+    public bool OpenSammelrechnungRequested { get; private set; }
+    /// <summary>Set by the tour before it closes the demo window itself.</summary>
+    public bool IsClosingFromTourManager { get; set; }
 
     public PatientPassCardWindow(PatientEntity patient, IDatabaseService db, AppointmentEntity? appointment = null, bool isTourDemo = false)
     {
@@ -54,6 +63,12 @@ public class PatientPassCardWindow : Window
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
         actions.Children.Add(MakeButton("Sitzung einlösen", async () => await RedeemAsync()));
         actions.Children.Add(MakeButton("Letzte Einlösung zurücknehmen", async () => await UndoAsync()));
+        actions.Children.Add(MakeButton("Sammelrechnung", () =>
+        {
+            OpenSammelrechnungRequested = true;
+            Close();
+            return Task.CompletedTask;
+        }));
         root.Children.Add(actions);
 
         var create = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
@@ -61,6 +76,7 @@ public class PatientPassCardWindow : Window
         create.Children.Add(_txtTitle);
         create.Children.Add(new TextBlock { Text = "Sitzungen:", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 4, 0) });
         create.Children.Add(_txtSessions);
+        create.Children.Add(_chkPrepaid);
         create.Children.Add(MakeButton("Anlegen", async () => await CreateAsync()));
         root.Children.Add(create);
 
@@ -71,6 +87,24 @@ public class PatientPassCardWindow : Window
         Content = root;
 
         Loaded += async (_, _) => await LoadCardsAsync();
+        // Closing the demo window directly also ends the running tour.
+        Closing += (_, _) =>
+        {
+            if (!_isTourDemo || IsClosingFromTourManager) return;
+            try
+            {
+                if (App.Services?.GetService(typeof(PraxismanagerV2.ViewModels.MainViewModel)) is PraxismanagerV2.ViewModels.MainViewModel m && m.IsUltraTourActive)
+                    m.EndUltraTourCommand.Execute(null);
+            }
+            catch { }
+        };
+    }
+
+    /// <summary>Shows a step of the guided tour in the window.</summary>
+    public Task ShowTourStepAsync(PraxismanagerV2.ViewModels.UltraTourStep step)
+    {
+        _status.Text = string.IsNullOrWhiteSpace(step.Title) ? step.Text : step.Title + ": " + step.Text;
+        return Task.CompletedTask;
     }
 
     private Button MakeButton(string text, Func<Task> action)
@@ -113,11 +147,18 @@ public class PatientPassCardWindow : Window
         {
             PatientId = _patient.Id,
             Title = string.IsNullOrWhiteSpace(_txtTitle.Text) ? "10er-Karte" : _txtTitle.Text.Trim(),
-            TotalSessions = sessions
+            TotalSessions = sessions,
+            CardType = _chkPrepaid.IsChecked == true ? PassCardModel.TypePrepaid : PassCardModel.TypePostpaidSeries
         };
         await PassCardService.SavePassCardAsync(_db, card);
         _status.Text = $"Karte „{card.Title}“ ({card.Code}) angelegt.";
         await LoadCardsAsync();
+        if (card.IsPrepaid && AppDialog.Show("Jetzt die Vorkasse-Rechnung für diese Karte erstellen?", "Karte angelegt", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+        {
+            OpenPrepaidInvoiceRequested = true;
+            CreatedCardForInvoice = card;
+            Close();
+        }
     }
 
     private async Task RedeemAsync()
