@@ -59,6 +59,11 @@ public class GebuehDbContext : DbContext
                 // SQLite can write to it.
                 File.SetAttributes(safeDbPath, FileAttributes.Normal);
             }
+            else
+            {
+                // Without an installed catalogue file, it is built from the SQL script beside the program.
+                try { CatalogSeed.CreateFromScript(safeDbPath, "gebueh.sql"); } catch { }
+            }
         }
         // 2. Nutzer-Datei existiert: Prüfe, ob unser Installer neuere/bessere Fallback-Daten enthält
         else if (File.Exists(sourceDbPath))

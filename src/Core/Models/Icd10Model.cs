@@ -81,6 +81,11 @@ namespace PraxismanagerV2.Core.Models
                         File.SetAttributes(targetPath, FileAttributes.Normal);
                     }
                 }
+                else if (!File.Exists(targetPath))
+                {
+                    // Without an installed catalogue file, it is built from the SQL script beside the program.
+                    try { CatalogSeed.CreateFromScript(targetPath, "icd10.sql"); } catch { }
+                }
 
                 return targetPath;
             }
