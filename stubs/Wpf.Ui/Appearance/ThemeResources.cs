@@ -34,10 +34,12 @@ internal static class ThemeResources
 
     internal static Color Accent { get; set; } = Color.FromRgb(0x00, 0x5F, 0xB8);
 
-    /// <summary>Puts the brushes in place once, if the application has none yet.</summary>
+    /// <summary>Puts the brushes in place if the application does not hold them (yet, or any more).</summary>
     internal static void EnsureInstalled()
     {
-        if (_installed == null)
+        var app = Application.Current;
+        if (app != null && app.Dispatcher.CheckAccess()
+            && (_installed == null || !app.Resources.MergedDictionaries.Contains(_installed)))
             Install();
     }
 
@@ -46,6 +48,11 @@ internal static class ThemeResources
     {
         var app = Application.Current;
         if (app == null) return;
+        if (!app.Dispatcher.CheckAccess())
+        {
+            app.Dispatcher.Invoke(Install);
+            return;
+        }
 
         var dark = Theme == ApplicationTheme.Dark;
         var dictionary = new ResourceDictionary();

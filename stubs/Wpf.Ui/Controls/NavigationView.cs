@@ -1,6 +1,5 @@
 // A stand-in for the Wpf.Ui library (not the real one), written from the program's callers.
 using System.Collections;
-using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -15,8 +14,8 @@ public enum NavigationViewPaneDisplayMode
 }
 
 /// <summary>
-/// A menu of <see cref="NavigationViewItem"/>s on the left (footer items at its bottom) and the
-/// page of the chosen item beside it. Pages come from the service provider handed to
+/// A menu of <see cref="NavigationViewItem"/>s on the left (<see cref="MenuItemsSource"/>, and
+/// <see cref="FooterMenuItemsSource"/> at its bottom) and the page of the chosen item beside it. Pages come from the service provider handed to
 /// <see cref="SetServiceProvider"/>, or are created with their parameterless constructor.
 /// </summary>
 [TemplatePart(Name = "PART_MenuItems", Type = typeof(ItemsControl))]
@@ -82,12 +81,6 @@ public class NavigationView : Control
         add => AddHandler(NavigatedEvent, value);
         remove => RemoveHandler(NavigatedEvent, value);
     }
-
-    /// <summary>The entries shown while <see cref="MenuItemsSource"/> is not set.</summary>
-    public IList MenuItems { get; } = new ObservableCollection<object>();
-
-    /// <summary>The footer entries shown while <see cref="FooterMenuItemsSource"/> is not set.</summary>
-    public IList FooterMenuItems { get; } = new ObservableCollection<object>();
 
     public IEnumerable? MenuItemsSource
     {
@@ -174,13 +167,13 @@ public class NavigationView : Control
 
     private void UpdateItemsSources()
     {
-        if (_menu != null) _menu.ItemsSource = MenuItemsSource ?? MenuItems;
-        if (_footer != null) _footer.ItemsSource = FooterMenuItemsSource ?? FooterMenuItems;
+        if (_menu != null) _menu.ItemsSource = MenuItemsSource;
+        if (_footer != null) _footer.ItemsSource = FooterMenuItemsSource;
     }
 
     private IEnumerable<NavigationViewItem> AllItems() =>
-        (MenuItemsSource ?? MenuItems).OfType<NavigationViewItem>()
-            .Concat((FooterMenuItemsSource ?? FooterMenuItems).OfType<NavigationViewItem>());
+        (MenuItemsSource?.OfType<NavigationViewItem>() ?? [])
+            .Concat(FooterMenuItemsSource?.OfType<NavigationViewItem>() ?? []);
 
     private void OnItemClick(object sender, RoutedEventArgs e)
     {

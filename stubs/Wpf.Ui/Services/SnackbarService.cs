@@ -23,7 +23,8 @@ public class SnackbarService : ISnackbarService
             Title = title,
             Content = message,
             Appearance = appearance,
-            Icon = icon,
+            // An icon made on another thread cannot be shown on this one.
+            Icon = icon != null && icon.CheckAccess() ? icon : null,
             Timeout = timeout,
         }.Show());
     }
