@@ -6,7 +6,6 @@ using Microsoft.Win32;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.Services.Outlook;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Infrastructure.Repositories;
 using PraxismanagerV2.ViewModels;
 using Tesseract;
 using Wpf.Ui.Controls;

@@ -1,7 +1,5 @@
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Infrastructure.Database;
-using PraxismanagerV2.Infrastructure.Migration;
 using PraxismanagerV2.Services.Migration;
 using Microsoft.Web.WebView2.Wpf;
 using MimeKit;
