@@ -24,7 +24,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Npgsql;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Models.ViewModels;
 using PraxismanagerV2.Helpers;
 using SQLitePCL;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using PraxismanagerV2.Core.Controls;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using QuestPDF.Fluent;

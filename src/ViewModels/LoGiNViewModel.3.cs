@@ -16,7 +16,6 @@ using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Settings;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.Services;
 using System.Windows.Media.Imaging;

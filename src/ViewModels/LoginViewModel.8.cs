@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Npgsql;
 using PraxismanagerV2.Backup;
-using PraxismanagerV2.Core.SecurityToken;
 using PraxismanagerV2.Core.Models;
 using Velopack;
 using Microsoft.Web.WebView2.Core;

@@ -4,7 +4,6 @@ using PraxismanagerV2.Core.Interfaces;
 using System.Windows;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.License;
 using PraxismanagerV2.Services;
 
 namespace PraxismanagerV2.ViewModels;

@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Repositories;
 using PraxismanagerV2.DataAccess.Services;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Helpers;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core.Interfaces;
-using PraxismanagerV2.Core.Migration;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Extensions;
 using PraxismanagerV2.Helpers;

@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Models.Templates;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Views.Pages;

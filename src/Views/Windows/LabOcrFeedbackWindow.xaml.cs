@@ -13,7 +13,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using PraxismanagerV2.Core;
-using PraxismanagerV2.Core.Logging;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
 

@@ -12,7 +12,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
 using PraxismanagerV2.Core;
-using PraxismanagerV2.Core.Converters;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.ViewModels.Pages;

@@ -26,7 +26,6 @@ using Microsoft.Win32;
 using Npgsql;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.ViewModels;
 using Wpf.Ui.Controls;
 
 namespace PraxismanagerV2.Views.Windows
