@@ -29,4 +29,8 @@ public sealed class OfflineTravelFeeResult
     public int SplitCount { get; set; } = 1;
     public string BillingTitle { get; set; } = string.Empty;
     public string CalculationHint { get; set; } = string.Empty;
+    /// <summary>The recommended fee as a double, as the invoice editor reads it.</summary>
+    public double Amount => (double)RecommendedFee;
+    /// <summary>Route and calculation as text lines separated by '|'.</summary>
+    public string TravelDescription { get; set; } = string.Empty;
 }

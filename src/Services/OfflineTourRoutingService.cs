@@ -74,6 +74,7 @@ public static class OfflineTourRoutingService
             {
                 result.CalculationHint = "Keine Entfernung hinterlegt: bitte die Kilometer beim Patienten oder am Termin eintragen.";
             }
+            result.TravelDescription = result.CalculationHint;
             return result;
         }
 
@@ -94,6 +95,11 @@ public static class OfflineTourRoutingService
             praxis.TravelBaseFee,
             result.SplitCount > 1 ? $", geteilt durch {result.SplitCount}" : string.Empty,
             result.RecommendedFee);
+        result.TravelDescription = string.Join(" | ", new[]
+        {
+            string.IsNullOrWhiteSpace(start) || string.IsNullOrWhiteSpace(visitAddress) ? string.Empty : $"Anfahrt: {start} → {visitAddress.Trim()}",
+            result.CalculationHint
+        }.Where(s => s.Length > 0));
         return result;
     }
 }
