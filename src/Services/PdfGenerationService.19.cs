@@ -176,7 +176,7 @@ namespace PraxismanagerV2.Services
 
                         c.Item().Column(itemsCol => 
                         {
-                            foreach (var item in data.Items)
+                            foreach (var item in selectedItems)
                             {
                                 string shortDosRight;
                                 string longDosBottom;
