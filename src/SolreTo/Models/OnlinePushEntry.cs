@@ -1,4 +1,4 @@
-namespace SolreTo.Models;
+namespace PraxismanagerV2.Core.Models;
 
 public class OnlinePushEntry
 {
