@@ -603,7 +603,7 @@ namespace PraxismanagerV2.Services
                         {
                             try
                             {
-                                await CloudBackupHelper.ExportAsync(archive, cloudConnectionString, progressAction, throwOnError: false);
+                                await CloudBackupHelper.ExportAsync(archive, cloudConnectionString, progressAction);
                                 MarkCloudBackupDone();
                             }
                             catch (Exception cloudEx)

@@ -38,7 +38,7 @@ namespace PraxismanagerV2.Services
         // ==========================================
         // 1. MIGRATION VON EXTERNER SQLITE-DATENBANK
         // ==========================================
-        public async Task<(int importedPatients, int importedInvoices, int importedCashbook, List<LeistungItem> leistungen, List<InvoiceTemplate> templates)> MigrateFromOldDatabaseAsync(string oldDbPath)
+        public async Task<(int Patients, int Users, int Invoices, List<LeistungItem> Leistungen, List<InvoiceTemplate> Templates)> MigrateFromOldDatabaseAsync(string oldDbPath)
         {
             if (!File.Exists(oldDbPath)) throw new FileNotFoundException("Die alte Datenbankdatei wurde nicht gefunden.");
 

@@ -212,6 +212,14 @@ namespace PraxismanagerV2.Services
         /// <summary>Normalisiert NUR den Dateinamen (ohne PatientId) für Vergleiche über Patienten hinweg.</summary>
         internal static string NormalizeFileName(string fileName) => NormalizeDocKey(fileName);
 
+        /// <summary>Die von ParseProfileJson befüllten Snapshot-Listen samt Leseoptionen.</summary>
+        private struct MergeSconvert_result
+        {
+            public System.Text.Json.JsonSerializerOptions jsonOpts;
+            public List<AppSettingsModel> localModeSnapshots;
+            public List<AppSettingsModel> otherSnapshots;
+        }
+
         /// <summary>Liest ein Einstellungs-JSON und ordnet es den lokalen bzw. übrigen Snapshots zu.</summary>
         private static void ParseProfileJson(string json, ref MergeSconvert_result result)
         {

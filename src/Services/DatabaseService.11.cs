@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core.Interfaces;
-using PraxismanagerV2.Core.Enums;
 
 namespace PraxismanagerV2.Services
 {

@@ -16,7 +16,7 @@ namespace PraxismanagerV2.Services
         /// Ermittelt Cloud-Dokumente, auf die keine Patientennotiz mehr verweist, und
         /// entfernt sie auf Wunsch blockweise aus der Cloud.
         /// </summary>
-        public async Task<(bool Ok, int OrphanCount, long OrphanBytes, List<string> SampleFileNames)> CleanupOrphanedCloudDocumentsAsync(bool apply)
+        public async Task<(bool, int, long, List<string>)> CleanupOrphanedCloudDocumentsAsync(bool apply)
         {
             if (!_isCloudConnectionActive || _context == null)
                 return (false, 0, 0L, new List<string>());
@@ -60,12 +60,12 @@ namespace PraxismanagerV2.Services
                         continue;
 
                     if (CloudDocumentNoteHelper.TryExtractFileName(note.Inhalt, out var fileName))
-                        noteKeys.Add(note.PatientId + "|" + NormalizeDocumentKey(fileName));
+                        noteKeys.Add(note.PatientId + "|" + NormalizeDocKey(fileName));
                     else if (note.Inhalt.Length <= 300 && !note.Inhalt.TrimStart().StartsWith("{", StringComparison.Ordinal))
-                        noteKeys.Add(note.PatientId + "|" + NormalizeDocumentKey(note.Inhalt));
+                        noteKeys.Add(note.PatientId + "|" + NormalizeDocKey(note.Inhalt));
 
                     foreach (var imageName in CloudDocumentNoteHelper.ExtractEmbeddedImageFileNames(note.Inhalt))
-                        noteKeys.Add(note.PatientId + "|" + NormalizeDocumentKey(imageName));
+                        noteKeys.Add(note.PatientId + "|" + NormalizeDocKey(imageName));
 
                     if (note.Inhalt.TrimStart().StartsWith("{", StringComparison.Ordinal)
                         && note.Inhalt.Contains("vaultDocumentId", StringComparison.OrdinalIgnoreCase))
@@ -81,7 +81,7 @@ namespace PraxismanagerV2.Services
                             {
                                 var vaultDocumentId = vaultId.GetString();
                                 if (!string.IsNullOrWhiteSpace(vaultDocumentId))
-                                    noteKeys.Add(note.PatientId + "|" + NormalizeDocumentKey(vaultDocumentId));
+                                    noteKeys.Add(note.PatientId + "|" + NormalizeDocKey(vaultDocumentId));
                             }
                         }
                         catch
@@ -91,7 +91,7 @@ namespace PraxismanagerV2.Services
                 }
 
                 var orphans = documents
-                    .Where(d => !noteKeys.Contains(d.PatientId + "|" + NormalizeDocumentKey(d.FileName)))
+                    .Where(d => !noteKeys.Contains(d.PatientId + "|" + NormalizeDocKey(d.FileName)))
                     .ToList();
                 var sampleFileNames = orphans.Take(8).Select(o => o.FileName).ToList();
                 var orphanBytes = orphans.Sum(o => o.FileSize);

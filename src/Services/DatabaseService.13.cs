@@ -62,17 +62,17 @@ namespace PraxismanagerV2.Services
 
                 // The order keeps patients ahead of their records and invoices ahead of their
                 // items.
-                await Sync("Patienten", 8, () => CompareAndRestoreInternalAsync(() => local.Patients, _context.Patients, apply));
-                await Sync("Akten & Notizen", 16, () => CompareAndRestoreInternalAsync(() => local.PatientRecords, _context.PatientRecords, apply));
-                await Sync("Medikamente", 22, () => CompareAndRestoreInternalAsync(() => local.Medications, _context.Medications, apply));
-                await Sync("Rechnungen", 30, () => CompareAndRestoreInternalAsync(() => local.Invoices, _context.Invoices, apply));
-                await Sync("Rechnungsposten", 38, () => CompareAndRestoreInternalAsync(() => local.InvoiceItems, _context.InvoiceItems, apply));
-                await Sync("Ausgaben & Belege", 46, () => CompareAndRestoreInternalAsync(() => local.Expenses, _context.Expenses, apply));
-                await Sync("Provisionen", 52, () => CompareAndRestoreInternalAsync(() => local.Commissions, _context.Commissions, apply));
-                await Sync("Wiederkehrende Ausgaben", 56, () => CompareAndRestoreInternalAsync(() => local.RecurringExpenses, _context.RecurringExpenses, apply));
-                await Sync("Termine", 62, () => CompareAndRestoreInternalAsync(() => local.Appointments, _context.Appointments, apply));
-                await Sync("Kursteilnehmer", 64, () => CompareAndRestoreInternalAsync(() => local.CourseParticipants, _context.CourseParticipants, apply));
-                await Sync("Aufgaben", 66, () => CompareAndRestoreInternalAsync(() => local.Tasks, _context.Tasks, apply));
+                await Sync("Patienten", 8, () => SyncMissingAsync(local.Patients, _context.Patients, _context, apply));
+                await Sync("Akten & Notizen", 16, () => SyncMissingAsync(local.PatientNotes, _context.PatientNotes, _context, apply));
+                await Sync("Medikamente", 22, () => SyncMissingAsync(local.PatientMedications, _context.PatientMedications, _context, apply));
+                await Sync("Rechnungen", 30, () => SyncMissingAsync(local.Invoices, _context.Invoices, _context, apply));
+                await Sync("Rechnungsposten", 38, () => SyncMissingAsync(local.InvoiceItems, _context.InvoiceItems, _context, apply));
+                await Sync("Ausgaben & Belege", 46, () => SyncMissingAsync(local.CashbookEntries, _context.CashbookEntries, _context, apply));
+                await Sync("Provisionen", 52, () => SyncMissingAsync(local.Commissions, _context.Commissions, _context, apply));
+                await Sync("Wiederkehrende Ausgaben", 56, () => SyncMissingAsync(local.RecurringExpenses, _context.RecurringExpenses, _context, apply));
+                await Sync("Termine", 62, () => SyncMissingAsync(local.Appointments, _context.Appointments, _context, apply));
+                await Sync("Kursteilnehmer", 64, () => SyncMissingAsync(local.AppointmentParticipants, _context.AppointmentParticipants, _context, apply));
+                await Sync("Aufgaben", 66, () => SyncMissingAsync(local.Todos, _context.Todos, _context, apply));
 
                 progress?.Report(($"{(apply ? "Ergänze" : "Prüfe")}: Dokumente", 70));
                 var localDocs = GetLocalDocumentFiles();

@@ -10,7 +10,6 @@ using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.Data.Sqlite;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Constants;
 
 namespace PraxismanagerV2.Services
 {

@@ -12,7 +12,6 @@ using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Helpers;
 using CommunityToolkit.Mvvm.Messaging;
-using PraxismanagerV2.Messages;
 
 namespace PraxismanagerV2.Services
 {
@@ -24,7 +23,7 @@ namespace PraxismanagerV2.Services
         /// whole open runs under _dbLock. On failure the connection is closed and an exception is
         /// thrown. In cloud mode the code in this method does not use dbKey.
         /// </summary>
-        public async Task EnsureDbInitializedAsync(string dbKey, bool isDemoMode = false)
+        public async Task InitializeAsync(string dbKey, bool isDemoMode = false)
         {
             IsSandboxMode = isDemoMode;
             // Set before any settings are read or written, so sandbox and normal sessions keep
@@ -663,7 +662,7 @@ namespace PraxismanagerV2.Services
 
                     // Runs on the connection opened above, after the chat and document tables
                     // exist.
-                    await EnsureCloudSchemaAsync(conn);
+                    await EnsurePostgresSchemaAsync(conn);
                 }
 
                 // Sandbox only, and on every open. The sandbox is never in cloud mode, so the
@@ -751,7 +750,7 @@ namespace PraxismanagerV2.Services
                 await MigrateImportedBerufOutOfCaveInternalAsync();
 
                 // 4. Automatische Heilung und Sicherung der Datenbank-Einstellungen (AppSettings)
-                await HealAndBackupSettingsInternalAsync(forceBackup: true, createAutoBackup: false);
+                await HealAndBackupSettingsInternalAsync(true, false);
                 }
                 catch (Exception ex)
                 {

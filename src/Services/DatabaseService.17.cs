@@ -83,7 +83,7 @@ public partial class DatabaseService : PraxismanagerV2.Core.Interfaces.IDatabase
                     // settings also falls back to "RE", with p left null.
                     if (p != null && !string.IsNullOrWhiteSpace(invoice.ProfilId) && invoice.ProfilId != "MAIN")
                     {
-                        StammdatenProfil stammdatenProfil = p.ZusatzProfile?.FirstOrDefault(z => z.ProfilId == invoice.ProfilId);
+                        StammdatenProfil stammdatenProfil = p.ZusatzProfile?.FirstOrDefault(z => z.Id == invoice.ProfilId);
                         // A prefix starting with ENTWURF is rejected so that a final number never
                         // looks like a draft number.
                         if (stammdatenProfil != null &&

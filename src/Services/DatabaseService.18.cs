@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using PraxismanagerV2.Core.Interfaces;
-using PraxismanagerV2.Core.Messages;
 using PraxismanagerV2.Core.Models;
 
 using System.IO.Compression;

@@ -24,7 +24,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Npgsql;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Models.ViewModels;
 using PraxismanagerV2.Helpers;
 using SQLitePCL;
 
@@ -35,7 +34,7 @@ namespace PraxismanagerV2.Services
         /// <summary>
         /// Complete offline download of the entire Cloud database and all documents to the local database and folders.
         /// </summary>
-        public async Task<(bool success, string message)> MigrateAllFromCloudToLocalAsync(string dbKey, IProgress<(string label, int percentage)> progress)
+        public async Task<(bool, string)> MigrateAllFromCloudToLocalAsync(string dbKey, IProgress<(string, int)> progress)
         {
             await _dbLock.WaitAsync();
             try

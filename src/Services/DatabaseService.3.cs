@@ -222,18 +222,14 @@ namespace PraxismanagerV2.Services
         /// Runs the context's schema SQL on the given connection. Callers do this before reading
         /// any file through the context.
         /// </summary>
-        private static async Task EnsureLocalSqliteSchemaAsync(SqliteConnection conn, PraxisDbContext ctx)
-        {
-            using var schemaCmd = conn.CreateCommand();
-            schemaCmd.CommandText = ctx.GetLocalSqliteSchemaSql();
-            await schemaCmd.ExecuteNonQueryAsync();
-        }
+        private static Task EnsureLocalSqliteSchemaAsync(SqliteConnection conn, PraxisDbContext ctx)
+            => EnsureSqliteSchemaAsync(ctx, conn);
 
         /// <summary>
         /// Lists document files as (sub-app type, path). The key "type|file name" is compared
         /// without case, so the ApplicationData copy wins over a same-named file under MyDocuments.
         /// </summary>
-        private static List<(string SubAppType, string FilePath)> GetLocalDocumentFiles()
+        private static List<(string PatientId, string FilePath)> GetLocalDocumentFiles()
         {
             var files = new List<(string, string)>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -318,7 +314,7 @@ namespace PraxismanagerV2.Services
         /// Counts only in cloud mode; otherwise all three counts are 0. Any failed count stays 0
         /// instead of throwing. Runs under _dbLock, so it waits for other database work to finish.
         /// </summary>
-        public async Task<(int LocalPatientCount, int LocalDocumentCount, int CloudPatientCount)> GetLocalToCloudPreviewAsync(string dbKey)
+        public async Task<(int, int, int)> GetLocalToCloudPreviewAsync(string dbKey)
         {
             await _dbLock.WaitAsync();
             try
@@ -578,228 +574,11 @@ namespace PraxismanagerV2.Services
         }
 
         /// <summary>
-        /// Compares local SQLite rows with the cloud, table by table, and copies local rows when
-        /// apply is true. Settings and documents are included. Holds _dbLock the whole time.
+        /// Compares local SQLite rows, documents and settings with the cloud and adds what is
+        /// missing there when apply is true (the table-by-table pass of VerifyCloudRestoreCompletenessAsync).
         /// </summary>
-        public async Task<(bool Success, string Message, int RecordsTransferred)> CompareLocalWithCloudAsync(string dbKey, bool apply, IProgress<(string Message, int Percentage)>? progress = null)
-        {
-            await _dbLock.WaitAsync();
-            try
-            {
-                if (!_isCloudConnectionActive || _context == null)
-                    return (false, "Cloud-Datenbank nicht aktiv oder verbunden.", 0);
-
-                Progress(progress, "Öffne lokale Datenbank...", 2);
-                using var localConn = OpenLocalSqliteForMigration(dbKey);
-                if (localConn == null)
-                    return (false, "Lokale Datenbank nicht gefunden - kein Vergleich moeglich.", 0);
-
-                using var localContext = new PraxisDbContext(localConn);
-                await EnsureLocalSqliteSchemaAsync(localConn, localContext);
-
-                Progress(progress, "Vergleiche Einstellungen...", 8);
-                // Settings are merged before the tables; only template and category counts go into
-                // the result.
-                var (settingsTpl, settingsCat, _) = await CompareAndRestoreLocalSettingsInternalAsync(localContext, apply);
-
-                Progress(progress, "Vergleiche Daten...", 18);
-                int total = 0, updated = 0;
-
-                async Task<(int Missing, int Applied)> CompareTableAsync<T>(Func<PraxisDbContext, DbSet<T>> sel) where T : class
-                {
-                    var localItems = await sel(localContext).AsNoTracking().ToListAsync();
-
-                    var missing = new List<T>();
-                    foreach (var item in localItems)
-                    {
-                        var state = _context.Entry(item).State;
-                        if (state == EntityState.Unchanged) continue;
-                        missing.Add(item);
-                    }
-
-                    if (apply)
-                    {
-                        bool anySuccess = false;
-                        
-                        // Verwende Savepoints für inkrementellen Schutz
-                        await using var transaction = await _context.Database.BeginTransactionAsync();
-                        
-                        foreach (var item in missing)
-                        {
-                            await transaction.CreateSavepointAsync("compare_item");
-                            try
-                            {
-                                var state = _context.Entry(item).State;
-                                if (state == EntityState.Unchanged)
-                                {
-                                    await transaction.ReleaseSavepointAsync("compare_item");
-                                    continue;
-                                }
-
-                                // The DbSet is taken from the cloud context here, while the rows
-                                // were read from the local one.
-                                var dbSet = sel(_context);
-                                if (state == EntityState.Added)
-                                    dbSet.Add(item);
-                                else
-                                {
-                                    dbSet.Remove(item);
-                                    _context.ChangeTracker.Clear();
-                                    dbSet.Add(item);
-                                }
-                                await _context.SaveChangesAsync();
-                                await transaction.ReleaseSavepointAsync("compare_item");
-                                anySuccess = true;
-                            }
-                            catch (Exception) 
-                            { 
-                                try { await transaction.RollbackToSavepointAsync("compare_item"); } catch { }
-                                try { _context.ChangeTracker.Clear(); } catch { }
-                            }
-                        }
-                        
-                        if (anySuccess)
-                            await transaction.CommitAsync();
-                        else
-                            await transaction.RollbackAsync();
-                    }
-
-                    return (missing.Count, missing.Count);
-                }
-
-                int missingPatients = 0;
-
-                // Tables run in this fixed order, and the progress percentages are tied to it.
-                Progress(progress, "Patienten...", 25);
-                var tuple1 = await CompareTableAsync(c => c.Patients);
-                total += tuple1.Missing; updated += tuple1.Applied;
-                missingPatients = tuple1.Missing;
-
-                Progress(progress, "Rezepte...", 30);
-                var tuple2 = await CompareTableAsync(c => c.Prescriptions);
-                total += tuple2.Missing; updated += tuple2.Applied;
-
-                Progress(progress, "Prozesszettel...", 35);
-                var tuple3 = await CompareTableAsync(c => c.Prozesszettel);
-                total += tuple3.Missing; updated += tuple3.Applied;
-
-                Progress(progress, "Laborwerte...", 40);
-                var tuple4 = await CompareTableAsync(c => c.LabValues);
-                total += tuple4.Missing; updated += tuple4.Applied;
-
-                Progress(progress, "OSP-Assessments...", 45);
-                var tuple5 = await CompareTableAsync(c => c.OsteopathicAssessments);
-                total += tuple5.Missing; updated += tuple5.Applied;
-
-                Progress(progress, "OSP-Tests...", 48);
-                var tuple6 = await CompareTableAsync(c => c.OSPAssessmentResults);
-                total += tuple6.Missing; updated += tuple6.Applied;
-
-                Progress(progress, "GdT-Eintraege...", 50);
-                var tuple7 = await CompareTableAsync(c => c.GdtEintraege);
-                total += tuple7.Missing; updated += tuple7.Applied;
-
-                Progress(progress, "Rechnungen (einnahmen)...", 52);
-                var tuple8 = await CompareTableAsync(c => c.Einnahmen);
-                total += tuple8.Missing; updated += tuple8.Applied;
-
-                Progress(progress, "Rechnungen (transaktionen)...", 56);
-                var tuple9 = await CompareTableAsync(c => c.Transaktionen);
-                total += tuple9.Missing; updated += tuple9.Applied;
-
-                Progress(progress, "Forderungen...", 60);
-                var tuple10 = await CompareTableAsync(c => c.PatientBalances);
-                total += tuple10.Missing; updated += tuple10.Applied;
-
-                Progress(progress, "Doku-Katalog (Typen)...", 65);
-                var tuple11 = await CompareTableAsync(c => c.CatalogTreatmentTypes);
-                total += tuple11.Missing; updated += tuple11.Applied;
-
-                Progress(progress, "Doku-Katalog (Eintraege)...", 68);
-                var tuple12 = await CompareTableAsync(c => c.CatalogEntries);
-                total += tuple12.Missing; updated += tuple12.Applied;
-
-                Progress(progress, "Behandlungsvorgaenge...", 70);
-                var tuple13 = await CompareTableAsync(c => c.TreatmentRun);
-                total += tuple13.Missing; updated += tuple13.Applied;
-
-                Progress(progress, "Behandlungsschritte...", 74);
-                var tuple14 = await CompareTableAsync(c => c.TreatmentStep);
-                total += tuple14.Missing; updated += tuple14.Applied;
-
-                Progress(progress, "Termine...", 78);
-                var tuple15 = await CompareTableAsync(c => c.Appointments);
-                total += tuple15.Missing; updated += tuple15.Applied;
-
-                Progress(progress, "Anamnesen...", 80);
-                var tuple16 = await CompareTableAsync(c => c.Anamneses);
-                total += tuple16.Missing; updated += tuple16.Applied;
-
-                Progress(progress, "Physio-Tests...", 83);
-                var tuple17 = await CompareTableAsync(c => c.PhysiotherapyAssessmentResults);
-                total += tuple17.Missing; updated += tuple17.Applied;
-
-                Progress(progress, "Behandlungen...", 87);
-                var tuple18 = await CompareTableAsync(c => c.Treatments);
-                total += tuple18.Missing; updated += tuple18.Applied;
-
-                Progress(progress, "Rezeptlinien...", 90);
-                var tuple19 = await CompareTableAsync(c => c.PrescriptionLines);
-                total += tuple19.Missing; updated += tuple19.Applied;
-
-                Progress(progress, "Behandlungsplaene...", 92);
-                var tuple20 = await CompareTableAsync(c => c.TreatmentPlans);
-                total += tuple20.Missing; updated += tuple20.Applied;
-
-                Progress(progress, "Behandlungsplaene (Elemente)...", 94);
-                var tuple21 = await CompareTableAsync(c => c.TreatmentPlanItems);
-                total += tuple21.Missing; updated += tuple21.Applied;
-
-                Progress(progress, "Dokumente...", 96);
-                var localDocs = GetLocalDocumentFiles();
-                int docsNeed = 0, docsDone = 0;
-                // Documents are only uploaded when apply is true, so a dry run reports 0
-                // documents.
-                if (apply && _context.CloudDocuments != null)
-                {
-                    foreach (var (subAppType, filePath) in localDocs)
-                    {
-                        try
-                        {
-                            if (!File.Exists(filePath)) continue;
-                            var fileName = Path.GetFileName(filePath);
-                            var fileBytes = await File.ReadAllBytesAsync(filePath);
-                            // The lowercase SHA-256 hex of the file is stored in
-                            // PrescriptionProcess. An existing cloud document with the same hash
-                            // is left alone.
-                            var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(fileBytes)).ToLower();
-
-                            // A cloud document is matched by sub-app type and file name only.
-                            var existing = await _context.CloudDocuments.FirstOrDefaultAsync(d => d.SubAppType == subAppType && d.FileName == fileName);
-                            if (existing != null)
-                            {
-                                if (existing.PrescriptionProcess == hash) continue;
-                                existing.FileData = fileBytes; existing.PrescriptionProcess = hash; existing.UploadedAt = DateTime.UtcNow;
-                                _context.CloudDocuments.Update(existing); docsNeed++;
-                            }
-                            else
-                            {
-                                _context.CloudDocuments.Add(new CloudDocumentEntity { SubAppType = subAppType, FileName = fileName, FileData = fileBytes, PrescriptionProcess = hash, UploadedAt = DateTime.UtcNow });
-                                docsNeed++;
-                            }
-                        }
-                        catch { }
-                    }
-                    // All document changes go in one SaveChanges; if it fails, none count and
-                    // docsDone stays 0.
-                    if (docsNeed > 0) { try { await _context.SaveChangesAsync(); docsDone = docsNeed; } catch { } }
-                }
-                // The total adds table rows, merged templates and categories, and uploaded
-                // documents; the settings count is left out.
-                return (true, $"Vergleich abgeschlossen - {total + settingsTpl + settingsCat + docsDone} Datensaetze ({missingPatients} Patienten, {settingsTpl + settingsCat} Vorgaben, {docsDone} Dokumente) zum Abgleich gefunden.", total + settingsTpl + settingsCat + docsDone);
-            }
-            finally { _dbLock.Release(); }
-        }
+        public Task<(bool, string, int)> CompareLocalWithCloudAsync(string dbKey, bool apply, IProgress<(string, int)>? progress = null)
+            => VerifyCloudRestoreCompletenessAsync(progress, apply, dbKey);
 
     }
 }

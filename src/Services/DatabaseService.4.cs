@@ -16,7 +16,7 @@ namespace PraxismanagerV2.Services
 {
     public partial class DatabaseService : IDatabaseService
     {
-        public async Task<(bool Ok, string Message)> MigrateLocalToActiveCloudAsync(string dbKey, IProgress<(string stage, int percent)> progress)
+        public async Task<(bool, string)> MigrateLocalToActiveCloudAsync(string dbKey, IProgress<(string, int)> progress)
         {
             // The semaphore allows one holder and is not reentrant. Calling another method that
             // waits on _dbLock from inside this block would block forever. The finally releases it

@@ -60,7 +60,7 @@ namespace PraxismanagerV2.Services
 
                 try
                 {
-                    using (var archive = BackupService.OpenBackupArchiveRead(sourceZipPath, progress: null))
+                    using (var archive = BackupService.OpenBackupArchiveRead(sourceZipPath, null))
                     {
                         // The archive is checked before anything is extracted, so a backup without
                         // a usable database leaves the current database, settings and documents

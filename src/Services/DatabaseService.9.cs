@@ -6,7 +6,6 @@ using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core.Interfaces;
 using System.IO;
 using System.Threading.Tasks;
-using OfflineCloudSync.Database;
 using Microsoft.Data.Sqlite;
 
 namespace PraxismanagerV2.Services;

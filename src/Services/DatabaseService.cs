@@ -98,7 +98,7 @@ public partial class DatabaseService : IDatabaseService
     
     public static long MAX_CLOUD_STORAGE_BYTES => AppLicenseManager.CloudMaxStorageBytes;
 
-    public async Task<(bool Success, string Message)> UploadCloudDocumentAsync(
+    public async Task<(bool, string)> UploadCloudDocumentAsync(
         string patientId, string fileName, byte[] encryptedBytes,
         IProgress<int>? progress = null)
     {
@@ -294,11 +294,11 @@ public partial class DatabaseService : IDatabaseService
             // An exact name match is tried first, then a match after StripStorageSuffix on both
             // names.
             var doc = rows.FirstOrDefault(d => d.FileName == oldFileName)
-                   ?? rows.FirstOrDefault(d => StripStorageSuffix(d.FileName) == StripStorageSuffix(oldFileName));
+                   ?? rows.FirstOrDefault(d => NormalizeDocKey(d.FileName) == NormalizeDocKey(oldFileName));
             // A missing document counts as success.
             if (doc == null) return true; // nix zum Umbenennen
             // kollidiert der neue Name mit einem ANDEREN Dokument → altes weg
-            if (rows.Any(d => d.Id != doc.Id && StripStorageSuffix(d.FileName) == StripStorageSuffix(newFileName)))
+            if (rows.Any(d => d.Id != doc.Id && NormalizeDocKey(d.FileName) == NormalizeDocKey(newFileName)))
                 _context.CloudDocuments.Remove(doc);
             else
                 doc.FileName = newFileName;
@@ -311,7 +311,7 @@ public partial class DatabaseService : IDatabaseService
     }
 
     /// Gibt den aktuellen Cloud-Storage-Verbrauch zurück (belegt/quota in Bytes)
-    public async Task<(long usedBytes, long quotaBytes)> GetCloudStorageUsageAsync()
+    public async Task<(long, long)> GetCloudStorageUsageAsync()
     {
         // -1 tells the caller usage is unknown; the quota is still returned.
         if (!_isCloudConnectionActive || _context == null)

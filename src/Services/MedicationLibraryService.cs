@@ -687,7 +687,7 @@ public static class MedicationLibraryService
             // The timestamp is read back after a successful upload so this upload is not taken for
             // a newer remote version. It also marks the initial sync as done, which skips the
             // first-pass merge download in this session.
-            if (uploadResult.success)
+            if (uploadResult.Item1)
             {
                 DateTime? ts = await db.GetCloudDocumentTimestampAsync(CloudOwnerId, LibraryFileName).ConfigureAwait(false);
                 if (ts != null)
@@ -1514,7 +1514,7 @@ public static class MedicationLibraryService
                         try
                         {
                             var uploadResult = await db.UploadCloudDocumentAsync(CloudOwnerId, TherapieFileName, xmlBytes).ConfigureAwait(false);
-                            if (uploadResult.success)
+                            if (uploadResult.Item1)
                             {
                                 DateTime? ts = await db.GetCloudDocumentTimestampAsync(CloudOwnerId, TherapieFileName).ConfigureAwait(false);
                                 if (ts != null)
@@ -1718,7 +1718,7 @@ public static class MedicationLibraryService
                         try
                         {
                             var uploadResult = await db.UploadCloudDocumentAsync(CloudOwnerId, HausaufgabenFileName, xmlBytes).ConfigureAwait(false);
-                            if (uploadResult.success)
+                            if (uploadResult.Item1)
                             {
                                 DateTime? ts = await db.GetCloudDocumentTimestampAsync(CloudOwnerId, HausaufgabenFileName).ConfigureAwait(false);
                                 if (ts != null)

@@ -443,3 +443,15 @@ public static class Mt940StatementParser
         return decimal.TryParse(normalized, NumberStyles.Any, CultureInfo.InvariantCulture, out var val) ? val : 0m;
     }
 }
+
+/// <summary>Ergebnis von <see cref="Mt940StatementParser.Parse"/>: Konto, Salden und Kontoumsätze einer MT940-Datei.</summary>
+public sealed class Mt940ParseResult
+{
+    public string AccountIdentifier { get; set; } = string.Empty;
+    public string Currency { get; set; } = "EUR";
+    public decimal? OpeningBalance { get; set; }
+    public DateTime? OpeningBalanceDate { get; set; }
+    public decimal? ClosingBalance { get; set; }
+    public DateTime? ClosingBalanceDate { get; set; }
+    public List<BankTransactionRaw> Transactions { get; } = new();
+}
