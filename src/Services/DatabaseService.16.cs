@@ -20,7 +20,7 @@ namespace PraxismanagerV2.Services
         /// Replaces the whole cloud database with the local one inside a single transaction. Errors
         /// come back as a German message string, and only a full commit returns "SUCCESS".
         /// </summary>
-        public async Task<string> UploadLocalDatabaseToCloudAsync(string cloudConnStr)
+        public async Task<string> MigrateToCloudAsync(string cloudConnStr)
         {
             // Holds the service-wide lock for the entire copy so no other database call can use
             // _context at the same time. The finally block always releases it.

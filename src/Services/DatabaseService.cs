@@ -18,6 +18,12 @@ public partial class DatabaseService : IDatabaseService
     private readonly IAuditLogService _auditLog;
     private bool _isCloudConnectionActive;
 
+    /// <summary>Wert, mit dem Ja/Nein-Einstellungen in Textform als "an" gespeichert sind.</summary>
+    public const string AppTrue = "true";
+
+    /// <summary>Stammordner der lokalen App-Daten (Datenbank, Dokumente, Einstellungen).</summary>
+    public static string GetLocalRootPath() => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PraxismanagerV2");
+
     public const string CashbookStornoPrefix = "STORNO-";
     public const string CommissionStornoPrefix = "STORNO-";
 
@@ -222,6 +228,42 @@ public partial class DatabaseService : IDatabaseService
         }
         catch { return null; }
         finally { _dbLock.Release(); }
+    }
+
+    /// <summary>
+    /// Die Datei, auf die eine Dokument-Notiz verweist, entschlüsselt: zuerst die lokale Kopie unter
+    /// Dokumente/&lt;Patient&gt;, sonst das Cloud-Dokument. Null, wenn es keine gibt.
+    /// </summary>
+    public async Task<CloudDocumentEntity?> GetNoteAttachmentAsync(string noteId)
+    {
+        var note = await GetNoteByIdAsync(noteId);
+        if (note == null || string.IsNullOrWhiteSpace(note.Inhalt)) return null;
+        string fileName = System.IO.Path.GetFileName(PraxismanagerV2.Helpers.CloudDocumentNoteHelper.TryExtractFileName(note.Inhalt) ?? note.Inhalt.Trim());
+        string plainName = fileName.EndsWith(".aes", StringComparison.OrdinalIgnoreCase) ? fileName[..^4] : fileName;
+        string key = App.Services?.GetService(typeof(ICryptoService)) is ICryptoService crypto ? crypto.RetrieveAndUnprotectDbKey() : string.Empty;
+        byte[]? data = null;
+        string? encryptedPath = null;
+        foreach (var folder in new[] { Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.MyDocuments })
+        {
+            string basePath = System.IO.Path.Combine(Environment.GetFolderPath(folder), "PraxismanagerV2", "Dokumente", note.PatientId, plainName);
+            if (System.IO.File.Exists(basePath + ".aes")) { encryptedPath = basePath + ".aes"; break; }
+            if (System.IO.File.Exists(basePath)) { data = await System.IO.File.ReadAllBytesAsync(basePath); break; }
+        }
+        if (data == null && encryptedPath == null)
+        {
+            var cloudBytes = await DownloadCloudDocumentAsync(note.PatientId, fileName);
+            if (cloudBytes == null || cloudBytes.Length == 0) return null;
+            encryptedPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".aes");
+            await System.IO.File.WriteAllBytesAsync(encryptedPath, cloudBytes);
+            try { data = await PraxismanagerV2.Helpers.FileSecurityHelper.DecryptToBytesAsync(encryptedPath, key); }
+            catch { data = cloudBytes; }
+            finally { try { System.IO.File.Delete(encryptedPath); } catch { } }
+        }
+        else if (data == null)
+        {
+            data = await PraxismanagerV2.Helpers.FileSecurityHelper.DecryptToBytesAsync(encryptedPath!, key);
+        }
+        return new CloudDocumentEntity { PatientId = note.PatientId, FileName = plainName, FileData = data, FileSize = data.Length };
     }
 
     public async Task<DateTime?> GetCloudDocumentTimestampAsync(string patientId, string fileName)

@@ -136,6 +136,7 @@ public interface IDatabaseService
     Task<(bool, string)> UploadCloudDocumentAsync(string patientId, string fileName, byte[] encryptedBytes, IProgress<int>? progress = null);
     Task<byte[]> DownloadCloudDocumentAsync(string patientId, string fileName, IProgress<int>? progress = null);
     Task<DateTime?> GetCloudDocumentTimestampAsync(string patientId, string fileName);
+    Task<CloudDocumentEntity?> GetNoteAttachmentAsync(string noteId);
     Task<bool> DeleteCloudDocumentAsync(string patientId, string fileName);
     Task<bool> RenameCloudDocumentAsync(string patientId, string oldFileName, string newFileName);
     Task<List<CloudDocumentEntity>> GetAllCloudDocumentsAsync();
