@@ -34,7 +34,7 @@ namespace PraxismanagerV2.Services
         /// <summary>
         /// Complete offline download of the entire Cloud database and all documents to the local database and folders.
         /// </summary>
-        public async Task<(bool success, string message)> MigrateAllFromCloudToLocalAsync(string dbKey, IProgress<(string label, int percentage)> progress)
+        public async Task<(bool, string)> MigrateAllFromCloudToLocalAsync(string dbKey, IProgress<(string, int)> progress)
         {
             await _dbLock.WaitAsync();
             try
