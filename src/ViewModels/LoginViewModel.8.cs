@@ -9,14 +9,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Npgsql;
-using PraxismanagerV2.Backup;
-using PraxismanagerV2.Core.Data;
-using PraxismanagerV2.Core.Services;
-using PraxismanagerV2.Core.SecurityToken;
-using PraxismanagerV2.Core.Data.Repositories;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Security;
-using PraxismanagerV2.Security;
 using Velopack;
 using Microsoft.Web.WebView2.Core;
 

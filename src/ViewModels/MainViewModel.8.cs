@@ -15,13 +15,6 @@ namespace PraxismanagerV2.ViewModels
         /// the generated names, not the fields.
         /// </summary>
         [ObservableProperty] private bool _isRemoteBannerVisible;
-        [ObservableProperty] private string _remoteBannerTitle = "";
-        [ObservableProperty] private string _remoteBannerMessage = "";
-        /// <summary>
-        /// Unlike the other colour fields, which hold hex codes, this holds a colour name.
-        /// </summary>
-        [ObservableProperty] private string _remoteBannerColor = "Amber";
-        [ObservableProperty] private Wpf.Ui.Controls.SymbolRegular _remoteBannerIcon = Wpf.Ui.Controls.SymbolRegular.Warning24;
 
         [ObservableProperty]
         private bool _isUltra;
@@ -30,31 +23,10 @@ namespace PraxismanagerV2.ViewModels
         private bool _isCloudConnected;
 
         [ObservableProperty]
-        private string _cloudStatusText = "";
-
-        [ObservableProperty]
-        private string _cloudStatusColor = "#10B981";
-
-        [ObservableProperty]
-        private string _cloudStorageText = "";
-
-        [ObservableProperty]
         private double _cloudStoragePercent;
 
         [ObservableProperty]
-        private string _cloudStorageColor = "#10B981";
-
-        [ObservableProperty]
-        private string _cloudStorageBadge = "";
-
-        [ObservableProperty]
-        private string _smsQuotaText = "";
-
-        [ObservableProperty]
         private double _smsQuotaPercent;
-
-        [ObservableProperty]
-        private string _smsQuotaColor = "#10B981";
 
         [ObservableProperty]
         private int _unreadChatMessagesCount;
@@ -75,48 +47,14 @@ namespace PraxismanagerV2.ViewModels
         [ObservableProperty]
         private bool _isNotificationPanelOpen;
 
-        /// <summary>
-        /// Replacing the whole collection raises a property change. Adding or removing items raises
-        /// only the collection's own events.
-        /// </summary>
-        [ObservableProperty]
-        private ObservableCollection<NotificationItem> _notifications = new();
-
         [ObservableProperty]
         private bool _showUltraProfile;
-
-        [ObservableProperty]
-        private string _currentUserName = "User";
-
-        [ObservableProperty]
-        private string _currentUserJobTitle = "Arzt";
-
-        [ObservableProperty]
-        private string _currentUserInitials = "U";
-
-        [ObservableProperty]
-        private string _currentUserColor = "#3578E5";
-
-        [ObservableProperty]
-        private string _currentUserAvatar;
 
         /// <summary>
         /// Nothing here computes this from the avatar, so set both together.
         /// </summary>
         [ObservableProperty]
         private bool _currentUserHasAvatar;
-
-        [ObservableProperty]
-        private string _currentUserPresence = "Available";
-
-        [ObservableProperty]
-        private string _currentUserPresenceColor = "#10B981";
-
-        [ObservableProperty]
-        private string _currentUserPresenceLabel = "Verfuegbar";
-
-        [ObservableProperty]
-        private string _currentUserStatusText = "";
 
         [ObservableProperty]
         private bool _isProfileFlyoutOpen;

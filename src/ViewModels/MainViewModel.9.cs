@@ -9,9 +9,6 @@ namespace PraxismanagerV2.ViewModels;
 public partial class MainViewModel : ObservableObject
 {
     [ObservableProperty]
-    private bool showLegacyLogout;
-
-    [ObservableProperty]
     private bool isUltraWelcomeVisible;
 
     [ObservableProperty]
@@ -21,27 +18,13 @@ public partial class MainViewModel : ObservableObject
     private int ultraTourIndex;
 
     [ObservableProperty]
-    private string ultraWelcomeSubtitle = "Willkommen";
-    [ObservableProperty]
     private bool ultraWelcomeNeedsSetup;
-
-    [ObservableProperty]
-    private string ultraWelcomePrimaryText = "Los geht's";
-
-    [ObservableProperty]
-    private string ultraWelcomeHint = "15 Sekunden · intern";
 
     [ObservableProperty]
     private UltraTourStep? currentTourStep;
 
     [ObservableProperty]
-    private string ultraTourProgressText = "Schritt 1 von 1";
-
-    [ObservableProperty]
     private bool canGoBackInTour;
-
-    [ObservableProperty]
-    private string ultraTourNextText = "Weiter";
 
     private void RefreshCurrentUserDisplayOnUiThread()
     {
