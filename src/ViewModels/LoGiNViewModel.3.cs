@@ -16,7 +16,6 @@ using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Settings;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.Services;
 using System.Windows.Media.Imaging;
@@ -142,7 +141,7 @@ namespace PraxismanagerV2.ViewModels
             if (string.IsNullOrWhiteSpace(SetupLicenseKey))
                 return;
 
-            await VerifyLicenseInternalAsync(false);
+            await CheckLicenseAndLoadUsersAsync(false);
         }
 
         [RelayCommand]
@@ -194,7 +193,7 @@ namespace PraxismanagerV2.ViewModels
                 return;
             }
 
-            await VerifyLicenseInternalAsync(true);
+            await CheckLicenseAndLoadUsersAsync(true);
         }
 
         [RelayCommand]
@@ -272,7 +271,7 @@ namespace PraxismanagerV2.ViewModels
                 if (needsVerify)
                 {
                     // A failed verification keeps the wizard on step 1.
-                    if (!await VerifyLicenseInternalAsync(true)) return;
+                    if (!await CheckLicenseAndLoadUsersAsync(true)) return;
                 }
 
                 // AP98 Fix B7: Wenn Ultra-User existieren, MUSS der User aus der Liste auswählen.

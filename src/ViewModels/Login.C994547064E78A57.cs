@@ -45,7 +45,7 @@ namespace PraxismanagerV2.ViewModels
                 LoadingStatus = "Sende Bestätigungscode für neuen PC per E-Mail...";
                 var resetReq = await AppLicenseManager.RequestPcResetAsync(SetupLicenseKey);
                 IsLoading = false;
-                if (resetReq.success)
+                if (resetReq.ok)
                 {
                     var confirmWin = new PraxismanagerV2.Views.Windows.MachineConfirmWindow(resetReq.message, SetupLicenseKey)
                     {
@@ -66,7 +66,7 @@ namespace PraxismanagerV2.ViewModels
                         IsLoading = true;
                         LoadingStatus = "Prüfe Lizenz...";
                         var recheck = await AppLicenseManager.CheckAndUpdateOnlineAsync(true);
-                        ok = recheck.valid;
+                        ok = recheck.ok;
                         onlineResult = recheck.message;
                         IsLoading = false;
                     }
@@ -145,12 +145,12 @@ namespace PraxismanagerV2.ViewModels
                             // Either the id or the name may be blank; a match on either one wins,
                             // ignoring case.
                             selUser = SetupUltraUsers.FirstOrDefault(u =>
-                                (!string.IsNullOrWhiteSpace(_pendingInviteUserId) && string.Equals(u.UserId, _pendingInviteUserId!, StringComparison.OrdinalIgnoreCase)) ||
+                                (!string.IsNullOrWhiteSpace(_pendingInviteUserId) && string.Equals(u.Id, _pendingInviteUserId!, StringComparison.OrdinalIgnoreCase)) ||
                                 (!string.IsNullOrWhiteSpace(_pendingInviteUsername) && string.Equals(u.Username, _pendingInviteUsername!, StringComparison.OrdinalIgnoreCase)));
                         }
                         // First() cannot throw here because the list is known to be non-empty.
                         var preSelected = selUser
-                            ?? SetupUltraUsers.FirstOrDefault(u => string.Equals(u.Username, LastLoginUser, StringComparison.OrdinalIgnoreCase))
+                            ?? SetupUltraUsers.FirstOrDefault(u => string.Equals(u.Username, settings.LastLoggedInUser, StringComparison.OrdinalIgnoreCase))
                             ?? SetupUltraUsers.FirstOrDefault(u => string.Equals(u.Role, "Master", StringComparison.OrdinalIgnoreCase))
                             ?? SetupUltraUsers.First();
                         SetupSelectedUltraUser = preSelected;

@@ -54,7 +54,7 @@ namespace PraxismanagerV2.ViewModels
                             if (completedTask == licResultTask && licResultTask.IsCompletedSuccessfully)
                             {
                                 var licResult = licResultTask.Result;
-                                UpdatePcResetOption(licResult.isValid, licResult.message);
+                                UpdatePcResetOption(licResult.ok, licResult.message);
                                 if (ShowPcResetOption)
                                 {
                                     ErrorMessage = "Achtung: " + licResult.message;
@@ -300,11 +300,11 @@ namespace PraxismanagerV2.ViewModels
         [RelayCommand]
         private async Task RequestPcResetAsync()
         {
-            var success = await AppLicenseManager.RequestPcResetAsync();
+            var (success, _) = await AppLicenseManager.RequestPcResetAsync(GetSettings().Praxis?.LicenseKey ?? string.Empty);
             if (success)
             {
                 ErrorMessage = "Reset erfolgreich! Der PC ist jetzt freigegeben. Wir starten die Lizenzprüfung neu...";
-                await CheckAndStartupAppAsync();
+                InitializeLoginScreenAsync();
             }
         }
 
@@ -375,9 +375,9 @@ namespace PraxismanagerV2.ViewModels
             if (SelectedUser.IsMaster && SelectedUser.Username?.Trim().ToLower() is "master" or "admin")
             {
                 var licResult = await AppLicenseManager.CheckAndUpdateOnlineAsync();
-                UpdatePcResetOption(licResult.isValid, licResult.message);
+                UpdatePcResetOption(licResult.ok, licResult.message);
 
-                if (!licResult.isValid)
+                if (!licResult.ok)
                 {
                     ErrorMessage = licResult.message;
                     IsLoading = false;
@@ -463,7 +463,7 @@ namespace PraxismanagerV2.ViewModels
 
                         if (IsTwoFactorSetup)
                         {
-                            TwoFactorSecretTemp = TotpHelper.GenerateSecretKey();
+                            TwoFactorSecretTemp = TotpHelper.GenerateSecret();
                         }
                         else
                         {
@@ -595,7 +595,7 @@ namespace PraxismanagerV2.ViewModels
 
                 if (IsTwoFactorSetup)
                 {
-                    TwoFactorSecretTemp = TotpHelper.GenerateSecretKey();
+                    TwoFactorSecretTemp = TotpHelper.GenerateSecret();
                 }
                 else
                 {
@@ -711,7 +711,7 @@ namespace PraxismanagerV2.ViewModels
                 var progressWin = new Views.Windows.CloudProgressWindow(
                     "Umstellung auf lokale Datenbank",
                     "Verbindung zur Cloud wird aufgebaut...",
-                    canClose: true);
+                    isDownload: true);
                 progressWin.Show();
 
                 (bool success, string message) result;
@@ -813,6 +813,9 @@ namespace PraxismanagerV2.ViewModels
                 LoadingProgress = 100;
                 LoadingStatus = "SolreTo wird gestartet...";
                 await Task.Delay(300);
+
+                // Der angemeldete Benutzer gilt für die ganze Sitzung (Rechte, Profil, Chat).
+                AppSession.CurrentUser = SelectedUser;
 
                 // Ultra-Status für die Sitzung setzen und im Team den Login des Nutzers vermerken.
                 try

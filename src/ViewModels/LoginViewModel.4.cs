@@ -94,7 +94,7 @@ namespace PraxismanagerV2.ViewModels
                         // The old database must open with the old password before it can be
                         // re-keyed. It is re-keyed only when the password actually changes, and it
                         // is closed again before any later InitializeAsync call.
-                        await _databaseService.InitializeAsync(ExistingDbUnlockPassword, isDemo: false);
+                        await _databaseService.InitializeAsync(ExistingDbUnlockPassword, isDemoMode: false);
                         if (ExistingDbUnlockPassword != SetupPassword)
                             await _databaseService.ChangeDatabasePasswordAsync(SetupPassword);
                         await _databaseService.CloseDatabaseAsync();
@@ -130,7 +130,7 @@ namespace PraxismanagerV2.ViewModels
                     LoadingStatus = "Praxis-Datenbank wird abgeglichen...";
                     try
                     {
-                        await _databaseService.InitializeAsync(SetupPassword, isDemo: false);
+                        await _databaseService.InitializeAsync(SetupPassword, isDemoMode: false);
                         var teamUsers = await _databaseService.GetAllUsersAsync();
 
                         if (teamUsers == null || teamUsers.Count == 0)
@@ -445,7 +445,7 @@ namespace PraxismanagerV2.ViewModels
 
                 try
                 {
-                    await _databaseService.InitializeAsync(currentKey, isDemo: IsDemoMode);
+                    await _databaseService.InitializeAsync(currentKey, isDemoMode: IsDemoMode);
                 }
                 catch
                 {

@@ -46,7 +46,7 @@ public partial class LoginViewModel : ObservableObject
         {
             // Invite token detected - trigger the complete verify flow so
             // the user doesn’t have to click Continue
-            _ = VerifyLicenseInternalAsync(false);
+            _ = CheckLicenseAndLoadUsersAsync(false);
         }
     }
 

@@ -4,8 +4,6 @@ using PraxismanagerV2.Core.Interfaces;
 using System.Windows;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.License;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Services;
 
 namespace PraxismanagerV2.ViewModels;
@@ -52,12 +50,12 @@ public partial class MainViewModel : ObservableObject
                                 Type = "contract",
                                 Title = "Vertrag unterschrieben",
                                 Message = $"{patName} hat den Vertrag unterschrieben.",
-                                TargetType = NotificationTarget.Calendar,
+                                TargetType = NotificationTarget.Appointments,
                                 TargetId = note.PatientId + "|" + info.AppointmentId,
                                 TargetDate = info.AppointmentDate,
                                 Timestamp = info.SignedAt ?? note.CreatedAt
                             });
-                            RecalculateNotificationState();
+                            RecalculateUnreadNotifications();
                         });
                     }
                     catch { /* one malformed contract-link note shouldn't abort the rest */ }
@@ -69,7 +67,7 @@ public partial class MainViewModel : ObservableObject
             if (AppSession.Permissions.ViewPatients)
             {
                 // Polling failures are ignored, so they never block the accounting checks.
-                try { await CompanionRemoteService.PollAllPendingUploadsAsync(_db); } catch { }
+                try { await CompanionRemoteService.SyncAllCompanionSessionsAsync(_db); } catch { }
             }
 
             // Overdue invoices and due expenses are only shown to users with accounting access.
@@ -113,11 +111,11 @@ public partial class MainViewModel : ObservableObject
                             Title = title,
                             Message = message,
                             Type = "warning",
-                            TargetType = NotificationTarget.Receivables,
+                            TargetType = NotificationTarget.Mahnung,
                             TargetId = firstOverdue.PatientId,
                             Timestamp = DateTime.Now
                         });
-                        RecalculateNotificationState();
+                        RecalculateUnreadNotifications();
                     });
                 }
             }
@@ -141,11 +139,11 @@ public partial class MainViewModel : ObservableObject
                         Title = "Ausgaben fällig",
                         Message = dueExpenses.Count == 1 ? $"'{dueExpenses[0].Description}' ist fällig und wird automatisch verbucht." : $"{dueExpenses.Count} wiederkehrende Ausgaben sind fällig (z.B. '{dueExpenses[0].Description}').",
                         Type = "warning",
-                        TargetType = NotificationTarget.Expenses,
+                        TargetType = NotificationTarget.AccountingExpenses,
                         TargetId = null,
                         Timestamp = DateTime.Now
                     });
-                    RecalculateNotificationState();
+                    RecalculateUnreadNotifications();
                 });
             }
 
@@ -169,11 +167,11 @@ public partial class MainViewModel : ObservableObject
                             Title = "Aufbewahrungsfrist (10 Jahre)",
                             Message = $"{oldInv} Rechnungen und {oldCash} Kassenbuch-Buchungen sind aelter als 10 Jahre (vor {cutoff:dd.MM.yyyy}) und koennen aufgeraeumt/archiviert werden.",
                             Type = "info",
-                            TargetType = NotificationTarget.Billing,
+                            TargetType = NotificationTarget.AccountingInvoices,
                             TargetId = null,
                             Timestamp = DateTime.Now
                         });
-                        RecalculateNotificationState();
+                        RecalculateUnreadNotifications();
                     });
                 }
             }

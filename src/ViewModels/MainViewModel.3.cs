@@ -45,7 +45,7 @@ namespace PraxismanagerV2.ViewModels
                         _lastBegleiterPollTimestamp = now;
                         // Fire-and-forget. The ping does not wait for this task, and its
                         // exceptions are not observed here.
-                        _ = PraxismanagerV2.Services.CompanionRemoteService.PollAllPendingUploadsAsync(_db);
+                        _ = PraxismanagerV2.Services.CompanionRemoteService.SyncAllCompanionSessionsAsync(_db);
                     }
                 }
 

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using Wpf.Ui;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.ViewModels.Pages;
 using PraxismanagerV2.Views.Pages;
 using Microsoft.Extensions.DependencyInjection;

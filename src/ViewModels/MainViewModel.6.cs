@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PraxismanagerV2.Data;
-using PraxismanagerV2.Models;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Views;
 

@@ -399,7 +399,7 @@ public partial class MainViewModel : ObservableObject
             AppSession.CurrentUser = master;
             RefreshCurrentUserDisplay();
             IsUltraWelcomeVisible = false;
-            var win = new Views.Windows.ProfileWindow(forAdminSetup: true)
+            var win = new Views.Windows.ProfileWindow(firstSetup: true)
             {
                 Owner = Application.Current.MainWindow
             };

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using PraxisConfig = PraxismanagerV2.Services.PraxisConfig;
 
 namespace PraxismanagerV2.ViewModels
 {

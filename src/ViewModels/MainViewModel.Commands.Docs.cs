@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PraxismanagerV2.Dialogs;
 using Wpf.Ui.Controls;
 
 namespace PraxismanagerV2.ViewModels;

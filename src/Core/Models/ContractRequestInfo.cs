@@ -33,6 +33,9 @@ namespace PraxismanagerV2.Core.Models
         public string ClaimedBy { get; set; } = string.Empty;
         public DateTime? SignedAt { get; set; }
         public DateTime? ClaimedAt { get; set; }
+        /// <summary>Termin, zu dem die Anfrage versendet wurde (leer, wenn ohne Termin).</summary>
+        public string AppointmentId { get; set; } = string.Empty;
+        public DateTime? AppointmentDate { get; set; }
 
         // ========================= Zur Laufzeit =========================
         [JsonIgnore]

@@ -55,6 +55,14 @@ public class PasswordBox : Control
         }
     }
 
+    /// <summary>The typed text (the same as <see cref="Password"/>).</summary>
+    public string Text => Password;
+
+    /// <summary>Caret position in the field; the inner WPF password box keeps its caret at the end.</summary>
+    public int CaretIndex { get; set; }
+
+    public void Clear() => Password = string.Empty;
+
     public override void OnApplyTemplate()
     {
         if (_inner != null) _inner.PasswordChanged -= Inner_PasswordChanged;

@@ -10,6 +10,10 @@ public class TextBox : System.Windows.Controls.TextBox
     public static readonly DependencyProperty PlaceholderTextProperty =
         DependencyProperty.Register(nameof(PlaceholderText), typeof(string), typeof(TextBox), new PropertyMetadata(string.Empty));
 
+    /// <summary>Whether the box offers a button that empties it (on by default).</summary>
+    public static readonly DependencyProperty ClearButtonEnabledProperty =
+        DependencyProperty.Register(nameof(ClearButtonEnabled), typeof(bool), typeof(TextBox), new PropertyMetadata(true));
+
     static TextBox()
     {
         DefaultStyleKeyProperty.OverrideMetadata(typeof(TextBox), new FrameworkPropertyMetadata(typeof(TextBox)));
@@ -24,5 +28,11 @@ public class TextBox : System.Windows.Controls.TextBox
     {
         get => (string)GetValue(PlaceholderTextProperty);
         set => SetValue(PlaceholderTextProperty, value);
+    }
+
+    public bool ClearButtonEnabled
+    {
+        get => (bool)GetValue(ClearButtonEnabledProperty);
+        set => SetValue(ClearButtonEnabledProperty, value);
     }
 }
