@@ -110,4 +110,9 @@ public static class AppSession
     public static DateTime LastSeenChatTimestamp { get; set; } = DateTime.MinValue;
 
     public static Dictionary<string, DateTime> LastSeenByConversation { get; } = new();
+
+    /// <summary>Texte der Oberfläche (Meldungstitel); null, bis InitializeSession lief.</summary>
+    public static TextCatalog? CurrentText { get; private set; }
+
+    public static void InitializeSession() => CurrentText ??= new TextCatalog();
 }

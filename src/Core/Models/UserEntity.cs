@@ -25,6 +25,10 @@ public class UserEntity
     [Column("password_hash")]
     public string PasswordHash { get; set; } = string.Empty;
 
+    /// <summary>Hash des Master-Passworts (nur Master-Konten; leer = keins gesetzt).</summary>
+    [Column("master_password_hash")]
+    public string MasterPasswordHash { get; set; } = string.Empty;
+
     [Column("password_salt")]
     public string PasswordSalt { get; set; } = string.Empty;
 
