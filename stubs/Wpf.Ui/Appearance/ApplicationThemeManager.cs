@@ -10,8 +10,9 @@ public static class ApplicationThemeManager
     public static ApplicationTheme GetAppTheme() => ThemeResources.Theme;
 
     /// <summary>
-    /// Puts the brushes of <paramref name="applicationTheme"/> in place. The backdrop is kept for
-    /// the caller's sake only: plain WPF windows have none.
+    /// Puts the brushes of <paramref name="applicationTheme"/> in place, the accent brushes made
+    /// anew from the accent colour in force. Plain WPF windows have no backdrop, so
+    /// <paramref name="backgroundEffect"/> changes nothing.
     /// </summary>
     public static void Apply(
         ApplicationTheme applicationTheme,
