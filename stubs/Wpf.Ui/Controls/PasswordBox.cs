@@ -30,14 +30,6 @@ public class PasswordBox : TextBox
         set => SetPassword(value ?? string.Empty, fromInner: false);
     }
 
-    /// <summary>The typed text (the same as <see cref="Password"/>).</summary>
-    public string Text => Password;
-
-    /// <summary>Caret position in the field; the inner WPF password box keeps its caret at the end.</summary>
-    public int CaretIndex { get; set; }
-
-    public void Clear() => Password = string.Empty;
-
     public override void OnApplyTemplate()
     {
         if (_inner != null) _inner.PasswordChanged -= Inner_PasswordChanged;
