@@ -79,10 +79,10 @@ public partial class MainViewModel : ObservableObject
             // soon as anything is open, level 1 from 14 days after the invoice date, level 2 from
             // 28 days. Any higher level is never listed.
             var overdueInvoices = allInvoices
-                .Where(i => !i.IsStorniert && !i.IsReminderBlocked && i.SummeBrutto - i.BetragBezahlt > 0.01 &&
-                            (i.PaymentReminderLevel == 0 ||
-                             (i.PaymentReminderLevel == 1 && today >= i.Datum.AddDays(14)) ||
-                             (i.PaymentReminderLevel == 2 && today >= i.Datum.AddDays(28))))
+                .Where(i => !i.IsCanceled && !i.IsZurueckgehalten && i.SummeBrutto - i.BetragBezahlt > 0.01m &&
+                            (i.ReminderLevel == 0 ||
+                             (i.ReminderLevel == 1 && today >= i.RechnungsDatum.AddDays(14)) ||
+                             (i.ReminderLevel == 2 && today >= i.RechnungsDatum.AddDays(28))))
                 .OrderByDescending(i => i.SummeBrutto - i.BetragBezahlt)
                 .ToList();
 
@@ -137,7 +137,7 @@ public partial class MainViewModel : ObservableObject
                     Notifications.Insert(0, new NotificationItem
                     {
                         Title = "Ausgaben fällig",
-                        Message = dueExpenses.Count == 1 ? $"'{dueExpenses[0].Description}' ist fällig und wird automatisch verbucht." : $"{dueExpenses.Count} wiederkehrende Ausgaben sind fällig (z.B. '{dueExpenses[0].Description}').",
+                        Message = dueExpenses.Count == 1 ? $"'{dueExpenses[0].Beschreibung}' ist fällig und wird automatisch verbucht." : $"{dueExpenses.Count} wiederkehrende Ausgaben sind fällig (z.B. '{dueExpenses[0].Beschreibung}').",
                         Type = "warning",
                         TargetType = NotificationTarget.AccountingExpenses,
                         TargetId = null,
@@ -155,9 +155,9 @@ public partial class MainViewModel : ObservableObject
                 // counts as old, and one from 1 January of Y-10 does not.
                 var cutoff = new DateTime(today.Year - 10, 1, 1);
                 // This count includes cancelled invoices, because allInvoices is not filtered.
-                var oldInv = allInvoices.Count(i => i.Datum < cutoff);
+                var oldInv = allInvoices.Count(i => i.RechnungsDatum < cutoff);
                 var allCash = await _db.GetAllCashbookEntriesAsync();
-                var oldCash = allCash.Count(c => c.EntryDate < cutoff);
+                var oldCash = allCash.Count(c => c.Datum < cutoff);
                 if (oldInv + oldCash > 0)
                 {
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>

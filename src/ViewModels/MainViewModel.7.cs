@@ -193,7 +193,7 @@ public partial class MainViewModel : ObservableObject
                 _ = Task.Run(async () =>
                 {
                     await Task.Delay(3000);
-                    await Application.Current.Dispatcher.InvokeAsync(() => CloudReconcileHelper.RunAsync(_db, showNoChangesMessage: false)).Task.Unwrap();
+                    await Application.Current.Dispatcher.InvokeAsync(() => CloudReconcileHelper.RunAsync(_db, showWhenComplete: false)).Task.Unwrap();
                 });
             }
 
@@ -288,7 +288,7 @@ public partial class MainViewModel : ObservableObject
             var crypto = App.Services.GetRequiredService<Core.Interfaces.ICryptoService>();
             string dbKey = crypto.RetrieveAndUnprotectDbKey();
 
-            var preview = await _db.GetLocalToCloudPreviewAsync(dbKey);
+            (int Patients, int Docs, int CloudUsersCount) preview = await _db.GetLocalToCloudPreviewAsync(dbKey);
             // Bereits Daten auf dem Server vorhanden oder nichts Lokales? Dann nichts zu tun.
             if (preview.CloudUsersCount > 0 || (preview.Patients == 0 && preview.Docs == 0))
             {

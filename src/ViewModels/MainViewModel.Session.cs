@@ -122,7 +122,7 @@ public partial class MainViewModel
         if (request == null) return;
         var answer = AppDialog.Show($"{request.SenderName} möchte „{request.Title}“ mit dir teilen.\n\nÜbernehmen?",
             "Katalog-Freigabe", MessageBoxButton.YesNo, MessageBoxImage.Question);
-        if (answer == MessageBoxResult.Yes)
+        if (answer == System.Windows.MessageBoxResult.Yes)
             await CatalogShareService.AcceptShareRequestAsync(request);
         else
             await CatalogShareService.DeclineShareRequestAsync(request.Id);

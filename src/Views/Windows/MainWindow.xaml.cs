@@ -383,7 +383,7 @@ namespace PraxismanagerV2.Views.Windows
                 var pVm = ((pPage?.DataContext) ?? App.Services!.GetService(typeof(PatientsViewModel))) as PatientsViewModel;
                 if (pVm != null)
                 {
-                    try { await pVm.EnsureTourPatientAndTabAsync(); } catch { /* ignore */ }
+                    try { await pVm.EnsureTourPatientAndTabAsync(string.Empty); } catch { /* ignore */ }
                 }
 
                 // Eigenes Behandlungsfenster für den Demo-Patienten öffnen, mit IsTourDemo=true zur Dummy-Datenladung.
@@ -582,14 +582,14 @@ namespace PraxismanagerV2.Views.Windows
                     };
                     _tourCoursePortalWindow = new CoursePortalDetailsWindow(
                         demoOpts,
-                        isPremium: false,
-                        pricePerSession: 120m,
+                        isOnlineCourse: false,
+                        coursePrice: 120m,
                         demoPraxis,
                         demoSettings.DocumentTemplates,
-                        startDate: DateTime.Today.AddDays(5),
-                        startTime: "17:00",
-                        endTime: "18:30",
-                        useMultiCourseFeatures: true)
+                        primaryDate: DateTime.Today.AddDays(5),
+                        defaultStartTime: "17:00",
+                        defaultEndTime: "18:30",
+                        isTourDemo: true)
                     {
                         Owner = this,
                         WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -638,7 +638,7 @@ namespace PraxismanagerV2.Views.Windows
 
                     _tourCourseParticipantsWindow = new CourseParticipantsWindow(
                         tourCourse, db, pdf, snack, () => apptVm?.GetPraxisSettings() ?? new PracticeSettingsModel(),
-                        allInvestigations: null!, initialSelectedDate: tourDate, isTourDemo: true)
+                        location: null, focusedSessionDate: tourDate, isTourDemo: true)
                     {
                         Owner = this,
                         WindowStartupLocation = WindowStartupLocation.CenterOwner,
