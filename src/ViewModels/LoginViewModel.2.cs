@@ -109,6 +109,11 @@ namespace PraxismanagerV2.ViewModels
                             await _databaseService.InitializeAsync(storedDbKey, IsDemoMode);
                         });
 
+                        // Die aktiven Benutzer stehen zur Anmeldung zur Auswahl, der zuletzt angemeldete ist vorgewählt.
+                        var loginUsers = await _databaseService.GetAllUsersAsync() ?? new List<UserEntity>();
+                        AvailableUsers = new System.Collections.ObjectModel.ObservableCollection<UserEntity>(loginUsers.Where(u => u.IsActive));
+                        SelectedUser = AvailableUsers.FirstOrDefault(u => u.Username == settings.LastLoggedInUser) ?? AvailableUsers.FirstOrDefault();
+
                         if (isUltra)
                         {
                             var users = await _databaseService.GetAllUsersAsync();

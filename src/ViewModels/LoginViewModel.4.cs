@@ -299,7 +299,7 @@ namespace PraxismanagerV2.ViewModels
                 {
                     IsMasterKeyNeeded = false;
                     SelectedUser = SetupSelectedUltraUser;
-                    UserPassword = SetupPassword;
+                    Password = SetupPassword;
                 }
                 else
                 {

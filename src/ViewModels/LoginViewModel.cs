@@ -423,6 +423,9 @@ namespace PraxismanagerV2.ViewModels
             // auf Netzwerk-Laufwerken auch Netzwerk-IO -> gehoert zum Ladebildschirm nach dem
             // Splash/Update-Check, NICHT in den reinen UI-Konstruktor.
             try { LegacyMigrationService.MigrateDataStructure(); } catch { }
+
+            // Danach der Anmeldebildschirm: Lizenz-Schnellcheck, Datenbank öffnen, Benutzer laden.
+            InitializeLoginScreenAsync();
         }
     }
 }

@@ -24,10 +24,16 @@ public class PasswordBox : TextBox
         DefaultStyleKeyProperty.OverrideMetadata(typeof(PasswordBox), new FrameworkPropertyMetadata(typeof(PasswordBox)));
     }
 
+    /// <summary>The typed password; bindable (two-way by default).</summary>
+    public static readonly DependencyProperty PasswordProperty =
+        DependencyProperty.Register(nameof(Password), typeof(string), typeof(PasswordBox),
+            new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                (d, e) => ((PasswordBox)d).SetPassword((string?)e.NewValue ?? string.Empty, fromInner: false)));
+
     public string Password
     {
         get => _password;
-        set => SetPassword(value ?? string.Empty, fromInner: false);
+        set => SetValue(PasswordProperty, value ?? string.Empty);
     }
 
     public override void OnApplyTemplate()
@@ -69,6 +75,7 @@ public class PasswordBox : TextBox
         try
         {
             _password = password;
+            SetCurrentValue(PasswordProperty, password);
             if (!fromInner && _inner != null && _inner.Password != password) _inner.Password = password;
             Text = new string(MaskSign, password.Length);
         }
