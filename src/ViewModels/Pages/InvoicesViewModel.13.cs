@@ -29,9 +29,6 @@ namespace PraxismanagerV2.ViewModels.Pages
     {
         #region Properties
 
-        [ObservableProperty]
-        private bool _applyVat;
-
         partial void OnApplyVatChanged(bool value)
         {
             if (SelectedInvoice != null && !_isLoadingDraft)
@@ -52,9 +49,6 @@ namespace PraxismanagerV2.ViewModels.Pages
             // invoice is selected.
             CalculateTotal();
         }
-
-        [ObservableProperty]
-        private bool _hideBehandlungsdatum;
 
         partial void OnHideBehandlungsdatumChanged(bool value)
         {
@@ -121,9 +115,6 @@ namespace PraxismanagerV2.ViewModels.Pages
             }
         }
 
-        [ObservableProperty]
-        private bool _openPdfAfterSaveInvoice;
-
         partial void OnOpenPdfAfterSaveInvoiceChanged(bool value)
         {
             // Während einer Settings-Rück-Synchronisation oder beim Laden eines Entwurfs
@@ -165,54 +156,7 @@ namespace PraxismanagerV2.ViewModels.Pages
         [ObservableProperty] private InvoiceType _selectedTab = InvoiceType.Rechnung;
 
         // Quick-Dropdown Liste
-        public ObservableCollection<Rechnung> InvoiceList { get; } = new();
-
-        [ObservableProperty]
-        private Rechnung? _selectedInvoice;
-
-        // Overlay visibility
-        [ObservableProperty]
-        private bool _isPaymentOverlayVisible;
-
-        // Search
-        [ObservableProperty]
-        private string _leistungSearchText = "";
-
-        partial void OnLeistungSearchTextChanged(string value)
-        {
-            _searchCts?.Cancel();
-            _searchCts = new CancellationTokenSource();
-            var token = _searchCts.Token;
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    // Debounce: each keystroke cancels the previous token, so only text left
-                    // unchanged for 250 ms triggers a load. The load is capped at 300 results.
-                    await Task.Delay(250, token);
-                    var results = await Task.Run(() => LoadLeistungenForInvoice(value, 300), token);
-                    // Checked again after loading, because the load can finish after a newer
-                    // keystroke cancelled it. Stale results are then discarded instead of
-                    // overwriting the newer list.
-                    if (token.IsCancellationRequested) return;
-                    // Marshal back to UI thread
-                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
-                    {
-                        LeistungenCache = results;
-                        ApplyFilter();
-                    });
-                }
-                catch (OperationCanceledException) { }
-                catch { }
-            });
-        }
-
-        // Selected Patient for invoice
-        [ObservableProperty]
-        private Patient? _selectedPatient;
-        
-        [ObservableProperty]
-        private StammdatenProfil? _selectedProfile;
+        public ObservableCollection<InvoiceEntity> InvoiceList { get; } = new();
 
         /// <summary>
         /// Skipped while a draft loads, so the profile stored with the draft is not overwritten.
@@ -228,7 +172,7 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         // Editing Task/Referral
         [ObservableProperty]
-        private AufgabeErinnerung? _editingTask;
+        private TodoEntity? _editingTask;
 
         // Dashboard-Karten: Warteraum & offene Rechnungen
         public ObservableCollection<WartenItem> WaitingPatientsList { get; } = new();
@@ -243,13 +187,12 @@ namespace PraxismanagerV2.ViewModels.Pages
         [ObservableProperty] private string _brokenReason = "";          // Stornierungsgrund
 
         // Vorlagen-States
-        [ObservableProperty] private ObservableCollection<Leistung> _templates = new();
-        [ObservableProperty] private Leistung? _selectedTemplate;
+        [ObservableProperty] private ObservableCollection<LeistungItem> _templates = new();
+        [ObservableProperty] private LeistungItem? _selectedTemplate;
         [ObservableProperty] private string _templateSearchText = "";
         
         // Vorlagen-Übersicht (Accordion)
         [ObservableProperty] private bool _isTemplateOverlayOpen;
-        [ObservableProperty] private InvoiceTemplate? _selectedEditTemplate;
 
         /// <summary>
         /// Order matters here. The old template gets the edited rows from CurrentTemplateItems
@@ -307,12 +250,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 SaveTemplatesToSettings();
             }
         }
-
-        [ObservableProperty] private ObservableCollection<InvoiceItemEntity> _currentTemplateItems = new();
         [ObservableProperty] private string _templateTotalDisplay = "0,00 EUR";
-
-        // Pass-Karten-Vorlagen
-        [ObservableProperty] private PassCardTemplate? _selectedEditPassCardTemplate;
 
         partial void OnSelectedEditPassCardTemplateChanged(PassCardTemplate? oldValue, PassCardTemplate? newValue)
         {
@@ -361,8 +299,6 @@ namespace PraxismanagerV2.ViewModels.Pages
                 SavePassCardTemplatesToSettings();
             }
         }
-
-        [ObservableProperty] private PassCardTemplate? _selectedQuickPassCardTemplate;
 
         partial void OnSelectedQuickPassCardTemplateChanged(PassCardTemplate? value)
         {
@@ -469,7 +405,7 @@ namespace PraxismanagerV2.ViewModels.Pages
         private bool _suppressImagePropChanged;
 
         // Caches
-        public ObservableCollection<Leistung> FilteredLeistungenCache { get; } = new();
+        public ObservableCollection<LeistungItem> FilteredLeistungenCache { get; } = new();
 
         #endregion
     }

@@ -365,6 +365,17 @@ namespace PraxismanagerV2.ViewModels.Pages
             }
         }
 
+        /// <summary>Preisprofil zuerst über die Versicherungsart, sonst über den Namen suchen.</summary>
+        private static PriceProfileModel? FindMatchingPriceByString(List<PriceProfileModel> profiles, string? key)
+        {
+            if (string.IsNullOrWhiteSpace(key))
+                return null;
+
+            var trimmed = key.Trim();
+            return profiles.FirstOrDefault(p => string.Equals(p.Versicherungsart?.Trim(), trimmed, StringComparison.OrdinalIgnoreCase))
+                ?? profiles.FirstOrDefault(p => string.Equals(p.Name?.Trim(), trimmed, StringComparison.OrdinalIgnoreCase));
+        }
+
         private static PriceProfileModel? FindMatchingPriceProfile(PracticeSettingsModel praxis, PatientEntity patient)
         {
             if (praxis?.PriceProfiles == null || praxis.PriceProfiles.Count == 0 || patient == null) return null;
