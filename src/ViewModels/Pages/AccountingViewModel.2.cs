@@ -91,7 +91,7 @@ public partial class AccountingViewModel : ObservableObject
             foreach (var rev in inv.Invoice.GetRevenueFlowsWithTax(inv.Mahngebuehr))
             {
                 if (rev.Date.Year == curYear)
-                    taxBuffer += rev.Tax;
+                    taxBuffer += rev.TaxAmount;
             }
             if (isExcluded)
                 continue;
@@ -101,7 +101,7 @@ public partial class AccountingViewModel : ObservableObject
             foreach (var rev in inv.Invoice.GetRevenueFlowsWithTax(0))
             {
                 if (rev.Date.Year == curYear)
-                    totalUmsatzKu += rev.Net;
+                    totalUmsatzKu += rev.NetAmount;
             }
         }
 
@@ -468,5 +468,38 @@ public partial class AccountingViewModel : ObservableObject
             // A full reload refreshes the draft list and all totals after the deletion.
             await LoadDataAsync();
         }
+    }
+
+    // Exemption text of a document's profile: a blank id or "MAIN" (or an extra profile without its
+    // own text) uses the practice-wide value.
+    private static string GetProfileTaxMode(PracticeSettingsModel praxis, string? profilId)
+    {
+        if (!string.IsNullOrWhiteSpace(profilId) && profilId != "MAIN" && praxis.ZusatzProfile != null)
+        {
+            var sp = praxis.ZusatzProfile.FirstOrDefault(p => string.Equals(p.Id, profilId, StringComparison.OrdinalIgnoreCase));
+            if (!string.IsNullOrWhiteSpace(sp?.UmsatzsteuerBefreiung))
+                return sp.UmsatzsteuerBefreiung;
+        }
+        return praxis.UmsatzsteuerBefreiung ?? string.Empty;
+    }
+
+    private static bool IsKleinunternehmerTaxMode(string? ust) =>
+        !string.IsNullOrWhiteSpace(ust) &&
+        (ust.Contains("§ 19", StringComparison.OrdinalIgnoreCase) ||
+         ust.Contains("§19", StringComparison.OrdinalIgnoreCase) ||
+         ust.Contains("Kleinunternehmer", StringComparison.OrdinalIgnoreCase));
+
+    // Turnover exempt under § 4 Nr. 14 UStG (medical treatment) does not count toward the § 19 limit.
+    private bool IsInvoiceExcludedFromKuStatistic(InvoiceEntity invoice)
+    {
+        if (invoice.SummeMwSt != 0m) return false;
+        string ust = string.IsNullOrWhiteSpace(invoice.UmsatzsteuerBefreiung)
+            ? GetProfileTaxMode(GetPraxisSettings(), invoice.ProfilId)
+            : invoice.UmsatzsteuerBefreiung;
+        return ust.Contains("§ 4", StringComparison.OrdinalIgnoreCase) ||
+               ust.Contains("§4", StringComparison.OrdinalIgnoreCase) ||
+               ust.Contains("Nr. 14", StringComparison.OrdinalIgnoreCase) ||
+               ust.Contains("Heilpraktiker", StringComparison.OrdinalIgnoreCase) ||
+               ust.Contains("Heilbehandlung", StringComparison.OrdinalIgnoreCase);
     }
 }
