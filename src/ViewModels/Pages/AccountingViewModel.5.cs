@@ -5,7 +5,6 @@ using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
-using PraxismanagerV2.Models;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Views.Windows;
 using System;
@@ -104,9 +103,8 @@ public partial class AccountingViewModel : ObservableObject
                     model.Invoice,
                     patient,
                     items,
-                    outputPath: tempPath,
-                    showPrintDialog: false,
-                    markAsSaved: false);
+                    tempPath,
+                    false);
 
                 Process.Start(new ProcessStartInfo(tempPath) { UseShellExecute = true });
             }
@@ -482,9 +480,8 @@ public partial class AccountingViewModel : ObservableObject
                         stornoInvoice,
                         patient,
                         stornoItems,
-                        outputPath: tempPath,
-                        showPrintDialog: false,
-                        markAsSaved: false);
+                        tempPath,
+                        false);
 
                     _snackbarService.Show("Erfolgreich", $"Stornorechnung {stornoInvoice.RechnungsNummer} generiert.",
                         ControlAppearance.Success, new SymbolIcon(SymbolRegular.ReceiptSync24), TimeSpan.FromSeconds(5));

@@ -9,8 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Repositories;
-using PraxismanagerV2.DataAccess.Services;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.Views.Windows;
@@ -213,7 +211,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                                 $"• Alle erstellten PDFs werden zusätzlich gesammelt in einem Ordner zum schnellen Drucken/Versenden bereitgestellt.";
 
             var confirmResult = AppDialog.Show(confirmMsg, "Sammel-Mahnung durchführen?", MessageBoxButton.YesNo, MessageBoxImage.Question);
-            if (confirmResult != MessageBoxResult.Yes)
+            if (confirmResult != System.Windows.MessageBoxResult.Yes)
                 return;
 
             // The folder name is timestamped to the second, so each run gets its own folder. Two

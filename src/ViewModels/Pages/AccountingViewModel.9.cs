@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Views.Dialogs;
 using PraxismanagerV2.Views.Pages;
 using Wpf.Ui.Controls;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Infrastructure.Services;
 using PraxismanagerV2.Services;
 using System;
 using System.Windows;

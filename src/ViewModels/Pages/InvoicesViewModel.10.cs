@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Interfaces;
 using PraxismanagerV2.Views.Pages;
-using PraxismanagerV2.Core.Services;
 using System;
 using System.Linq;
 using System.Security.Cryptography;

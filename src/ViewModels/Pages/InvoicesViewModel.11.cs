@@ -10,7 +10,6 @@ using PdfSharp.Pdf;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using System.Collections.ObjectModel;
 
 namespace PraxismanagerV2.ViewModels.Pages
@@ -48,7 +47,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 var results = string.IsNullOrWhiteSpace(q)
                     ? AllLeistungen.ToList()
                     : AllLeistungen
-                        .Where(t => t.Ziffer.ToLower().Contains(q) || t.Beschreibung.ToLower().Contains(q))
+                        .Where(t => t.Ziffer.ToLower().Contains(q) || t.Name.ToLower().Contains(q))
                         .ToList();
 
                 Application.Current.Dispatcher.Invoke(() =>
@@ -73,7 +72,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 var results = string.IsNullOrWhiteSpace(q)
                     ? AllLeistungen.ToList()
                     : AllLeistungen
-                        .Where(t => t.Ziffer.ToLower().Contains(q) || t.Beschreibung.ToLower().Contains(q))
+                        .Where(t => t.Ziffer.ToLower().Contains(q) || t.Name.ToLower().Contains(q))
                         .ToList();
 
                 Application.Current.Dispatcher.Invoke(() =>

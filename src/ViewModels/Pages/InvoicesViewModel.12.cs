@@ -7,8 +7,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
-using PraxismanagerV2.Core.Utilities;
 using Wpf.Ui.Controls;
 using MessageBox = System.Windows.MessageBox;
 

@@ -4,7 +4,6 @@ using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
-using PraxismanagerV2.ViewModels.Pages.Helpers;
 using PraxismanagerV2.Views.Pages;
 using System;
 using System.Collections.Generic;
@@ -112,7 +111,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 return;
             }
 
-            var window = new PraxismanagerV2.Views.Windows.CatalogShareWindow("chain", InvoiceTemplates, preselect);
+            var window = new PraxismanagerV2.Views.Windows.CatalogShareWindow("chain", InvoiceTemplates, preselect, null, null);
             // The confirmation only appears when the dialog was accepted and at least one chain
             // was sent.
             if (window.ShowDialog() == true && window.SentCount > 0)

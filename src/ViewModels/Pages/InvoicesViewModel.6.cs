@@ -41,14 +41,13 @@ public partial class InvoicesViewModel : ObservableObject
         if (pastInvoices != null)
         {
             // Collects the ids that cancellation invoices point to. A cancellation is recognised
-            // by a type starting with "Storno" or by the numeric string of RechnungsTyp.Storno.
+            // by a payment type (Zahlart) starting with "Storno".
             HashSet<string> stornoRefIds = new(
                 pastInvoices
                     .Where(i => i != null
-                                && !string.IsNullOrWhiteSpace(i.RechnungsTyp)
-                                && (i.RechnungsTyp.StartsWith("Storno", StringComparison.OrdinalIgnoreCase)
-                                    || (int.TryParse(i.RechnungsTyp, out int rt) && rt == (int)RechnungsTyp.Storno)))
-                    .Select(i => i.StornoZuId ?? string.Empty),
+                                && !string.IsNullOrWhiteSpace(i.Zahlart)
+                                && i.Zahlart.StartsWith("Storno", StringComparison.OrdinalIgnoreCase))
+                    .Select(i => i.StornoReferenceId ?? string.Empty),
                 StringComparer.OrdinalIgnoreCase);
 
             // The archive keeps only regular invoices: not a cancellation, not referring to
@@ -56,10 +55,9 @@ public partial class InvoicesViewModel : ObservableObject
             // with creation time breaking ties.
             foreach (InvoiceEntity inv in pastInvoices
                          .Where(i => i != null
-                                     && (string.IsNullOrWhiteSpace(i.RechnungsTyp)
-                                         || (!i.RechnungsTyp.StartsWith("Storno", StringComparison.OrdinalIgnoreCase)
-                                             && !(int.TryParse(i.RechnungsTyp, out int rt) && rt == (int)RechnungsTyp.Storno)))
-                                     && string.IsNullOrWhiteSpace(i.StornoZuId)
+                                     && (string.IsNullOrWhiteSpace(i.Zahlart)
+                                         || !i.Zahlart.StartsWith("Storno", StringComparison.OrdinalIgnoreCase))
+                                     && string.IsNullOrWhiteSpace(i.StornoReferenceId)
                                      && !stornoRefIds.Contains(i.Id))
                          .OrderByDescending(i => i.RechnungsDatum)
                          .ThenByDescending(i => i.CreatedAt)
@@ -113,13 +111,12 @@ public partial class InvoicesViewModel : ObservableObject
             string hb = SelectedPatient.Hauptbeschwerde?.Trim() ?? string.Empty;
             string nb = SelectedPatient.Nebenbeschwerde?.Trim() ?? string.Empty;
             // The anamnesis note is consulted only when both patient complaint fields are empty.
-            // The most recently modified note wins, or the most recently created one if it was
-            // never modified.
+            // The most recently modified note wins.
             if (string.IsNullOrWhiteSpace(hb) && string.IsNullOrWhiteSpace(nb) && patientNotes != null)
             {
                 PatientNoteEntity? anamneseNote = patientNotes
                     .Where(n => n.Kategorie == "Anamnese")
-                    .OrderByDescending(n => n.ModifiedAt ?? n.CreatedAt)
+                    .OrderByDescending(n => n.ModifiedAt)
                     .FirstOrDefault();
                 if (anamneseNote != null)
                 {

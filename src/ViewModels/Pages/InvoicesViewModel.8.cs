@@ -8,7 +8,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Views.Editors;
 
 namespace PraxismanagerV2.ViewModels.Pages;
 

@@ -416,16 +416,13 @@ namespace PraxismanagerV2.ViewModels.Pages
                         menge = 1;
                     }
 
-                    // The GebüH path stores -1 here, while the free-fee path stores the computed
-                    // amount.
-                    invo.AktuellerFall = -1;
                     var newItem = new InvoiceItemEntity
                     {
                         Ziffer = code.Ziffer,
                         LeistungText = $"{code.Leistung} (km: {kmValue:0.0} km, {code.Faktor:0.0}-fach)",
-                        Einzelpreis = code.Betrag,
-                        Faktor = code.Faktor,
-                        Menge = menge > 0 ? menge : 1
+                        Einzelpreis = (decimal)code.Betrag,
+                        Faktor = (decimal)code.Faktor,
+                        Menge = menge > 0 ? (decimal)menge : 1
                     };
                     AttachItemListeners(newItem);
                     CurrentInvoiceItems.Add(newItem);
@@ -445,7 +442,6 @@ namespace PraxismanagerV2.ViewModels.Pages
                         visitAddr,
                         kmValue,
                         sameAddrCount);
-                    invo.AktuellerFall = preview.Amount;
                     // Before the new fee is inserted, all earlier "WEG" rows and every header row
                     // (Ziffer " ", "  " or "TERMIN") are removed, so applying twice replaces the
                     // block instead of stacking it. Appointment headers added elsewhere go too.
@@ -462,7 +458,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     // whitespace are dropped.
                     var travelItems = preview.TravelDescription
                         .Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
-                        .Select(text => new InvoiceItemEntity { Ziffer = " ", LeistungText = text.Trim(), Einzelpreis = 0m, Faktor = 1.0, Menge = 1 })
+                        .Select(text => new InvoiceItemEntity { Ziffer = " ", LeistungText = text.Trim(), Einzelpreis = 0m, Faktor = 1.0m, Menge = 1 })
                         .Where(item => !string.IsNullOrWhiteSpace(item.LeistungText))
                         .ToList();
                     // Inserting back to front at index 0 keeps the description rows in their
@@ -475,7 +471,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                         Ziffer = "WEG",
                         LeistungText = $"Freie Praxis-Wegepauschale ({preview.OneWayKm:0.0} km)",
                         Einzelpreis = (decimal)preview.Amount,
-                        Faktor = 1.0,
+                        Faktor = 1.0m,
                         Menge = 1
                     });
                 }
@@ -485,7 +481,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 if (chkSaveKm.IsChecked == true && SelectedPatient != null && kmValue > 0)
                 {
                     SelectedPatient.EntfernungKm = kmValue;
-                    _ = _databaseService.UpdatePatientAsync(SelectedPatient);
+                    _ = _databaseService.SavePatientAsync(SelectedPatient);
                 }
 
                 CalculateTotal();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using Wpf.Ui.Controls;
-using PraxismanagerV2.Services.Theme;
 
 namespace PraxismanagerV2.Views.Windows
 {
