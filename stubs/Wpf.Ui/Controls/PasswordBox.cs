@@ -2,57 +2,32 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Wpf.Ui.Appearance;
 
 namespace Wpf.Ui.Controls;
 
 /// <summary>
-/// A password field with a placeholder. WPF's own PasswordBox is sealed, so this one holds it in
-/// its template (PART_PasswordBox) and mirrors its password.
+/// A password field with a placeholder. WPF's own PasswordBox (sealed) sits in the template as
+/// PART_PasswordBox and takes the typing; <see cref="System.Windows.Controls.TextBox.Text"/> holds
+/// one mask sign per character, and clearing it clears the password.
 /// </summary>
 [TemplatePart(Name = "PART_PasswordBox", Type = typeof(System.Windows.Controls.PasswordBox))]
-public class PasswordBox : Control
+public class PasswordBox : TextBox
 {
-    public static readonly DependencyProperty PlaceholderTextProperty =
-        DependencyProperty.Register(nameof(PlaceholderText), typeof(string), typeof(PasswordBox), new PropertyMetadata(string.Empty));
-
-    private static readonly DependencyPropertyKey IsEmptyPropertyKey =
-        DependencyProperty.RegisterReadOnly("IsEmpty", typeof(bool), typeof(PasswordBox), new PropertyMetadata(true));
-
-    public static readonly DependencyProperty IsEmptyProperty = IsEmptyPropertyKey.DependencyProperty;
+    private const char MaskSign = '\u25CF';
 
     private System.Windows.Controls.PasswordBox? _inner;
     private string _password = string.Empty;
+    private bool _syncing;
 
     static PasswordBox()
     {
         DefaultStyleKeyProperty.OverrideMetadata(typeof(PasswordBox), new FrameworkPropertyMetadata(typeof(PasswordBox)));
-        IsTabStopProperty.OverrideMetadata(typeof(PasswordBox), new FrameworkPropertyMetadata(false));
-        FocusableProperty.OverrideMetadata(typeof(PasswordBox), new FrameworkPropertyMetadata(true));
-    }
-
-    public PasswordBox()
-    {
-        ThemeResources.EnsureInstalled();
-    }
-
-    public event RoutedEventHandler? PasswordChanged;
-
-    public string PlaceholderText
-    {
-        get => (string)GetValue(PlaceholderTextProperty);
-        set => SetValue(PlaceholderTextProperty, value);
     }
 
     public string Password
     {
-        get => _inner?.Password ?? _password;
-        set
-        {
-            _password = value ?? string.Empty;
-            if (_inner == null) OnPasswordChanged();
-            else if (_inner.Password != _password) _inner.Password = _password; // raises PasswordChanged
-        }
+        get => _password;
+        set => SetPassword(value ?? string.Empty, fromInner: false);
     }
 
     public override void OnApplyTemplate()
@@ -70,7 +45,7 @@ public class PasswordBox : Control
     protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
     {
         base.OnGotKeyboardFocus(e);
-        // Focus asked of the outer control goes on to the field inside.
+        // The typing goes to the field inside.
         if (ReferenceEquals(e.NewFocus, this) && _inner != null)
         {
             _inner.Focus();
@@ -78,15 +53,28 @@ public class PasswordBox : Control
         }
     }
 
-    private void Inner_PasswordChanged(object sender, RoutedEventArgs e)
+    protected override void OnTextChanged(TextChangedEventArgs e)
     {
-        _password = _inner!.Password;
-        OnPasswordChanged();
+        base.OnTextChanged(e);
+        if (!_syncing && string.IsNullOrEmpty(Text) && _password.Length > 0)
+            SetPassword(string.Empty, fromInner: false);
     }
 
-    private void OnPasswordChanged()
+    private void Inner_PasswordChanged(object sender, RoutedEventArgs e) => SetPassword(_inner!.Password, fromInner: true);
+
+    private void SetPassword(string password, bool fromInner)
     {
-        SetValue(IsEmptyPropertyKey, Password.Length == 0);
-        PasswordChanged?.Invoke(this, new RoutedEventArgs());
+        if (_syncing) return;
+        _syncing = true;
+        try
+        {
+            _password = password;
+            if (!fromInner && _inner != null && _inner.Password != password) _inner.Password = password;
+            Text = new string(MaskSign, password.Length);
+        }
+        finally
+        {
+            _syncing = false;
+        }
     }
 }
