@@ -359,7 +359,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     TravelBillingTextTemplate = calcPraxis.TravelBillingTextTemplate
                 };
                 var preview = OfflineTourRoutingService.CalculateTravelFeeForVisit(previewParams, visitAddr, kmValue, sameAddrCount);
-                txtFreePreview.Text = preview.TravelDescription;
+                txtFreePreview.Text = preview.BillingTitle;
             }
 
             txtKm.TextChanged += (_, _) => RefreshPreview();
@@ -456,7 +456,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     // SortInvoiceItems treats each one as a block header. For example, "A | B"
                     // becomes the rows "A" and "B". Empty segments and segments that are only
                     // whitespace are dropped.
-                    var travelItems = preview.TravelDescription
+                    var travelItems = preview.BillingTitle
                         .Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
                         .Select(text => new InvoiceItemEntity { Ziffer = " ", LeistungText = text.Trim(), Einzelpreis = 0m, Faktor = 1.0m, Menge = 1 })
                         .Where(item => !string.IsNullOrWhiteSpace(item.LeistungText))
@@ -465,12 +465,11 @@ namespace PraxismanagerV2.ViewModels.Pages
                     // original order. The WEG row is then inserted above them, giving WEG, text 1,
                     // text 2, … followed by the existing items.
                     for (var i = travelItems.Count - 1; i >= 0; i--) CurrentInvoiceItems.Insert(0, travelItems[i]);
-                    // Amount is a double and is cast to decimal for the price.
                     CurrentInvoiceItems.Insert(0, new InvoiceItemEntity
                     {
                         Ziffer = "WEG",
                         LeistungText = $"Freie Praxis-Wegepauschale ({preview.OneWayKm:0.0} km)",
-                        Einzelpreis = (decimal)preview.Amount,
+                        Einzelpreis = preview.RecommendedFee,
                         Faktor = 1.0m,
                         Menge = 1
                     });
