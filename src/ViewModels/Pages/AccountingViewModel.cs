@@ -327,6 +327,39 @@ namespace PraxismanagerV2.ViewModels.Pages
         /// </summary>
         private readonly SemaphoreSlim _loadDataLock = new(1, 1);
 
+        /// <summary>
+        /// Any filter input change reapplies the filter at once.
+        /// </summary>
+        partial void OnSearchTextChanged(string value) => ApplyFilter();
+        partial void OnSelectedFilterChanged(string value) => ApplyFilter();
+        partial void OnSelectedPractitionerFilterChanged(string value) => ApplyFilter();
+
+        partial void OnSelectedExpenseProfileChanged(StammdatenProfil? value)
+        {
+            // Only recalculates once a load has happened. It works on the lists as last loaded and
+            // does not query the database for the new profile.
+            if (value != null && _allLoadedExpenses != null)
+            {
+                CalculateTotalsAndApplyFilters();
+            }
+        }
+
+        /// <summary>
+        /// The preview depends on amount, treatment and rate, so each of them raises it.
+        /// </summary>
+        partial void OnNewExpenseAmountChanged(string value) => OnPropertyChanged(nameof(ReverseChargePreviewText));
+
+        partial void OnSelectedTaxTreatmentChanged(string value)
+        {
+            OnPropertyChanged(nameof(IsReverseChargeSelected));
+            OnPropertyChanged(nameof(ExpenseAmountLabelText));
+            OnPropertyChanged(nameof(ReverseChargePreviewText));
+        }
+
+        partial void OnSelectedReverseChargeRateChanged(string value) => OnPropertyChanged(nameof(ReverseChargePreviewText));
+
+        partial void OnEditRecurringTaxTreatmentChanged(string value) => OnPropertyChanged(nameof(IsEditRecurringReverseCharge));
+
         public AccountingViewModel(IDatabaseService databaseService, ISnackbarService snackbarService, IPdfGenerationService pdfService, IEmailService emailService)
         {
             _databaseService = databaseService;
