@@ -359,7 +359,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     TravelBillingTextTemplate = calcPraxis.TravelBillingTextTemplate
                 };
                 var preview = OfflineTourRoutingService.CalculateTravelFeeForVisit(previewParams, visitAddr, kmValue, sameAddrCount);
-                txtFreePreview.Text = preview.TravelDescription;
+                txtFreePreview.Text = preview.BillingTitle;
             }
 
             txtKm.TextChanged += (_, _) => RefreshPreview();
@@ -416,16 +416,13 @@ namespace PraxismanagerV2.ViewModels.Pages
                         menge = 1;
                     }
 
-                    // The GebüH path stores -1 here, while the free-fee path stores the computed
-                    // amount.
-                    invo.AktuellerFall = -1;
                     var newItem = new InvoiceItemEntity
                     {
                         Ziffer = code.Ziffer,
                         LeistungText = $"{code.Leistung} (km: {kmValue:0.0} km, {code.Faktor:0.0}-fach)",
-                        Einzelpreis = code.Betrag,
-                        Faktor = code.Faktor,
-                        Menge = menge > 0 ? menge : 1
+                        Einzelpreis = (decimal)code.Betrag,
+                        Faktor = (decimal)code.Faktor,
+                        Menge = menge > 0 ? (decimal)menge : 1
                     };
                     AttachItemListeners(newItem);
                     CurrentInvoiceItems.Add(newItem);
@@ -445,7 +442,6 @@ namespace PraxismanagerV2.ViewModels.Pages
                         visitAddr,
                         kmValue,
                         sameAddrCount);
-                    invo.AktuellerFall = preview.Amount;
                     // Before the new fee is inserted, all earlier "WEG" rows and every header row
                     // (Ziffer " ", "  " or "TERMIN") are removed, so applying twice replaces the
                     // block instead of stacking it. Appointment headers added elsewhere go too.
@@ -460,22 +456,21 @@ namespace PraxismanagerV2.ViewModels.Pages
                     // SortInvoiceItems treats each one as a block header. For example, "A | B"
                     // becomes the rows "A" and "B". Empty segments and segments that are only
                     // whitespace are dropped.
-                    var travelItems = preview.TravelDescription
+                    var travelItems = preview.BillingTitle
                         .Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
-                        .Select(text => new InvoiceItemEntity { Ziffer = " ", LeistungText = text.Trim(), Einzelpreis = 0m, Faktor = 1.0, Menge = 1 })
+                        .Select(text => new InvoiceItemEntity { Ziffer = " ", LeistungText = text.Trim(), Einzelpreis = 0m, Faktor = 1.0m, Menge = 1 })
                         .Where(item => !string.IsNullOrWhiteSpace(item.LeistungText))
                         .ToList();
                     // Inserting back to front at index 0 keeps the description rows in their
                     // original order. The WEG row is then inserted above them, giving WEG, text 1,
                     // text 2, … followed by the existing items.
                     for (var i = travelItems.Count - 1; i >= 0; i--) CurrentInvoiceItems.Insert(0, travelItems[i]);
-                    // Amount is a double and is cast to decimal for the price.
                     CurrentInvoiceItems.Insert(0, new InvoiceItemEntity
                     {
                         Ziffer = "WEG",
                         LeistungText = $"Freie Praxis-Wegepauschale ({preview.OneWayKm:0.0} km)",
-                        Einzelpreis = (decimal)preview.Amount,
-                        Faktor = 1.0,
+                        Einzelpreis = preview.RecommendedFee,
+                        Faktor = 1.0m,
                         Menge = 1
                     });
                 }
@@ -485,7 +480,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 if (chkSaveKm.IsChecked == true && SelectedPatient != null && kmValue > 0)
                 {
                     SelectedPatient.EntfernungKm = kmValue;
-                    _ = _databaseService.UpdatePatientAsync(SelectedPatient);
+                    _ = _databaseService.SavePatientAsync(SelectedPatient);
                 }
 
                 CalculateTotal();
