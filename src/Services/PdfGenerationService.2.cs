@@ -306,7 +306,7 @@ public partial class PdfGenerationService: IPdfGenerationService
 
 							col.Item().PaddingBottom(12).Column(catCol =>
 							{
-								catCol.Item().PaddingBottom(6).Text(renderCat.LabelOverride).FontSize(typo.SubSize).SemiBold().FontColor(subColor).FontFamily(typo.SubFont);
+								catCol.Item().PaddingBottom(6).Text(renderCat.Title).FontSize(typo.SubSize).SemiBold().FontColor(subColor).FontFamily(typo.SubFont);
 								foreach (var (question, answer) in renderCat.Questions)
 								{
 									var qDisplayTitle = WebAnamneseDto.NormalizeTitle(question.Title);
@@ -320,11 +320,11 @@ public partial class PdfGenerationService: IPdfGenerationService
 								// The checks run in order, so a title matching several keywords
 								// counts as the first match, medication before supplements before
 								// sport. Custom questions match only by Id.
-								// SuppressGenericMedicationList turns off keyword matching for all
+								// A custom section (IsCustom) turns off keyword matching for all
 								// three list types, not only medication.
-								bool isMedListRow = question.Id == "meds_list" || (!question.IsCustom && !renderCat.SuppressGenericMedicationList && qDisplayTitle.Contains("Medikament", StringComparison.OrdinalIgnoreCase));
-								bool isSuppListRow = question.Id == "supps_list" || (!question.IsCustom && !renderCat.SuppressGenericMedicationList && (qDisplayTitle.Contains("Nahrungsergänzung", StringComparison.OrdinalIgnoreCase) || qDisplayTitle.Contains("Supplement", StringComparison.OrdinalIgnoreCase)));
-								bool isSportListRow = question.Id == "sport_types" || (!question.IsCustom && !renderCat.SuppressGenericMedicationList && qDisplayTitle.Contains("Sport", StringComparison.OrdinalIgnoreCase));
+								bool isMedListRow = question.Id == "meds_list" || (!question.IsCustom && !renderCat.IsCustom && qDisplayTitle.Contains("Medikament", StringComparison.OrdinalIgnoreCase));
+								bool isSuppListRow = question.Id == "supps_list" || (!question.IsCustom && !renderCat.IsCustom && (qDisplayTitle.Contains("Nahrungsergänzung", StringComparison.OrdinalIgnoreCase) || qDisplayTitle.Contains("Supplement", StringComparison.OrdinalIgnoreCase)));
+								bool isSportListRow = question.Id == "sport_types" || (!question.IsCustom && !renderCat.IsCustom && qDisplayTitle.Contains("Sport", StringComparison.OrdinalIgnoreCase));
 
 								if (isMedListRow)
 								{

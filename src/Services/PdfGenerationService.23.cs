@@ -359,7 +359,7 @@ namespace PraxismanagerV2.Services
                 }
 
                 page.Header().Column(ComposeHeader);
-                page.Content().PaddingHorizontal(1f, Unit.Centimetre).PaddingVertical(10f).Column(ComposeContent);
+                page.Content().PaddingHorizontal(1f, Unit.Centimetre).PaddingVertical(10f).Column(ComposeEuerContent);
                 service.BuildProfessionalFooter(page, praxis, colorLine, colorTextMuted, false, 1f);
             }
 

@@ -1,6 +1,5 @@
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Utils;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -10,7 +9,7 @@ namespace PraxismanagerV2.Services
 {
     public partial class PdfGenerationService : IPdfGenerationService
     {
-        private sealed partial class EuerReportComposer
+        private sealed partial class StatisticsReportBuilder
         {
             /// <summary>
             /// Lays out the whole profit-and-loss section in order: headline cards, the two charts,
@@ -29,14 +28,14 @@ namespace PraxismanagerV2.Services
                 col.Item().PaddingBottom(5).Text("2. Einnahmen-Vergleich zum Vorjahr")
                     .FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
                 col.Item().Border(0.5f).BorderColor(colorLine).Padding(10).Height(95).Row(ComposeYearComparisonChart);
-                col.Item().PaddingTop(4).PaddingBottom(15).Row(ComposeYearComparisonLegend);
+                col.Item().PaddingTop(4).PaddingBottom(15).Row(BuildLegend);
 
                 // The charts stay on the first page, and the summary starts a fresh page.
                 col.Item().PageBreak();
 
                 col.Item().PaddingBottom(5).Text("3. EÜR Zusammenfassung")
                     .FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
-                col.Item().PaddingBottom(10).Table(ComposeSummaryTable);
+                col.Item().PaddingBottom(10).Table(xut);
 
                 if (!isPractitionerFiltered)
                 {
@@ -46,7 +45,7 @@ namespace PraxismanagerV2.Services
                     {
                         col.Item().PaddingTop(4).PaddingBottom(10).Background(colorBgSoft)
                             .Border(0.5f).BorderColor(colorLine).Padding(8)
-                            .Column(ComposeReverseChargeNote);
+                            .Column(ComposeReverseChargeSection);
                     }
                 }
 
@@ -60,7 +59,7 @@ namespace PraxismanagerV2.Services
 
                 col.Item().PaddingBottom(5).Text($"{sectionNo++}. {einnahmenTitel}")
                     .FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
-                col.Item().PaddingBottom(15).Table(ComposeIncomeTable);
+                col.Item().PaddingBottom(15).Table(ComposeInvoiceTable);
 
                 // Open invoices are listed only for a practitioner filter, and only when there are
                 // some.
@@ -207,8 +206,8 @@ namespace PraxismanagerV2.Services
 
             internal void ComposeYearComparisonChart(RowDescriptor mainRow)
             {
-                mainRow.ConstantItem(30).Column(ComposeYearComparisonYAxis);
-                mainRow.RelativeItem().Layers(ComposeYearComparisonChartLayers);
+                mainRow.ConstantItem(30).Column(BuildYAxis);
+                mainRow.RelativeItem().Layers(BuildChartLayers);
             }
         }
     }

@@ -2,7 +2,7 @@ namespace PraxismanagerV2.Services
 {
 public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdfGenerationService
 {
-    private sealed partial class cje
+    private sealed partial class StatisticsReportBuilder
     {
         internal void BuildYAxis(QuestPDF.Fluent.ColumnDescriptor yAxis)
         {
@@ -63,7 +63,7 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
             // drawn at the baseline.
             for (int i = steps2; i >= 1; i--)
             {
-                QuestPDF.Fluent.ElementExtensions.Background(QuestPDF.Fluent.ConstrainedExtensions.Height(QuestPDF.Fluent.ElementExtensions.Container(QuestPDF.Fluent.AlignmentExtensions.AlignTop(QuestPDF.Fluent.ConstrainedExtensions.Height(bgCol.Item(), 65f / (float)steps2, QuestPDF.Infrastructure.Unit.Point))), 0.5f, QuestPDF.Infrastructure.Unit.Point), colorLine);
+                QuestPDF.Fluent.StyledBoxExtensions.Background(QuestPDF.Fluent.ConstrainedExtensions.Height(QuestPDF.Fluent.ElementExtensions.Container(QuestPDF.Fluent.AlignmentExtensions.AlignTop(QuestPDF.Fluent.ConstrainedExtensions.Height(bgCol.Item(), 65f / (float)steps2, QuestPDF.Infrastructure.Unit.Point))), 0.5f, QuestPDF.Infrastructure.Unit.Point), colorLine);
             }
         }
         internal void BuildChartForeground(QuestPDF.Fluent.ColumnDescriptor fg)
@@ -119,10 +119,10 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
         {
             // The current-revenue swatch uses the practice's PDF colour, with "#3A5A40" passed as
             // the default.
-            QuestPDF.Fluent.ElementExtensions.Background(QuestPDF.Fluent.ConstrainedExtensions.Height(QuestPDF.Fluent.ConstrainedExtensions.Width(r.AutoItem(), 8f, QuestPDF.Infrastructure.Unit.Point), 8f, QuestPDF.Infrastructure.Unit.Point), xrj.GetSafeColor(praxis.PdfColor, "#3A5A40"));
+            QuestPDF.Fluent.StyledBoxExtensions.Background(QuestPDF.Fluent.ConstrainedExtensions.Height(QuestPDF.Fluent.ConstrainedExtensions.Width(r.AutoItem(), 8f, QuestPDF.Infrastructure.Unit.Point), 8f, QuestPDF.Infrastructure.Unit.Point), service.GetSafeColor(praxis.PdfColor, "#3A5A40"));
             QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.PaddingExtensions.PaddingLeft(r.AutoItem(), 4f, QuestPDF.Infrastructure.Unit.Point), "Umsatz Aktuell"), 7f), colorTextMuted);
             // The 15pt left padding separates the previous-year entry from the current one.
-            QuestPDF.Fluent.ElementExtensions.Background(QuestPDF.Fluent.ConstrainedExtensions.Height(QuestPDF.Fluent.ConstrainedExtensions.Width(QuestPDF.Fluent.PaddingExtensions.PaddingLeft(r.AutoItem(), 15f, QuestPDF.Infrastructure.Unit.Point), 8f, QuestPDF.Infrastructure.Unit.Point), 8f, QuestPDF.Infrastructure.Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten2);
+            QuestPDF.Fluent.StyledBoxExtensions.Background(QuestPDF.Fluent.ConstrainedExtensions.Height(QuestPDF.Fluent.ConstrainedExtensions.Width(QuestPDF.Fluent.PaddingExtensions.PaddingLeft(r.AutoItem(), 15f, QuestPDF.Infrastructure.Unit.Point), 8f, QuestPDF.Infrastructure.Unit.Point), 8f, QuestPDF.Infrastructure.Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten2);
             QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<QuestPDF.Fluent.TextBlockDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.PaddingExtensions.PaddingLeft(r.AutoItem(), 4f, QuestPDF.Infrastructure.Unit.Point), "Umsatz Vorjahr"), 7f), colorTextMuted);
         }
     }

@@ -8,7 +8,7 @@ namespace PraxismanagerV2.Services
 {
     public partial class PdfGenerationService : IPdfGenerationService
     {
-        private sealed partial class FiscalReportContext
+        private sealed partial class StatisticsReportBuilder
         {
             internal void ComposeUstvaHeader(TableCellDescriptor h)
             {
@@ -18,14 +18,6 @@ namespace PraxismanagerV2.Services
                     .Text("STEUER").FontColor(colorTextMuted).SemiBold().FontSize(6.5f);
                 h.Cell().BorderBottom(1f).BorderColor(colorLine).PaddingBottom(4).AlignRight()
                     .Text("BETRAG").FontColor(colorTextMuted).SemiBold().FontSize(6.5f);
-            }
-
-            /// <summary>
-            /// Profiles are matched by Id only.
-            /// </summary>
-            internal bool IsSelectedProfile(StammdatenProfil p)
-            {
-                return p.Id == profileId;
             }
 
             internal void ComposeReverseChargeSection(ColumnDescriptor rcCol)
@@ -95,7 +87,7 @@ namespace PraxismanagerV2.Services
 
             internal void ComposeInvoiceTable(TableDescriptor table)
             {
-                table.ColumnsDefinition(DefineInvoiceTableColumns);
+                table.ColumnsDefinition(DefineFiveColumnJournalLayout);
                 table.Header(ComposeInvoiceTableHeader);
 
                 // There is one row per flow in the period, not per invoice. An invoice paid in

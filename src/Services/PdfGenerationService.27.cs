@@ -8,7 +8,7 @@ namespace PraxismanagerV2.Services
 {
     public partial class PdfGenerationService : IPdfGenerationService
     {
-        private sealed partial class cje
+        private sealed partial class StatisticsReportBuilder
         {
             internal void ComposeOpenInvoicesTable(TableDescriptor table)
             {

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-using PraxismanagerV2.Data.Repositories;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Models;
 using QuestPDF.Drawing;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
@@ -202,49 +200,6 @@ public partial class PdfGenerationService : IPdfGenerationService
         return result;
     }
     
-    /// <summary>
-    /// Every failure is swallowed, leaving the defaults: "Ärztliche Praxis", an empty phone number
-    /// and logo, ApiKeyValid false and no categories.
-    /// </summary>
-    private async Task<(List<FormCategoryModel> Categories, string PraxisName, string PhoneNumber, string LogoPath, bool ApiKeyValid)> FetchFormConfigAsync(string licenseKey)
-    {
-        var formCategories = new List<FormCategoryModel>();
-        string praxisName = "Ärztliche Praxis"; string phoneNumber = ""; string logoPath = ""; bool apiKeyValid = false;
-        try {
-            var dto = await _syncService.FetchFormConfigAsync(licenseKey);
-            if (dto != null) {
-                apiKeyValid = dto.ApiKeyValid;
-                if (!string.IsNullOrWhiteSpace(dto.PraxisName)) praxisName = dto.PraxisName;
-                
-                if (dto.PhoneNumber != null) phoneNumber = dto.PhoneNumber;
-                if (dto.LogoUrl != null) logoPath = dto.LogoUrl;
-
-                if (dto.FormConfig != null) {
-                    using var scope = _serviceProvider.CreateScope();
-                    var repo = scope.ServiceProvider.GetRequiredService<IFormConfigurationRepository>();
-                    AnamneseConfig config;
-                    var localConfig = await repo.GetConfigAsync();
-                    // The cloud copy replaces the local one when it has no UpdatedAt or the local
-                    // payload is empty or "{}"; otherwise it is merged into the local copy and
-                    // saved.
-                    if (string.IsNullOrWhiteSpace(dto.UpdatedAt) || string.IsNullOrWhiteSpace(localConfig.PayloadJson) || localConfig.PayloadJson == "{}") {
-                        config = await repo.SyncFromCloudConfigAsync(dto.FormConfig);
-                    } else {
-                        var cloudConfigObj = JsonSerializer.Deserialize<PraxismanagerV2.App.Models.FormConfigurationModel>(dto.FormConfig, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                        var unionedConfig = repo.UnionCloudIntoLocal(cloudConfigObj);
-                        config = await repo.SaveConfigAsync(unionedConfig);
-                    }
-                    System.Diagnostics.Debug.WriteLine($"[DEBUG] Fetched config. Categories: {config.Categories?.Count ?? 0}");
-                    if (config.Categories != null) formCategories = config.Categories;
-                    System.Diagnostics.Debug.WriteLine($"[DEBUG] Synced Categories: {formCategories.Count}");
-                }
-            }
-        } catch (Exception ex) {
-            System.Diagnostics.Debug.WriteLine($"[DEBUG] Fetch Exception: {ex.Message}\n{ex.StackTrace}");
-        }
-        return (formCategories, praxisName, phoneNumber, logoPath, apiKeyValid);
-    }
-
     /// <summary>
     /// Three stages, and the first one that finds anything wins: question id, then category id plus
     /// question title alias, then category title alias plus question title alias.

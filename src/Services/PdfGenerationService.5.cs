@@ -50,13 +50,13 @@ namespace PraxismanagerV2.Services
                             });
                             col.Item().Text(text =>
                             {
-                                text.Span($"Termin: {course.StartTime:dd.MM.yyyy HH:mm} - {course.EndTime:HH:mm} Uhr").FontSize(typo.SubtitleSize).FontColor("#555555");
+                                text.Span($"Termin: {course.StartTime:dd.MM.yyyy HH:mm} - {course.EndTime:HH:mm} Uhr").FontSize(typo.SubSize).FontColor("#555555");
                             });
                             if (!string.IsNullOrWhiteSpace(course.Location))
                             {
                                 col.Item().Text(text =>
                                 {
-                                    text.Span($"Ort: {course.Location}").FontSize(typo.SubtitleSize).FontColor("#555555");
+                                    text.Span($"Ort: {course.Location}").FontSize(typo.SubSize).FontColor("#555555");
                                 });
                             }
                         });

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using PraxismanagerV2.Core.Extensions;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.ViewModels.Pages;
 using QuestPDF.Fluent;
@@ -11,7 +10,7 @@ namespace PraxismanagerV2.Services;
 
 public partial class PdfGenerationService
 {
-    private sealed partial class cje
+    private sealed partial class StatisticsReportBuilder
     {
         /// <summary>
         /// Fills the journal's summary table. Every row adds exactly three cells (label, booking
@@ -31,7 +30,7 @@ public partial class PdfGenerationService
             // practice setting, and so does a profile with a blank value.
             if (profileId != "ALL" && profileId != "MAIN")
             {
-                var prof = praxis.ZusatzProfile?.FirstOrDefault(xsl ??= new System.Func<StammdatenProfil, bool>(xuv));
+                var prof = praxis.ZusatzProfile?.FirstOrDefault(xsl ??= new System.Func<StammdatenProfil, bool>(IsSelectedProfile));
                 if (!string.IsNullOrWhiteSpace(prof?.UmsatzsteuerBefreiung))
                 {
                     taxMode = prof.UmsatzsteuerBefreiung;
@@ -116,10 +115,10 @@ public partial class PdfGenerationService
 
             foreach (var group in expGroups)
             {
-                table.Cell().BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).PaddingVertical(3).Text(group.Kat).FontSize(7.5f).FontColor(colorTextMain);
-                table.Cell().BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).PaddingVertical(3).Text(TaxService.GetSteuerhilfeMapping(group.Kat)).FontSize(7).FontColor(colorTextMuted);
-                // The minus sign is part of the text, and group.Sum is printed after it as is.
-                table.Cell().BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).PaddingVertical(3).AlignRight().Text($"-{group.Sum:N2} €").FontSize(7.5f).SemiBold().FontColor(Colors.Red.Darken2);
+                table.Cell().BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).PaddingVertical(3).Text(group.Category).FontSize(7.5f).FontColor(colorTextMain);
+                table.Cell().BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).PaddingVertical(3).Text(service.GetSteuerhilfeMapping(group.Category)).FontSize(7).FontColor(colorTextMuted);
+                // The minus sign is part of the text, and group.Total is printed after it as is.
+                table.Cell().BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).PaddingVertical(3).AlignRight().Text($"-{group.Total:N2} €").FontSize(7.5f).SemiBold().FontColor(Colors.Red.Darken2);
             }
 
             // These informational rows appear only for a practitioner-filtered journal.
