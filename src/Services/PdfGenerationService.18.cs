@@ -169,7 +169,7 @@ namespace PraxismanagerV2.Services
                             {
                                 c.Item().Text("PATIENT").FontSize(7.5f).FontColor(colorTextMuted).SemiBold().LetterSpacing(1);
                                 c.Item().Text(pName).FontSize(17).SemiBold().FontFamily(fontModern);
-                                c.Item().Text($"geb. {patient.GeburtsDatum:dd.MM.yyyy}").FontSize(9.5f).FontColor(colorTextMuted);
+                                c.Item().Text($"geb. {patient.Geburtstag:dd.MM.yyyy}").FontSize(9.5f).FontColor(colorTextMuted);
                             });
                         });
 

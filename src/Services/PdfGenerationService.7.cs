@@ -444,97 +444,11 @@ namespace PraxismanagerV2.Services
         public async Task GeneratePlanPdfAsync(PlanData data, PatientEntity patient, string targetPath, PracticeSettingsModel? praxisProfile)
         {
             var praxis = praxisProfile ?? GetPraxisSettings();
-            string fontHeading = "Georgia";
             string fontModern = "Segoe UI";
 
             string colorTextMuted = "#718096"; string colorLine = "#E2E8F0";
             var primaryColor = GetSafeColor(praxis.PdfColor, "#3A5A40");
-            await Task.Run(() =>
-            {
-                Document.Create(container =>
-                {
-                    container.Page(page =>
-                    {
-                        page.Margin(1.5f, Unit.Centimetre);
-                        page.Size(PageSizes.A4);
-
-                        string footerFont = fontModern;
-                        float footerSize = 8f;
-                        string footerColor = colorTextMuted;
-
-                        // 1. HEADER
-                        page.Header().Row(row =>
-                        {
-                            row.RelativeColumn().Column(col =>
-                            {
-                                col.Item().Text("Behandlungsplan").FontFamily(fontHeading).FontSize(22).FontColor(primaryColor);
-                                col.Item().Text($"{patient.Nachname}, {patient.Vorname} • Gültig bis {data.ValidUntil:dd.MM.yyyy}")
-                                   .FontFamily(fontModern).FontSize(10).FontColor(colorTextMuted);
-                            });
-
-                            row.ConstantColumn(55).Column(col =>
-                            {
-                                col.Item().Text("Himmelsrichtungen").FontFamily(fontModern).FontSize(7).FontColor(colorTextMuted).AlignRight();
-                                // The compass box is turned 90° for "Rechtes Auge" and 270° for
-                                // any other value, null included. The O/W letters swap sides the
-                                // same way.
-                                col.Item().PaddingTop(4).Width(35).Height(35).Border(1).BorderColor("#CBD5E0")
-                                   .AlignCenter().AlignMiddle()
-                                   .Rotate(data.EyeSide == "Rechtes Auge" ? 90 : 270)
-                                   .Row(innerRow =>
-                                   {
-                                       innerRow.RelativeColumn().AlignLeft().Text(data.EyeSide == "Rechtes Auge" ? "O" : "W")
-                                           .FontFamily(fontModern).FontSize(9).FontColor(primaryColor).SemiBold();
-                                       innerRow.RelativeColumn().AlignRight().Text(data.EyeSide == "Rechtes Auge" ? "W" : "O")
-                                           .FontFamily(fontModern).FontSize(9).FontColor(primaryColor).SemiBold();
-                                   });
-                            });
-                        });
-
-                        // 2. CONTENT (Gemeinsamer Rahmen)
-                        page.Content().PaddingVertical(15).Border(1).BorderColor(primaryColor).Padding(15).Column(col =>
-                        {
-                            // Textteil
-                            col.Item().DefaultTextStyle(x => x.FontFamily(fontModern).FontSize(10.5f).FontColor(colorTextMuted).LineHeight(1.5f))
-                                .Text(t => { if (!string.IsNullOrWhiteSpace(data.PlanText)) { foreach (var line in data.PlanText.Split('\n')) { t.Line(line.Trim()); t.EmptyLine(); } } });
-
-                        });
-
-
-                        // 3. FOOTER
-                        page.Footer().Element(container =>
-                        {
-                            ComposePlanFooter(container, footerFont, footerSize, footerColor, col =>
-                            {
-                                col.Item().PaddingTop(6);
-
-                                col.Item().BorderTop(1).BorderColor(colorLine).PaddingTop(10).Row(row =>
-                                {
-                                    row.RelativeColumn().Text(DateTime.Now.ToString("dd.MM.yyyy"))
-                                       .FontFamily(fontModern).FontSize(9).FontColor(colorTextMuted);
-
-                                    // The empty middle column keeps three equal columns, so the
-                                    // signature block stays at the right edge.
-                                    row.RelativeColumn().AlignCenter().Text("")
-                                       .FontFamily(fontModern).FontSize(9).FontColor(colorTextMuted);
-
-                                    row.RelativeColumn().AlignRight().Column(c =>
-                                    {
-                                        // BehandlerName is used when set; otherwise the active
-                                        // doctor is used.
-                                        string safeDocName = PraxismanagerV2.Core.Utilities.PatientDataHelper.SanitizeDoctorName(!string.IsNullOrWhiteSpace(data.BehandlerName) ? data.BehandlerName : GetActiveDoctor());
-                                        // StartDate is parsed with the current culture. An
-                                        // unparsable or missing date falls back to today.
-                                        c.Item().AlignRight().Text($"{safeDocName}, {(DateTime.TryParse(data.StartDate, out var dt) ? dt.ToString("dd.MM.yyyy") : DateTime.Now.ToString("dd.MM.yyyy"))}")
-                                           .FontFamily(fontModern).FontSize(9).FontColor(colorTextMuted).AlignRight();
-                                        c.Item().AlignRight().PaddingTop(40).Width(140).LineHorizontal(1).LineColor(colorTextMuted);
-                                    });
-                                });
-                            });
-                        });
-                    });
-                }).GeneratePdf(targetPath);
-            });
+            await Task.Run(() => RenderPlanPdf(patient, praxis, data, targetPath, fontModern, colorTextMuted, colorLine, primaryColor));
         }
 
         public async Task GenerateRezeptPdfAsync(RezeptData data, PatientEntity patient, string targetPath, PracticeSettingsModel? praxisProfile)
