@@ -101,7 +101,7 @@ namespace PraxismanagerV2.Services
                 // equals the number of one of that practitioner's invoices, ignoring case.
                 // Expenses without a receipt number always drop out. Commissions are cleared
                 // completely, so the statement, VAT box and profit show no commission income.
-                allInvoices = allInvoices.Where(i => BillingPractitionerHelper.IsPractitionerMatch(i.BehandlerName, practitionerFilter)).ToList();
+                allInvoices = allInvoices.Where(i => MatchesPractitionerFilter(i, practitionerFilter)).ToList();
                 var invNumbers = new HashSet<string>(allInvoices.Select(i => i.RechnungsNummer).Where(n => !string.IsNullOrWhiteSpace(n)), StringComparer.OrdinalIgnoreCase);
                 allExpenses = allExpenses.Where(e => !string.IsNullOrWhiteSpace(e.BelegNummer) && invNumbers.Contains(e.BelegNummer)).ToList();
                 allCommissions = new List<CommissionEntity>();
@@ -113,11 +113,11 @@ namespace PraxismanagerV2.Services
                 .OrderBy(i => i.RechnungsDatum)
                 .ThenBy(i => i.RechnungsNummer)
                 .ToList();
-            decimal practitionerBilledTotal = practitionerBilledInPeriod.Sum(i => i.RechnungsSumme);
+            decimal practitionerBilledTotal = practitionerBilledInPeriod.Sum(i => i.SummeBrutto);
             var practitionerOpenInPeriod = practitionerBilledInPeriod
                 .Where(i => i.ZahlungsDatum == null)
                 .ToList();
-            decimal practitionerOpenTotal = practitionerOpenInPeriod.Sum(i => i.RechnungsSumme);
+            decimal practitionerOpenTotal = practitionerOpenInPeriod.Sum(i => i.SummeBrutto);
 
             // Cancellation invoices ("Storno") stay only if their original was paid (payment date
             // set or an amount paid) and no cashbook entry carries the cancellation's own number.
@@ -360,18 +360,15 @@ namespace PraxismanagerV2.Services
                         page.MarginRight(2.0f, Unit.Centimetre);
                         var baseTextStyle = TextStyle.Default
                             .FontFamily(bodyFont)
-                            .FontSize(typo.BodyFontSize)
+                            .FontSize(typo.BodySize)
                             .FontColor(colorTextMain);
-                        // The German language tag is applied only for "de" languages. A failure
-                        // leaves the default text style in place.
-                        try { if (typo.Language.StartsWith("de")) baseTextStyle = baseTextStyle.Language("de-DE"); } catch { }
                         page.DefaultTextStyle(baseTextStyle);
 
                         page.Header().Column(col =>
                         {
                             col.Item().Row(row =>
                             {
-                                float resFooterFontSize = typo.FooterFontSize;
+                                float resFooterFontSize = typo.FooterSize;
 
                                 // __BASIS_HEADER_VORLAGE_START__
                                 string headerName = praxis.PraxisName;
@@ -382,7 +379,7 @@ namespace PraxismanagerV2.Services
                                 {
                                     headerName = "";
                                 }
-                                row.RelativeItem().Column(c => { if (!string.IsNullOrWhiteSpace(headerName)) { c.Item().Text(headerName).FontSize(typo.HeaderNameSize).Bold().FontColor(typo.HeaderColor); } if (praxis.ShowZusatzInHeader && !string.IsNullOrWhiteSpace(praxis.PraxisZusatz) && !praxis.HideTextInHeader) c.Item().Text(praxis.PraxisZusatz).FontSize(typo.HeaderZusatzSize).Bold().FontColor(typo.HeaderColor); });
+                                row.RelativeItem().Column(c => { if (!string.IsNullOrWhiteSpace(headerName)) { c.Item().Text(headerName).FontSize(typo.TitleSize).Bold().FontColor(typo.TitleColor); } if (praxis.ShowZusatzInHeader && !string.IsNullOrWhiteSpace(praxis.PraxisZusatz) && !praxis.HideTextInHeader) c.Item().Text(praxis.PraxisZusatz).FontSize(typo.SubSize).Bold().FontColor(typo.TitleColor); });
                                 // The logo box is 140×50 points scaled by LogoScale in percent,
                                 // with 100 when unset. For example, 80 gives 112×40. The logo is
                                 // drawn only when the path resolves to an existing file. Address,
@@ -398,17 +395,17 @@ namespace PraxismanagerV2.Services
                             {
                                 row.RelativeItem().Column(c =>
                                 {
-                                    c.Item().Text(typo.DocumentTitle).FontSize(16).Bold().FontFamily(bodyFont).FontColor(colorTextMain);
-                                    c.Item().Text($"{docTitleSub} • {periodText}").FontSize(typo.BodyFontSize).FontFamily(bodyFont).FontColor(colorTextMuted).Medium();
+                                    c.Item().Text("EINNAHMEN-ÜBERSCHUSS-RECHNUNG").FontSize(16).Bold().FontFamily(bodyFont).FontColor(colorTextMain);
+                                    c.Item().Text($"{docTitleSub} • {periodText}").FontSize(typo.BodySize).FontFamily(bodyFont).FontColor(colorTextMuted).Medium();
                                 });
                                 row.ConstantItem(160).AlignRight().Column(c =>
                                 {
                                     // The timestamp is the generation time, so two runs over the
                                     // same data differ here.
-                                    c.Item().Text("Stand: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm")).FontSize(typo.FooterFontSize).FontColor(colorTextMuted);
+                                    c.Item().Text("Stand: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm")).FontSize(typo.FooterSize).FontColor(colorTextMuted);
                                     if (isPractitionerFiltered)
                                     {
-                                        c.Item().Text("Behandler: " + practitionerFilterText).FontSize(typo.BodyFontSize - 0.5f).FontFamily(bodyFont).FontColor(colorTextMuted).Medium();
+                                        c.Item().Text("Behandler: " + practitionerFilterText).FontSize(typo.BodySize - 0.5f).FontFamily(bodyFont).FontColor(colorTextMuted).Medium();
                                     }
                                 });
                             });
@@ -448,10 +445,10 @@ namespace PraxismanagerV2.Services
                                     // A flow with collected VAT is labelled taxable unless the
                                     // invoice's treatment is Kleinunternehmer.
                                     string detailLabel = treatment == "Kleinunternehmer"
-                                        ? item.Invoice.RechnungsNummer + " / " + CleanText(item.Invoice.PatientName) + " (Kleinunternehmer)"
+                                        ? item.Invoice.RechnungsNummer + " / " + CleanText(item.Invoice.GetFallbackPatientDisplayName()) + " (Kleinunternehmer)"
                                         : isTaxable
-                                        ? item.Invoice.RechnungsNummer + " / " + CleanText(item.Invoice.PatientName) + " (Umsatzsteuerpflichtig)"
-                                        : item.Invoice.RechnungsNummer + " / " + CleanText(item.Invoice.PatientName) + " (Heilbehandlung § 4 Nr. 14)";
+                                        ? item.Invoice.RechnungsNummer + " / " + CleanText(item.Invoice.GetFallbackPatientDisplayName()) + " (Umsatzsteuerpflichtig)"
+                                        : item.Invoice.RechnungsNummer + " / " + CleanText(item.Invoice.GetFallbackPatientDisplayName()) + " (Heilbehandlung § 4 Nr. 14)";
 
                                     table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).Text(item.PaymentDate.ToString("dd.MM.yyyy"));
                                     table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).Text(detailLabel);

@@ -59,4 +59,38 @@ public partial class PdfGenerationService
         internal void xps(IDocumentContainer container) =>
             container.Page(page => xpp.export.service.ComposeNotePage(page, item, xpp.export.praxis, xpp.export.colorLine, xpp.export.ComposeHeader));
     }
+
+    // Outer scope of the A6 prescription closures (ciq, PracticeAddressBlock).
+    private sealed class RezeptPdfScope
+    {
+        public PdfGenerationService service;
+        public PracticeSettingsModel praxis;
+        public PatientEntity patient;
+        public RezeptData data;
+        public string colorLine;
+        public string colorTextMuted;
+        public Action<LayersDescriptor> xny;
+        public Action<ColumnDescriptor> xnz;
+    }
+
+    private sealed partial class ciq
+    {
+        public RezeptPdfScope xoa;
+        public PdfTypography typo;
+    }
+
+    private sealed partial class PracticeAddressBlock
+    {
+        public RezeptPdfScope xqn;
+        public PdfTypography typo;
+    }
+
+    // Scope of the attachment pages of a patient document.
+    private sealed class DocumentState
+    {
+        public PdfGenerationService service;
+        public PracticeSettingsModel praxis;
+        public string colorLine;
+        public string colorTextMuted;
+    }
 }
