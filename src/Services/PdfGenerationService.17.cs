@@ -87,7 +87,7 @@ namespace PraxismanagerV2.Services
                 ApplyProfileData(effectivePraxis, new InvoiceEntity { ProfilId = card.ProfilId });
             }
 
-            PdfTypography typo = ResolvePdfTypography(effectivePraxis, fallbackTitleSize: 16, fallbackAccentSize: 10.5f, fallbackMetaSize: 9, fallbackFooterSize: 7.5f);
+            PdfTypography typo = ResolvePdfTypography(effectivePraxis, defaultTitleSize: 16, defaultSubSize: 10.5f, defaultBodySize: 9, defaultFooterSize: 7.5f);
             string accent = GetSafeColor(typo.SubColor, "#3A5A40"); // Auch für 8-stellige Hex-Codes abfangen
             // A 9-character colour has an alpha pair after '#', which is dropped for the SVG. For
             // example, "#FF3A5A40" becomes "#3A5A40". A 7-character colour passes through
@@ -213,7 +213,7 @@ namespace PraxismanagerV2.Services
                     // today's date, while the issue date comes from CreatedAt.
                     page.Header().Column(header =>
                         BuildCustomHeader(header, effectivePraxis, "MEHRFACH- & STEMPELKARTE",
-                            cardTitle, $"Ausgestellt für {holderName} · Stand: {DateTime.Today:dd.MM.yyyy}", accent, fallbackDocSize: 16, defaultDocSizeOffset: 1));
+                            cardTitle, $"Ausgestellt für {holderName} · Stand: {DateTime.Today:dd.MM.yyyy}", accent, titleSize: 16, horizontalPaddingCm: 1));
 
                     page.Content()
                         .PaddingHorizontal(1, Unit.Centimetre)
@@ -347,28 +347,28 @@ namespace PraxismanagerV2.Services
                                             .FontColor(used ? accent : colorTextMuted)
                                             .SemiBold();
 
-                                        // Initials appear only for used slots and pass through
-                                        // Escape. Otherwise a dash is shown.
+                                        // The note (initials) appears only for used slots.
+                                        // Otherwise a dash is shown.
                                         table.Cell().Background(bg).Border(1).BorderColor(colorLine).PaddingVertical(8).AlignCenter().AlignMiddle()
-                                            .Text(used && !string.IsNullOrWhiteSpace(slot?.PractitionerInitials)
-                                                ? Escape(slot!.PractitionerInitials ?? string.Empty)
+                                            .Text(used && !string.IsNullOrWhiteSpace(slot?.Note)
+                                                ? slot!.Note
                                                 : "—")
                                             .FontSize(8.5f)
                                             .FontColor(colorTextMain);
 
                                         // Both branches print the date label. For an open slot, a
                                         // preset label still prints, but greyed.
-                                        if (used && !string.IsNullOrWhiteSpace(slot?.AppointmentDateLabel))
+                                        if (used && !string.IsNullOrWhiteSpace(slot?.DateShort))
                                         {
                                             table.Cell().Background(bg).Border(1).BorderColor(colorLine).PaddingVertical(8).PaddingHorizontal(4).AlignCenter().AlignMiddle()
-                                                .Text(slot!.AppointmentDateLabel!)
+                                                .Text(slot!.DateShort)
                                                 .FontSize(7.5f)
                                                 .FontColor(colorTextMain);
                                         }
                                         else
                                         {
                                             table.Cell().Background(bg).Border(1).BorderColor(colorLine).PaddingVertical(8).PaddingHorizontal(4).AlignCenter().AlignMiddle()
-                                                .Text(slot?.AppointmentDateLabel ?? "—")
+                                                .Text(slot?.DateShort ?? "—")
                                                 .FontSize(7.5f)
                                                 .FontColor(used ? colorTextMain : "#A5ADA6");
                                         }
@@ -390,7 +390,7 @@ namespace PraxismanagerV2.Services
                                                     .Width(20)
                                                     .Height(20)
                                                     .AlignCenter().AlignMiddle()
-                                                    .SvgImage(checkSvg);
+                                                    .Svg(checkSvg);
 
                                                 string stampCaption = used ? "Eingelöst" : "Offen";
                                                 stampCell.Item()

@@ -391,12 +391,7 @@ namespace PraxismanagerV2.Services
                 throw new ArgumentException("Zielpfad für das PDF fehlt.", nameof(targetPath));
             }
 
-            return Task.Run(() =>
-            {
-                // The job is disposed once the file is written.
-                using var job = PassCardPdfJob.Create(card, patient);
-                job.WriteToFile(targetPath);
-            });
+            return GeneratePassCardPdfAsync(targetPath, card, patient);
         }
 
         /// <summary>
@@ -454,227 +449,65 @@ namespace PraxismanagerV2.Services
         public async Task GenerateRezeptPdfAsync(RezeptData data, PatientEntity patient, string targetPath, PracticeSettingsModel? praxisProfile)
         {
             var praxis = praxisProfile ?? GetPraxisSettings();
-            string fontHeading = "Georgia";
-            string fontModern = "Segoe UI";
-
-            string colorTextMain = "#2D3748"; string colorTextMuted = "#718096"; string colorLine = "#E2E8F0";
-            var primaryColor = GetSafeColor(praxis.PdfColor, "#3A5A40");
-            await Task.Run(() =>
+            var scope = new RezeptPdfScope { service = this, praxis = praxis, patient = patient, data = data, colorLine = "#E2E8F0", colorTextMuted = "#718096" };
+            var rezept = new ciq { xoa = scope, typo = ResolvePdfTypography(praxis, 16f, 10f, 8f, 6.5f) };
+            // Top block: the practice logo, or its name when no logo file exists.
+            scope.xny = layers =>
             {
-                Document.Create(container =>
-                {
-                    container.Page(page =>
-                    {
-                        page.Margin(1.5f, Unit.Centimetre);
-                        page.Size(PageSizes.A4);
+                if (!string.IsNullOrWhiteSpace(praxis.LogoPath) && File.Exists(praxis.LogoPath))
+                    layers.PrimaryLayer().AlignLeft().Image(praxis.LogoPath).FitArea();
+                else
+                    layers.PrimaryLayer().AlignMiddle().Text(praxis.PraxisName).FontFamily(rezept.typo.TitleFont).FontSize(rezept.typo.SubSize).FontColor(rezept.typo.TitleColor).SemiBold();
+            };
+            scope.xnz = c => c.Item().AlignRight().Text($"{data.Ausstellungsdatum:dd.MM.yyyy}").FontSize(6.5f).FontColor(scope.colorTextMuted);
 
-                        string footerFont = fontModern;
-                        float footerSize = 8f;
-                        string footerColor = colorTextMuted;
-                        string docName = PatientDataHelper.SanitizeDoctorName(!string.IsNullOrWhiteSpace(data.DocName) ? data.DocName : GetActiveDoctor());
-                        page.Header().Row(row =>
-                        {
-                            row.RelativeColumn().Column(c =>
-                            {
-                                c.Item().Text("Rezept").FontFamily(fontHeading).FontSize(22).FontColor(primaryColor);
-                                c.Item().Text($"{patient.Nachname}, {patient.Vorname} • {docName}").FontFamily(fontModern).FontSize(10).FontColor(colorTextMuted);
-                            });
-                        });
-                        page.Content().PaddingVertical(15).Border(1).BorderColor(primaryColor).Padding(15).Column(col =>
-                        {
-                            col.Item().DefaultTextStyle(x => x.FontFamily(fontModern).FontSize(10.5f).FontColor(colorTextMuted).LineHeight(1.5f))
-                                .Text(t => { if (!string.IsNullOrWhiteSpace(data.RezeptText)) { foreach (var line in data.RezeptText.Split('\n')) { t.Line(line.Trim()); t.EmptyLine(); } } });
-                        });
-
-                        // FOOTER
-                        page.Footer().Element(container =>
-                        {
-                            ComposePlanFooter(container, footerFont, footerSize, footerColor, col =>
-                            {
-                                col.Item().PaddingTop(6);
-
-                                col.Item().BorderTop(1).BorderColor(colorLine).PaddingTop(10).Row(row =>
-                                {
-                                    row.RelativeColumn().Text(DateTime.Now.ToString("dd.MM.yyyy"))
-                                       .FontFamily(fontModern).FontSize(9).FontColor(colorTextMuted);
-
-                                    row.RelativeColumn().AlignCenter().Text("")
-                                       .FontFamily(fontModern).FontSize(9).FontColor(colorTextMuted);
-
-                                    row.RelativeColumn().AlignRight().Column(c =>
-                                    {
-                                        string safeDocNameFooter = PraxismanagerV2.Core.Utilities.PatientDataHelper.SanitizeDoctorName(data.DocName);
-                                        c.Item().AlignRight().Text($"{safeDocNameFooter}, {DateTime.Now:dd.MM.yyyy}")
-                                           .FontFamily(fontModern).FontSize(9).FontColor(colorTextMuted).AlignRight();
-                                        c.Item().AlignRight().PaddingTop(40).Width(140).LineHorizontal(1).LineColor(colorTextMuted);
-                                    });
-                                });
-                            });
-                        });
-                    });
-                }).GeneratePdf(targetPath);
-            });
+            await Task.Run(() => Document.Create(container => container.Page(page =>
+            {
+                page.Size(PageSizes.A6);
+                page.Margin(0.8f, Unit.Centimetre);
+                page.PageColor(Colors.White);
+                page.DefaultTextStyle(x => x.FontSize(rezept.typo.BodySize).FontFamily(rezept.typo.BodyFont).FontColor(rezept.typo.BodyColor));
+                page.Content().Column(rezept.ComposeRezeptBody);
+                page.Footer().Column(rezept.ComposeFooter);
+            })).GeneratePdf(targetPath));
         }
 
         public async Task GeneratePatientenaktePdfAsync(PatientEntity patient, List<PatientNoteEntity> dokus, string targetPath)
         {
             var praxisProfile = GetPraxisSettings();
-            string date = DateTime.Now.ToString("dd.MM.yyyy");
-            string activeDoctor = PatientDataHelper.SanitizeDoctorName(GetActiveDoctor());
-
-            string fontHeading = "Georgia";
-            string fontModern = "Segoe UI";
-
-            string colorTextMain = "#2D3748"; string colorTextMuted = "#718096"; string colorLine = "#E2E8F0";
-            var primaryColor = GetSafeColor(praxisProfile.PdfColor, "#3A5A40");
-
-            // Notes without a category go to "Allgemein", which always comes first. The other
-            // categories follow in alphabetical order.
-            var groupedDokus = dokus.GroupBy(d => string.IsNullOrWhiteSpace(d.Category) ? "Allgemein" : d.Category)
-                                    .OrderBy(g => g.Key == "Allgemein" ? 0 : 1)
-                                    .ThenBy(g => g.Key)
-                                    .ToList();
-                                    
-            var accumulatedImages = new List<string>();
-
-            await Task.Run(() =>
+            var export = new PatientenakteExportContext
             {
-                Document.Create(container =>
-                {
-                    // Each note gets its own page set, so every note starts on a new page.
-                    // Overflowing text continues on further pages of that set.
-                    foreach(var catGroup in groupedDokus)
-                    {
-                        var distinctDokus = catGroup.ToList();
-                        for (int i = 0; i < distinctDokus.Count; i++)
-                        {
-                            var doku = distinctDokus[i];
-                            bool isFirstPageOfCategory = (i == 0);
+                service = this,
+                fontModern = "Segoe UI",
+                targetPath = targetPath,
+                tempExtractionDir = Path.Combine(Path.GetTempPath(), $"Patientenakte_{Guid.NewGuid():N}"),
+                praxis = praxisProfile,
+                patient = patient,
+                primaryColor = GetSafeColor(praxisProfile.PdfColor, "#3A5A40"),
+                colorLine = "#E2E8F0"
+            };
 
-                            container.Page(page =>
-                            {
-                                page.Margin(50);
-                                page.Size(PageSizes.A4);
+            if (dokus == null || dokus.Count == 0)
+            {
+                await Task.Run(export.GenerateEmptyRecordPdf);
+                return;
+            }
 
-                                page.Header().Element(hc =>
-                                {
-                                    hc.Column(col =>
-                                    {
-                                        col.Item().Row(row =>
-                                        {
-                                            row.RelativeColumn().Text("Patientenakte").FontFamily(fontHeading).FontSize(22).FontColor(primaryColor);
-                                            row.ConstantColumn(110).Text($"{patient.Nachname}, {patient.Vorname}")
-                                               .FontFamily(fontModern).FontSize(10).FontColor(colorTextMuted).AlignRight();
-                                        });
-
-                                        // The category banner appears only above the first note of
-                                        // each category. The date shown there is that note's date.
-                                        if (isFirstPageOfCategory)
-                                        {
-                                            col.Item().PaddingTop(15).BorderTop(1).BorderColor("#CBD5E0").PaddingTop(10).Row(metaRow =>
-                                            {
-                                                metaRow.RelativeColumn().Text(catGroup.Key.ToUpper()).FontFamily(fontModern).FontSize(9).SemiBold().FontColor(colorTextMain);
-                                                metaRow.ConstantColumn(110).Text(doku.Date).FontFamily(fontModern).FontSize(8.5f).FontColor(colorTextMuted).AlignRight();
-                                            });
-                                        }
-                                    });
-                                });
-
-                                page.Content().PaddingVertical(20).Column(col =>
-                                {
-                                    col.Item().PaddingHorizontal(20);
-                                    col.Item().PaddingTop(isFirstPageOfCategory ? 12 : 0);
-                                    col.Item().DefaultTextStyle(x => x.FontFamily(fontModern).FontSize(10).FontColor(colorTextMain).LineHeight(1.5f))
-                                       .Text(t => { if (!string.IsNullOrWhiteSpace(FormatTextForPdf(doku.Text))) { foreach (var line in FormatTextForPdf(doku.Text).Split('\n')) { t.Line(line.Trim()); t.EmptyLine(); } } });
-
-                                    col.Item().PaddingHorizontal(20);
-
-                                    var paths = new List<string>();
-                                    if (!string.IsNullOrEmpty(doku.AttachmentPath))
-                                    {
-                                        // Attachments are separated by '|' or ';' and trimmed.
-                                        // Paths that do not exist are skipped without notice.
-                                        var rawPaths = doku.AttachmentPath.Split(new[] { '|', ';' }, StringSplitOptions.RemoveEmptyEntries);
-                                        foreach (var rp in rawPaths)
-                                        {
-                                            var tp = rp.Trim();
-                                            if (File.Exists(tp))
-                                            {
-                                                string ext = Path.GetExtension(tp).ToLowerInvariant();
-                                                // Only png, jpg and jpeg count as images; the
-                                                // extension is compared case-insensitively. Other
-                                                // types except PDF are ignored.
-                                                if (ext == ".png" || ext == ".jpg" || ext == ".jpeg") 
-                                                {
-                                                    paths.Add(tp);
-                                                    // Collects images across all notes for the appendix.
-                                                    // Duplicates are detected by exact path string.
-                                                    if (!accumulatedImages.Contains(tp)) accumulatedImages.Add(tp);
-                                                }
-                                                else if (ext == ".pdf")
-                                                {
-                                                    col.Item().PaddingTop(8).Element(ctxContainer => 
-                                                    {
-                                                        RenderNormalizedPdfAttachment(ctxContainer, tp, targetPath + "_Appended.pdf", collection =>
-                                                        {
-                                                            foreach (var c in collection)
-                                                            {
-                                                                if (!accumulatedImages.Contains(c)) accumulatedImages.Add(c);
-                                                            }
-                                                        }, registerFootnote: null, context: new StandardInvoicePdfContext(string.Empty, praxisProfile, new LoadResult(), string.Empty, string.Empty, string.Empty, 0m, 0m, 0m, 0m, null, string.Empty, string.Empty, string.Empty, 0m));
-                                                    });
-                                                }
-                                            }
-                                        }
-                                    }
-
-                                    if (paths.Count > 0)
-                                    {
-                                        col.Item().PaddingTop(8).Row(row =>
-                                        {
-                                            foreach (var p in paths)
-                                            {
-                                                row.RelativeItem().PaddingRight(10).Border(1).BorderColor(colorLine).Image(ImageSupport.Create(p)).FitArea();
-                                            }
-                                            // Pads the row to at least two slots, so a single
-                                            // image takes half the width instead of the whole row.
-                                            // Three or more images share one row.
-                                            for (int k = paths.Count; k < 2; k++) row.RelativeItem();
-                                        });
-                                    }
-                                });
-
-                                page.Footer().Element(container =>
-                                {
-                                    ComposePlanFooter(container, fontModern, 8f, colorTextMuted, col =>
-                                    {
-                                        col.Item().PaddingTop(6);
-
-                                        col.Item().BorderTop(1).BorderColor(colorLine).PaddingTop(10).Row(row =>
-                                        {
-                                            row.RelativeColumn().Text(date).FontFamily(fontModern).FontSize(9).FontColor(colorTextMuted);
-
-                                            row.RelativeColumn().AlignCenter().PaddingBottom(5).Width(120).Height(24).Border(1).BorderColor("#CBD5E0").Column(c => { });
-
-                                            row.RelativeColumn().AlignRight().Column(c =>
-                                            {
-                                                c.Item().AlignRight().Text(activeDoctor).FontFamily(fontModern).FontSize(9).FontColor(colorTextMuted);
-                                                c.Item().AlignRight().PaddingTop(35).Width(140).LineHorizontal(1).LineColor(colorTextMuted);
-                                            });
-                                        });
-                                    });
-                                });
-                            });
-                        }
-                    }
-                    
-                    // Document.Create takes a synchronous callback, so the async append is waited
-                    // on here. It runs after all note pages are added, so the appended pages
-                    // follow every note.
-                    AppendNormalizedAttachmentsAsync(container, accumulatedImages, targetPath + "_Appended.pdf", patient).GetAwaiter().GetResult();
-
-                }).GeneratePdf(targetPath);
-            });
+            // One page set per note, oldest first; the notes carry their text only.
+            var merge = new PatientenakteMergeContext
+            {
+                export = export,
+                processedDokus = dokus.OrderBy(GetNoteDate).Select(d => (d, d.Inhalt ?? string.Empty, new List<string>(), new List<string>())).ToList()
+            };
+            Directory.CreateDirectory(export.tempExtractionDir);
+            try
+            {
+                await Task.Run(merge.MergeDokusIntoPdf);
+            }
+            finally
+            {
+                try { Directory.Delete(export.tempExtractionDir, true); } catch { }
+            }
         }
 
         public async Task GenerateTherapieberichtPdfAsync(PatientEntity patient, string befundText, List<string>? imagePaths, string targetPath)

@@ -17,4 +17,11 @@ public partial class PdfGenerationService
     private static string? JoinValues(string sep, params string?[] items) => PdfJoin(sep, items);
 
     private static string CleanText(string? text) => text?.Trim() ?? string.Empty;
+
+    // The signed-in user's display name; the practice owner when nobody is signed in.
+    private string GetActiveDoctor()
+    {
+        var user = PraxismanagerV2.Core.AppSession.CurrentUser;
+        return !string.IsNullOrWhiteSpace(user?.DisplayName) ? user.DisplayName : GetPraxisSettings().Inhaber;
+    }
 }
