@@ -26,92 +26,25 @@ namespace PraxismanagerV2.Services
             return Task.Run(() =>
             {
                 var praxis = GetPraxisSettings();
-                string? snapshotLogo = location?.LogoBase64 ?? praxis.LogoBase64;
-                var typo = ResolvePdfTypography(praxis);
-
-                var doc = Document.Create(container =>
+                var sheet = new chb
                 {
-                    container.Page(page =>
-                    {
-                        page.Size(PageSizes.A4);
-                        page.Margin(2, Unit.Centimetre);
-                        // The page default uses the practice body font and size; header spans set
-                        // their own font and size.
-                        page.DefaultTextStyle(ts => ts.FontSize(typo.BodySize).FontFamily(typo.BodyFont));
-
-                        page.Header().MinHeight(25).Column(col =>
-                        {
-                            col.Item().Text(text =>
-                            {
-                                // The heading is two points larger than the title size, so the
-                                // default 18 gives 20.
-                                text.Span("Teilnehmerliste: ").SemiBold().FontSize(typo.TitleSize + 2f).FontFamily(typo.TitleFont);
-                                text.Span(course.Title).SemiBold().FontSize(typo.TitleSize + 2f).FontFamily(typo.TitleFont);
-                            });
-                            col.Item().Text(text =>
-                            {
-                                text.Span($"Termin: {course.StartTime:dd.MM.yyyy HH:mm} - {course.EndTime:HH:mm} Uhr").FontSize(typo.SubSize).FontColor("#555555");
-                            });
-                            if (!string.IsNullOrWhiteSpace(course.Location))
-                            {
-                                col.Item().Text(text =>
-                                {
-                                    text.Span($"Ort: {course.Location}").FontSize(typo.SubSize).FontColor("#555555");
-                                });
-                            }
-                        });
-
-                        page.Content().PaddingVertical(0.5f, Unit.Centimetre).Column(col =>
-                        {
-                            col.Spacing(8f);
-                            col.Item().Text($"Insgesamt erfasste Teilnehmer: {rows.Count}").SemiBold().FontSize(typo.BodySize + 0.5f);
-
-                            col.Item().Table(table =>
-                            {
-                                table.ColumnsDefinition(columns =>
-                                {
-                                    // Constant columns are in points; the two relative columns
-                                    // split the remaining width evenly.
-                                    columns.ConstantColumn(30);
-                                    columns.RelativeColumn(3);
-                                    columns.ConstantColumn(100);
-                                    columns.RelativeColumn(3);
-                                    columns.ConstantColumn(50);
-                                });
-
-                                table.Header(header =>
-                                {
-                                    header.Cell().BorderBottom(1, Unit.Point).Padding(3).Text("#").SemiBold();
-                                    header.Cell().BorderBottom(1, Unit.Point).Padding(3).Text("Name, Vorname").SemiBold();
-                                    header.Cell().BorderBottom(1, Unit.Point).Padding(3).Text("Geburtsdatum").SemiBold();
-                                    header.Cell().BorderBottom(1, Unit.Point).Padding(3).Text("Adresse").SemiBold();
-                                    header.Cell().BorderBottom(1, Unit.Point).Padding(3).Text("Kasse").SemiBold();
-                                });
-
-                                for (int i = 0; i < rows.Count; i++)
-                                {
-                                    var r = rows[i];
-                                    // Row numbers are 1-based and padded to two digits: 01 to 99,
-                                    // then 100 with three.
-                                    table.Cell().BorderBottom(0.5f, Unit.Point).Padding(3).Text((i + 1).ToString("D2")).FontSize(typo.BodySize);
-                                    table.Cell().BorderBottom(0.5f, Unit.Point).Padding(3).Text($"{r.LastName}, {r.FirstName}").FontSize(typo.BodySize);
-                                    table.Cell().BorderBottom(0.5f, Unit.Point).Padding(3).Text(r.DateOfBirth.ToString("dd.MM.yyyy")).FontSize(typo.BodySize);
-                                    table.Cell().BorderBottom(0.5f, Unit.Point).Padding(3).Text(r.Street).FontSize(typo.BodySize);
-                                    // The private flag takes precedence over InsuranceType.
-                                    table.Cell().BorderBottom(0.5f, Unit.Point).Padding(3).Text(r.IsPrivate ? "Privat" : r.InsuranceType).FontSize(typo.BodySize);
-                                }
-                            });
-                        });
-
-                        page.Footer().AlignCenter().Text(text =>
-                        {
-                            text.Span("Seite ").FontSize(typo.FooterSize);
-                            text.CurrentPageNumber().FontSize(typo.FooterSize);
-                        });
-                    });
-                });
-
-                doc.GeneratePdf(targetPath);
+                    xbw = new CourseSheetScope { xbu = this, course = course, rows = rows },
+                    typo = ResolvePdfTypography(praxis),
+                    livePraxis = praxis,
+                    effectivePraxis = praxis,
+                    accent = GetSafeColor(praxis.PdfColor, "#3A5A40"),
+                    colorLine = "#E2E8F0",
+                    colorTextMain = "#2D3748",
+                    colorTextMuted = "#718096",
+                    dateLabel = $"{course.StartTime:dd.MM.yyyy HH:mm} - {course.EndTime:HH:mm} Uhr",
+                    locationDisplay = location != null && !string.IsNullOrWhiteSpace(location.Name)
+                        ? string.Join(", ", new[] { location.Name, location.Strasse, location.PlzOrt }.Where(HasText))
+                        : (!string.IsNullOrWhiteSpace(course.VisitLocationName) ? course.VisitLocationName : praxis.PraxisName),
+                    capacityText = course.MaxParticipants > 0 ? $"{rows.Count} / {course.MaxParticipants} Plätze" : $"{rows.Count} Teilnehmer",
+                    paidCount = rows.Count(IsPaid),
+                    extraBlankRows = course.MaxParticipants > rows.Count ? course.MaxParticipants - rows.Count : 0
+                };
+                Document.Create(container => container.Page(sheet.xda)).GeneratePdf(targetPath);
             });
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using PraxismanagerV2.Core.Models;
 using QuestPDF.Fluent;
+using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 
 namespace PraxismanagerV2.Services;
@@ -92,5 +93,85 @@ public partial class PdfGenerationService
         public PracticeSettingsModel praxis;
         public string colorLine;
         public string colorTextMuted;
+    }
+
+    // Outer scope of the course sheet closures (chb).
+    private sealed class CourseSheetScope
+    {
+        public PdfGenerationService xbu;
+        public AppointmentEntity course;
+        public List<CourseParticipantPrintRow> rows;
+    }
+
+    // A header cell collector passed by reference.
+    private struct chc
+    {
+        public TableCellDescriptor header;
+    }
+
+    // One participant row of the course sheet.
+    private sealed class chd
+    {
+        public chb xdk;
+        public CourseParticipantPrintRow r;
+
+        internal void xdl(ColumnDescriptor c)
+        {
+            c.Item().Text(r.Name).FontSize(8.5f).FontColor(xdk.colorTextMain).SemiBold();
+            if (!string.IsNullOrWhiteSpace(r.Contact))
+                c.Item().Text(r.Contact).FontSize(7.2f).FontColor(xdk.colorTextMuted);
+        }
+    }
+
+    private sealed partial class chb
+    {
+        public CourseSheetScope xbw;
+        public PdfTypography typo;
+        public PracticeSettingsModel livePraxis;
+        public PracticeSettingsModel effectivePraxis;
+        public string accent, colorLine, colorTextMain, colorTextMuted;
+        public string dateLabel, locationDisplay, capacityText;
+        public int paidCount, extraBlankRows;
+        public Action<ColumnDescriptor> xbz, xca, xch, xci, xcj, xcn;
+        public Action<RowDescriptor> xcb, xck;
+        public Action<TableCellDescriptor> xcc;
+        public Action<TableDescriptor> xcd, xcm;
+        public Func<TextStyle, TextStyle> xcg;
+
+        // Signature sheet summary box: place and date on the left, participant count on the right.
+        internal void xdf(ColumnDescriptor c)
+        {
+            c.Item().Text("VERANSTALTUNGSORT & TERMIN").FontSize(7.5f).FontColor(colorTextMuted).SemiBold();
+            c.Item().PaddingTop(2f, Unit.Point).Text(locationDisplay).FontSize(8.5f).FontColor(colorTextMain).SemiBold();
+            c.Item().PaddingTop(2f, Unit.Point).Text("Termin: " + dateLabel).FontSize(8f).FontColor(colorTextMuted);
+        }
+
+        internal void xdg(ColumnDescriptor c)
+        {
+            c.Item().AlignRight().Text("TEILNEHMENDE").FontSize(7.5f).FontColor(colorTextMuted).SemiBold();
+            c.Item().AlignRight().PaddingTop(2f, Unit.Point).Text(capacityText).FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor).SemiBold();
+        }
+
+        // Signature table: number, participant, attendance box and a signature field per row.
+        internal void xdh(TableDescriptor table)
+        {
+            table.ColumnsDefinition(c => { c.ConstantColumn(26f); c.RelativeColumn(2.8f); c.ConstantColumn(44f); c.RelativeColumn(2.4f); });
+            table.Header(h =>
+            {
+                foreach (var label in new[] { "Nr.", "Teilnehmer & Kontakt", "Anw.", "Unterschrift" })
+                    h.Cell().Background(accent).PaddingVertical(6f, Unit.Point).PaddingHorizontal(6f, Unit.Point).Text(label).FontSize(8f).FontColor(Colors.White).SemiBold();
+            });
+            int count = xbw.rows.Count + extraBlankRows;
+            for (int i = 0; i < count; i++)
+            {
+                var row = i < xbw.rows.Count ? xbw.rows[i] : null;
+                string background = i % 2 == 1 ? "#FAFBF9" : "#FFFFFF";
+                table.Cell().Background(background).BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).PaddingVertical(9f, Unit.Point).AlignCenter().Text($"{row?.Index ?? i + 1}").FontSize(8f).FontColor(colorTextMuted);
+                var nameCell = table.Cell().Background(background).BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).PaddingVertical(6f, Unit.Point).PaddingHorizontal(6f, Unit.Point);
+                if (row != null) nameCell.Column(new chd { xdk = this, r = row }.xdl); else nameCell.Text("");
+                table.Cell().Background(background).BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).AlignCenter().AlignMiddle().Text("☐").FontSize(9f).FontColor(colorTextMuted);
+                table.Cell().Background(background).BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).Text("");
+            }
+        }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using QuestPDF.Elements.Table;
 using PraxismanagerV2.Core.Interfaces;
 
 namespace PraxismanagerV2.Services
@@ -16,8 +17,8 @@ namespace PraxismanagerV2.Services
         /// </summary>
         private byte[] BuildBusinessAnalyticsReportPdf(BusinessAnalyticsReport report)
         {
-            var company = _repo.GetCompanySettings();
-            var typo = GetPdfTypography(company);
+            var company = GetPraxisSettings();
+            var typo = ResolvePdfTypography(company);
 
             // These colors are local to this report. The green and red used for gains and losses
             // are written inline below.
@@ -30,11 +31,11 @@ namespace PraxismanagerV2.Services
             {
                 container.Page(page =>
                 {
-                    page.Size(PaperSize.A4);
+                    page.Size(PageSizes.A4);
                     page.Margin(15, Unit.Millimetre);
                     // This default applies to every text on the page. Explicit FontSize calls
                     // below override it per element.
-                    page.DefaultTextStyle(x => x.FontSize(8.5f).FontFamily(typo.Family).FontColor(colorTextMain));
+                    page.DefaultTextStyle(x => x.FontSize(8.5f).FontFamily(typo.BodyFont).FontColor(colorTextMain));
 
                     // ─── HEADER ───────────────────────────────────────────────────────
                     page.Header().Column(col =>
@@ -42,7 +43,7 @@ namespace PraxismanagerV2.Services
                         col.Item().AlignCenter().Text(txt =>
                         {
                             // Title sizes are offsets from the company typography, so changing
-                            // TitleSize or SmallSize scales every heading on this page together.
+                            // TitleSize or FooterSize scales every heading on this page together.
                             txt.Span("BETRIEBSWIRTSCHAFTLICHE AUSWERTUNG (BWA)")
                                 .FontSize(typo.TitleSize - 4).SemiBold().FontColor(typo.SubColor);
                         });
@@ -51,17 +52,17 @@ namespace PraxismanagerV2.Services
                         {
                             row.RelativeItem().Column(c =>
                             {
-                                c.Item().Text($"{report.YearLabel} {report.Year}").Bold().FontSize(typo.TitleSize - 1).FontColor(typo.AccentColor);
-                                c.Item().Text($"{report.CompareYearLabel} {report.CompareYear}").FontSize(typo.SmallSize - 0.8f).FontColor(colorTextMuted);
+                                c.Item().Text($"Geschäftsjahr {report.Year}").Bold().FontSize(typo.TitleSize - 1).FontColor(typo.TitleColor);
+                                c.Item().Text($"Vergleichsjahr {report.Year - 1}").FontSize(typo.FooterSize - 0.8f).FontColor(colorTextMuted);
                             });
 
                             row.RelativeItem().AlignRight().Column(c =>
                             {
-                                c.Item().AlignRight().Text(company.TherapistName).Bold().FontSize(typo.TitleSize - 1);
+                                c.Item().AlignRight().Text(company.Inhaber).Bold().FontSize(typo.TitleSize - 1);
                                 // N0 rounds the forecast to whole euros using the current culture,
                                 // e.g. 48,250.6 becomes 48,251 with culture-specific grouping.
                                 c.Item().AlignRight().Text($"Prognose Gesamtjahr in: ~ {report.ForecastYearRevenue.ToString("N0")} €")
-                                    .FontSize(typo.SmallSize - 0.6f).Italic().FontColor(colorTextMuted);
+                                    .FontSize(typo.FooterSize - 0.6f).Italic().FontColor(colorTextMuted);
                             });
                         });
 
@@ -123,9 +124,7 @@ namespace PraxismanagerV2.Services
                                     th_cell.Background(colorBgSoft).BorderBottom(1).BorderColor(colorLine).PaddingVertical(4).PaddingHorizontal(3).AlignRight().Text("MARGE").FontSize(7f).SemiBold().FontColor(colorTextMuted);
                                 });
                                 th.Cell().Element(th_cell => {
-                                    // The previous-year label is computed as one year before
-                                    // report.Year, while the header subtitle shows
-                                    // report.CompareYear.
+                                    // The previous-year label is one year before report.Year.
                                     th_cell.Background(colorBgSoft).BorderBottom(1).BorderColor(colorLine).PaddingVertical(4).PaddingHorizontal(3).AlignRight().Text($"VJ ({report.Year - 1})").FontSize(7f).SemiBold().FontColor(colorTextMuted);
                                 });
                                 th.Cell().Element(th_cell => {
@@ -158,7 +157,7 @@ namespace PraxismanagerV2.Services
                                 CellBase(t.Cell(), FormatEuro(row.RevenueInvoices), true);
                                 CellBase(t.Cell(), FormatEuro(row.RevenueCommissions), true);
                                 CellBase(t.Cell(), FormatEuro(row.TotalRevenue), true, true, "#1B5E20");
-                                CellBase(t.Cell(), FormatExpenseEuro(row.TotalExpenses), true, false, "#B71C1C");
+                                CellBase(t.Cell(), PdfFormatNegativeCurrency(row.TotalExpenses), true, false, "#B71C1C");
                                 // A profit of exactly zero counts as non-negative and is shown
                                 // green. Only values below zero turn red, and the sum row and
                                 // forecast use the same rule.
@@ -188,7 +187,7 @@ namespace PraxismanagerV2.Services
                             SumCell(t.Cell(), FormatEuro(report.TotalInvoicesRevenue));
                             SumCell(t.Cell(), FormatEuro(report.TotalCommissionsRevenue));
                             SumCell(t.Cell(), FormatEuro(report.TotalRevenue), true, "#1B5E20");
-                            SumCell(t.Cell(), FormatExpenseEuro(report.TotalExpenses), true, "#B71C1C");
+                            SumCell(t.Cell(), PdfFormatNegativeCurrency(report.TotalExpenses), true, "#B71C1C");
                             SumCell(t.Cell(), FormatEuro(report.TotalProfit), true, report.TotalProfit >= 0 ? "#1B5E20" : "#B71C1C");
                             SumCell(t.Cell(), FormatPercent(report.ProfitMarginPercent));
                             SumCell(t.Cell(), FormatEuro(report.PrevYearRevenue));
@@ -318,7 +317,7 @@ namespace PraxismanagerV2.Services
                                 // The current page and the total page count are filled in by
                                 // QuestPDF during layout, so they stay correct however many pages
                                 // the tables produce.
-                                t.CurrentPageNumber().FontColor(typo.AccentColor).SemiBold();
+                                t.CurrentPageNumber().FontColor(typo.TitleColor).SemiBold();
                                 t.Span(" / ").FontColor(colorTextMuted);
                                 t.TotalPages().FontColor(colorTextMuted);
                             });
