@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.DTOs;
 using PraxismanagerV2.Core.Interfaces;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
@@ -72,6 +71,7 @@ namespace PraxismanagerV2.Services
             string colorLine = "#EAE6DF";
             string colorBgSoft = "#F9F9F9";
             // __BASIS_HEADER_VORLAGE_END__
+            var builder = new StatisticsReportBuilder { service = this, praxis = praxis, allInvoices = allInvoices, profileId = profileId };
 
             // Filter analytics by profile
             if (profileId != "ALL")
@@ -151,6 +151,7 @@ namespace PraxismanagerV2.Services
                 }
             }
             allInvoices = filteredInvoices;
+            builder.allInvoices = allInvoices;
 
             // Each invoice can yield several payment flows, for example one per partial payment.
             // Only flows whose payment date lies within the period, both ends included, count. The
@@ -184,7 +185,7 @@ namespace PraxismanagerV2.Services
             // taxable bucket, whatever its treatment.
             foreach (var flow in periodFlows)
             {
-                string treatment = GetInvoiceRevenueTreatment(flow.Invoice);
+                string treatment = builder.GetTaxCategory(flow.Invoice);
 
                 // Cash accounting: count the net service revenue when the payment flow is recognized.
                 // This respects partial payments and avoids taking open receivables at invoice date.
@@ -236,7 +237,7 @@ namespace PraxismanagerV2.Services
                 {
                     paidVatKz186 += e.BetragAusgang;
                 }
-                bool isClaimable = BusinessAnalyticsService.IsVatDeductibleForProfile(e.ProfilId, praxis.VatDeductibleMode, praxis.VatDeductibleKill);
+                bool isClaimable = builder.IsExpenseProfileTaxable(e.ProfilId);
 
                 if (string.Equals(e.TaxTreatment, "ReverseChargeEU", StringComparison.OrdinalIgnoreCase))
                 {
@@ -294,9 +295,9 @@ namespace PraxismanagerV2.Services
                     var flows = inv.GetRevenueFlowsWithTax(fee);
                     foreach (var flow in flows)
                     {
-                        if (flow.PaymentDate.Year == lastYearMonth.Year && flow.PaymentDate.Month == lastYearMonth.Month)
+                        if (flow.Date.Year == lastYearMonth.Year && flow.Date.Month == lastYearMonth.Month)
                         {
-                            revLastYear += flow.NetRevenue;
+                            revLastYear += flow.NetAmount;
                         }
                     }
                 }
@@ -344,318 +345,25 @@ namespace PraxismanagerV2.Services
                 ? $"Geschäftsjahr {startDate.Year}"
                 : $"{startDate:dd.MM.yyyy} - {endDate:dd.MM.yyyy}";
 
-            // Document assembly on background thread
-            await Task.Run(() =>
-            {
-                // Any failure while building or writing the PDF surfaces to the caller through the
-                // awaited task. The file at targetPath is written by GeneratePdf.
-                Document.Create(container =>
-                {
-                    container.Page(page =>
-                    {
-                        page.Size(PageSizes.A4);
-                        page.MarginTop(2.5f, Unit.Centimetre);
-                        page.MarginBottom(3.0f, Unit.Centimetre);
-                        page.MarginLeft(2.2f, Unit.Centimetre);
-                        page.MarginRight(2.0f, Unit.Centimetre);
-                        var baseTextStyle = TextStyle.Default
-                            .FontFamily(bodyFont)
-                            .FontSize(typo.BodySize)
-                            .FontColor(colorTextMain);
-                        page.DefaultTextStyle(baseTextStyle);
+            builder.startDate = startDate; builder.endDate = endDate; builder.practitionerFilter = practitionerFilter;
+            builder.typo = typo; builder.isPractitionerFiltered = isPractitionerFiltered; builder.docTitleSub = docTitleSub; builder.periodText = periodText;
+            builder.colorBgSoft = colorBgSoft; builder.colorTextMuted = colorTextMuted; builder.colorTextMain = colorTextMain; builder.colorLine = colorLine;
+            builder.totalRev = totalRev; builder.totalCommNet = totalCommNet; builder.totalExp = totalExp; builder.totalProfit = totalProfit;
+            builder.practitionerBilledInPeriod = practitionerBilledInPeriod; builder.practitionerBilledTotal = practitionerBilledTotal;
+            builder.practitionerOpenInPeriod = practitionerOpenInPeriod; builder.practitionerOpenTotal = practitionerOpenTotal;
+            builder.steps1 = steps1; builder.stepSize1 = stepSize1; builder.roundedMax1 = roundedMax1; builder.chart1Data = chart1Data.Select(x => (x.Month, x.Rev, x.Exp)).ToList();
+            builder.steps2 = steps2; builder.stepSize2 = stepSize2; builder.roundedMax2 = roundedMax2; builder.chart2Data = chart2Data.Select(x => (x.Month, x.Rev, x.LastYearRev)).ToList();
+            builder.revHeilbehandlung = revHeilbehandlung; builder.revKleinunternehmer = revKleinunternehmer; builder.revTaxableNet = revTaxableNet;
+            builder.totalAltsystem = totalAltsystem; builder.totalCommTaxable = totalCommTaxable; builder.totalCommTaxFree = totalCommTaxFree;
+            builder.totalSonstigeTaxable = totalSonstigeTaxable; builder.totalSonstigeTaxFree = totalSonstigeTaxFree; builder.totalVatCollected = totalVatCollected;
+            builder.expGroups = expGroups.Select(g => (g.Kat, g.Sum)).ToList();
+            builder.rcEuNet = rcEuNet; builder.rcOtherNet = rcOtherNet; builder.paidVatKz186 = paidVatKz186; builder.rcEuTax = rcEuTax; builder.rcKz46 = rcKz46;
+            builder.rcOtherTax = rcOtherTax; builder.rcKz84 = rcKz84; builder.rcKz67 = rcKz67; builder.rcNetPayable = rcNetPayable; builder.einnahmenTitel = einnahmenTitel;
+            builder.periodFlows = periodFlows.Select(x => (x.Invoice, x.PaymentDate, x.PaidAmount, x.NetRevenue, x.VatCollected)).ToList();
+            builder.patientNames = patientNames; builder.periodCommissions = periodCommissions; builder.periodExpenses = periodExpenses; builder.targetPath = targetPath;
 
-                        page.Header().Column(col =>
-                        {
-                            col.Item().Row(row =>
-                            {
-                                float resFooterFontSize = typo.FooterSize;
-
-                                // __BASIS_HEADER_VORLAGE_START__
-                                string headerName = praxis.PraxisName;
-                                // Hiding the header text also suppresses the Zusatz line here and
-                                // the name in the footer's address block. The footer's leading
-                                // name span is not affected.
-                                if (praxis.HideTextInHeader)
-                                {
-                                    headerName = "";
-                                }
-                                row.RelativeItem().Column(c => { if (!string.IsNullOrWhiteSpace(headerName)) { c.Item().Text(headerName).FontSize(typo.TitleSize).Bold().FontColor(typo.TitleColor); } if (praxis.ShowZusatzInHeader && !string.IsNullOrWhiteSpace(praxis.PraxisZusatz) && !praxis.HideTextInHeader) c.Item().Text(praxis.PraxisZusatz).FontSize(typo.SubSize).Bold().FontColor(typo.TitleColor); });
-                                // The logo box is 140×50 points scaled by LogoScale in percent,
-                                // with 100 when unset. For example, 80 gives 112×40. The logo is
-                                // drawn only when the path resolves to an existing file. Address,
-                                // website, e-mail and phone are joined with " | ", and each flag
-                                // counts as on when null. The tax number may be the profile's own
-                                // from the override above.
-                                row.ConstantItem(140).AlignRight().Column(c => { string? logoPath = praxis != null ? ResolveAssetPath(praxis.LogoPath) : null; if (!string.IsNullOrEmpty(logoPath) && File.Exists(logoPath)) { c.Item().AlignRight().Width(140 * (praxis.LogoScale ?? 100) / 100f).Height(50 * (praxis.LogoScale ?? 100) / 100f).Image(logoPath).FitArea(); c.Item().Height(0.5f); } var parts = new System.Collections.Generic.List<string>(); if (praxis?.HeaderShowAdresse ?? true) parts.Add(praxis?.FullAddress ?? ""); if ((praxis?.HeaderShowWebseite ?? true) && (praxis?.ShowWebseiteInHeader ?? true) && !string.IsNullOrWhiteSpace(praxis?.Webseite)) parts.Add(CleanText(praxis.Webseite)); if ((praxis?.HeaderShowEmail ?? true) && !string.IsNullOrWhiteSpace(praxis?.Email)) parts.Add(praxis?.Email ?? ""); if ((praxis?.HeaderShowTelefon ?? true) && !string.IsNullOrWhiteSpace(praxis?.Telefon)) parts.Add(praxis?.Telefon ?? ""); string hl1 = string.Join(" | ", parts); if (!string.IsNullOrWhiteSpace(hl1)) { c.Item().AlignRight().Text(hl1).FontSize(resFooterFontSize).FontColor(colorTextMuted); } var parts2 = new System.Collections.Generic.List<string>(); if (!string.IsNullOrWhiteSpace(praxis?.Steuernummer)) parts2.Add("Steuer-Nr: " + (praxis?.Steuernummer ?? "")); if (!string.IsNullOrWhiteSpace(praxis?.UstId)) parts2.Add("USt-ID: " + (praxis?.UstId ?? "")); string hl2 = string.Join(" | ", parts2); if (!string.IsNullOrWhiteSpace(hl2)) { c.Item().AlignRight().Text(hl2).FontSize(resFooterFontSize).FontColor(colorTextMuted); } });
-                                // __BASIS_HEADER_VORLAGE_END__
-                            });
-                            col.Item().PaddingTop(15).BorderBottom(1).BorderColor(colorLine);
-
-                            col.Item().PaddingTop(15).Row(row =>
-                            {
-                                row.RelativeItem().Column(c =>
-                                {
-                                    c.Item().Text("EINNAHMEN-ÜBERSCHUSS-RECHNUNG").FontSize(16).Bold().FontFamily(bodyFont).FontColor(colorTextMain);
-                                    c.Item().Text($"{docTitleSub} • {periodText}").FontSize(typo.BodySize).FontFamily(bodyFont).FontColor(colorTextMuted).Medium();
-                                });
-                                row.ConstantItem(160).AlignRight().Column(c =>
-                                {
-                                    // The timestamp is the generation time, so two runs over the
-                                    // same data differ here.
-                                    c.Item().Text("Stand: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm")).FontSize(typo.FooterSize).FontColor(colorTextMuted);
-                                    if (isPractitionerFiltered)
-                                    {
-                                        c.Item().Text("Behandler: " + practitionerFilterText).FontSize(typo.BodySize - 0.5f).FontFamily(bodyFont).FontColor(colorTextMuted).Medium();
-                                    }
-                                });
-                            });
-                        });
-
-                        page.Content().PaddingVertical(15).Column(col =>
-                        {
-                            col.Item().PaddingTop(10).PaddingBottom(5).Text($"EINNAHMEN ÜBERSICHT ({einnahmenTitel.ToUpper()})").FontSize(10).Bold().FontFamily(bodyFont).FontColor(colorTextMuted);
-                            // Column widths are 100 for the date, flexible for the label, and 90
-                            // each for net and VAT. The table header repeats on every page the
-                            // table spans.
-                            col.Item().PaddingTop(5).Border(0.5f).BorderColor(colorLine).Table(table =>
-                            {
-                                table.ColumnsDefinition(columns =>
-                                {
-                                    columns.ConstantColumn(100);
-                                    columns.RelativeColumn();
-                                    columns.ConstantColumn(90);
-                                    columns.ConstantColumn(90);
-                                });
-
-                                table.Header(header =>
-                                {
-                                    header.Cell().Background("#F9F9F9").BorderBottom(1).BorderColor(colorLine).Padding(4).Text("Datum").Bold();
-                                    header.Cell().Background("#F9F9F9").BorderBottom(1).BorderColor(colorLine).Padding(4).Text("Rechnungsnr. / Patient").Bold();
-                                    header.Cell().Background("#F9F9F9").BorderBottom(1).BorderColor(colorLine).Padding(4).AlignRight().Text("Netto (€)").Bold();
-                                    header.Cell().Background("#F9F9F9").BorderBottom(1).BorderColor(colorLine).Padding(4).AlignRight().Text("MwSt (€)").Bold();
-                                });
-
-                                // There is one row per payment flow, so a partially paid invoice
-                                // appears once per payment. Commission rows follow all invoice
-                                // rows rather than being merged by date.
-                                foreach (var item in periodFlows)
-                                {
-                                    string treatment = GetInvoiceRevenueTreatment(item.Invoice);
-                                    bool isTaxable = item.VatCollected != 0 || treatment == "Taxable";
-                                    // A flow with collected VAT is labelled taxable unless the
-                                    // invoice's treatment is Kleinunternehmer.
-                                    string detailLabel = treatment == "Kleinunternehmer"
-                                        ? item.Invoice.RechnungsNummer + " / " + CleanText(item.Invoice.GetFallbackPatientDisplayName()) + " (Kleinunternehmer)"
-                                        : isTaxable
-                                        ? item.Invoice.RechnungsNummer + " / " + CleanText(item.Invoice.GetFallbackPatientDisplayName()) + " (Umsatzsteuerpflichtig)"
-                                        : item.Invoice.RechnungsNummer + " / " + CleanText(item.Invoice.GetFallbackPatientDisplayName()) + " (Heilbehandlung § 4 Nr. 14)";
-
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).Text(item.PaymentDate.ToString("dd.MM.yyyy"));
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).Text(detailLabel);
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).AlignRight().Text(FormatCurrency(item.NetRevenue));
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).AlignRight().Text(FormatCurrency(item.VatCollected));
-                                }
-
-                                foreach (var c in periodCommissions)
-                                {
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).Text(c.Datum.ToString("dd.MM.yyyy"));
-                                    // A commission is labelled taxable only when MwStBetrag > 0,
-                                    // the same split used in the summary.
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).Text($"Curacoach / {c.Kommentar} ({(c.MwStBetrag > 0 ? "Umsatzsteuerpflichtig" : "Steuerfrei")})");
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).AlignRight().Text(FormatCurrency(c.BetragNetto));
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).AlignRight().Text(FormatCurrency(c.MwStBetrag));
-                                }
-                            });
-
-                            col.Item().PaddingTop(10).PaddingBottom(5).Text("BETRIEBSAUSGABEN ÜBERSICHT (SACHLICHER ZUSAMMENHANG)").FontSize(10).Bold().FontFamily(bodyFont).FontColor(colorTextMuted);
-                            col.Item().PaddingTop(5).Border(0.5f).BorderColor(colorLine).Table(table =>
-                            {
-                                table.ColumnsDefinition(columns =>
-                                {
-                                    columns.ConstantColumn(100);
-                                    columns.RelativeColumn();
-                                    columns.ConstantColumn(90);
-                                    columns.ConstantColumn(90);
-                                });
-
-                                table.Header(header =>
-                                {
-                                    header.Cell().Background("#F9F9F9").BorderBottom(1).BorderColor(colorLine).Padding(4).Text("Datum").Bold();
-                                    header.Cell().Background("#F9F9F9").BorderBottom(1).BorderColor(colorLine).Padding(4).Text("Beleg-Nr. / Kategorie").Bold();
-                                    header.Cell().Background("#F9F9F9").BorderBottom(1).BorderColor(colorLine).Padding(4).AlignRight().Text("Netto (€)").Bold();
-                                    header.Cell().Background("#F9F9F9").BorderBottom(1).BorderColor(colorLine).Padding(4).AlignRight().Text("Vorsteuer (€)").Bold();
-                                });
-
-                                foreach (var e in periodExpenses)
-                                {
-                                    string reverseChargeSuffix = BusinessAnalyticsService.GetReverseChargeDisplaySuffix(e.TaxTreatment);
-                                    string leistungsartSuffix = BusinessAnalyticsService.GetLeistungsartDisplaySuffix(e.Leistungsart);
-                                    // Only non-blank suffixes are joined. When both are blank, no
-                                    // parentheses are added.
-                                    string suffixParts = string.Join(", ", new[] { reverseChargeSuffix, leistungsartSuffix }.Where(s => !string.IsNullOrWhiteSpace(s)));
-                                    string suffixText = string.IsNullOrWhiteSpace(suffixParts) ? "" : " (" + BusinessAnalyticsService.LegalizeGermanBillingText(suffixParts) + ")";
-
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).Text(e.Datum.ToString("dd.MM.yyyy"));
-                                    // The receipt number and the " / " separator appear only when
-                                    // a receipt number exists.
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).Text((string.IsNullOrWhiteSpace(e.BelegNummer) ? "" : e.BelegNummer + " / ") + e.Kategorie + suffixText);
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).AlignRight().Text(FormatCurrency(e.BetragAusgang));
-                                    
-                                    // This column shows only the stored reverse-charge amount.
-                                    // "(Bezug)" marks it as deductible for the expense's profile,
-                                    // "(Kosten)" otherwise. A zero stored amount shows "0,00 €".
-                                    bool isClaimable = BusinessAnalyticsService.IsVatDeductibleForProfile(e.ProfilId, praxis.VatDeductibleMode, praxis.VatDeductibleKill);
-                                    string vstDisplay = "0,00 €";
-                                    if (e.ReverseChargeTaxAmount != 0)
-                                    {
-                                        vstDisplay = isClaimable ? FormatCurrency(e.ReverseChargeTaxAmount) + " (Bezug)" : FormatCurrency(e.ReverseChargeTaxAmount) + " (Kosten)";
-                                    }
-
-                                    table.Cell().BorderBottom(0.5f).BorderColor(colorLine).Padding(4).AlignRight().Text(vstDisplay);
-                                }
-                            });
-
-                            col.Item().PaddingTop(15).PaddingBottom(5).Background(colorBgSoft).Border(0.5f).BorderColor(colorLine).Padding(10).Column(c => {
-                                c.Item().Text("BERECHNUNG & AUSWEIS ZUR UMSATZSTEUER-VORANMELDUNG (KUSt)").FontSize(10).Bold().FontFamily(bodyFont).FontColor(colorTextMuted);
-
-                                c.Item().PaddingTop(6).BorderBottom(0.5f).BorderColor(colorLine).PaddingBottom(4).Row(row => {
-                                    row.RelativeItem().Text("Umsatzsteuer-Schuld - EÜR Zahlungsstimmung (§ 20):").Bold().FontColor(colorTextMuted);
-                                    // This figure includes the VAT on commissions as well as the
-                                    // VAT from invoice payments.
-                                    row.ConstantItem(120).AlignRight().Text(FormatCurrency(totalVatCollected) + " €").Bold().FontColor(colorTextMain);
-                                });
-                                c.Item().PaddingTop(8).Background(colorBgSoft).BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(4).Row(row => { 
-                                    row.RelativeItem().Text("Abziehbare Vorsteuerbeträge (§ 19 Abs. 4 UStG):").Bold().FontColor(colorTextMuted); 
-                                    row.ConstantItem(120).AlignRight().Text(FormatCurrency(totalExp / 7m) + " €").Bold().FontColor(colorTextMain); 
-                                });
-                            });
-
-                            col.Item().PaddingTop(20).Row(row =>
-                            {
-                                row.RelativeItem();
-                                // The empty relative item pushes the 300-point summary box to the
-                                // right edge.
-                                row.ConstantItem(300).Column(c =>
-                                {
-                                    c.Item().Background(colorBgSoft).Border(0.5f).BorderColor(colorLine).Padding(12).Column(c2 =>
-                                    {
-                                        c2.Item().Text("EINNAHMEN-ÜBERSCHUSS-RECHNUNG (EÜR) - ZUSAMMENFASSUNG").FontSize(11).Bold().FontFamily(bodyFont).FontColor(colorTextMuted);
-                                        c2.Item().PaddingTop(5).Text("Dienstleistungen (KZ 210):").Bold().FontColor(colorTextMuted);
-                                        c2.Item().PaddingTop(2).Row(rEns => { rEns.RelativeItem().Text("Heilbehandlungen § 4 Nr. 14 UStG (steuerfrei):").FontColor(colorTextMuted); rEns.ConstantItem(100).AlignRight().Text(FormatCurrency(revHeilbehandlung) + " €").FontColor(colorTextMuted); });
-                                        c2.Item().PaddingTop(2).Row(rEns => { rEns.RelativeItem().Text("Kleinunternehmer § 19 UStG (steuerfrei):").FontColor(colorTextMuted); rEns.ConstantItem(100).AlignRight().Text(FormatCurrency(revKleinunternehmer) + " €").FontColor(colorTextMuted); });
-                                        c2.Item().PaddingTop(2).Row(rEns => { rEns.RelativeItem().Text("Umsatzsteuerpflichtig & Reiner Verkauf (netto):").FontColor(colorTextMuted); rEns.ConstantItem(100).AlignRight().Text(FormatCurrency(revTaxableNet) + " €").FontColor(colorTextMuted); });
-                                        c2.Item().PaddingTop(8).Text("Provisionen & Altsystem (KZ 280):").Bold().FontColor(colorTextMuted);
-                                        c2.Item().PaddingTop(2).Row(rCom1 => { rCom1.RelativeItem().Text("Provision MedReport (umsatzsteuerpflichtig - netto):").FontColor(colorTextMuted); rCom1.ConstantItem(100).AlignRight().Text(FormatCurrency(totalCommTaxable) + " €").FontColor(colorTextMuted); });
-                                        c2.Item().Row(rCom2 => { rCom2.RelativeItem().Text("Provision MedReport (steuerfrei):").FontColor(colorTextMuted); rCom2.ConstantItem(100).AlignRight().Text(FormatCurrency(totalCommTaxFree) + " €").FontColor(colorTextMuted); });
-                                        c2.Item().Row(rCom3 => { rCom3.RelativeItem().Text("Provision Altsystem LA Abrechnung (netto):").FontColor(colorTextMuted); rCom3.ConstantItem(100).AlignRight().Text(FormatCurrency(totalAltsystem) + " €").FontColor(colorTextMuted); });
-                                        c2.Item().Row(rSonst1 => { rSonst1.RelativeItem().Text("Sonstige Einnahmen (umsatzsteuerpflichtig - netto):").FontColor(colorTextMuted); rSonst1.ConstantItem(100).AlignRight().Text(FormatCurrency(totalSonstigeTaxable) + " €").FontColor(colorTextMuted); });
-                                        c2.Item().Row(rSonst2 => { rSonst2.RelativeItem().Text("Sonstige Einnahmen (steuerfrei):").FontColor(colorTextMuted); rSonst2.ConstantItem(100).AlignRight().Text(FormatCurrency(totalSonstigeTaxFree) + " €").FontColor(colorTextMuted); });
-                                        // This line shows net income without VAT, while the profit
-                                        // below includes it. Income minus expenses as printed
-                                        // therefore differs from the profit by totalVatCollected.
-                                        c2.Item().PaddingTop(8).Row(r1 => { r1.RelativeItem().Text("Betriebseinnahmen eingegangen:").Bold().FontColor(colorTextMuted); r1.ConstantItem(100).AlignRight().Text(FormatCurrency(totalRev + totalCommNet) + " €").Bold().FontColor(colorTextMuted); });
-                                        c2.Item().PaddingTop(2).Row(r2 => { r2.RelativeItem().Text("Ausgaben geleistet:").Bold().FontColor(colorTextMuted); r2.ConstantItem(100).AlignRight().Text("-" + FormatCurrency(totalExp) + " €").Bold().FontColor(colorTextMuted); });
-                                        c2.Item().PaddingTop(6).BorderBottom(1).BorderColor(colorLine);
-                                        c2.Item().PaddingTop(6).Row(r3 => { r3.RelativeItem().Text("GEWINN NACH EÜR:").Bold().FontColor(colorTextMain); r3.ConstantItem(100).AlignRight().Text(FormatCurrency(totalProfit) + " €").Bold().FontColor(colorTextMain); });
-                                    });
-                                });
-                            });
-
-                        });
-
-                        page.Footer().Element(container =>
-                        {
-                            // The footer is laid out as one unit and is never split.
-                            container.AlignLeft().ShowEntire().Text(text =>
-                            {
-                                text.DefaultTextStyle(TextStyle.Default.FontSize(7).FontFamily(bodyFont).FontColor(colorTextMuted));
-                                text.Span($"{CleanText(praxis.PraxisName)} \u2022 EÜR ");
-
-                                if (praxis != null)
-                                {
-                                    if (praxis.ShowAdresseInFooter)
-                                    {
-                                        string footerName = praxis.PraxisName;
-                                        if (praxis.HideTextInHeader)
-                                        {
-                                            footerName = "";
-                                        }
-                                        // The Zusatz is appended with " / " only when it is set
-                                        // and the header text is not hidden.
-                                        string pFooterAdr = CleanText(footerName + (!string.IsNullOrWhiteSpace(praxis.PraxisZusatz) && !praxis.HideTextInHeader ? " / " + praxis.PraxisZusatz : "") + ", " + praxis.FullAddress);
-                                        text.Span(" \u2022 " + pFooterAdr);
-                                    }
-                                    if (praxis.ShowKontaktInFooter)
-                                    {
-                                        // Each contact part starts with a space. Parts after the
-                                        // first are separated by " / ".
-                                        string pCont = "";
-                                        if (!string.IsNullOrWhiteSpace(praxis.Telefon)) pCont += " Tel: " + praxis.Telefon;
-                                        if (!string.IsNullOrWhiteSpace(praxis.Email))
-                                        {
-                                            if (!string.IsNullOrWhiteSpace(pCont)) pCont += " / ";
-                                            pCont += " E-Mail: " + praxis.Email;
-                                        }
-                                        if (!string.IsNullOrWhiteSpace(praxis.Webseite))
-                                        {
-                                            if (!string.IsNullOrWhiteSpace(pCont)) pCont += " / ";
-                                            pCont += " " + CleanText(praxis.Webseite);
-                                        }
-                                        if (!string.IsNullOrWhiteSpace(pCont)) text.Span(" \u2022" + pCont);
-                                    }
-                                    if (praxis.ShowLogoInFooter)
-                                    {
-                                        string? footerLogoPath = ResolveAssetPath(praxis.LogoPath);
-                                        if (!string.IsNullOrEmpty(footerLogoPath) && File.Exists(footerLogoPath))
-                                        {
-                                            // The separator is emitted before the image is tried,
-                                            // so it stays even if the logo fails and is skipped.
-                                            text.Span(" \u2022 ");
-                                            try
-                                            {
-                                                // FooterLogoScale may be given with or without "%".
-                                                // Unparsable text gives 100, then the value is
-                                                // clamped to 25–200. The height is 18 points and the
-                                                // width 120 points times that percentage: "150%"
-                                                // gives 27×180, "10%" becomes 25 and gives 4.5×30.
-                                                string pFtrHeightStr = praxis?.FooterLogoScale ?? "100%";
-                                                float pFtrPct = 100f;
-                                                string pNumStr = pFtrHeightStr.Replace("%", "").Trim();
-                                                if (float.TryParse(pNumStr, out float parsedPct)) pFtrPct = parsedPct;
-                                                pFtrPct = Math.Clamp(pFtrPct, 25f, 200f);
-                                                
-                                                float pFtrAbsoluteHeight = 18f * (pFtrPct / 100f);
-
-                                                text.Element(c => {
-                                                    c.Height(pFtrAbsoluteHeight, Unit.Point).Width(120 * (pFtrPct / 100f), Unit.Point).Image(footerLogoPath).FitArea();
-                                                });
-                                            }
-                                            catch { }
-                                        }
-                                    }
-                                    if (praxis.ShowTaxNumberInFooter)
-                                    {
-                                        // Tax number and bank details print at 7.5 points,
-                                        // slightly larger than the 7-point footer default.
-                                        string pTaxStr = praxis.GetSteuerLegal();
-                                        if (!string.IsNullOrWhiteSpace(pTaxStr)) text.Span(" \u2022 " + pTaxStr).FontSize(7.5f);
-                                    }
-                                    if (praxis.ShowBankInFooter)
-                                    {
-                                        string pBnkFooterStr = "";
-                                        // Each bank part carries a trailing space, which is
-                                        // trimmed before printing.
-                                        if (!string.IsNullOrWhiteSpace(praxis.Bank)) pBnkFooterStr += " Bank: " + praxis.Bank + " ";
-                                        if (!string.IsNullOrWhiteSpace(praxis.Iban)) pBnkFooterStr += " IBAN: " + praxis.Iban + " ";
-                                        if (!string.IsNullOrWhiteSpace(praxis.Bic)) pBnkFooterStr += " BIC: " + praxis.Bic + " ";
-                                        if (!string.IsNullOrWhiteSpace(pBnkFooterStr)) text.Span(" \u2022 " + pBnkFooterStr.Trim()).FontSize(7.5f);
-                                    }
-                                }
-                            });
-                        });
-                    });
-                }).GeneratePdf(targetPath);
-            });
+            // Document assembly on background thread; a failure surfaces through the awaited task.
+            await Task.Run(builder.GeneratePdf);
         }
     }
 }
