@@ -6,7 +6,7 @@ namespace Wpf.Ui.Controls;
 
 /// <summary>
 /// A menu entry of a <see cref="NavigationView"/>: an icon, a title and the page it opens when
-/// clicked. <see cref="IsActive"/> marks the entry of the page shown.
+/// clicked. The entry of the page shown is marked (IsActive, see the template).
 /// </summary>
 public class NavigationViewItem : ButtonBase
 {
@@ -19,7 +19,7 @@ public class NavigationViewItem : ButtonBase
     private static readonly DependencyPropertyKey IsActivePropertyKey =
         DependencyProperty.RegisterReadOnly(nameof(IsActive), typeof(bool), typeof(NavigationViewItem), new PropertyMetadata(false));
 
-    public static readonly DependencyProperty IsActiveProperty = IsActivePropertyKey.DependencyProperty;
+    internal static readonly DependencyProperty IsActiveProperty = IsActivePropertyKey.DependencyProperty;
 
     static NavigationViewItem()
     {
@@ -49,9 +49,9 @@ public class NavigationViewItem : ButtonBase
         set => SetValue(TargetPageTypeProperty, value);
     }
 
-    public bool IsActive
+    internal bool IsActive
     {
         get => (bool)GetValue(IsActiveProperty);
-        internal set => SetValue(IsActivePropertyKey, value);
+        set => SetValue(IsActivePropertyKey, value);
     }
 }

@@ -9,16 +9,13 @@ namespace Wpf.Ui.Controls;
 
 /// <summary>
 /// An icon named by <see cref="SymbolRegular"/>. It draws a plain Unicode sign that fits the
-/// name (the real icon font is not part of this stand-in).
+/// name (the real icon font is not part of this stand-in), the same whether filled or not.
 /// </summary>
 public class SymbolIcon : IconElement
 {
     public static readonly DependencyProperty SymbolProperty =
         DependencyProperty.Register(nameof(Symbol), typeof(SymbolRegular), typeof(SymbolIcon),
             new FrameworkPropertyMetadata(SymbolRegular.Empty, FrameworkPropertyMetadataOptions.AffectsMeasure));
-
-    public static readonly DependencyProperty FilledProperty =
-        DependencyProperty.Register(nameof(Filled), typeof(bool), typeof(SymbolIcon), new PropertyMetadata(false));
 
     public static readonly DependencyProperty FontSizeProperty =
         TextElement.FontSizeProperty.AddOwner(typeof(SymbolIcon),
@@ -61,19 +58,12 @@ public class SymbolIcon : IconElement
     {
         Symbol = symbol;
         FontSize = fontSize;
-        Filled = filled;
     }
 
     public SymbolRegular Symbol
     {
         get => (SymbolRegular)GetValue(SymbolProperty);
         set => SetValue(SymbolProperty, value);
-    }
-
-    public bool Filled
-    {
-        get => (bool)GetValue(FilledProperty);
-        set => SetValue(FilledProperty, value);
     }
 
     public double FontSize
