@@ -1,8 +1,5 @@
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Infrastructure.Database;
-using PraxismanagerV2.Infrastructure.Migration;
-using PraxismanagerV2.Services.Migration;
 using Microsoft.Web.WebView2.Wpf;
 using MimeKit;
 using MailKit.Security;
@@ -23,60 +20,14 @@ namespace PraxismanagerV2.Services;
 /// <summary>PDF-Generierung mittels QuestPDF.</summary>
 public partial class PdfGenerationService : IPdfGenerationService
 {
-    public byte[] Db_VVT_VERZEICHNIS(PracticeSettingsModel praxis)
+    // The register page; GenerateVvtPdfAsync sets every field before Generate.
+    private sealed partial class ProcessingRegisterScope
     {
-        var typo = LoadPdfTypography("28C8; Verzeichnis von Verarbeitungsttigkeiten; import");
-        var vvtConfig = Views.Windows.VvtConfigModel.Load();
-        // The edition string is compared exactly and case-sensitively. Any value other than
-        // "nd_ultra" or "nd_premium" falls through to the BASIC wording.
-        bool isUltra = vvtConfig.SystemModel == "nd_ultra";
-        // ULTRA always counts as cloud. The cloud wording is also chosen when the database service
-        // runs in cloud mode under any edition.
-        bool isCloudDb = _databaseService.IsCloudMode || isUltra;
-        bool isPremOrUltra = vvtConfig.SystemModel == "nd_ultra" || vvtConfig.SystemModel == "nd_premium";
-
-        // ULTRA forces online booking on, whatever the configuration flag says.
-        bool hasOnlineBooking = vvtConfig.HasOnlineBooking || isUltra;
-        // SMS is listed only for ULTRA, and only when the provider state is non-blank and is
-        // neither "Nicht konfiguriert" nor "Deaktiviert" (case-insensitive). Because of this,
-        // hasSms always implies isUltra further down.
-        bool hasSms = isUltra && !string.IsNullOrWhiteSpace(praxis.SmsProviderState) &&
-                      !string.Equals(praxis.SmsProviderState, "Nicht konfiguriert", StringComparison.OrdinalIgnoreCase) &&
-                      !string.Equals(praxis.SmsProviderState, "Deaktiviert", StringComparison.OrdinalIgnoreCase);
-        // Microsoft needs the configuration flag or ULTRA, plus a live provider state. Here the
-        // excluded value is "Nicht verbunden" rather than "Deaktiviert".
-        bool hasMicrosoft = (vvtConfig.HasMicrosoft || isUltra) && !string.IsNullOrWhiteSpace(praxis.MsProviderState) &&
-                            !string.Equals(praxis.MsProviderState, "Nicht konfiguriert", StringComparison.OrdinalIgnoreCase) &&
-                            !string.Equals(praxis.MsProviderState, "Nicht verbunden", StringComparison.OrdinalIgnoreCase);
-        // Mail sending is only mentioned on top of an active Microsoft link, and only under ULTRA.
-        bool hasMicrosoftMail = hasMicrosoft && isUltra && !string.IsNullOrWhiteSpace(praxis.MsMailProviderState) &&
-                                !string.Equals(praxis.MsMailProviderState, "Nicht konfiguriert", StringComparison.OrdinalIgnoreCase) &&
-                                !string.Equals(praxis.MsMailProviderState, "Nicht verbunden", StringComparison.OrdinalIgnoreCase);
-        // Google Calendar checks no provider state. The configuration flag or ULTRA alone is
-        // enough to list it.
-        bool hasGoogleCalendar = vvtConfig.HasGoogleCalendar || isUltra;
-        // Zoom follows the same state rules as Microsoft but is limited to ULTRA.
-        bool hasZoom = isUltra && !string.IsNullOrWhiteSpace(praxis.ZoomProviderState) &&
-                       !string.Equals(praxis.ZoomProviderState, "Nicht konfiguriert", StringComparison.OrdinalIgnoreCase) &&
-                       !string.Equals(praxis.ZoomProviderState, "Nicht verbunden", StringComparison.OrdinalIgnoreCase);
-
-        // These colors are fixed and independent of the loaded typography. They are used by the
-        // controller table and the span headings.
-        string colorLine = "#E8E4DC";
-        string colorTextMuted = "#A09888";
-        string colorTextMain = "#362C24";
-
-        // The whole document is rebuilt and rendered into memory on every call. Nothing is cached
-        // between calls.
-        return QuestPDF.Fluent.Document.Create(container =>
+        internal void ComposePage(PageDescriptor page)
         {
-            // A single page definition is used. QuestPDF flows overlong content onto further pages
-            // and repeats the background, header and footer on each one.
-            container.Page(page =>
-            {
                 // In sandbox mode the watermark sits in the page background, so it is drawn behind
                 // the content on every page.
-                if (_databaseService.IsSandboxMode)
+                if (service._databaseService.IsSandboxMode)
                 {
                     page.Background().AlignCenter().AlignMiddle().Rotate(-45).Text("SANDBOX - TEST")
                         .FontSize(100).FontColor(Colors.Red.Lighten4).SemiBold();
@@ -95,7 +46,7 @@ public partial class PdfGenerationService : IPdfGenerationService
 
                 page.Header().Column(header =>
                 {
-                    BuildCustomHeader(header, praxis, "VERZEICHNIS VON", "VERARBEITUNGSTÄTIGKEITEN", "(VVT) GEM. ART. 30 DSGVO", GetSafeColor(praxis.PdfColor, "#D97706"), typo.TitleSize);
+                    service.BuildCustomHeader(header, praxis, "VERZEICHNIS VON", "VERARBEITUNGSTÄTIGKEITEN", "(VVT) GEM. ART. 30 DSGVO", service.GetSafeColor(praxis.PdfColor, "#D97706"), typo.TitleSize);
                 });
 
                 page.Content().PaddingHorizontal(1, Unit.Centimetre).PaddingVertical(10).Column(col =>
@@ -379,8 +330,7 @@ public partial class PdfGenerationService : IPdfGenerationService
                     });
                 });
 
-                BuildProfessionalFooter(page, praxis, colorLine, colorTextMuted, false, 1f);
-            });
-        }).GeneratePdf();
+                service.BuildProfessionalFooter(page, praxis, colorLine, colorTextMuted, false, 1f);
+        }
     }
 }

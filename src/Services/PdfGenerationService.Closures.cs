@@ -174,4 +174,53 @@ public partial class PdfGenerationService
             }
         }
     }
+
+    // The procedure documentation (GoBD) that GenerateVerfahrensdokumentationPdfAsync fills.
+    private sealed partial class ProcedureDocumentationScope
+    {
+        public PdfGenerationService service;
+        public PracticeSettingsModel praxis;
+        public PdfTypography typo;
+        public string colorTextMain, colorTextMuted, colorLine;
+        public bool isUltra, isPremiumOrHigher;
+        public string userName, osInfo, archInfo, pcName, appVersion;
+        public string targetPath;
+
+        internal void Generate() => QuestPdfMarkdownHelper.GeneratePdfSafe(Document.Create(c => c.Page(ComposePage)), targetPath);
+
+        internal void ComposePage(PageDescriptor page)
+        {
+            page.Size(PageSizes.A4);
+            page.MarginVertical(0.5f, Unit.Centimetre);
+            page.MarginHorizontal(1f, Unit.Centimetre);
+            page.DefaultTextStyle(x => x.FontSize(typo.BodySize).FontFamily(typo.BodyFont).FontColor(typo.BodyColor));
+            page.Header().Column(h => service.BuildCustomHeader(h, praxis, "VERFAHRENSDOKUMENTATION", "DV-Systeme & GoBD-konforme Aufbewahrung", $"Stand: {DateTime.Today:dd.MM.yyyy}", service.GetSafeColor(praxis.PdfColor, "#3A5A40"), typo.TitleSize));
+            page.Content().PaddingHorizontal(1f, Unit.Centimetre).PaddingVertical(10).Column(col =>
+            {
+                col.Spacing(10);
+                col.Item().Text("1. Allgemeine Angaben und Systembasis").FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
+                col.Item().Table(t =>
+                {
+                    t.ColumnsDefinition(c => { c.RelativeColumn(1); c.RelativeColumn(2.5f); });
+                    foreach (var (label, value) in new[] { ("Praxis:", praxis.PraxisName), ("Inhaber:", praxis.Inhaber), ("Anschrift:", $"{praxis.Strasse}, {praxis.PlzOrt}"), ("Steuernummer:", praxis.Steuernummer),
+                        ("Arbeitsplatz:", $"{pcName} ({archInfo})"), ("Betriebssystem:", osInfo), ("Software-Version:", appVersion), ("Edition:", isUltra ? "Mehrplatz (Ultra)" : isPremiumOrHigher ? "Premium" : "Einzelplatz") })
+                    {
+                        t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(4).Text(label).FontColor(colorTextMuted);
+                        t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(4).Text(value ?? string.Empty).SemiBold().FontColor(colorTextMain);
+                    }
+                });
+                col.Item().Text("2. Zugriffsschutz und Verschlüsselung").FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
+                col.Item().Text(ComposeAccessSecurityText);
+                col.Item().Text("3. Protokollierung").FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
+                col.Item().Text(ComposeAuditTrailText);
+                col.Item().Text("4. Buchhaltung").FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
+                col.Item().Text(ComposeAccountingText);
+                col.Item().Text("5. Datensicherung und Aufbewahrung").FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
+                col.Item().Text(ComposeBackupText);
+                string ort = praxis.PlzOrt?.Contains(' ') == true ? praxis.PlzOrt[(praxis.PlzOrt.IndexOf(' ') + 1)..].Trim() : praxis.PlzOrt;
+                col.Item().PaddingTop(30).Row(new SignatureScope { ort = ort, documentScope = this }.ComposeSignatureRow);
+            });
+            service.BuildProfessionalFooter(page, praxis, colorLine, colorTextMuted, false, 1f);
+        }
+    }
 }
