@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace PraxismanagerV2.Services
 {
-    public static class LabReportScannerService
+    public static partial class LabReportScannerService
     {
         /// <summary>
         /// Applies a fixed sequence of regex rewrites to one OCR line and returns the result. Order

@@ -10,7 +10,6 @@ using Windows.Data.Pdf;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Sdcb.PaddleOCR;
-using Sdcb.PaddleOCR.Models.Local;
 using Windows.Storage.Streams;
 using WinRtStreamExtensions = System.IO.WindowsRuntimeStreamExtensions;
 using WinRtSystemExtensions = System.WindowsRuntimeSystemExtensions;
@@ -217,7 +216,7 @@ public static partial class LabReportScannerService
         });
         // Recovery runs after all Windows OCR words are merged and reads from the full-size
         // decoder. The row-strip step is skipped for the two-line test-ident table layout.
-        await RecoverSmallFontAndTwoLineTableRowsAsync(decoder, w, h, ocrEngine, collected);
+        await EnhanceLaserTableDataAsync(collected, w, h, decoder, ocrEngine);
         if (!IsTwoLineTestIdentTableLayout(collected))
         {
             progress?.Report(new LabScanProgressInfo
@@ -447,12 +446,12 @@ private static async Task<(List<string> Lines, int PageCount)> BuildCombinedVisu
                 Percent = (int)Math.Round(basePct + spanPct * (0.76 + 0.1 * (i + 1) / Math.Max(1.0, pageCount))),
                 StatusText = $"Seite {i + 1} von {pageCount}: Tabellenzeilen gegen fehlerhafte Spalten prüfen…"
             });
-            await RecoverSmallFontAndTwoLineTableRowsAsync(
-                b0,
+            await EnhanceLaserTableDataAsync(
+                collected,
                 pw,
                 ph,
-                ocrEngine,
-                collected);
+                b0,
+                ocrEngine);
             if (!IsTwoLineTestIdentTableLayout(collected))
             {
                 // Row-strip recovery is given 1.0 as its scale cap here, not maxScale.

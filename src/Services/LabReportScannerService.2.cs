@@ -389,13 +389,13 @@ public static partial class LabReportScannerService
             // Every other extension is treated as a single image page.
             if (ext == ".pdf")
             {
-                var (pdfLines, pCount) = await ExtractLinesFromPdfAsync(filePath, ocrEngine, tessEngine, pagePreviews, progress, basePct, spanPct, paddleEngine, cancellationToken);
+                var (pdfLines, pCount) = await ExtractTextLinesFromPdfPremiumAsync(filePath, ocrEngine, paddleEngine, tessEngine, progress, cancellationToken, basePct, spanPct, pagePreviews);
                 allVisualLines.AddRange(pdfLines);
                 totalPages += pCount;
             }
             else
             {
-                var imgLines = await ExtractLinesFromImageAsync(filePath, ocrEngine, tessEngine, pagePreviews, progress, basePct, spanPct, paddleEngine, cancellationToken);
+                var imgLines = await GatherVisualLinesFromImageAsync(filePath, pagePreviews, progress, basePct, spanPct, cancellationToken, ocrEngine, paddleEngine, tessEngine);
                 allVisualLines.AddRange(imgLines);
                 totalPages += 1;
             }

@@ -12,7 +12,7 @@ namespace PraxismanagerV2.Services
 {
     public static partial class LabReportScannerService
     {
-        public static async Task EnhanceLaserTableDataAsync(
+        private static async Task EnhanceLaserTableDataAsync(
             List<NormalizedOcrWord> mergedWords,
             uint origW, uint origH,
             BitmapDecoder decoder, OcrEngine ocrEngine)
@@ -109,7 +109,7 @@ namespace PraxismanagerV2.Services
                     foreach (var normWidth in new[] { 54.0, 62.0, 76.0 })
                     {
                         int cellW = Math.Max(16, (int)Math.Round(normWidth * origW / 1000.0));
-                        string label = await RecognizeSandwichedCellAsync(
+                        string label = await PerformSingleCellOcrOverridden(
                             fullFrame, (int)origW, (int)origH,
                             cellX, cellY, cellW, cellH,
                             4, 5, ocrEngine, false);
@@ -236,7 +236,7 @@ namespace PraxismanagerV2.Services
                         int pw = Math.Max(8, (int)Math.Round(cell.w * origW / 1000.0));
                         int ph = Math.Max(8, (int)Math.Round(cell.h * origH / 1000.0));
 
-                        string value = await RecognizeSandwichedCellAsync(
+                        string value = await PerformSingleCellOcrOverridden(
                             fullFrame, (int)origW, (int)origH,
                             px, py, pw, ph,
                             4, 5, ocrEngine, true);

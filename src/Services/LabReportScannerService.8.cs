@@ -338,8 +338,8 @@ public static partial class LabReportScannerService
             var matched = MatchKnownParameterInLine(CleanOcrParameterNameArtifacts(current), definitions);
             if (matched != null)
             {
-                var cleanedRemainder = CleanOcrNumericAndUnitArtifacts(matched.Value.remainder);
-                var hasUnitOnCurrent = !string.IsNullOrWhiteSpace(TryDetectUnitInText(cleanedRemainder, matched.Value.parameter.CanonicalName));
+                var cleanedRemainder = CleanOcrNumericAndUnitArtifacts(matched.Value.AfterText);
+                var hasUnitOnCurrent = !string.IsNullOrWhiteSpace(TryDetectUnitInText(cleanedRemainder, matched.Value.Def.CanonicalName));
                 var hasNumericOnCurrent = Regex.Matches(StripUnitsFromText(cleanedRemainder), @"\d+(?:[.,]\d+)?").Count >= 2;
                 hasShiftedQualitative = hasUnitOnCurrent || hasNumericOnCurrent;
                 continue;
@@ -372,8 +372,8 @@ public static partial class LabReportScannerService
                 continue;
             }
 
-            var nextCleanedRemainder = CleanOcrNumericAndUnitArtifacts(nextMatched.Value.remainder);
-            var hasUnitOnNext = !string.IsNullOrWhiteSpace(TryDetectUnitInText(nextCleanedRemainder, nextMatched.Value.parameter.CanonicalName));
+            var nextCleanedRemainder = CleanOcrNumericAndUnitArtifacts(nextMatched.Value.AfterText);
+            var hasUnitOnNext = !string.IsNullOrWhiteSpace(TryDetectUnitInText(nextCleanedRemainder, nextMatched.Value.Def.CanonicalName));
             var hasNumericOnNext = Regex.IsMatch(StripUnitsFromText(nextCleanedRemainder), @"\d+(?:[.,]\d+)?");
             if (hasShiftedQualitative && !hasUnitOnNext && !hasNumericOnNext)
             {

@@ -6,11 +6,9 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using OpenCvSharp;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Helpers;
 using Sdcb.PaddleOCR;
 using Sdcb.PaddleOCR.Models;
-using Sdcb.PaddleOCR.Models.LocalV3;
 using Tesseract;
 namespace PraxismanagerV2.Services
 {

@@ -9,9 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using OpenCvSharp;
-using PraxismanagerV2.Database;
-using PraxismanagerV2.Functions;
-using PraxismanagerV2.Localization;
 using PraxismanagerV2.Properties;
 using Sdcb.PaddleInference;
 using Sdcb.PaddleOCR;
@@ -505,7 +502,7 @@ RegexOptions.IgnoreCase);
                     string rawText = region.Text?.Trim() ?? string.Empty;
                     if (string.IsNullOrWhiteSpace(rawText)) continue;
 
-                    Rect rect = region.Rect.BoundingRect();
+                    OpenCvSharp.Rect rect = region.Rect.BoundingRect();
                     double nx = Math.Max(0, rect.X * scaleX);
                     double ny = Math.Max(0, rect.Y * scaleY);
                     double w = rect.Width * scaleX;
