@@ -1,221 +1,271 @@
-// Stand-in for Google.Apis.Calendar.v3's CalendarService (not the real client): the Events and
-// CalendarList requests read and write a local JSON store (CalendarService.StorePath) instead of
-// Google's servers, so the program's calendar sync runs against it.
-using System.Net;
-using System.Text.Json;
+// Stand-in for the Google Calendar v3 client library: the service and the requests the program
+// sends (calendar list, event list/get/insert/update/move/delete), built on the request machinery
+// of the Google.Apis package, which does the HTTP calls, authorisation and JSON work.
+using System.Globalization;
 using Google.Apis.Calendar.v3.Data;
+using Google.Apis.Discovery;
+using Google.Apis.Requests;
 using Google.Apis.Services;
+using Google.Apis.Util;
 
-namespace Google.Apis.Calendar.v3;
-
-public class CalendarService
+namespace Google.Apis.Calendar.v3
 {
-    public static class Scope
+    public class CalendarService : BaseClientService
     {
-        public const string Calendar = "https://www.googleapis.com/auth/calendar";
-    }
-
-    /// <summary>The store file; by default in the user's application data folder.</summary>
-    public static string StorePath { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Google.Apis.Calendar.v3", "store.json");
-
-    public CalendarService(BaseClientService.Initializer initializer)
-    {
-        Events = new EventsResource();
-        CalendarList = new CalendarListResource();
-    }
-
-    public EventsResource Events { get; }
-    public CalendarListResource CalendarList { get; }
-}
-
-/// <summary>The store: the calendar list and each calendar's events. A new store holds the
-/// owner's primary calendar.</summary>
-internal sealed class LocalStore
-{
-    private static readonly object Gate = new();
-
-    public List<CalendarListEntry> Calendars { get; set; } = new();
-    public Dictionary<string, List<Event>> Events { get; set; } = new(StringComparer.OrdinalIgnoreCase);
-
-    public static T Use<T>(Func<LocalStore, T> work, bool save = false)
-    {
-        lock (Gate)
+        public CalendarService(Initializer initializer) : base(initializer)
         {
-            var path = CalendarService.StorePath;
-            var store = File.Exists(path) ? JsonSerializer.Deserialize<LocalStore>(File.ReadAllText(path)) ?? new() : new();
-            if (store.Calendars.Count == 0)
-                store.Calendars.Add(new CalendarListEntry { Id = "primary", Summary = "Kalender", Primary = true, AccessRole = "owner", BackgroundColor = "#0288D1" });
-            var result = work(store);
-            if (save)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                File.WriteAllText(path, JsonSerializer.Serialize(store));
-            }
-            return result;
+            Events = new EventsResource(this);
+            CalendarList = new CalendarListResource(this);
+        }
+
+        public override IList<string> Features => Array.Empty<string>();
+        public override string Name => "calendar";
+        public override string BaseUri => "https://www.googleapis.com/calendar/v3/";
+        public override string BasePath => "calendar/v3/";
+
+        public virtual EventsResource Events { get; }
+        public virtual CalendarListResource CalendarList { get; }
+
+        public class Scope
+        {
+            public static string Calendar = "https://www.googleapis.com/auth/calendar";
+            public static string CalendarReadonly = "https://www.googleapis.com/auth/calendar.readonly";
+            public static string CalendarEvents = "https://www.googleapis.com/auth/calendar.events";
         }
     }
 
-    public List<Event> EventsOf(string calendarId)
+    public abstract class CalendarBaseServiceRequest<TResponse> : ClientServiceRequest<TResponse>
     {
-        if (!Calendars.Any(c => string.Equals(c.Id, calendarId, StringComparison.OrdinalIgnoreCase)))
-            throw Error(HttpStatusCode.NotFound, $"Calendar {calendarId} not found");
-        if (!Events.TryGetValue(calendarId, out var list))
-            Events[calendarId] = list = new List<Event>();
-        return list;
+        protected CalendarBaseServiceRequest(IClientService service) : base(service) { }
+
+        protected void AddParameter(string name, string type, bool required = false)
+            => RequestParameters.Add(name, new Parameter { Name = name, IsRequired = required, ParameterType = type });
     }
 
-    public Event Find(string calendarId, string eventId) =>
-        EventsOf(calendarId).FirstOrDefault(e => e.Id == eventId) ?? throw Error(HttpStatusCode.NotFound, $"Event {eventId} not found");
-
-    public static GoogleApiException Error(HttpStatusCode status, string message) =>
-        new("calendar", message) { HttpStatusCode = status };
-
-    public static Event Copy(Event e) => JsonSerializer.Deserialize<Event>(JsonSerializer.Serialize(e))!;
-}
-
-public abstract class StoreRequest<T>
-{
-    public Task<T> ExecuteAsync(CancellationToken cancellationToken = default) => Task.FromResult(Execute());
-
-    public abstract T Execute();
-}
-
-public class CalendarListResource
-{
-    public ListRequest List() => new();
-
-    public class ListRequest : StoreRequest<CalendarList>
+    public class CalendarListResource
     {
-        public override CalendarList Execute() => LocalStore.Use(s => new CalendarList { Items = s.Calendars.ToList() });
-    }
-}
+        private readonly IClientService _service;
+        public CalendarListResource(IClientService service) => _service = service;
 
-public class EventsResource
-{
-    public ListRequest List(string calendarId) => new(calendarId);
-    public GetRequest Get(string calendarId, string eventId) => new(calendarId, eventId);
-    public InsertRequest Insert(Event body, string calendarId) => new(body, calendarId);
-    public UpdateRequest Update(Event body, string calendarId, string eventId) => new(body, calendarId, eventId);
-    public MoveRequest Move(string calendarId, string eventId, string destination) => new(calendarId, eventId, destination);
-    public DeleteRequest Delete(string calendarId, string eventId) => new(calendarId, eventId);
+        public virtual ListRequest List() => new ListRequest(_service);
 
-    public class ListRequest : StoreRequest<Events>
-    {
-        private readonly string _calendarId;
-        public ListRequest(string calendarId) => _calendarId = calendarId;
-
-        public enum OrderByEnum { StartTime, Updated }
-
-        public DateTimeOffset? TimeMinDateTimeOffset { get; set; }
-        public DateTimeOffset? TimeMaxDateTimeOffset { get; set; }
-        public bool? ShowDeleted { get; set; }
-        public bool? SingleEvents { get; set; }
-        public int? MaxResults { get; set; }
-        public OrderByEnum? OrderBy { get; set; }
-        public string? PageToken { get; set; }
-
-        public override Events Execute() => LocalStore.Use(s =>
+        public class ListRequest : CalendarBaseServiceRequest<Data.CalendarList>
         {
-            var matching = s.EventsOf(_calendarId)
-                .Where(e => ShowDeleted == true || !string.Equals(e.Status, "cancelled", StringComparison.OrdinalIgnoreCase))
-                .Where(e => TimeMinDateTimeOffset == null || EndOf(e) > TimeMinDateTimeOffset)
-                .Where(e => TimeMaxDateTimeOffset == null || StartOf(e) < TimeMaxDateTimeOffset);
-            matching = OrderBy == OrderByEnum.Updated
-                ? matching.OrderBy(e => e.UpdatedDateTimeOffset)
-                : matching.OrderBy(StartOf);
-            var all = matching.ToList();
-            int skip = int.TryParse(PageToken, out var p) ? p : 0;
-            int take = MaxResults is > 0 ? MaxResults.Value : 250;
-            return new Events
+            public ListRequest(IClientService service) : base(service) => InitParameters();
+
+            [RequestParameter("pageToken", RequestParameterType.Query)]
+            public virtual string PageToken { get; set; }
+
+            public override string MethodName => "list";
+            public override string HttpMethod => "GET";
+            public override string RestPath => "users/me/calendarList";
+
+            protected override void InitParameters()
             {
-                Items = all.Skip(skip).Take(take).ToList(),
-                NextPageToken = skip + take < all.Count ? (skip + take).ToString() : null
-            };
-        });
-
-        private static DateTimeOffset StartOf(Event e) => At(e.Start) ?? DateTimeOffset.MinValue;
-        private static DateTimeOffset EndOf(Event e) => At(e.End) ?? At(e.Start) ?? DateTimeOffset.MaxValue;
-
-        private static DateTimeOffset? At(EventDateTime? t) =>
-            t?.DateTimeDateTimeOffset ?? (DateTimeOffset.TryParse(t?.Date, out var d) ? d : null);
+                base.InitParameters();
+                AddParameter("pageToken", "query");
+            }
+        }
     }
 
-    public class GetRequest : StoreRequest<Event>
+    public class EventsResource
     {
-        private readonly string _calendarId, _eventId;
-        public GetRequest(string calendarId, string eventId) => (_calendarId, _eventId) = (calendarId, eventId);
+        private readonly IClientService _service;
+        public EventsResource(IClientService service) => _service = service;
 
-        public override Event Execute() => LocalStore.Use(s => LocalStore.Copy(s.Find(_calendarId, _eventId)));
-    }
+        public virtual ListRequest List(string calendarId) => new ListRequest(_service, calendarId);
+        public virtual GetRequest Get(string calendarId, string eventId) => new GetRequest(_service, calendarId, eventId);
+        public virtual InsertRequest Insert(Event body, string calendarId) => new InsertRequest(_service, body, calendarId);
+        public virtual UpdateRequest Update(Event body, string calendarId, string eventId) => new UpdateRequest(_service, body, calendarId, eventId);
+        public virtual MoveRequest Move(string calendarId, string eventId, string destination) => new MoveRequest(_service, calendarId, eventId, destination);
+        public virtual DeleteRequest Delete(string calendarId, string eventId) => new DeleteRequest(_service, calendarId, eventId);
 
-    public class InsertRequest : StoreRequest<Event>
-    {
-        private readonly Event _body;
-        private readonly string _calendarId;
-        public InsertRequest(Event body, string calendarId) => (_body, _calendarId) = (body, calendarId);
+        private static string Rfc3339(DateTimeOffset? value)
+            => value?.ToString("yyyy-MM-dd'T'HH:mm:ss.fffK", CultureInfo.InvariantCulture);
 
-        public override Event Execute() => LocalStore.Use(s =>
+        public class ListRequest : CalendarBaseServiceRequest<Events>
         {
-            var e = LocalStore.Copy(_body);
-            e.Id = Guid.NewGuid().ToString("N");
-            e.Status ??= "confirmed";
-            e.Organizer ??= new Event.OrganizerData { Email = _calendarId };
-            e.CreatedDateTimeOffset = e.UpdatedDateTimeOffset = DateTimeOffset.Now;
-            s.EventsOf(_calendarId).Add(e);
-            return LocalStore.Copy(e);
-        }, save: true);
-    }
+            public ListRequest(IClientService service, string calendarId) : base(service)
+            {
+                CalendarId = calendarId;
+                InitParameters();
+            }
 
-    public class UpdateRequest : StoreRequest<Event>
-    {
-        private readonly Event _body;
-        private readonly string _calendarId, _eventId;
-        public UpdateRequest(Event body, string calendarId, string eventId) => (_body, _calendarId, _eventId) = (body, calendarId, eventId);
+            public enum OrderByEnum
+            {
+                [StringValue("startTime")] StartTime,
+                [StringValue("updated")] Updated,
+            }
 
-        public override Event Execute() => LocalStore.Use(s =>
+            [RequestParameter("calendarId", RequestParameterType.Path)]
+            public virtual string CalendarId { get; private set; }
+            [RequestParameter("timeMin", RequestParameterType.Query)]
+            public virtual string TimeMinRaw { get; private set; }
+            [RequestParameter("timeMax", RequestParameterType.Query)]
+            public virtual string TimeMaxRaw { get; private set; }
+            [RequestParameter("showDeleted", RequestParameterType.Query)]
+            public virtual bool? ShowDeleted { get; set; }
+            [RequestParameter("singleEvents", RequestParameterType.Query)]
+            public virtual bool? SingleEvents { get; set; }
+            [RequestParameter("maxResults", RequestParameterType.Query)]
+            public virtual int? MaxResults { get; set; }
+            [RequestParameter("orderBy", RequestParameterType.Query)]
+            public virtual OrderByEnum? OrderBy { get; set; }
+            [RequestParameter("pageToken", RequestParameterType.Query)]
+            public virtual string PageToken { get; set; }
+
+            public virtual DateTimeOffset? TimeMinDateTimeOffset { get => null; set => TimeMinRaw = Rfc3339(value); }
+            public virtual DateTimeOffset? TimeMaxDateTimeOffset { get => null; set => TimeMaxRaw = Rfc3339(value); }
+
+            public override string MethodName => "list";
+            public override string HttpMethod => "GET";
+            public override string RestPath => "calendars/{calendarId}/events";
+
+            protected override void InitParameters()
+            {
+                base.InitParameters();
+                AddParameter("calendarId", "path", true);
+                foreach (var q in new[] { "timeMin", "timeMax", "showDeleted", "singleEvents", "maxResults", "orderBy", "pageToken" })
+                    AddParameter(q, "query");
+            }
+        }
+
+        public class GetRequest : CalendarBaseServiceRequest<Event>
         {
-            var old = s.Find(_calendarId, _eventId);
-            var e = LocalStore.Copy(_body);
-            e.Id = _eventId;
-            e.CreatedDateTimeOffset = old.CreatedDateTimeOffset;
-            e.UpdatedDateTimeOffset = DateTimeOffset.Now;
-            var list = s.EventsOf(_calendarId);
-            list[list.IndexOf(old)] = e;
-            return LocalStore.Copy(e);
-        }, save: true);
-    }
+            public GetRequest(IClientService service, string calendarId, string eventId) : base(service)
+            {
+                CalendarId = calendarId;
+                EventId = eventId;
+                InitParameters();
+            }
 
-    public class MoveRequest : StoreRequest<Event>
-    {
-        private readonly string _calendarId, _eventId, _destination;
-        public MoveRequest(string calendarId, string eventId, string destination) => (_calendarId, _eventId, _destination) = (calendarId, eventId, destination);
+            [RequestParameter("calendarId", RequestParameterType.Path)]
+            public virtual string CalendarId { get; private set; }
+            [RequestParameter("eventId", RequestParameterType.Path)]
+            public virtual string EventId { get; private set; }
 
-        public override Event Execute() => LocalStore.Use(s =>
+            public override string MethodName => "get";
+            public override string HttpMethod => "GET";
+            public override string RestPath => "calendars/{calendarId}/events/{eventId}";
+
+            protected override void InitParameters()
+            {
+                base.InitParameters();
+                AddParameter("calendarId", "path", true);
+                AddParameter("eventId", "path", true);
+            }
+        }
+
+        public class InsertRequest : CalendarBaseServiceRequest<Event>
         {
-            var e = s.Find(_calendarId, _eventId);
-            var target = s.EventsOf(_destination);
-            s.EventsOf(_calendarId).Remove(e);
-            e.UpdatedDateTimeOffset = DateTimeOffset.Now;
-            target.Add(e);
-            return LocalStore.Copy(e);
-        }, save: true);
-    }
+            private readonly Event _body;
 
-    /// <summary>Like Google, a deleted event stays as "cancelled"; deleting it again fails.</summary>
-    public class DeleteRequest : StoreRequest<string>
-    {
-        private readonly string _calendarId, _eventId;
-        public DeleteRequest(string calendarId, string eventId) => (_calendarId, _eventId) = (calendarId, eventId);
+            public InsertRequest(IClientService service, Event body, string calendarId) : base(service)
+            {
+                _body = body;
+                CalendarId = calendarId;
+                InitParameters();
+            }
 
-        public override string Execute() => LocalStore.Use(s =>
+            [RequestParameter("calendarId", RequestParameterType.Path)]
+            public virtual string CalendarId { get; private set; }
+
+            protected override object GetBody() => _body;
+            public override string MethodName => "insert";
+            public override string HttpMethod => "POST";
+            public override string RestPath => "calendars/{calendarId}/events";
+
+            protected override void InitParameters()
+            {
+                base.InitParameters();
+                AddParameter("calendarId", "path", true);
+            }
+        }
+
+        public class UpdateRequest : CalendarBaseServiceRequest<Event>
         {
-            var e = s.Find(_calendarId, _eventId);
-            if (string.Equals(e.Status, "cancelled", StringComparison.OrdinalIgnoreCase))
-                throw LocalStore.Error(HttpStatusCode.Gone, $"Event {_eventId} already deleted");
-            e.Status = "cancelled";
-            e.UpdatedDateTimeOffset = DateTimeOffset.Now;
-            return string.Empty;
-        }, save: true);
+            private readonly Event _body;
+
+            public UpdateRequest(IClientService service, Event body, string calendarId, string eventId) : base(service)
+            {
+                _body = body;
+                CalendarId = calendarId;
+                EventId = eventId;
+                InitParameters();
+            }
+
+            [RequestParameter("calendarId", RequestParameterType.Path)]
+            public virtual string CalendarId { get; private set; }
+            [RequestParameter("eventId", RequestParameterType.Path)]
+            public virtual string EventId { get; private set; }
+
+            protected override object GetBody() => _body;
+            public override string MethodName => "update";
+            public override string HttpMethod => "PUT";
+            public override string RestPath => "calendars/{calendarId}/events/{eventId}";
+
+            protected override void InitParameters()
+            {
+                base.InitParameters();
+                AddParameter("calendarId", "path", true);
+                AddParameter("eventId", "path", true);
+            }
+        }
+
+        public class MoveRequest : CalendarBaseServiceRequest<Event>
+        {
+            public MoveRequest(IClientService service, string calendarId, string eventId, string destination) : base(service)
+            {
+                CalendarId = calendarId;
+                EventId = eventId;
+                Destination = destination;
+                InitParameters();
+            }
+
+            [RequestParameter("calendarId", RequestParameterType.Path)]
+            public virtual string CalendarId { get; private set; }
+            [RequestParameter("eventId", RequestParameterType.Path)]
+            public virtual string EventId { get; private set; }
+            [RequestParameter("destination", RequestParameterType.Query)]
+            public virtual string Destination { get; private set; }
+
+            public override string MethodName => "move";
+            public override string HttpMethod => "POST";
+            public override string RestPath => "calendars/{calendarId}/events/{eventId}/move";
+
+            protected override void InitParameters()
+            {
+                base.InitParameters();
+                AddParameter("calendarId", "path", true);
+                AddParameter("eventId", "path", true);
+                AddParameter("destination", "query", true);
+            }
+        }
+
+        public class DeleteRequest : CalendarBaseServiceRequest<string>
+        {
+            public DeleteRequest(IClientService service, string calendarId, string eventId) : base(service)
+            {
+                CalendarId = calendarId;
+                EventId = eventId;
+                InitParameters();
+            }
+
+            [RequestParameter("calendarId", RequestParameterType.Path)]
+            public virtual string CalendarId { get; private set; }
+            [RequestParameter("eventId", RequestParameterType.Path)]
+            public virtual string EventId { get; private set; }
+
+            public override string MethodName => "delete";
+            public override string HttpMethod => "DELETE";
+            public override string RestPath => "calendars/{calendarId}/events/{eventId}";
+
+            protected override void InitParameters()
+            {
+                base.InitParameters();
+                AddParameter("calendarId", "path", true);
+                AddParameter("eventId", "path", true);
+            }
+        }
     }
 }
