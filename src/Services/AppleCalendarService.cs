@@ -1,3 +1,4 @@
+using System.Net.Http;
 using Ical.Net;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;

@@ -52,7 +52,7 @@ namespace PraxismanagerV2.Services
                 // zero or negative.
                 var zahlungsziel = praxis != null && praxis.ZahlungszielTage > 0 ? praxis.ZahlungszielTage : 14;
                 payload.OpenInvoices = invoices
-                    .Where(IsBarAwaitingCustomer)
+                    .Where(IsInvoiceOpen)
                     .OrderBy(i => i.RechnungsDatum)
                     .Select(i => new CompanionOpenInvoiceDto
                     {
@@ -74,7 +74,7 @@ namespace PraxismanagerV2.Services
                 // newest, and a "Storno" payment type is labelled before the cancelled flag is
                 // checked.
                 payload.PastInvoices = invoices
-                    .Where(i => !i.IsZurueckgehalten && !IsBarAwaitingCustomer(i))
+                    .Where(i => !i.IsZurueckgehalten && !IsInvoiceOpen(i))
                     .OrderByDescending(i => i.RechnungsDatum)
                     .ThenByDescending(i => i.CreatedAt)
                     .Take(30)

@@ -44,7 +44,7 @@ public static partial class CompanionRemoteService
         // the normalized PDF colour or the default.
         if (!string.IsNullOrWhiteSpace(settings.PdfColor) &&
             !string.Equals(settings.PdfColor.Trim(), "#3A5A40", StringComparison.OrdinalIgnoreCase))
-            return NormalizeHex(settings.PdfColor, "#3A5A40");
+            return NormalizeHexColor(settings.PdfColor, "#3A5A40");
         if (!string.IsNullOrWhiteSpace(settings.UiColorTheme) &&
             !string.Equals(settings.UiColorTheme.Trim(), "Green", StringComparison.OrdinalIgnoreCase))
         {
@@ -67,8 +67,8 @@ public static partial class CompanionRemoteService
         }
         if (!string.IsNullOrWhiteSpace(settings.ColorCompanyName) &&
             !string.Equals(settings.ColorCompanyName.Trim(), "#3A5A40", StringComparison.OrdinalIgnoreCase))
-            return NormalizeHex(settings.ColorCompanyName, "#3A5A40");
-        return NormalizeHex(settings.PdfColor, "#3A5A40");
+            return NormalizeHexColor(settings.ColorCompanyName, "#3A5A40");
+        return NormalizeHexColor(settings.PdfColor, "#3A5A40");
     }
 
     public static PracticeSettingsModel LoadDefaultPraxis()

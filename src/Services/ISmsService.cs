@@ -11,10 +11,10 @@ namespace PraxismanagerV2.Services;
 public interface ISmsService
 {
     /// <summary>
-    /// Results are tuples, so check Success and read Error rather than relying on the Sent count.
+    /// Results are tuples, so check Success and read Message rather than relying on the Remaining count.
     /// serviceName may be left empty.
     /// </summary>
-    Task<(bool Success, int Sent, string Error)> SendAppointmentReminderSmsAsync(string mobile, string patientName, string praxisName, DateTime appointmentTime, string serviceName = "");
-    Task<(bool Success, int Sent, string Error)> SendPasswordSmsAsync(string mobile, string patientName, string praxisName, string password);
-    Task<(bool Success, int App, int Auto, int Quota, string Error)> GetSmsQuotaAsync();
+    Task<(bool Success, int Remaining, string Message)> SendAppointmentReminderSmsAsync(string mobile, string patientName, string praxisName, DateTime appointmentTime, string serviceName = "");
+    Task<(bool Success, int Remaining, string Message)> SendPasswordSmsAsync(string mobile, string patientName, string praxisName, string password);
+    Task<(bool Success, int Limit, int Used, int Remaining, string Message)> GetSmsQuotaAsync();
 }
