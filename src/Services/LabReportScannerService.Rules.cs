@@ -29,26 +29,26 @@ public static partial class LabReportScannerService
         string numeric = JoinSingleSpaceDecimalValue(StripUnitsFromText(cleaned).Trim());
 
         var range = Regex.Match(numeric, @"(?<![\d.,])(\d+(?:[.,]\d+)?)\s*[-–—]+\s*(\d+(?:[.,]\d+)?)(?![\d.,])");
-        var bound = range.Success ? Match.Empty : Regex.Match(numeric, @"(<=|>=|[≤≥<>])\s*(\d+(?:[.,]\d+)?)(?![\d.,])");
-        var rangeMatch = range.Success ? range : bound;
+        var bounds = Regex.Matches(numeric, @"(<=|>=|[≤≥<>])\s*(\d+(?:[.,]\d+)?)(?![\d.,])").Cast<Match>().ToList();
+        // The reference is the range, else the second bound ("< 0,5 ... <= 5": the first is the
+        // value), else a lone bound when another number is left to be the value.
+        Match? reference = range.Success ? range
+            : bounds.Count >= 2 ? (refBeforeValue ? bounds[0] : bounds[^1])
+            : bounds.Count == 1 && Regex.IsMatch(numeric.Remove(bounds[0].Index, bounds[0].Length), @"\d") ? bounds[0]
+            : null;
+        var bound = reference != null && !range.Success ? reference : Match.Empty;
 
-        // Numbers outside the range text; the value is the first of them, or the last one when the
-        // range comes first in this layout.
-        string rest = rangeMatch.Success ? numeric.Remove(rangeMatch.Index, rangeMatch.Length).Insert(rangeMatch.Index, "   ") : numeric;
-        var numbers = Regex.Matches(rest, @"(?<![A-Za-z0-9.,])(\d+(?:[.,]\d+)?)(?![A-Za-z0-9])").Cast<Match>().ToList();
-        if (numbers.Count == 0 && bound.Success && !range.Success)
-        {
-            // "< 0,5" with nothing else is a measured value below the detection limit.
-            value = NormalizeDecimalString(bound.Value.Replace(" ", ""));
-            return true;
-        }
+        // Numbers outside the reference; the value is the first of them, or the last one when the
+        // reference comes first in this layout. A comparator stays with the value ("<0,5").
+        string rest = reference != null ? numeric.Remove(reference.Index, reference.Length).Insert(reference.Index, "   ") : numeric;
+        var numbers = Regex.Matches(rest, @"(?<![A-Za-z0-9.,])((?:<=|>=|[≤≥<>])?\s*\d+(?:[.,]\d+)?)(?![A-Za-z0-9])").Cast<Match>().ToList();
         if (numbers.Count == 0)
         {
             return TryExtractQualitativeValueAndRange(cleaned, def, out value, out normMin, out normMax);
         }
 
-        var valueMatch = refBeforeValue && rangeMatch.Success && rangeMatch.Index < numbers[^1].Index ? numbers[^1] : numbers[0];
-        value = NormalizeDecimalString(valueMatch.Groups[1].Value);
+        var valueMatch = refBeforeValue && reference != null && reference.Index < numbers[^1].Index ? numbers[^1] : numbers[0];
+        value = NormalizeDecimalString(valueMatch.Groups[1].Value.Replace(" ", ""));
 
         if (range.Success)
         {
