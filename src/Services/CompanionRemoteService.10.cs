@@ -174,7 +174,7 @@ namespace PraxismanagerV2.Services
                 catch { }
 
                 // Gets the appointment list loaded once above instead of loading it again.
-                await PopulateUpcomingAppointmentsHpAsync(db, patientId, patEntity, allAppointmentEntities, praxis, bookingSlug, payload);
+                await EnrichPayloadWithAppointmentsAsync(payload, patientId, patEntity, allAppointmentEntities, db, praxis, bookingSlug);
             }
             catch
             {
