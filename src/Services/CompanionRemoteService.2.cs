@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Linq;
 using System.Collections.Generic;
-using PraxismanagerV2.Services.Invoicing;
 using PraxismanagerV2.Helpers;
 using System.Text.Json.Serialization;
 

@@ -15,11 +15,8 @@ using System.Threading.Tasks;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using PraxismanagerV2.Core.Configuration;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Services.Vault;
 using PraxismanagerV2.ViewModels;
-using SolreTo.Services.TriageEngine;
 using PraxismanagerV2.ViewModels.Pages;
 
 namespace PraxismanagerV2.Services
