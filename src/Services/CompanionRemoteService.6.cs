@@ -130,8 +130,8 @@ namespace PraxismanagerV2.Services
                                     row.AutoItem().AlignRight().AlignMiddle().Column(c =>
                                     {
                                         c.Item().Text(praxis.PraxisName).FontSize(11).SemiBold().FontFamily(fontModern).FontColor(colorTextMain);
-                                        if (!string.IsNullOrWhiteSpace(praxis.Owner))
-                                            c.Item().Text(praxis.Owner).FontSize(8).FontFamily(fontModern).FontColor(colorTextMuted);
+                                        if (!string.IsNullOrWhiteSpace(praxis.Inhaber))
+                                            c.Item().Text(praxis.Inhaber).FontSize(8).FontFamily(fontModern).FontColor(colorTextMuted);
                                     });
                                 }
                             });
@@ -319,11 +319,11 @@ namespace PraxismanagerV2.Services
                             {
                                 row.RelativeItem().Text(x =>
                                 {
-                                    // A null owner or short info prints as empty, leaving the
+                                    // A null owner or job title prints as empty, leaving the
                                     // separator alone.
-                                    x.Span(praxis.Owner ?? "").FontSize(8).FontColor(colorTextMuted).FontFamily(fontModern);
+                                    x.Span(praxis.Inhaber ?? "").FontSize(8).FontColor(colorTextMuted).FontFamily(fontModern);
                                     x.Span("  |  ").FontSize(8).FontColor(colorTextMuted);
-                                    x.Span(praxis.ShortInfo ?? "").FontSize(8).FontColor(colorTextMuted).FontFamily(fontModern);
+                                    x.Span(praxis.Berufsbezeichnung ?? "").FontSize(8).FontColor(colorTextMuted).FontFamily(fontModern);
                                 });
                                 row.RelativeItem().AlignRight().Text(x =>
                                 {
