@@ -30,61 +30,20 @@ namespace PraxismanagerV2.ViewModels.Pages
 {
     public partial class PatientsViewModel : ObservableObject
     {
-        [ObservableProperty]
-        private string _timelineClusterBannerText = "";
 
         [ObservableProperty]
         private bool _hasTimelinePhases;
-
-        [ObservableProperty]
-        private string _newNoteTitle = "";
-
-        [ObservableProperty]
-        private string _newNoteCategory = NoteCategoryInfo;
-
-        [ObservableProperty]
-        private string _selectedNoteFilter = NoteCategoryAll;
-
-        [ObservableProperty]
-        private string _noteSearchText = "";
-
-        [ObservableProperty]
-        private ObservableCollection<PatientNoteDisplayItem> _filteredPatientNotes = new();
 
         #region Properties
         [ObservableProperty]
         private ObservableCollection<PraxismanagerV2.Core.Models.PatientEntity> _patients = new();
 
         [ObservableProperty]
-        private string _searchText = "";
-
-        [ObservableProperty]
-        private string _selectedPatientAgeString = "";
-
-        [ObservableProperty]
-        private ObservableCollection<string> _availableOrte = new();
-
-        [ObservableProperty]
         private bool _isOrtDropdownOpen;
-
-        [ObservableProperty]
-        private ObservableCollection<string> _verfuegbareVersicherungsarten = new() { "Gesetzlich", "Privat" };
-
-        [ObservableProperty]
-        private ObservableCollection<TagItem> _availableTags = new();
-
-        [ObservableProperty]
-        private ObservableCollection<TagItem> _patientTags = new();
 
         [ObservableProperty]
         private TagItem? _selectedNewTag;
         #endregion
-
-        [ObservableProperty]
-        private ObservableCollection<PatientAppointmentDisplayModel> _upcomingPatientAppointments = new();
-
-        [ObservableProperty]
-        private ObservableCollection<PatientAppointmentDisplayModel> _pastPatientAppointments = new();
 
         [ObservableProperty]
         private int _upcomingAppointmentsCount;

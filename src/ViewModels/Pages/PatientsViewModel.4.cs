@@ -258,13 +258,7 @@ public partial class PatientsViewModel : ObservableObject
     private ObservableCollection<InvoiceEntity> _heldInvoices = new();
 
     [ObservableProperty]
-    private string _heldInvoicesBadgeText = string.Empty;
-
-    [ObservableProperty]
     private ObservableCollection<PassCardModel> _patientPassCards = new();
-
-    [ObservableProperty]
-    private string _activePassCardBadgeText = string.Empty;
 
     [ObservableProperty]
     private ObservableCollection<PatientMedicationEntity> _patientMedications = new();
@@ -471,9 +465,6 @@ public partial class PatientsViewModel : ObservableObject
     /// pairs, hence a list per key.
     /// </summary>
     private readonly Dictionary<string, List<(string Stadt, string Bundesland)>> _plzData = new();
-
-    [ObservableProperty]
-    private ObservableCollection<PatientEntity> _patients = new();
 
     [ObservableProperty]
     private string _searchText = string.Empty;
