@@ -167,11 +167,11 @@ public partial class PatientsViewModel
                                         if (typeParts.Count > 0)
                                             pCol.Item().PaddingTop(1).Text(string.Join(" · ", typeParts)).FontSize(7.8f).FontColor("#6B7280");
                                     });
-                                    table.Cell().Element(BodyCellStyle).AlignCenter().Text(ScheduleMark(m.SchemaMo)).SemiBold().FontColor("#0277BD");
-                                    table.Cell().Element(BodyCellStyle).AlignCenter().Text(ScheduleMark(m.SchemaMi)).SemiBold().FontColor("#0277BD");
-                                    table.Cell().Element(BodyCellStyle).AlignCenter().Text(ScheduleMark(m.SchemaAb)).SemiBold().FontColor("#0277BD");
-                                    table.Cell().Element(BodyCellStyle).AlignCenter().Text(ScheduleMark(m.SchemaNa)).SemiBold().FontColor("#0277BD");
-                                    table.Cell().Element(BodyCellStyle).AlignCenter().Text(ScheduleMark(m.Einheit)).FontSize(8.5f).FontColor("#374151");
+                                    table.Cell().Element(BodyCellStyle).AlignCenter().Text(ValueOrDash(m.SchemaMo)).SemiBold().FontColor("#0277BD");
+                                    table.Cell().Element(BodyCellStyle).AlignCenter().Text(ValueOrDash(m.SchemaMi)).SemiBold().FontColor("#0277BD");
+                                    table.Cell().Element(BodyCellStyle).AlignCenter().Text(ValueOrDash(m.SchemaAb)).SemiBold().FontColor("#0277BD");
+                                    table.Cell().Element(BodyCellStyle).AlignCenter().Text(ValueOrDash(m.SchemaNa)).SemiBold().FontColor("#0277BD");
+                                    table.Cell().Element(BodyCellStyle).AlignCenter().Text(ValueOrDash(m.Einheit)).FontSize(8.5f).FontColor("#374151");
                                     table.Cell().Element(BodyCellStyle).Column(hCol =>
                                     {
                                         // The prepared display text wins over the raw Dosierung.
@@ -213,19 +213,19 @@ public partial class PatientsViewModel
 
                                 table.Header(h =>
                                 {
-                                    h.Cell().Element(PrnHeaderCellStyle).Text("Präparat / Mittel").FontSize(8.5f).SemiBold();
-                                    h.Cell().Element(PrnHeaderCellStyle).Text("Form / Menge").FontSize(8.5f).SemiBold();
-                                    h.Cell().Element(PrnHeaderCellStyle).Text("Anwendung bei Bedarf & Hinweise").FontSize(8.5f).SemiBold();
+                                    h.Cell().Element(HighlightHeaderCellStyle).Text("Präparat / Mittel").FontSize(8.5f).SemiBold();
+                                    h.Cell().Element(HighlightHeaderCellStyle).Text("Form / Menge").FontSize(8.5f).SemiBold();
+                                    h.Cell().Element(HighlightHeaderCellStyle).Text("Anwendung bei Bedarf & Hinweise").FontSize(8.5f).SemiBold();
                                 });
 
                                 foreach (var m in prnMeds)
                                 {
-                                    table.Cell().Element(PrnBodyCellStyle).Text(m.Praeparat).SemiBold().FontSize(9.5f);
+                                    table.Cell().Element(HighlightBodyCellStyle).Text(m.Praeparat).SemiBold().FontSize(9.5f);
                                     // Form and amount are joined only from non-blank parts, and a
                                     // dash stands in when both are missing.
                                     var formPart = string.Join(" · ", new[] { m.Darreichungsform?.Trim(), m.Menge?.Trim() }.Where(s => !string.IsNullOrWhiteSpace(s)));
-                                    table.Cell().Element(PrnBodyCellStyle).Text(string.IsNullOrWhiteSpace(formPart) ? "–" : formPart).FontSize(8.5f).FontColor("#4B5563");
-                                    table.Cell().Element(PrnBodyCellStyle).Column(hCol =>
+                                    table.Cell().Element(HighlightBodyCellStyle).Text(string.IsNullOrWhiteSpace(formPart) ? "–" : formPart).FontSize(8.5f).FontColor("#4B5563");
+                                    table.Cell().Element(HighlightBodyCellStyle).Column(hCol =>
                                     {
                                         // CRLF is replaced before LF; in the other order each "\r"
                                         // would be left in front of a separator. Every line break

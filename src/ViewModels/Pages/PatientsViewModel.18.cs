@@ -242,22 +242,22 @@ namespace PraxismanagerV2.ViewModels.Pages
             for (int i = 0; i < allPatients.Count; i++)
             {
                 var p1 = allPatients[i];
-                var v1 = Normalize(p1.Vorname);
-                var n1 = Normalize(p1.Nachname);
-                var e1 = Normalize(p1.Email);
+                var v1 = NormalizeKey(p1.Vorname);
+                var n1 = NormalizeKey(p1.Nachname);
+                var e1 = NormalizeKey(p1.Email);
                 // The mobile number is preferred and KontaktInfo is only used when it is blank, so
                 // both sides are compared on the same kind of value.
                 var m1_raw = !string.IsNullOrWhiteSpace(p1.Mobiltelefon) ? p1.Mobiltelefon : p1.KontaktInfo;
-                var m1 = NormalizePhone(m1_raw);
+                var m1 = DigitsOnly(m1_raw);
 
                 for (int j = i + 1; j < allPatients.Count; j++)
                 {
                     var p2 = allPatients[j];
-                    var v2 = Normalize(p2.Vorname);
-                    var n2 = Normalize(p2.Nachname);
-                    var e2 = Normalize(p2.Email);
+                    var v2 = NormalizeKey(p2.Vorname);
+                    var n2 = NormalizeKey(p2.Nachname);
+                    var e2 = NormalizeKey(p2.Email);
                     var m2_raw = !string.IsNullOrWhiteSpace(p2.Mobiltelefon) ? p2.Mobiltelefon : p2.KontaktInfo;
-                    var m2 = NormalizePhone(m2_raw);
+                    var m2 = DigitsOnly(m2_raw);
 
                     string reason = null;
 

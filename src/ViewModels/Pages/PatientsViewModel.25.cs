@@ -116,6 +116,12 @@ namespace PraxismanagerV2.ViewModels.Pages
         /// </summary>
         internal static string DigitsOnly(string? s) => new string((s ?? string.Empty).Where(char.IsDigit).ToArray());
 
+        /// <summary>Ids of the lab columns an import wrote to or reused.</summary>
+        private struct MultiLabImportCache
+        {
+            public HashSet<string> touchedColumnIds;
+        }
+
         private sealed class DuplicatePatientPairItem
         {
             public PatientEntity Source { get; init; }

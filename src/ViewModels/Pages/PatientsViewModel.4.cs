@@ -494,6 +494,59 @@ public partial class PatientsViewModel : ObservableObject
     [ObservableProperty]
     private ObservableCollection<PatientAppointmentDisplayModel> _pastPatientAppointments = new();
 
+    private const string LabTabAll = "__ALL__";
+    private const string LabTabAbnormal = "__ABNORMAL__";
+    private const int DraftsTabIndex = 12;
+    private const string NoteLockFooterMarker = "[FESTGESCHRIEBEN §630f BGB]";
+
+    private readonly IDatabaseService _databaseService;
+    private readonly ISnackbarService _snackbarService;
+    private readonly INavigationService _navigationService;
+    private readonly IPdfGenerationService _pdfService;
+    private readonly IOfflineDictationService _dictationService;
+
+    private PatientEntity? _selectedPatient;
+    private int _selectedTabIndex;
+    private string? _pendingOpenPatientId;
+    private string? _patientListFilterMode;
+    private bool _isDbBusy;
+    private bool _isSuppressingUnsavedPrompt;
+    private bool _isSuppressingSearchDebounce;
+    private bool _isSuppressingLabSave;
+    private bool _isSwitchingBegleiterHistory;
+    private bool _contractEventsHooked;
+    private bool _tourTemporarilyUnlockedBegleiter;
+    private bool _tourTemporarilyUnlockedLabor;
+    private bool _hasTourDemoBegleiter;
+    private bool _hasTourDemoLabSheet;
+    private bool _isBehandlungActive;
+    private bool _isDokuCommunicationSubView;
+    private int _currentFullscreenImageIndex;
+    private string? _fullscreenOverrideText;
+    private PatientNoteEntity? _documentToRename;
+    private PatientNoteEntity? _currentLabNote;
+    private PatientNoteEntity? _currentBegleiterNote;
+    private CompanionSessionInfo? _currentBegleiterSession;
+    private IcdSearchViewModel? _behandlungDiagnoseSearch;
+    private System.Threading.CancellationTokenSource? _searchCts;
+    private System.Threading.CancellationTokenSource? _bibSearchCts;
+    private System.Collections.Specialized.NotifyCollectionChangedEventHandler? _patientNotesChangedHandler;
+
+    [ObservableProperty]
+    private WebAnamneseDto? _selectedAnamnese;
+
+    [ObservableProperty]
+    private bool _isAnamneseLimitWarningVisible;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasNoActiveBegleiter))]
+    private bool _hasActiveBegleiter;
+
+    [ObservableProperty]
+    private bool _isViewingArchivedBegleiterPlan;
+
+    public ObservableCollection<AppointmentEntity> PatientAppointments { get; } = new();
+
     /// <summary>
     /// All loading in the body runs synchronously during construction, after the service fields are
     /// set.

@@ -538,7 +538,7 @@ namespace PraxismanagerV2.ViewModels.Pages
         {
             if (doc == null) return;
             _documentToRename = doc;
-            DocumentRenameText = PraxismanagerV2.Helpers.CloudDocumentNoteHelper.ExtractDisplayFileName(doc.Inhalt, withoutExtension: true);
+            DocumentRenameText = PraxismanagerV2.Helpers.CloudDocumentNoteHelper.ExtractDisplayFileName(doc.Inhalt, stripExtension: true);
             IsRenameOverlayVisible = true;
         }
 

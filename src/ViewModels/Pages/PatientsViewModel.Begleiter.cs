@@ -478,5 +478,55 @@ namespace PraxismanagerV2.ViewModels.Pages
             if (s.Contains("Nacht", StringComparison.OrdinalIgnoreCase)) return "Nachts";
             return "Allgemein";
         }
+
+        /// <summary>
+        /// Reads the day count from an entry of BegleiterExpiryOptions ("30 Tage" gives 30).
+        /// "Unbegrenzt" gives ten years, which the status text shows as unlimited.
+        /// </summary>
+        internal static int ParseExpiryDaysOption(string? option)
+        {
+            var digits = new string((option ?? string.Empty).SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray());
+            if (int.TryParse(digits, out int days) && days > 0) return days;
+            return (option ?? string.Empty).Contains("Unbegrenzt", StringComparison.OrdinalIgnoreCase) ? 3650 : 90;
+        }
+
+        /// <summary>
+        /// One cell of the adherence matrix: the share of the slot's items that were checked over
+        /// the days with logged checks. Without forceUnscheduled only the items of that slot count.
+        /// </summary>
+        private static CompanionSlotAdherenceCell BuildBegleiterSlotCell(string slotKey, string slotLabel, string medName,
+            List<CompanionPlanItemDto> items, Dictionary<string, List<string>> checks, int daysWindow, bool forceUnscheduled)
+        {
+            var slotItems = forceUnscheduled ? items : items.Where(x => NormalizeBegleiterSlot(x.TimeSlot) == slotKey).ToList();
+            var cell = new CompanionSlotAdherenceCell { SlotName = slotLabel };
+            if (slotItems.Count == 0)
+            {
+                cell.ToolTipText = $"{slotLabel}: nicht geplant";
+                return cell;
+            }
+
+            var ids = new HashSet<string>(slotItems.Select(x => x.Id));
+            int taken = checks.Values.Sum(l => l?.Count(ids.Contains) ?? 0);
+            int expected = slotItems.Count * Math.Max(1, daysWindow);
+            double pct = Math.Min(100, Math.Round(taken / (double)expected * 100));
+            string color = taken == 0 ? "#9CA3AF" : (pct >= 80 ? "#16A34A" : "#D97706");
+
+            cell.IsScheduled = true;
+            cell.Percentage = pct;
+            cell.DisplayText = $"{pct:0} %";
+            cell.TextOpacity = 1.0;
+            cell.FillColorHex = color;
+            cell.BorderColorHex = color;
+            cell.ToolTipText = $"{slotLabel}: {taken}/{expected} eingenommen ({pct:0} %)";
+            return cell;
+        }
+
+        /// <summary>"7 / 10 (+2)": the latest score and its change against the previous one.</summary>
+        private static string FormatScoreWithDiff(int latest, int? prev)
+        {
+            string text = $"{latest} / 10";
+            if (prev is int p && p != latest) text += $" ({latest - p:+0;-0})";
+            return text;
+        }
     }
 }

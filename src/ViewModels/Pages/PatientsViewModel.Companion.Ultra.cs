@@ -56,6 +56,36 @@ public partial class PatientsViewModel : ObservableObject
     /// <summary>
     /// Fügt manuell ein temporäres oder ergänzendes Medikament hinzu, ohne die fertigen Stammdaten im Reiter „Medikamente“ zu überschreiben.
     /// </summary>
+    /// <summary>
+    /// True when the patient has a companion session; without one, a session with an empty
+    /// placeholder plan is started first so that items can be added to it.
+    /// </summary>
+    private async Task<bool> EnsureActiveBegleiterSessionExistsAsync()
+    {
+        if (SelectedPatient == null) return false;
+        if (_currentBegleiterSession != null && !string.IsNullOrWhiteSpace(_currentBegleiterSession.SessionId)) return true;
+
+        var praxis = GetPraxisSettings();
+        var payload = CompanionRemoteService.BuildPayload(SelectedPatient, new PlanData { Title = "Kein aktiver Therapieplan" }, praxis, null, null, null, null);
+        var (ok, session, errorMessage) = await CompanionRemoteService.CreateOrUpdateAsync(
+            _databaseService,
+            SelectedPatient,
+            payload,
+            _currentBegleiterNote,
+            pin: null,
+            autoCreateTask: false,
+            validityDays: ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
+
+        if (ok && session != null)
+        {
+            ApplyBegleiterSessionToUi(session);
+            return true;
+        }
+
+        AppDialog.Show($"Der Begleiter-Zugang konnte nicht gestartet werden:\n\n{errorMessage}", "Begleiter-Fehler", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+        return false;
+    }
+
     [RelayCommand]
     private async Task AddQuickMedicationToBegleiterAsync()
     {

@@ -33,7 +33,7 @@ namespace PraxismanagerV2.ViewModels.Pages
         /// Imports the values chosen in the preview into the lab sheet of the patient who was
         /// selected when the import started.
         /// </summary>
-        private async Task HandleLabScanResult(IEnumerable<string> filePaths)
+        public async Task ScanAndPreviewLabFilesAsync(IEnumerable<string> filePaths)
         {
             // Nonexistent or blank paths are dropped silently. If none remain, nothing happens.
             if (SelectedPatient == null || !CanSaveData()) return;
@@ -92,6 +92,8 @@ namespace PraxismanagerV2.ViewModels.Pages
                 // re-enables it even on error, and one persist follows afterwards.
                 _isSuppressingLabSave = true;
                 var touchedColumnIds = new HashSet<string>();
+                var labImportCache = new MultiLabImportCache { touchedColumnIds = touchedColumnIds };
+                LabMeasurementColumn EnsureLabColumn(DateTime date, string? label) => GetOrCreateLabColumnForDate(date, label, ref labImportCache);
 
                 LabMeasurementColumn firstColResult;
                 try

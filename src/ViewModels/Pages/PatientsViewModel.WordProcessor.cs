@@ -72,7 +72,7 @@ public class RemoveExtensionConverter : System.Windows.Data.IValueConverter
     {
         // Values that are not strings pass through unchanged.
         if (value is string fileName)
-            return PraxismanagerV2.Helpers.CloudDocumentNoteHelper.ExtractDisplayFileName(fileName, removeExtension: true);
+            return PraxismanagerV2.Helpers.CloudDocumentNoteHelper.ExtractDisplayFileName(fileName, stripExtension: true);
         return value;
     }
     /// <summary>

@@ -39,59 +39,59 @@ public partial class PatientsViewModel : ObservableObject
         // shown.
         string? fullAnswer = qId switch
         {
-            "hauptbeschwerde" => CleanStringValue(dto.StatusQuo?.MainComplaint),
-            "nebenbeschwerden" => CleanStringValue(dto.StatusQuo?.SecComplaint),
-            "psyche_worries" => CleanStringValue(dto.StatusQuo?.Psyche?.Worries),
-            "psyche_panic" => CleanStringValue(dto.StatusQuo?.Psyche?.Panic),
-            "psyche_anxiety" => CleanStringValue(dto.StatusQuo?.Psyche?.Anxiety),
-            "psyche_nervous" => CleanStringValue(dto.StatusQuo?.Psyche?.Nervous),
-            "psyche_parents" => JoinFilled(" | ", dto.StatusQuo?.Psyche?.Parents, dto.StatusQuo?.Psyche?.Boundaries),
-            "psyche_selfesteem" => CleanStringValue(dto.StatusQuo?.Psyche?.SelfEsteem),
+            "hauptbeschwerde" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.MainComplaint),
+            "nebenbeschwerden" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.SecComplaint),
+            "psyche_worries" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Psyche?.Worries),
+            "psyche_panic" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Psyche?.Panic),
+            "psyche_anxiety" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Psyche?.Anxiety),
+            "psyche_nervous" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Psyche?.Nervous),
+            "psyche_parents" => JoinNonEmpty(" | ", dto.StatusQuo?.Psyche?.Parents, dto.StatusQuo?.Psyche?.Boundaries),
+            "psyche_selfesteem" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Psyche?.SelfEsteem),
             "childhood_birth" => qTitle.IndexOf("Kaiser", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Gestillt", StringComparison.OrdinalIgnoreCase) < 0
-                ? CleanStringValue(dto.StatusQuo?.Childhood?.Csection)
+                ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.Childhood?.Csection)
                 : (qTitle.IndexOf("Gestillt", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Kaiser", StringComparison.OrdinalIgnoreCase) < 0
-                    ? CleanStringValue(dto.StatusQuo?.Childhood?.Breastfed)
-                    : JoinFilled(", ", dto.StatusQuo?.Childhood?.Breastfed, dto.StatusQuo?.Childhood?.Csection)),
-            "childhood_mobbing" => CleanStringValue(dto.StatusQuo?.Childhood?.Mobbing),
-            "childhood_diseases" => dto.StatusQuo?.Childhood?.Diseases is { } d ? JoinFilled(", ", d.ToArray()) : null,
-            "childhood_trauma" => CleanStringValue(dto.StatusQuo?.Childhood?.Trauma),
-            "body_joints" => CleanStringValue(dto.StatusQuo?.Body?.Joints),
+                    ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.Childhood?.Breastfed)
+                    : JoinNonEmpty(", ", dto.StatusQuo?.Childhood?.Breastfed, dto.StatusQuo?.Childhood?.Csection)),
+            "childhood_mobbing" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Childhood?.Mobbing),
+            "childhood_diseases" => dto.StatusQuo?.Childhood?.Diseases is { } d ? JoinNonEmpty(", ", d.ToArray()) : null,
+            "childhood_trauma" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Childhood?.Trauma),
+            "body_joints" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Body?.Joints),
             "body_veins_bladder" => qTitle.IndexOf("Blase", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Niere", StringComparison.OrdinalIgnoreCase) >= 0
-                ? CleanStringValue(dto.StatusQuo?.Body?.Bladder)
+                ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.Body?.Bladder)
                 : (qTitle.IndexOf("Venen", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Beine", StringComparison.OrdinalIgnoreCase) >= 0
-                    ? CleanStringValue(dto.StatusQuo?.Body?.Veins)
-                    : JoinFilled(" | ", dto.StatusQuo?.Body?.Veins, dto.StatusQuo?.Body?.Bladder)),
+                    ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.Body?.Veins)
+                    : JoinNonEmpty(" | ", dto.StatusQuo?.Body?.Veins, dto.StatusQuo?.Body?.Bladder)),
             "gen_weight" => qTitle.IndexOf("Abnahm", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Verlust", StringComparison.OrdinalIgnoreCase) >= 0
-                ? CleanStringValue(dto.StatusQuo?.BodyDetails?.WeightLoss)
+                ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.BodyDetails?.WeightLoss)
                 : (qTitle.IndexOf("Zunahme", StringComparison.OrdinalIgnoreCase) >= 0
-                    ? CleanStringValue(dto.StatusQuo?.BodyDetails?.WeightGain)
-                    : JoinFilled(" | ", dto.StatusQuo?.BodyDetails?.WeightLoss, dto.StatusQuo?.BodyDetails?.WeightGain)),
+                    ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.BodyDetails?.WeightGain)
+                    : JoinNonEmpty(" | ", dto.StatusQuo?.BodyDetails?.WeightLoss, dto.StatusQuo?.BodyDetails?.WeightGain)),
             "gen_sweat_temp" => qTitle.IndexOf("Schweiß", StringComparison.OrdinalIgnoreCase) >= 0
-                ? CleanStringValue(dto.StatusQuo?.BodyDetails?.NightSweat)
+                ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.BodyDetails?.NightSweat)
                 : (qTitle.IndexOf("Temp", StringComparison.OrdinalIgnoreCase) >= 0
-                    ? CleanStringValue(dto.StatusQuo?.BodyDetails?.Temp)
+                    ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.BodyDetails?.Temp)
                     : (qTitle.IndexOf("Durst", StringComparison.OrdinalIgnoreCase) >= 0
-                        ? CleanStringValue(dto.StatusQuo?.BodyDetails?.Thirst)
-                        : JoinFilled(" | ", dto.StatusQuo?.BodyDetails?.NightSweat, dto.StatusQuo?.BodyDetails?.Temp, dto.StatusQuo?.BodyDetails?.Thirst))),
-            "gyn_cycle" => CleanStringValue(dto.StatusQuo?.Gyn?.Cycle),
-            "gyn_pregnancies" => JoinFilled(" / ", dto.StatusQuo?.Gyn?.Pregnancies, dto.StatusQuo?.Gyn?.Births, dto.StatusQuo?.Gyn?.Menopause),
-            "family_diseases" => dto.StatusQuo?.Family?.Diseases is { } fd ? JoinFilled(", ", fd.ToArray()) : null,
-            "family_details" => JoinFilled(" | ", dto.StatusQuo?.Family?.Mother, dto.StatusQuo?.Family?.Father, dto.StatusQuo?.Family?.Siblings),
-            "pets_current" => JoinFilled(", ", dto.StatusQuo?.Pets?.HasCurrent, dto.StatusQuo?.Pets?.CurrentDetails),
-            "pets_past" => CleanStringValue(dto.StatusQuo?.Pets?.PastPets),
-            "diet_type" => CleanStringValue(dto.StatusQuo?.Nutrition?.Type),
-            "diet_info_allergies" => JoinFilled(" | ", dto.StatusQuo?.Nutrition?.Details, dto.StatusQuo?.Nutrition?.Allergies),
+                        ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.BodyDetails?.Thirst)
+                        : JoinNonEmpty(" | ", dto.StatusQuo?.BodyDetails?.NightSweat, dto.StatusQuo?.BodyDetails?.Temp, dto.StatusQuo?.BodyDetails?.Thirst))),
+            "gyn_cycle" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Gyn?.Cycle),
+            "gyn_pregnancies" => JoinNonEmpty(" / ", dto.StatusQuo?.Gyn?.Pregnancies, dto.StatusQuo?.Gyn?.Births, dto.StatusQuo?.Gyn?.Menopause),
+            "family_diseases" => dto.StatusQuo?.Family?.Diseases is { } fd ? JoinNonEmpty(", ", fd.ToArray()) : null,
+            "family_details" => JoinNonEmpty(" | ", dto.StatusQuo?.Family?.Mother, dto.StatusQuo?.Family?.Father, dto.StatusQuo?.Family?.Siblings),
+            "pets_current" => JoinNonEmpty(", ", dto.StatusQuo?.Pets?.HasCurrent, dto.StatusQuo?.Pets?.CurrentDetails),
+            "pets_past" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Pets?.PastPets),
+            "diet_type" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Nutrition?.Type),
+            "diet_info_allergies" => JoinNonEmpty(" | ", dto.StatusQuo?.Nutrition?.Details, dto.StatusQuo?.Nutrition?.Allergies),
             "diet_water_alcohol" => qTitle.IndexOf("Trink", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Wasser", StringComparison.OrdinalIgnoreCase) >= 0
-                ? CleanStringValue(dto.StatusQuo?.Nutrition?.Water)
+                ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.Nutrition?.Water)
                 : (qTitle.IndexOf("Alkohol", StringComparison.OrdinalIgnoreCase) >= 0
-                    ? CleanStringValue(dto.StatusQuo?.Nutrition?.Alcohol?.Type)
-                    : JoinFilled(" | ", dto.StatusQuo?.Nutrition?.Water, dto.StatusQuo?.Nutrition?.Alcohol?.Type)),
-            "diet_freq" => JoinFilled(", ", dto.StatusQuo?.Nutrition?.FreqFruit, dto.StatusQuo?.Nutrition?.FreqVeg, dto.StatusQuo?.Nutrition?.FreqMeat),
-            "gut_symptoms" => JoinFilled(", ", dto.StatusQuo?.Nutrition?.StoolFreq, dto.StatusQuo?.Nutrition?.StoolType),
-            "general_autoimmune" => JoinFilled(" | ", dto.StatusQuo?.Health?.Autoimmune, dto.StatusQuo?.Health?.Screening),
-            "sleep_status" => JoinFilled(" | ", dto.StatusQuo?.Health?.SleepQuality is { } sq ? JoinFilled(", ", sq.ToArray()) : null, dto.StatusQuo?.Health?.SleepDetails),
-            "general_job" => CleanStringValue(dto.StatusQuo?.Lifestyle?.Job),
-            "lifestyle_stress" => CleanStringValue(dto.StatusQuo?.Lifestyle?.StressLevel),
+                    ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.Nutrition?.Alcohol?.Type)
+                    : JoinNonEmpty(" | ", dto.StatusQuo?.Nutrition?.Water, dto.StatusQuo?.Nutrition?.Alcohol?.Type)),
+            "diet_freq" => JoinNonEmpty(", ", dto.StatusQuo?.Nutrition?.FreqFruit, dto.StatusQuo?.Nutrition?.FreqVeg, dto.StatusQuo?.Nutrition?.FreqMeat),
+            "gut_symptoms" => JoinNonEmpty(", ", dto.StatusQuo?.Nutrition?.StoolFreq, dto.StatusQuo?.Nutrition?.StoolType),
+            "general_autoimmune" => JoinNonEmpty(" | ", dto.StatusQuo?.Health?.Autoimmune, dto.StatusQuo?.Health?.Screening),
+            "sleep_status" => JoinNonEmpty(" | ", dto.StatusQuo?.Health?.SleepQuality is { } sq ? JoinNonEmpty(", ", sq.ToArray()) : null, dto.StatusQuo?.Health?.SleepDetails),
+            "general_job" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Lifestyle?.Job),
+            "lifestyle_stress" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Lifestyle?.StressLevel),
             "sport_types" => new System.Func<string?>(() =>
             {
                 // A switch expression arm must be a single expression, so this arm runs an inline
@@ -101,10 +101,10 @@ public partial class PatientsViewModel : ObservableObject
                 {
                     // Blank or null entries are dropped so the join below never produces empty
                     // items like "a, , b".
-                    parts.AddRange(types.Select(t => CleanStringValue(t) ?? "").Where(x => !string.IsNullOrWhiteSpace(x)));
+                    parts.AddRange(types.Select(t => NullIfEmptyOrPlaceholder(t) ?? "").Where(x => !string.IsNullOrWhiteSpace(x)));
                 }
                 
-                var other = CleanStringValue(dto.StatusQuo?.Lifestyle?.Sports?.Other);
+                var other = NullIfEmptyOrPlaceholder(dto.StatusQuo?.Lifestyle?.Sports?.Other);
                 if (!string.IsNullOrWhiteSpace(other))
                 {
                     parts.Add(other!);
@@ -113,7 +113,7 @@ public partial class PatientsViewModel : ObservableObject
                 // Example: types ["Laufen", "Yoga"] and other "Klettern" give "Laufen, Yoga,
                 // Klettern".
                 var result = string.Join(", ", parts);
-                var details = JoinFilled(" | ", dto.StatusQuo?.Lifestyle?.Sports?.Freq, dto.StatusQuo?.Lifestyle?.Sports?.Duration);
+                var details = JoinNonEmpty(" | ", dto.StatusQuo?.Lifestyle?.Sports?.Freq, dto.StatusQuo?.Lifestyle?.Sports?.Duration);
                 
                 if (!string.IsNullOrWhiteSpace(details))
                 {
@@ -145,7 +145,7 @@ public partial class PatientsViewModel : ObservableObject
         // earlier one is blank after cleaning.
         foreach (var cf in preMatchedFields ?? FindMatchingCustomFields(dto, catId, catTitle, defaultCatTitle, qId, qTitle, extraQuestionTitles))
         {
-            var clean = CleanStringValue(cf.Answer);
+            var clean = NullIfEmptyOrPlaceholder(cf.Answer);
             if (!string.IsNullOrWhiteSpace(clean))
             {
                 return clean;

@@ -1183,7 +1183,7 @@ public partial class PatientLaborTab : UserControl
                 string normalizedUnit = string.IsNullOrWhiteSpace(rowModel.Unit) ? "" : " " + rowModel.Unit;
                 var result = LabRangeEvaluator.Evaluate(cur, rowModel.NormMin, rowModel.NormMax, rowModel.OptMin, rowModel.OptMax, rowModel.Unit);
 
-                if (result.Status == LabEvaluationStatus.None)
+                if (result.Status == LabValueStatus.Neutral)
                 {
                     compactBorder.SetResourceReference(Border.BackgroundProperty, "ControlFillColorDefaultBrush");
                     compactBorder.SetResourceReference(Border.BorderBrushProperty, "ControlStrokeColorDefaultBrush");
@@ -1245,7 +1245,7 @@ public partial class PatientLaborTab : UserControl
                 rowModel.Unit);
 
             // A badge is shown only for a non-blank value that the evaluator flags with a status.
-            if (result.Status == LabEvaluationStatus.None || string.IsNullOrWhiteSpace(cur))
+            if (result.Status == LabValueStatus.Neutral || string.IsNullOrWhiteSpace(cur))
             {
                 badgeBorder.Visibility = Visibility.Collapsed;
                 // A resource reference is restored here, replacing the local border brush set in
