@@ -1,12 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core.Interfaces;
-using PraxismanagerV2.Core.Migration;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Extensions;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Services.Ai;
 using PraxismanagerV2.Views.Pages;
 using PraxismanagerV2.Views.Windows;
 using QRCoder;

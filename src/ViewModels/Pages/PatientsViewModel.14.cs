@@ -18,7 +18,6 @@ using PraxismanagerV2.Core.Models;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
 using PraxismanagerV2.Services;
-using static PraxismanagerV2.Core.Constants;
 using PraxismanagerV2.Views.Windows;
 
 namespace PraxismanagerV2.ViewModels.Pages

@@ -21,10 +21,8 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Security;
 using QRCoder;
 using Microsoft.Data.Sqlite;
-using PraxismanagerV2.Windows;
 using Wpf.Ui.Controls;
 using System.Windows.Controls;
-using PraxismanagerV2.Services.Tooling;
 
 namespace PraxismanagerV2.ViewModels.Pages
 {

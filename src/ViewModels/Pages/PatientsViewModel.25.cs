@@ -8,8 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Windows;
-using PraxismanagerV2.WPF.Services;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 using Wpf.Ui.Controls;

@@ -286,7 +286,7 @@ public partial class PatientsViewModel : ObservableObject
                 specificFilePath = Path.Combine(invoicesPath, $"{model.Invoice.RechnungsNummer}_{SelectedPatient.Nachname}.pdf");
                 var items = await _databaseService.GetInvoiceItemsAsync(model.Invoice.Id);
 
-                await _pdfService.GeneratePdfFromDataAsync(model.Invoice, SelectedPatient, items, specificFilePath);
+                await _pdfService.GeneratePdfFromDataAsync(model.Invoice, SelectedPatient, items, specificFilePath, false);
             }
             catch (IOException)
             {

@@ -9,7 +9,6 @@ using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Services.Navigation;
 using PraxismanagerV2.Views.Pages;
 using Wpf.Ui;
 

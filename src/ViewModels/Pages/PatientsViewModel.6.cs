@@ -295,7 +295,7 @@ namespace PraxismanagerV2.ViewModels.Pages
 
             // The PDF is written before the mail dialog opens, so cancelling the dialog still
             // leaves the file on disk.
-            PdfReportService.ExportDokuSingle(pdfPath, tempDoku, SelectedPatient);
+            await _pdfService.GeneratePatientenaktePdfAsync(SelectedPatient, new List<PatientNoteEntity> { tempDoku }, pdfPath);
 
             PraxismanagerV2.Views.Windows.InputDialog inputDialog = new PraxismanagerV2.Views.Windows.InputDialog("Paar Worte dazu:", "e-Mail senden", "Im Anhang finden Sie den PDF Therapiebericht zu Ihrem Patienten.");
             inputDialog.Owner = System.Windows.Application.Current.MainWindow;
@@ -308,7 +308,8 @@ namespace PraxismanagerV2.ViewModels.Pages
                 // recipient.
                 string receiverEmail = SelectedPatient?.Email ?? "";
 
-                EmailSenderWindow I_WillSenden = new EmailSenderWindow(receiverEmail, "Therapiebericht", initialBody, pdfPath);
+                var I_WillSenden = App.Services.GetRequiredService<PraxismanagerV2.Views.Windows.EmailPreviewWindow>();
+                I_WillSenden.LoadDraft(SelectedPatient?.Id ?? string.Empty, receiverEmail, "Therapiebericht", initialBody, new List<string> { pdfPath });
                 I_WillSenden.Owner = System.Windows.Application.Current.MainWindow;
                 I_WillSenden.ShowDialog();
             }
@@ -406,7 +407,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             try
             {
                 // MIJN ADMLER TRICK: Übergibt die Akten direkt im RAM, ohne auf fehlbare Datei-Sperren zu hoffen
-                PdfReportService.ExportPatientFileDirect(saveDialog.FileName, PatientDokus, SelectedPatient);
+                await _pdfService.GeneratePatientenaktePdfAsync(SelectedPatient, PatientDokus.ToList(), saveDialog.FileName);
             }
             catch (Exception ex)
             {

@@ -138,8 +138,8 @@ namespace PraxismanagerV2.ViewModels.Pages
             // When every palette colour is already taken, FirstOrDefault yields the default
             // element with a null ColorHex, so the fallback cycles by item count. For example, 10
             // items over an 8-colour palette pick palette[2].
-            var pick = palette.FirstOrDefault(p => !used.Contains(p.ColorHex)).ColorHex
-                       ?? palette[EditableColorCategories.Count % palette.Length].ColorHex;
+            var pick = palette.FirstOrDefault(p => !used.Contains(p.Hex)).Hex
+                       ?? palette[EditableColorCategories.Count % palette.Length].Hex;
 
             EditableColorCategories.Add(new DocumentColorCategoryEditItem(
                 "cat_" + Guid.NewGuid().ToString("N").Substring(0, 8),

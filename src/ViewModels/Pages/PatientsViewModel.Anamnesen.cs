@@ -450,7 +450,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                                             {
                                                 Id = catId,
                                                 Title = catName,
-                                                Questions = (qDef != null && qDef.Questions.Any()) ? qDef.Questions : new List<FormQuestionModel>()
+                                                Questions = (qDef != null && qDef.Questions.Any()) ? qDef.Questions : new()
                                             });
                                         }
                                     }

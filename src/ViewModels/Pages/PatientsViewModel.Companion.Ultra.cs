@@ -37,8 +37,7 @@ public partial class PatientsViewModel : ObservableObject
             payload,
             _currentBegleiterNote,
             _currentBegleiterSession.Pin,
-            autoCreateTask: false,
-            validityDays: _currentBegleiterSession.ExpiresInDays > 0 ? _currentBegleiterSession.ExpiresInDays : ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
+            customExpiresInDays: _currentBegleiterSession.ExpiresInDays > 0 ? _currentBegleiterSession.ExpiresInDays : ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
 
         // The caller has already changed _currentBegleiterSession before this point. On failure
         // only the server copy and the rebuilt UI stay as they were.
@@ -72,9 +71,8 @@ public partial class PatientsViewModel : ObservableObject
             SelectedPatient,
             payload,
             _currentBegleiterNote,
-            pin: null,
-            autoCreateTask: false,
-            validityDays: ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
+            customPin: null,
+            customExpiresInDays: ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
 
         if (ok && session != null)
         {
@@ -438,7 +436,7 @@ public partial class PatientsViewModel : ObservableObject
             }
             catch { }
 
-            var shareWinExisting = new CompanionShareWindow(SelectedPatient, _currentBegleiterSession, praxis, preferredTab: null)
+            var shareWinExisting = new CompanionShareWindow(SelectedPatient, _currentBegleiterSession, praxis)
             {
                 Owner = System.Windows.Application.Current.MainWindow
             };
@@ -480,14 +478,13 @@ public partial class PatientsViewModel : ObservableObject
             SelectedPatient,
             basePayloadLegacy,
             _currentBegleiterNote,
-            pin: null,
-            autoCreateTask: false,
-            validityDays: ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
+            customPin: null,
+            customExpiresInDays: ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
 
         if (ok && session != null)
         {
             ApplyBegleiterSessionToUi(session);
-            var shareWin = new CompanionShareWindow(SelectedPatient, session, praxis, preferredTab: null)
+            var shareWin = new CompanionShareWindow(SelectedPatient, session, praxis)
             {
                 Owner = System.Windows.Application.Current.MainWindow
             };

@@ -328,7 +328,7 @@ public partial class PatientsViewModel
                             var attachmentsList = new List<string> { finalPdfPath };
                             if (hasXml) attachmentsList.Add(xmlPath);
 
-                            var (subject, body) = PraxismanagerV2.Helpers.InvoiceEmailTemplateHelper.BuildInvoiceEmail(praxis, SelectedPatient, newInvoice, hasXml, isSammel: true);
+                            var (subject, body) = PraxismanagerV2.Helpers.InvoiceEmailTemplateHelper.BuildInvoiceEmail(praxis, SelectedPatient, newInvoice, hasXml);
 
                             var prepWindow = App.Services.GetRequiredService<PraxismanagerV2.Views.Windows.EmailPreviewWindow>();
                             prepWindow.LoadDraft(
@@ -357,7 +357,7 @@ public partial class PatientsViewModel
         // saved, so there is no CanSaveData check.
         string tempPath = PraxismanagerV2.Helpers.FileSecurityHelper.GetTempFilePathForInvoice(invoice.RechnungsNummer);
         var items = await _databaseService.GetInvoiceItemsAsync(invoice.Id);
-        await _pdfService.GeneratePdfFromDataAsync(invoice, SelectedPatient, items, tempPath);
+        await _pdfService.GeneratePdfFromDataAsync(invoice, SelectedPatient, items, tempPath, false);
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(tempPath) { UseShellExecute = true }); } catch {}
     }
 
