@@ -114,7 +114,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 if (!string.IsNullOrWhiteSpace(cleanText))
                 {
                     var openSession = Application.Current?.Windows?.OfType<Views.Windows.TreatmentSessionWindow>()
-                        .FirstOrDefault(s => s.ViewModel.Patient.Id == SelectedPatient.Id);
+                        .FirstOrDefault(s => s.CurrentPatient?.Id == SelectedPatient.Id);
 
                     if (openSession != null)
                     {

@@ -246,7 +246,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     UpdatePatientSnapshot();
                     OnPropertyChanged(nameof(SelectedPatient));
                 }
-            }, initialSplitMode: false, onNewInvoiceRequested: (positions, diagnose) =>
+            }, onCreateInvoiceRequested: (positions, diagnose) =>
             {
                 // WICHTIG: Funktioniert auch, wenn das Behandlungsfenster noch geöffnet ist -
                 // die Rechnungsstellung passiert parallel im Hauptfenster.

@@ -203,9 +203,9 @@ public partial class PatientsViewModel : ObservableObject
             patient.DisplayName,
             AvailableTemplates,
             SelectedTemplate,
-            actionVerb: "Senden",
-            title: null,
-            allowAnamneseOption: ContractLinkSender.AnamneseAvailable(settings, _databaseService));
+            buttonText: "Senden",
+            header: null,
+            offerAnamnese: ContractLinkSender.AnamneseAvailable(settings, _databaseService));
 
         // Stops if the dialog is cancelled, or if neither a template nor the intake form was
         // chosen.

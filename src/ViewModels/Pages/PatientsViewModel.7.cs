@@ -206,7 +206,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                             await PraxismanagerV2.Helpers.PracticeSyncService.PushAsync(updatedSettings);
 
                         if (_databaseService is PraxismanagerV2.Services.DatabaseService svc)
-                            await svc.HealAndBackupSettingsInternalAsync(updateCloudLog: false, updateMetadata: true);
+                            await svc.HealAndBackupSettingsInternalAsync();
                     }
                     catch { /* lokal bleibt richtig */ }
                 });
