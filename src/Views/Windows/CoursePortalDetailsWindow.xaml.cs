@@ -748,13 +748,12 @@ public partial class CoursePortalDetailsWindow : Wpf.Ui.Controls.FluentWindow
         }
 
         var selector = new ContractSendWindow(
-            patientId: "",
-            availableTemplates: templates,
-            existingRecords: null,
-            headerHint: "Teilnehmer erhalten bei der Online-Buchung dieses Kurses jeweils einen persönlichen Link pro gewähltem Dokument in der Bestätigungsmail.",
-            primaryActionLabel: "Hinzufügen",
-            windowTitle: "Dokumente für Kurs wählen",
-            includeActions: false);
+            patientName: "",
+            templates: templates,
+            preselected: null,
+            hint: "Teilnehmer erhalten bei der Online-Buchung dieses Kurses jeweils einen persönlichen Link pro gewähltem Dokument in der Bestätigungsmail.",
+            buttonText: "Hinzufügen",
+            header: "Dokumente für Kurs wählen");
 
         if (selector.ShowDialog() != true) return;
 
@@ -1024,14 +1023,14 @@ public partial class CoursePortalDetailsWindow : Wpf.Ui.Controls.FluentWindow
         var interval = GetSelectedModalSeriesInterval();
 
         var generated = GermanHolidayAndCourseSeriesHelper.GenerateAdditionalSessions(
-            primaryDate: _primaryDate,
-            primaryStart: _defaultStartTime,
-            primaryEnd: _defaultEndTime,
+            startDate: _primaryDate,
+            startTime: _defaultStartTime,
+            endTime: _defaultEndTime,
             interval: interval,
-            seriesDays: null,
+            weekdays: null,
             endMode: "COUNT",
             totalCount: totalCount,
-            endDate: null,
+            untilDate: null,
             skipHolidays: false,
             stateCode: stateCode);
 
@@ -1076,9 +1075,9 @@ public partial class CoursePortalDetailsWindow : Wpf.Ui.Controls.FluentWindow
 
         var repaired = GermanHolidayAndCourseSeriesHelper.SkipHolidaysAndAppend(
             primaryDate: _primaryDate,
-            primaryStart: _defaultStartTime,
-            primaryEnd: _defaultEndTime,
-            existingSessions: current,
+            primaryStartTime: _defaultStartTime,
+            primaryEndTime: _defaultEndTime,
+            additionalSessions: current,
             interval: interval,
             stateCode: stateCode);
 
