@@ -6,14 +6,6 @@ namespace PraxismanagerV2.ViewModels.Pages;
 
 public partial class AppointmentsViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private string _newApptStartTime = string.Empty;
-
-    [ObservableProperty]
-    private string _newApptEndTime = string.Empty;
-
-    [ObservableProperty]
-    private string _newApptTitle = string.Empty;
 
     /// <summary>
     /// The link URL, its button text and the meeting-link flag are computed from the notes text, so
@@ -33,12 +25,6 @@ public partial class AppointmentsViewModel : ObservableObject
     [ObservableProperty]
     private string? _editingAppointmentId;
 
-    [ObservableProperty]
-    private ObservableCollection<string> _availableTimes = new();
-
-    [ObservableProperty]
-    private bool _isPatientSelectionEnabled;
-
     /// <summary>
     /// Refreshes both location filter bar flags, which depend on whether practice locations exist.
     /// </summary>
@@ -46,9 +32,6 @@ public partial class AppointmentsViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(ShowLegacyLocationFilterBar))]
     [NotifyPropertyChangedFor(nameof(ShowCustomLocationFilterBar))]
     private bool _hasPracticeLocations;
-
-    [ObservableProperty]
-    private string _newApptLocationId = PracticeLocationIds.Default;
 
     /// <summary>
     /// Ten computed properties read this flag, including the notes-link ones. Any new property that
@@ -67,11 +50,6 @@ public partial class AppointmentsViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(NotesLinkButtonText))]
     [NotifyPropertyChangedFor(nameof(HasCourseOnlineMeetingLink))]
     private bool _newApptIsGroupCourse;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CourseRightParticipantsTabHeader))]
-    [NotifyPropertyChangedFor(nameof(CourseParticipantsPreviewSummary))]
-    private string _newApptMaxParticipantsText = "0";
 
     /// <summary>
     /// The three IsCourseRight…Tab flags are refreshed whenever this changes, so this string alone
@@ -108,9 +86,6 @@ public partial class AppointmentsViewModel : ObservableObject
     private string _newApptCourseServiceText = "Beratung und Aufklärung, präventiv-orientierte zahnmedizinische Unterweisung";
 
     [ObservableProperty]
-    private string _newApptCourseDescription = string.Empty;
-
-    [ObservableProperty]
     private CourseCatalogOption? _selectedCourseCatalogOption;
 
     /// <summary>
@@ -125,17 +100,5 @@ public partial class AppointmentsViewModel : ObservableObject
     private bool _newApptIsOnlineCourse;
 
     [ObservableProperty]
-    private string _courseSeriesInterval = CourseSessionSeriesService.IntervalNone;
-
-    [ObservableProperty]
-    private string _courseSeriesCountText = CourseSessionSeriesService.DefaultMaxOccurrences.ToString();
-
-    [ObservableProperty]
     private bool _courseSeriesSkipHolidays;
-
-    [ObservableProperty]
-    private string _courseSeriesHolidayWarningText = string.Empty;
-
-    [ObservableProperty]
-    private string _courseCatalogSearchText = string.Empty;
 }

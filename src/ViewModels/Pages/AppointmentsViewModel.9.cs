@@ -143,10 +143,6 @@ public partial class AppointmentsViewModel : ObservableObject
     private ObservableCollection<CalendarDayModel> _monthDays = new();
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(WeekTodayPillState))]
-    private DateTime _currentWeekDate = DateTime.Today;
-
-    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(MonthTodayPillState))]
     private DateTime _currentMonthDate = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
 
@@ -196,13 +192,6 @@ public partial class AppointmentsViewModel : ObservableObject
     
     [ObservableProperty]
     private string _newApptTitle = string.Empty;
-    
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(NotesLinkUrl))]
-    [NotifyPropertyChangedFor(nameof(NotesLinkButtonText))]
-    [NotifyPropertyChangedFor(nameof(HasApptNotes))]
-    [NotifyPropertyChangedFor(nameof(HasCourseOnlineMeetingLink))]
-    private string _newApptNotes = string.Empty;
 
     public string HiddenTeamsLink { get; set; } = string.Empty;
     
@@ -218,21 +207,6 @@ public partial class AppointmentsViewModel : ObservableObject
     private string _newApptMaxParticipantsText = "8";
 
     public ObservableCollection<CourseParticipantPreviewItem> EditingCourseParticipantsPreview { get; } = new();
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCourseRightSettingsTab))]
-    [NotifyPropertyChangedFor(nameof(IsCourseRightParticipantsTab))]
-    [NotifyPropertyChangedFor(nameof(IsCourseRightNotesTab))]
-    private string _courseRightPanelTab = "SETTINGS";
-
-    [ObservableProperty]
-    private string _newApptCoursePriceText = "0,00";
-
-    [ObservableProperty]
-    private string _newApptCourseZiffer = string.Empty;
-
-    [ObservableProperty]
-    private string _newApptCourseServiceText = string.Empty;
 
     [ObservableProperty]
     private string _newApptCourseDescription = string.Empty;
