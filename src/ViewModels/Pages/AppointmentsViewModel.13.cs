@@ -26,11 +26,7 @@ namespace PraxismanagerV2.ViewModels.Pages
         /// </summary>
         [ObservableProperty][NotifyPropertyChangedFor(nameof(WeekTodayPillState))] private DateTime _currentWeekDate = DateTime.Today;
 
-        /// <summary>
-        /// The field initializer sets the backing field directly, so the value read from
-        /// SettingsSnapshot at construction does not call OnIsUltraChanged or reload anything.
-        /// </summary>
-        [ObservableProperty] private bool _isUltra = SettingsSnapshot.IsUltraMode;
+        [ObservableProperty] private bool _isUltra;
 
         [ObservableProperty] private bool _newApptIsHouseCall = false;
 

@@ -137,14 +137,14 @@ namespace PraxismanagerV2.ViewModels.Pages
 
                 try
                 {
-                    var list = await _patientService.SearchPatientsAsync(value);
+                    var list = await _db.SearchPatientsAsync(value);
                     if (token.IsCancellationRequested) return;
 
                     await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                     {
                         if (!token.IsCancellationRequested)
                         {
-                            SearchedPatients = new System.Collections.ObjectModel.ObservableCollection<PatientEntity>(list);
+                            FilteredPatients = new System.Collections.ObjectModel.ObservableCollection<PatientEntity>(list);
                         }
                     });
                 }

@@ -91,49 +91,6 @@ namespace PraxismanagerV2.ViewModels.Pages
     finally { _cloudSyncLock.Release(); }
     }
 
-        // Der neue, hyperschnelle Echtzeit-Filter (Entprellt / Debounced)
-        partial void OnPatientSearchChanged(string value)
-        {
-            // Each keystroke cancels the previous pending search and replaces its token, so only
-            // the last input within 300 ms reaches the list.
-            _searchCts?.Cancel();
-            _searchCts?.Dispose();
-            _searchCts = new CancellationTokenSource();
-            var token = _searchCts.Token;
-
-            Task.Run(async () =>
-            {
-                try
-                {
-                    // 300ms warten, um einzelne Tastenanschläge zu bündeln
-                    await Task.Delay(300, token);
-                    // This check stops a search that was superseded after its delay finished
-                    // without throwing.
-                    if (token.IsCancellationRequested) return;
-
-                    // Empty or whitespace input lists the first 50 patients by surname. Otherwise,
-                    // first or last name is matched case-insensitively, and the result is also
-                    // capped at 50.
-                    var filtered = string.IsNullOrWhiteSpace(value)
-                        ? Patients.OrderBy(p => p.Nachname).Take(50).ToList() // Initial nur 50 laden
-                        : Patients.Where(x => (x.Nachname != null && x.Nachname.Contains(value, StringComparison.OrdinalIgnoreCase)) || 
-                                               (x.Vorname != null && x.Vorname.Contains(value, StringComparison.OrdinalIgnoreCase)))
-                                   .OrderBy(p => p.Nachname).Take(50).ToList();
-                                   
-                    // The bound list is rebuilt on the dispatcher thread.
-                    Application.Current.Dispatcher.Invoke(() =>
-                    {
-                        // This re-check happens on the UI thread, because a newer keystroke may
-                        // have cancelled this search while it was filtering.
-                        if (token.IsCancellationRequested) return;
-                        FilteredPatients.Clear();
-                        foreach (var pat in filtered) FilteredPatients.Add(pat);
-                    });
-                }
-                catch (TaskCanceledException) { }
-            }, token);
-        }
-
         // Nach dem Verschieben eines Termins: Teilnehmer bzw. Patient per E-Mail informieren
         private async Task NotifyAppointmentMovedAsync(AppointmentEntity appt, DateTime oldStart)
         {

@@ -554,7 +554,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             }
 
             _snackbar.Show("Gespeichert", "Termin wurde erfolgreich im Kalender eingetragen.", ControlAppearance.Success, new SymbolIcon(SymbolRegular.Checkmark24), TimeSpan.FromSeconds(3));
-            await AskSendRescheduleAsync(appt, oldStartEdit);
+            await NotifyAppointmentMovedAsync(appt, oldStartEdit);
         }
 
         public async Task MoveAppointmentAsync(AppointmentDisplayModel model, DateTime newStartTime)
@@ -586,7 +586,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             model.Appointment.EndTime = newStartTime + duration;
 
             await SaveMovedAppointmentAsync(model);
-            await AskSendRescheduleAsync(model.Appointment, oldStartMoved);
+            await NotifyAppointmentMovedAsync(model.Appointment, oldStartMoved);
         }
 
     }

@@ -438,37 +438,11 @@ public partial class AppointmentsViewModel : ObservableObject
             {
                 try
                 {
-                    // Prüfen, ob bei den Settings "Synchronisation aktiv" eingeschaltet ist:
-                    var settings = await _db.GetGoogleCalendarSettingsAsync();
-                    if (settings != null && settings.SyncOnSave)
-                    {
-                        var allCalendars = await _db.GetAllGoogleCalendarsAsync();
-                        if (allCalendars.Count > 0)
-                        {
-                            // The target calendar is the one with the highest DisplayOrder.
-                            var newestCal = allCalendars.OrderByDescending(c => c.DisplayOrder).First();
-                            var ownerData = new
-                            {
-                                calendarName = newestCal.CalendarName,
-                                deviceId = GoogleCalendarService.GetDeviceId()
-                            };
-
-                            var svc = new GoogleCalendarService(_db);
-                            if (svc.IsAuthorized)
-                            {
-                                await svc.DeleteAppointmentAsync(apptToDeleteGoogle, newestCal.GoogleCalendarId, ownerData);
-                                // Synchronisiere Patientenkarte auf Google Calendar
-                                if (!string.IsNullOrWhiteSpace(apptToDeleteGoogle.PatientId))
-                                {
-                                    try
-                                    {
-                                        await SyncPatientCardToGoogleAsync(apptToDeleteGoogle.PatientId);
-                                    }
-                                    catch { }
-                                }
-                            }
-                        }
-                    }
+                    // Imported events carry an "IMPORT_" prefix that is stripped to get the Google
+                    // event id; a staff calendar copy is removed as well.
+                    if (!string.IsNullOrEmpty(apptToDeleteGoogle.GoogleEventId))
+                        await _googleCalendar.DeleteEventAsync(apptToDeleteGoogle.GoogleEventId.Replace("IMPORT_", ""));
+                    await DeleteStaffGoogleEventAsync(apptToDeleteGoogle);
                 }
                 catch { }
             });

@@ -110,7 +110,6 @@ namespace PraxismanagerV2.ViewModels.Pages
                 {
                     try
                     {
-                        var ownerId = AuthService.GetCurrentUserId();
                         // Remove BillingHash so the termin is considered "changed" after a move,
                         // which causes both Google Calendar and Nextcloud to be updated.
                         if (!string.IsNullOrEmpty(model.Appointment.BillingHash))
@@ -118,16 +117,9 @@ namespace PraxismanagerV2.ViewModels.Pages
                             model.Appointment.BillingHash = null;
                             await _db.SaveAppointmentAsync(model.Appointment);
                         }
-                        var result = await GoogleCalendarService.SyncAppointmentAsync(model.Appointment, patMove, ownerId, cleanNotesCopy);
-                        // The appointment is saved again only when the calendar returns a
-                        // different event id.
-                        if (result != null && result != model.Appointment.GoogleEventId)
-                        {
-                            model.Appointment.GoogleEventId = result;
-                            await _db.SaveAppointmentAsync(model.Appointment);
-                        }
+                        await PushModifiedEventToGoogle(model, patMove != null, patMove, cleanNotesCopy ?? string.Empty);
                     }
-                    catch (Exception ex) { AppLogger.LogError("Termin-Sync fehlgeschlagen", ex); }
+                    catch (Exception ex) { BreadcrumbLogger.LogError("Termin-Sync fehlgeschlagen", ex); }
                 });
             }
         }
