@@ -86,6 +86,7 @@ public class CoursePortalOptionsModel
     // Serienkopplung
     public string PrimaryCourseAppointmentId { get; set; } = string.Empty;
     public string CourseSeriesGroupId { get; set; } = string.Empty;
+    public string CoursePaymentLinkId { get; set; } = string.Empty;
     /// <summary>
     /// FromJson normalizes every value other than OPEN_SERIES (any casing) to CLOSED_BLOCK.
     /// </summary>

@@ -336,7 +336,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 // A multi-day appointment appears on every date it touches. All-day entries sort
                 // first, then by start time.
                 var dayAppts = allAppts.Where(a => a.Appointment.StartTime.Date <= dayDate.Date && a.Appointment.EndTime.Date >= dayDate.Date)
-                                       .OrderBy(a => a.Appointment.AllDay ? 0 : 1)
+                                       .OrderBy(a => a.IsAllDay ? 0 : 1)
                                        .ThenBy(a => a.Appointment.StartTime)
                                        .ToList();
                 foreach (var dayAppt in dayAppts)

@@ -502,8 +502,7 @@ public partial class AppointmentsViewModel : ObservableObject
             appSettings.DocumentTemplates,
             NewApptDate,
             NewApptStartTime,
-            NewApptEndTime,
-            isAdmin: false)
+            NewApptEndTime)
         {
             Owner = System.Windows.Application.Current.MainWindow
         };

@@ -39,11 +39,14 @@ public partial class AppointmentsViewModel : ObservableObject
     {
         EditingCourseParticipantsPreview.Clear();
 
+        // Dark colours are used if either the UI theme or the practice setting is dark. The dark
+        // values carry an alpha byte, so backgrounds are semi-transparent.
+        var dark = IsDarkUiThemeActive() || GetPraxisSettings().IsDarkMode;
+
         // The tour demo returns fixed rows before any cache lookup, so the demo id never has to
         // exist in the participant cache.
         if (_isCourseTourDemoActive)
         {
-            var dark = IsDarkUiThemeActive() || GetPraxisSettings().IsDarkMode;
             var circleBgP = CourseParticipantRowVm.ParseBrush(dark ? "#2E4C1D95" : "#EDE9FE");
             var circleFgP = CourseParticipantRowVm.ParseBrush(dark ? "#EDE9FE" : "#5B21B6");
             var paidBg = CourseParticipantRowVm.ParseBrush(dark ? "#2E065F46" : "#DCFCE7");
@@ -145,10 +148,6 @@ public partial class AppointmentsViewModel : ObservableObject
 
         // Datum des angezeigten Termins — für die Erkennung tagesbezogener Absagen.
         var apptDate = editingAppt?.StartTime ?? NewApptDate;
-
-        // Dark colours are used if either the UI theme or the practice setting is dark. The dark
-        // values carry an alpha byte, so backgrounds are semi-transparent.
-        var dark = IsDarkUiThemeActive() || GetPraxisSettings().IsDarkMode;
 
         var activeCount = 0;
         var waitlistCount = 0;

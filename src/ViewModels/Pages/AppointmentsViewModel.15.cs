@@ -14,18 +14,12 @@ using CommunityToolkit.Mvvm.Messaging;
 using Wpf.Ui.Controls;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
-using PraxismanagerV2.Core.Data;
 using PraxismanagerV2.ViewModels;
 using PraxismanagerV2.Helpers;
 using Appointment = PraxismanagerV2.Core.Models.AppointmentEntity;
 using Patient = PraxismanagerV2.Core.Models.PatientEntity;
 using Brush = System.Windows.Media.Brush;
 using Color = System.Drawing.Color;
-using PraxismanagerV2.Documents;
-using PraxismanagerV2.Encounter.Services;
-using PraxismanagerV2.Features.Apotheke.ViewModels;
-using PraxismanagerV2.Messaging;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Views.Pages;
 

@@ -8,8 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
-using PraxismanagerV2.Core.Data;
 using PraxismanagerV2.Views.Pages;
 using PraxismanagerV2.Views.Windows;
 using PraxismanagerV2.ViewModels;

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using PraxismanagerV2.Data;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
 using System;
@@ -52,7 +51,6 @@ using Wpf.Ui.Appearance;
 using Velopack; 
 using System.Windows.Controls; 
 using PraxismanagerV2.Views.Windows;
-using PraxismanagerV2.Core.Services;
 
 namespace PraxismanagerV2.ViewModels.Pages;
 

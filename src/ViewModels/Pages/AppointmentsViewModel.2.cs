@@ -11,16 +11,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.ComponentModel;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Services.Messenger;
 using System.Net.Http;
 using System.Text.Json;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
-using PraxismanagerV2.Resources;
-using PraxismanagerV2.Views.Dialogs;
-using PraxismanagerV2.Documents;
 using System.Windows.Controls;
-using PraxismanagerV2.Services.Save;
 using PraxismanagerV2.Views.Pages;
 using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Helpers;
@@ -142,7 +137,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             }
 
             // Raum/Besitzer auflösen (kann false liefern bei abgebrochener Kollisions-Auflösung).
-            if (!ApplyRoomAndOwner(appt, isUpdate: !string.IsNullOrEmpty(EditingAppointmentId)))
+            if (!ApplyRoomAndOwner(appt, isEdit: !string.IsNullOrEmpty(EditingAppointmentId)))
                 return;
             var oldStartEdit = string.IsNullOrEmpty(EditingAppointmentId)
                 ? default(DateTime)
@@ -570,7 +565,7 @@ namespace PraxismanagerV2.ViewModels.Pages
 
             // The grid is redrawn from the stored entities, which still hold the old times, so a
             // denied drop does not stay on screen.
-            if (!EnsureCanEdit(model, openDetailOnDenied: true))
+            if (!EnsureCanEdit(model, showInfo: true))
             {
                 await RefreshCalendarsAsync(false, false, false,
                     _allAppointmentEntities.Count > 0 ? _allAppointmentEntities : null);

@@ -12,7 +12,6 @@ using Microsoft.Data.Sqlite;
 
 using Wpf.Ui;
 using Wpf.Ui.Controls;
-using PraxismanagerV2.Core.Data;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Services;
@@ -105,7 +104,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                         var stornoPdfPath = Path.Combine(tempFolder, $"Stornorechnung_{stornoInfo.Invoice.RechnungsNummer}.pdf");
                         // If PDF generation throws, the catch skips this recipient entirely and no
                         // cancellation mail is sent to them at all.
-                        await pdfService.GeneratePdfFromDataAsync(stornoInfo.Invoice, stornoInfo.Patient, stornoInfo.Items, stornoPdfPath, includeVoucher: false, isLandscape: false);
+                        await pdfService.GeneratePdfFromDataAsync(stornoInfo.Invoice, stornoInfo.Patient, stornoInfo.Items, stornoPdfPath, false, false);
                         // The attachment, the combined subject and the invoice hint are only added
                         // when the file really exists. Otherwise the plain cancellation mail goes
                         // out.

@@ -439,7 +439,7 @@ public partial class AppointmentsViewModel : ObservableObject
         RefreshPermissionBindings();
 
         // 1. Rooms/Users kick off in the background — they don't affect the appointment render path.
-        var teamTask = LoadRoomsAndTeamAsync(showErrors: false);
+        var teamTask = LoadRoomsAndTeamAsync();
 
         // 2. Patients: prefer PatientsViewModel's already-loaded list (zero DB hit). Falls back to DB only when empty.
         var previousPatient = SelectedPatient;

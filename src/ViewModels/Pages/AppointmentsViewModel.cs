@@ -1,6 +1,5 @@
 using System;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Views.Dialogs;
 using PraxismanagerV2.Views.Pages;
 using System.Globalization;
 using System.Linq;
@@ -9,12 +8,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Core;
-using PraxismanagerV2.Services.Calendar;
-using PraxismanagerV2.Services.Exchange;
-using PraxismanagerV2.Services.GoogleCalendar;
-using PraxismanagerV2.Services.Patients;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
 using System.Text.RegularExpressions;
@@ -61,7 +55,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     }
                 }
             }
-            if (!EnsureCanEdit(model, showWarning: true)) return;
+            if (!EnsureCanEdit(model, showInfo: true)) return;
 
             if (model.Appointment.IsAbgerechnet)
             {

@@ -407,7 +407,7 @@ public partial class AppointmentsViewModel : ObservableObject
             try { calConfigs = _googleCalendar.GetCalendarConfigs(); } catch { /* Offline: keine Konfigurationen */ }
         }
 
-        _ = SyncExternalCalendarsCoreAsync(praxis, isPremium, hasActiveConnection, activeGoogleAuthDir, allTags, calConfigs, forceSync: false);
+        _ = SyncExternalCalendarsCoreAsync(praxis, isPremium, hasActiveConnection, activeGoogleAuthDir, allTags, calConfigs, forceCloudSync: false);
     }
 
     [RelayCommand]

@@ -53,7 +53,7 @@ public partial class RoomsCalendarView : UserControl
                 _nowTimer.Start();
                 // Refreshes rooms and team without a loading indicator. The call is not awaited.
                 if (_vm != null)
-                    _vm.LoadRoomsAndTeamAsync(showLoading: false);
+                    _vm.LoadRoomsAndTeamAsync();
                 QueueRebuild(force: true);
             }
             else
@@ -1054,7 +1054,7 @@ public partial class RoomsCalendarView : UserControl
             e.Handled = true;
             // The edit check runs on every click because the card is also shown for appointments
             // the user may only view.
-            if (!vm.EnsureCanEdit(a, showMessage: true)) return;
+            if (!vm.EnsureCanEdit(a, showInfo: true)) return;
             if (vm.EditAppointmentCommand.CanExecute(a)) vm.EditAppointmentCommand.Execute(a);
         };
         // Hover only widens the left stripe. The top, right and bottom widths are kept so a
