@@ -180,7 +180,7 @@ public partial class AppointmentsViewModel : CommunityToolkit.Mvvm.ComponentMode
             {
                 try
                 {
-                    var (refunded, _) = await PraxismanagerV2.Core.Models.PassCardService.RefundSingleCourseSessionAsync(_db, plan.CardId, "COURSEPART:" + plan.Participant.Id);
+                    var (refunded, _, _, _) = await PraxismanagerV2.Core.Models.PassCardService.RefundSingleCourseSessionAsync(_db, plan.CardId, "COURSEPART:" + plan.Participant.Id);
                     if (refunded) refundedStampSum++;
                 }
                 catch { }

@@ -37,7 +37,7 @@ public partial class AppointmentsViewModel : ObservableObject
                 // session credited back.
                 var linkedPass = (await PassCardService.GetPassCardsForPatientAsync(
                     _db, model.Appointment.PatientId))
-                    .FirstOrDefault(p => p.Sessions.Any(s => s.AppointmentId == model.Appointment.Id));
+                    .FirstOrDefault(p => p.RedeemedSessions.Any(s => s.AppointmentId == model.Appointment.Id));
                 if (linkedPass != null)
                 {
                     isPassCardLinked = true;

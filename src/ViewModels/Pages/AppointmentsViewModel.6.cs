@@ -295,7 +295,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                                     string pdfPath = Path.Combine(pdfDir, $"{stornoInvoice.RechnungsNummer}_{p.Nachname}.pdf");
                                     
                                     var pdfService = App.Services.GetRequiredService<IPdfGenerationService>();
-                                    await pdfService.GeneratePdfFromDataAsync(stornoInvoice, p, stornoItems, pdfPath);
+                                    await pdfService.GeneratePdfFromDataAsync(stornoInvoice, p, stornoItems, pdfPath, false);
                                     
                                     // Failure to open the PDF viewer is ignored because the
                                     // invoice and file are already saved.

@@ -508,7 +508,7 @@ public partial class AppointmentsViewModel : ObservableObject
         var cloudTask = SyncExternalCalendarsCoreAsync(
             praxis, isPremium, hasActiveConnection, activeGoogleAuthDir,
             allTags, calConfigs,
-            forceSync: forceCloudSync,
+            forceCloudSync: forceCloudSync,
             initialAppointments: initialAppointments);
 
         // Without waiting, the cloud sync continues in the background after the local data is

@@ -199,7 +199,7 @@ namespace PraxismanagerV2.Views.Pages
             _suppressTabPrefSave = true;
             try
             {
-                RoomsCalendar.ApplySavedUserPreferences(skipMainView: true);
+                RoomsCalendar.ApplySavedUserPreferences();
                 // When no tab is saved, the week view is used. "kurse" is accepted the same way as
                 // "courses".
                 var tab = (CalendarViewPrefsHelper.GetForCurrentUser().MainTab ?? "week").Trim().ToLowerInvariant();
@@ -266,7 +266,7 @@ namespace PraxismanagerV2.Views.Pages
         public void OpenRoomsManager()
         {
             SelectTab("rooms");
-            RoomsCalendar.OpenManageDialog(templatesOnly: false);
+            RoomsCalendar.OpenManageDialog();
         }
 
         private void UpdateMaxHeight(System.Windows.Window window)
