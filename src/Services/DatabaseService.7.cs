@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Views;
-using static PraxismanagerV2.Models.AppModels;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using PraxismanagerV2.Helpers;
-using PraxismanagerV2.Services.Outlook;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.ViewModels;
 using Tesseract;

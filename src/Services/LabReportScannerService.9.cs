@@ -9,7 +9,6 @@ using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
 using Sdcb.PaddleOCR;
 using Sdcb.PaddleOCR.Models;
-using Sdcb.PaddleOCR.Models.LocalV3;
 using Tesseract;
 namespace PraxismanagerV2.Services
 {

@@ -1,6 +1,5 @@
-using System;
-using System.Threading.Tasks;
 using System.Windows;
+using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Views.Windows;
 using Velopack;
@@ -8,41 +7,47 @@ using Velopack;
 namespace PraxismanagerV2.Services;
 
 /// <summary>
-/// Program updates through Velopack: looks for a newer release on the update server, downloads it
-/// and installs it now or, when the user defers, on the next call of InstallPendingUpdateAsync.
-/// Outside an installed copy (e.g. a development build) nothing happens.
+/// Update im laufenden Betrieb: fragt per UpdatePromptWindow nach; wer ablehnt, bekommt das
+/// Update als zurückgestelltes Update (Banner im Hauptfenster) angeboten.
 /// </summary>
 public class UpdateService : IUpdateService
 {
-    private const string UpdateUrl = "https://update-server.example/updates";
-    private readonly UpdateManager _manager = new(UpdateUrl);
     private UpdateInfo? _pending;
 
     public async Task CheckAndPrepareUpdateAsync()
     {
-        if (!_manager.IsInstalled) return;
-        var info = await _manager.CheckForUpdatesAsync();
-        if (info == null) return;
-        await _manager.DownloadUpdatesAsync(info);
-        _pending = info;
+        var mgr = UpdateHelper.CreateManager();
+        if (!mgr.IsInstalled) return;
+        var update = await mgr.CheckForUpdatesAsync();
+        if (update == null) return;
+        _pending = update;
 
-        var answer = AppDialog.Show(
-            $"Die Version {info.TargetFullRelease.Version} ist bereit. Jetzt installieren und das Programm neu starten?",
-            "Update bereit", MessageBoxButton.YesNo, MessageBoxImage.Question);
-        if (answer == MessageBoxResult.Yes)
-            _manager.ApplyUpdatesAndRestart(info);
+        string serverVersion = update.TargetFullRelease.Version.ToString();
+        var prompt = new UpdatePromptWindow(mgr.CurrentVersion?.ToString() ?? "?", serverVersion)
+        {
+            Owner = Application.Current?.MainWindow,
+            OnUpdateConfirmed = async progress =>
+            {
+                // Download bis 70 %, danach Entpacken/Anwenden.
+                await mgr.DownloadUpdatesAsync(update, p => progress(p * 70 / 100));
+                progress(100);
+                CloseButler.SkipNextExitPrompt();
+                mgr.WaitExitThenApplyUpdates(update.TargetFullRelease, false, true);
+                Application.Current?.Shutdown();
+            }
+        };
+        prompt.ShowDialog();
+        if (!prompt.ShouldUpdate)
+            AppSession.SetDeferredUpdate(serverVersion);
     }
 
     public async Task InstallPendingUpdateAsync()
     {
-        if (!_manager.IsInstalled) return;
-        if (_pending == null)
-        {
-            var info = await _manager.CheckForUpdatesAsync();
-            if (info == null) return;
-            await _manager.DownloadUpdatesAsync(info);
-            _pending = info;
-        }
-        _manager.ApplyUpdatesAndRestart(_pending);
+        if (_pending == null) return;
+        var update = await UpdateHelper.CheckAndDownloadUpdateAsync(useBetaChannel: false);
+        if (update == null) return;
+        CloseButler.SkipNextExitPrompt();
+        UpdateHelper.UpdateAndRestart(update);
+        Application.Current?.Shutdown();
     }
 }
