@@ -18,8 +18,6 @@ namespace PraxismanagerV2.ViewModels.Pages
         private bool _hasOpenTreatments;
         [ObservableProperty]
         private int _openTreatmentsCount;
-        [ObservableProperty]
-        private string _openTreatmentsWarningText;
 
         partial void OnShowInactiveCompanionsChanged(bool value)
         {

@@ -113,15 +113,8 @@ namespace PraxismanagerV2.ViewModels.Pages
         [ObservableProperty]
         private ObservableCollection<CompanionOverviewItem> _companionItems = new();
         [ObservableProperty] private string _companionSearchText = string.Empty;
-        [ObservableProperty] private string _companionTabHeader = "Therapie-Begleiter";
-        [ObservableProperty] private bool _companionsEmpty = true;
         [ObservableProperty]
         private ObservableCollection<ContractOverviewItem> _contractItems = new();
-        [ObservableProperty] private string _contractTabHeader = "Verträge";
-        [ObservableProperty] private bool _contractsEmpty = true;
-        [ObservableProperty] private ObservableCollection<WebAnamneseDto> _inboxItems = new();
-        [ObservableProperty] private ObservableCollection<PendingAnamneseModel> _pendingItems = new();
-        [ObservableProperty] private ObservableCollection<DynamicCategoryItem> _selectedInboxDynamicView = new();
         [ObservableProperty] private string _selectedInboxMasterDataMismatchText = string.Empty;
         [ObservableProperty] private string _limitText = string.Empty;
         [ObservableProperty] private string _lockScreenTitle = "Addon-Bereich gesperrt";
@@ -158,10 +151,7 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         private string _lastSavedConfigSnapshot = string.Empty;
         private List<OpenTreatmentOverviewItem> _allOpenTreatmentItems = new();
-        [ObservableProperty] private ObservableCollection<OpenTreatmentOverviewItem> _openTreatmentItems = new();
         [ObservableProperty] private string _openTreatmentSearchText = string.Empty;
-        [ObservableProperty] private string _treatmentTabHeader = "Behandlungen";
-        [ObservableProperty] private bool _openTreatmentsEmpty = true;
         [ObservableProperty] private string _openTreatmentsWarningText = string.Empty;
 
         public AnamneseInboxViewModel(

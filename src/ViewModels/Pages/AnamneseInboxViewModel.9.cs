@@ -65,23 +65,9 @@ namespace PraxismanagerV2.ViewModels.Pages
             catch { }
         }
 
-        // ── Companion Overview Tab ────────────────────────────────────────────
-
-        /// <summary>Die im Tab "Companion-Anmeldelink" angezeigte Patientenliste.</summary>
-        [ObservableProperty]
-        private ObservableCollection<CompanionOverviewItem> _companionItems = new();
-
         /// <summary>Aktuell ausgewählter Datensatz im Companion-Overview.</summary>
         [ObservableProperty]
         private CompanionOverviewItem? _selectedCompanionItem;
-
-        /// <summary>True = auch ins Archiv verschobene Patienten anzeigen.</summary>
-        [ObservableProperty]
-        private bool _showInactiveCompanions;
-
-        /// <summary>Suchfeld im Companion-Overview.</summary>
-        [ObservableProperty]
-        private string _companionSearchText = "";
 
         /// <summary>
         /// The count in parentheses starts at zero.
@@ -91,15 +77,6 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         [ObservableProperty]
         private bool _companionsEmpty;
-
-        [ObservableProperty]
-        private bool _isSyncingAllCompanions;
-
-        // ── Einwilligungserklärungen Tab ─────────────────────────────────────
-
-        /// <summary>Liste der Patienten im Einwilligungserklärungen-Tab.</summary>
-        [ObservableProperty]
-        private ObservableCollection<ContractOverviewItem> _contractItems = new();
 
         /// <summary>True = unterzeichnete Verträge auch anzeigen (Default: nur Offene).</summary>
         [ObservableProperty]
@@ -118,9 +95,6 @@ namespace PraxismanagerV2.ViewModels.Pages
         private ObservableCollection<PendingAnamneseModel> _pendingItems = new();
 
         [ObservableProperty]
-        private bool _isLoading;
-
-        [ObservableProperty]
         private WebAnamneseDto? _selectedInboxItem;
 
         [ObservableProperty]
@@ -128,32 +102,6 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         [ObservableProperty]
         private bool _hasSelectedInboxMasterDataMismatch;
-
-        [ObservableProperty]
-        private string _selectedInboxMasterDataMismatchText = "";
-
-        // ── Sperr-Modus (Lock Screen) ───────────────────────────────────────
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsLocked))]
-        private bool _isUnlocked;
-
-        [ObservableProperty]
-        private string _limitText = "";
-
-        [ObservableProperty]
-        private bool _isLimitWarningVisible;
-
-        [ObservableProperty]
-        private string _lockScreenTitle = "";
-
-        [ObservableProperty]
-        private string _lockScreenMessage = "";
-
-        // ── Dynamische Konfiguration ──
-
-        [ObservableProperty]
-        private FormConfigModel _formConfig = new();
 
         [ObservableProperty]
         private AnamneseFormProfileModel? _selectedFormProfile;
@@ -165,9 +113,6 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         [ObservableProperty]
         private OpenTreatmentOverviewItem? _selectedOpenTreatmentItem;
-
-        [ObservableProperty]
-        private string _openTreatmentSearchText = "";
 
         [ObservableProperty]
         private string _treatmentTabHeader = "🦷 Offene Behandlungsübergaben (0)";

@@ -28,13 +28,8 @@ namespace PraxismanagerV2.ViewModels.Pages;
 
 public partial class AnamneseInboxViewModel : ObservableObject
 {
-    // Therapie-Begleiter
-    [ObservableProperty] private CompanionOverviewItem? _selectedCompanionItem;
     [ObservableProperty] private bool _showInactiveCompanions = false;
     [ObservableProperty] private bool _isSyncingAllCompanions = false;
-
-    // Vertrags-Anfragen
-    [ObservableProperty] private bool _showSignedContracts;
 
     private readonly IDatabaseService _db;
     private readonly ISnackbarService _snackbar;
@@ -53,34 +48,14 @@ public partial class AnamneseInboxViewModel : ObservableObject
     [ObservableProperty]
     private bool _isLimitWarningVisible = false;
 
-    // Inbox State
-    [ObservableProperty]
-    private WebAnamneseDto? _selectedInboxItem;
-
-    [ObservableProperty]
-    private bool _hasSelectedInboxMasterDataMismatch;
-
     // Form config: Profil-Verwaltung (Multi-Formular-Builder)
     private bool _isSyncingFormProfile;
     private AnamneseFormProfileModel? _activeProfileBacking;
-    [ObservableProperty] private AnamneseFormProfileModel? _selectedFormProfile;
 
     private const string PendingNoteCategory = "AnamneseAnfrage";
 
     // Guard gegen mehrere gleichzeitig geöffnete Nachfrage-Dialoge
     private bool _isPromptingUnsavedConfig;
-
-    // ==============================
-    // Open-Treatments-Tab State
-    // ==============================
-    [ObservableProperty]
-    private OpenTreatmentOverviewItem? _selectedOpenTreatmentItem;
-
-    [ObservableProperty]
-    private bool _hasOpenTreatments;
-
-    [ObservableProperty]
-    private int _openTreatmentsCount;
 
     // ==========================================
     // THERAPIE-BEGLEITER (Patienten-Companion-Modell)

@@ -13,12 +13,6 @@ public partial class StatisticsViewModel : ObservableObject
     /// stay partial so the generated half can compile.
     /// </summary>
     [ObservableProperty] private decimal _totalProfit = 0.00m;
-    /// <summary>
-    /// Text values start as empty strings rather than null, so bound text shows nothing until one
-    /// is set.
-    /// </summary>
-    [ObservableProperty] private string _revenueYoYText = "";
-    [ObservableProperty] private string _profitYoYText = "";
     [ObservableProperty] private decimal _profitMarginPercent = 0.00m;
     [ObservableProperty] private decimal _expenseRatioPercent = 0.00m;
     [ObservableProperty] private decimal _forecastYearRevenue = 0.00m;
@@ -26,17 +20,10 @@ public partial class StatisticsViewModel : ObservableObject
     [ObservableProperty] private decimal _recommendedTaxReserve = 0.00m;
     [ObservableProperty] private decimal _netAvailableProfit = 0.00m;
     [ObservableProperty] private decimal _monthlyFixedCosts = 0.00m;
-    [ObservableProperty] private string _breakEvenSummaryText = "";
 
     [ObservableProperty] private bool _isKleinunternehmerRegime = false;
     [ObservableProperty] private double _kleinunternehmerPercent = 0.0;
-    [ObservableProperty] private string _kleinunternehmerStatusText = "";
-    [ObservableProperty] private string _kleinunternehmerStatusColor = "";
-    [ObservableProperty] private string _taxRegimeTitle = "";
-    [ObservableProperty] private string _taxRegimeDescription = "";
     [ObservableProperty] private bool _hasOpenReverseChargeLiability = false;
-    [ObservableProperty] private string _openReverseChargeInfoText = "";
-    [ObservableProperty] private string _datevConfigSummaryText = "";
 
     [ObservableProperty] private decimal _elsterKz46Net = 0.00m;
     [ObservableProperty] private decimal _elsterKz47Tax = 0.00m;
@@ -44,7 +31,6 @@ public partial class StatisticsViewModel : ObservableObject
     [ObservableProperty] private decimal _elsterKz85Tax = 0.00m;
     [ObservableProperty] private decimal _elsterKz67Vorsteuer = 0.00m;
     [ObservableProperty] private decimal _elsterEurKz186 = 0.00m;
-    [ObservableProperty] private string _elsterSpickzettelHint = "";
 
     [ObservableProperty] private decimal _effectiveHourlyRate = 0.00m;
     [ObservableProperty] private decimal _singleTreatmentHourlyRate = 0.00m;

@@ -59,37 +59,6 @@ namespace PraxismanagerV2.ViewModels.Pages
             public bool IsZusatzProfil { get; set; }
         }
 
-        // ══════════════════════════════════════════════════════════════════════════
-        // KPI STRIP LIVE AUSWERTUNG (EIGENFAKTOR-KENNZAHLEN)
-        // ══════════════════════════════════════════════════════════════════════════
-        [ObservableProperty] private decimal _returningCustomersRatePercent;
-        [ObservableProperty] private decimal _averageRevenuePerCustomer;
-        [ObservableProperty] private decimal _averageVisitsPerCustomer;
-        [ObservableProperty] private decimal _totalOpenReceivables;
-        [ObservableProperty] private decimal _overdueReceivables;
-        [ObservableProperty] private int _openInvoicesCount;
-        [ObservableProperty] private int _overdueInvoicesCount;
-        [ObservableProperty] private double _averagePaymentDays;
-        [ObservableProperty] private decimal _onTimePaymentRatePercent;
-        [ObservableProperty] private decimal _collectionRatePercent;
-
-        // Grid- und Diagrammdatenstrukturen
-        [ObservableProperty] private ObservableCollection<BwaMonthRow> _monthlyRows = new();
-        [ObservableProperty] private ObservableCollection<BwaMonthRow> _quarterlyRows = new();
-        [ObservableProperty] private ObservableCollection<ExpenseCategoryBreakdownRow> _expenseCategories = new();
-        [ObservableProperty] private ObservableCollection<RevenueStreamRow> _revenueStreams = new();
-        [ObservableProperty] private ObservableCollection<ServiceRankingRow> _topServices = new();
-        [ObservableProperty] private ObservableCollection<PaymentMethodBreakdownRow> _paymentMethods = new();
-        [ObservableProperty] private ObservableCollection<InsuranceBreakdownRow> _insuranceBreakdown = new();
-        [ObservableProperty] private ObservableCollection<TopCustomerRow> _topCustomers = new();
-        [ObservableProperty] private ObservableCollection<ReceivablesAgingBucket> _agingBuckets = new();
-        // ══════════════════════════════════════════════════════════════════════════
-        // EXPORT & ARCHIVIERUNGS-ZENTRUM STATUS
-        // ══════════════════════════════════════════════════════════════════════════
-        [ObservableProperty] private bool _isExporting;
-        [ObservableProperty] private double _exportProgress;
-        [ObservableProperty] private string _exportStatusMessage;
-
         internal static bool IsReducedVatRate(InvoiceEntity invoice, string taxNote)
         {
             // A matching tax note decides the result before the amounts are checked. The text

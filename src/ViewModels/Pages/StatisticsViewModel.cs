@@ -79,41 +79,14 @@ public partial class StatisticsViewModel : ObservableObject
     // --- BWA & KPIs ---
     [ObservableProperty] private decimal _totalPraxisRevenue;
     [ObservableProperty] private decimal _totalExpenses;
-    [ObservableProperty] private decimal _totalProfit;
     [ObservableProperty] private string _revenueYoYText = "—";
     [ObservableProperty] private string _profitYoYText = "—";
-    [ObservableProperty] private decimal _profitMarginPercent;
-    [ObservableProperty] private decimal _expenseRatioPercent;
-
-    // --- Forecast & Tax Reserve ---
-    [ObservableProperty] private decimal _forecastYearRevenue;
-    [ObservableProperty] private decimal _forecastYearProfit;
-    [ObservableProperty] private decimal _recommendedTaxReserve;
-    [ObservableProperty] private decimal _netAvailableProfit;
-    [ObservableProperty] private decimal _monthlyFixedCosts;
     [ObservableProperty] private string _breakEvenSummaryText = string.Empty;
-
-    // --- PVS-Core & UStG §19 ---
-    [ObservableProperty] private bool _isKleinunternehmerRegime;
-    [ObservableProperty] private double _kleinunternehmerPercent;
     [ObservableProperty] private string _kleinunternehmerStatusText = string.Empty;
     [ObservableProperty] private string _kleinunternehmerStatusColor = "#10B981";
     [ObservableProperty] private string _taxRegimeTitle = "Heilpraktiker (§ 4 Nr. 14 UStG)";
     [ObservableProperty] private string _taxRegimeDescription = "Umsatzsteuerbefreite heilkundliche Tätigkeit gem. § 4 Nr. 14 UStG – keine 25.000-€-Kleinunternehmergrenze.";
-    [ObservableProperty] private bool _hasOpenReverseChargeLiability;
     [ObservableProperty] private string _openReverseChargeInfoText = string.Empty;
-
-    // --- Pensum ---
-    [ObservableProperty] private decimal _effectiveHourlyRate;
-    [ObservableProperty] private decimal _singleTreatmentHourlyRate;
-    [ObservableProperty] private decimal _courseHourlyRate;
-    [ObservableProperty] private double _totalAppointmentHours;
-    [ObservableProperty] private decimal _averageInvoiceAmount;
-    [ObservableProperty] private int _billedInvoicesCount;
-
-    // --- Patient Lifetime Value & Stammkunden ---
-    [ObservableProperty] private int _activeCustomersInYear;
-    [ObservableProperty] private int _newCustomersInYear;
     [ObservableProperty] private decimal _returningCustomersRatePercent;
     [ObservableProperty] private decimal _averageRevenuePerCustomer;
     [ObservableProperty] private decimal _averageVisitsPerCustomer;
@@ -140,12 +113,6 @@ public partial class StatisticsViewModel : ObservableObject
 
     // --- DATEV Export Builder & ELSTER Spickzettel ---
     [ObservableProperty] private string _datevConfigSummaryText = "SKR03 · Bank 1200 · § 4 Nr. 14: 8100";
-    [ObservableProperty] private decimal _elsterKz46Net;
-    [ObservableProperty] private decimal _elsterKz47Tax;
-    [ObservableProperty] private decimal _elsterKz84Net;
-    [ObservableProperty] private decimal _elsterKz85Tax;
-    [ObservableProperty] private decimal _elsterKz67Vorsteuer;
-    [ObservableProperty] private decimal _elsterEurKz186;
     [ObservableProperty] private string _elsterSpickzettelHint = string.Empty;
 
     [ObservableProperty] private bool _isExporting;
