@@ -4,8 +4,6 @@ using PraxismanagerV2.Core.Interfaces;
 using System.Windows;
 using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.License;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Services;
 
 namespace PraxismanagerV2.ViewModels;
@@ -52,12 +50,12 @@ public partial class MainViewModel : ObservableObject
                                 Type = "contract",
                                 Title = "Vertrag unterschrieben",
                                 Message = $"{patName} hat den Vertrag unterschrieben.",
-                                TargetType = NotificationTarget.Calendar,
+                                TargetType = NotificationTarget.Appointments,
                                 TargetId = note.PatientId + "|" + info.AppointmentId,
                                 TargetDate = info.AppointmentDate,
                                 Timestamp = info.SignedAt ?? note.CreatedAt
                             });
-                            RecalculateNotificationState();
+                            RecalculateUnreadNotifications();
                         });
                     }
                     catch { /* one malformed contract-link note shouldn't abort the rest */ }
@@ -69,7 +67,7 @@ public partial class MainViewModel : ObservableObject
             if (AppSession.Permissions.ViewPatients)
             {
                 // Polling failures are ignored, so they never block the accounting checks.
-                try { await CompanionRemoteService.PollAllPendingUploadsAsync(_db); } catch { }
+                try { await CompanionRemoteService.SyncAllCompanionSessionsAsync(_db); } catch { }
             }
 
             // Overdue invoices and due expenses are only shown to users with accounting access.
@@ -81,10 +79,10 @@ public partial class MainViewModel : ObservableObject
             // soon as anything is open, level 1 from 14 days after the invoice date, level 2 from
             // 28 days. Any higher level is never listed.
             var overdueInvoices = allInvoices
-                .Where(i => !i.IsStorniert && !i.IsReminderBlocked && i.SummeBrutto - i.BetragBezahlt > 0.01 &&
-                            (i.PaymentReminderLevel == 0 ||
-                             (i.PaymentReminderLevel == 1 && today >= i.Datum.AddDays(14)) ||
-                             (i.PaymentReminderLevel == 2 && today >= i.Datum.AddDays(28))))
+                .Where(i => !i.IsCanceled && !i.IsZurueckgehalten && i.SummeBrutto - i.BetragBezahlt > 0.01m &&
+                            (i.ReminderLevel == 0 ||
+                             (i.ReminderLevel == 1 && today >= i.RechnungsDatum.AddDays(14)) ||
+                             (i.ReminderLevel == 2 && today >= i.RechnungsDatum.AddDays(28))))
                 .OrderByDescending(i => i.SummeBrutto - i.BetragBezahlt)
                 .ToList();
 
@@ -113,11 +111,11 @@ public partial class MainViewModel : ObservableObject
                             Title = title,
                             Message = message,
                             Type = "warning",
-                            TargetType = NotificationTarget.Receivables,
+                            TargetType = NotificationTarget.Mahnung,
                             TargetId = firstOverdue.PatientId,
                             Timestamp = DateTime.Now
                         });
-                        RecalculateNotificationState();
+                        RecalculateUnreadNotifications();
                     });
                 }
             }
@@ -139,13 +137,13 @@ public partial class MainViewModel : ObservableObject
                     Notifications.Insert(0, new NotificationItem
                     {
                         Title = "Ausgaben fällig",
-                        Message = dueExpenses.Count == 1 ? $"'{dueExpenses[0].Description}' ist fällig und wird automatisch verbucht." : $"{dueExpenses.Count} wiederkehrende Ausgaben sind fällig (z.B. '{dueExpenses[0].Description}').",
+                        Message = dueExpenses.Count == 1 ? $"'{dueExpenses[0].Beschreibung}' ist fällig und wird automatisch verbucht." : $"{dueExpenses.Count} wiederkehrende Ausgaben sind fällig (z.B. '{dueExpenses[0].Beschreibung}').",
                         Type = "warning",
-                        TargetType = NotificationTarget.Expenses,
+                        TargetType = NotificationTarget.AccountingExpenses,
                         TargetId = null,
                         Timestamp = DateTime.Now
                     });
-                    RecalculateNotificationState();
+                    RecalculateUnreadNotifications();
                 });
             }
 
@@ -157,9 +155,9 @@ public partial class MainViewModel : ObservableObject
                 // counts as old, and one from 1 January of Y-10 does not.
                 var cutoff = new DateTime(today.Year - 10, 1, 1);
                 // This count includes cancelled invoices, because allInvoices is not filtered.
-                var oldInv = allInvoices.Count(i => i.Datum < cutoff);
+                var oldInv = allInvoices.Count(i => i.RechnungsDatum < cutoff);
                 var allCash = await _db.GetAllCashbookEntriesAsync();
-                var oldCash = allCash.Count(c => c.EntryDate < cutoff);
+                var oldCash = allCash.Count(c => c.Datum < cutoff);
                 if (oldInv + oldCash > 0)
                 {
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
@@ -169,11 +167,11 @@ public partial class MainViewModel : ObservableObject
                             Title = "Aufbewahrungsfrist (10 Jahre)",
                             Message = $"{oldInv} Rechnungen und {oldCash} Kassenbuch-Buchungen sind aelter als 10 Jahre (vor {cutoff:dd.MM.yyyy}) und koennen aufgeraeumt/archiviert werden.",
                             Type = "info",
-                            TargetType = NotificationTarget.Billing,
+                            TargetType = NotificationTarget.AccountingInvoices,
                             TargetId = null,
                             Timestamp = DateTime.Now
                         });
-                        RecalculateNotificationState();
+                        RecalculateUnreadNotifications();
                     });
                 }
             }

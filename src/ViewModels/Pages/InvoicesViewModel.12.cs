@@ -7,8 +7,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
-using PraxismanagerV2.Core.Utilities;
 using Wpf.Ui.Controls;
 using MessageBox = System.Windows.MessageBox;
 
@@ -16,106 +14,8 @@ namespace PraxismanagerV2.ViewModels.Pages
 {
     public partial class InvoicesViewModel : ObservableObject
     {
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(PassCardInvoiceBannerTitle))]
-        [NotifyPropertyChangedFor(nameof(PassCardInvoiceBannerDetail))]
-        private int _passCardTotalSessions = 10;
-
-        /// <summary>
-        /// Kurzname/Bezeichnung der im Rechnungs-Tab platzierten Karte.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(PassCardInvoiceBannerTitle))]
-        [NotifyPropertyChangedFor(nameof(PassCardInvoiceBannerDetail))]
-        private string _passCardTitle = string.Empty;
-
-        /// <summary>
-        /// Legt fest, ob die erste Karteneinheit sofort eingelöst wird.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(PassCardInvoiceBannerTitle))]
-        [NotifyPropertyChangedFor(nameof(PassCardInvoiceBannerDetail))]
-        private bool _passCardRedeemFirstImmediately = true;
-
-        /// <summary>Verfügbare Kartenvorlagen.</summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(HasPassCardTemplates))]
-        private ObservableCollection<PassCardTemplate> _passCardTemplates = [];
-
-        [ObservableProperty]
-        private PassCardTemplate? _selectedEditPassCardTemplate;
 
         private bool _isHandlingPassCardTemplateEditModeChange;
-
-        /// <summary>
-        /// Positionen im Tarif-Editor.
-        /// </summary>
-        [ObservableProperty]
-        private ObservableCollection<InvoiceItemEntity> _currentPassCardTemplateItems = [];
-
-        [ObservableProperty]
-        private string _passCardTemplateLeistungSearchText = string.Empty;
-
-        [ObservableProperty]
-        private bool _isPassCardTemplateLeistungPopupOpen;
-
-        [ObservableProperty]
-        private ObservableCollection<LeistungItem> _filteredPassCardTemplateLeistungenSearch = [];
-
-        [ObservableProperty]
-        private decimal _passCardTemplateTotal;
-
-        /// <summary>Overlay der Kartenverwaltung sichtbar.</summary>
-        [ObservableProperty]
-        private bool _isPassCardTemplateOverlayVisible;
-
-        /// <summary>Optional gewählte Tarifkarte für die Rechnung.</summary>
-        [ObservableProperty]
-        private PassCardTemplate? _selectedQuickPassCardTemplate;
-
-        /// <summary>
-        /// Aktive Kartenexemplare des ausgewählten Patienten.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(HasPatientActivePassCard))]
-        [NotifyPropertyChangedFor(nameof(HasMultiplePatientActivePassCards))]
-        private ObservableCollection<PassCardModel> _patientActivePassCards = [];
-
-        /// <summary>Aktuell gewählte Patientenkarte.</summary>
-        [ObservableProperty]
-        private PassCardModel? _selectedPatientActivePassCard;
-
-        /// <summary>Rückmeldungstext nach dem Einlösen einer Karteneinheit.</summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(HasRedeemedPassCardFeedback))]
-        [NotifyPropertyChangedFor(nameof(HasPatientActivePassCard))]
-        private string _redeemedPassCardFeedbackText = string.Empty;
-
-        /// <summary>
-        /// Zusatzzeile zum Rückmeldungstext.
-        /// </summary>
-        [ObservableProperty]
-        private string _redeemedPassCardSubText = string.Empty;
-
-        [ObservableProperty]
-        private ObservableCollection<PlausibilityWarning> _plausibilityWarnings = [];
-
-        [ObservableProperty]
-        private ObservableCollection<InvoiceEntity> _patientArchiveInvoices = [];
-
-        /// <summary>Archiv sichtbar: Liste ausgeklappt.</summary>
-        [ObservableProperty]
-        private bool _isPatientArchiveVisible;
-
-        /// <summary>Archiv-Vorschau-Flyout geöffnet.</summary>
-        [ObservableProperty]
-        private bool _isArchivePreviewOpen;
-
-        [ObservableProperty]
-        private InvoiceEntity? _archivePreviewInvoice;
-
-        [ObservableProperty]
-        private ObservableCollection<InvoiceItemEntity> _archivePreviewItems = [];
 
         /// <summary>
         /// Clears preview and redemption feedback for any change, including to null, because they

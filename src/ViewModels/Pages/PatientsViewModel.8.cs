@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.Services;
 using PraxismanagerV2.Views.Windows;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
@@ -538,7 +537,7 @@ namespace PraxismanagerV2.ViewModels.Pages
         {
             if (doc == null) return;
             _documentToRename = doc;
-            DocumentRenameText = PraxismanagerV2.Helpers.CloudDocumentNoteHelper.ExtractDisplayFileName(doc.Inhalt, withoutExtension: true);
+            DocumentRenameText = PraxismanagerV2.Helpers.CloudDocumentNoteHelper.ExtractDisplayFileName(doc.Inhalt, stripExtension: true);
             IsRenameOverlayVisible = true;
         }
 

@@ -37,8 +37,7 @@ public partial class PatientsViewModel : ObservableObject
             payload,
             _currentBegleiterNote,
             _currentBegleiterSession.Pin,
-            autoCreateTask: false,
-            validityDays: _currentBegleiterSession.ExpiresInDays > 0 ? _currentBegleiterSession.ExpiresInDays : ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
+            customExpiresInDays: _currentBegleiterSession.ExpiresInDays > 0 ? _currentBegleiterSession.ExpiresInDays : ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
 
         // The caller has already changed _currentBegleiterSession before this point. On failure
         // only the server copy and the rebuilt UI stay as they were.
@@ -56,6 +55,35 @@ public partial class PatientsViewModel : ObservableObject
     /// <summary>
     /// Fügt manuell ein temporäres oder ergänzendes Medikament hinzu, ohne die fertigen Stammdaten im Reiter „Medikamente“ zu überschreiben.
     /// </summary>
+    /// <summary>
+    /// True when the patient has a companion session; without one, a session with an empty
+    /// placeholder plan is started first so that items can be added to it.
+    /// </summary>
+    private async Task<bool> EnsureActiveBegleiterSessionExistsAsync()
+    {
+        if (SelectedPatient == null) return false;
+        if (_currentBegleiterSession != null && !string.IsNullOrWhiteSpace(_currentBegleiterSession.SessionId)) return true;
+
+        var praxis = GetPraxisSettings();
+        var payload = CompanionRemoteService.BuildPayload(SelectedPatient, new PlanData { Title = "Kein aktiver Therapieplan" }, praxis, null, null, null, null);
+        var (ok, session, errorMessage) = await CompanionRemoteService.CreateOrUpdateAsync(
+            _databaseService,
+            SelectedPatient,
+            payload,
+            _currentBegleiterNote,
+            customPin: null,
+            customExpiresInDays: ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
+
+        if (ok && session != null)
+        {
+            ApplyBegleiterSessionToUi(session);
+            return true;
+        }
+
+        AppDialog.Show($"Der Begleiter-Zugang konnte nicht gestartet werden:\n\n{errorMessage}", "Begleiter-Fehler", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+        return false;
+    }
+
     [RelayCommand]
     private async Task AddQuickMedicationToBegleiterAsync()
     {
@@ -408,7 +436,7 @@ public partial class PatientsViewModel : ObservableObject
             }
             catch { }
 
-            var shareWinExisting = new CompanionShareWindow(SelectedPatient, _currentBegleiterSession, praxis, preferredTab: null)
+            var shareWinExisting = new CompanionShareWindow(SelectedPatient, _currentBegleiterSession, praxis)
             {
                 Owner = System.Windows.Application.Current.MainWindow
             };
@@ -450,14 +478,13 @@ public partial class PatientsViewModel : ObservableObject
             SelectedPatient,
             basePayloadLegacy,
             _currentBegleiterNote,
-            pin: null,
-            autoCreateTask: false,
-            validityDays: ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
+            customPin: null,
+            customExpiresInDays: ParseExpiryDaysOption(SelectedBegleiterExpiryOption));
 
         if (ok && session != null)
         {
             ApplyBegleiterSessionToUi(session);
-            var shareWin = new CompanionShareWindow(SelectedPatient, session, praxis, preferredTab: null)
+            var shareWin = new CompanionShareWindow(SelectedPatient, session, praxis)
             {
                 Owner = System.Windows.Application.Current.MainWindow
             };
