@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Services.SoapAi;
+using Wpf.Ui;
 using PraxismanagerV2.Views.Pages;
 using PraxismanagerV2.Views.Windows;
 using System;

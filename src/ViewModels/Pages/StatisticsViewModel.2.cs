@@ -235,7 +235,7 @@ public partial class StatisticsViewModel : ObservableObject
             // writes no revenue row but can still write a fee row.
             foreach (var flow in inv.GetRevenueFlows(0m).Where(x => x.Date.Date >= startDate.Date && x.Date.Date <= endDate.Date).ToList())
             {
-                var amount = flow.AmountEuro;
+                var amount = flow.Amount;
                 // Positive flows are booked "H" and negative ones "S". The amount is always
                 // written unsigned with a comma decimal. Example: -80 becomes "80,00" with "S".
                 var sollHaben = amount >= 0 ? "H" : "S";
@@ -451,8 +451,8 @@ public partial class StatisticsViewModel : ObservableObject
         // % account.
         if (inv.SummeMwSt != 0)
         {
-            return (string.IsNullOrWhiteSpace(inv.UmsatzsteuerBefreiung) && IsLetterhead7Percent(inv, inv.UmsatzsteuerBefreiung))
-                || (!string.IsNullOrWhiteSpace(inv.UmsatzsteuerBefreiung) && IsLetterhead7Percent(inv, inv.UmsatzsteuerBefreiung))
+            return (string.IsNullOrWhiteSpace(inv.UmsatzsteuerBefreiung) && IsReducedVatRate(inv, inv.UmsatzsteuerBefreiung))
+                || (!string.IsNullOrWhiteSpace(inv.UmsatzsteuerBefreiung) && IsReducedVatRate(inv, inv.UmsatzsteuerBefreiung))
                 ? profAcc.ErlosKonto7Ust
                 : profAcc.ErlosKonto19Ust;
         }
@@ -467,13 +467,13 @@ public partial class StatisticsViewModel : ObservableObject
             {
                 if (origInv.SummeMwSt != 0)
                 {
-                    return IsLetterhead7Percent(origInv, origInv.UmsatzsteuerBefreiung) ? profAcc.ErlosKonto7Ust : profAcc.ErlosKonto19Ust;
+                    return IsReducedVatRate(origInv, origInv.UmsatzsteuerBefreiung) ? profAcc.ErlosKonto7Ust : profAcc.ErlosKonto19Ust;
                 }
                 effectiveBefreiung = origInv.UmsatzsteuerBefreiung;
             }
         }
 
-        if (!string.IsNullOrWhiteSpace(effectiveBefreiung) && IsLetterhead7Percent(inv, effectiveBefreiung))
+        if (!string.IsNullOrWhiteSpace(effectiveBefreiung) && IsReducedVatRate(inv, effectiveBefreiung))
         {
             return profAcc.ErlosKonto7Ust;
         }

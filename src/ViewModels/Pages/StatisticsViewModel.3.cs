@@ -151,6 +151,43 @@ namespace PraxismanagerV2.ViewModels.Pages
             }
         }
 
+        // The column names of the DATEV booking rows, in the order of the header row.
+        private static readonly string[] DatevBookingCsvFieldNames =
+        {
+            "Umsatz (ohne Soll/Haben-Kz)", "Soll/Haben-Kennzeichen", "WKZ Umsatz", "Kurs", "Basis-Umsatz",
+            "WKZ Basis-Umsatz", "Konto", "Gegenkonto (ohne BU-Schlüssel)", "BU-Schlüssel", "Belegdatum",
+            "Belegfeld 1", "Belegfeld 2", "Skonto", "Buchungstext", "Postensperre", "Diverse Adressnummer",
+            "Geschäftspartnerbank", "Sachverhalt", "Zinssperre", "Beleglink", "Beleginfo - Art 1",
+            "Beleginfo - Inhalt 1", "Beleginfo - Art 2", "Beleginfo - Inhalt 2", "Beleginfo - Art 3",
+            "Beleginfo - Inhalt 3", "Beleginfo - Art 4", "Beleginfo - Inhalt 4", "Beleginfo - Art 5",
+            "Beleginfo - Inhalt 5", "Beleginfo - Art 6", "Beleginfo - Inhalt 6", "Beleginfo - Art 7",
+            "Beleginfo - Inhalt 7", "Beleginfo - Art 8", "Beleginfo - Inhalt 8", "KOST1 - Kostenstelle",
+            "KOST2 - Kostenstelle", "Kost-Menge", "EU-Land u. UStID", "EU-Steuersatz", "Abw. Versteuerungsart",
+            "Sachverhalt L+L", "Funktionsergänzung L+L", "BU 49 Hauptfunktionstyp", "BU 49 Hauptfunktionsnummer",
+            "BU 49 Funktionsergänzung", "Zusatzinformation - Art 1", "Zusatzinformation- Inhalt 1",
+            "Zusatzinformation - Art 2", "Zusatzinformation- Inhalt 2", "Zusatzinformation - Art 3",
+            "Zusatzinformation- Inhalt 3", "Zusatzinformation - Art 4", "Zusatzinformation- Inhalt 4",
+            "Zusatzinformation - Art 5", "Zusatzinformation- Inhalt 5", "Zusatzinformation - Art 6",
+            "Zusatzinformation- Inhalt 6", "Zusatzinformation - Art 7", "Zusatzinformation- Inhalt 7",
+            "Zusatzinformation - Art 8", "Zusatzinformation- Inhalt 8", "Zusatzinformation - Art 9",
+            "Zusatzinformation- Inhalt 9", "Zusatzinformation - Art 10", "Zusatzinformation- Inhalt 10",
+            "Zusatzinformation - Art 11", "Zusatzinformation- Inhalt 11", "Zusatzinformation - Art 12",
+            "Zusatzinformation- Inhalt 12", "Zusatzinformation - Art 13", "Zusatzinformation- Inhalt 13",
+            "Zusatzinformation - Art 14", "Zusatzinformation- Inhalt 14", "Zusatzinformation - Art 15",
+            "Zusatzinformation- Inhalt 15", "Zusatzinformation - Art 16", "Zusatzinformation- Inhalt 16",
+            "Zusatzinformation - Art 17", "Zusatzinformation- Inhalt 17", "Zusatzinformation - Art 18",
+            "Zusatzinformation- Inhalt 18", "Zusatzinformation - Art 19", "Zusatzinformation- Inhalt 19",
+            "Zusatzinformation - Art 20", "Zusatzinformation- Inhalt 20", "Stück", "Gewicht", "Zahlweise",
+            "Forderungsart", "Veranlagungsjahr", "Zugeordnete Fälligkeit", "Skontotyp", "Auftragsnummer",
+            "Buchungstyp", "USt-Schlüssel (Anzahlungen)", "EU-Land (Anzahlungen)", "Sachverhalt L+L (Anzahlungen)",
+            "EU-Steuersatz (Anzahlungen)", "Erlöskonto (Anzahlungen)", "Herkunft-Kz", "Leerfeld", "KOST-Datum",
+            "Mandantengenehmigung", "Sicherungs-Zuschlag", "Garantierückhalt", "Baukonto", "Steuer-Abzug",
+            "Steuernummer", "Datum von", "Datum bis", "Zusatzinformation - Art 21", "Zusatzinformation- Inhalt 21",
+            "Zusatzinformation - Art 22", "Zusatzinformation- Inhalt 22", "Zusatzinformation - Art 23",
+            "Zusatzinformation- Inhalt 23", "Zusatzinformation - Art 24", "Zusatzinformation- Inhalt 24",
+            "Zusatzinformation - Art 25", "Zusatzinformation- Inhalt 25"
+        };
+
         /// <summary>
         /// Tries to open the file exclusively. An IOException is read as another program holding it
         /// open. A missing file counts as not locked, since it will simply be created. Other
@@ -223,18 +260,8 @@ namespace PraxismanagerV2.ViewModels.Pages
                     // together with the profile id.
                     await Task.Run(async () => 
                     {
-                        await _pdf.GenerateCompleteArchiveAsync(
-                            configDialog.StartDate,
-                            configDialog.EndDate,
-                            allInvoices,
-                            allCashbook,
-                            allCommissions,
-                            allPatients,
-                            saveDialog.FileName,
-                            configDialog.SelectedProfileId,
-                            configDialog.SelectedProfileName,
-                            configDialog.SelectedPractitioner,
-                            progress);
+                        await ExecuteSteuerSicherungExport(progress, saveDialog, configDialog,
+                            allInvoices, allCashbook, allCommissions, allPatients);
                     });
                     
                     ExportProgress = 100;

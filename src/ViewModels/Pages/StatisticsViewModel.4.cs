@@ -99,16 +99,18 @@ namespace PraxismanagerV2.ViewModels.Pages
                         }
 
                         var license = AppLicenseManager.GetCurrentLicense();
-                        // The net amount depends on the current license, so it is read once and
+                        // The dunning fee depends on the current license, so it is read once and
                         // shared by all invoice rows.
-                        Func<InvoiceEntity, decimal> calcNetAmount = invoice => CalculateInvoiceNetAmount(invoice, invoice.InvoiceItems, license);
+                        Func<InvoiceEntity, decimal> mahngebuehrOf = x =>
+                            !x.IsCanceled && x.Zahlart != "Storno" && x.ReminderLevel >= license.MahngebuehrAbStufe && !x.IsMahngebuehrErlassen
+                                ? license.Mahngebuehr
+                                : 0m;
 
                         var filteredInvoices = legacyInvoices.Where(invoice =>
                         {
-                            // The booking date is the override, else the payment date, else the
-                            // invoice date. Both period ends are inclusive and compared by date
-                            // only.
-                            var d = invoice.ZahlungsDatumOverride ?? invoice.ZahlungsDatum ?? invoice.RechnungsDatum;
+                            // The booking date is the payment date, else the invoice date. Both
+                            // period ends are inclusive and compared by date only.
+                            var d = invoice.ZahlungsDatum ?? invoice.RechnungsDatum;
                             return d.Date >= configDialog.StartDate.Date && d.Date <= configDialog.EndDate.Date;
                         });
 
@@ -116,28 +118,18 @@ namespace PraxismanagerV2.ViewModels.Pages
                         // for the practitioner below.
                         if (configDialog.SelectedProfileId != "ALL")
                         {
-                            filteredInvoices = filteredInvoices.Where(i => i.StammdatenProfilId == configDialog.SelectedProfileId);
+                            filteredInvoices = filteredInvoices.Where(i => i.ProfilId == configDialog.SelectedProfileId);
                         }
 
                         if (configDialog.SelectedPractitioner != "ALL")
                         {
-                            // An invoice without items never matches here, even when
-                            // ProfileUserName equals the practitioner, because Any over no items
-                            // is false. A category marked "AlleBehandler" matches every
-                            // practitioner.
-                            filteredInvoices = filteredInvoices.Where(i =>
-                                i.InvoiceItems.Any(item =>
-                                    i.ProfileUserName == configDialog.SelectedPractitioner ||
-                                    item.Praktiker?.Name == configDialog.SelectedPractitioner ||
-                                    item.Praktiker?.StammdatenProfil?.Name == configDialog.SelectedPractitioner ||
-                                    item.Category?.Praktiker == "AlleBehandler" ||
-                                    item.Category?.Praktiker == configDialog.SelectedPractitioner));
+                            filteredInvoices = filteredInvoices.Where(i => PdfGenerationService.MatchesPractitionerFilter(i, configDialog.SelectedPractitioner));
                         }
 
                         // Sorting compares invoice numbers as strings, so rows follow character
                         // order, not numeric value.
                         var invoicesToExport = filteredInvoices.OrderBy(i => i.RechnungsNummer).ToList();
-                        AppendInvoiceDatevRows(sb, invoicesToExport, allInvoices, profileAccounts, calcNetAmount,
+                        AppendInvoiceDatevRows(sb, invoicesToExport, allInvoices, profileAccounts, mahngebuehrOf,
                             configDialog.StartDate, configDialog.EndDate, deCulture);
 
                         // Cash book entries are filtered by date and profile only. The
@@ -250,9 +242,9 @@ namespace PraxismanagerV2.ViewModels.Pages
                         // updates after the await run back on the UI context.
                         await Task.Run(async () =>
                         {
-                            await _pdf.GenerateGoBdExportAsync(dialog.FileName, configDialog.StartDate, configDialog.EndDate,
+                            await ExportGoBdArchiveAsync(configDialog.StartDate, configDialog.EndDate,
                                 configDialog.SelectedProfileId, configDialog.SelectedPractitioner,
-                                configDialog.IsLedgerExport, configDialog.IsLegalDump);
+                                configDialog.IsTaxRedacted, configDialog.SelectedProfileName, dialog.FileName);
                         });
 
                         ExportProgress = 100;

@@ -526,5 +526,13 @@ namespace PraxismanagerV2.ViewModels.Pages
             // Removes the temp folder and all files in it once the zip is written.
             Directory.Delete(tempDir, true);
         }
+
+        // Text columns sit inside the TextEncapsulator '"'; an inner quote is doubled.
+        private static string CsvField(string? value) => "\"" + (value ?? string.Empty).Replace("\"", "\"\"") + "\"";
+
+        // Numeric columns: two decimals with the index's DecimalSymbol, no grouping.
+        private static string CsvDecimal(decimal value, CultureInfo culture) => value.ToString("0.00", culture);
+
+        private static string XmlEscape(string? value) => System.Security.SecurityElement.Escape(value ?? string.Empty) ?? string.Empty;
     }
 }
