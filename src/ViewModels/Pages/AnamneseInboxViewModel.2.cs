@@ -347,7 +347,7 @@ public partial class AnamneseInboxViewModel : ObservableObject
 
         // The categories are built before switching to the dispatcher, so the UI thread only swaps
         // the collection contents.
-        var parsedItems = await PatientsViewModel.BuildDynamicCategoriesForDtoAsync(dto, showGdt: false, showEvao: true, allowEvaBox: true);
+        var parsedItems = await PatientsViewModel.BuildDynamicCategoriesForDtoAsync(dto, false, true, true);
         App.Current.Dispatcher.Invoke(() =>
         {
             HasSelectedInboxMasterDataMismatch = mismatchBannerCard != null;
@@ -470,9 +470,9 @@ public partial class AnamneseInboxViewModel : ObservableObject
             {
                 devCat.Title = "Schwangerschaft, Geburt & Entwicklung";
                 devCat.IsExpanded = true;
-                var birthG = FindQuestion(devCat, "childhood_birth");
+                var birthG = FindQuestionById(devCat, "childhood_birth");
                 if (birthG != null) birthG.Title = "Schwangerschaft, Geburtshergang & Stillzeit";
-                var mobbG = FindQuestion(devCat, "childhood_mobbing");
+                var mobbG = FindQuestionById(devCat, "childhood_mobbing");
                 if (mobbG != null) mobbG.Title = "Kita / Schule / soziales Umfeld";
                 // The Ids of added questions must stay unique within the profile, since other
                 // questions are found by Id.
@@ -484,7 +484,7 @@ public partial class AnamneseInboxViewModel : ObservableObject
                 });
             }
             var lifestyleCat = cats.FirstOrDefault(c => c.Id == "lifestyle");
-            var jobQ = FindQuestion(lifestyleCat, "general_job");
+            var jobQ = FindQuestionById(lifestyleCat, "general_job");
             if (jobQ != null) jobQ.Title = "Kita / Schule & Freizeitaktivitäten";
         }
         else if (definition.Key == "Schmerz")
@@ -545,10 +545,10 @@ public partial class AnamneseInboxViewModel : ObservableObject
         return new AnamneseFormProfileModel
         {
             ProfileKey = definition.Key,
-            DisplayName = definition.Name,
+            DisplayName = definition.Label,
             IsEnabled = string.Equals(definition.Key, "Allgemein", StringComparison.OrdinalIgnoreCase),
-            IntroTitle = definition.IntroTitle,
-            IntroDescription = definition.IntroDescription,
+            IntroTitle = definition.FormTitle,
+            IntroDescription = definition.Subtitle,
             ShowTimeline = true,
             Categories = new ObservableCollection<FormCategoryModel>(cats)
         };

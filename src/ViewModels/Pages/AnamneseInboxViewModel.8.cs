@@ -28,7 +28,7 @@ namespace PraxismanagerV2.ViewModels.Pages
 
             var currentPraxis = this.GetPraxisSettings();
 
-            var detailWindow = new AnamneseDetailWindow(anamnese, processMode: true);
+            var detailWindow = new AnamneseDetailWindow(anamnese, true);
             // Cancelling the detail window aborts before anything is read or saved.
             var dialogResult = detailWindow.ShowDialog();
             if (dialogResult != true)
@@ -45,7 +45,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             // 1) Bevorzugt: zugewiesene Patienten-ID aus der Anamnese prüfen.
             if (IsValidPreassignedPid(anamnese.PatientId))
             {
-                matchedPatient = allPatients.FirstOrDefault(p => p.Kundennummer == anamnese.PatientId!.Value);
+                matchedPatient = allPatients.FirstOrDefault(p => p.Id == anamnese.PatientId);
                 matchedViaPid = matchedPatient != null;
             }
 
@@ -177,6 +177,23 @@ namespace PraxismanagerV2.ViewModels.Pages
             bool hasChanges = false;
             var conflicts = new List<AnamneseConflictItem>();
 
+            // An empty incoming value never replaces stored data, and values that differ only in
+            // case or surrounding spaces are no conflict. The update window applies the incoming
+            // value of the rows the user keeps.
+            void AddConflictIfDifferent(string fieldName, string? incoming, string? existing, Action<string> apply)
+            {
+                if (string.IsNullOrWhiteSpace(incoming)) return;
+                var value = incoming.Trim();
+                if (string.Equals(value, (existing ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase)) return;
+                conflicts.Add(new AnamneseConflictItem
+                {
+                    FieldName = fieldName,
+                    AnamneseValue = value,
+                    PatientValue = existing ?? string.Empty,
+                    ApplyAction = apply
+                });
+            }
+
             if (!protectIdentityMasterData)
             {
                 AddConflictIfDifferent("Vorname", vorname, matchedPatient!.Vorname, v => matchedPatient!.Vorname = v);
@@ -216,7 +233,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     FieldName = "HP Zusatzversicherung",
                     AnamneseValue = "Ja",
                     PatientValue = "Nein",
-                    ApplyAction = (resolution) => { if (resolution == "Anamnese") matchedPatient!.Insurance = true; }
+                    ApplyAction = _ => matchedPatient!.Insurance = true
                 });
             }
             else if (!anamnese.Insurance && matchedPatient.Insurance)
@@ -226,7 +243,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     FieldName = "HP Zusatzversicherung",
                     AnamneseValue = "Nein",
                     PatientValue = "Ja",
-                    ApplyAction = (resolution) => { if (resolution == "Anamnese") matchedPatient!.Insurance = false; }
+                    ApplyAction = _ => matchedPatient!.Insurance = false
                 });
             }
 

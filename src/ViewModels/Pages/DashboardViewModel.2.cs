@@ -692,7 +692,7 @@ private void UpdateGreetingAndTitle()
                     {
                         // Dates are compared without the time, and both range ends are inclusive.
                         if (flow.Date.Date >= startFilter.Date && flow.Date.Date <= endFilter.Date)
-                            revenue += flow.Gross;
+                            revenue += flow.GrossAmount;
                     }
                 }
 
@@ -732,7 +732,7 @@ private void UpdateGreetingAndTitle()
                         decimal rt = (inv.ReminderLevel >= abStufe && !inv.IsMahngebuehrErlassen && !inv.IsCanceled && inv.Zahlart != "Storno") ? mahngebuehr : 0m;
                         foreach (var flow in inv.GetRevenueFlowsWithTax(rt))
                         {
-                            if (flow.Date.Year == m.Year && flow.Date.Month == m.Month) mIncome += flow.Gross;
+                            if (flow.Date.Year == m.Year && flow.Date.Month == m.Month) mIncome += flow.GrossAmount;
                         }
                     }
                     decimal mCommission = allCommissions.Where(c => c.Datum.Year == m.Year && c.Datum.Month == m.Month).Sum(c => c.BetragNetto);
@@ -747,7 +747,7 @@ private void UpdateGreetingAndTitle()
                             decimal rt = (inv.ReminderLevel >= abStufe && !inv.IsMahngebuehrErlassen && !inv.IsCanceled && inv.Zahlart != "Storno") ? mahngebuehr : 0m;
                             foreach (var flow in inv.GetRevenueFlowsWithTax(rt))
                             {
-                                if (flow.Date.Year == mPrev.Year && flow.Date.Month == mPrev.Month) prevMRev += flow.Gross;
+                                if (flow.Date.Year == mPrev.Year && flow.Date.Month == mPrev.Month) prevMRev += flow.GrossAmount;
                             }
                         }
                         prevMRev += allCommissions.Where(c => c.Datum.Year == mPrev.Year && c.Datum.Month == mPrev.Month).Sum(c => c.BetragNetto);
