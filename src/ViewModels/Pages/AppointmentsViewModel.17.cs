@@ -161,6 +161,7 @@ namespace PraxismanagerV2.ViewModels.Pages
         }
 
         // Terminbestätigung per E-Mail (mit Kalenderdatei) vorbereiten
+        [RelayCommand]
         private async Task SendAppointmentConfirmationAsync(AppointmentDisplayModel model)
         {
             // Private appointments and patients without an e-mail address get no confirmation.

@@ -56,6 +56,7 @@ namespace PraxismanagerV2.ViewModels.Pages;
 
 public partial class AppointmentsViewModel : ObservableObject
 {
+    [RelayCommand]
     private async Task HandleEmailReminderAsync(AppointmentDisplayModel model)
     {
         // Private appointments and those without an e-mail address produce no reminder. A patient

@@ -1242,8 +1242,8 @@ private void UpdateGreetingAndTitle()
             if (model == null || model.IsPrivate) return;
             var appointmentsVM = App.Services.GetRequiredService<AppointmentsViewModel>();
             // Runs through the appointments page command so its CanExecute rules apply here too.
-            if (appointmentsVM.SendConfirmationEmailCommand.CanExecute(model))
-                appointmentsVM.SendConfirmationEmailCommand.Execute(model);
+            if (appointmentsVM.SendAppointmentConfirmationCommand.CanExecute(model))
+                appointmentsVM.SendAppointmentConfirmationCommand.Execute(model);
         }
 
         [RelayCommand]
@@ -1251,8 +1251,8 @@ private void UpdateGreetingAndTitle()
         {
             if (model == null || model.IsPrivate) return;
             var appointmentsVM = App.Services.GetRequiredService<AppointmentsViewModel>();
-            if (appointmentsVM.SendReminderEmailCommand.CanExecute(model))
-                appointmentsVM.SendReminderEmailCommand.Execute(model);
+            if (appointmentsVM.HandleEmailReminderCommand.CanExecute(model))
+                appointmentsVM.HandleEmailReminderCommand.Execute(model);
         }
 
         [RelayCommand]

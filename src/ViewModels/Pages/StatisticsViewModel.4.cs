@@ -123,7 +123,7 @@ namespace PraxismanagerV2.ViewModels.Pages
 
                         if (configDialog.SelectedPractitioner != "ALL")
                         {
-                            filteredInvoices = filteredInvoices.Where(i => PdfGenerationService.MatchesPractitionerFilter(i, configDialog.SelectedPractitioner));
+                            filteredInvoices = filteredInvoices.Where(i => PraxismanagerV2.Services.PdfGenerationService.MatchesPractitionerFilter(i, configDialog.SelectedPractitioner));
                         }
 
                         // Sorting compares invoice numbers as strings, so rows follow character

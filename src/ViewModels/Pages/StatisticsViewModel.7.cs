@@ -22,7 +22,7 @@ namespace PraxismanagerV2.ViewModels.Pages
         public async Task ExecuteSteuerSicherungExport(
             Progress<(double, string)> progress,
             SaveFileDialog saveDialog,
-            EurExportConfigWindow configDialog,
+            PraxismanagerV2.Views.Windows.EurExportConfigWindow configDialog,
             List<InvoiceEntity> allInvoices,
             List<CashbookEntryEntity> allCashbook,
             List<CommissionEntity> allCommissions,
