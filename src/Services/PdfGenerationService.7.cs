@@ -735,7 +735,7 @@ namespace PraxismanagerV2.Services
                                                 byte[] normalizedImg = normalizedImages[currentImgIndex];
 
                                                 row.RelativeItem().PaddingRight(10).Border(1).BorderColor(colorLine)
-                                                   .Image(ImageSupport.Create(normalizedImg)).FitArea();
+                                                   .Image(normalizedImg).FitArea();
                                             }
                                             // Empty slots pad every row to four, so images keep
                                             // the same width in the last row.

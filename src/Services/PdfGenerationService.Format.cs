@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace PraxismanagerV2.Services;
@@ -23,5 +24,23 @@ public partial class PdfGenerationService
     {
         var user = PraxismanagerV2.Core.AppSession.CurrentUser;
         return !string.IsNullOrWhiteSpace(user?.DisplayName) ? user.DisplayName : GetPraxisSettings().Inhaber;
+    }
+
+    // Palette entry for a level "1".."n"; anything else gives the fallback.
+    private static string GetHeatmapColor(string[] palette, string level, string fallback = "#FFFFFF") =>
+        int.TryParse(level, out int n) && n >= 1 && n <= palette.Length ? palette[n - 1] : fallback;
+
+    // A PDF attachment inside a report: its name and page count. It yields no images of its own.
+    private static void RenderNormalizedPdfAttachment(QuestPDF.Infrastructure.IContainer container, string pdfPath, string tempPath, Action<IEnumerable<string>> collectImages)
+    {
+        int pages = 0;
+        try
+        {
+            using var doc = PdfSharp.Pdf.IO.PdfReader.Open(pdfPath, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+            pages = doc.PageCount;
+        }
+        catch { }
+        QuestPDF.Fluent.TextExtensions.Text(container, $"Anlage: {System.IO.Path.GetFileName(pdfPath)}" + (pages > 0 ? $" ({pages} Seite{(pages == 1 ? "" : "n")})" : ""));
+        collectImages(Array.Empty<string>());
     }
 }

@@ -15,9 +15,9 @@ namespace PraxismanagerV2.Services;
 /// </summary>
 public static class TimelineReportPdf
 {
-    // Kategorie-Label aus der Presets-Liste (ColorHex -> Tag), Fallback "Lebensstil"
+    // Kategorie-Label aus der Presets-Liste (Color -> Tag), Fallback "Lebensstil"
     private static string CategoryLabel(string colorHex) => TimelineEventsWindow.Categories
-        .FirstOrDefault(c => c.ColorHex == colorHex).TagName ?? "Lebensstil";
+        .FirstOrDefault(c => c.Color == colorHex).Tag ?? "Lebensstil";
 
     /// <summary>
     /// listEvents fills the table and graphicEvents fills the graphic, so the two may differ. Every
@@ -91,8 +91,8 @@ public static class TimelineReportPdf
                         {
                             r.AutoItem().PaddingRight(12).Row(x =>
                             {
-                                x.AutoItem().Width(7).Height(7).AlignMiddle().Background(c.ColorHex);
-                                x.AutoItem().PaddingLeft(3).Text(c.TagName).FontSize(7.5f);
+                                x.AutoItem().Width(7).Height(7).AlignMiddle().Background(c.Color);
+                                x.AutoItem().PaddingLeft(3).Text(c.Tag).FontSize(7.5f);
                             });
                         }
                     });

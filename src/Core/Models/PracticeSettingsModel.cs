@@ -260,6 +260,8 @@ public string PraxisName { get; set; } = string.Empty;
 
         public string LogoAlignment { get; set; } = "Zentriert";
         public string PdfColor { get; set; } = "#3A5A40";
+        // Area labels and findings of the localisation grid the therapy report prints as a heatmap.
+        public ScleraGridModel? ScleraGrid { get; set; }
 
         // --- BLOCK 5: UI DENSITY ---
         public string UiDensity { get; set; } = "Komfortabel";
