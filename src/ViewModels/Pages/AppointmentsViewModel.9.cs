@@ -143,10 +143,6 @@ public partial class AppointmentsViewModel : ObservableObject
     private ObservableCollection<CalendarDayModel> _monthDays = new();
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(WeekTodayPillState))]
-    private DateTime _currentWeekDate = DateTime.Today;
-
-    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(MonthTodayPillState))]
     private DateTime _currentMonthDate = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
 
@@ -196,13 +192,6 @@ public partial class AppointmentsViewModel : ObservableObject
     
     [ObservableProperty]
     private string _newApptTitle = string.Empty;
-    
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(NotesLinkUrl))]
-    [NotifyPropertyChangedFor(nameof(NotesLinkButtonText))]
-    [NotifyPropertyChangedFor(nameof(HasApptNotes))]
-    [NotifyPropertyChangedFor(nameof(HasCourseOnlineMeetingLink))]
-    private string _newApptNotes = string.Empty;
 
     public string HiddenTeamsLink { get; set; } = string.Empty;
     
@@ -218,21 +207,6 @@ public partial class AppointmentsViewModel : ObservableObject
     private string _newApptMaxParticipantsText = "8";
 
     public ObservableCollection<CourseParticipantPreviewItem> EditingCourseParticipantsPreview { get; } = new();
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCourseRightSettingsTab))]
-    [NotifyPropertyChangedFor(nameof(IsCourseRightParticipantsTab))]
-    [NotifyPropertyChangedFor(nameof(IsCourseRightNotesTab))]
-    private string _courseRightPanelTab = "SETTINGS";
-
-    [ObservableProperty]
-    private string _newApptCoursePriceText = "0,00";
-
-    [ObservableProperty]
-    private string _newApptCourseZiffer = string.Empty;
-
-    [ObservableProperty]
-    private string _newApptCourseServiceText = string.Empty;
 
     [ObservableProperty]
     private string _newApptCourseDescription = string.Empty;
@@ -465,7 +439,7 @@ public partial class AppointmentsViewModel : ObservableObject
         RefreshPermissionBindings();
 
         // 1. Rooms/Users kick off in the background — they don't affect the appointment render path.
-        var teamTask = LoadRoomsAndTeamAsync(showErrors: false);
+        var teamTask = LoadRoomsAndTeamAsync();
 
         // 2. Patients: prefer PatientsViewModel's already-loaded list (zero DB hit). Falls back to DB only when empty.
         var previousPatient = SelectedPatient;

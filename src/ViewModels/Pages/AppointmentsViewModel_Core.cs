@@ -407,7 +407,7 @@ public partial class AppointmentsViewModel : ObservableObject
             try { calConfigs = _googleCalendar.GetCalendarConfigs(); } catch { /* Offline: keine Konfigurationen */ }
         }
 
-        _ = SyncExternalCalendarsCoreAsync(praxis, isPremium, hasActiveConnection, activeGoogleAuthDir, allTags, calConfigs, forceSync: false);
+        _ = SyncExternalCalendarsCoreAsync(praxis, isPremium, hasActiveConnection, activeGoogleAuthDir, allTags, calConfigs, forceCloudSync: false);
     }
 
     [RelayCommand]
@@ -508,7 +508,7 @@ public partial class AppointmentsViewModel : ObservableObject
         var cloudTask = SyncExternalCalendarsCoreAsync(
             praxis, isPremium, hasActiveConnection, activeGoogleAuthDir,
             allTags, calConfigs,
-            forceSync: forceCloudSync,
+            forceCloudSync: forceCloudSync,
             initialAppointments: initialAppointments);
 
         // Without waiting, the cloud sync continues in the background after the local data is

@@ -8,10 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Services.Interfaces;
-using PraxismanagerV2.Utils;
-using PraxismanagerV2.Windows;
-using PraxismanagerV2.WPF.Services;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 using Wpf.Ui.Controls;
@@ -115,6 +111,12 @@ namespace PraxismanagerV2.ViewModels.Pages
         /// char.IsDigit also accepts decimal digits from other scripts.
         /// </summary>
         internal static string DigitsOnly(string? s) => new string((s ?? string.Empty).Where(char.IsDigit).ToArray());
+
+        /// <summary>Ids of the lab columns an import wrote to or reused.</summary>
+        private struct MultiLabImportCache
+        {
+            public HashSet<string> touchedColumnIds;
+        }
 
         private sealed class DuplicatePatientPairItem
         {

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using Wpf.Ui.Controls;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Converters;
 using PraxismanagerV2.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -72,7 +71,7 @@ public class RemoveExtensionConverter : System.Windows.Data.IValueConverter
     {
         // Values that are not strings pass through unchanged.
         if (value is string fileName)
-            return PraxismanagerV2.Helpers.CloudDocumentNoteHelper.ExtractDisplayFileName(fileName, removeExtension: true);
+            return PraxismanagerV2.Helpers.CloudDocumentNoteHelper.ExtractDisplayFileName(fileName, stripExtension: true);
         return value;
     }
     /// <summary>
