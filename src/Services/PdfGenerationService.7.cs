@@ -14,6 +14,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
+using PraxismanagerV2.Core.Utilities;
 
 namespace PraxismanagerV2.Services
 {
