@@ -41,6 +41,28 @@ namespace PraxismanagerV2.Services
 
         public List<CompanionDiaryEntry> RecentCheckins { get; set; } = new();
         public List<CompanionNutritionEntry> RecentNutritionEntries { get; set; } = new();
+
+        /// <summary>
+        /// Length of the evaluated period in days, printed beside PeriodText.
+        /// </summary>
+        public int IntervalDaysCount { get; set; }
+        /// <summary>
+        /// Daily adherence in percent for the trend line; two points or more draw it.
+        /// </summary>
+        public List<CompanionSummaryTrendPoint> TrendPointsDto { get; set; } = new();
+        /// <summary>
+        /// One cell per daytime slot (morning, noon, evening, night) for the therapy calendar.
+        /// </summary>
+        public List<PraxismanagerV2.ViewModels.Pages.CompanionSlotAdherenceCell> SlotAdherenceCells { get; set; } = new();
+        public string PatternSummary { get; set; } = string.Empty;
+        public List<string> PeakDays { get; set; } = new();
+        public string PeakDaysText { get; set; } = "–";
+    }
+
+    public class CompanionSummaryTrendPoint
+    {
+        public string DateLabel { get; set; } = string.Empty;
+        public double Pct { get; set; }
     }
 
     public class CompanionSummarySymptomRow
