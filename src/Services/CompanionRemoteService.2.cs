@@ -105,6 +105,10 @@ namespace PraxismanagerV2.Services
 
         [JsonIgnore]
         public bool HasToleranceNote => !string.IsNullOrWhiteSpace(ToleranceNote);
+
+        /// <summary>Meals written down: breakfast, lunch, dinner and snacks that are not blank.</summary>
+        [JsonIgnore]
+        public int MealCount => new[] { Breakfast, Lunch, Dinner, Snacks }.Count(m => !string.IsNullOrWhiteSpace(m));
     }
 
     public class CompanionUploadMeta : CommunityToolkit.Mvvm.ComponentModel.ObservableObject

@@ -248,8 +248,8 @@ namespace PraxismanagerV2.Services
                                             // and latest is scaled to 0–1 and repeated five times;
                                             // for example, baseline 2 and latest 4 give 0.6 at all
                                             // five points.
-                                            double[] pts = Enumerable.Repeat((sym.BaselineScore + sym.LatestScore) / 2.0 / 5.0, 5).ToArray();
-                                            string lineCol = sym.LatestScore < sym.BaselineScore ? "#84CC16" : (sym.LatestScore > sym.BaselineScore ? "#F59E0B" : "#9CA3AF");
+                                            double[] pts = Enumerable.Repeat((sym.FirstScore + sym.LatestScore) / 2.0 / 5.0, 5).ToArray();
+                                            string lineCol = sym.LatestScore < sym.FirstScore ? "#84CC16" : (sym.LatestScore > sym.FirstScore ? "#F59E0B" : "#9CA3AF");
 
                                             table.Cell().BorderBottom(1, Unit.Point).BorderColor(colorLine).PaddingVertical(3).Height(22).Canvas((ctx, size) =>
                                             {
@@ -261,9 +261,9 @@ namespace PraxismanagerV2.Services
 
                                             // Higher scores are better (see the section title), so
                                             // a rise is shown as improvement.
-                                            string arrow = sym.LatestScore > sym.BaselineScore ? "▲ Besserung" : (sym.LatestScore < sym.BaselineScore ? "▼ Verschlechterung" : "= Stabil");
-                                            string tCol = sym.LatestScore > sym.BaselineScore ? "#16A34A" : (sym.LatestScore < sym.BaselineScore ? "#DC2626" : "#6B7280");
-                                            table.Cell().BorderBottom(1, Unit.Point).BorderColor(colorLine).PaddingVertical(3).AlignRight().Text($"{sym.BaselineScore} → {sym.LatestScore} {arrow}")
+                                            string arrow = sym.LatestScore > sym.FirstScore ? "▲ Besserung" : (sym.LatestScore < sym.FirstScore ? "▼ Verschlechterung" : "= Stabil");
+                                            string tCol = sym.LatestScore > sym.FirstScore ? "#16A34A" : (sym.LatestScore < sym.FirstScore ? "#DC2626" : "#6B7280");
+                                            table.Cell().BorderBottom(1, Unit.Point).BorderColor(colorLine).PaddingVertical(3).AlignRight().Text($"{sym.FirstScore} → {sym.LatestScore} {arrow}")
                                                 .FontSize(8).FontColor(tCol).FontFamily(fontModern);
 
                                             table.Cell().BorderBottom(1, Unit.Point).BorderColor(colorLine).PaddingVertical(3).AlignCenter().Text("L").FontSize(9).FontColor(lineCol);
@@ -284,7 +284,7 @@ namespace PraxismanagerV2.Services
                                                 sub.Item().Text("💡 Subjektive Patienten-Rückmeldungen:").FontSize(8).SemiBold().FontFamily(fontModern).FontColor(colorTextMuted);
                                                 foreach (var ch in report.RecentCheckins)
                                                 {
-                                                    sub.Item().Text($"• {ch.DisplayDate}: {ch.ReactionText}{(string.IsNullOrWhiteSpace(ch.Note) ? "" : $" - „{ch.Note.Trim()}“")}").FontSize(8).FontFamily(fontModern).FontColor(colorTextMain);
+                                                    sub.Item().Text($"• {ch.DisplayDate}: {ch.SummaryScoreText}{(string.IsNullOrWhiteSpace(ch.Note) ? "" : $" - „{ch.Note.Trim()}“")}").FontSize(8).FontFamily(fontModern).FontColor(colorTextMain);
                                                 }
                                             });
                                             row.RelativeItem().Column(sub =>
@@ -300,7 +300,7 @@ namespace PraxismanagerV2.Services
                                                     // figures.
                                                     foreach (var nt in report.RecentNutritionEntries.Take(3))
                                                     {
-                                                        string noteStr = !string.IsNullOrWhiteSpace(nt.ToleranceNote) ? $"„{nt.ToleranceNote.Trim()}“" : $"{nt.WaterIntakeText}, {nt.MealCount} Mahlzeiten";
+                                                        string noteStr = !string.IsNullOrWhiteSpace(nt.ToleranceNote) ? $"„{nt.ToleranceNote.Trim()}“" : $"{nt.WaterDisplay}, {nt.MealCount} Mahlzeiten";
                                                         sub.Item().Text($"• {nt.DisplayDate}: {noteStr}").FontSize(8).FontFamily(fontModern).FontColor(colorTextMain);
                                                     }
                                                 }

@@ -58,6 +58,14 @@ public static partial class CompanionRemoteService
             report.AdherenceOverallText = $"{report.AdherenceOverallPercent:0} %";
         }
 
+        report.IntervalDaysCount = Math.Max(1, (refEnd - start).Days + 1);
+        for (int i = 13; i >= 0 && totalDaily > 0; i--)
+        {
+            DateTime d = refEnd.AddDays(-i);
+            int n = checks.TryGetValue(d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), out var ids) && ids != null ? ids.Count : 0;
+            report.TrendPointsDto.Add(new CompanionTrendPoint { DateText = d.ToString("dd.MM."), Pct = Math.Min(100, Math.Round(n / (double)totalDaily * 100)) });
+        }
+
         // Per preparation: one row, its daytime slots and its slot-less items.
         int activeDays = Math.Max(1, checks.Count);
         foreach (var grp in items.GroupBy(x => (x.Title ?? string.Empty).Trim(), StringComparer.OrdinalIgnoreCase))
@@ -79,6 +87,28 @@ public static partial class CompanionRemoteService
             row.FullSummaryToolTip = string.Join("\n", new[] { row.Title }.Concat(cells.Where(c => c.IsScheduled).Select(c => "• " + c.ToolTipText)));
             report.MedicationRows.Add(row);
         }
+
+        // Per time of day over all items, and the weekdays with the most intakes ticked.
+        foreach (var (key, label) in new[] { ("Morgens", "🌅 Morgens"), ("Mittags", "☀️ Mittags"), ("Abends", "🌙 Abends"), ("Nachts", "🌌 Nachts"), ("Allgemein", "🌿 Allgemein") })
+        {
+            var cell = BuildSummarySlotCell(key, label, items, checks, activeDays);
+            if (cell.IsScheduled) report.SlotAdherenceCells.Add(cell);
+        }
+        var scheduled = report.SlotAdherenceCells.OrderByDescending(c => c.Percentage).ToList();
+        report.PatternSummary = scheduled.Count > 1 && checks.Count > 0
+            ? $"Am zuverlässigsten: {scheduled[0].SlotName} ({scheduled[0].Percentage:0} %), am seltensten: {scheduled[^1].SlotName} ({scheduled[^1].Percentage:0} %)."
+            : scheduled.Count == 1 && checks.Count > 0
+                ? $"Einnahmen {scheduled[0].SlotName}: {scheduled[0].Percentage:0} % der aktiven Tage."
+                : "Noch zu wenige Einnahmen für ein Muster.";
+        var de = CultureInfo.GetCultureInfo("de-DE");
+        report.PeakDays = checks
+            .Where(kv => kv.Value != null && kv.Value.Count > 0 && DateTime.TryParse(kv.Key, CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
+            .GroupBy(kv => DateTime.Parse(kv.Key, CultureInfo.InvariantCulture).DayOfWeek)
+            .OrderByDescending(g => g.Sum(kv => kv.Value.Count))
+            .Take(2)
+            .Select(g => de.DateTimeFormat.GetDayName(g.Key))
+            .ToList();
+        report.PeakDaysText = report.PeakDays.Count > 0 ? string.Join(", ", report.PeakDays) : "Noch keine Einnahmen abgehakt.";
 
         // Symptom course per diary category, oldest check-in first; scores are out of 10.
         var checkins = (state.Checkins ?? new List<CompanionDiaryEntry>())

@@ -41,6 +41,23 @@ namespace PraxismanagerV2.Services
 
         public List<CompanionDiaryEntry> RecentCheckins { get; set; } = new();
         public List<CompanionNutritionEntry> RecentNutritionEntries { get; set; } = new();
+
+        /// <summary>Days from the plan's start to its end (or today), both included.</summary>
+        public int IntervalDaysCount { get; set; }
+        /// <summary>Daily intake share of the last 14 days, oldest first.</summary>
+        public List<CompanionTrendPoint> TrendPointsDto { get; set; } = new();
+        /// <summary>Intake adherence per time of day, only the slots the plan uses.</summary>
+        public List<PraxismanagerV2.ViewModels.Pages.CompanionSlotAdherenceCell> SlotAdherenceCells { get; set; } = new();
+        public string PatternSummary { get; set; } = string.Empty;
+        /// <summary>Weekdays with the most intakes ticked, most first.</summary>
+        public List<string> PeakDays { get; set; } = new();
+        public string PeakDaysText { get; set; } = "–";
+    }
+
+    public class CompanionTrendPoint
+    {
+        public string DateText { get; set; } = string.Empty;
+        public double Pct { get; set; }
     }
 
     public class CompanionSummarySymptomRow
