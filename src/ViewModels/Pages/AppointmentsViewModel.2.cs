@@ -11,15 +11,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.ComponentModel;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Services.Messenger;
 using System.Net.Http;
 using System.Text.Json;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
-using PraxismanagerV2.Resources;
-using PraxismanagerV2.Documents;
 using System.Windows.Controls;
-using PraxismanagerV2.Services.Save;
 using PraxismanagerV2.Views.Pages;
 using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Helpers;
@@ -141,7 +137,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             }
 
             // Raum/Besitzer auflösen (kann false liefern bei abgebrochener Kollisions-Auflösung).
-            if (!ApplyRoomAndOwner(appt, isUpdate: !string.IsNullOrEmpty(EditingAppointmentId)))
+            if (!ApplyRoomAndOwner(appt, isEdit: !string.IsNullOrEmpty(EditingAppointmentId)))
                 return;
             var oldStartEdit = string.IsNullOrEmpty(EditingAppointmentId)
                 ? default(DateTime)
@@ -553,7 +549,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             }
 
             _snackbar.Show("Gespeichert", "Termin wurde erfolgreich im Kalender eingetragen.", ControlAppearance.Success, new SymbolIcon(SymbolRegular.Checkmark24), TimeSpan.FromSeconds(3));
-            await AskSendRescheduleAsync(appt, oldStartEdit);
+            await NotifyAppointmentMovedAsync(appt, oldStartEdit);
         }
 
         public async Task MoveAppointmentAsync(AppointmentDisplayModel model, DateTime newStartTime)
@@ -569,7 +565,7 @@ namespace PraxismanagerV2.ViewModels.Pages
 
             // The grid is redrawn from the stored entities, which still hold the old times, so a
             // denied drop does not stay on screen.
-            if (!EnsureCanEdit(model, openDetailOnDenied: true))
+            if (!EnsureCanEdit(model, showInfo: true))
             {
                 await RefreshCalendarsAsync(false, false, false,
                     _allAppointmentEntities.Count > 0 ? _allAppointmentEntities : null);
@@ -585,7 +581,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             model.Appointment.EndTime = newStartTime + duration;
 
             await SaveMovedAppointmentAsync(model);
-            await AskSendRescheduleAsync(model.Appointment, oldStartMoved);
+            await NotifyAppointmentMovedAsync(model.Appointment, oldStartMoved);
         }
 
     }

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Interfaces;
 using PraxismanagerV2.Views.Pages;
 using System;
 using System.Linq;
