@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Reflection;
 using PraxismanagerV2.Services;
 using Xunit;
@@ -21,26 +22,41 @@ public class LabReportScannerTests
         return (ok, (string)args[4]!, (string)args[5]!, (string)args[6]!, (string)args[7]!);
     }
 
-    [Fact]
-    public void RecognisedLinesBecomeLabValues()
+    // Word boxes as the engines deliver them (0..1000 page grid), one table row each.
+    private static IList Words(params (string Text, double X, double Y, double W)[] words)
     {
-        var items = Parse(
-            "Kalium   4,2   mmol/l   3,5 - 5,1",
-            "Ferritin   25   ng/ml   15 - 150",
-            "CRP   < 0,5   mg/l   <= 5");
+        var type = typeof(LabReportScannerService).GetNestedType("NormalizedOcrWord", BindingFlags.NonPublic)!;
+        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(type))!;
+        foreach (var (text, x, y, w) in words)
+        {
+            var word = Activator.CreateInstance(type, true)!;
+            foreach (var (name, value) in new (string, object)[] { ("Text", text), ("X", x), ("Y", y), ("W", w), ("H", 10.0) })
+                type.GetProperty(name)!.SetValue(word, value);
+            list.Add(word);
+        }
+        return list;
+    }
+
+    [Fact]
+    public void RecognisedWordsBecomeLabValues()
+    {
+        var lines = (List<string>)Call("ReconstructVisualLinesFromWords", Words(
+            ("Kalium", 60, 300, 60), ("4,2", 400, 300, 30), ("mmol/l", 500, 300, 50), ("3,5", 650, 300, 25), ("-", 680, 300, 8), ("5,1", 692, 300, 25),
+            ("Ferritin", 60, 330, 70), ("25", 400, 330, 20), ("ng/ml", 500, 330, 45), ("15", 650, 330, 20), ("-", 675, 330, 8), ("150", 688, 330, 30)))!;
+        var items = Parse(lines.ToArray());
 
         var k = items.Single(i => i.ParameterName == "Kalium");
         Assert.Equal(("4,2", "mmol/L", "3,5", "5,1"), (k.Value, k.Unit, k.NormMin, k.NormMax));
         var f = items.Single(i => i.ParameterName == "Ferritin");
         Assert.Equal(("25", "ng/ml", "15", "150"), (f.Value, f.Unit, f.NormMin, f.NormMax));
-        var crp = items.Single(i => i.ParameterName == "CRP");
-        Assert.Equal(("<0,5", "0", "5"), (crp.Value, crp.NormMin, crp.NormMax));
         Assert.All(items, i => Assert.True(i.IsSelected));
     }
 
     [Fact]
     public void ValueUnitAndRangeRules()
     {
+        // A value below the detection limit keeps its comparator; the second bound is the range.
+        Assert.Equal((true, "<0,5", "mg/L", "0", "5"), Extract("< 0,5 mg/l <= 5"));
         // The range may stand before the value in some reports.
         Assert.Equal((true, "6,1", "mg/dL", "3,5", "7,0"), Extract("3,5 - 7,0 mg/dl 6,1", refBeforeValue: true));
         // A lower bound alone has no maximum; decimal points become commas.
