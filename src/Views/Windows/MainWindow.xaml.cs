@@ -181,6 +181,7 @@ namespace PraxismanagerV2.Views.Windows
                 navigationService.Navigate(typeof(DashboardPage));
                 App.Services!.GetRequiredService<AnamneseInboxViewModel>().StartBackgroundSync();
                 App.Services!.GetRequiredService<ContractRemoteService>().Start();
+                App.Services!.GetRequiredService<AppointmentReminderService>().Start();
                 await _backupService.ExecuteSilentBackupAsync();
             };
 
