@@ -308,9 +308,10 @@ namespace PraxismanagerV2.Services
                 if (!string.IsNullOrWhiteSpace(merged))
                     lines.Add(merged);
             }
-            // Word classes of this column. A row's right edge is its rightmost numeric word, or the
-            // column's when the row has none; values lie left of the reference band (the last 148
-            // units before that edge), references inside it.
+            // Word classes of this column. The lines come out as name, unit, reference, value, the
+            // order of the printed columns: the value is the number that ends at the row's right
+            // edge (its rightmost numeric word, at least the column's edge less 40), the reference
+            // lies within 148 units before that edge.
             double GetColRightForY(double centerY)
             {
                 var rowNumbers = validWords.Where(w => Math.Abs(w.CenterY - centerY) <= 4.0 && Regex.IsMatch(w.Text, @"\d")).ToList();
@@ -319,7 +320,7 @@ namespace PraxismanagerV2.Services
             bool IsUnit(NormalizedOcrWord w) => !Regex.IsMatch(w.Text, @"^[<>≤≥]?\s*\d") && TryDetectUnitInText(w.Text, "") != null;
             bool IsName(NormalizedOcrWord w) => Regex.IsMatch(w.Text, @"^[A-Za-zÄÖÜäöüß(]") && !IsUnit(w) && !IsZgby(w) && w.X < colLeft + (colRight - colLeft) * 0.45;
             bool IsZgby(NormalizedOcrWord w) => Regex.IsMatch(w.Text.Trim(), @"^(?:n\.?\s*def\.?|g|n|der\.?|s\.\s*Bef\.?|siehe)$", RegexOptions.IgnoreCase) && w.X >= GetColRightForY(w.CenterY) - 148;
-            bool IsValue(NormalizedOcrWord w) => Regex.IsMatch(w.Text.Trim(), @"^[<>≤≥«]?\s*[oO0-9][0-9.,]*\s*[+\-*HLhl]?$") && w.X < GetColRightForY(w.CenterY) - 148;
+            bool IsValue(NormalizedOcrWord w) => Regex.IsMatch(w.Text.Trim(), @"^[<>≤≥«]?\s*[oO0-9][0-9.,]*\s*[+\-*HLhl]?$") && w.X + w.W >= GetColRightForY(w.CenterY) - 12;
             bool IsRef(NormalizedOcrWord w) => Regex.IsMatch(w.Text, @"\d|^[-–—<>≤≥]$|^[sS$]\d") && !IsValue(w) && w.X >= GetColRightForY(w.CenterY) - 148;
             bool IsLink(NormalizedOcrWord w) => Regex.IsMatch(w.Text.Trim(), @"^(?:[|¦:;_.•·\-–—]+|https?://\S*|www\.\S*)$", RegexOptions.IgnoreCase);
             bool IsLegendReferenceToken(string t) => Regex.IsMatch(t.Trim(), @"^(?:\*{1,3}|\(?\d\)|[a-d]\))$");

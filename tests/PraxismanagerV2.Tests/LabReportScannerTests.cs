@@ -53,6 +53,22 @@ public class LabReportScannerTests
     }
 
     [Fact]
+    public void TableColumnPrintsReferenceBeforeValue()
+    {
+        // One column of a two-column report: name, unit, reference range, then the value at the
+        // column's right edge; the range may come in pieces.
+        var lines = (List<string>)Call("BuildColumnLines", Words(
+            ("Natrium", 60, 320, 55), ("mmol/l", 200, 320, 45), ("135-145", 350, 320, 50), ("140", 450, 320, 30),
+            ("Ferritin", 60, 340, 55), ("ng/ml", 200, 340, 45), ("15", 350, 340, 15), ("-", 368, 340, 5), ("150", 376, 340, 22), ("25", 460, 340, 20)),
+            12.0, 498.0)!;
+        Assert.Equal(new[] { "Natrium   mmol/L   135-145   140", "Ferritin   ng/ml   15 - 150   25" }, lines);
+
+        var items = Parse(lines.ToArray());
+        Assert.Equal(("140", "135", "145"), items.Where(i => i.ParameterName == "Natrium").Select(i => (i.Value, i.NormMin, i.NormMax)).Single());
+        Assert.Equal(("25", "15", "150"), items.Where(i => i.ParameterName == "Ferritin").Select(i => (i.Value, i.NormMin, i.NormMax)).Single());
+    }
+
+    [Fact]
     public void ValueUnitAndRangeRules()
     {
         // A value below the detection limit keeps its comparator; the second bound is the range.
