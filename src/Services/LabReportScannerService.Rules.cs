@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Windows.Data.Pdf;
 using Windows.Graphics.Imaging;
-using PraxismanagerV2.Core.Models;
 
 namespace PraxismanagerV2.Services;
 
