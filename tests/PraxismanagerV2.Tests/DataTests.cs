@@ -1,0 +1,208 @@
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using PraxismanagerV2.Core;
+using PraxismanagerV2.Core.Models;
+using PraxismanagerV2.Services;
+using PraxismanagerV2.ViewModels.Pages;
+using Xunit;
+
+namespace PraxismanagerV2.Tests;
+
+/// <summary>
+/// The data part: local SQLite and PostgreSQL cloud database, audit chain, chat encryption at rest,
+/// settings file, dunning and bank statements. Each test gets its own app data folder, so the tests
+/// of this class run one after another.
+/// </summary>
+[Collection("app data folder")]
+public class DataTests
+{
+    private static string UseTempAppData()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "praxis-data-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "PraxismanagerV2"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+        Environment.SetEnvironmentVariable("HOME", dir);
+        AppSession.SettingsFileName = "settings.json";
+        return Path.Combine(dir, "PraxismanagerV2");
+    }
+
+    private static void WriteSettings(string appDir, AppSettingsModel settings) =>
+        File.WriteAllText(Path.Combine(appDir, "settings.json"), JsonSerializer.Serialize(settings));
+
+    private static async Task<DatabaseService> OpenLocalAsync()
+    {
+        var db = new DatabaseService(new AuditLogService());
+        await db.InitializeAsync("geheim");
+        return db;
+    }
+
+    [Fact]
+    public async Task LocalDatabase_IsCreated_PatientRoundTrips_AndEachWriteExtendsTheAuditChain()
+    {
+        var appDir = UseTempAppData();
+        var db = await OpenLocalAsync();
+        Assert.True(File.Exists(Path.Combine(appDir, "Database", "praxis_datenbank.db")));
+
+        var patient = new PatientEntity { Vorname = "Erika", Nachname = "Muster", Email = "erika@example.org" };
+        await db.SavePatientAsync(patient);
+        patient.Nachname = "Mustermann";
+        await db.SavePatientAsync(patient);
+
+        var loaded = await db.GetPatientAsync(patient.Id);
+        Assert.Equal("Mustermann", loaded!.Nachname);
+
+        var logs = (await db.GetAllAuditLogsAsync()).Where(l => l.TableName == "Patients").OrderBy(l => l.SequenceNumber).ToList();
+        Assert.Equal(new[] { "INSERT", "UPDATE" }, logs.Select(l => l.Action));
+        Assert.Equal("GENESIS_BLOCK_0000000000", (await db.GetAllAuditLogsAsync()).OrderBy(l => l.SequenceNumber).First().PreviousHash);
+        Assert.Equal(logs[0].CurrentHash, logs[1].PreviousHash);
+        Assert.Equal(logs[0].SequenceNumber + 1, logs[1].SequenceNumber);
+    }
+
+    [Fact]
+    public async Task LocalDatabase_IsEncryptedAtRest_AndChatTextAgainInside()
+    {
+        var appDir = UseTempAppData();
+        var db = await OpenLocalAsync();
+        await db.SaveChatMessageAsync(new ChatMessageEntity { Id = "m1", SenderName = "Anna", Message = "Termin um 10 Uhr verschoben", CreatedAt = DateTime.Now });
+        Assert.Equal("Termin um 10 Uhr verschoben", Assert.Single(await db.GetChatMessagesAsync()).Message);
+
+        string Read(string? key)
+        {
+            using var raw = new SqliteConnection($"Data Source={Path.Combine(appDir, "Database", "praxis_datenbank.db")};Pooling=False");
+            raw.Open();
+            using var cmd = raw.CreateCommand();
+            cmd.CommandText = $"PRAGMA key = '{key}';";
+            if (key != null) cmd.ExecuteNonQuery();
+            cmd.CommandText = "SELECT message FROM chat_messages WHERE id = 'm1'";
+            return (string)cmd.ExecuteScalar()!;
+        }
+        Assert.Throws<SqliteException>(() => Read(null));
+        Assert.Throws<SqliteException>(() => Read("falsch"));
+        var stored = Read("geheim");
+        Assert.DoesNotContain("Termin", stored);
+        Assert.True(PraxismanagerV2.Helpers.ChatCrypto.IsEncrypted(stored));
+    }
+
+    [Fact]
+    public async Task SettingsFile_RoundTrips()
+    {
+        UseTempAppData();
+        var service = new SettingsService();
+        var settings = new AppSettingsModel();
+        settings.Praxis.ZahlungszielTage = 21;
+        settings.Praxis.Mahngebuehr = 2.5m;
+        await service.SaveSettingsAsync(settings);
+
+        var loaded = await new SettingsService().LoadSettingsAsync();
+        Assert.Equal(21, loaded.Praxis.ZahlungszielTage);
+        Assert.Equal(2.5m, (await service.GetPraxisSettingsAsync()).Mahngebuehr);
+    }
+
+    [Fact]
+    public async Task Dunning_PicksOnlyOpenInvoicesPastTheirPaymentTarget()
+    {
+        UseTempAppData();
+        var db = await OpenLocalAsync();
+        var patient = new PatientEntity { Vorname = "Max", Nachname = "Beispiel" };
+        await db.SavePatientAsync(patient);
+        InvoiceEntity Invoice(string nr, int daysAgo, decimal paid) => new()
+        {
+            PatientId = patient.Id, RechnungsNummer = nr, RechnungsDatum = DateTime.Today.AddDays(-daysAgo), SummeBrutto = 80m, BetragBezahlt = paid
+        };
+        await db.SaveInvoiceAsync(Invoice("RE-1", 30, 20m), new List<InvoiceItemEntity>());   // overdue, 60 open
+        await db.SaveInvoiceAsync(Invoice("RE-2", 5, 0m), new List<InvoiceItemEntity>());     // not yet due
+        await db.SaveInvoiceAsync(Invoice("RE-3", 30, 80m), new List<InvoiceItemEntity>());   // paid in full
+
+        var praxis = new PracticeSettingsModel { ZahlungszielTage = 14 };
+        var candidates = await new DunningAssistantService(db, new SettingsService(), null!, null!).FindCandidatesAsync(praxis);
+
+        var c = Assert.Single(candidates);
+        Assert.Equal(1, c.NextLevel);
+        Assert.Equal(60m, c.Open);
+        Assert.Equal("Max Beispiel", c.PatientName);
+    }
+
+    [Fact]
+    public void Mt940_IsParsed_AndMatchedAgainstOpenInvoices()
+    {
+        UseTempAppData();
+        const string mt940 = ":20:STARTUMS\n:25:10020030/1234567890\n:28C:00001/001\n:60F:C260301EUR1000,00\n" +
+                             ":61:2603020302CR85,00NTRFNONREF//BANKREF1\n:86:166?00GUTSCHRIFT?20RE-2026-0042 Erika Muster?32Erika Muster\n" +
+                             ":61:2603030303DR19,99NDDTNONREF\n:86:105?00LASTSCHRIFT?20Telefon Maerz?32Telekom GmbH\n:62F:C260303EUR1065,01\n-";
+        var parsed = Mt940StatementParser.Parse(mt940, "auszug.sta");
+        Assert.Equal(1000m, parsed.OpeningBalance);
+        Assert.Equal(1065.01m, parsed.ClosingBalance);
+        Assert.Equal(new[] { 85m, -19.99m }, parsed.Transactions.Select(t => t.Amount));
+
+        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sta");
+        File.WriteAllText(file, mt940);
+        var (txs, warnings) = BankStatementReconciliationService.ParseFiles(new List<string> { file });
+        Assert.Empty(warnings);
+
+        var open = new InvoiceDisplayModel { PatientName = "Erika Muster", Invoice = new InvoiceEntity { RechnungsNummer = "RE-2026-0042", SummeBrutto = 85m } };
+        var state = new BankReconciliationState();
+        var profile = new StammdatenProfil { Id = "MAIN" };
+        List<BankReconciliationItemViewModel> Build() => BankStatementReconciliationService.BuildReconciliationItems(
+            txs, new List<InvoiceDisplayModel> { open }, new List<ExpenseDisplayModel>(), new List<CommissionEntity>(),
+            new List<RecurringExpenseDisplayModel>(), new List<StammdatenProfil> { profile }, profile, new List<string> { "Telefon" }, state);
+
+        var items = Build();
+        Assert.Equal(BankMatchConfidence.AutoMatch, items[0].Confidence);
+        Assert.Equal(BankReconciliationAction.PayInvoice, items[0].SelectedAction);
+        Assert.Same(open, items[0].SelectedInvoiceCandidate!.InvoiceModel);
+        Assert.Equal(BankMatchConfidence.Unmatched, items[1].Confidence);
+
+        // A booked transaction and a learned vendor are recognised on the next import.
+        state.ProcessedFingerprints.Add(txs[0].Fingerprint);
+        state.LearnedVendorCategories[BankStatementReconciliationService.NormalizeVendorKey("Telekom GmbH")] = "Telefon";
+        BankStatementReconciliationService.SaveState(state);
+        state = BankStatementReconciliationService.LoadState();
+        items = Build();
+        Assert.Equal(BankMatchConfidence.AlreadyProcessed, items[0].Confidence);
+        Assert.Equal(BankReconciliationAction.BookExpense, items[1].SelectedAction);
+        Assert.Equal("Telefon", items[1].SelectedExpenseCategory);
+    }
+
+    [Fact]
+    public async Task Storno_CancelsTheOriginal_RefundsWhatWasPaid_AndIsNotIssuedTwice()
+    {
+        UseTempAppData();
+        var db = await OpenLocalAsync();
+        var patient = new PatientEntity { Vorname = "Max", Nachname = "Beispiel", Strasse = "Weg", Hausnummer = "1", PLZ = "12345", Ort = "Ort" };
+        await db.SavePatientAsync(patient);
+        var original = new InvoiceEntity { PatientId = patient.Id, RechnungsNummer = "RE-2026-0100", RechnungsDatum = DateTime.Today, SummeNetto = 100m, SummeBrutto = 100m, BetragBezahlt = 40m };
+        await db.SaveInvoiceAsync(original, new List<InvoiceItemEntity> { new() { InvoiceId = original.Id, Ziffer = "1", LeistungText = "Beratung", Menge = 1m, Einzelpreis = 100m, Faktor = 1m } });
+
+        var (storno, items) = await InvoiceStornoHelper.CreateStornoInvoiceAsync(db, original, patient, "Doppelt berechnet");
+
+        Assert.True((await db.GetInvoicesForPatientAsync(patient.Id)).Single(i => i.Id == original.Id).IsCanceled);
+        Assert.Equal(("Storno", -100m, -40m, original.Id), (storno.Zahlart, storno.SummeBrutto, storno.BetragBezahlt, storno.StornoReferenceId));
+        Assert.Equal(-1m, Assert.Single(items).Menge);
+        Assert.Contains("Max Beispiel", storno.EmpfaengerAnschrift);
+
+        var (again, _) = await InvoiceStornoHelper.CreateStornoInvoiceAsync(db, original, patient, "nochmal");
+        Assert.Equal(storno.Id, again.Id);
+        Assert.Single((await db.GetInvoicesForPatientAsync(patient.Id)).Where(i => i.Zahlart == "Storno"));
+    }
+
+    /// <summary>Runs against the PostgreSQL server that .ci/run starts (connection string in PRAXIS_TEST_PG).</summary>
+    [Fact]
+    public async Task CloudMode_OpensPostgres_AndPatientRoundTrips()
+    {
+        var conn = Environment.GetEnvironmentVariable("PRAXIS_TEST_PG");
+        if (string.IsNullOrWhiteSpace(conn)) return; // no server configured
+        var appDir = UseTempAppData();
+        var settings = new AppSettingsModel();
+        settings.Praxis.UseCloudDatabase = true;
+        settings.Praxis.CloudConnectionString = conn;
+        WriteSettings(appDir, settings);
+
+        var db = await OpenLocalAsync();
+        var patient = new PatientEntity { Vorname = "Cloud", Nachname = "Patient-" + Guid.NewGuid().ToString("N")[..6] };
+        await db.SavePatientAsync(patient);
+
+        var reopened = await OpenLocalAsync();
+        Assert.Equal(patient.Nachname, (await reopened.GetPatientAsync(patient.Id))!.Nachname);
+        Assert.Contains(await reopened.GetAllAuditLogsAsync(), l => l.RecordId == patient.Id && l.Action == "INSERT");
+    }
+}

@@ -1,0 +1,43 @@
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.CompilerServices;
+
+namespace PraxismanagerV2.Tests;
+
+/// <summary>
+/// The Linux test host has no WPF. Some code the data tests reach names WPF types that never run
+/// here: the assembly's [AssemblyAssociatedContentFile] attribute and the [NotMapped] Brush display
+/// properties of PatientNoteEntity (EF Core reads both while building its model) and the App class
+/// (derived from Application). This hands the runtime empty stand-ins for exactly these types.
+/// </summary>
+internal static class WpfTypeStandIns
+{
+    private static readonly Dictionary<string, string[]> Types = new()
+    {
+        ["PresentationCore"] = new[] { "System.Windows.Media.Brush", "System.Windows.Resources.AssemblyAssociatedContentFileAttribute" },
+        ["PresentationFramework"] = new[] { "System.Windows.Application" },
+    };
+
+    [ModuleInitializer]
+    internal static void Register() => AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+    {
+        var name = new AssemblyName(e.Name);
+        if (!OperatingSystem.IsLinux() || !Types.TryGetValue(name.Name!, out var types)) return null;
+        var asm = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName(name.Name!) { Version = name.Version }, AssemblyBuilderAccess.Run);
+        var module = asm.DefineDynamicModule(name.Name!);
+        foreach (var t in types)
+        {
+            bool attribute = t.EndsWith("Attribute");
+            var type = module.DefineType(t, TypeAttributes.Public | TypeAttributes.Class | (attribute ? 0 : TypeAttributes.Abstract), attribute ? typeof(Attribute) : null);
+            if (attribute)
+            {
+                var il = type.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, new[] { typeof(string) }).GetILGenerator();
+                il.Emit(OpCodes.Ldarg_0);
+                il.Emit(OpCodes.Call, typeof(Attribute).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!);
+                il.Emit(OpCodes.Ret);
+            }
+            type.CreateType();
+        }
+        return asm;
+    };
+}
