@@ -1,6 +1,7 @@
 // Stand-in for the Google Calendar v3 client library: the service and the requests the program
 // sends (calendar list, event list/get/insert/update/move/delete), built on the request machinery
-// of the Google.Apis package, which does the HTTP calls, authorisation and JSON work.
+// of the Google.Apis package, which does the HTTP calls, authorisation and JSON work. The calls
+// are answered by the local calendar store (LocalCalendarStore.cs) instead of Google's server.
 using System.Globalization;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Discovery;
@@ -12,10 +13,16 @@ namespace Google.Apis.Calendar.v3
 {
     public class CalendarService : BaseClientService
     {
-        public CalendarService(Initializer initializer) : base(initializer)
+        public CalendarService(Initializer initializer) : base(UseLocalStore(initializer))
         {
             Events = new EventsResource(this);
             CalendarList = new CalendarListResource(this);
+        }
+
+        private static Initializer UseLocalStore(Initializer initializer)
+        {
+            initializer.HttpClientFactory = new LocalCalendarStoreHttpClientFactory();
+            return initializer;
         }
 
         public override IList<string> Features => Array.Empty<string>();
