@@ -188,14 +188,13 @@ public partial class MainViewModel
         var sms = App.Services.GetService<ISmsService>();
         if (sms == null) return;
         var q = await sms.GetSmsQuotaAsync();
-        if (!q.Success || q.Quota <= 0)
+        if (!q.Success || q.Limit <= 0)
         {
             SmsQuotaText = "SMS-Verbrauch unbekannt";
             return;
         }
-        int used = q.App + q.Auto;
-        SmsQuotaPercent = Math.Min(100, used * 100.0 / q.Quota);
-        SmsQuotaText = $"{used} von {q.Quota} SMS verbraucht";
+        SmsQuotaPercent = Math.Min(100, q.Used * 100.0 / q.Limit);
+        SmsQuotaText = $"{q.Used} von {q.Limit} SMS verbraucht";
         SmsQuotaColor = SmsQuotaPercent >= 90 ? "#F44336" : SmsQuotaPercent >= 75 ? "#FFC107" : "#4CAF50";
     }
 
