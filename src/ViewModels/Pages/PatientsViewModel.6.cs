@@ -706,6 +706,32 @@ namespace PraxismanagerV2.ViewModels.Pages
         // ======================================================================
         // MIJN ADLER VOLLBILD-ZUCHT: Schließt die Lightbox
         // ======================================================================
+        /// <summary>
+        /// True for an attachment whose content type is image/* or whose file name ends in an image
+        /// extension (jpg, jpeg, png, bmp, gif, webp, tif, tiff).
+        /// </summary>
+        public static bool IsImageAttachment(string? fileName, string? contentType)
+        {
+            if (!string.IsNullOrWhiteSpace(contentType) && contentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase)) return true;
+            string ext = Path.GetExtension(fileName ?? string.Empty).ToLowerInvariant();
+            return ext is ".jpg" or ".jpeg" or ".png" or ".bmp" or ".gif" or ".webp" or ".tif" or ".tiff";
+        }
+
+        /// <summary>
+        /// Decodes image bytes fully into memory (OnLoad), so the result does not depend on a file
+        /// or stream staying open.
+        /// </summary>
+        public static System.Windows.Media.Imaging.BitmapSource DecodeImageSafe(byte[] data, System.Windows.Media.Imaging.BitmapCreateOptions createOptions)
+        {
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.CreateOptions = createOptions;
+            image.StreamSource = new MemoryStream(data);
+            image.EndInit();
+            return image;
+        }
+
         [RelayCommand]
         private void CloseFullscreenImage()
         {
