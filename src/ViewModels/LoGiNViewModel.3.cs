@@ -141,7 +141,7 @@ namespace PraxismanagerV2.ViewModels
             if (string.IsNullOrWhiteSpace(SetupLicenseKey))
                 return;
 
-            await VerifyLicenseInternalAsync(false);
+            await CheckLicenseAndLoadUsersAsync(false);
         }
 
         [RelayCommand]
@@ -193,7 +193,7 @@ namespace PraxismanagerV2.ViewModels
                 return;
             }
 
-            await VerifyLicenseInternalAsync(true);
+            await CheckLicenseAndLoadUsersAsync(true);
         }
 
         [RelayCommand]
@@ -271,7 +271,7 @@ namespace PraxismanagerV2.ViewModels
                 if (needsVerify)
                 {
                     // A failed verification keeps the wizard on step 1.
-                    if (!await VerifyLicenseInternalAsync(true)) return;
+                    if (!await CheckLicenseAndLoadUsersAsync(true)) return;
                 }
 
                 // AP98 Fix B7: Wenn Ultra-User existieren, MUSS der User aus der Liste auswählen.

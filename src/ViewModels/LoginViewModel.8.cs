@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Npgsql;
-using PraxismanagerV2.Backup;
 using PraxismanagerV2.Core.Models;
 using Velopack;
 using Microsoft.Web.WebView2.Core;
@@ -47,7 +46,7 @@ public partial class LoginViewModel : ObservableObject
         {
             // Invite token detected - trigger the complete verify flow so
             // the user doesn’t have to click Continue
-            _ = VerifyLicenseInternalAsync(false);
+            _ = CheckLicenseAndLoadUsersAsync(false);
         }
     }
 

@@ -103,9 +103,8 @@ public partial class AccountingViewModel : ObservableObject
                     model.Invoice,
                     patient,
                     items,
-                    outputPath: tempPath,
-                    showPrintDialog: false,
-                    markAsSaved: false);
+                    tempPath,
+                    false);
 
                 Process.Start(new ProcessStartInfo(tempPath) { UseShellExecute = true });
             }
@@ -481,9 +480,8 @@ public partial class AccountingViewModel : ObservableObject
                         stornoInvoice,
                         patient,
                         stornoItems,
-                        outputPath: tempPath,
-                        showPrintDialog: false,
-                        markAsSaved: false);
+                        tempPath,
+                        false);
 
                     _snackbarService.Show("Erfolgreich", $"Stornorechnung {stornoInvoice.RechnungsNummer} generiert.",
                         ControlAppearance.Success, new SymbolIcon(SymbolRegular.ReceiptSync24), TimeSpan.FromSeconds(5));
