@@ -462,7 +462,7 @@ public partial class PatientsViewModel : ObservableObject
                 }
             });
 
-            // Prüfe ob REGENERIERUNG aus der Master-Datenbank nötig ist
+            // Abgleich der Bibliothek mit der Praxis-Datenbank (der Dienst entscheidet selbst, ob er fällig ist)
             // Wir starten einen non-blocking Background-Task, damit die UI im Praxis-Start nicht hängt
             _ = Task.Run(async () => 
             {
@@ -470,9 +470,8 @@ public partial class PatientsViewModel : ObservableObject
                 {
                     try
                     {
-                        if (MedicationLibraryService.IsRegenerationNeeded())
                         {
-                            await MedicationLibraryService.RegenerateJsonAsync();
+                            await MedicationLibraryService.WarmupAndSyncAsync(_databaseService);
                             
                             // Nach Regenerierung lade die Liste neu und aktualisiere den UI Thread
                             System.Windows.Application.Current?.Dispatcher.Invoke(() => {
