@@ -47,6 +47,21 @@ namespace Google.Apis.Calendar.v3.Data
         [JsonProperty("colorId")] public virtual string ColorId { get; set; }
         [JsonProperty("organizer")] public virtual OrganizerData Organizer { get; set; }
         [JsonProperty("etag")] public virtual string ETag { get; set; }
+        /// <summary>RFC 3339 creation and last-change times as sent by the server.</summary>
+        [JsonProperty("created")] public virtual string CreatedRaw { get; set; }
+        [JsonProperty("updated")] public virtual string UpdatedRaw { get; set; }
+
+        [JsonIgnore]
+        public virtual DateTimeOffset? CreatedDateTimeOffset
+        {
+            get => DateTimeOffset.TryParse(CreatedRaw, CultureInfo.InvariantCulture, DateTimeStyles.None, out var v) ? v : null;
+        }
+
+        [JsonIgnore]
+        public virtual DateTimeOffset? UpdatedDateTimeOffset
+        {
+            get => DateTimeOffset.TryParse(UpdatedRaw, CultureInfo.InvariantCulture, DateTimeStyles.None, out var v) ? v : null;
+        }
 
         public class OrganizerData
         {
