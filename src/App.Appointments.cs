@@ -6,16 +6,16 @@ namespace PraxismanagerV2
 {
     public partial class App
     {
-        // appointments: the calendar page (week, month, list, courses, rooms, online bookings) and
-        // the HOLI therapy-plan page with their view models. One calendar view model serves the
-        // whole program, so other pages can prefill a new appointment before navigating there;
-        // the windows are created by the view model and pages that open them.
+        // appointments: the HOLI therapy-plan page with its view model; the calendar page and its
+        // view model are registered in App.Appointments.Calendar.cs.
         static partial void ConfigureAppointmentsServices(IServiceCollection services)
         {
-            services.AddSingleton<AppointmentsViewModel>();
-            services.AddSingleton<AppointmentsPage>();
             services.AddSingleton<HoliViewModel>();
             services.AddSingleton<HoliPage>();
+            ConfigureAppointmentsCalendarServices(services);
         }
+
+        /// <summary>Registrations of the calendar page and view model (App.Appointments.Calendar.cs).</summary>
+        static partial void ConfigureAppointmentsCalendarServices(IServiceCollection services);
     }
 }
