@@ -203,9 +203,9 @@ public partial class PatientsViewModel : ObservableObject
             patient.DisplayName,
             AvailableTemplates,
             SelectedTemplate,
-            actionVerb: "Senden",
-            title: null,
-            allowAnamneseOption: ContractLinkSender.AnamneseAvailable(settings, _databaseService));
+            buttonText: "Senden",
+            header: null,
+            offerAnamnese: ContractLinkSender.AnamneseAvailable(settings, _databaseService));
 
         // Stops if the dialog is cancelled, or if neither a template nor the intake form was
         // chosen.
@@ -286,7 +286,7 @@ public partial class PatientsViewModel : ObservableObject
                 specificFilePath = Path.Combine(invoicesPath, $"{model.Invoice.RechnungsNummer}_{SelectedPatient.Nachname}.pdf");
                 var items = await _databaseService.GetInvoiceItemsAsync(model.Invoice.Id);
 
-                await _pdfService.GeneratePdfFromDataAsync(model.Invoice, SelectedPatient, items, specificFilePath);
+                await _pdfService.GeneratePdfFromDataAsync(model.Invoice, SelectedPatient, items, specificFilePath, false);
             }
             catch (IOException)
             {
