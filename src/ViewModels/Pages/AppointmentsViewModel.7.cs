@@ -11,7 +11,6 @@ using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
-using SolreTo.Models;
 
 namespace PraxismanagerV2.ViewModels.Pages
 {
