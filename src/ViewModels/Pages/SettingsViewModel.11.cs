@@ -100,20 +100,6 @@ namespace PraxismanagerV2.ViewModels.Pages
         [ObservableProperty]
         private string _confirmNewPassword = string.Empty;
 
-        // Timeout & Sperrbildschirm-Einstellungen
-        [ObservableProperty]
-        private string _selectedAutoLogoutOption = "AutoLogoutOption_10Minutes";
-
-        /// <summary>
-        /// The default is an option key, not a number, so any value assigned here has to use the
-        /// same key form as the offered options.
-        /// </summary>
-        [ObservableProperty]
-        private string _selectedInactivityShieldOption = "InactivityShield_60";
-
-        [ObservableProperty]
-        private string _feedbackText = "";
-
         [ObservableProperty]
         private bool _includeLogFile = false;
 
@@ -130,9 +116,6 @@ namespace PraxismanagerV2.ViewModels.Pages
         [ObservableProperty]
         private string _licenseColor = "#1677FF";
 
-        [ObservableProperty]
-        private string _licenseKeyInput = "";
-
         /// <summary>
         /// Import and PDF upload have separate busy flags, and both start false.
         /// </summary>
@@ -144,9 +127,6 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         [ObservableProperty]
         private int _importProgressValue = 0;
-
-        [ObservableProperty]
-        private string _importProgressMessage = "";
 
         // Preise
         [ObservableProperty]
@@ -173,9 +153,5 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         [ObservableProperty]
         private string _newUserPassword = string.Empty;
-
-        // Standort-Verwaltung
-        [ObservableProperty]
-        private System.Collections.ObjectModel.ObservableCollection<PraxismanagerV2.Core.Models.PracticeLocation> _locationsList;
     }
 }

@@ -13,7 +13,6 @@ namespace PraxismanagerV2.ViewModels.Pages
     public partial class SettingsViewModel : ObservableObject
     {
         [ObservableProperty] private PracticeLocation?      _selectedLocation;
-        [ObservableProperty] private System.Collections.ObjectModel.ObservableCollection<PermissionGroupViewModel> _editPermissionGroups;
 
         /// <summary>
         /// Properties derived from the practice settings have no own change event, so they are
@@ -102,53 +101,10 @@ namespace PraxismanagerV2.ViewModels.Pages
         }
 
         [ObservableProperty] private bool _editUserIsMaster;
-        [ObservableProperty] private bool    _isPermissionMatrixEnabled;
         [ObservableProperty] private bool    _canToggleMaster;
-        [ObservableProperty] private string   _masterToggleHint;
-
-        // === Mein Profil ===
-        [ObservableProperty] private string _myProfileOldPassword;
-        [ObservableProperty] private string _myProfileNewPassword;
-        [ObservableProperty] private string _myProfileConfirmPassword;
-
-        // === Arbeitsplatz ===
-        [ObservableProperty] private string _workstationInfo;
         [ObservableProperty] private bool   _showWorkstations;
 
 
 
-        [RelayCommand] private Task ConnectMicrosoftAsync() => ConnectMicrosoftInternalAsync();
-        [RelayCommand] private Task DisconnectMicrosoftAsync() => DisconnectMicrosoftInternalAsync();
-        [RelayCommand] private Task ConnectZoomAsync() => ConnectZoomInternalAsync();
-        [RelayCommand] private Task DisconnectZoomAsync() => DisconnectZoomInternalAsync();
-        [RelayCommand] private Task BuyPlan(string? tier) => BuyPlanInternalAsync(tier);
-        [RelayCommand] private Task RequestPcResetAsync() => RequestPcResetInternalAsync();
-        [RelayCommand] private Task OpenLicenseDialogAsync() => OpenLicenseDialogInternalAsync();
-        [RelayCommand] private void OpenCustomerPortal() => OpenCustomerPortalInternal();
-        [RelayCommand] private Task ConnectGoogleCalendarAsync() => ConnectGoogleCalendarInternalAsync();
-        [RelayCommand] private void DisconnectGoogleCalendar() => DisconnectGoogleCalendarInternal();
-        [RelayCommand] private Task CheckForUpdatesAsync() => CheckForUpdatesInternalAsync();
-        [RelayCommand] private Task RepairInstallationAsync() => RepairInstallationInternalAsync();
-        [RelayCommand] private Task CompareLocalWithCloudAsync() => CompareLocalWithCloudInternalAsync();
-        [RelayCommand] private Task CleanupOrphanedCloudDocumentsAsync() => CleanupOrphanedCloudDocumentsInternalAsync();
-        [RelayCommand] private Task MigrateToCloudAsync() => DatabaseMigration.MigrateToCloudAsync();
-        [RelayCommand] private Task DownloadAllFromCloudAsync() => DatabaseMigration.RestoreFromCloudAsync();
-
-        [RelayCommand] private void SelectBackupFolder() => SelectBackupFolderInternal();
-        [RelayCommand] private Task TriggerBackupAsync() => TriggerBackupInternalAsync();
-        [RelayCommand] private void OpenBackupFolder() => OpenBackupFolderInternal();
-        [RelayCommand] private void OpenDatabaseFolder() => OpenDatabaseFolderInternal();
-        [RelayCommand] private void OpenOnlineManual() => OpenOnlineManualInternal();
-        [RelayCommand] private void CopyWebAppLink() => CopyWebAppLinkInternal();
-        [RelayCommand] private void OpenWebAppLink() => OpenWebAppLinkInternal();
-        [RelayCommand] private void SaveWebAppQrCode() => SaveWebAppQrCodeInternal();
-        [RelayCommand] private Task SyncKeyVaultAsync() => SyncKeyVaultInternalAsync();
-
-        // === Online-Terminbuchung ===
-        [RelayCommand] private void AddBookingService() => AddBookingServiceInternal();
-        [RelayCommand] private void ToggleServiceExpand(string? id) => ToggleServiceExpandInternal(id);
-        [RelayCommand] private void RemoveBookingService(BookingService? item) => RemoveBookingServiceInternal(item);
-        [RelayCommand] private Task SaveBookingSlugAsync() => SaveBookingSlugInternalAsync();
-        [RelayCommand] private void CopyHtmlButton() => CopyHtmlButtonInternal();
     }
 }

@@ -64,14 +64,6 @@ namespace PraxismanagerV2.ViewModels.Pages
         [ObservableProperty] private ObservableCollection<LeistungItem> _leistungenList = new();
         [ObservableProperty] private string _searchLeistungText = string.Empty;
         [ObservableProperty] private ObservableCollection<PartnerItem> _partnersList = new();
-        [ObservableProperty] private ObservableCollection<TagItem> _patientTagsList = new();
-        [ObservableProperty] private ObservableCollection<DocumentTemplateItem> _documentTemplatesList = new();
-        [ObservableProperty] private ObservableCollection<StammdatenProfil> _zusatzProfileList = new();
-
-        // Security
-        [ObservableProperty] private string _oldPassword = string.Empty;
-        [ObservableProperty] private string _newPassword = string.Empty;
-        [ObservableProperty] private string _confirmNewPassword = string.Empty;
 
         public List<string> AutoLogoutOptions { get; } = new List<string>
 {
@@ -106,22 +98,11 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         // Diagnostics / Feedback
         [ObservableProperty] private string _feedbackText = string.Empty;
-        [ObservableProperty] private bool _includeLogFile = true;
         public ObservableCollection<FeedbackAttachmentItem> FeedbackAttachments { get; } = new();
-
-        // License
-        [ObservableProperty] private string _licenseStatusDisplay = "Lädt...";
-        [ObservableProperty] private string _licenseExpiryDisplay = "";
-        [ObservableProperty] private string _licenseColor = "Gray";
         [ObservableProperty] private string _licenseKeyInput = string.Empty;
 
         // Misc
         [ObservableProperty] private string _importProgressMessage = string.Empty;
-        [ObservableProperty] private ObservableCollection<PriceProfileModel> _priceProfilesList = new();
-        [ObservableProperty] private ObservableCollection<ProfileLeistungItem> _selectedProfileLeistungen = new();
-        [ObservableProperty] private ObservableCollection<UserEntity> _usersList = new();
-
-        [ObservableProperty] private string _newUserPassword = string.Empty;
 
         [ObservableProperty] private ObservableCollection<PracticeLocation> _locationsList = new();
 
