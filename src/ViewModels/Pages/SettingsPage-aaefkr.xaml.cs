@@ -511,7 +511,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 Praxis.LastOnlineCheck = DateTime.Now;
                 UpdateLicenseUI();
                 await SaveSettingsAsync();
-                await AppLicenseManager.CheckAndUpdateOnlineAsync(force: true, skipApply: false);
+                await AppLicenseManager.CheckAndUpdateOnlineAsync(true, false);
 
                 _snackbarService.Show("Tarif aktualisiert", string.IsNullOrWhiteSpace(execMsg) ? "Deine Abo-Änderung wurde erfolgreich gespeichert." : execMsg, ControlAppearance.Success, new SymbolIcon(SymbolRegular.Checkmark24), TimeSpan.FromSeconds(8));
                 return true;

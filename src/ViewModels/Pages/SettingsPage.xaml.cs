@@ -29,7 +29,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
 using Npgsql;
 using PraxismanagerV2.Services;
-using VelopackErrorHandle = PraxismanagerV2.Helpers.VelopackErrorHandle;
 using PraxismanagerV2.Helpers;
 using Microsoft.Win32;
 
@@ -550,7 +549,7 @@ public partial class SettingsViewModel : ObservableObject
                         try
                         {
                             if (_databaseService is DatabaseService dbService)
-                                await dbService.HealAndBackupSettingsInternalAsync(forceDownload: false, overrideDownload: true);
+                                await dbService.HealAndBackupSettingsInternalAsync(pushToCloud: true);
                         }
                         catch { }
                     }

@@ -81,10 +81,9 @@ namespace PraxismanagerV2.ViewModels.Pages
                 SelectedEditUser.Id = Guid.NewGuid().ToString("N");
 
             await _databaseService.SaveUserAsync(SelectedEditUser);
-            // Team and staff-schedule caches would keep showing the old user data until
+            // The team cache would keep showing the old user data until
             // invalidated.
             AppointmentsViewModel.InvalidateTeamCache();
-            Views.Controls.Settings.ServiceStaffScheduleEditor.InvalidateCache();
             // Reloading rebuilds the list, so the edit selection is cleared afterwards.
             await LoadUsersAsync();
             NewUserPassword = string.Empty;
@@ -125,7 +124,6 @@ namespace PraxismanagerV2.ViewModels.Pages
             }
             UsersList.Remove(user);
             AppointmentsViewModel.InvalidateTeamCache();
-            Views.Controls.Settings.ServiceStaffScheduleEditor.InvalidateCache();
             // The edit form closes only if the removed entry was the one open.
             if (SelectedEditUser == user) SelectedEditUser = null;
             _snackbarService.Show("Gelöscht", "Nutzer wurde entfernt.", ControlAppearance.Info, new SymbolIcon(SymbolRegular.Delete24, 14, false), TimeSpan.FromSeconds(3));

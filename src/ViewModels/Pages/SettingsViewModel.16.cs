@@ -93,6 +93,9 @@ public partial class SettingsViewModel : ObservableObject
     /// <summary>
     /// Field order and types must match the native CHOOSECOLOR layout for marshalling.
     /// </summary>
+    [DllImport("comdlg32.dll", CharSet = CharSet.Auto)]
+    private static extern bool ChooseColor(ref CHOOSECOLOR lpcc);
+
     [StructLayout(LayoutKind.Sequential)]
     private struct CHOOSECOLOR
     {

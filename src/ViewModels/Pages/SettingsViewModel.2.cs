@@ -232,8 +232,7 @@ public partial class SettingsViewModel : ObservableObject
             null,
             "Dieser Auswahl nach erhalten Patienten bei jeder Online-Buchung dieser Leistung einen persönlichen Link pro Dokument als Button in der Bestätigungs-E-Mail.",
             "Hinzufügen",
-            "Dokumente für die Online-Buchung wählen",
-            showTestRecipient: false);
+            "Dokumente für die Online-Buchung wählen");
 
         // Cancelling the dialog leaves the service unchanged and saves nothing.
         if (dlg.ShowDialog() != true) return;

@@ -36,9 +36,32 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         // UI States
         [ObservableProperty] private bool _isYearSelected = true;
+        [ObservableProperty] private bool _isMonthSelected;
+        [ObservableProperty] private bool _isTwoYearsSelected;
+        [ObservableProperty] private bool _isZoomConnecting;
+        [ObservableProperty, NotifyPropertyChangedFor(nameof(KeyVaultStatusText))] private bool _isKeyVaultSynced;
+        [ObservableProperty] private System.Windows.Media.Imaging.BitmapImage? _webAppQrCodeImage;
         [ObservableProperty] private string _expandedServiceId = string.Empty;
         [ObservableProperty] private int _selectedTabIndex = 1;
         [ObservableProperty] private string _currentAppDataPath = string.Empty;
+        [ObservableProperty] private string _currentAppVersion = string.Empty;
+        [ObservableProperty] private PartnerItem? _selectedPartner;
+
+        private readonly ISnackbarService _snackbarService;
+        private readonly IBackupService _backupService;
+        private readonly IDatabaseService _databaseService;
+        private readonly IDataMigrationService _migrationService;
+        private readonly ICryptoService _cryptoService;
+        private readonly IGoogleCalendarService _googleCalendarService;
+        private readonly IForeignSystemImportService _foreignSystemImportService;
+        private readonly IUpdateService _updateService;
+
+        // Set while the option text is filled from the stored minutes, so the change handlers
+        // neither map it back nor save.
+        private bool _isLoadingAutoLogoutOption;
+        private bool _isLoadingInactivityShieldOption;
+        private bool _updatingDeps;
+        private List<RoomItem>? _bookingRoomOptionsCache;
 
         // Colors
         public ObservableCollection<ColorOption> PredefinedColors { get; } = new ObservableCollection<ColorOption>

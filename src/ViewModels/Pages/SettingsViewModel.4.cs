@@ -343,9 +343,7 @@ public partial class SettingsViewModel : ObservableObject
                     }
                     if (_databaseService is PraxismanagerV2.Services.DatabaseService dbDesign)
                     {
-                        await dbDesign.HealAndBackupSettingsInternalAsync(
-                            saveCloudSettingsNow: false,
-                            forceDatabaseRepair: true);
+                        await dbDesign.HealAndBackupSettingsInternalAsync(pushToCloud: false);
                     }
                 }
                 catch { }
@@ -416,9 +414,7 @@ public partial class SettingsViewModel : ObservableObject
                 // success message run.
                 if (_databaseService is PraxismanagerV2.Services.DatabaseService dbSave)
                 {
-                    await dbSave.HealAndBackupSettingsInternalAsync(
-                        saveCloudSettingsNow: false,
-                        forceDatabaseRepair: true);
+                    await dbSave.HealAndBackupSettingsInternalAsync(pushToCloud: false);
                 }
             }
             catch { }

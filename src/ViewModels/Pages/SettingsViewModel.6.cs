@@ -336,7 +336,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     var result = await _migrationService.MigrateFromOldDatabaseAsync(openFileDialog.FileName);
 
                     // Kataloge hinzufügen
-                    foreach (var leistung in result.NewLeistungen)
+                    foreach (var leistung in result.Leistungen)
                     {
                         // Catalog entries are matched by Ziffer only. Existing entries win and are
                         // never overwritten.
@@ -353,7 +353,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                         SaveSettingsCommand.Execute(null);
                     }
 
-                    _snackbarService.Show("Erfolgreich", $"{result.PatCount} Patienten sowie alle Kataloge importiert.", Wpf.Ui.Controls.ControlAppearance.Success, new Wpf.Ui.Controls.SymbolIcon(Wpf.Ui.Controls.SymbolRegular.CheckmarkCircle24), TimeSpan.FromSeconds(5));
+                    _snackbarService.Show("Erfolgreich", $"{result.Patients} Patienten sowie alle Kataloge importiert.", Wpf.Ui.Controls.ControlAppearance.Success, new Wpf.Ui.Controls.SymbolIcon(Wpf.Ui.Controls.SymbolRegular.CheckmarkCircle24), TimeSpan.FromSeconds(5));
                 }
                 catch (Exception ex)
                 {

@@ -7,6 +7,10 @@ using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
 using PraxismanagerV2.Views.Pages;
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using Wpf.Ui;
 
@@ -129,7 +133,7 @@ public partial class SettingsViewModel : ObservableObject
                 });
             };
 
-            await _backupService.RunManualBackupAsync(includeDocuments: false, progressCallback: callback);
+            await _backupService.RunManualBackupAsync(fullBackup: false, progressCallback: callback);
             _snackbarService.Show("Sicherung erfolgreich", "Die Datenbank und Einstellungen wurden rasend schnell gesichert.", Wpf.Ui.Controls.ControlAppearance.Success, new Wpf.Ui.Controls.SymbolIcon(Wpf.Ui.Controls.SymbolRegular.Checkmark24), TimeSpan.FromSeconds(4));
         }
         catch (Exception ex)
@@ -163,7 +167,7 @@ public partial class SettingsViewModel : ObservableObject
                 });
             };
 
-            await _backupService.RunManualBackupAsync(includeDocuments: true, progressCallback: callback);
+            await _backupService.RunManualBackupAsync(fullBackup: true, progressCallback: callback);
             _snackbarService.Show("Voll-Sicherung erfolgreich", "Komplette Praxis (Datenbank + Dokumente) wurde als ZIP gesichert.", Wpf.Ui.Controls.ControlAppearance.Success, new Wpf.Ui.Controls.SymbolIcon(Wpf.Ui.Controls.SymbolRegular.Checkmark24), TimeSpan.FromSeconds(6));
         }
         catch (Exception ex)

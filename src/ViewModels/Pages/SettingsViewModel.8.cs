@@ -219,6 +219,45 @@ namespace PraxismanagerV2.ViewModels.Pages
             return copy;
         }
 
+        /// <summary>
+        /// One folder per patient: the documentation as a patient-file PDF (prepared by
+        /// CreatePdfReadyDoku) and a copy of the patient's local documents. Progress runs from 20
+        /// to 50, before the invoice PDFs.
+        /// </summary>
+        private async Task ExportDocumentsAndNotesAsync(string targetDir, Action<string, int> updateProgress)
+        {
+            Directory.CreateDirectory(targetDir);
+            var patients = await _databaseService.GetAllPatientsAsync();
+            var pdfService = App.Services.GetRequiredService<IPdfGenerationService>();
+            int total = patients.Count, current = 0;
+
+            foreach (var patient in patients)
+            {
+                current++;
+                updateProgress($"Exportiere Patientenakten...\n{patient.Nachname}, {patient.Vorname} ({current} von {total})", 20 + (int)((double)current / total * 30d));
+                string safeName = string.Join("_", $"{patient.Nachname}_{patient.Vorname}_{patient.Id}".Split(Path.GetInvalidFileNameChars()));
+                string patientDir = Path.Combine(targetDir, safeName);
+                Directory.CreateDirectory(patientDir);
+
+                try
+                {
+                    var notes = await _databaseService.GetNotesForPatientAsync(patient.Id);
+                    if (notes.Count > 0)
+                        await pdfService.GeneratePatientenaktePdfAsync(patient, notes.Select(CreatePdfReadyDoku).ToList(), Path.Combine(patientDir, "Patientenakte.pdf"));
+                }
+                catch
+                {
+                }
+
+                string docDir = SafeFile.GetWritablePatientDocFolder(patient.Id);
+                if (!Directory.Exists(docDir)) continue;
+                foreach (string file in Directory.GetFiles(docDir))
+                {
+                    try { File.Copy(file, Path.Combine(patientDir, Path.GetFileName(file)), true); } catch { }
+                }
+            }
+        }
+
         private async Task ExportInvoicesAsPdfAsync(string targetDir, Action<string, int> updateProgress)
         {
             Directory.CreateDirectory(targetDir);

@@ -51,7 +51,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 _snackbarService.Show("Erfolg", "Die PC-Sperre wurde erfolgreich aufgehoben.", ControlAppearance.Success, null, TimeSpan.FromSeconds(3));
                 
                 // Führt einen schnellen Update-Check aus
-                await AppLicenseManager.CheckAndUpdateOnlineAsync(forceOnlineCheck: true);
+                await AppLicenseManager.CheckAndUpdateOnlineAsync(true);
                 
                 // UI aus dem File aktualisieren
                 LoadSettings();
@@ -79,28 +79,28 @@ namespace PraxismanagerV2.ViewModels.Pages
                 Praxis.LicenseKey = newLicenseKey;
                 SaveSettingsCommand.Execute(null);
                 
-                var licenseResult = await AppLicenseManager.CheckAndUpdateOnlineAsync(forceOnlineCheck: true);
+                var licenseResult = await AppLicenseManager.CheckAndUpdateOnlineAsync(true);
                 LoadSettings();
 
                 // Eingeladene Praxis-Mitglieder treten direkt der vorhandenen Praxis bei,
                 // statt eine zweite, leere Praxis anzulegen.
-                bool ok = licenseResult.Success;
+                bool ok = licenseResult.ok;
                 // The join is only tried after a successful licence check. A failed check keeps ok
                 // false and falls through to the rejection message.
-                if (ok) ok = await TryJoinExistingTeamAsync(dialog.InvitedUsername);
+                if (ok) ok = await TryJoinExistingCloudTeamAsync(dialog.InvitedUsername);
                 // A successful join ends here, so neither the Ultra activation nor the success
                 // snackbar runs for invited members.
                 if (ok) { return; }
 
-                if (licenseResult.Success) ActivateUltraInRunningSession();
+                if (licenseResult.ok) ActivateUltraInRunningSession();
 
-                if (licenseResult.Success)
+                if (licenseResult.ok)
                 {
                     _snackbarService.Show("Aktiviert", "Lizenz erfolgreich verifiziert und an diesen PC gebunden!", ControlAppearance.Success, new SymbolIcon(SymbolRegular.CheckmarkCircle24), TimeSpan.FromSeconds(4));
                 }
                 else
                 {
-                    _snackbarService.Show("Abgelehnt", licenseResult.Message, ControlAppearance.Danger, new SymbolIcon(SymbolRegular.ErrorCircle24), TimeSpan.FromSeconds(5));
+                    _snackbarService.Show("Abgelehnt", licenseResult.message, ControlAppearance.Danger, new SymbolIcon(SymbolRegular.ErrorCircle24), TimeSpan.FromSeconds(5));
                 }
             }
         }
@@ -522,7 +522,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             _snackbarService.Show("Verbindung", "Baue gesicherte Verbindung zu Hetzner auf...", ControlAppearance.Info, new SymbolIcon(SymbolRegular.Cloud24), TimeSpan.FromSeconds(2));
 
             // Server fragen (holt den neuen Key)
-            await AppLicenseManager.CheckAndUpdateOnlineAsync(forceOnlineCheck: true);
+            await AppLicenseManager.CheckAndUpdateOnlineAsync(true);
 
             // Key frisch aus der Datei holen
             currentJson = File.Exists(_settingsFilePath) ? File.ReadAllText(_settingsFilePath) : "{}";
@@ -591,7 +591,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             if (confirm != MessageBoxResult.Yes) return;
 
             // Fortschrittsanzeige
-            var progressWin = new PraxismanagerV2.Views.Windows.CloudProgressWindow("Cloud-Daten herunterladen", "Verbindung zur Hetzner-Cloud wird aufgebaut...", indeterminate: true);
+            var progressWin = new PraxismanagerV2.Views.Windows.CloudProgressWindow("Cloud-Daten herunterladen", "Verbindung zur Hetzner-Cloud wird aufgebaut...", isDownload: true);
             progressWin.Show();
 
             try
