@@ -24,11 +24,8 @@ using ClosedXML.Excel;
 using System.Security.Principal;
 using Google.Apis.Auth;
 using static System.Net.WebRequestMethods;
-using PraxismanagerV2.Domain.Entities;
 using PraxismanagerV2.ViewModels;
 using Wpf.Ui.Appearance;
-using PraxismanagerV2.Features.Therapy.Helpers;
-using PraxismanagerV2.Features.Therapy.ViewModels.Browser;
 using TagItem = PraxismanagerV2.Core.Models.TagItem;
 using Application = System.Windows.Application;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -100,20 +97,6 @@ namespace PraxismanagerV2.ViewModels.Pages
         [ObservableProperty]
         private string _confirmNewPassword = string.Empty;
 
-        // Timeout & Sperrbildschirm-Einstellungen
-        [ObservableProperty]
-        private string _selectedAutoLogoutOption = "AutoLogoutOption_10Minutes";
-
-        /// <summary>
-        /// The default is an option key, not a number, so any value assigned here has to use the
-        /// same key form as the offered options.
-        /// </summary>
-        [ObservableProperty]
-        private string _selectedInactivityShieldOption = "InactivityShield_60";
-
-        [ObservableProperty]
-        private string _feedbackText = "";
-
         [ObservableProperty]
         private bool _includeLogFile = false;
 
@@ -130,9 +113,6 @@ namespace PraxismanagerV2.ViewModels.Pages
         [ObservableProperty]
         private string _licenseColor = "#1677FF";
 
-        [ObservableProperty]
-        private string _licenseKeyInput = "";
-
         /// <summary>
         /// Import and PDF upload have separate busy flags, and both start false.
         /// </summary>
@@ -144,9 +124,6 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         [ObservableProperty]
         private int _importProgressValue = 0;
-
-        [ObservableProperty]
-        private string _importProgressMessage = "";
 
         // Preise
         [ObservableProperty]
@@ -173,9 +150,5 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         [ObservableProperty]
         private string _newUserPassword = string.Empty;
-
-        // Standort-Verwaltung
-        [ObservableProperty]
-        private System.Collections.ObjectModel.ObservableCollection<PraxismanagerV2.Core.Models.PracticeLocation> _locationsList;
     }
 }

@@ -36,9 +36,32 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         // UI States
         [ObservableProperty] private bool _isYearSelected = true;
+        [ObservableProperty] private bool _isMonthSelected;
+        [ObservableProperty] private bool _isTwoYearsSelected;
+        [ObservableProperty] private bool _isZoomConnecting;
+        [ObservableProperty, NotifyPropertyChangedFor(nameof(KeyVaultStatusText))] private bool _isKeyVaultSynced;
+        [ObservableProperty] private System.Windows.Media.Imaging.BitmapImage? _webAppQrCodeImage;
         [ObservableProperty] private string _expandedServiceId = string.Empty;
         [ObservableProperty] private int _selectedTabIndex = 1;
         [ObservableProperty] private string _currentAppDataPath = string.Empty;
+        [ObservableProperty] private string _currentAppVersion = string.Empty;
+        [ObservableProperty] private PartnerItem? _selectedPartner;
+
+        private readonly ISnackbarService _snackbarService;
+        private readonly IBackupService _backupService;
+        private readonly IDatabaseService _databaseService;
+        private readonly IDataMigrationService _migrationService;
+        private readonly ICryptoService _cryptoService;
+        private readonly IGoogleCalendarService _googleCalendarService;
+        private readonly IForeignSystemImportService _foreignSystemImportService;
+        private readonly IUpdateService _updateService;
+
+        // Set while the option text is filled from the stored minutes, so the change handlers
+        // neither map it back nor save.
+        private bool _isLoadingAutoLogoutOption;
+        private bool _isLoadingInactivityShieldOption;
+        private bool _updatingDeps;
+        private List<RoomItem>? _bookingRoomOptionsCache;
 
         // Colors
         public ObservableCollection<ColorOption> PredefinedColors { get; } = new ObservableCollection<ColorOption>
@@ -64,14 +87,6 @@ namespace PraxismanagerV2.ViewModels.Pages
         [ObservableProperty] private ObservableCollection<LeistungItem> _leistungenList = new();
         [ObservableProperty] private string _searchLeistungText = string.Empty;
         [ObservableProperty] private ObservableCollection<PartnerItem> _partnersList = new();
-        [ObservableProperty] private ObservableCollection<TagItem> _patientTagsList = new();
-        [ObservableProperty] private ObservableCollection<DocumentTemplateItem> _documentTemplatesList = new();
-        [ObservableProperty] private ObservableCollection<StammdatenProfil> _zusatzProfileList = new();
-
-        // Security
-        [ObservableProperty] private string _oldPassword = string.Empty;
-        [ObservableProperty] private string _newPassword = string.Empty;
-        [ObservableProperty] private string _confirmNewPassword = string.Empty;
 
         public List<string> AutoLogoutOptions { get; } = new List<string>
 {
@@ -106,22 +121,11 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         // Diagnostics / Feedback
         [ObservableProperty] private string _feedbackText = string.Empty;
-        [ObservableProperty] private bool _includeLogFile = true;
         public ObservableCollection<FeedbackAttachmentItem> FeedbackAttachments { get; } = new();
-
-        // License
-        [ObservableProperty] private string _licenseStatusDisplay = "Lädt...";
-        [ObservableProperty] private string _licenseExpiryDisplay = "";
-        [ObservableProperty] private string _licenseColor = "Gray";
         [ObservableProperty] private string _licenseKeyInput = string.Empty;
 
         // Misc
         [ObservableProperty] private string _importProgressMessage = string.Empty;
-        [ObservableProperty] private ObservableCollection<PriceProfileModel> _priceProfilesList = new();
-        [ObservableProperty] private ObservableCollection<ProfileLeistungItem> _selectedProfileLeistungen = new();
-        [ObservableProperty] private ObservableCollection<UserEntity> _usersList = new();
-
-        [ObservableProperty] private string _newUserPassword = string.Empty;
 
         [ObservableProperty] private ObservableCollection<PracticeLocation> _locationsList = new();
 
