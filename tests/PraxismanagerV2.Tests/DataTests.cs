@@ -99,6 +99,24 @@ public class DataTests
     }
 
     [Fact]
+    public void BackupArchive_IsEncrypted_AndOpensOnlyWithItsLicenceKey()
+    {
+        UseTempAppData();
+        var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+        using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+        using (var w = new StreamWriter(archive.CreateEntry("settings.json").Open()))
+            w.Write("{\"Praxis\":{}}");
+
+        BackupService.EncryptBackupFile(zip, "LIZENZ-1234");
+        Assert.Equal("NDBK1", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(zip), 0, 5));
+
+        using (var opened = BackupService.OpenBackupArchiveRead(zip, "lizenz-1234"))
+        using (var r = new StreamReader(opened.GetEntry("settings.json")!.Open()))
+            Assert.Equal("{\"Praxis\":{}}", r.ReadToEnd());
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => BackupService.OpenBackupArchiveRead(zip, "ANDERE-LIZENZ"));
+    }
+
+    [Fact]
     public async Task Dunning_PicksOnlyOpenInvoicesPastTheirPaymentTarget()
     {
         UseTempAppData();
