@@ -11,11 +11,24 @@ namespace PraxismanagerV2.Tests;
 /// <summary>
 /// The data part: local SQLite and PostgreSQL cloud database, audit chain, chat encryption at rest,
 /// settings file, dunning and bank statements. Each test gets its own app data folder, so the tests
-/// of this class run one after another.
+/// of this class run one after another and apart from all other tests.
 /// </summary>
+[CollectionDefinition("app data folder", DisableParallelization = true)]
+public class AppDataFolderCollection { }
+
+/// <summary>The data part's jobs, each against its own app data folder.</summary>
 [Collection("app data folder")]
-public class DataTests
+public class DataTests : IDisposable
 {
+    private readonly string? _xdgConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly string? _home = Environment.GetEnvironmentVariable("HOME");
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdgConfigHome);
+        Environment.SetEnvironmentVariable("HOME", _home);
+    }
+
     private static string UseTempAppData()
     {
         var dir = Path.Combine(Path.GetTempPath(), "praxis-data-" + Guid.NewGuid().ToString("N"));
