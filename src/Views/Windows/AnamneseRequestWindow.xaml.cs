@@ -4,7 +4,6 @@ using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Services.Receipting;
 using PraxismanagerV2.ViewModels.Pages;
 using System;
 using System.Collections.Generic;

@@ -1067,7 +1067,7 @@ namespace PraxismanagerV2.Views.Windows
                     _lastScanPercent,
                     _lastScanStatusText,
                     Items.Count,
-                    onRestore: () => RestoreFromBackground(),
+                    onOpen: () => RestoreFromBackground(),
                     onCancel: () => CancelFromBackground()
                 );
 

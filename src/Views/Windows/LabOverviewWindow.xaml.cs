@@ -213,7 +213,7 @@ namespace PraxismanagerV2.Views.Windows
         {
             if (!isDark)
             {
-                return eval.Status == LabValueStatus.Empty
+                return eval.Status == LabValueStatus.Neutral
                     ? ("#F8FAFC", "#334155", "#CBD5E1")
                     : (eval.BadgeBackgroundHex, eval.BadgeForegroundHex, eval.BorderHex);
             }
@@ -861,9 +861,9 @@ namespace PraxismanagerV2.Views.Windows
                 string? optMax = ChkShowOptimalCol.IsChecked == true ? row.OptMax : null;
 
                 var eval = LabRangeEvaluator.Evaluate(rawVal, row.NormMin, row.NormMax, optMin, optMax, row.Unit);
-                // A value that evaluates to Empty status is shown as plain text without a coloured
+                // A value that evaluates to the Neutral status is shown as plain text without a coloured
                 // badge.
-                if (eval.Status == LabValueStatus.Empty)
+                if (eval.Status == LabValueStatus.Neutral)
                 {
                     var txt = new TextBlock
                     {

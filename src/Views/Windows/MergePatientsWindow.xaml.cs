@@ -136,4 +136,17 @@ namespace PraxismanagerV2.Views.Windows
             Close();
         }
     }
+
+    /// <summary>
+    /// One field whose value differs between the source (Value1) and the target (Value2). Keep1
+    /// takes the source's value; ApplyAction writes the kept value into the target.
+    /// </summary>
+    public class ConflictField
+    {
+        public string FieldName { get; set; } = string.Empty;
+        public string Value1 { get; set; } = string.Empty;
+        public string Value2 { get; set; } = string.Empty;
+        public bool Keep1 { get; set; }
+        public Action<PatientEntity, string> ApplyAction { get; set; } = (_, _) => { };
+    }
 }
