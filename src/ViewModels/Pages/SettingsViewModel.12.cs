@@ -106,5 +106,42 @@ namespace PraxismanagerV2.ViewModels.Pages
 
 
 
+        [RelayCommand] private Task ConnectMicrosoftAsync() => ConnectMicrosoftInternalAsync();
+        [RelayCommand] private Task DisconnectMicrosoftAsync() => DisconnectMicrosoftInternalAsync();
+
+        /// <summary>
+        /// Signs in to Microsoft 365 (Teams links, e-mail through Graph) and keeps the account in the
+        /// practice settings.
+        /// </summary>
+        private async Task ConnectMicrosoftInternalAsync()
+        {
+            if (Praxis is null) return;
+            var (success, result) = await _microsoftGraphService.ConnectAsync();
+            if (!success)
+            {
+                _snackbarService.Show("Microsoft", string.IsNullOrWhiteSpace(result) ? "Die Anmeldung wurde abgebrochen oder ist fehlgeschlagen." : result,
+                    ControlAppearance.Danger, null, System.TimeSpan.FromSeconds(5));
+                return;
+            }
+            Praxis.MicrosoftConnected = true;
+            Praxis.MicrosoftAccountEmail = result;
+            Praxis.EnableMicrosoftEmail = true;
+            OnPropertyChanged(nameof(Praxis));
+            await SaveSettingsAsync();
+        }
+
+        private async Task DisconnectMicrosoftInternalAsync()
+        {
+            if (Praxis is null) return;
+            _microsoftGraphService.Disconnect();
+            Praxis.MicrosoftConnected = false;
+            Praxis.MicrosoftAccountEmail = string.Empty;
+            Praxis.EnableMicrosoftEmail = false;
+            OnPropertyChanged(nameof(Praxis));
+            await SaveSettingsAsync();
+        }
+
+
+
     }
 }

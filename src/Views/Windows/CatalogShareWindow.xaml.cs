@@ -8,6 +8,7 @@ using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Helpers;
+using PraxismanagerV2.ViewModels.Pages;
 
 namespace PraxismanagerV2.Views.Windows
 {

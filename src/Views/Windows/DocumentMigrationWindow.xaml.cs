@@ -10,6 +10,7 @@ using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
 using Wpf.Ui.Controls;
+using MessageBoxResult = System.Windows.MessageBoxResult;
 
 namespace PraxismanagerV2.Views.Windows;
 

@@ -41,7 +41,7 @@ namespace PraxismanagerV2.Views.Controls.Settings
         public bool ShowUltraDetails => IsUltra && IsSelected;
         public List<BlockOnlineOption> BlockOnlineOptions => SharedBlockOptions;
         public List<Core.Models.RoomItem> RoomOptions { get; set; } = new();
-        public List<PraxismanagerV2.ViewModels.Pages.OwnerOption> OwnerOptions { get; set; } = new();
+        public List<PraxismanagerV2.ViewModels.Pages.AppointmentsViewModel.OwnerOption> OwnerOptions { get; set; } = new();
 
         private bool _isSelected;
         public bool IsSelected

@@ -155,9 +155,9 @@ namespace PraxismanagerV2.Views.Controls.Settings
         {
             if (DataContext is SettingsViewModel vm)
             {
-                // forRezept: true opens the editor for the logo on the prescription instead of the
+                // isRezept: true opens the editor for the logo on the prescription instead of the
                 // invoice.
-                var editorWindow = new Views.Windows.LogoPositionWindow(vm, forRezept: true);
+                var editorWindow = new Views.Windows.LogoPositionWindow(vm, isRezept: true);
                 editorWindow.ShowDialog();
             }
         }
