@@ -4,6 +4,9 @@ using System.ComponentModel;
 
 namespace PraxismanagerV2.Views.Windows
 {
+    /// <summary>
+    /// Title is both the header text and the category tag stored in the event text.
+    /// </summary>
     public class CategoryBoard : INotifyPropertyChanged
     {
         public string Title { get; set; } = string.Empty;

@@ -15,19 +15,6 @@ using PraxismanagerV2.ViewModels.Windows;
 
 namespace PraxismanagerV2.Views.Windows;
 
-/// <summary>
-/// One saved template as stored in the JSON file. CreatedAt orders the list newest first on load.
-/// Id and CreatedAt get fresh values unless the file supplies them.
-/// </summary>
-public class DokuCustomTemplateItem
-{
-    public string Id        { get; set; } = Guid.NewGuid().ToString("N");
-    public string Title     { get; set; } = string.Empty;
-    public string RtfContent { get; set; } = string.Empty;
-    public string PlainPreview { get; set; } = string.Empty;
-    public DateTime CreatedAt { get; set; } = DateTime.Now;
-}
-
 public partial class DokuEditorWindow : Wpf.Ui.Controls.FluentWindow
 {
     public ObservableCollection<DokuCustomTemplateItem> CustomTemplates { get; } = new();

@@ -3,6 +3,10 @@ using PraxismanagerV2.Helpers;
 
 namespace PraxismanagerV2.Views.Windows;
 
+/// <summary>
+/// One saved template as stored in the JSON file. CreatedAt orders the list newest first on load.
+/// Id and CreatedAt get fresh values unless the file supplies them.
+/// </summary>
 public class DokuCustomTemplateItem
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");

@@ -11,16 +11,6 @@ using PraxismanagerV2.Core.Interfaces;
 
 namespace PraxismanagerV2.Views.Windows
 {
-    /// <summary>
-    /// Title is both the header text and the category tag stored in the event text.
-    /// </summary>
-    public class CategoryBoard
-    {
-        public string Title { get; set; } = string.Empty;
-        public string HeaderColor { get; set; } = "#CCCCCC";
-        public ObservableCollection<TimelineEventWrapper> Events { get; set; } = new();
-    }
-
     public partial class TimelineCategoryWindow : FluentWindow
     {
         private readonly IDatabaseService _db;
