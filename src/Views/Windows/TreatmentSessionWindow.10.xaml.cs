@@ -339,7 +339,7 @@ public partial class TreatmentSessionWindow : FluentWindow
         try
         {
             // Saving a draft does not advance the treatment counter.
-            await SaveTreatmentDraftAsync(silent: false, advanceTreatmentCounter: false);
+            await SaveTreatmentDraftAsync(showEmptyAlert: true, isAutoSave: false);
         }
         catch
         {

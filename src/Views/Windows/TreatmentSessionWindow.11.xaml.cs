@@ -334,7 +334,7 @@ public partial class TreatmentSessionWindow
         var positionsCopy = _servicePositions.ToList();
         var diagCopy = _sessionDiagnose;
 
-        bool converted = await ConvertSheetAsync(closeAfterSave: true, showWarningDialog: false, markConverted: false);
+        bool converted = await ConvertSheetAsync(asDocumentation: true, triggeredFromTablet: false, askClearPrompt: false);
         // A failed or cancelled conversion leaves the window open and creates no invoice.
         if (!converted) return;
 
@@ -448,6 +448,35 @@ public partial class TreatmentSessionWindow
         // "Rückenschmerz (V)" becomes "Rückenschmerz (G)".
         var stripped = Regex.Replace(s, @"\s*\([GVZA]\)\s*$", string.Empty, RegexOptions.IgnoreCase).Trim();
         return stripped + " (" + cert + ")";
+    }
+
+    /// <summary>
+    /// Opens the patient's pass cards to stamp or manage them. Like in the patient file, pass cards
+    /// are a Premium feature.
+    /// </summary>
+    private async void BtnSessionPassCard_Click(object sender, RoutedEventArgs e)
+    {
+        if (App.Services?.GetService<PatientsViewModel>()?.IsLaborUnlocked != true)
+        {
+            AppDialog.Show("5er-/10er-Karten & Behandlungsserien sind ab der Premium-Edition verfügbar.",
+                "Premium-Funktion", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+
+        var win = new PatientPassCardWindow(_patient, _databaseService) { Owner = this };
+        win.ShowDialog();
+        await NotifyParentAboutDocumentationChangeAsync();
+    }
+
+    /// <summary>
+    /// Opens a new prescription for the patient. The session data reloads when it closes, so new
+    /// medications show in the Spickzettel.
+    /// </summary>
+    private void BtnOpenRezeptFromSession_Click(object sender, RoutedEventArgs e)
+    {
+        var builder = new RezeptBuilderWindow(_patient, null, _databaseService) { Owner = this };
+        builder.Closed += async (_, _) => await LoadAllPatientDataAsync();
+        builder.Show();
     }
 
     private void UpdateSessionPassCardButtonUi()

@@ -5,8 +5,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using Microsoft.Win32;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Services.Database;
-using PraxismanagerV2.Services.Mail;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

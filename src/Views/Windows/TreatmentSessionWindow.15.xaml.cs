@@ -42,9 +42,9 @@ namespace PraxismanagerV2.Views.Windows
 
             bool showStatusQuo = ChkAnamneseShowStatusQuo.IsChecked == true;
 
-            // The "only answered" checkbox is handed to the builder as onlySubmitted, so that
+            // The "only answered" checkbox is handed to the builder as onlyAnswered, so that
             // filter is applied there and not in the loop below.
-            var dynamicCategories = await PatientsViewModel.BuildDynamicCategoriesForDtoAsync(dto, showStatusQuo, allowGuessedQuestions: true, onlySubmitted: onlyAnswered);
+            var dynamicCategories = await PatientsViewModel.BuildDynamicCategoriesForDtoAsync(dto, showStatusQuo, includeHiddenAnswered: true, onlyAnswered: onlyAnswered);
 
             string searchQuery = (TxtAnamneseSearch.Text ?? string.Empty).Trim();
             var newCats = new List<TreatmentAnamneseCatVm>();
@@ -303,6 +303,8 @@ namespace PraxismanagerV2.Views.Windows
         private double _displayWidth = 520.0;
 
         public System.Windows.Media.ImageSource? ImageSource { get; set; }
+
+        public int PageNumber { get; set; }
 
         public double DisplayWidth
         {

@@ -227,6 +227,12 @@ namespace PraxismanagerV2.Views.Windows
 
         // ─── Dokument-Vorschau öffnen ───
 
+        /// <summary>
+        /// True when the data starts with the PDF header "%PDF".
+        /// </summary>
+        private static bool LooksLikePdf(byte[] data)
+            => data != null && data.Length >= 4 && data[0] == (byte)'%' && data[1] == (byte)'P' && data[2] == (byte)'D' && data[3] == (byte)'F';
+
         private async Task OpenInlineDocumentPreviewAsync(TreatmentDocumentItemVm vm)
         {
             if (vm.NoteEntity == null) return;
@@ -316,7 +322,7 @@ namespace PraxismanagerV2.Views.Windows
 
                         _inlinePreviewPages.Add(new InlineDocPageVm
                         {
-                            Source = cropped,
+                            ImageSource = cropped,
                             PageNumber = 1,
                             DisplayWidth = pageW
                         });
@@ -326,7 +332,7 @@ namespace PraxismanagerV2.Views.Windows
                     {
                         _inlinePreviewPages.Add(new InlineDocPageVm
                         {
-                            Source = source,
+                            ImageSource = source,
                             PageNumber = 1,
                             DisplayWidth = pageW
                         });
@@ -396,7 +402,7 @@ namespace PraxismanagerV2.Views.Windows
                                 // cleared when the preview opened.
                                 _inlinePreviewPages.Add(new InlineDocPageVm
                                 {
-                                    Source = cb,
+                                    ImageSource = cb,
                                     PageNumber = _inlinePreviewPages.Count + 1,
                                     DisplayWidth = pageW
                                 });
@@ -405,7 +411,7 @@ namespace PraxismanagerV2.Views.Windows
                             {
                                 _inlinePreviewPages.Add(new InlineDocPageVm
                                 {
-                                    Source = page,
+                                    ImageSource = page,
                                     PageNumber = _inlinePreviewPages.Count + 1,
                                     DisplayWidth = pageW
                                 });
@@ -653,7 +659,7 @@ namespace PraxismanagerV2.Views.Windows
             if (selectList.Count > 0)
             {
                 CmbAnamneseSelect.SelectedIndex = 0;
-                await RenderSelectedAnamneseAsync(selectList[0].Dto);
+                await UpdateAnamneseUiAsync(selectList[0].Dto);
             }
             else
             {
@@ -663,80 +669,11 @@ namespace PraxismanagerV2.Views.Windows
             }
         }
 
-        private async Task RenderSelectedAnamneseAsync(WebAnamneseDto dto)
-        {
-            // Search is case-insensitive. It matches the raw question text, the question with the
-            // names filled in, or the answer.
-            var filterText = TxtAnamneseSearch.Text?.Trim().ToLowerInvariant() ?? string.Empty;
-            bool onlyAnswered = ChkAnamneseOnlyAnswered.IsChecked == true;
-
-            var loaded = await AnamnesebogenFormPrintHelper.LoadQuestionsFromSettingsAsync();
-            // When no questions are configured in the settings, the built-in default set is used.
-            if (loaded.Count == 0)
-                loaded = AnamnesebogenFormPrintHelper.GetDefaultQuestions();
-
-            var dict = dto.AntwortenDict ?? new Dictionary<string, string>();
-            var cats = new List<TreatmentAnamneseCatVm>();
-
-            foreach (var pair in loaded.GroupBy(q => q.Kategorie))
-            {
-                // Questions without a category are listed under the first default category, or "1.
-                // STAMM" if that list is empty.
-                var effectiveCategory = string.IsNullOrWhiteSpace(pair.Key)
-                    ? (AnamnesebogenFormPrintHelper.DefaultCategoryOrder.FirstOrDefault() ?? "1. STAMM")
-                    : pair.Key;
-
-                var items = new List<TreatmentAnamneseItemVm>();
-
-                foreach (var question in pair)
-                {
-                    string expanded = AnamnesebogenFormPrintHelper.ExpandQuestionText(
-                        question.Text,
-                        dto.Vorname,
-                        dto.Nachname);
-                    // A missing or null answer is treated as empty, so the "answered only" filter
-                    // hides it.
-                    string answerValue = dict.TryGetValue(question.Id, out var v) ? v ?? string.Empty : string.Empty;
-                    bool hasAnswer = !string.IsNullOrWhiteSpace(answerValue);
-
-                    if (onlyAnswered && !hasAnswer)
-                        continue;
-
-                    if (filterText.Length > 0)
-                    {
-                        bool matches = question.Text.ToLowerInvariant().Contains(filterText)
-                            || expanded.ToLowerInvariant().Contains(filterText)
-                            || answerValue.ToLowerInvariant().Contains(filterText);
-                        if (!matches)
-                            continue;
-                    }
-
-                    items.Add(new TreatmentAnamneseItemVm
-                    {
-                        Question = expanded,
-                        Answer = string.IsNullOrWhiteSpace(answerValue) ? "" : answerValue,
-                        HasAnswer = hasAnswer,
-                        FieldId = question.Id
-                    });
-                }
-
-                // Categories left with no items after filtering are dropped. When all are dropped,
-                // the empty hint is shown.
-                if (items.Count > 0)
-                    cats.Add(new TreatmentAnamneseCatVm { Category = effectiveCategory, Items = items });
-            }
-
-            _currentAnamneseCats = cats;
-            AnamneseCategoriesItemsControl.ItemsSource = null;
-            AnamneseCategoriesItemsControl.ItemsSource = _currentAnamneseCats;
-            AnamneseEmptyHintText.Visibility = cats.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-        }
-
         private async void CmbAnamneseSelect_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (CmbAnamneseSelect.SelectedItem is TreatmentAnamneseSelectVm selected)
             {
-                await RenderSelectedAnamneseAsync(selected.Dto);
+                await UpdateAnamneseUiAsync(selected.Dto);
             }
         }
 
@@ -745,11 +682,11 @@ namespace PraxismanagerV2.Views.Windows
             // With nothing selected, the newest form is rendered.
             if (CmbAnamneseSelect.SelectedItem is TreatmentAnamneseSelectVm selected)
             {
-                await RenderSelectedAnamneseAsync(selected.Dto);
+                await UpdateAnamneseUiAsync(selected.Dto);
             }
             else if (_anamnesen.Count > 0)
             {
-                await RenderSelectedAnamneseAsync(_anamnesen[0]);
+                await UpdateAnamneseUiAsync(_anamnesen[0]);
             }
         }
 
@@ -757,11 +694,11 @@ namespace PraxismanagerV2.Views.Windows
         {
             if (CmbAnamneseSelect.SelectedItem is TreatmentAnamneseSelectVm selected)
             {
-                await RenderSelectedAnamneseAsync(selected.Dto);
+                await UpdateAnamneseUiAsync(selected.Dto);
             }
             else if (_anamnesen.Count > 0)
             {
-                await RenderSelectedAnamneseAsync(_anamnesen[0]);
+                await UpdateAnamneseUiAsync(_anamnesen[0]);
             }
         }
     }

@@ -27,7 +27,6 @@ using PraxismanagerV2.ViewModels.Windows;
 using PraxismanagerV2.Views.Pages;
 using PraxismanagerV2.Views.Windows;
 using UiButton = Wpf.Ui.Controls.Button;
-using UiCheckBox = Wpf.Ui.Controls.CheckBox;
 using UiTextBox = Wpf.Ui.Controls.TextBox;
 
 namespace PraxismanagerV2.Views.Windows
@@ -569,7 +568,7 @@ public partial class TreatmentSessionWindow
                     RtfHelper.LoadPlainLinesIntoDocument(TxtTreatmentSheet, normalized);
                 }
 
-                RtfHelper.ApplyQuoteFormattingToDocument(TxtTreatmentSheet, applyRunFontFamilies: false);
+                RtfHelper.ApplyQuoteFormattingToDocument(TxtTreatmentSheet, cleanupEmptyQuotes: false);
             }
             finally
             {

@@ -396,7 +396,7 @@ namespace PraxismanagerV2.Views.Windows
                                             p.Inlines.Clear();
                                             var zr = new Run(string.Empty) { FontWeight = System.Windows.FontWeights.Normal, FontStyle = System.Windows.FontStyles.Normal };
                                             p.Inlines.Add(zr);
-                                            RtfHelper.ApplyQuoteFormattingToDocument(TxtTreatmentSheet, applyRectNow: false);
+                                            RtfHelper.ApplyQuoteFormattingToDocument(TxtTreatmentSheet, cleanupEmptyQuotes: false);
                                             // The caret stays in the cleared paragraph; no new
                                             // paragraph is added for an empty quote line.
                                             TxtTreatmentSheet.CaretPosition = zr.ContentEnd;
@@ -621,7 +621,7 @@ namespace PraxismanagerV2.Views.Windows
             _isInternalSheetUpdating = true;
             try
             {
-                RtfHelper.ApplyQuoteFormattingToDocument(TxtTreatmentSheet, applyRectNow: true);
+                RtfHelper.ApplyQuoteFormattingToDocument(TxtTreatmentSheet, cleanupEmptyQuotes: true);
             }
             finally
             {

@@ -716,12 +716,12 @@ namespace PraxismanagerV2.Views.Windows
 
         private async void BtnConvertToNote_Click(object sender, RoutedEventArgs e)
         {
-            await ConvertSheetAsync(isDokumentieren: false, isSpickzettelSave: false, isManualAction: true);
+            await ConvertSheetAsync(asDocumentation: false, triggeredFromTablet: false, askClearPrompt: true);
         }
 
         private async void BtnConvertToDoku_Click(object sender, RoutedEventArgs e)
         {
-            await ConvertSheetAsync(isDokumentieren: true, isSpickzettelSave: false, isManualAction: true);
+            await ConvertSheetAsync(asDocumentation: true, triggeredFromTablet: false, askClearPrompt: true);
         }
     }
 }

@@ -69,10 +69,10 @@ namespace PraxismanagerV2.Views.Windows
 
             // 3. TO-DOS
             _openTodos.Clear();
-            // Without a logged-in user the id is empty, so only to-dos with an empty UserId match.
+            // Without a logged-in user the id is empty, so only to-dos with an empty OwnerUserId match.
             var currentUserId = AppSession.CurrentUser?.Id ?? string.Empty;
             var sortedTodos = _allTodos
-                .Where(x => x.UserId == currentUserId)
+                .Where(x => x.OwnerUserId == currentUserId)
                 .OrderBy(x => x.DueDate)
                 .ToList();
 
@@ -92,7 +92,7 @@ namespace PraxismanagerV2.Views.Windows
 
             // 4. AKTUELLE MEDIKATION
             _activeMedItems.Clear();
-            foreach (var m in _medications.Where(x => x.IsAktuell))
+            foreach (var m in _medications.Where(x => x.IsActive))
             {
                 var subtitleParts = new List<string>();
                 if (m.IsEigenmedikation) subtitleParts.Add("Eigenmedikation");
@@ -129,7 +129,7 @@ namespace PraxismanagerV2.Views.Windows
                         // Titles are compared ignoring case, so a master-data entry takes
                         // precedence over a plan item of the same name. Plan items have no
                         // MedicationEntity.
-                        var medItemsFromPlan = planData.Items.Where(x => x.Category == PlanCategory.Medication);
+                        var medItemsFromPlan = planData.Items.Where(x => x.ItemType == "Medication");
                         foreach (var item in medItemsFromPlan)
                         {
                             // Vermeide Duplikate
