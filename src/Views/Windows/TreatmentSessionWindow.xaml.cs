@@ -188,6 +188,7 @@ namespace PraxismanagerV2.Views.Windows
 
             // Must run before any named control below is touched.
             InitializeComponent();
+            ConnectLayoutEvents();
             InitializeLiveBillingControls();
 
             if (App.Services?.GetService(typeof(MainViewModel)) is MainViewModel mainVmSingleton)
