@@ -92,7 +92,7 @@ public partial class PlanBuilderWindow
         {
             // The editor is reopened in new-item mode so its fields match the tab that was just
             // switched to.
-            OpenBottomEditorForActiveTab(isNew: true);
+            OpenBottomEditorForActiveTab(clearForNew: true);
         }
 
         RefreshActiveLibraryView();

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using PraxismanagerV2.Core.Models;
-using PraxismanagerV2.Core.ViewModels;
 
 namespace PraxismanagerV2.Views.Windows
 {
@@ -56,6 +55,97 @@ namespace PraxismanagerV2.Views.Windows
                 AktuellerPlan.Add(planItem);
             }
         }
+
+        // ═══════════════════════════════════════════════════════════════
+        // Medikament / Tinktur und Therapie-Baustein hinzufügen
+        // ═══════════════════════════════════════════════════════════════
+        private void AddMedikamentToPlan(RezeptItemWrapper wrapper, int insertIndex = -1)
+        {
+            // As for self-care entries, an entry open in the editor is saved first.
+            if (bdrBottomEditor != null && bdrBottomEditor.Visibility == Visibility.Visible &&
+                ((rbMedikamente?.IsChecked == true && _editingMedWrapper == wrapper) ||
+                 (rbTinkturen?.IsChecked == true && _editingMixWrapper == wrapper)))
+            {
+                TrySaveBottomEditorItem(false);
+            }
+
+            var med = wrapper.Item;
+            string dos = wrapper.Dosierung;
+            // The description drops lines repeating the dosage; blends lead with their
+            // composition, as in SyncMedicationToPlanAndPatientMeds.
+            string desc = RezeptItem.RemoveDuplicateLines((med.Beschreibung ?? string.Empty).Trim(), dos);
+            string nb = (med.Zusammensetzung ?? string.Empty).Trim();
+            if (med.IsMischung && !string.IsNullOrEmpty(nb))
+            {
+                string cleaned = RezeptItem.RemoveDuplicateLines(desc, nb);
+                desc = string.IsNullOrEmpty(cleaned) ? nb : nb + "\n" + cleaned;
+            }
+
+            var planItem = new PlanItem
+            {
+                Kategorie = wrapper.Kategorie,
+                Title = med.Praeparat ?? string.Empty,
+                PZN = med.PZN ?? string.Empty,
+                Menge = med.Menge ?? string.Empty,
+                Dosierung = dos,
+                Description = desc,
+                Link = med.Link ?? string.Empty,
+                ItemType = "Medication"
+            };
+            InsertIntoPlan(planItem, insertIndex);
+        }
+
+        private void AddTherapieToPlan(TherapieItem item, int insertIndex = -1)
+        {
+            if (bdrBottomEditor != null && bdrBottomEditor.Visibility == Visibility.Visible &&
+                rbTherapie?.IsChecked == true && _editingTherapieItem == item)
+            {
+                TrySaveBottomEditorItem(false);
+            }
+
+            // Non-medication entries carry dosage and duration in the subtitle.
+            var planItem = new PlanItem
+            {
+                Kategorie = string.IsNullOrWhiteSpace(item.Kategorie) ? "Therapie" : item.Kategorie,
+                Title = item.Praeparat,
+                Subtitle = item.DosierungDauerDisplay,
+                Description = item.Einnahme,
+                Link = item.Link ?? string.Empty,
+                ItemType = "Therapy"
+            };
+            InsertIntoPlan(planItem, insertIndex);
+        }
+
+        /// <summary>
+        /// Inserts at the index, or appends when it is -1 or outside 0..Count.
+        /// </summary>
+        private void InsertIntoPlan(PlanItem planItem, int insertIndex)
+        {
+            if (insertIndex >= 0 && insertIndex <= AktuellerPlan.Count)
+                AktuellerPlan.Insert(insertIndex, planItem);
+            else
+                AktuellerPlan.Add(planItem);
+        }
+
+        /// <summary>
+        /// Re-applies the search filter to the library list of the checked tab.
+        /// </summary>
+        private void RefreshActiveLibraryView()
+        {
+            if (_isInitializing) return;
+            if (rbTinkturen?.IsChecked == true) _tinkturenView?.Refresh();
+            else if (rbTherapie?.IsChecked == true) _therapieView?.Refresh();
+            else if (rbOrdnungstherapie?.IsChecked == true) _hausaufgabenView?.Refresh();
+            else _medikamenteView?.Refresh();
+        }
+
+        private void TxtBibSearch_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            _cachedSearchFilter = (sender as TextBox)?.Text?.Trim() ?? string.Empty;
+            RefreshActiveLibraryView();
+        }
+
+        private void BtnNewBibItem_Click(object sender, RoutedEventArgs e) => OpenBottomEditorForActiveTab(clearForNew: true);
 
         private void BtnAddMedikamentToPlan_Click(object sender, RoutedEventArgs e)
         {

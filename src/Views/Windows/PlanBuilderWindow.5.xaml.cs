@@ -264,7 +264,7 @@ namespace PraxismanagerV2.Views.Windows
 
                 if (transferToPlan)
                 {
-                    AddHausaufgabeToPlan(item, insertIndex: -1);
+                    AddHausaufgabeToPlan(item, targetIndex: -1);
                 }
                 return true;
             }

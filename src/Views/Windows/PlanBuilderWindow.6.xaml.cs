@@ -12,7 +12,6 @@ using Wpf.Ui.Controls;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Services;
-using PraxismanagerV2.Services.Database;
 using PraxismanagerV2.ViewModels.Pages;
 
 namespace PraxismanagerV2.Views.Windows

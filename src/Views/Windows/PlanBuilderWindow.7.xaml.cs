@@ -12,12 +12,8 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using PraxismanagerV2.Core.Models;
 using QRCoder;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using Wpf.Ui.Controls;
 using WpfApplication = System.Windows.Application;
-using PraxisGender = PraxismanagerV2.Core.Models.Gender;
 
 namespace PraxismanagerV2.Views.Windows;
 
