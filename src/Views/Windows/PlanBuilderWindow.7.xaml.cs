@@ -19,6 +19,19 @@ namespace PraxismanagerV2.Views.Windows;
 
 public partial class PlanBuilderWindow : FluentWindow
 {
+    /// <summary>
+    /// The face of the family in that weight (e.g. "Poppins Light"), falling back to the family and
+    /// then to Segoe UI when it is not installed.
+    /// </summary>
+    private static FontFamily GetPraxisFontFamily(string family, FontWeight weight)
+        => new FontFamily($"{family} {weight}, {family}, Segoe UI");
+
+    private void BtnEditPlanItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement element && element.DataContext is PlanItem item)
+            ShowAddEditDialog(item);
+    }
+
     private void ShowAddEditDialog(PlanItem? itemToEdit = null)
     {
         bool isInfo = itemToEdit?.ItemType == "Information" ||
