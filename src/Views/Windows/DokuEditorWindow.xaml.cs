@@ -1538,7 +1538,7 @@ public partial class DokuEditorWindow : Wpf.Ui.Controls.FluentWindow
 
             if (!string.IsNullOrEmpty(line))
             {
-                RtfHelper.PopulateInlinesFromFormattedLine(para.Inlines, line, isBold: false);
+                RtfHelper.PopulateInlinesFromFormattedLine(para.Inlines, line, forceBold: false);
             }
             else
             {
