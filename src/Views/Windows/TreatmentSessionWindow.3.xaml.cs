@@ -246,6 +246,8 @@ namespace PraxismanagerV2.Views.Windows
             var ct = _inlinePreviewCts.Token;
 
             _currentPreviewDoc = vm;
+            // The toolbar's copy button inserts the reference of the document shown.
+            BtnInlineCopyDocRef.Tag = vm.CopySnippet;
             _inlinePreviewPages.Clear();
             // Zoom resets to 100% for every newly opened document.
             _inlinePreviewZoom = 1.0;
