@@ -69,10 +69,11 @@ namespace PraxismanagerV2.Views.Windows
 
             // 3. TO-DOS
             _openTodos.Clear();
-            // Without a logged-in user the id is empty, so only to-dos with an empty OwnerUserId match.
+            // This patient's to-dos the user may see: team to-dos (no owner) and the user's own
+            // private ones, as in the patient briefing.
             var currentUserId = AppSession.CurrentUser?.Id ?? string.Empty;
             var sortedTodos = _allTodos
-                .Where(x => x.OwnerUserId == currentUserId)
+                .Where(x => x.PatientId == _patient.Id && (string.IsNullOrEmpty(x.OwnerUserId) || x.OwnerUserId == currentUserId))
                 .OrderBy(x => x.DueDate)
                 .ToList();
 
