@@ -4,7 +4,10 @@ using Xunit;
 namespace PraxismanagerV2.Tests;
 
 // Treatment part: the user's six favourite slots are kept in a per-user file, and saved document
-// templates show a one-line preview in the template list.
+// templates show a one-line preview in the template list. Runs alone, as other tests move the
+// data folder (XDG_CONFIG_HOME) while they run.
+[CollectionDefinition(nameof(TreatmentTests), DisableParallelization = true)]
+[Collection(nameof(TreatmentTests))]
 public class TreatmentTests
 {
     [Fact]
