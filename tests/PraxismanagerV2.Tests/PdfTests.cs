@@ -1,0 +1,140 @@
+using System.IO;
+using System.Xml.Linq;
+using PdfSharp.Pdf.IO;
+using PraxismanagerV2.Core;
+using PraxismanagerV2.Core.Models;
+using PraxismanagerV2.Services;
+using PraxismanagerV2.Views.Windows;
+using Xunit;
+
+namespace PraxismanagerV2.Tests;
+
+/// <summary>
+/// The pdf part: every document is written to a temp folder and opened again (PDF header and page
+/// count). The practice settings come from an empty app data folder.
+/// </summary>
+[Collection("app data folder")]
+public class PdfTests
+{
+    private static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "praxis-pdf-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "PraxismanagerV2"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+        Environment.SetEnvironmentVariable("HOME", dir);
+        return dir;
+    }
+
+    private static int PageCount(string path)
+    {
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path), 0, 4));
+        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        return doc.PageCount;
+    }
+
+    private static PdfGenerationService Service() => new(new DatabaseService(new AuditLogService()));
+
+    private static (InvoiceEntity, PatientEntity, List<InvoiceItemEntity>) Invoice(string zahlart = "Rechnung")
+    {
+        var patient = new PatientEntity { Vorname = "Erika", Nachname = "Muster", Strasse = "Weg", Hausnummer = "1", PLZ = "12345", Ort = "Stadt" };
+        var invoice = new InvoiceEntity { RechnungsNummer = "RE-2026-001", RechnungsDatum = new DateTime(2026, 3, 2), BehandlungsDatum = new DateTime(2026, 3, 1),
+            Zahlart = zahlart, SummeNetto = 80m, SummeBrutto = 80m, PatientId = patient.Id };
+        var items = new List<InvoiceItemEntity> { new() { Ziffer = "1", LeistungText = "Anamnese", Menge = 1, Einzelpreis = 40m, Faktor = 1 },
+            new() { Ziffer = "TERMIN", LeistungText = "02.03.2026" }, new() { Ziffer = "4", LeistungText = "Behandlung", Menge = 2, Einzelpreis = 20m, Faktor = 1 } };
+        return (invoice, patient, items);
+    }
+
+    [Fact]
+    public async Task Invoice_WritesPdfAndXRechnung_StornoGetsCreditNoteCode()
+    {
+        var dir = TempDir();
+        var (invoice, patient, items) = Invoice();
+        await Service().GeneratePdfFromDataAsync(invoice, patient, items, Path.Combine(dir, "re.pdf"), isPreview: false);
+        Assert.True(PageCount(Path.Combine(dir, "re.pdf")) >= 1);
+
+        await Service().GenerateXRechnungXmlAsync(invoice, patient, items, Path.Combine(dir, "re.xml"));
+        var xml = XDocument.Load(Path.Combine(dir, "re.xml"));
+        XNamespace ram = "urn:un:unece:uncefact:data:standard:ReusableAggregateBusinessInformationEntity:100";
+        Assert.Equal("RE-2026-001", xml.Descendants(ram + "ID").Skip(1).First().Value);
+        Assert.Equal("380", xml.Descendants(ram + "TypeCode").First().Value);
+        // The two service lines are billed; the appointment line is not.
+        XNamespace rsm = "urn:un:unece:uncefact:data:standard:CrossIndustryInvoice:100";
+        Assert.Equal(2, xml.Descendants(rsm + "IncludedSupplyChainTradeLineItem").Count());
+
+        invoice.Zahlart = "Storno";
+        invoice.PatientId = "";
+        await Service().GenerateXRechnungXmlAsync(invoice, null!, items, Path.Combine(dir, "storno.xml"));
+        Assert.Equal("381", XDocument.Load(Path.Combine(dir, "storno.xml")).Descendants(ram + "TypeCode").First().Value);
+    }
+
+    [Fact]
+    public async Task Reminder_ChecksItsArguments()
+    {
+        var (invoice, patient, items) = Invoice();
+        await Assert.ThrowsAsync<ArgumentNullException>(() => Service().GenerateReminderPdfAsync(invoice, null!, items, "x.pdf"));
+        await Assert.ThrowsAsync<ArgumentException>(() => Service().GenerateReminderPdfAsync(invoice, patient, items, " "));
+    }
+
+    [Fact]
+    public async Task EurAndInvoiceLedger_CoverThePeriod()
+    {
+        var dir = TempDir();
+        var (invoice, _, _) = Invoice();
+        invoice.ZahlungsDatum = new DateTime(2026, 3, 5);
+        invoice.BetragBezahlt = 80m;
+        var expense = new CashbookEntryEntity { Datum = new DateTime(2026, 3, 10), Kategorie = "Bürobedarf & Porto", BetragAusgang = 25m };
+        var names = new Dictionary<string, string> { [invoice.PatientId] = "Muster, Erika" };
+        await Service().GenerateEurPdfAsync(new DateTime(2026, 1, 1), new DateTime(2026, 12, 31), new() { invoice }, names, new() { expense }, new(), Path.Combine(dir, "euer.pdf"));
+        Assert.True(PageCount(Path.Combine(dir, "euer.pdf")) >= 3);
+
+        await Service().GenerateRechnungsausgangsbuchPdfAsync(new DateTime(2026, 1, 1), new DateTime(2026, 12, 31), new() { invoice }, names, Path.Combine(dir, "rab.pdf"));
+        Assert.True(PageCount(Path.Combine(dir, "rab.pdf")) >= 1);
+    }
+
+    [Fact]
+    public async Task BusinessAnalysis_Prescription_Plan_PassCard_AndCourseList()
+    {
+        var dir = TempDir();
+        var service = Service();
+        await service.GenerateBwaPdfAsync(new BusinessAnalyticsReport { Year = 2026, ProfileName = "Alle", TotalRevenue = 1000m, TotalExpenses = 200m }, Path.Combine(dir, "bwa.pdf"));
+        var patient = new PatientEntity { Vorname = "Erika", Nachname = "Muster", Geburtstag = new DateTime(1980, 5, 1) };
+        await service.GenerateRezeptPdfAsync(new RezeptData { Items = { new RezeptItem { Praeparat = "Magnesium", Menge = "1 Dose" } } }, patient, Path.Combine(dir, "rezept.pdf"));
+        await service.GeneratePlanPdfAsync(new PlanData { Title = "Plan", Einleitungstext = "Start", Items = { new PlanItem { Kategorie = "Mittel", Title = "Zink", Dosierung = "1-0-0" } } }, patient, Path.Combine(dir, "plan.pdf"));
+        await service.GeneratePassCardStampPdfAsync(new PassCardModel { Title = "5er-Karte", TotalSessions = 5 }, patient, Path.Combine(dir, "karte.pdf"));
+        var course = new AppointmentEntity { Titel = "Yoga", StartTime = new DateTime(2026, 4, 1, 18, 0, 0), EndTime = new DateTime(2026, 4, 1, 19, 0, 0), MaxParticipants = 8 };
+        await service.GenerateCourseParticipantsPdfAsync(course, new() { new CourseParticipantPrintRow { Index = 1, Name = "Erika Muster", IsPaid = true, PaymentStatus = "bezahlt" } }, Path.Combine(dir, "kurs.pdf"));
+
+        foreach (var name in new[] { "bwa", "rezept", "plan", "karte", "kurs" })
+            Assert.True(PageCount(Path.Combine(dir, name + ".pdf")) >= 1, name);
+        // The prescription is printed on A6 sheets.
+        using var rezept = PdfReader.Open(Path.Combine(dir, "rezept.pdf"), PdfDocumentOpenMode.Import);
+        Assert.True(rezept.Pages[0].Width.Point < 300);
+    }
+
+    [Fact]
+    public async Task RecordsOfProcessing_AndProcedureDocumentation()
+    {
+        var dir = TempDir();
+        await Service().GenerateVvtPdfAsync(new VvtConfigModel { HasWebHosting = true, WebHostingName = "Host GmbH" }, Path.Combine(dir, "vvt.pdf"));
+        await Service().GenerateVerfahrensdokumentationPdfAsync(Path.Combine(dir, "vd.pdf"));
+        Assert.True(PageCount(Path.Combine(dir, "vvt.pdf")) >= 1);
+        Assert.True(PageCount(Path.Combine(dir, "vd.pdf")) >= 1);
+    }
+
+    [Fact]
+    public void LabReport_AndSignedContract()
+    {
+        var dir = TempDir();
+        var column = new LabMeasurementColumn { Date = new DateTime(2026, 2, 1) };
+        var row = new LabParameterRow { Category = "Blutbild", Name = "Hämoglobin" };
+        row.Values[column.Id] = "13,5";
+        var lab = new LabReportPdf(new PracticeSettingsModel { PraxisName = "Praxis" }, new PatientEntity { Vorname = "Erika", Nachname = "Muster" },
+            new PatientLabSheetData { Columns = { column }, Rows = { row } });
+        QuestPDF.Fluent.GenerateExtensions.GeneratePdf(lab, Path.Combine(dir, "labor.pdf"));
+        Assert.True(PageCount(Path.Combine(dir, "labor.pdf")) >= 1);
+
+        ContractPdfBuilder.Build(Path.Combine(dir, "vertrag.pdf"), "Erika Muster", "Behandlungsvertrag", "Vertragstext", new PracticeSettingsModel { PraxisName = "Praxis" },
+            Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="), new DateTime(2026, 3, 1, 10, 0, 0), "127.0.0.1", "abc123");
+        Assert.True(PageCount(Path.Combine(dir, "vertrag.pdf")) >= 1);
+    }
+}
