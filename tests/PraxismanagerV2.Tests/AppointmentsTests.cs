@@ -4,7 +4,10 @@ using Xunit;
 namespace PraxismanagerV2.Tests;
 
 // Appointments part: the HOLI page shows its content only once the disclaimer was accepted, and
-// the acceptance lasts for later visits (a flag file in the program's AppData folder).
+// the acceptance lasts for later visits (a flag file in the program's AppData folder). Runs alone,
+// as other tests move the data folder (XDG_CONFIG_HOME) while they run.
+[CollectionDefinition(nameof(AppointmentsTests), DisableParallelization = true)]
+[Collection(nameof(AppointmentsTests))]
 public class AppointmentsTests
 {
     [Fact]
