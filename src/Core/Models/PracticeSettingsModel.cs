@@ -260,6 +260,8 @@ public string PraxisName { get; set; } = string.Empty;
 
         public string LogoAlignment { get; set; } = "Zentriert";
         public string PdfColor { get; set; } = "#3A5A40";
+        // Crop of scanned source images in previews: 0 = off, 1 = A4, 2 = A5 (read by the treatment window).
+        public int SourceCropFormat { get; set; } = 0;
         // Area labels and findings of the localisation grid the therapy report prints as a heatmap.
         public ScleraGridModel? ScleraGrid { get; set; }
 

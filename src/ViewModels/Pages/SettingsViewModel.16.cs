@@ -93,6 +93,29 @@ public partial class SettingsViewModel : ObservableObject
     /// <summary>
     /// Field order and types must match the native CHOOSECOLOR layout for marshalling.
     /// </summary>
+    /// <summary>
+    /// The practice settings as last saved to the settings file, for code that has no settings
+    /// page at hand (e.g. the crop format of the treatment window's image preview). A missing or
+    /// unreadable file gives the defaults.
+    /// </summary>
+    public static PracticeSettingsModel LoadPersisted()
+    {
+        try
+        {
+            var settingsPath = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "PraxismanagerV2",
+                AppSession.SettingsFileName);
+            return JsonSerializer.Deserialize<AppSettingsModel>(File.ReadAllText(settingsPath),
+                       new JsonSerializerOptions { PropertyNameCaseInsensitive = true })?.Praxis
+                   ?? new PracticeSettingsModel();
+        }
+        catch
+        {
+            return new PracticeSettingsModel();
+        }
+    }
+
     [DllImport("comdlg32.dll", CharSet = CharSet.Auto)]
     private static extern bool ChooseColor(ref CHOOSECOLOR lpcc);
 
