@@ -218,7 +218,7 @@ public partial class PatientsViewModel : ObservableObject
         }
     }
 
-    private async Task EnsureCategoriesLoadedAsync()
+    private static async Task EnsureCategoriesLoadedAsync()
     {
         var defaultCategories = GetDefaultCategories();
         // The cache and its timestamp are reset before the request, so a failed request still
