@@ -321,12 +321,13 @@ public partial class PdfGenerationService : IPdfGenerationService
                         ort = "___________________";
                     }
 
-                    // Both items size themselves to their text. The 80-point padding is the only
-                    // gap between the date field and the signature field.
+                    // The two fields share the line width and wrap when their text is longer
+                    // (sized to their text, they overflow the page width). The 80-point padding
+                    // is the gap between the date field and the signature field.
                     col.Item().PaddingTop(20).Row(row =>
                     {
-                        row.AutoItem().Text($"Datum / Ort: {ort}, ______________");
-                        row.AutoItem().PaddingLeft(80).Text("Unterschrift Verantwortlicher / Inhaber: ______________________________");
+                        row.RelativeItem().Text($"Datum / Ort: {ort}, ______________");
+                        row.RelativeItem().PaddingLeft(80).Text("Unterschrift Verantwortlicher / Inhaber: ______________________________");
                     });
                 });
 
