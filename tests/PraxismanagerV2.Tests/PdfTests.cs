@@ -16,6 +16,18 @@ namespace PraxismanagerV2.Tests;
 [Collection("app data folder")]
 public class PdfTests
 {
+    // The documents name Windows fonts; on Linux DejaVu Sans answers for them. The QuestPDF licence
+    // is set as the program's PdfGenerationService sets it.
+    static PdfTests()
+    {
+        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+        foreach (var name in new[] { "Segoe UI", "Segoe UI Light", "Segoe UI Semibold", "Georgia", "Arial", "Arial Narrow", "Consolas", "Calibri", "Times New Roman", "Verdana" })
+        {
+            using var font = File.OpenRead("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+            QuestPDF.Drawing.FontManager.RegisterFontWithCustomName(name, font);
+        }
+    }
+
     private static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "praxis-pdf-" + Guid.NewGuid().ToString("N"));

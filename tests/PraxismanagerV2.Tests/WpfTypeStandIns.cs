@@ -14,7 +14,7 @@ internal static class WpfTypeStandIns
 {
     private static readonly Dictionary<string, string[]> Types = new()
     {
-        ["PresentationCore"] = new[] { "System.Windows.Media.Brush", "System.Windows.Resources.AssemblyAssociatedContentFileAttribute" },
+        ["PresentationCore"] = new[] { "System.Windows.Media.Brush", "System.Windows.Resources.AssemblyAssociatedContentFileAttribute", "System.Windows.Visibility" },
         ["PresentationFramework"] = new[] { "System.Windows.Application" },
     };
 
@@ -27,6 +27,13 @@ internal static class WpfTypeStandIns
         var module = asm.DefineDynamicModule(name.Name!);
         foreach (var t in types)
         {
+            // Value types the program's classes hold as fields are enums, whose layout is all
+            // the runtime needs here.
+            if (t == "System.Windows.Visibility")
+            {
+                module.DefineEnum(t, TypeAttributes.Public, typeof(int)).CreateType();
+                continue;
+            }
             bool attribute = t.EndsWith("Attribute");
             var type = module.DefineType(t, TypeAttributes.Public | TypeAttributes.Class | (attribute ? 0 : TypeAttributes.Abstract), attribute ? typeof(Attribute) : null);
             if (attribute)
