@@ -31,15 +31,6 @@ namespace PraxismanagerV2.Core.Interfaces
         
         Task GenerateVerfahrensdokumentationPdfAsync(string targetPath);
 
-        /// <summary>
-        /// Tax adviser ZIP: EÜR, invoice ledger and the period's invoice PDFs (Belege).
-        /// </summary>
-        Task GenerateCompleteArchiveAsync(System.DateTime startDate, System.DateTime endDate, List<InvoiceEntity> allInvoices, List<CashbookEntryEntity> allExpenses, List<CommissionEntity> allCommissions, List<PatientEntity> allPatients, string targetPath, string profileId, string profileName, string practitionerFilter, System.IProgress<(double percent, string statusMessage)>? progress = null);
-
-        /// <summary>
-        /// GoBD / Z3 archive: GDPdU index.xml with the invoice and cash book tables as CSV.
-        /// </summary>
-        Task GenerateGoBdExportAsync(string targetPath, System.DateTime startDate, System.DateTime endDate, string profileId, string practitionerFilter, bool isLedgerExport, bool isLegalDump);
         Task GenerateVvtPdfAsync(PraxismanagerV2.Views.Windows.VvtConfigModel vvtConfig, string targetPath);
 
         Task GenerateBlankoAnamnesePdfAsync(List<PraxismanagerV2.Core.Models.FormCategoryModel> categories, bool includeTimeline, string targetPath);
