@@ -190,21 +190,21 @@ namespace PraxismanagerV2.ViewModels.Pages
                 // Rechnungen table in index.xml.
                 sbInv.AppendLine(string.Join(";", new[]
                 {
-                    CsvField(inv.Id),
-                    CsvField(inv.RechnungsNummer),
+                    QuoteCsvField(inv.Id),
+                    QuoteCsvField(inv.RechnungsNummer),
                     inv.RechnungsDatum.ToString("yyyy-MM-dd"),
                     inv.BehandlungsDatum.ToString("yyyy-MM-dd"),
-                    CsvField(customerNumber > 0 ? customerNumber.ToString() : string.Empty),
-                    CsvField(recipient),
-                    CsvField(inv.ProfilId),
-                    CsvField(inv.Zahlart),
-                    CsvDecimal(inv.SummeNetto, deNum),
-                    CsvDecimal(inv.SummeMwSt, deNum),
-                    CsvDecimal(inv.SummeBrutto, deNum),
-                    CsvDecimal(inv.BetragBezahlt, deNum),
-                    CsvField(inv.ZahlungsDatum.HasValue ? inv.ZahlungsDatum.Value.ToString("yyyy-MM-dd") : string.Empty),
-                    CsvField(status),
-                    CsvField(taxNote)
+                    QuoteCsvField(customerNumber > 0 ? customerNumber.ToString() : string.Empty),
+                    QuoteCsvField(recipient),
+                    QuoteCsvField(inv.ProfilId),
+                    QuoteCsvField(inv.Zahlart),
+                    FormatAmount(inv.SummeNetto, deNum),
+                    FormatAmount(inv.SummeMwSt, deNum),
+                    FormatAmount(inv.SummeBrutto, deNum),
+                    FormatAmount(inv.BetragBezahlt, deNum),
+                    QuoteCsvField(inv.ZahlungsDatum.HasValue ? inv.ZahlungsDatum.Value.ToString("yyyy-MM-dd") : string.Empty),
+                    QuoteCsvField(status),
+                    QuoteCsvField(taxNote)
                 }));
 
                 // Counts only exported positions, so skipped rows leave no gaps and numbering runs
@@ -240,16 +240,16 @@ namespace PraxismanagerV2.ViewModels.Pages
 
                     sbPos.AppendLine(string.Join(";", new[]
                     {
-                        CsvField(item.Id),
-                        CsvField(inv.Id),
-                        CsvField(inv.RechnungsNummer),
+                        QuoteCsvField(item.Id),
+                        QuoteCsvField(inv.Id),
+                        QuoteCsvField(inv.RechnungsNummer),
                         positionNumber.ToString(),
-                        CsvField(code),
-                        CsvField(text),
-                        CsvDecimal(item.Menge, deNum),
-                        CsvDecimal(factor, deNum),
-                        CsvDecimal(item.Einzelpreis, deNum),
-                        CsvDecimal(lineAmount, deNum)
+                        QuoteCsvField(code),
+                        QuoteCsvField(text),
+                        FormatAmount(item.Menge, deNum),
+                        FormatAmount(factor, deNum),
+                        FormatAmount(item.Einzelpreis, deNum),
+                        FormatAmount(lineAmount, deNum)
                     }));
                 }
             }
@@ -277,19 +277,19 @@ namespace PraxismanagerV2.ViewModels.Pages
                 // becomes 19,00. MwStProzent in the other-income table is written unchanged.
                 sbCash.AppendLine(string.Join(";", new[]
                 {
-                    CsvField(entry.Id),
+                    QuoteCsvField(entry.Id),
                     entry.Datum.ToString("yyyy-MM-dd"),
-                    CsvField(entry.BelegNummer),
-                    CsvField(entry.Kategorie),
-                    CsvField(MapExpenseCategoryToSkr03(entry.Kategorie)),
-                    CsvField(entry.Beschreibung),
-                    CsvDecimal(entry.BetragEingang, deNum),
-                    CsvDecimal(entry.BetragAusgang, deNum),
-                    CsvField(string.IsNullOrWhiteSpace(entry.TaxTreatment) ? "Standard" : entry.TaxTreatment),
-                    CsvDecimal(entry.ReverseChargeTaxRate * 100m, deNum),
-                    CsvDecimal(entry.ReverseChargeTaxAmount, deNum),
-                    CsvField(entry.ProfilId),
-                    CsvField(entry.AttachmentFile)
+                    QuoteCsvField(entry.BelegNummer),
+                    QuoteCsvField(entry.Kategorie),
+                    QuoteCsvField(MapExpenseCategoryToSkr03(entry.Kategorie)),
+                    QuoteCsvField(entry.Beschreibung),
+                    FormatAmount(entry.BetragEingang, deNum),
+                    FormatAmount(entry.BetragAusgang, deNum),
+                    QuoteCsvField(string.IsNullOrWhiteSpace(entry.TaxTreatment) ? "Standard" : entry.TaxTreatment),
+                    FormatAmount(entry.ReverseChargeTaxRate * 100m, deNum),
+                    FormatAmount(entry.ReverseChargeTaxAmount, deNum),
+                    QuoteCsvField(entry.ProfilId),
+                    QuoteCsvField(entry.AttachmentFile)
                 }));
             }
             File.WriteAllText(Path.Combine(tempDir, "ausgaben_belege.csv"), sbCash.ToString(), utf8NoBom);
@@ -308,18 +308,18 @@ namespace PraxismanagerV2.ViewModels.Pages
             {
                 sbCom.AppendLine(string.Join(";", new[]
                 {
-                    CsvField(commission.Id),
+                    QuoteCsvField(commission.Id),
                     commission.Datum.ToString("yyyy-MM-dd"),
-                    CsvField(commission.BelegNummer),
-                    CsvField(commission.KategorieKey),
-                    CsvField(commission.Partner),
-                    CsvField(commission.Beschreibung),
-                    CsvDecimal(commission.BetragNetto, deNum),
-                    CsvDecimal(commission.MwStProzent, deNum),
-                    CsvDecimal(commission.MwStBetrag, deNum),
-                    CsvDecimal(commission.BetragBrutto, deNum),
-                    CsvField(commission.ProfilId),
-                    CsvField(commission.AttachmentFile)
+                    QuoteCsvField(commission.BelegNummer),
+                    QuoteCsvField(commission.KategorieKey),
+                    QuoteCsvField(commission.Partner),
+                    QuoteCsvField(commission.Beschreibung),
+                    FormatAmount(commission.BetragNetto, deNum),
+                    FormatAmount(commission.MwStProzent, deNum),
+                    FormatAmount(commission.MwStBetrag, deNum),
+                    FormatAmount(commission.BetragBrutto, deNum),
+                    QuoteCsvField(commission.ProfilId),
+                    QuoteCsvField(commission.AttachmentFile)
                 }));
             }
             File.WriteAllText(Path.Combine(tempDir, "sonstige_einnahmen.csv"), sbCom.ToString(), utf8NoBom);
@@ -352,17 +352,17 @@ namespace PraxismanagerV2.ViewModels.Pages
                 // milliseconds and is declared AlphaNumeric.
                 sbLog.AppendLine(string.Join(";", new[]
                 {
-                    CsvField(log.Id),
+                    QuoteCsvField(log.Id),
                     log.SequenceNumber.ToString(),
                     log.CreatedAt.ToString("yyyy-MM-dd"),
-                    CsvField(log.CreatedAt.ToString("yyyy-MM-dd HH:mm:ss.fff")),
-                    CsvField(log.TableName),
-                    CsvField(log.RecordId),
-                    CsvField(log.Action),
-                    CsvField(log.Benutzer),
-                    CsvField(details),
-                    CsvField(log.PreviousHash),
-                    CsvField(log.CurrentHash)
+                    QuoteCsvField(log.CreatedAt.ToString("yyyy-MM-dd HH:mm:ss.fff")),
+                    QuoteCsvField(log.TableName),
+                    QuoteCsvField(log.RecordId),
+                    QuoteCsvField(log.Action),
+                    QuoteCsvField(log.Benutzer),
+                    QuoteCsvField(details),
+                    QuoteCsvField(log.PreviousHash),
+                    QuoteCsvField(log.CurrentHash)
                 }));
             }
             File.WriteAllText(Path.Combine(tempDir, "audit_logs.csv"), sbLog.ToString(), utf8NoBom);
@@ -399,7 +399,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 "      </VariableLength>\n" +
                 "    </Table>\n";
 
-            // Free text from settings goes through XmlEscape. The ForeignKey reference
+            // Free text from settings goes through EscapeXml. The ForeignKey reference
             // "Rechnungen" must equal the Name of the invoice table.
             string indexXml =
                 "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
@@ -407,9 +407,9 @@ namespace PraxismanagerV2.ViewModels.Pages
                 "<DataSet>\n" +
                 "  <Version>1.0</Version>\n" +
                 "  <DataSupplier>\n" +
-                $"    <Name>{XmlEscape(supplierName)}</Name>\n" +
-                $"    <Location>{XmlEscape(supplierLocation)}</Location>\n" +
-                $"    <Comment>SolreTo GoBD / GDPdU Z3-Export ({XmlEscape(selectedProfileName)}, Zeitraum {periodFrom} bis {periodTo})</Comment>\n" +
+                $"    <Name>{EscapeXml(supplierName)}</Name>\n" +
+                $"    <Location>{EscapeXml(supplierLocation)}</Location>\n" +
+                $"    <Comment>SolreTo GoBD / GDPdU Z3-Export ({EscapeXml(selectedProfileName)}, Zeitraum {periodFrom} bis {periodTo})</Comment>\n" +
                 "  </DataSupplier>\n" +
                 "  <Media>\n" +
                 "    <Name>GoBD Z3 Archiv</Name>\n" +
@@ -526,13 +526,5 @@ namespace PraxismanagerV2.ViewModels.Pages
             // Removes the temp folder and all files in it once the zip is written.
             Directory.Delete(tempDir, true);
         }
-
-        // Text columns sit inside the TextEncapsulator '"'; an inner quote is doubled.
-        private static string CsvField(string? value) => "\"" + (value ?? string.Empty).Replace("\"", "\"\"") + "\"";
-
-        // Numeric columns: two decimals with the index's DecimalSymbol, no grouping.
-        private static string CsvDecimal(decimal value, CultureInfo culture) => value.ToString("0.00", culture);
-
-        private static string XmlEscape(string? value) => System.Security.SecurityElement.Escape(value ?? string.Empty) ?? string.Empty;
     }
 }
