@@ -41,4 +41,113 @@ public class BillingTests
             CultureInfo.CurrentCulture = saved;
         }
     }
+
+    // Writing an invoice: each line is rounded to cents, header rows are not priced, the discount
+    // comes off the net, and VAT applies only in a taxable mode (7 % for the reduced rate).
+    [Fact]
+    public void InvoiceTotals_LineRoundingDiscountAndVatByTaxMode()
+    {
+        var vm = new InvoicesViewModel(null!, null!, null!, null!);
+        vm.CurrentInvoiceItems.Add(new InvoiceItemEntity { Ziffer = "TERMIN", LeistungText = "Termin", Menge = 1, Einzelpreis = 50m, Faktor = 1m });
+        vm.CurrentInvoiceItems.Add(new InvoiceItemEntity { Ziffer = "1", Menge = 1, Einzelpreis = 10.05m, Faktor = 2.3m });
+        vm.CurrentInvoiceItems.Add(new InvoiceItemEntity { Ziffer = "2", Menge = 2, Einzelpreis = 20m, Faktor = 0m });
+        Assert.Equal(63.12m, vm.TotalNetto);
+        Assert.Equal(0m, vm.TotalVat);
+
+        vm.IsRabattProzent = true;
+        vm.RabattEingabe = "10";
+        Assert.Equal(56.81m, vm.TotalNetto);
+
+        vm.SelectedInvoice.UmsatzsteuerBefreiung = "Keine Befreiung";
+        vm.ApplyVat = true;
+        Assert.Equal(10.79m, vm.TotalVat);
+        Assert.Equal(67.60m, vm.TotalBrutto);
+
+        // Turning VAT off switches the invoice to the small-business exemption.
+        vm.ApplyVat = false;
+        Assert.Equal("Kleinunternehmer (§ 19 UStG)", vm.SelectedInvoice.UmsatzsteuerBefreiung);
+        Assert.Equal(0m, vm.TotalVat);
+
+        Assert.Equal(0.07m, InvoicesViewModel.ResolveTaxRate("Ermäßigt (7% MwSt.)"));
+        Assert.Equal(0m, InvoicesViewModel.ResolveTaxRate("Heilpraktiker 19%"));
+        Assert.Equal(0m, InvoicesViewModel.ResolveTaxRate("Kleinunternehmer (§ 19 UStG)"));
+    }
+
+    // A factor above 2.3 needs a written reason, in the line or in the extra text.
+    [Fact]
+    public void InvoicePlausibility_HighFactorWithoutReasonWarns()
+    {
+        var vm = new InvoicesViewModel(null!, null!, null!, null!);
+        vm.CurrentInvoiceItems.Add(new InvoiceItemEntity { Ziffer = "7", LeistungText = "Akupunktur", Menge = 1, Einzelpreis = 20m, Faktor = 3.5m });
+        Assert.Contains(vm.PlausibilityWarnings, w => w.Title.Contains("2,3"));
+        vm.ZusatzText = "Begründung: erhöhter Zeitaufwand";
+        Assert.DoesNotContain(vm.PlausibilityWarnings, w => w.Title.Contains("2,3"));
+    }
+
+    // Outgoing invoices and dunning: the open amount includes the dunning fee, cancellation wins
+    // over any balance, and an open invoice is overdue once the payment term has passed.
+    [Fact]
+    public void InvoiceDisplay_OpenAmountStatusAndOverdueDays()
+    {
+        var inv = new InvoiceEntity { RechnungsNummer = "R-1", SummeBrutto = 80m, BetragBezahlt = 50m, RechnungsDatum = DateTime.Today.AddDays(-(PatientInvoiceDisplayModel.ZahlungszielTage + 3)) };
+        var model = new InvoiceDisplayModel { Invoice = inv, Mahngebuehr = 5m };
+        Assert.Equal(35m, model.OffenerBetrag);
+        Assert.Equal(3, model.DaysOverdue);
+        Assert.Equal("Überfällig", model.Status);
+        Assert.True(model.IsTeilbezahlt);
+
+        inv.BetragBezahlt = 120m;
+        Assert.Equal(0m, model.OffenerBetrag);
+        Assert.Equal("Bezahlt", model.Status);
+        Assert.Equal(0, model.DaysOverdue);
+
+        inv.BetragBezahlt = 0m;
+        inv.IsCanceled = true;
+        Assert.Equal("Storniert", model.Status);
+        Assert.False(model.IsOffen);
+
+        var draft = new InvoiceDisplayModel { Invoice = new InvoiceEntity { RechnungsNummer = "ENTWURF", SummeBrutto = 10m } };
+        Assert.False(draft.IsOffen);
+        Assert.False(draft.IsPaid);
+    }
+
+    // Expenses under § 13b: the entered amount is the net paid to the supplier; the preview adds
+    // the self-assessed tax and names the return fields. Filter input reapplies the invoice filter.
+    [Fact]
+    public void ExpenseReverseChargePreview_AndFilterHooks()
+    {
+        var saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        try
+        {
+            var vm = new AccountingViewModel(null!, null!, null!, null!);
+            Assert.StartsWith("EB-", vm.NewExpenseReceipt);
+            Assert.Equal(string.Empty, vm.ReverseChargePreviewText);
+
+            var raised = new List<string?>();
+            vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+            vm.SelectedTaxTreatment = AccountingViewModel.TaxTreatmentLabelReverseChargeEu;
+            vm.SelectedReverseChargeRate = AccountingViewModel.RcRateLabel7;
+            vm.NewExpenseAmount = "100";
+            Assert.Contains(nameof(AccountingViewModel.IsReverseChargeSelected), raised);
+            Assert.Contains(nameof(AccountingViewModel.ReverseChargePreviewText), raised);
+            Assert.Contains("100.00 € Netto", vm.ReverseChargePreviewText);
+            Assert.Contains("(7 %): +7.00 €", vm.ReverseChargePreviewText);
+            Assert.Contains("KZ 46", vm.ReverseChargePreviewText);
+
+            vm.SelectedTaxTreatment = AccountingViewModel.TaxTreatmentLabelReverseChargeOther;
+            vm.SelectedReverseChargeRate = AccountingViewModel.RcRateLabel19;
+            Assert.Contains("+19.00 €", vm.ReverseChargePreviewText);
+            Assert.Contains("KZ 84", vm.ReverseChargePreviewText);
+
+            raised.Clear();
+            vm.SearchText = "R-1";
+            vm.SelectedFilter = "Offen";
+            Assert.Equal(2, raised.Count(n => n == nameof(AccountingViewModel.Invoices)));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = saved;
+        }
+    }
 }
