@@ -41,30 +41,6 @@ public partial class AppointmentsViewModel : ObservableObject
     private static bool _oneTimeSyncMigrationsCheckedInSession;
     private static bool _multiDayCoursesVerifiedInSession;
 
-    private string GenerateIcsFile(AppointmentEntity appt, PracticeSettingsModel praxis)
-    {
-        string filePath = Path.Combine(Path.GetTempPath(), $"Termin_{appt.StartTime:yyyyMMdd_HHmm}.ics");
-
-        var sb = new StringBuilder();
-        sb.AppendLine("BEGIN:VCALENDAR");
-        sb.AppendLine("VERSION:2.0");
-        sb.AppendLine("PRODID:-//SolreTo//DE");
-        sb.AppendLine("CALSCALE:GREGORIAN");
-        sb.AppendLine("METHOD:PUBLISH");
-        sb.AppendLine("BEGIN:VEVENT");
-        sb.AppendLine($"DTSTART:{appt.StartTime.ToUniversalTime():yyyyMMddTHHmmssZ}");
-        sb.AppendLine($"DTEND:{appt.EndTime.ToUniversalTime():yyyyMMddTHHmmssZ}");
-        sb.AppendLine($"DTSTAMP:{DateTime.UtcNow:yyyyMMddTHHmmssZ}");
-        sb.AppendLine($"UID:{Guid.NewGuid().ToString("N")}");
-        sb.AppendLine($"SUMMARY:{appt.Titel}");
-        string addr = $"{praxis.PraxisName}, {praxis.Strasse}, {praxis.PlzOrt}";
-        sb.AppendLine($"LOCATION:{addr.Replace("\n", " ")}");
-        sb.AppendLine("STATUS:CONFIRMED");
-        sb.AppendLine("SEQUENCE:0");
-        sb.AppendLine("END:VEVENT");
-        sb.AppendLine("END:VCALENDAR");
-        File.WriteAllText(filePath, sb.ToString(), new UTF8Encoding(false));
-
-        return filePath;
-    }
+    // The calendar file for an appointment e-mail, written as the patient file writes it.
+    private static string GenerateIcsFile(AppointmentEntity appt, PracticeSettingsModel praxis) => PatientsViewModel.GenerateIcsFile(appt, praxis);
 }

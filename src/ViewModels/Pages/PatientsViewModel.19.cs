@@ -378,7 +378,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             // Switch to appointments view
             _navigationService.Navigate(typeof(AppointmentsPage));
         }
-        private string GenerateIcsFile(AppointmentEntity appt, PracticeSettingsModel praxis)
+        internal static string GenerateIcsFile(AppointmentEntity appt, PracticeSettingsModel praxis)
         {
             string folderPath = Path.GetTempPath();
             // The name depends only on the start minute, so two appointments starting in the same
