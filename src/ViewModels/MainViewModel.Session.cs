@@ -237,6 +237,8 @@ public partial class MainViewModel
         RecalculateUnreadNotifications();
         NavigateToStartPage();
         _ = CheckNotificationsOnStartupAsync();
+        // Dunning assistant, once per session: remind-only mode reports through the bell.
+        _ = App.Services.GetService<DunningAssistantService>()?.RunAtStartupAsync(RemindOverdueDunning);
         await CheckUltraTourAsync();
     }
 
