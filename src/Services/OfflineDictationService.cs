@@ -60,10 +60,14 @@ namespace PraxismanagerV2.Services
             // Modell-Priorität (large v3 turbo > medium > small > base)
             string modelPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ggml-large-v3-turbo.bin");
             // Falls back from the largest to the smallest model. The first file found in the
-            // application folder is used.
+            // application folder is used, else the first in the Models folder under the
+            // application data, where the remote-support repair installs ggml-small.bin.
             if (!File.Exists(modelPath)) modelPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ggml-medium.bin");
             if (!File.Exists(modelPath)) modelPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ggml-small.bin");
             if (!File.Exists(modelPath)) modelPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ggml-base.bin");
+            string appModels = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PraxismanagerV2", "Models");
+            foreach (var name in new[] { "ggml-large-v3-turbo.bin", "ggml-medium.bin", "ggml-small.bin", "ggml-base.bin" })
+                if (!File.Exists(modelPath)) modelPath = Path.Combine(appModels, name);
 
             if (!File.Exists(modelPath))
             {

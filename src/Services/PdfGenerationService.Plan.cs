@@ -22,7 +22,9 @@ public partial class PdfGenerationService
                     var details = string.Join(" · ", new[] { item.Subtitle, item.Menge, item.Dosierung, string.IsNullOrWhiteSpace(item.PZN) ? "" : "PZN: " + item.PZN }.Where(HasText));
                     if (HasText(details)) c.Item().Text(details).FontSize(typo.BodySize - 0.5f).FontColor(colorTextMuted);
                     if (HasText(item.Description)) c.Item().Text(t => QuestPdfMarkdownHelper.MarkdownText(t, item.Description, typo.BodyColor));
-                    if (data.ShowLinksAsQrCode && HasText(item.Link)) c.Item().Text(item.Link).FontSize(typo.FooterSize).FontColor(colorTextMuted);
+                    byte[]? qrBytes = data.ShowLinksAsQrCode ? RezeptItem.TryGenerateQrPngBytes(item.Link) : null;
+                    if (qrBytes != null && qrBytes.Length != 0) c.Item().Width(60).Image(qrBytes);
+                    else if (HasText(item.Link)) c.Item().Text(item.Link).FontSize(typo.FooterSize).FontColor(colorTextMuted);
                 });
             }
         }

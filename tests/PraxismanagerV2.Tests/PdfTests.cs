@@ -124,6 +124,20 @@ public class PdfTests
     }
 
     [Fact]
+    public async Task Plan_LinkPrintsAsQrImageWhereQrCodesAreChosen()
+    {
+        var dir = TempDir();
+        var plan = new PlanData { Title = "Plan", ShowLinksAsQrCode = true, Items = { new PlanItem { Kategorie = "Mittel", Title = "Zink", Link = "https://shop.example/zink" } } };
+        await Service().GeneratePlanPdfAsync(plan, new PatientEntity { Vorname = "Erika", Nachname = "Muster" }, Path.Combine(dir, "plan.pdf"));
+
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, "plan.pdf"));
+        var page = pdf.GetPage(1);
+        Assert.Contains("Zink", page.Text);
+        Assert.DoesNotContain("shop.example", page.Text);
+        Assert.NotEmpty(page.GetImages());
+    }
+
+    [Fact]
     public async Task RecordsOfProcessing_AndProcedureDocumentation()
     {
         var dir = TempDir();

@@ -182,6 +182,7 @@ namespace PraxismanagerV2.Views.Windows
                 App.Services!.GetRequiredService<AnamneseInboxViewModel>().StartBackgroundSync();
                 App.Services!.GetRequiredService<ContractRemoteService>().Start();
                 App.Services!.GetRequiredService<AppointmentReminderService>().Start();
+                OfflineNoteQueue.Start();
                 await _backupService.ExecuteSilentBackupAsync();
             };
 
