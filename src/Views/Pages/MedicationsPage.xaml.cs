@@ -16,6 +16,8 @@ namespace PraxismanagerV2.Views.Pages
             ViewModel = viewModel;
             DataContext = ViewModel;
             InitializeComponent();
+
+            Loaded += async (s, e) => await ViewModel.InitializeAsync();
         }
     }
 }
