@@ -133,8 +133,8 @@ namespace PraxismanagerV2.Views.Pages
 
         private void PinRevealButton_PreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            // Der Doppelklick gehört dem Aufdecken der PIN – er darf nicht zugleich als
-            // Doppelklick auf die Zeile zählen.
+            // Der Doppelklick gehört der Schaltfläche (PIN, Zeilenaktionen) – er darf nicht
+            // zugleich als Doppelklick auf die Zeile zählen.
             e.Handled = true;
         }
     }
