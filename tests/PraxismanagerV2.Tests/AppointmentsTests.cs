@@ -5,12 +5,45 @@ using Xunit;
 
 namespace PraxismanagerV2.Tests;
 
-// Appointments part: course series and holidays, course options, and the HOLI page's disclaimer.
-// Runs alone, as other tests move the data folder (XDG_CONFIG_HOME) while they run.
+// Appointments part: the calendar's appointments in the database, course series and holidays,
+// course options, and the HOLI page's disclaimer. Runs alone, as other tests move the data folder (XDG_CONFIG_HOME) while they run.
 [CollectionDefinition(nameof(AppointmentsTests), DisableParallelization = true)]
 [Collection(nameof(AppointmentsTests))]
 public class AppointmentsTests
 {
+    // The calendar reads all appointments from the database and shows those of the visible week.
+    // A drop keeps the duration at the new start and saves the appointment; a delete removes it.
+    [Fact]
+    public async Task Calendar_WeekSavedAndReadBack_OneMovedOneDeleted()
+    {
+        DataTests.UseTempAppData();
+        var db = await DataTests.OpenLocalAsync();
+        var monday = new DateTime(2026, 3, 2);
+        AppointmentEntity At(string title, int day, int hour) => new()
+        {
+            Titel = title, StartTime = monday.AddDays(day).AddHours(hour), EndTime = monday.AddDays(day).AddHours(hour).AddMinutes(45)
+        };
+        var first = At("Erstgespräch", 0, 9);
+        var moved = At("Akupunktur", 2, 14);
+        foreach (var a in new[] { first, moved, At("Kontrolle", 4, 10), At("Folgewoche", 7, 9) })
+            await db.SaveAppointmentAsync(a);
+
+        async Task<List<AppointmentEntity>> Week() => (await db.GetAllAppointmentsAsync())
+            .Where(a => a.StartTime >= monday && a.StartTime < monday.AddDays(7)).OrderBy(a => a.StartTime).ToList();
+        Assert.Equal(new[] { "Erstgespräch", "Akupunktur", "Kontrolle" }, (await Week()).Select(a => a.Titel));
+
+        var duration = moved.EndTime - moved.StartTime;
+        moved.StartTime = monday.AddDays(4).AddHours(15);
+        moved.EndTime = moved.StartTime + duration;
+        await db.SaveAppointmentAsync(moved);
+        await db.DeleteAppointmentAsync(first);
+
+        var week = await Week();
+        Assert.Equal(new[] { "Kontrolle", "Akupunktur" }, week.Select(a => a.Titel));
+        Assert.Equal(monday.AddDays(4).AddHours(15).AddMinutes(45), week[1].EndTime);
+        Assert.Equal(3, (await db.GetAllAppointmentsAsync()).Count);
+    }
+
     // The HOLI page shows its content only once the disclaimer was accepted, and the acceptance
     // lasts for later visits (a flag file in the program's AppData folder).
     [Fact]

@@ -29,7 +29,7 @@ public class DataTests : IDisposable
         Environment.SetEnvironmentVariable("HOME", _home);
     }
 
-    private static string UseTempAppData()
+    internal static string UseTempAppData()
     {
         var dir = Path.Combine(Path.GetTempPath(), "praxis-data-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(dir, "PraxismanagerV2"));
@@ -42,7 +42,7 @@ public class DataTests : IDisposable
     private static void WriteSettings(string appDir, AppSettingsModel settings) =>
         File.WriteAllText(Path.Combine(appDir, "settings.json"), JsonSerializer.Serialize(settings));
 
-    private static async Task<DatabaseService> OpenLocalAsync()
+    internal static async Task<DatabaseService> OpenLocalAsync()
     {
         var db = new DatabaseService(new AuditLogService());
         await db.InitializeAsync("geheim");
