@@ -84,6 +84,24 @@ public class BillingTests
         Assert.DoesNotContain(vm.PlausibilityWarnings, w => w.Title.Contains("2,3"));
     }
 
+    // House-call travel fee: the free practice fee is a WEG row above header rows that hold the
+    // route and the calculation; applying it again replaces that block.
+    [Fact]
+    public void TravelFee_RowsHoldRouteAndCalculation()
+    {
+        var vm = new InvoicesViewModel(null!, null!, null!, null!);
+        vm.CurrentInvoiceItems.Add(new InvoiceItemEntity { Ziffer = "1", LeistungText = "Anamnese", Menge = 1, Einzelpreis = 40m, Faktor = 1m });
+        var praxis = new PracticeSettingsModel { TravelStartAddress = "Praxisweg 1, 12345 Stadt", TravelBaseFee = 5m, TravelRatePerKm = 0.5m, TravelFreeKm = 0m, TravelChargeBothWays = true };
+        vm.ApplyFreeTravelFee(praxis, "Hofweg 2, 12345 Stadt", 10, 1);
+        vm.ApplyFreeTravelFee(praxis, "Hofweg 2, 12345 Stadt", 10, 1);
+
+        Assert.Equal(new[] { "WEG", " ", " ", "1" }, vm.CurrentInvoiceItems.Select(i => i.Ziffer));
+        Assert.Equal(15m, vm.CurrentInvoiceItems[0].Einzelpreis);
+        Assert.Equal("Anfahrt: Praxisweg 1, 12345 Stadt → Hofweg 2, 12345 Stadt", vm.CurrentInvoiceItems[1].LeistungText);
+        Assert.StartsWith("10,0 km einfach (Hin- und Rückweg)", vm.CurrentInvoiceItems[2].LeistungText);
+        Assert.EndsWith("= 15,00 €", vm.CurrentInvoiceItems[2].LeistungText);
+    }
+
     // Outgoing invoices and dunning: the open amount includes the dunning fee, cancellation wins
     // over any balance, and an open invoice is overdue once the payment term has passed.
     [Fact]

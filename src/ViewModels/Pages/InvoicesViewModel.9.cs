@@ -351,6 +351,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 var kmValue = double.TryParse((txtKm.Text ?? string.Empty).Replace(",", ".").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var k) ? k : 0;
                 var previewParams = new PracticeSettingsModel
                 {
+                    TravelStartAddress = calcPraxis.TravelStartAddress,
                     TravelRatePerKm = calcPraxis.TravelRatePerKm,
                     TravelBaseFee = calcPraxis.TravelBaseFee,
                     TravelFreeKm = calcPraxis.TravelFreeKm,
@@ -359,7 +360,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     TravelBillingTextTemplate = calcPraxis.TravelBillingTextTemplate
                 };
                 var preview = OfflineTourRoutingService.CalculateTravelFeeForVisit(previewParams, visitAddr, kmValue, sameAddrCount);
-                txtFreePreview.Text = preview.BillingTitle;
+                txtFreePreview.Text = preview.TravelDescription;
             }
 
             txtKm.TextChanged += (_, _) => RefreshPreview();
@@ -429,50 +430,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 }
                 else
                 {
-                    var preview = OfflineTourRoutingService.CalculateTravelFeeForVisit(
-                        new PracticeSettingsModel
-                        {
-                            TravelRatePerKm = calcPraxis.TravelRatePerKm,
-                            TravelBaseFee = calcPraxis.TravelBaseFee,
-                            TravelFreeKm = calcPraxis.TravelFreeKm,
-                            TravelChargeBothWays = calcPraxis.TravelChargeBothWays,
-                            TravelSplitSameAddress = calcPraxis.TravelSplitSameAddress,
-                            TravelBillingTextTemplate = calcPraxis.TravelBillingTextTemplate
-                        },
-                        visitAddr,
-                        kmValue,
-                        sameAddrCount);
-                    // Before the new fee is inserted, all earlier "WEG" rows and every header row
-                    // (Ziffer " ", "  " or "TERMIN") are removed, so applying twice replaces the
-                    // block instead of stacking it. Appointment headers added elsewhere go too.
-                    // ToList snapshots the matches, because removing items while enumerating the
-                    // live collection would throw.
-                    foreach (var oldItem in CurrentInvoiceItems.Where(i => i.Ziffer?.Equals("WEG", StringComparison.OrdinalIgnoreCase) == true
-                                                    || i.Ziffer == " " || i.Ziffer == "  " || i.Ziffer == "TERMIN").ToList())
-                    {
-                        CurrentInvoiceItems.Remove(oldItem);
-                    }
-                    // The fee description is split on '|' into zero-price rows with Ziffer " ", so
-                    // SortInvoiceItems treats each one as a block header. For example, "A | B"
-                    // becomes the rows "A" and "B". Empty segments and segments that are only
-                    // whitespace are dropped.
-                    var travelItems = preview.BillingTitle
-                        .Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
-                        .Select(text => new InvoiceItemEntity { Ziffer = " ", LeistungText = text.Trim(), Einzelpreis = 0m, Faktor = 1.0m, Menge = 1 })
-                        .Where(item => !string.IsNullOrWhiteSpace(item.LeistungText))
-                        .ToList();
-                    // Inserting back to front at index 0 keeps the description rows in their
-                    // original order. The WEG row is then inserted above them, giving WEG, text 1,
-                    // text 2, … followed by the existing items.
-                    for (var i = travelItems.Count - 1; i >= 0; i--) CurrentInvoiceItems.Insert(0, travelItems[i]);
-                    CurrentInvoiceItems.Insert(0, new InvoiceItemEntity
-                    {
-                        Ziffer = "WEG",
-                        LeistungText = $"Freie Praxis-Wegepauschale ({preview.OneWayKm:0.0} km)",
-                        Einzelpreis = preview.RecommendedFee,
-                        Faktor = 1.0m,
-                        Menge = 1
-                    });
+                    ApplyFreeTravelFee(calcPraxis, visitAddr, kmValue, sameAddrCount);
                 }
 
                 // The km value is saved only when the box is checked and the value is positive.
@@ -493,6 +451,59 @@ namespace PraxismanagerV2.ViewModels.Pages
 
             win.Content = panel;
             win.ShowDialog();
+        }
+
+        /// <summary>
+        /// The free practice fee: a WEG row with the recommended fee, above zero-price header rows
+        /// that hold the route and the calculation.
+        /// </summary>
+        internal void ApplyFreeTravelFee(PracticeSettingsModel calcPraxis, string visitAddr, double kmValue, int sameAddrCount)
+        {
+            var preview = OfflineTourRoutingService.CalculateTravelFeeForVisit(
+                new PracticeSettingsModel
+                {
+                    TravelStartAddress = calcPraxis.TravelStartAddress,
+                    TravelRatePerKm = calcPraxis.TravelRatePerKm,
+                    TravelBaseFee = calcPraxis.TravelBaseFee,
+                    TravelFreeKm = calcPraxis.TravelFreeKm,
+                    TravelChargeBothWays = calcPraxis.TravelChargeBothWays,
+                    TravelSplitSameAddress = calcPraxis.TravelSplitSameAddress,
+                    TravelBillingTextTemplate = calcPraxis.TravelBillingTextTemplate
+                },
+                visitAddr,
+                kmValue,
+                sameAddrCount);
+            // Before the new fee is inserted, all earlier "WEG" rows and every header row
+            // (Ziffer " ", "  " or "TERMIN") are removed, so applying twice replaces the
+            // block instead of stacking it. Appointment headers added elsewhere go too.
+            // ToList snapshots the matches, because removing items while enumerating the
+            // live collection would throw.
+            foreach (var oldItem in CurrentInvoiceItems.Where(i => i.Ziffer?.Equals("WEG", StringComparison.OrdinalIgnoreCase) == true
+                                            || i.Ziffer == " " || i.Ziffer == "  " || i.Ziffer == "TERMIN").ToList())
+            {
+                CurrentInvoiceItems.Remove(oldItem);
+            }
+            // The fee description is split on '|' into zero-price rows with Ziffer " ", so
+            // SortInvoiceItems treats each one as a block header. For example, "A | B"
+            // becomes the rows "A" and "B". Empty segments and segments that are only
+            // whitespace are dropped.
+            var travelItems = preview.TravelDescription
+                .Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(text => new InvoiceItemEntity { Ziffer = " ", LeistungText = text.Trim(), Einzelpreis = 0m, Faktor = 1.0m, Menge = 1 })
+                .Where(item => !string.IsNullOrWhiteSpace(item.LeistungText))
+                .ToList();
+            // Inserting back to front at index 0 keeps the description rows in their
+            // original order. The WEG row is then inserted above them, giving WEG, text 1,
+            // text 2, … followed by the existing items.
+            for (var i = travelItems.Count - 1; i >= 0; i--) CurrentInvoiceItems.Insert(0, travelItems[i]);
+            CurrentInvoiceItems.Insert(0, new InvoiceItemEntity
+            {
+                Ziffer = "WEG",
+                LeistungText = $"Freie Praxis-Wegepauschale ({preview.OneWayKm:0.0} km)",
+                Einzelpreis = preview.RecommendedFee,
+                Faktor = 1.0m,
+                Menge = 1
+            });
         }
         /// <summary>
         /// Edits to price-relevant fields recalculate the total, and text edits rerun the
