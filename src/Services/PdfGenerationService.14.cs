@@ -16,17 +16,8 @@ namespace PraxismanagerV2.Services
     {
         public void GenerateInvoicePdf(InvoiceEntity invoice, List<InvoiceItemEntity> items, PraxisEntity praxis, string doctors, List<PatientEntity> allPatients, string bvid, bool isTaxExport = false, bool isPreview = false, int kundennummer = 0, System.Collections.Generic.Dictionary<string, string>? motds = null, string? defaultPdfEinleitung = null, string? defaultPdfSchlusstext = null)
         {
-            var snapPraxisName = PraxismanagerV2.Helpers.InvoiceSnapshotHelper.GetSnapshotValue(invoice, nameof(invoice.Snapshot_PraxisName), praxis.PraxisName, motds);
-            var snapInhaber = PraxismanagerV2.Helpers.InvoiceSnapshotHelper.GetSnapshotValue(invoice, nameof(invoice.Snapshot_Inhaber), praxis.Inhaber, motds);
             var snapStrasse = PraxismanagerV2.Helpers.InvoiceSnapshotHelper.GetSnapshotValue(invoice, nameof(invoice.Snapshot_Strasse), praxis.Strasse, motds);
             var snapPlzOrt = PraxismanagerV2.Helpers.InvoiceSnapshotHelper.GetSnapshotValue(invoice, nameof(invoice.Snapshot_PlzOrt), praxis.PlzOrt, motds);
-            var snapIban = PraxismanagerV2.Helpers.InvoiceSnapshotHelper.GetSnapshotValue(invoice, nameof(invoice.Snapshot_Iban), praxis.Iban, motds);
-            var snapBic = PraxismanagerV2.Helpers.InvoiceSnapshotHelper.GetSnapshotValue(invoice, nameof(invoice.Snapshot_Bic), praxis.Bic, motds);
-            var snapPayPalMe = PraxismanagerV2.Helpers.InvoiceSnapshotHelper.GetSnapshotValue(invoice, nameof(invoice.Snapshot_PayPalMe), praxis.PayPalMe, motds);
-            // The ?? chain stops at the first non-null value, so an empty parameter or an empty
-            // default blocks the later fallbacks.
-            var snapEinleitung = PraxismanagerV2.Helpers.InvoiceSnapshotHelper.GetSnapshotValue(invoice, nameof(invoice.Snapshot_Einleitung), defaultPdfEinleitung ?? praxis.DefaultPdfEinleitung ?? praxis.Einleitung, motds);
-            var snapSchlusstext = PraxismanagerV2.Helpers.InvoiceSnapshotHelper.GetSnapshotValue(invoice, nameof(invoice.Snapshot_Schlusstext), defaultPdfSchlusstext ?? praxis.DefaultPdfSchlusstext ?? praxis.Schlusstext, motds);
 
             string titleFont = "Poppins"; 
             
@@ -303,10 +294,6 @@ namespace PraxismanagerV2.Services
                             });
                         });
 
-                        if (!string.IsNullOrWhiteSpace(snapEinleitung))
-                        {
-                            col.Item().PaddingTop(15).PaddingBottom(15).Text(snapEinleitung).FontSize(typo.BodySize).FontColor(Color.FromHex(typo.BodyColor));
-                        }
 
                         // Determine Paragraph 4 ("Anwendung der Tabelle nach § 4 GebüH")
                         var umSt = string.IsNullOrWhiteSpace(invoice.UmsatzsteuerBefreiung) ? (praxis.UmsatzsteuerBefreiung ?? "") : invoice.UmsatzsteuerBefreiung;
@@ -596,106 +583,6 @@ namespace PraxismanagerV2.Services
                             {
                                 col.Item().PaddingTop(3).Text(cancellationText).FontSize(8.5f).FontColor(colorTextMuted);
                             }
-                        }
-                        else if (invoice.Zahlart == "PayPal") 
-                        {
-                            col.Item().PaddingTop(35).Row(row => {
-                                row.RelativeItem(1).Text(txt => {
-                                    txt.Span(snapSchlusstext + "\n").FontSize(Math.Max(7.5f, typo.BodySize - 0.5f)).FontColor(typo.BodyColor).LineHeight(1.3f);
-                                });
-
-                                // Render PayPal QR Code if root link payment via PayPal.Me target
-                                if (!string.IsNullOrWhiteSpace(snapPayPalMe) && offenerBetrag > 0m)
-                                {
-                                    try
-                                    {
-                                        var paypalUrl = PraxismanagerV2.Helpers.PayPalUrlHelper.BuildPaymentUrl(snapPayPalMe, offenerBetrag, invoice.RechnungsNummer, snapPraxisName);
-                                        if (!string.IsNullOrEmpty(paypalUrl))
-                                        {
-                                            using (var qrGenerator = new QRCoder.QRCodeGenerator())
-                                            {
-                                                using (var qrData = qrGenerator.CreateQrCode(paypalUrl, QRCoder.QRCodeGenerator.ECCLevel.Q))
-                                                {
-                                                    using (var pngCode = new QRCoder.PngByteQRCode(qrData))
-                                                    {
-                                                        byte[] qrBytes = pngCode.GetGraphic(20);
-                                                        row.ConstantItem(60).AlignRight().Image(qrBytes);
-                                                    }
-                                                }
-                                            }
-                                        }
-                                    }
-                                    catch { /* skip qr if invalid link */ }
-                                }
-                            });
-                        }
-                        else if ((invoice.Zahlart == "Überweisung" || invoice.Zahlart == "Rechnung") && !string.IsNullOrWhiteSpace(snapIban)) 
-                        {
-                            col.Item().PaddingTop(35).Row(row => {
-                                row.RelativeItem(1).Text(txt => {
-                                    txt.Span(snapSchlusstext + "\n").FontSize(Math.Max(7.5f, typo.BodySize - 0.5f)).FontColor(typo.BodyColor).LineHeight(1.3f);
-                                });
-
-                                // GiroCode (EPC QR) for SEPA Invoice / Überweisung
-                                if (offenerBetrag > 0m)
-                                {
-                                    try
-                                    {
-                                        // Spaces are removed from IBAN and BIC. A null BIC becomes
-                                        // an empty line, and the line itself stays in place.
-                                        string bicClean = snapBic != null ? snapBic.Replace(" ", "") : "";
-                                        string ibanClean = snapIban.Replace(" ", "");
-                                        string payeeName = !string.IsNullOrWhiteSpace(snapInhaber) ? snapInhaber : snapPraxisName;
-                                        // The payee name is cut to 70 characters and the
-                                        // remittance text to 140, the GiroCode field limits.
-                                        if (payeeName.Length > 70) payeeName = payeeName.Substring(0, 70);
-                                        // Invariant culture forces a decimal point. For example,
-                                        // 1234.5 becomes "1234.50", where a German culture would
-                                        // produce "1234,50", which a GiroCode cannot carry.
-                                        string amountStr = offenerBetrag.ToString("0.00", CultureInfo.InvariantCulture);
-                                        string remittance = invoice.RechnungsNummer;
-                                        if (remittance.Length > 140) remittance = remittance.Substring(0, 140);
-                                        
-                                        // GiroCode payload: one field per line in fixed order,
-                                        // starting with service tag, version, character set and
-                                        // SCT identification. Inserting or dropping a line moves
-                                        // every later field.
-                                        string epcQr =
-                                            "BCD\n" +
-                                            "002\n" +
-                                            "1\n" +
-                                            "SCT\n" +
-                                            bicClean + "\n" +
-                                            payeeName + "\n" +
-                                            ibanClean + "\n" +
-                                            "EUR" + amountStr + "\n" +
-                                            "\n" +
-                                            remittance + "\n" +
-                                            "\n";
-
-                                        using (var qrGenerator = new QRCoder.QRCodeGenerator())
-                                        {
-                                            // Use Err Correction Level M (15%)
-                                            using (var qrData = qrGenerator.CreateQrCode(epcQr, QRCoder.QRCodeGenerator.ECCLevel.M))
-                                            {
-                                                using (var pngCode = new QRCoder.PngByteQRCode(qrData))
-                                                {
-                                                    byte[] qrBytes = pngCode.GetGraphic(20);
-                                                    row.ConstantItem(65).AlignRight().Column(qrCol => {
-                                                        qrCol.Item().Image(qrBytes);
-                                                        qrCol.Item().AlignCenter().PaddingTop(2).Text("GiroCode scannen").FontSize(5).FontColor(colorTextMuted);
-                                                    });
-                                                }
-                                            }
-                                        }
-                                    }
-                                    catch { /* skip qr if invalid link */ }
-                                }
-                            });
-                        }
-                        else 
-                        {
-                            col.Item().PaddingTop(35).Text(snapSchlusstext).FontSize(Math.Max(7.5f, typo.BodySize - 0.5f)).FontColor(typo.BodyColor).LineHeight(1.3f);
                         }
 
                         col.Item().PaddingTop(35).Text("Viele Grüße,").FontSize(typo.BodySize + 0.5f).FontColor(typo.BodyColor);

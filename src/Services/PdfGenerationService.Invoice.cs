@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -86,6 +87,14 @@ public partial class PdfGenerationService
         string docTitle = invoice.ReminderLevel switch { 0 => invoice.Zahlart is "Bar" or "Barzahlung" or "EC" or "EC-Zahlung" ? "QUITTUNG" : invoice.Zahlart == "Storno" ? "STORNORECHNUNG" : "RECHNUNG", 1 => "ZAHLUNGSERINNERUNG", 2 => "2. MAHNUNG", _ => "MAHNUNG" };
         string snapStrasse = GetSnap(invoice.Snapshot_Strasse, praxis.Strasse), snapPlzOrt = GetSnap(invoice.Snapshot_PlzOrt, praxis.PlzOrt);
         ApplyLocationOverride(praxis, invoice, ref snapStrasse, ref snapPlzOrt);
+        var snapPraxisName = GetSnap(invoice.Snapshot_PraxisName, praxis.PraxisName);
+        var snapInhaber = GetSnap(invoice.Snapshot_Inhaber, praxis.Inhaber);
+        var snapIban = GetSnap(invoice.Snapshot_Iban, praxis.Iban);
+        var snapBic = GetSnap(invoice.Snapshot_Bic, praxis.Bic);
+        var snapPayPalMe = GetSnap(invoice.Snapshot_PayPalMeName, praxis.PayPalMeName);
+        var snapEinleitung = GetSnap(invoice.Snapshot_Einleitungstext, praxis.RechnungstextEinleitung);
+        var snapSchlusstext = GetSnap(invoice.Snapshot_Schlusstext, praxis.Rechnungstext);
+        decimal offenerBetrag = invoice.SummeBrutto - invoice.BetragBezahlt;
         var billable = context.Items.Where(IsBillableItem).ToList();
         bool taxable = PraxismanagerV2.ViewModels.Pages.InvoicesViewModel.IsTaxableMode(praxis.UmsatzsteuerBefreiung);
         if (!taxable && !string.IsNullOrWhiteSpace(praxis.UmsatzsteuerBefreiung)) registerFootnote("Umsatzsteuerfrei gemäß " + praxis.UmsatzsteuerBefreiung + ".");
@@ -110,6 +119,10 @@ public partial class PdfGenerationService
                 col.Item().Text($"{patient.PLZ} {patient.Ort}".Trim());
                 if (!invoice.HideBehandlungsdatum) col.Item().PaddingTop(10).Text($"Behandlungsdatum: {invoice.BehandlungsDatum:dd.MM.yyyy}").FontColor(colorTextMuted);
                 col.Item().PaddingTop(12).Text(GenerateSalutation(patient, true) + ",");
+                if (!string.IsNullOrWhiteSpace(snapEinleitung))
+                {
+                    col.Item().PaddingTop(15).PaddingBottom(15).Text(snapEinleitung).FontSize(typo.BodySize).FontColor(Color.FromHex(typo.BodyColor));
+                }
                 col.Item().PaddingTop(10).Table(table =>
                 {
                     table.ColumnsDefinition(c => { c.ConstantColumn(60); c.RelativeColumn(); c.ConstantColumn(40); c.ConstantColumn(45); c.ConstantColumn(70); });
@@ -140,6 +153,106 @@ public partial class PdfGenerationService
                 });
                 if (invoice.ReminderLevel > 0)
                     col.Item().PaddingTop(12).Text($"Der Betrag ist leider noch offen. Bitte überweisen Sie ihn innerhalb von {praxis.ZahlungszielTage} Tagen.");
+                if (invoice.Zahlart == "PayPal") 
+                {
+                    col.Item().PaddingTop(35).Row(row => {
+                        row.RelativeItem(1).Text(txt => {
+                            txt.Span(snapSchlusstext + "\n").FontSize(Math.Max(7.5f, typo.BodySize - 0.5f)).FontColor(typo.BodyColor).LineHeight(1.3f);
+                        });
+
+                        // Render PayPal QR Code if root link payment via PayPal.Me target
+                        if (!string.IsNullOrWhiteSpace(snapPayPalMe) && offenerBetrag > 0m)
+                        {
+                            try
+                            {
+                                var paypalUrl = PraxismanagerV2.Helpers.PayPalUrlHelper.BuildPaymentUrl(snapPayPalMe, offenerBetrag, invoice.RechnungsNummer, snapPraxisName);
+                                if (!string.IsNullOrEmpty(paypalUrl))
+                                {
+                                    using (var qrGenerator = new QRCoder.QRCodeGenerator())
+                                    {
+                                        using (var qrData = qrGenerator.CreateQrCode(paypalUrl, QRCoder.QRCodeGenerator.ECCLevel.Q))
+                                        {
+                                            using (var pngCode = new QRCoder.PngByteQRCode(qrData))
+                                            {
+                                                byte[] qrBytes = pngCode.GetGraphic(20);
+                                                row.ConstantItem(60).AlignRight().Image(qrBytes);
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                            catch { /* skip qr if invalid link */ }
+                        }
+                    });
+                }
+                else if ((invoice.Zahlart == "Überweisung" || invoice.Zahlart == "Rechnung") && !string.IsNullOrWhiteSpace(snapIban)) 
+                {
+                    col.Item().PaddingTop(35).Row(row => {
+                        row.RelativeItem(1).Text(txt => {
+                            txt.Span(snapSchlusstext + "\n").FontSize(Math.Max(7.5f, typo.BodySize - 0.5f)).FontColor(typo.BodyColor).LineHeight(1.3f);
+                        });
+
+                        // GiroCode (EPC QR) for SEPA Invoice / Überweisung
+                        if (offenerBetrag > 0m)
+                        {
+                            try
+                            {
+                                // Spaces are removed from IBAN and BIC. A null BIC becomes
+                                // an empty line, and the line itself stays in place.
+                                string bicClean = snapBic != null ? snapBic.Replace(" ", "") : "";
+                                string ibanClean = snapIban.Replace(" ", "");
+                                string payeeName = !string.IsNullOrWhiteSpace(snapInhaber) ? snapInhaber : snapPraxisName;
+                                // The payee name is cut to 70 characters and the
+                                // remittance text to 140, the GiroCode field limits.
+                                if (payeeName.Length > 70) payeeName = payeeName.Substring(0, 70);
+                                // Invariant culture forces a decimal point. For example,
+                                // 1234.5 becomes "1234.50", where a German culture would
+                                // produce "1234,50", which a GiroCode cannot carry.
+                                string amountStr = offenerBetrag.ToString("0.00", CultureInfo.InvariantCulture);
+                                string remittance = invoice.RechnungsNummer;
+                                if (remittance.Length > 140) remittance = remittance.Substring(0, 140);
+                                
+                                // GiroCode payload: one field per line in fixed order,
+                                // starting with service tag, version, character set and
+                                // SCT identification. Inserting or dropping a line moves
+                                // every later field.
+                                string epcQr =
+                                    "BCD\n" +
+                                    "002\n" +
+                                    "1\n" +
+                                    "SCT\n" +
+                                    bicClean + "\n" +
+                                    payeeName + "\n" +
+                                    ibanClean + "\n" +
+                                    "EUR" + amountStr + "\n" +
+                                    "\n" +
+                                    remittance + "\n" +
+                                    "\n";
+
+                                using (var qrGenerator = new QRCoder.QRCodeGenerator())
+                                {
+                                    // Use Err Correction Level M (15%)
+                                    using (var qrData = qrGenerator.CreateQrCode(epcQr, QRCoder.QRCodeGenerator.ECCLevel.M))
+                                    {
+                                        using (var pngCode = new QRCoder.PngByteQRCode(qrData))
+                                        {
+                                            byte[] qrBytes = pngCode.GetGraphic(20);
+                                            row.ConstantItem(65).AlignRight().Column(qrCol => {
+                                                qrCol.Item().Image(qrBytes);
+                                                qrCol.Item().AlignCenter().PaddingTop(2).Text("GiroCode scannen").FontSize(5).FontColor(colorTextMuted);
+                                            });
+                                        }
+                                    }
+                                }
+                            }
+                            catch { /* skip qr if invalid link */ }
+                        }
+                    });
+                }
+                else if (invoice.Zahlart != "Storno")
+                {
+                    col.Item().PaddingTop(35).Text(snapSchlusstext).FontSize(Math.Max(7.5f, typo.BodySize - 0.5f)).FontColor(typo.BodyColor).LineHeight(1.3f);
+                }
                 foreach (var footnote in context.FootnoteSet)
                     col.Item().PaddingTop(6).Text(footnote).FontSize(typo.FooterSize).FontColor(colorTextMuted);
             });

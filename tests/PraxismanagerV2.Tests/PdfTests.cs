@@ -79,6 +79,36 @@ public class PdfTests
         Assert.Equal("381", XDocument.Load(Path.Combine(dir, "storno.xml")).Descendants(ram + "TypeCode").First().Value);
     }
 
+    // The invoice prints the introduction (here the practice's default) and the closing text; a
+    // PayPal invoice with an open amount carries the PayPal.Me code, a transfer invoice the
+    // GiroCode, a paid invoice none.
+    [Fact]
+    public async Task Invoice_PrintsTextsAndPaymentCode()
+    {
+        var dir = TempDir();
+        var (invoice, patient, items) = Invoice("PayPal");
+        invoice.Snapshot_PayPalMeName = "praxismuster";
+        invoice.Snapshot_Schlusstext = "Vielen Dank für Ihren Besuch.";
+        invoice.Snapshot_Iban = "DE02120300000000202051";
+        string Squeeze(string s) => System.Text.RegularExpressions.Regex.Replace(s, @"\s", "");
+        async Task<(string Text, int Images)> Render(string name)
+        {
+            await Service().GeneratePdfFromDataAsync(invoice, patient, items, Path.Combine(dir, name), isPreview: false);
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, name));
+            return (Squeeze(string.Concat(pdf.GetPages().Select(p => p.Text))), pdf.GetPages().Sum(p => p.GetImages().Count()));
+        }
+
+        var paypal = await Render("paypal.pdf");
+        Assert.Contains(Squeeze(new PracticeSettingsModel().RechnungstextEinleitung), paypal.Text);
+        Assert.Contains(Squeeze(invoice.Snapshot_Schlusstext), paypal.Text);
+        Assert.Equal(1, paypal.Images);
+
+        invoice.Zahlart = "Rechnung";
+        Assert.Equal(1, (await Render("giro.pdf")).Images);
+        invoice.BetragBezahlt = invoice.SummeBrutto;
+        Assert.Equal(0, (await Render("bezahlt.pdf")).Images);
+    }
+
     [Fact]
     public async Task Reminder_ChecksItsArguments()
     {
