@@ -97,6 +97,24 @@ public class DataTests : IDisposable
     }
 
     [Fact]
+    public async Task PasswordChange_RekeysTheDatabase_NewPasswordOpens_OldIsRefused()
+    {
+        UseTempAppData();
+        var db = await OpenLocalAsync();
+        var patient = new PatientEntity { Vorname = "Erika", Nachname = "Muster" };
+        await db.SavePatientAsync(patient);
+
+        await db.ChangeDatabasePasswordAsync("neu'es Passwort");
+        await db.CloseDatabaseAsync();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => new DatabaseService(new AuditLogService()).InitializeAsync("geheim"));
+        var reopened = new DatabaseService(new AuditLogService());
+        await reopened.InitializeAsync("neu'es Passwort");
+        Assert.Equal("Muster", (await reopened.GetPatientAsync(patient.Id))!.Nachname);
+        await reopened.CloseDatabaseAsync();
+    }
+
+    [Fact]
     public async Task SettingsFile_RoundTrips()
     {
         UseTempAppData();
