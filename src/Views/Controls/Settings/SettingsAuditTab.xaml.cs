@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using PraxismanagerV2.ViewModels.Pages;
+using PraxismanagerV2.Views.Pages;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace PraxismanagerV2.Views.Controls.Settings;
@@ -11,11 +11,8 @@ public partial class SettingsAuditTab : UserControl
     {
         InitializeComponent();
 
-        var vm = App.Services.GetRequiredService<AuditViewModel>();
-        DataContext = vm;
-
-        // Loaded fires again each time the tab re-enters the visual tree, so the log reloads on
-        // every display.
-        Loaded += async (s, e) => await vm.LoadDataAsync();
+        // The audit page (log list and hash-chain check) brings its own view model and reloads
+        // the log each time it is shown.
+        AuditFrame.Content = App.Services.GetRequiredService<AuditPage>();
     }
 }
