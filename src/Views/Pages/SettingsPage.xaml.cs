@@ -113,7 +113,12 @@ namespace PraxismanagerV2.Views.Pages
             // allows it.
             ApplicationThemeManager.Apply(ApplicationTheme.Dark, Wpf.Ui.Controls.WindowBackdropType.Mica, true);
             if (ViewModel != null && ViewModel.SaveSettingsCommand.CanExecute(null))
+            {
+                // Set here as well as by the two-way binding, so the save holds the choice
+                // whichever of the two runs first.
+                ViewModel.Praxis.IsDarkMode = true;
                 ViewModel.SaveSettingsCommand.Execute(null);
+            }
         }
 
         private void ThemeToggle_Unchecked(object sender, RoutedEventArgs e)
@@ -121,7 +126,12 @@ namespace PraxismanagerV2.Views.Pages
             if (!_canChangeTheme) return;
             ApplicationThemeManager.Apply(ApplicationTheme.Light, Wpf.Ui.Controls.WindowBackdropType.Mica, true);
             if (ViewModel != null && ViewModel.SaveSettingsCommand.CanExecute(null))
+            {
+                // Set here as well as by the two-way binding, so the save holds the choice
+                // whichever of the two runs first.
+                ViewModel.Praxis.IsDarkMode = false;
                 ViewModel.SaveSettingsCommand.Execute(null);
+            }
         }
     }
 }

@@ -26,6 +26,9 @@ namespace PraxismanagerV2.Views.Controls.Settings
             // DataContext is not a SettingsViewModel or the command cannot execute.
             if (DataContext is SettingsViewModel vm)
             {
+                // Set here as well as by the two-way binding, so the save below holds the choice
+                // whichever of the two runs first.
+                vm.Praxis.IsDarkMode = true;
                 if (vm.SaveSettingsCommand.CanExecute(null))
                 {
                     vm.SaveSettingsCommand.Execute(null);
@@ -39,6 +42,9 @@ namespace PraxismanagerV2.Views.Controls.Settings
             try { Wpf.Ui.Appearance.ApplicationAccentColorManager.Apply(System.Windows.Media.Color.FromRgb(0x5A, 0x8F, 0x69), Wpf.Ui.Appearance.ApplicationTheme.Light); } catch { }
             if (DataContext is SettingsViewModel vm)
             {
+                // Set here as well as by the two-way binding, so the save below holds the choice
+                // whichever of the two runs first.
+                vm.Praxis.IsDarkMode = false;
                 if (vm.SaveSettingsCommand.CanExecute(null))
                 {
                     vm.SaveSettingsCommand.Execute(null);
