@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -101,5 +102,153 @@ public static class OfflineTourRoutingService
             result.CalculationHint
         }.Where(s => s.Length > 0));
         return result;
+    }
+
+    /// <summary>Gap in minutes between stops at different places below which the plan calls it tight.</summary>
+    public const int TightBufferMinutes = 15;
+
+    /// <summary>
+    /// The plan of one day's tour from the start address (of the filtered location, else the
+    /// practice): the appointments in time order, each with its address, the stored one-way
+    /// kilometres, the travel fee worked out as on the invoice page and the gap to the stop
+    /// before, plus counts and totals. With no geocoding or routing a leg's kilometres are known
+    /// only between stops at one address or from and to the start (the stored distance); any
+    /// other figure stays empty and its stop counts as estimated.
+    /// </summary>
+    public static OfflineTourPlanResult BuildDayPlan(PracticeSettingsModel praxis, DateTime date,
+        IEnumerable<AppointmentEntity> dayAppointments, IReadOnlyDictionary<string, PatientEntity> patients, string? locationFilter)
+    {
+        var plan = new OfflineTourPlanResult
+        {
+            DateIso = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            StartAddress = GetEffectiveStartAddress(praxis, locationFilter),
+            SummaryNote = "Kilometer wie beim Patienten oder am Termin hinterlegt (einfache Strecke ab Start); ohne Geocoding und Online-Routing bleiben fehlende Werte leer."
+        };
+
+        // The day's appointments as the invoice page takes them: proposals and cancelled ones are
+        // left out, here and in the same-address count.
+        var day = dayAppointments
+            .Where(a => a != null && a.StartTime.Date == date.Date && !a.IsProposal
+                && !(a.Titel ?? string.Empty).Contains("[STORNIERT]", StringComparison.OrdinalIgnoreCase))
+            .ToList();
+
+        string startKey = NormalizeAddressKey(plan.StartAddress);
+        // The place before each stop: its address key and its one-way km from the start (0 at the
+        // start itself, null when unknown).
+        string prevKey = startKey;
+        double? prevKm = 0;
+        DateTime? prevEnd = null;
+        string prevLabel = "Start";
+
+        foreach (var a in day
+            .Where(a => string.IsNullOrEmpty(locationFilter) || string.Equals(a.LocationId, locationFilter, StringComparison.OrdinalIgnoreCase))
+            .OrderBy(a => a.StartTime))
+        {
+            patients.TryGetValue(a.PatientId ?? string.Empty, out var patient);
+            var location = praxis.Locations?.FirstOrDefault(l => string.Equals(l.Id, a.LocationId, StringComparison.Ordinal));
+            var stopStart = GetEffectiveStartAddress(praxis, a.LocationId);
+            var stop = new OfflineTourStop
+            {
+                Order = plan.Stops.Count + 1,
+                AppointmentId = a.Id,
+                Title = a.Titel ?? string.Empty,
+                PatientId = a.PatientId ?? string.Empty,
+                PatientName = patient?.DisplayName ?? string.Empty,
+                LocationLabel = !string.IsNullOrWhiteSpace(location?.Name) ? location.Name : a.IsHouseCall ? "Hausbesuch" : "Praxis",
+                // House calls go to the visit address, else the patient's; other appointments are
+                // at their location.
+                Address = !a.IsHouseCall ? stopStart
+                    : !string.IsNullOrWhiteSpace(a.VisitAddress) ? a.VisitAddress.Trim() : BuildPatientAddress(patient),
+                StartTime = a.StartTime.ToString("HH:mm", CultureInfo.InvariantCulture),
+                EndTime = a.EndTime.ToString("HH:mm", CultureInfo.InvariantCulture),
+                DurationMinutes = (int)(a.EndTime - a.StartTime).TotalMinutes,
+                IsHouseCall = a.IsHouseCall
+            };
+            stop.AddressKey = NormalizeAddressKey(stop.Address);
+
+            double? kmFromStart = null;
+            if (stop.IsHouseCall)
+            {
+                // As on the invoice page: the patient's kilometres win over the appointment's, and
+                // the fee is shared among the day's house calls at the same visit address.
+                stop.StoredKm = patient?.EntfernungKm > 0 ? patient.EntfernungKm : a.EntfernungKm;
+                int sameAddrCount = 1;
+                if (praxis.TravelSplitSameAddress && stop.AddressKey.Length > 0)
+                {
+                    int shared = day.Count(d => d.IsHouseCall && !string.IsNullOrWhiteSpace(d.VisitAddress)
+                        && string.Equals(NormalizeAddressKey(d.VisitAddress), stop.AddressKey, StringComparison.Ordinal));
+                    if (shared > 1) sameAddrCount = shared;
+                }
+                var fee = CalculateTravelFeeForVisit(praxis, stop.Address, stop.StoredKm, sameAddrCount, stopStart);
+                stop.SameAddressGroupCount = fee.SplitCount;
+                stop.OneWayKmFromPractice = fee.OneWayKm;
+                stop.RecommendedTravelFee = fee.RecommendedFee;
+                stop.BillingTitle = fee.BillingTitle;
+                stop.FeeCalculationHint = fee.CalculationHint;
+                if (stop.StoredKm > 0) kmFromStart = stop.StoredKm;
+            }
+            if (stop.AddressKey.Length > 0 && stop.AddressKey == startKey) kmFromStart = 0;
+
+            double? legKm = LegKm(prevKey, prevKm, stop.AddressKey, kmFromStart);
+            stop.LegDistanceKm = legKm ?? 0;
+            stop.LegDistanceSource = legKm == null ? string.Empty : legKm == 0 ? "gleiche Adresse" : "hinterlegte km";
+
+            // Without drive times the whole gap is the buffer: an overlap is a conflict, less than
+            // TightBufferMinutes before a change of place is tight.
+            if (prevEnd.HasValue)
+            {
+                stop.BufferBeforeMin = (int)(a.StartTime - prevEnd.Value).TotalMinutes;
+                stop.BufferStatus = stop.BufferBeforeMin < 0 ? "conflict"
+                    : stop.BufferBeforeMin < TightBufferMinutes && legKm != 0 ? "tight"
+                    : "ok";
+            }
+            stop.IsEstimated = legKm == null || (stop.IsHouseCall && kmFromStart == null);
+
+            string label = stop.PatientName.Length > 0 ? stop.PatientName : stop.Title;
+            plan.Legs.Add(new OfflineTourLeg
+            {
+                FromOrder = stop.Order - 1,
+                ToOrder = stop.Order,
+                FromLabel = prevLabel,
+                ToLabel = label,
+                DistanceKm = stop.LegDistanceKm,
+                AvailableGapMin = stop.BufferBeforeMin,
+                BufferMin = stop.BufferBeforeMin,
+                BufferStatus = stop.BufferStatus,
+                IsEstimated = legKm == null
+            });
+            plan.Stops.Add(stop);
+            prevKey = stop.AddressKey;
+            prevKm = kmFromStart;
+            prevEnd = a.EndTime;
+            prevLabel = label;
+        }
+
+        if (plan.Stops.Count > 0)
+        {
+            double? backKm = LegKm(prevKey, prevKm, startKey, 0);
+            plan.ReturnToStart = new OfflineTourReturnLeg { DistanceKm = backKm ?? 0, IsEstimated = backKm == null };
+        }
+        plan.StopCount = plan.Stops.Count;
+        plan.HouseCallCount = plan.Stops.Count(s => s.IsHouseCall);
+        plan.ConflictCount = plan.Stops.Count(s => s.BufferStatus == "conflict");
+        plan.TightCount = plan.Stops.Count(s => s.BufferStatus == "tight");
+        plan.MissingAddressCount = plan.Stops.Count(s => s.Address.Length == 0);
+        plan.EstimatedStopsCount = plan.Stops.Count(s => s.IsEstimated);
+        plan.TotalDistanceKm = Math.Round(plan.Stops.Sum(s => s.LegDistanceKm) + (plan.ReturnToStart?.DistanceKm ?? 0), 1);
+        plan.TotalRecommendedFees = plan.Stops.Sum(s => s.RecommendedTravelFee);
+        return plan;
+    }
+
+    /// <summary>
+    /// Kilometres between two places known only by address key and one-way km from the start:
+    /// 0 at one address, the stored km when one end is the start, otherwise unknown (null).
+    /// </summary>
+    private static double? LegKm(string fromKey, double? fromKm, string toKey, double? toKm)
+    {
+        if (fromKey.Length > 0 && fromKey == toKey) return 0;
+        if (fromKm == 0) return toKm;
+        if (toKm == 0) return fromKm;
+        return null;
     }
 }
