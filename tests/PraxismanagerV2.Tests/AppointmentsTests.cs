@@ -1,11 +1,13 @@
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
+using PraxismanagerV2.Services;
 using PraxismanagerV2.ViewModels.Pages;
 using Xunit;
 
 namespace PraxismanagerV2.Tests;
 
-// Appointments part: course series and holidays, course options, and the HOLI page's disclaimer.
+// Appointments part: course series and holidays, course options, the day tour plan and the HOLI
+// page's disclaimer.
 // Runs alone, as other tests move the data folder (XDG_CONFIG_HOME) while they run.
 [CollectionDefinition(nameof(AppointmentsTests), DisableParallelization = true)]
 [Collection(nameof(AppointmentsTests))]
@@ -83,4 +85,63 @@ public class AppointmentsTests
         Assert.Empty(CoursePortalOptionsModel.FromJson("null").AdditionalSessions);
     }
 
+    // Day tour: two house calls and a practice appointment. Each house call is billed from its
+    // stored km (the patient's win over the appointment's) at 5 € + 0.80 €/km both ways; the leg
+    // between the two house calls has no figure offline, so that stop is estimated. 10 minutes
+    // before a change of place is tight, an overlap a conflict. A cancelled visit at the same
+    // address is no stop and splits no fee.
+    [Fact]
+    public void DayTourPlan_TwoHouseCallsAndPracticeVisit_FeesGapsAndTotals()
+    {
+        var praxis = new PracticeSettingsModel
+        {
+            Strasse = "Hauptstraße 1", PlzOrt = "10115 Berlin",
+            TravelBaseFee = 5m, TravelRatePerKm = 0.80m, TravelFreeKm = 0m,
+            TravelChargeBothWays = true, TravelSplitSameAddress = true
+        };
+        var day = new DateTime(2026, 3, 10);
+        var anna = new PatientEntity { Id = "P1", Vorname = "Anna", Nachname = "Muster", Strasse = "Lindenweg", Hausnummer = "3", PLZ = "10117", Ort = "Berlin", EntfernungKm = 10 };
+        var ben = new PatientEntity { Id = "P2", Vorname = "Ben", Nachname = "Beispiel" };
+        var appointments = new List<AppointmentEntity>
+        {
+            new() { PatientId = "P2", Titel = "Hausbesuch", IsHouseCall = true, VisitAddress = "Gartenstraße 5, 10119 Berlin", EntfernungKm = 6,
+                    StartTime = day.AddHours(10).AddMinutes(10), EndTime = day.AddHours(11) },
+            new() { PatientId = "P1", Titel = "Hausbesuch", IsHouseCall = true, EntfernungKm = 99,
+                    StartTime = day.AddHours(9), EndTime = day.AddHours(10) },
+            new() { PatientId = "P3", Titel = "Behandlung", StartTime = day.AddHours(10).AddMinutes(50), EndTime = day.AddHours(11).AddMinutes(30) },
+            new() { PatientId = "P4", Titel = "[STORNIERT] Hausbesuch", IsHouseCall = true, VisitAddress = "Gartenstr. 5, 10119 Berlin", EntfernungKm = 6,
+                    StartTime = day.AddHours(12), EndTime = day.AddHours(13) }
+        };
+        var patients = new Dictionary<string, PatientEntity>(StringComparer.OrdinalIgnoreCase) { ["P1"] = anna, ["P2"] = ben };
+
+        var plan = OfflineTourRoutingService.BuildDayPlan(praxis, day, appointments, patients, null);
+
+        Assert.Equal("Hauptstraße 1, 10115 Berlin", plan.StartAddress);
+        Assert.Equal(new[] { "09:00", "10:10", "10:50" }, plan.Stops.Select(s => s.StartTime));
+        var (first, second, practice) = (plan.Stops[0], plan.Stops[1], plan.Stops[2]);
+
+        Assert.Equal("Lindenweg 3, 10117 Berlin", first.Address);
+        Assert.Equal(10, first.StoredKm);
+        Assert.Equal(21.00m, first.RecommendedTravelFee);
+        Assert.Equal(10, first.LegDistanceKm);
+        Assert.False(first.IsEstimated);
+
+        Assert.Equal(6, second.StoredKm);
+        Assert.Equal(14.60m, second.RecommendedTravelFee);
+        Assert.Equal(1, second.SameAddressGroupCount);
+        Assert.Equal((10, "tight"), (second.BufferBeforeMin, second.BufferStatus));
+        Assert.Equal(string.Empty, second.LegDistanceSource);
+        Assert.True(second.IsEstimated);
+
+        Assert.False(practice.IsHouseCall);
+        Assert.Equal(0m, practice.RecommendedTravelFee);
+        Assert.Equal((-10, "conflict"), (practice.BufferBeforeMin, practice.BufferStatus));
+        Assert.Equal(6, practice.LegDistanceKm);
+        Assert.False(practice.IsEstimated);
+
+        Assert.Equal((3, 2, 1, 1, 0, 1), (plan.StopCount, plan.HouseCallCount, plan.ConflictCount, plan.TightCount, plan.MissingAddressCount, plan.EstimatedStopsCount));
+        Assert.Equal(16.0, plan.TotalDistanceKm);
+        Assert.Equal(35.60m, plan.TotalRecommendedFees);
+        Assert.Equal(0, plan.ReturnToStart!.DistanceKm);
+    }
 }
