@@ -109,10 +109,7 @@ namespace PraxismanagerV2.ViewModels
                             await _databaseService.InitializeAsync(storedDbKey, IsDemoMode);
                         });
 
-                        // Die aktiven Benutzer stehen zur Anmeldung zur Auswahl, der zuletzt angemeldete ist vorgewählt.
-                        var loginUsers = await _databaseService.GetAllUsersAsync() ?? new List<UserEntity>();
-                        AvailableUsers = new System.Collections.ObjectModel.ObservableCollection<UserEntity>(loginUsers.Where(u => u.IsActive));
-                        SelectedUser = AvailableUsers.FirstOrDefault(u => u.Username == settings.LastLoggedInUser) ?? AvailableUsers.FirstOrDefault();
+                        await LoadLoginUsersAsync(settings);
 
                         if (isUltra)
                         {
@@ -149,6 +146,14 @@ namespace PraxismanagerV2.ViewModels
             {
                 IsLoading = false;
             }
+        }
+
+        // Die aktiven Benutzer stehen zur Anmeldung zur Auswahl, der zuletzt angemeldete ist vorgewählt.
+        private async Task LoadLoginUsersAsync(AppSettingsModel settings)
+        {
+            var loginUsers = await _databaseService.GetAllUsersAsync() ?? new List<UserEntity>();
+            AvailableUsers = new System.Collections.ObjectModel.ObservableCollection<UserEntity>(loginUsers.Where(u => u.IsActive));
+            SelectedUser = AvailableUsers.FirstOrDefault(u => u.Username == settings.LastLoggedInUser) ?? AvailableUsers.FirstOrDefault();
         }
 
         private void MigrateFromStoreVersion()

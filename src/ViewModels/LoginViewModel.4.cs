@@ -293,6 +293,19 @@ namespace PraxismanagerV2.ViewModels
             // change, the user signs in normally.
             if (!skipPasswordChange)
             {
+                // The users were loaded at start, before setup created the first one: open the
+                // database with the new password and load them again.
+                try
+                {
+                    await _databaseService.InitializeAsync(SetupPassword, isDemoMode: false);
+                    await LoadLoginUsersAsync(settings);
+                }
+                catch (Exception ex)
+                {
+                    ErrorMessage = "Die Datenbank konnte nicht geöffnet werden: " + ex.Message;
+                    return;
+                }
+
                 // A member of an existing team signs in as the selected user with the user
                 // password, and no master key prompt is shown.
                 if (SetupHasExistingUltraUsers && SetupSelectedUltraUser != null)
