@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using PraxismanagerV2.Core;
 using PraxismanagerV2.Core.Models;
 
 namespace PraxismanagerV2.Services;
@@ -104,9 +105,6 @@ public static class OfflineTourRoutingService
         return result;
     }
 
-    /// <summary>Gap in minutes between stops at different places below which the plan calls it tight.</summary>
-    public const int TightBufferMinutes = 15;
-
     /// <summary>
     /// The plan of one day's tour from the start address (of the filtered location, else the
     /// practice): the appointments in time order, each with its address, the stored one-way
@@ -138,6 +136,7 @@ public static class OfflineTourRoutingService
         string prevKey = startKey;
         double? prevKm = 0;
         DateTime? prevEnd = null;
+        int prevAfterBuffer = 0;
         string prevLabel = "Start";
 
         foreach (var a in day
@@ -193,13 +192,14 @@ public static class OfflineTourRoutingService
             stop.LegDistanceKm = legKm ?? 0;
             stop.LegDistanceSource = legKm == null ? string.Empty : legKm == 0 ? "gleiche Adresse" : "hinterlegte km";
 
-            // Without drive times the whole gap is the buffer: an overlap is a conflict, less than
-            // TightBufferMinutes before a change of place is tight.
+            // Without drive times the whole gap is the buffer: an overlap is a conflict, a gap
+            // shorter than the appointments' own buffers ([BUF:] after the previous one and before
+            // this one) is tight.
             if (prevEnd.HasValue)
             {
                 stop.BufferBeforeMin = (int)(a.StartTime - prevEnd.Value).TotalMinutes;
                 stop.BufferStatus = stop.BufferBeforeMin < 0 ? "conflict"
-                    : stop.BufferBeforeMin < TightBufferMinutes && legKm != 0 ? "tight"
+                    : stop.BufferBeforeMin < prevAfterBuffer + AppointmentBuffers.Parse(a.Notizen).Before ? "tight"
                     : "ok";
             }
             stop.IsEstimated = legKm == null || (stop.IsHouseCall && kmFromStart == null);
@@ -221,6 +221,7 @@ public static class OfflineTourRoutingService
             prevKey = stop.AddressKey;
             prevKm = kmFromStart;
             prevEnd = a.EndTime;
+            prevAfterBuffer = AppointmentBuffers.Parse(a.Notizen).After;
             prevLabel = label;
         }
 

@@ -137,7 +137,7 @@ public class AppointmentsTests
         var ben = new PatientEntity { Id = "P2", Vorname = "Ben", Nachname = "Beispiel" };
         var appointments = new List<AppointmentEntity>
         {
-            new() { PatientId = "P2", Titel = "Hausbesuch", IsHouseCall = true, VisitAddress = "Gartenstraße 5, 10119 Berlin", EntfernungKm = 6,
+            new() { PatientId = "P2", Titel = "Hausbesuch", IsHouseCall = true, VisitAddress = "Gartenstraße 5, 10119 Berlin", EntfernungKm = 6, Notizen = "[BUF:15|0]",
                     StartTime = day.AddHours(10).AddMinutes(10), EndTime = day.AddHours(11) },
             new() { PatientId = "P1", Titel = "Hausbesuch", IsHouseCall = true, EntfernungKm = 99,
                     StartTime = day.AddHours(9), EndTime = day.AddHours(10) },
