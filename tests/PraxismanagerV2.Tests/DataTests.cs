@@ -29,7 +29,7 @@ public class DataTests : IDisposable
         Environment.SetEnvironmentVariable("HOME", _home);
     }
 
-    private static string UseTempAppData()
+    internal static string UseTempAppData()
     {
         var dir = Path.Combine(Path.GetTempPath(), "praxis-data-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(dir, "PraxismanagerV2"));

@@ -7,15 +7,16 @@ namespace PraxismanagerV2.Tests;
 /// <summary>
 /// The Linux test host has no WPF. Some code the data tests reach names WPF types that never run
 /// here: the assembly's [AssemblyAssociatedContentFile] attribute and the [NotMapped] Brush display
-/// properties of PatientNoteEntity (EF Core reads both while building its model) and the App class
-/// (derived from Application). This hands the runtime empty stand-ins for exactly these types.
+/// properties of PatientNoteEntity (EF Core reads both while building its model), the App class
+/// (derived from Application), and the window and the snackbar icon's base that the documentation
+/// editor's save names. This hands the runtime empty stand-ins for exactly these types.
 /// </summary>
 internal static class WpfTypeStandIns
 {
     private static readonly Dictionary<string, string[]> Types = new()
     {
         ["PresentationCore"] = new[] { "System.Windows.Media.Brush", "System.Windows.Resources.AssemblyAssociatedContentFileAttribute", "System.Windows.Visibility" },
-        ["PresentationFramework"] = new[] { "System.Windows.Application" },
+        ["PresentationFramework"] = new[] { "System.Windows.Application", "System.Windows.FrameworkElement", "System.Windows.Window" },
     };
 
     [ModuleInitializer]
@@ -43,6 +44,9 @@ internal static class WpfTypeStandIns
                 il.Emit(OpCodes.Call, typeof(Attribute).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!);
                 il.Emit(OpCodes.Ret);
             }
+            // The documentation editor's save closes the window it is handed (none in the test).
+            if (t == "System.Windows.Window")
+                type.DefineMethod("Close", MethodAttributes.Public, typeof(void), Type.EmptyTypes).GetILGenerator().Emit(OpCodes.Ret);
             type.CreateType();
         }
         return asm;
