@@ -4,7 +4,10 @@ using PraxismanagerV2.Core.Models;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Text.Json;
 using System.Windows;
+using PraxismanagerV2.ViewModels.Pages;
+using PraxismanagerV2.Views.Windows;
 
 namespace PraxismanagerV2.ViewModels.Windows
 {
@@ -61,6 +64,39 @@ namespace PraxismanagerV2.ViewModels.Windows
     public partial class SelectableDokuItem : ObservableObject
     {
         public PatientNoteEntity Doku { get; set; } = new();
+
+        /// <summary>
+        /// The entry's text read from Inhalt as the documentation tab reads it (the "Text" of the
+        /// stored JSON, a treatment formatted, anything else as stored); the editor's RTF is shown
+        /// as plain text.
+        /// </summary>
+        public string Text
+        {
+            get
+            {
+                var content = Doku.Inhalt?.Trim('\0', ' ', '\r', '\n') ?? string.Empty;
+                string text;
+                if (content.StartsWith("{") && content.Contains("\"Text\""))
+                {
+                    try
+                    {
+                        using var doc = JsonDocument.Parse(content);
+                        text = doc.RootElement.TryGetProperty("Text", out var textElement) && textElement.ValueKind == JsonValueKind.String
+                            ? textElement.GetString() ?? ""
+                            : "";
+                    }
+                    catch
+                    {
+                        text = content;
+                    }
+                }
+                else
+                {
+                    text = PatientsViewModel.TryFormatBehandlungJson(content, out var formatted) ? formatted : content;
+                }
+                return text.StartsWith("{\\rtf") ? RtfHelper.StripMarkdownMarkers(RtfHelper.ExtractFormattedMarkdownFromRtfOrPlain(text)) : text;
+            }
+        }
 
         [ObservableProperty]
         private bool _isSelected;
