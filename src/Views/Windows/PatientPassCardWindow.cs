@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Extensions.DependencyInjection;
 using PraxismanagerV2.Core.Interfaces;
 using PraxismanagerV2.Core.Models;
 
@@ -11,8 +14,8 @@ namespace PraxismanagerV2.Views.Windows;
 
 /// <summary>
 /// The pass cards (e.g. 10-session cards) of one patient: lists them, creates a card, stamps a
-/// session (for the given appointment, when one is handed in) and takes the last stamp back. In
-/// the tour demo nothing is written.
+/// session (for the given appointment, when one is handed in), takes the last stamp back and prints
+/// a card. In the tour demo nothing is written.
 /// </summary>
 public class PatientPassCardWindow : Window
 {
@@ -63,6 +66,7 @@ public class PatientPassCardWindow : Window
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
         actions.Children.Add(MakeButton("Sitzung einlösen", async () => await RedeemAsync()));
         actions.Children.Add(MakeButton("Letzte Einlösung zurücknehmen", async () => await UndoAsync()));
+        actions.Children.Add(MakeButton("Drucken", async () => await PrintAsync()));
         actions.Children.Add(MakeButton("Sammelrechnung", () =>
         {
             OpenSammelrechnungRequested = true;
@@ -169,6 +173,15 @@ public class PatientPassCardWindow : Window
         var (success, message, _) = await PassCardService.RedeemSessionAsync(_db, card, _patient, date, _appointment);
         _status.Text = string.IsNullOrWhiteSpace(message) ? (success ? "Sitzung eingelöst." : "Einlösen nicht möglich.") : message;
         await LoadCardsAsync();
+    }
+
+    private async Task PrintAsync()
+    {
+        var card = SelectedCard;
+        if (card == null) { _status.Text = "Bitte zuerst eine Karte wählen."; return; }
+        string pdfPath = Path.Combine(Path.GetTempPath(), $"Karte_{card.Code}_{Guid.NewGuid():N}.pdf");
+        await App.Services.GetRequiredService<IPdfGenerationService>().GeneratePassCardStampPdfAsync(card, _patient, pdfPath);
+        Process.Start(new ProcessStartInfo(pdfPath) { UseShellExecute = true });
     }
 
     private async Task UndoAsync()
