@@ -11,7 +11,7 @@ namespace PraxismanagerV2.Tests;
 // the import fills only empty fields of the existing patient.
 public class SettingsImportTests
 {
-    /// <summary>The few database calls the import makes, kept in lists.</summary>
+    /// <summary>The few database calls the import and the patient file make, kept in lists.</summary>
     public class FakeDb : DispatchProxy
     {
         public List<PatientEntity> Patients { get; } = new();
@@ -26,6 +26,11 @@ public class SettingsImportTests
                     if (!Patients.Contains((PatientEntity)args![0]!)) Patients.Add((PatientEntity)args[0]!);
                     return Task.CompletedTask;
                 case nameof(IDatabaseService.SavePatientNoteAsync): Notes.Add((PatientNoteEntity)args![0]!); return Task.CompletedTask;
+                // Opening a patient's file reads these.
+                case nameof(IDatabaseService.GetNotesForPatientAsync): return Task.FromResult(Notes.Where(n => n.PatientId == (string)args![0]!).ToList());
+                case nameof(IDatabaseService.GetInvoicesForPatientAsync): return Task.FromResult(new List<InvoiceEntity>());
+                case nameof(IDatabaseService.GetAppointmentsForPatientAsync): return Task.FromResult(new List<AppointmentEntity>());
+                case nameof(IDatabaseService.GetAllTodosAsync): return Task.FromResult(new List<TodoEntity>());
                 default: throw new NotSupportedException(method.Name);
             }
         }

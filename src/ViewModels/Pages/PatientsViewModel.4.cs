@@ -543,8 +543,6 @@ public partial class PatientsViewModel : ObservableObject
     [ObservableProperty]
     private bool _isViewingArchivedBegleiterPlan;
 
-    public ObservableCollection<AppointmentEntity> PatientAppointments { get; } = new();
-
     /// <summary>
     /// All loading in the body runs synchronously during construction, after the service fields are
     /// set.
