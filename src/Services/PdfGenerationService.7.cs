@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Security;
 using System.Text;
+using System.Text.Json;
 using System.Threading.Tasks;
 using QuestPDF.Drawing.Exceptions;
 using QuestPDF.Fluent;
@@ -493,11 +494,11 @@ namespace PraxismanagerV2.Services
                 return;
             }
 
-            // One page set per note, oldest first; the notes carry their text only.
+            // One page set per note, oldest first.
             var merge = new PatientenakteMergeContext
             {
                 export = export,
-                processedDokus = dokus.OrderBy(GetNoteDate).Select(d => (d, d.Inhalt ?? string.Empty, new List<string>(), new List<string>())).ToList()
+                processedDokus = dokus.OrderBy(GetNoteDate).Select(ParsePatientenakteEntry).ToList()
             };
             Directory.CreateDirectory(export.tempExtractionDir);
             try
@@ -508,6 +509,39 @@ namespace PraxismanagerV2.Services
             {
                 try { Directory.Delete(export.tempExtractionDir, true); } catch { }
             }
+        }
+
+        /// <summary>
+        /// A note stored as {"Text", "Images"} prints its text, with its image files under it and
+        /// its PDF files after its page; the callers have resolved the files beforehand, and one
+        /// that does not exist is dropped. Other content, a failed parse included, prints verbatim.
+        /// </summary>
+        private static (PatientNoteEntity, string, List<string>, List<string>) ParsePatientenakteEntry(PatientNoteEntity doku)
+        {
+            string textContent = "";
+            List<string> jsonImages = new List<string>();
+            string itemContent = doku.Inhalt?.Trim(new[] { '\0', ' ', '\r', '\n' }) ?? string.Empty;
+
+            if (itemContent.StartsWith("{") && itemContent.Contains("\"Text\""))
+            {
+                try
+                {
+                    using var doc = JsonDocument.Parse(itemContent);
+                    var root = doc.RootElement;
+                    if (root.TryGetProperty("Text", out var tText)) textContent = tText.GetString() ?? "";
+                    if (root.TryGetProperty("Images", out var tImg) && tImg.ValueKind == JsonValueKind.Array)
+                    {
+                        foreach (var img in tImg.EnumerateArray()) jsonImages.Add(img.GetString() ?? "");
+                    }
+                }
+                catch { textContent = itemContent; }
+            }
+            else { textContent = itemContent; }
+
+            var files = jsonImages.Where(f => !string.IsNullOrWhiteSpace(f) && File.Exists(f)).ToList();
+            return (doku, textContent,
+                files.Where(f => !f.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)).ToList(),
+                files.Where(f => f.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)).ToList());
         }
 
         public async Task GenerateTherapieberichtPdfAsync(PatientEntity patient, string befundText, List<string>? imagePaths, string targetPath)

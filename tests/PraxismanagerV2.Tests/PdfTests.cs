@@ -124,6 +124,29 @@ public class PdfTests
     }
 
     [Fact]
+    public async Task PatientRecord_PrintsTheEntryTextNotItsJson()
+    {
+        var dir = TempDir();
+        // The page numbers are drawn by PdfSharp through the program's WindowsFontResolver, which
+        // reads segoeui.ttf from the fonts folder, $HOME/.fonts here.
+        Directory.CreateDirectory(Path.Combine(dir, ".fonts"));
+        File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", Path.Combine(dir, ".fonts", "segoeui.ttf"));
+        var patient = new PatientEntity { Vorname = "Erika", Nachname = "Muster" };
+        var doku = new PatientNoteEntity { PatientId = patient.Id, Kategorie = "Dokumentation", CreatedAt = new DateTime(2026, 3, 2),
+            Inhalt = "{\"Text\":\"Kopfschmerz seit drei Tagen\",\"Images\":[\"" + Path.Combine(dir, "fehlt.png") + "\"]}" };
+        var plain = new PatientNoteEntity { PatientId = patient.Id, Kategorie = "Dokumentation", CreatedAt = new DateTime(2026, 3, 5), Inhalt = "Besserung" };
+        await Service().GeneratePatientenaktePdfAsync(patient, new() { plain, doku }, Path.Combine(dir, "akte.pdf"));
+
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, "akte.pdf"));
+        var pages = pdf.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))).ToList();
+        Assert.Equal(2, pages.Count);
+        Assert.Contains("Kopfschmerz seit drei Tagen", pages[0]);
+        Assert.DoesNotContain("Text", pages[0]);
+        Assert.DoesNotContain("{", pages[0]);
+        Assert.Contains("Besserung", pages[1]);
+    }
+
+    [Fact]
     public async Task RecordsOfProcessing_AndProcedureDocumentation()
     {
         var dir = TempDir();
