@@ -57,6 +57,17 @@ namespace PraxismanagerV2.Views.Controls
             }
         }
 
+        private void CmbVersicherungsart_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // Only the user's choice goes through the tariff rule; a selection that follows the
+            // patient shown does not. The box then shows what the rule set.
+            if (DataContext is PatientsViewModel vm && sender is ComboBox cb && cb.IsKeyboardFocusWithin
+                && e.AddedItems.Count > 0 && e.AddedItems[0] is string status)
+            {
+                vm.UpdateAbrechnungstarifCommand.Execute(status);
+            }
+        }
+
         private void TextBox_GotFocus_SelectAll(object sender, RoutedEventArgs e)
         {
             var source = e.OriginalSource;
