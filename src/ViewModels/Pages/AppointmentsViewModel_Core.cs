@@ -335,7 +335,7 @@ public partial class AppointmentsViewModel : ObservableObject
             else if (win.OpenSammelrechnungRequested)
             {
                 var patientsVm = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<PatientsViewModel>(App.Services);
-                patientsVm.OpenPatientDirectly(patient!, 6);
+                patientsVm.OpenPatientDirectly(patient!, 0);
                 nav.Navigate(typeof(PraxismanagerV2.Views.Pages.PatientsPage));
             }
         }
