@@ -62,9 +62,11 @@ public static class AppointmentBuffers
 
     public static string WithTag(string? notes, int before, int after)
     {
-        // Stripping first replaces an existing BUF tag instead of adding a second. This also drops
-        // REMIND lines.
-        notes = Strip(notes);
+        // Stripping first replaces an existing BUF tag instead of adding a second. REMIND lines
+        // stay.
+        notes = string.IsNullOrEmpty(notes)
+            ? string.Empty
+            : Regex.Replace(notes, @"^[ \t]*\[BUF:\d+\|\d+\][ \t]*\r?\n?", string.Empty, RegexOptions.Multiline);
         // Zero or negative values on both sides leave no tag, which clears the buffers.
         if (before <= 0 && after <= 0) return notes;
         var tag = $"[BUF:{before}|{after}]";
