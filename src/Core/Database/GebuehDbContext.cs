@@ -77,9 +77,10 @@ public class GebuehDbContext : DbContext
             // Intelligenten Merge starten, um User-Customs (IsCustom = 1) in die neue DB hinüberzuretten.
             if (sourceTime > safeTime.AddSeconds(2))
             {
-                // An exception before the copy leaves the user file untouched. One after it leaves
-                // the fresh install copy without the user's rows, because the uncommitted
-                // transaction rolls back.
+                // An exception before the copy leaves the user file untouched. One after it
+                // restores the user file from the backup taken just before the copy.
+                string backupDbPath = safeDbPath + ".bak";
+                bool userDbOverwritten = false;
                 try
                 {
                     // Keyed by Ziffer, so for duplicate non-custom Ziffern the last row read wins.
@@ -134,6 +135,8 @@ public class GebuehDbContext : DbContext
                     Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
 
                     // C) Neue Installer-DB überspielen
+                    File.Copy(safeDbPath, backupDbPath, true);
+                    userDbOverwritten = true;
                     File.Copy(sourceDbPath, safeDbPath, true);
                     File.SetAttributes(safeDbPath, FileAttributes.Normal);
 
@@ -199,7 +202,18 @@ public class GebuehDbContext : DbContext
                 catch (Exception)
                 {
                     // Robustes Fallback: Falls persönliche Daten nicht gemergt werden konnten, 
-                    // nutzen wir zumindest die funktionale globale Datenbank der App.
+                    // wird die bisherige Nutzer-Datenbank aus der Sicherung wiederhergestellt.
+                    if (userDbOverwritten)
+                    {
+                        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+                        try
+                        {
+                            File.Copy(backupDbPath, safeDbPath, true);
+                            File.SetAttributes(safeDbPath, FileAttributes.Normal);
+                            File.SetLastWriteTimeUtc(safeDbPath, safeTime);
+                        }
+                        catch { }
+                    }
                 }
                 finally
                 {
