@@ -127,11 +127,11 @@ public class CoursePortalOptionsModel
     public bool HasAnyConfiguredOption()
     {
         // Each test compares against the initializer default (AllowWaitlist true, PaymentDueMode
-        // 0, CLOSED_BLOCK). Flags only count together with their text, and attachments only count
-        // when AttachDocuments is set.
+        // 0, CLOSED_BLOCK). Flags only count together with their text (payment info also with a
+        // ticked auto-invoice), and attachments only count when AttachDocuments is set.
         return (HasDetails && !string.IsNullOrWhiteSpace(DetailsHtml)) ||
                PricePerSession ||
-               (ShowPaymentInfo && (!string.IsNullOrWhiteSpace(PaymentModeHint) || !string.IsNullOrWhiteSpace(PaymentInfoText))) ||
+               (ShowPaymentInfo && (!string.IsNullOrWhiteSpace(PaymentModeHint) || !string.IsNullOrWhiteSpace(PaymentInfoText) || AutoCreateInvoice == true)) ||
                PaymentDueMode != 0 ||
                AllowWaitlist != true ||
                AllowPassCards ||
@@ -142,6 +142,7 @@ public class CoursePortalOptionsModel
                string.Equals(CourseSeriesBookingMode, "OPEN_SERIES", StringComparison.OrdinalIgnoreCase) ||
                CreateTeamsLink ||
                CreateZoomLink ||
+               !string.IsNullOrWhiteSpace(LogoBase64) ||
                !string.IsNullOrWhiteSpace(CustomMeetingUrl) ||
                (OverrideEmailText && !string.IsNullOrWhiteSpace(CustomEmailText)) ||
                (AttachDocuments && (AttachedPdfs.Count > 0 || AttachedContracts.Count > 0 || AttachAnamnese));
