@@ -175,7 +175,7 @@ namespace PraxismanagerV2.Core.Models
                 // 50 paid and 20 credited leave 54. An overpayment gives a negative amount, which
                 // is posted as well.
                 decimal remainingGross = (SummeBrutto + mahngebuehr) - payoutSum - credited;
-                if (remainingGross != 0m)
+                if (remainingGross != 0m || SummeMwSt != 0m)
                 {
                     // Credits take tax at the same rounded ratio as payments. That share is kept
                     // out of the final flow, because credits produce no flow of their own.
@@ -189,7 +189,7 @@ namespace PraxismanagerV2.Core.Models
                     // carried 7.98, so the final 69 carries 11.02. The reminder fee gets no tax
                     // share and lands entirely in net.
                     decimal remainingTax = (SummeMwSt != 0m) ? (SummeMwSt - taxPostedSum - proportionateCreditTax) : 0m;
-                    flows.Add((ZahlungsDatum.Value, remainingGross, remainingGross - remainingTax, remainingTax));
+                    if (remainingGross != 0m || remainingTax != 0m) flows.Add((ZahlungsDatum.Value, remainingGross, remainingGross - remainingTax, remainingTax));
                 }
             }
             else
