@@ -35,6 +35,8 @@ namespace PraxismanagerV2.Core.Models
             // and the decimal comma becomes a point, so "<3,5" parses as 3.5. Evaluate still reads
             // the raw string for the "<" and ">" edge handling.
             string cleaned = raw.Trim()
+                .Replace("<=", "")
+                .Replace(">=", "")
                 .Replace("<", "")
                 .Replace(">", "")
                 .Replace("«", "")
