@@ -146,6 +146,7 @@ namespace PraxismanagerV2.Core.Models
                         // An explicit null "customNotes" in the JSON replaces the default
                         // dictionary, so it is recreated here. This getter therefore changes
                         // StatusQuo.
+                        StatusQuo ??= new StatusQuoDto();
                         StatusQuo.CustomNotes ??= new Dictionary<string, string>();
                         string note = null;
                         // The exact lookup is case-sensitive. The fallback compares decoded keys
