@@ -161,7 +161,7 @@ namespace PraxismanagerV2.Helpers
 
                 // The cache covers logins without a password and a stored wrap that no longer
                 // opens with the current one.
-                if (key == null)
+                if (key == null && !string.IsNullOrEmpty(user.ChatKeyWrapped))
                     key = LoadCache();
 
                 // Bootstrap: gar nichts vorhanden, aber dieser Benutzer ist ein Master -> Schlüssel erzeugen
@@ -183,8 +183,8 @@ namespace PraxismanagerV2.Helpers
                 // aktuellen Passwort übereinstimmt (Passwortänderung / Reparatur)
                 if (key != null && !fromWrap && !string.IsNullOrEmpty(password))
                 {
-                    // Rewraps a key that came from the cache when the stored wrap is missing or
-                    // was made with an older password. Right after bootstrap this Unwrap succeeds,
+                    // Rewraps a key that came from the cache when the stored wrap was made with
+                    // an older password. Right after bootstrap this Unwrap succeeds,
                     // so nothing is saved twice.
                     if (string.IsNullOrEmpty(user.ChatKeyWrapped) || Unwrap(user.ChatKeyWrapped, password) == null)
                     {
