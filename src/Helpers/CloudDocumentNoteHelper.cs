@@ -248,7 +248,7 @@ public static class CloudDocumentNoteHelper
         if (string.IsNullOrWhiteSpace(originalInhalt))
             return safeFileName;
 
-        string raw = originalInhalt.Trim();
+        string raw = originalInhalt.Trim('\0', ' ', '\t', '\r', '\n');
         if (raw.StartsWith("{", StringComparison.Ordinal))
         {
             try
