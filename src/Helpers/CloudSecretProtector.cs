@@ -104,7 +104,11 @@ public static class CloudSecretProtector
 
         try
         {
-            var root = JsonNode.Parse(json) as JsonObject;
+            var root = JsonNode.Parse(json, null, new JsonDocumentOptions
+            {
+                CommentHandling = JsonCommentHandling.Skip,
+                AllowTrailingCommas = true
+            }) as JsonObject;
             if (root == null)
                 return json;
 
