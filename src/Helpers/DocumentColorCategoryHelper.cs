@@ -97,12 +97,13 @@ public static class DocumentColorCategoryHelper
     }
 
     private static List<DocumentColorCategoryInfo>? _cachedCategories;
+    private static bool _loadFailed;
 
     public static IReadOnlyList<DocumentColorCategoryInfo> GetCategories()
     {
         lock (SyncLock)
         {
-            if (_cachedCategories == null) ReloadFromDiskInternal();
+            if (_cachedCategories == null || _loadFailed) ReloadFromDiskInternal();
             return _cachedCategories!;
         }
     }
@@ -111,7 +112,7 @@ public static class DocumentColorCategoryHelper
     {
         lock (SyncLock)
         {
-            if (praxis != null) ApplyCustomLabelsInternal(praxis.DocumentColorCategories);
+            if (praxis != null) { ApplyCustomLabelsInternal(praxis.DocumentColorCategories); _loadFailed = false; }
             else ReloadFromDiskInternal();
         }
     }
@@ -119,6 +120,7 @@ public static class DocumentColorCategoryHelper
     private static void ReloadFromDiskInternal()
     {
         List<DocumentColorCategoryItem>? custom = null;
+        bool failed = false;
         try
         {
             var settingsPath = Path.Combine(
@@ -132,8 +134,9 @@ public static class DocumentColorCategoryHelper
                 custom = doc?.Praxis?.DocumentColorCategories;
             }
         }
-        catch { }
+        catch { failed = true; }
         ApplyCustomLabelsInternal(custom);
+        _loadFailed = failed;
     }
 
     private static void ApplyCustomLabelsInternal(List<DocumentColorCategoryItem>? custom)
@@ -271,6 +274,10 @@ public static class DocumentColorCategoryHelper
         var all = GetCategories().Select(c =>
             new DocumentColorCategoryItem { Key = c.Key, Label = labelMap != null && labelMap.TryGetValue(c.Key, out var l) && !string.IsNullOrWhiteSpace(l) ? l.Trim() : c.Label, ColorHex = c.ColorHex }
         ).ToList();
+        lock (SyncLock)
+        {
+            if (_loadFailed) return null;
+        }
         return SaveCategories(all);
     }
 }
