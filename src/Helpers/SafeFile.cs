@@ -450,9 +450,9 @@ public static class SafeFile
             File.WriteAllBytes(targetPath, pdfBytes);
             return targetPath;
         }
-        catch (IOException) when (File.Exists(targetPath))
+        catch (IOException) when (File.Exists(targetPath) && File.ReadAllBytes(targetPath).SequenceEqual(pdfBytes))
         {
-            // Datei ist bereits vorhanden
+            // Datei ist bereits mit identischem Inhalt vorhanden
             return targetPath;
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
