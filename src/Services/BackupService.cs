@@ -790,7 +790,7 @@ namespace PraxismanagerV2.Services
                     // Insgesamt 5 Backups bei Cloud-Betrieb, sonst 30 behalten.
                     try
                     {
-                        var allBackups = new DirectoryInfo(backupFolder).GetFiles("*.zip")
+                        var allBackups = new DirectoryInfo(backupFolder).GetFiles("SolreTo_Backup_*.zip")
                             .Where(f => !f.Name.StartsWith(".staging_", StringComparison.OrdinalIgnoreCase))
                             .OrderByDescending(f => { try { return f.LastWriteTime; } catch { return DateTime.MinValue; } })
                             .ToList();
