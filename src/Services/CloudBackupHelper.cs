@@ -106,13 +106,13 @@ public static class CloudBackupHelper
 
         progress?.Invoke("Sicherheitskopie des aktuellen Stands...", 5);
         Directory.CreateDirectory(safetyFolder);
-        // The safety copy is made before anything is changed. It omits cloud_documents because
-        // includeCloudDocuments stays false.
+        // The safety copy is made before anything is changed. It includes cloud_documents, which
+        // CASCADE may empty even when the archive does not restore it.
         var safety = Path.Combine(safetyFolder, $"SolreTo_VorWiederherstellung_{DateTime.Now:yyyyMMdd_HHmmss}.zip");
         using (var fs = new FileStream(safety, FileMode.Create))
         using (var arch = new ZipArchive(fs, ZipArchiveMode.Create))
         {
-            await ExportAsync(arch, connectionString);
+            await ExportAsync(arch, connectionString, null, true);
         }
         // Encryption runs only after the using block has closed the zip and written its directory.
         BackupService.EncryptBackupFile(safety, null);
