@@ -226,6 +226,11 @@ namespace PraxismanagerV2.Services
                         // Resets the start date so the new plan begins today. On a later same-day
                         // publish, the date clause in isDifferentPlan is then false.
                         info.CreatedAt = DateTime.Now;
+                        info.State = new CompanionPatientState
+                        {
+                            Messages = info.State?.Messages ?? new List<CompanionMessageEntry>(),
+                            MsgConsentAt = info.State?.MsgConsentAt ?? string.Empty
+                        };
                     }
                 }
 
@@ -249,7 +254,7 @@ namespace PraxismanagerV2.Services
                 info.BookingDefaultMode = payload.BookingDefaultMode ?? string.Empty;
                 info.BookingPrefill = payload.BookingPrefill;
                 info.UpcomingAppointments = payload.UpcomingAppointments != null ? new List<CompanionAppointmentDto>(payload.UpcomingAppointments) : new List<CompanionAppointmentDto>();
-                info.DiaryCategories = new List<string>(payload.DiaryCategories);
+                info.DiaryCategories = payload.DiaryCategories != null ? new List<string>(payload.DiaryCategories) : GetDefaultDiaryCategories();
                 info.TotalDailyItems = payload.Items.Count;
                 info.ExpiresInDays = expDays;
                 // Expiry is recomputed from now on every publish. Each update pushes it out by
