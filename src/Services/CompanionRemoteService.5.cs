@@ -143,9 +143,14 @@ namespace PraxismanagerV2.Services
 
                 var vals = new Dictionary<string, string> { ["id"] = sessionId };
 
-                // The note is marked revoked once the request completes without throwing. The
-                // response body is not read.
+                // The note is marked revoked only when the server reports success. A response
+                // without "Success" counts as failure.
                 using var doc = await PostAsync("delete_session", licKey, vals);
+                var root = doc.RootElement;
+                if (!root.TryGetProperty("Success", out var okEl) || !okEl.GetBoolean())
+                {
+                    return (false, root.TryGetProperty("Message", out var msgEl) ? (msgEl.GetString() ?? "Fehler.") : "Fehler.");
+                }
                 var allNotes = await db.GetNotesForPatientAsync(patientId);
                 var note = allNotes.Where(n => n.Kategorie == NoteCategory).OrderByDescending(n => n.ModifiedAt).ThenByDescending(n => n.CreatedAt).FirstOrDefault();
                 if (note != null && !string.IsNullOrWhiteSpace(note.Inhalt))
