@@ -70,24 +70,7 @@ public static partial class CompanionRemoteService
                             if (string.IsNullOrWhiteSpace(pat) && !string.IsNullOrWhiteSpace(sid))
                             {
                                 // SessionId -> PatientId ueber Notes aufloesen
-                                if (sessPatLocal == null)
-                                {
-                                    // SessionIds match case-insensitively. When several notes
-                                    // share a SessionId, the last note read wins.
-                                    sessPatLocal = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                                    var notes = await db.GetNotesByCategoryAsync(NoteCategory);
-                                    var lookupOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-                                    foreach (var note in notes)
-                                    {
-                                        try
-                                        {
-                                            var info = JsonSerializer.Deserialize<CompanionSessionInfo>(note.Inhalt, lookupOptions);
-                                            if (info != null && !string.IsNullOrWhiteSpace(info.SessionId))
-                                                sessPatLocal[info.SessionId] = note.PatientId;
-                                        }
-                                        catch { }
-                                    }
-                                }
+                                sessPatLocal ??= await BuildCompanionSessionLookupAsync(db);
                                 // On a miss, TryGetValue sets pat to null, which the next check
                                 // skips.
                                 sessPatLocal.TryGetValue(sid, out pat);
@@ -126,10 +109,12 @@ public static partial class CompanionRemoteService
                                 if (string.IsNullOrWhiteSpace(mid)) continue;
                                 var patRef = rm.TryGetProperty("PatientRef", out var prE) ? (prE.GetString() ?? "") : "";
                                 var sess = rm.TryGetProperty("SessionId", out var sxE) ? (sxE.GetString() ?? "") : "";
-                                // The lookup exists only if some upload needed it. Otherwise a
-                                // message with a SessionId but no PatientRef is dropped.
-                                if (string.IsNullOrWhiteSpace(patRef) && !string.IsNullOrWhiteSpace(sess) && sessPatLocal != null)
+                                // The lookup is built here if no upload needed it yet.
+                                if (string.IsNullOrWhiteSpace(patRef) && !string.IsNullOrWhiteSpace(sess))
+                                {
+                                    sessPatLocal ??= await BuildCompanionSessionLookupAsync(db);
                                     sessPatLocal.TryGetValue(sess, out patRef);
+                                }
                                 if (string.IsNullOrWhiteSpace(patRef)) continue;
                                 if (!byPatMsg.TryGetValue(patRef, out var mList))
                                 {
@@ -177,5 +162,25 @@ public static partial class CompanionRemoteService
             }
         }
         catch { }
+    }
+
+    private static async Task<Dictionary<string, string>> BuildCompanionSessionLookupAsync(IDatabaseService db)
+    {
+        // SessionIds match case-insensitively. When several notes share a SessionId, the last
+        // note read wins.
+        var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var notes = await db.GetNotesByCategoryAsync(NoteCategory);
+        var lookupOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+        foreach (var note in notes)
+        {
+            try
+            {
+                var info = JsonSerializer.Deserialize<CompanionSessionInfo>(note.Inhalt, lookupOptions);
+                if (info != null && !string.IsNullOrWhiteSpace(info.SessionId))
+                    map[info.SessionId] = note.PatientId;
+            }
+            catch { }
+        }
+        return map;
     }
 }
