@@ -76,9 +76,9 @@ namespace PraxismanagerV2.Services
                     var oldPats = await oldDb.QueryAsync<PatientEntity>("SELECT * FROM Patients");
                     foreach (var p in oldPats)
                     {
-                        // Rows from a "Patients" table always get a fresh Id, whatever Id they
-                        // stored.
-                        p.Id = Guid.NewGuid().ToString("N");
+                        // Rows from a "Patients" table keep their stored Id and get a fresh Id
+                        // only when none is stored.
+                        if (string.IsNullOrWhiteSpace(p.Id)) p.Id = Guid.NewGuid().ToString("N");
                         await _dbService.SavePatientAsync(p);
                         importedPatients++;
                     }
