@@ -35,9 +35,9 @@ namespace PraxismanagerV2.Services
                 using (DbCommand tableCommand = connection.CreateCommand())
                 {
                     tableCommand.CommandText = "SELECT EXISTS (SELECT FROM information_schema.tables WHERE table_name = @table AND table_schema = 'public');";
-                    // information_schema is compared against the lower-cased table name, in the
+                    // information_schema is compared against the table name as mapped, in the
                     // public schema only.
-                    AddParameter(tableCommand, "@table", tableName.ToLower());
+                    AddParameter(tableCommand, "@table", tableName);
                     if (!(bool)(await tableCommand.ExecuteScalarAsync() ?? false))
                     {
                         continue;
@@ -100,9 +100,9 @@ namespace PraxismanagerV2.Services
                             string defaultClause = string.Empty;
                             if (baseType == typeof(string))
                             {
-                                // String columns always get NOT NULL DEFAULT '', even for nullable
-                                // properties, so existing rows are filled with ''.
-                                defaultClause = " NOT NULL DEFAULT ''";
+                                // String columns get DEFAULT '', so existing rows are filled with '';
+                                // only non-nullable properties also get NOT NULL.
+                                defaultClause = property.IsNullable ? " DEFAULT ''" : " NOT NULL DEFAULT ''";
                             }
                             else if (baseType == typeof(bool))
                             {
