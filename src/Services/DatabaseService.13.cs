@@ -85,11 +85,14 @@ namespace PraxismanagerV2.Services
                     foreach (var d in docs)
                         cloudDocs.Add(d.PatientId + "|" + d.FileName);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    return (false, $"Abgleich fehlgeschlagen: {ex.Message}", 0);
+                }
 
                 // Local files match on patient id plus file name only, so a same-named file
                 // already in the cloud counts as present whatever its content. If the cloud query
-                // above failed, the set stays empty and every local file counts as missing.
+                // above fails, the run ends before this comparison.
                 var missingDocs = localDocs
                     .Where(d => !cloudDocs.Contains(d.PatientId + "|" + Path.GetFileName(d.FilePath)))
                     .ToList();
