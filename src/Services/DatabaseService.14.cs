@@ -139,23 +139,24 @@ namespace PraxismanagerV2.Services
 
                             var isNullable = property.IsNullable;
                             string defaultValue;
-                            // Enums, Guid and other non-primitive types fall to the empty default,
+                            // Non-nullable enums, Guid and other value types default to their CLR
+                            // default as a store literal. Remaining types fall to the empty default,
                             // so they are added with no default and no NOT NULL.
                             if (clrType == typeof(string)) defaultValue = "''";
                             else if (clrType == typeof(bool)) defaultValue = "false";
                             else if (clrType == typeof(DateTime)) defaultValue = "CURRENT_TIMESTAMP"; // postgres uses CURRENT_TIMESTAMP
                             else if (clrType.IsPrimitive || clrType == typeof(decimal)) defaultValue = "0";
+                            else if (!isNullable && clrType.IsValueType) defaultValue = property.GetRelationalTypeMapping().GenerateSqlLiteral(Activator.CreateInstance(clrType));
                             else defaultValue = string.Empty;
 
                             var columnDef = $"ALTER TABLE \"{table}\" ADD COLUMN IF NOT EXISTS \"{columnName}\" {colType}";
                             if (!string.IsNullOrEmpty(defaultValue))
                             {
-                                // A nullable non-string column gets only a DEFAULT. String
-                                // columns, and columns whose property is not nullable, get NOT
-                                // NULL DEFAULT, which fills existing rows, even for a nullable
-                                // string. A type without a default is added nullable, because NOT
+                                // A nullable column gets only a DEFAULT. Columns whose property is
+                                // not nullable get NOT NULL DEFAULT, which fills existing rows.
+                                // A type without a default is added nullable, because NOT
                                 // NULL with no default fails on a table that has rows.
-                                columnDef += isNullable && clrType != typeof(string) ? $" DEFAULT {defaultValue}" : $" NOT NULL DEFAULT {defaultValue}";
+                                columnDef += isNullable ? $" DEFAULT {defaultValue}" : $" NOT NULL DEFAULT {defaultValue}";
                             }
 
                             try
