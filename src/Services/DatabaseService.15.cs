@@ -761,11 +761,12 @@ namespace PraxismanagerV2.Services
                     // case-sensitive substring matches.
                     await CloseDatabaseInternalAsync();
                     
-                    // In this branch the method returns without an exception, but the connection
-                    // has already been closed above.
+                    // In this branch the connection has already been closed above, so the caller
+                    // receives the generic unlock error as well.
                     if (ex.Message.Contains("not an error"))
                     {
-                        // SQLite-interne Meldung: Datenbank ist intakt — kann ignoriert werden
+                        // SQLite-interne Meldung: Verbindung ist bereits geschlossen
+                        throw new Exception("Datenbank konnte nicht entsperrt oder verbunden werden. Falsches Passwort oder Netzwerkfehler?", ex);
                     }
                     else if (ex.Message.Contains("malformed") || ex.Message.Contains("not a database") || ex.Message.Contains("CRITICAL_DB_CORRUPTION"))
                     {
