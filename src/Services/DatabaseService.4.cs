@@ -351,6 +351,7 @@ namespace PraxismanagerV2.Services
             {
                 // From here on the backup is the only copy of the data. Any failure below is
                 // caught further down, where the backup is moved back into place.
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 File.Delete(dbPath);
                 
                 using (var checkConn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dbPath};"))
@@ -418,6 +419,7 @@ namespace PraxismanagerV2.Services
                                     var newCols = new Dictionary<string, (string Type, bool NotNull)>(StringComparer.OrdinalIgnoreCase);
                                     using (var cmd = checkConn.CreateCommand())
                                     {
+                                        cmd.Transaction = transaction;
                                         cmd.CommandText = $"PRAGMA table_info(\"{table.Replace("\"", "\"\"")}\");";
                                         using var r = await cmd.ExecuteReaderAsync();
                                         while (await r.ReadAsync())
@@ -481,7 +483,7 @@ namespace PraxismanagerV2.Services
                                                                 // Invariant culture is tried before German
                                                                 // formatting. A string neither one accepts becomes
                                                                 // 0.0.
-                                                                if (double.TryParse(strVal, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var rVal)) val = rVal;
+                                                                if (double.TryParse(strVal, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var rVal)) val = rVal;
                                                                 else if (double.TryParse(strVal, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("de-DE"), out var rValDe)) val = rValDe;
                                                                 else val = 0.0;
                                                             }
@@ -537,6 +539,7 @@ namespace PraxismanagerV2.Services
                     // Remove the partly built file before moving the backup back, because
                     // File.Move does not overwrite. After a successful run the backup file stays
                     // next to the database.
+                    Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                     if (File.Exists(dbPath)) File.Delete(dbPath);
                     File.Move(backupPath, dbPath);
                 }
