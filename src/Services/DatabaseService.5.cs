@@ -166,7 +166,8 @@ public partial class DatabaseService : IDatabaseService
                             Benutzer TEXT NOT NULL DEFAULT '',
                             PreviousHash TEXT NOT NULL DEFAULT '',
                             CurrentHash TEXT NOT NULL DEFAULT '',
-                            CreatedAt INTEGER NOT NULL DEFAULT 0
+                            CreatedAt INTEGER NOT NULL DEFAULT 0,
+                            SequenceNumber INTEGER NOT NULL DEFAULT 0
                         );";
                     await dropCmd.ExecuteNonQueryAsync();
                 }
