@@ -321,7 +321,7 @@ namespace PraxismanagerV2.Services
                 {
                     foreach (var def in defaultLeistungen)
                     {
-                        if (!settings.Leistungen.Any(l => l.Name.Equals(def.Name, StringComparison.OrdinalIgnoreCase)))
+                        if (!settings.Leistungen.Any(l => string.Equals(l.Name, def.Name, StringComparison.OrdinalIgnoreCase)))
                         {
                             settings.Leistungen.Add(def);
                         }
