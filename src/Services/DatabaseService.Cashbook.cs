@@ -105,6 +105,7 @@ namespace PraxismanagerV2.Services
                     && string.Equals(existing.Zahlart ?? string.Empty, entry.Zahlart ?? string.Empty, StringComparison.Ordinal)
                     && string.Equals(existing.TaxTreatment ?? "Standard", entry.TaxTreatment ?? "Standard", StringComparison.OrdinalIgnoreCase)
                     && existing.ReverseChargeTaxRate == entry.ReverseChargeTaxRate
+                    && existing.ReverseChargeTaxAmount == entry.ReverseChargeTaxAmount
                     && string.Equals(existing.ProfilId ?? "MAIN", entry.ProfilId ?? "MAIN", StringComparison.Ordinal);
             // Null strings count as empty, a null TaxTreatment as "Standard" (case-insensitive)
             // and a null ProfilId as "MAIN", so filling in those defaults does not force a
