@@ -271,6 +271,7 @@ namespace PraxismanagerV2.Services
                 var inv = c.Invoice;
                 var oldLevel = inv.ReminderLevel;
                 var oldDate = inv.ReminderSentDate;
+                string? pdfPath = null;
                 try
                 {
                     var items = await _db.GetInvoiceItemsAsync(inv.Id);
@@ -283,7 +284,7 @@ namespace PraxismanagerV2.Services
                     // The encrypted archive copy and its document note are written here, before
                     // the e-mail goes out. They remain if sending fails and the level is rolled
                     // back.
-                    var pdfPath = await CreateReminderPdfAsync(inv, c.Patient, items, Path.GetTempPath(), archive: true);
+                    pdfPath = await CreateReminderPdfAsync(inv, c.Patient, items, Path.GetTempPath(), archive: true);
                     if (string.IsNullOrEmpty(pdfPath)) throw new InvalidOperationException("PDF konnte nicht erstellt werden.");
 
                     var levelName = LevelName(c.NextLevel);
@@ -328,6 +329,10 @@ namespace PraxismanagerV2.Services
                     inv.ReminderLevel = oldLevel;
                     inv.ReminderSentDate = oldDate;
                     failed++;
+                }
+                finally
+                {
+                    if (!string.IsNullOrEmpty(pdfPath)) { try { File.Delete(pdfPath); } catch { } }
                 }
             }
 
