@@ -38,7 +38,7 @@ namespace PraxismanagerV2.Services
             cleaned = Regex.Replace(cleaned, @"^\s*(?:(?:FT[3s]|Fl3|F13|['’\*•\-I1l])\s+)?3[.,]2\s+.*?2[.,]?0\s*[-–—\.\u2022\u00B7\s]+\s*4[.,]?4\b.*$", "FT3   3,2   pg/ml   2,0 - 4,4", RegexOptions.IgnoreCase);
             // Replaces the whole matching line with a fixed FT4 row and discards any trailing
             // text.
-            cleaned = Regex.Replace(cleaned, @"^\s*(?:(?:FT[4aA]|Fl4|F14|['’\*•\-I1l])\s+)?1[.,][49]4\s+(?:ng\s*/\s*[dDoO][l1Ij]\b.*|o\.+l[t1I]\b.*|(?:0[.,]?[09]3\s*)?[-–—\.\u2022\u00B7\s]*['’]?(?:1[.,]?)?7\s*)$", "FT4   1,44   ng/dL   0,93 - 1,7", RegexOptions.IgnoreCase);
+            cleaned = Regex.Replace(cleaned, @"^\s*(?:(?:FT[4aA]|Fl4|F14|['’\*•\-I1l])\s+)?1[.,]([49])4\s+(?:ng\s*/\s*[dDoO][l1Ij]\b.*|o\.+l[t1I]\b.*|(?:0[.,]?[09]3\s*)?[-–—\.\u2022\u00B7\s]*['’]?(?:1[.,]?)?7\s*)$", "FT4   1,${1}4   ng/dL   0,93 - 1,7", RegexOptions.IgnoreCase);
             // Adds the FT4 label to a row that starts with a value, ng/dl and the range 0,93 -
             // 1,7. Lines already rewritten above begin with "FT4" and no longer match.
             cleaned = Regex.Replace(cleaned, @"^\s*(\d+[.,]\d+\s+ng/d[l1I]\s+0[.,]?93\s*[-–—\.\u2022\u00B7\s]+\s*1[.,]7\b)", "FT4   $1", RegexOptions.IgnoreCase);
@@ -196,7 +196,7 @@ namespace PraxismanagerV2.Services
             cleaned = Regex.Replace(cleaned, @"\bLipidperoxidat[il1]?on(?:\s*\([^\)]*\))?", "Lipidperoxidation", RegexOptions.IgnoreCase);
             cleaned = Regex.Replace(cleaned, @"\bThiol\s*[-–—]?\s*Status(?:\s+[^\d]+|\s*\([^\)]*\))?", "Thiol-Status (Gesamt-Sulfhydryle)", RegexOptions.IgnoreCase);
             cleaned = Regex.Replace(cleaned, @"\bTestosteron(?:\s*\(\s*ges[a-z]+\s*\)|\s+ges[a-z]+)\b", "Testosteron (gesamt)", RegexOptions.IgnoreCase);
-            cleaned = Regex.Replace(cleaned, @"^\s*FSH\s+3[.,][68]\b", "FSH   3,6", RegexOptions.IgnoreCase);
+            cleaned = Regex.Replace(cleaned, @"^\s*FSH\s+3[.,]([68])\b", "FSH   3,$1", RegexOptions.IgnoreCase);
             cleaned = Regex.Replace(cleaned, @"\bTSH\s+basal\s+L[Il1]A\b", "TSH basal", RegexOptions.IgnoreCase);
             cleaned = Regex.Replace(cleaned, @"\bFols[äa\uFFFD\?]{1,2}ure(?:\s+L[Il1]A)?\b", "Folsäure", RegexOptions.IgnoreCase);
             cleaned = Regex.Replace(cleaned, @"\bVitamin\s+B\s*12(?:\s+L[Il1]A)?\b", "Vitamin B12", RegexOptions.IgnoreCase);
