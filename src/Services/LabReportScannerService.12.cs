@@ -167,8 +167,8 @@ public static partial class LabReportScannerService
         if (lower is "ng/ml" or "ug/l" or "ng/g") return "ug/l";
         if (lower is "pg/ml" or "ng/l") return "ng/l";
         if (lower is "mg/kg" or "ug/g") return "ug/g";
-        if (lower is "mu/l" or "miu/l" or "mu/ml" or "uu/ml" or "uiu/ml" or "miu/ml" or "plu/ml" or "piu/ml") return "mu/l";
-        if (lower is "u/l" or "iu/l") return "u/l";
+        if (lower is "mu/l" or "miu/l" or "uu/ml" or "uiu/ml" or "plu/ml" or "piu/ml") return "mu/l";
+        if (lower is "u/l" or "iu/l" or "mu/ml" or "miu/ml") return "u/l";
         if (lower is "u/ml" or "iu/ml") return "u/ml";
 
         // Unknown units come back lowercased without spaces. The factor table depends on this
@@ -315,8 +315,9 @@ public static partial class LabReportScannerService
         // ________________________________________________________________________________________________________
         if (pNameLower.Contains("harnstoff") || pNameLower.Contains("bun"))
         {
-            if (fCanonical == "mg/dl" && tCanonical == "mmol/l") { factor = 0.1665m; return true; }
-            if (fCanonical == "mmol/l" && tCanonical == "mg/dl") { factor = 6.006m; return true; }
+            bool isBun = pNameLower.Contains("bun") || pNameLower.Contains("stickstoff") || pNameLower.Contains("harnstoff-n");
+            if (fCanonical == "mg/dl" && tCanonical == "mmol/l") { factor = isBun ? 1m / 2.801m : 0.1665m; return true; }
+            if (fCanonical == "mmol/l" && tCanonical == "mg/dl") { factor = isBun ? 2.801m : 6.006m; return true; }
         }
 
         // ________________________________________________________________________________________________________
