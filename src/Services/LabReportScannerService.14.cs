@@ -238,11 +238,11 @@ namespace PraxismanagerV2.Services
             // junk characters or a caret/dash between "10" and the exponent "3", followed by
             // µl, ul, pl, wl → "/nl".
             text = Regex.Replace(text,
-                @"(?<![A-Za-z0-9/])(?:10|[I1l][0Oo])(?:\s*[\^\-–—RAr\*]\s*|[^\s/\d.,]{0,3})3\s*(?:/\s*[µμupw]?|W\s*[µμupw]?|[µμupw])[l1I]\b",
+                @"(?<![A-Za-z0-9/])(?:(?<![.,])1x)?(?:10|[I1l][0Oo])(?:\s*[\^\-–—RAr\*]\s*|[^\s/\d.,]{0,3})3\s*(?:/\s*[µμupw]?|W\s*[µμupw]?|[µμupw])[l1I]\b",
                 "/nl", RegexOptions.IgnoreCase);
             // Same for "10⁶/µl" → "/pl".
             text = Regex.Replace(text,
-                @"(?<![A-Za-z0-9/])(?:10|[I1l][0Oo])(?:\s*[\^\-–—RAr\*]\s*|[^\s/\d.,]{0,3})6\s*(?:/\s*[µμupw]?|W\s*[µμupw]?|[µμupw])[l1I]\b",
+                @"(?<![A-Za-z0-9/])(?:(?<![.,])1x)?(?:10|[I1l][0Oo])(?:\s*[\^\-–—RAr\*]\s*|[^\s/\d.,]{0,3})6\s*(?:/\s*[µμupw]?|W\s*[µμupw]?|[µμupw])[l1I]\b",
                 "/pl", RegexOptions.IgnoreCase);
             // "l/l" read as "1/1" after a value → "l/l"
             text = Regex.Replace(text, @"(?<=\d\s+)[1lI]\s*/\s*[1lI](?=\s|$)", "l/l");
@@ -250,7 +250,7 @@ namespace PraxismanagerV2.Services
             // in its garbled forms → a single "ml/min".
             text = Regex.Replace(
                 text,
-                @"(?:\b(?:ml/min|mVmlM|rn[l1I]/?min|m[l1I]lmin|ml/rnin)\s*)?(?:wei[ßs]\s*/\s*|/\s*[1lI]?|\bpro\s+|\b[1lI])[.,\s]*73\s*(?:qm|m\s*[\^²2]?)(?:\s*KOF)?|\b(?:ml/min|mVmlM|rn[l1I]/?min|m[l1I]lmin|ml/rnin)\s*(?:/\s*[1lI]?(?:[.,\s]*73(?![0-9]))?|[.,/]\s*[tl1I\.]{0,3}\s*73(?![0-9]))\b",
+                @"(?:\b(?:ml/min|mVmlM|rn[l1I]/?min|m[l1I]lmin|ml/rnin)\s*)?(?:wei[ßs]\s*/\s*|/\s*[1lI]?|\bpro\s+|\b[1lI])[.,\s]*73\s*(?:qm|m\s*[\^²2]?)(?:\s*KOF)?(?![A-Za-z])|\b(?:ml/min|mVmlM|rn[l1I]/?min|m[l1I]lmin|ml/rnin)\s*(?:/\s*[1lI]?(?:[.,\s]*73(?![0-9]))?|[.,/]\s*[tl1I\.]{0,3}\s*73(?![0-9]))\b",
                 " ml/min ",
                 RegexOptions.IgnoreCase);
 
