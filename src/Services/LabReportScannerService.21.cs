@@ -217,7 +217,7 @@ public static partial class LabReportScannerService
 											foundDigit = true;
 										if (inValueColumn && System.Text.RegularExpressions.Regex.IsMatch(text, @"\d+[.,]\d+|\d{2,}"))
 
-											mergedWords.RemoveAll(w => w.Text.Contains('<') && w.X >= 235 && w.X <= 425);
+											mergedWords.RemoveAll(w => w.Text.Contains('<') && w.X >= 235 && w.X <= 425 && w.CenterY >= band.Item1 && w.CenterY <= band.Item2);
 
 										mergedWords.Add(new LabReportScannerService.NormalizedOcrWord {
 											Text = text,
