@@ -113,14 +113,18 @@ public static partial class LabReportScannerService
 
                 var stripResult = await ocrEngine.RecognizeAsync(stripBitmap);
                 int beforeCount = mergedWords.Count;
-                // Strip words are normalized against the strip size divided by the same upscale
-                // factor.
+                // Strip words are mapped from the scaled strip back to the page's 0..1000
+                // space, using the strip offset and the actual scale.
                 MergeOcrWords(
                     mergedWords,
                     stripResult,
-                    stripBitmap.PixelWidth / upscale,
-                    stripBitmap.PixelHeight / upscale,
-                    0d);
+                    stripBitmap.PixelWidth,
+                    stripBitmap.PixelHeight,
+                    0d,
+                    rx * 1000.0 / origW,
+                    ry * 1000.0 / origH,
+                    1000.0 * rw / ((double)origW * stripBitmap.PixelWidth),
+                    1000.0 * rh / ((double)origH * stripBitmap.PixelHeight));
 
                 Console.WriteLine(
                     $"[RowStrip] rows=({prev.Text ?? ""} | {cur.Text ?? ""}) y={y0:0}-{y1:0} w={stripW:0} cand={stripResult.Lines?.SelectMany(l => l.Words).Count() ?? 0} merged {beforeCount}->{mergedWords.Count}");
@@ -657,15 +661,17 @@ public static partial class LabReportScannerService
 
     private static void MergeOcrWords(List<NormalizedOcrWord> target, OcrResult ocrResult, double width, double height, double relativeAngleDeg = 0)
     {
+        // Both axes map to 0..1000 independently. Stored words live in this space, not in pixels.
+        const double targetSize = 1000.0;
+        MergeOcrWords(target, ocrResult, width, height, relativeAngleDeg, 0d, 0d, targetSize / width, targetSize / height);
+    }
+
+    private static void MergeOcrWords(List<NormalizedOcrWord> target, OcrResult ocrResult, double width, double height, double relativeAngleDeg, double offsetNX, double offsetNY, double toNX, double toNY)
+    {
         if (ocrResult?.Lines == null || width <= 0 || height <= 0)
         {
             return;
         }
-
-        // Both axes map to 0..1000 independently. Stored words live in this space, not in pixels.
-        const double targetSize = 1000.0;
-        double toNX = targetSize / width;
-        double toNY = targetSize / height;
 
         // Only small tilts between 0.15 and 8 degrees are undone. The word centre is rotated about
         // the image centre while the box keeps its size.
@@ -699,8 +705,8 @@ public static partial class LabReportScannerService
                     rY = pcy - rect.Height * 0.5;
                 }
 
-                double nX = rX * toNX;
-                double nY = rY * toNY;
+                double nX = offsetNX + rX * toNX;
+                double nY = offsetNY + rY * toNY;
                 double nW = rect.Width * toNX;
                 double nH = rect.Height * toNY;
 
