@@ -625,7 +625,7 @@ namespace PraxismanagerV2.Services
                         normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b455?\.?\s*[-–—]?\s*[I1l][sS5][0Oo](?=[(\s]|$)", "45 - 150 ");
                         normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b3[59]\s+Itswn\)", "35 - 105 (U/l)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b(\d{2})198\)", "$1 (pg)");
-                        normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b3[.,]9\s*[-–—]\s*5\b", "3.9 - 5.2");
+                        normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b3[.,]9\s*[-–—]\s*5\b(?![.,]\d)", "3.9 - 5.2");
                         normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b1[.,]9\s*[-\.]\s*[^\d\s]{1,3}\b", "1.5 - 7.7");
                         // Must run before the GPT/GOT rewrite, because that one produces "35.4",
                         // which this pattern would cut back to "35".
