@@ -380,7 +380,7 @@ public static partial class LabReportScannerService
                 // The parameter name goes first so later matching finds it at the start of the
                 // row. The emptied row keeps indices aligned. Leaving the flag set lets a run of
                 // several shifted rows be repaired in turn.
-                lines[i + 1] = next + "   " + current;
+                lines[i + 1] = lines[i + 1].Trim() + "   " + lines[i].Trim();
                 lines[i] = string.Empty;
                 hasShiftedQualitative = true;
             }
