@@ -153,6 +153,12 @@ public static partial class LabReportScannerService
                 g.Clear(Color.White);
 
                 float fontSize = Math.Max(16f, upHeight * 0.52f);
+                using (var probeFont = new Font("Arial", fontSize, FontStyle.Regular, GraphicsUnit.Pixel))
+                {
+                    // Shrink the label font so "ab" fits in the gap between x 24 and the cell at x 66.
+                    float labelWidth = g.MeasureString("ab", probeFont).Width;
+                    if (labelWidth > 42f) fontSize *= 42f / labelWidth;
+                }
                 using var labelFont = new Font("Arial", fontSize, FontStyle.Regular, GraphicsUnit.Pixel);
                 float textY = 40f + (upHeight - fontSize) * 0.45f;
 
