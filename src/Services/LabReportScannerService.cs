@@ -24,6 +24,10 @@ namespace PraxismanagerV2.Services
         // Native Paddle-DLLs bevorzugt aus dem App-Verzeichnis (vermeidet Versionsmischung mit NuGet)
         private static bool _nativeLibsInitialized;
 
+        // Set by LoadOcrMemory when the memory file could not be read on this thread.
+        [ThreadStatic]
+        private static bool _ocrMemoryLoadFailed;
+
         private static string GetOcrMemoryFilePath()
         {
             string appFolder = Path.Combine(
@@ -40,6 +44,7 @@ namespace PraxismanagerV2.Services
             lock (MemoryLock)
             {
                 // Any read or parse failure gives an empty memory, not an exception.
+                _ocrMemoryLoadFailed = false;
                 try
                 {
                     var filePath = GetOcrMemoryFilePath();
@@ -61,8 +66,9 @@ namespace PraxismanagerV2.Services
                         : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     return data;
                 }
-                catch
+                catch (Exception ex)
                 {
+                    _ocrMemoryLoadFailed = ex is IOException || ex is UnauthorizedAccessException;
                     return new LabOcrMemoryData();
                 }
             }
@@ -107,6 +113,8 @@ namespace PraxismanagerV2.Services
                 return;
 
             var memory = LoadOcrMemory();
+            if (_ocrMemoryLoadFailed)
+                return;
 
             bool changed = false;
             var rawLines = string.IsNullOrWhiteSpace(rawExtractedText)
