@@ -252,8 +252,8 @@ public static class MedicationLibraryService
         }
 
         // Returns true when Ids were generated, a category was detected, or field sync changed one
-        // of the five tracked fields. The list is then saved and pushed so the stored and server
-        // copies carry the normalized data.
+        // of the five tracked fields. The list is then saved, and pushed once the initial server
+        // sync has completed, so the stored and server copies carry the normalized data.
         bool changed = NormalizeListInPlace(items);
 
         var cleanList = items
@@ -266,7 +266,7 @@ public static class MedicationLibraryService
         {
             // notify is false, so a load never raises LibraryChanged. SaveLibrary also refreshes
             // the cache and the recorded write time.
-            SaveLibrary(cleanList, notify: false, pushToServer: true, syncAllItems: true);
+            SaveLibrary(cleanList, notify: false, pushToServer: _hasInitialServerSyncCompleted, syncAllItems: true);
         }
         else
         {
@@ -1362,6 +1362,7 @@ public static class MedicationLibraryService
         }
 
         List<TherapieItem> items = new();
+        bool createdTherapieDefaults = false;
 
         if (File.Exists(filePath))
         {
@@ -1383,16 +1384,16 @@ public static class MedicationLibraryService
         {
             items = CreateDefaultTherapieLibrary();
             SaveTherapieLibrary(items, notify: false, pushToServer: false);
+            createdTherapieDefaults = true;
         }
 
         // ══════════════════════════════════════════════════════════════════════
         //  DYNAMISCHE KOMBINATION: Hausaufgaben-Bibliothek einmalig mit Therapie
         // ══════════════════════════════════════════════════════════════════════
         string hausPathForTher = GetHausaufgabenFilePath();
-        // Every uncached load re-reads the Hausaufgaben file and adds each title missing from the
-        // therapy list. A therapy item deleted while a Hausaufgabe with the same title or Id
-        // remains comes back on the next uncached load.
-        if (File.Exists(hausPathForTher))
+        // The Hausaufgaben file is read once, when the therapy library is first created, and each
+        // title missing from the therapy list is added.
+        if (createdTherapieDefaults && File.Exists(hausPathForTher))
         {
             try
             {
