@@ -310,6 +310,7 @@ public static class Mt940StatementParser
             {
                 if (subMap.TryGetValue(i, out var v) && !string.IsNullOrWhiteSpace(v))
                 {
+                    if (builderSub2029.Length > 0 && Regex.IsMatch(v, @"^[A-Z]{4}\+")) builderSub2029.Append(' ');
                     builderSub2029.Append(v);
                 }
             }
@@ -317,6 +318,7 @@ public static class Mt940StatementParser
             {
                 if (subMap.TryGetValue(i, out var v) && !string.IsNullOrWhiteSpace(v))
                 {
+                    if (builderSub2029.Length > 0 && Regex.IsMatch(v, @"^[A-Z]{4}\+")) builderSub2029.Append(' ');
                     builderSub2029.Append(v);
                 }
             }
