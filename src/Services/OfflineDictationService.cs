@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using System.Text.RegularExpressions;
 using Whisper.net;
 using NAudio.Wave;
 
@@ -140,10 +141,9 @@ namespace PraxismanagerV2.Services
                 .Replace(" neuer Absatz.", "\n\n")
                 .Replace(" Neuer Absatz", "\n\n")
                 .Replace(" neuer Absatz", "\n\n")
-                .Replace(" neuer absatz", "\n\n")
-                .Replace(" Punkt.", ".")
-                .Replace(" Punkt", ".")
-                .Replace(" Komma", ",");
+                .Replace(" neuer absatz", "\n\n");
+            result = Regex.Replace(result, @" Punkt\b\.?", ".");
+            result = Regex.Replace(result, @" Komma\b", ",");
 
             return result;
         }
