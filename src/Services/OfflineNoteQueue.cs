@@ -77,6 +77,11 @@ public static class OfflineNoteQueue
         lock (FileLock)
         {
             var list = Load();
+            if (list.Count == 0 && File.Exists(FilePath))
+            {
+                // The existing file could not be read; it is moved aside so its entries are not overwritten.
+                File.Move(FilePath, $"{FilePath}.{DateTime.Now:yyyyMMddHHmmssfff}.bak");
+            }
             var existing = list.FirstOrDefault(x => x.Id == item.Id);
             if (existing != null)
             {
@@ -191,7 +196,12 @@ public static class OfflineNoteQueue
             {
                 lock (FileLock)
                 {
-                    Save(remaining);
+                    // Items queued or edited during the run are kept; only the saved versions are removed.
+                    var done = batch.Except(remaining).ToList();
+                    var latest = Load();
+                    if (latest.Count == 0 && File.Exists(FilePath)) latest = remaining;
+                    latest.RemoveAll(x => done.Any(d => d.Id == x.Id && d.QueuedAt == x.QueuedAt && d.Inhalt == x.Inhalt));
+                    Save(latest);
                 }
                 Notify(synced, conflicts);
             }
