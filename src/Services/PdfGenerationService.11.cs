@@ -246,9 +246,9 @@ namespace PraxismanagerV2.Services
                                 });
 
                                 // Gefüllte Zeilen
-                                foreach (var p in rows.Take(12))
+                                foreach (var p in rows)
                                 {
-                                    // At most the first 12 rows are printed, in list order. Each
+                                    // All rows are printed, in list order. Each
                                     // row must add exactly eight cells in column order; one
                                     // missing or extra cell shifts every following cell.
                                     t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text($"{p.Rank}.").FontSize(7.2f).FontColor(colorTextMuted);
