@@ -222,12 +222,14 @@ namespace PraxismanagerV2.Services
                         using (var archive = System.IO.Compression.ZipFile.Open(fallbackPath, System.IO.Compression.ZipArchiveMode.Create))
                         {
                             var workbookXml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"Teilnehmerbestätigung\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>";
-                            var relXml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"xl/worksheets/sheet1.xml\"/></Relationships>";
+                            var relXml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>";
+                            var rootRelXml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>";
                             var contentTypes = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>";
 
             // Entry names must match the PartName overrides in contentTypes or the package will
             // not open as a workbook.
             PdfGenerationService.RightsZipEntryHelper.WriteText(archive, "[Content_Types].xml", contentTypes);
+            PdfGenerationService.RightsZipEntryHelper.WriteText(archive, "_rels/.rels", rootRelXml);
             PdfGenerationService.RightsZipEntryHelper.WriteText(archive, "xl/_rels/workbook.xml.rels", relXml);
             PdfGenerationService.RightsZipEntryHelper.WriteText(archive, "xl/workbook.xml", workbookXml);
             PdfGenerationService.RightsZipEntryHelper.WriteText(archive, "xl/worksheets/sheet1.xml", sheetXml);
