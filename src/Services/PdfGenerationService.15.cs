@@ -145,16 +145,21 @@ namespace PraxismanagerV2.Services
                         });
                     });
 
-                    // An IOException is ignored only if a file exists at the target path. Any
-                    // other failure leaves Task.Run and reaches the awaiting code.
+                    // Every write failure, including an IOException on an existing file, leaves
+                    // Task.Run and reaches the awaiting code.
                     try
                     {
                         QuestPdfMarkdownHelper.GeneratePdfSafe(document, targetPath);
                     }
                     catch (IOException) when (File.Exists(targetPath))
                     {
+                        throw;
                     }
                 });
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("Die PDF-Datei konnte nicht erstellt werden: " + ex.Message);
             }
             finally
             {
