@@ -274,8 +274,9 @@ namespace PraxismanagerV2.Services
 
                                         // Field layout of the EPC payment QR (GiroCode): service
                                         // tag, version 002, character set 1 (UTF-8), SCT, then
-                                        // BIC, name, IBAN, amount, an empty purpose line, the
-                                        // invoice number, and a final empty line. Each field must
+                                        // BIC, name, IBAN, amount, an empty purpose line, an empty
+                                        // structured reference, the invoice number as free-text
+                                        // remittance, and a final empty line. Each field must
                                         // stay on its own line, so adding or dropping a "\n"
                                         // shifts every following field.
                                         string rawGiroCodeString =
@@ -288,11 +289,12 @@ namespace PraxismanagerV2.Services
                                             SIBAN + "\n" +
                                             "EUR" + SBetrag + "\n" +
                                             "\n" +
+                                            "\n" +
                                             SVW + "\n" +
                                             "\n";
 
                                         using (var qrGenerator = new QRCoder.QRCodeGenerator())
-                                        using (var qrCodeData = qrGenerator.CreateQrCode(rawGiroCodeString, QRCoder.QRCodeGenerator.ECCLevel.M))
+                                        using (var qrCodeData = qrGenerator.CreateQrCode(rawGiroCodeString, QRCoder.QRCodeGenerator.ECCLevel.M, forceUtf8: true))
                                         using (var qrBitmap = new QRCoder.PngByteQRCode(qrCodeData)) 
                                         {
                                             // 20 pixels per module gives a sharp bitmap, which is
