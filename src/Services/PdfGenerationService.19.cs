@@ -103,7 +103,9 @@ namespace PraxismanagerV2.Services
                                         // The floor of 1 only guards the layout against a
                                         // non-positive height.
                                         float maxHeight = Math.Max(1f, areaHeight - top);
-                                        logoContainer.PaddingLeft(left).PaddingTop(top).MaxWidth(maxWidth).MaxHeight(maxHeight).Image(logoBytes);
+                                        // The header cell can be narrower than areaWidth, so the
+                                        // logo block is scaled down when it does not fit.
+                                        logoContainer.ScaleToFit().PaddingLeft(left).PaddingTop(top).MaxWidth(maxWidth).MaxHeight(maxHeight).Image(logoBytes);
                                     });
                                 }
                             });
