@@ -143,10 +143,22 @@ namespace PraxismanagerV2.Services
                         col.Item().PaddingBottom(15f).Text("Der Umsatz wird praxisbezogen klassifiziert (umsatzsteuerfrei nach §4 Nr.14a UStG, umsatzsteuerpflichtig nach §12 Abs. 2 Nr.3 UStG, kein Kleinunternehmer). Analog zur Katalogbelegung ist eine Serienabrechnung (günstigere Einzelleistungspositionen) unterstützt, wobei Kostendifferenzen automatisch dokumentiert werden. Teilzahlungen lassen sich vor PDF- und ZUGFeRD-Erzeugung einstellen. Stornierungen heben vorausgegangene Rechnungen steuerkonform auf (mit Gegenbuchungen und Stornorechnung im Textkatalog).").LineHeight(1.3f).Light();
 
                         col.Item().PaddingBottom(6f).Text("6. Datensicherung & Aufbewahrung").FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
-                        col.Item().PaddingBottom(15f).Text(isUltra
-                        ? "Die Sicherung erfolgt zentral und unterbrechungsfrei über Systembackups sowie serverseitige Replikationen in deutschen High-Security-Rechenzentren. Die Durchführung wird im Superadmin-Auditlog protokolliert. Zusätzlich unterstützt das System den manuellen Export aller Praxis-PDFs in das WebDAV-Portal des Auftragsverarbeiters (STRATO) oder Nextcloud via HTTPS."
-                        : "Zum Schutz vor versehentlichem Löschen oder physischem Geräteschaden bietet das System technische Backup-Werkzeuge. Auf Wunsch lädt das Programm eine bereits <u>mit dem Geräteschlüssel verschlüsselte</u> Datenbankdatei auf die stationäre Praxis-Cloud unter deutscher Rechtsprechung hoch (STRATO GmbH 1&1 Standardserver via WebDAV, Auftragsverarbeitungsvertrag nach Art. 28 DSGVO). Da die gesamte Sicherung durchgehend mit dem individuellen AES-256-Schlüssel des Geräts verschlüsselt bleibt, geht die strikte Hoheit und unmittelbare Verfügung über die medizinischen Daten <i>jederzeit und unter allen Umständen direkt und ausschließlich beim Praxisinhaber</i>. Da das durchgängige Restore-Backup zur Gewährleistung maximaler Unabhängigkeit optional und auf der alleinigen Verantwortung des Praxisinhabers liegt, besteht kein Aufsichtsverbund zu fremden Dienstleistern."
-                        ).LineHeight(1.3f).Light();
+                        col.Item().PaddingBottom(15f).Text(x =>
+                        {
+                            x.DefaultTextStyle(s => s.LineHeight(1.3f).Light());
+                            if (isUltra)
+                            {
+                                x.Span("Die Sicherung erfolgt zentral und unterbrechungsfrei über Systembackups sowie serverseitige Replikationen in deutschen High-Security-Rechenzentren. Die Durchführung wird im Superadmin-Auditlog protokolliert. Zusätzlich unterstützt das System den manuellen Export aller Praxis-PDFs in das WebDAV-Portal des Auftragsverarbeiters (STRATO) oder Nextcloud via HTTPS.");
+                            }
+                            else
+                            {
+                                x.Span("Zum Schutz vor versehentlichem Löschen oder physischem Geräteschaden bietet das System technische Backup-Werkzeuge. Auf Wunsch lädt das Programm eine bereits ");
+                                x.Span("mit dem Geräteschlüssel verschlüsselte").Underline();
+                                x.Span(" Datenbankdatei auf die stationäre Praxis-Cloud unter deutscher Rechtsprechung hoch (STRATO GmbH 1&1 Standardserver via WebDAV, Auftragsverarbeitungsvertrag nach Art. 28 DSGVO). Da die gesamte Sicherung durchgehend mit dem individuellen AES-256-Schlüssel des Geräts verschlüsselt bleibt, geht die strikte Hoheit und unmittelbare Verfügung über die medizinischen Daten ");
+                                x.Span("jederzeit und unter allen Umständen direkt und ausschließlich beim Praxisinhaber").Italic();
+                                x.Span(". Da das durchgängige Restore-Backup zur Gewährleistung maximaler Unabhängigkeit optional und auf der alleinigen Verantwortung des Praxisinhabers liegt, besteht kein Aufsichtsverbund zu fremden Dienstleistern.");
+                            }
+                        });
 
                         col.Item().PaddingBottom(6f).Text("7. Freigabe & Gültigkeit").FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
                         col.Item().PaddingBottom(30f).Text("Diese Verfahrens-Dokumentation beschreibt das aktuell in der Praxis eingesetzte System und die damit verbundenen Prozesse. Sie ist ab dem unten stehenden Datum gültig. Bei wesentlichen Änderungen des Systems, der Prozesse oder der gesetzlichen Vorgaben (GoBD / DSGVO) wird dieses Dokument entsprechend aktualisiert.").Light().LineHeight(1.3f);
