@@ -257,8 +257,8 @@ namespace PraxismanagerV2.Services
                                         foreach (var path in pdfPaths)
                                         {
                                             col.Item().PaddingTop(15).Text(text: Path.GetFileName(path).Replace(".pdf_temp", "")).FontSize(typo.SubSize).SemiBold().FontColor(primaryColor);
-                                            // Each embedded PDF gets a fixed 800 pt tall slot.
-                                            col.Item().Height(800).Element(pdfArea => RenderPdfInElement(pdfArea, path));
+                                            // Each embedded PDF gets an 800 pt tall slot, scaled down to fit the space left on the page.
+                                            col.Item().ScaleToFit().Height(800).Element(pdfArea => RenderPdfInElement(pdfArea, path));
                                         }
 
                                         if (imagePaths.Any())
