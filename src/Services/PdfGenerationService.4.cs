@@ -58,35 +58,35 @@ namespace PraxismanagerV2.Services
                 case "childhood_trauma": A = CleanPdfAnswer(dto.StatusQuo?.Childhood?.Trauma); break;
 
                 case "body_joints": A = CleanPdfAnswer(dto.StatusQuo?.Body?.Joints); break;
-                // The branches are tested in order. A title matching keywords from several
-                // branches takes the first branch, and only a title matching none gets the joined
-                // value.
+                // A branch is taken only when the title matches its keywords and none of the other
+                // branch's. A title matching keywords from several branches, or none, gets the
+                // joined value.
                 case "body_veins_bladder":
-                    if (qTitle.IndexOf("Blase", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Niere", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if ((qTitle.IndexOf("Blase", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Niere", StringComparison.OrdinalIgnoreCase) >= 0) && qTitle.IndexOf("Venen", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Beine", StringComparison.OrdinalIgnoreCase) < 0)
                         A = CleanPdfAnswer(dto.StatusQuo?.Body?.Bladder);
-                    else if (qTitle.IndexOf("Venen", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Beine", StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if ((qTitle.IndexOf("Venen", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Beine", StringComparison.OrdinalIgnoreCase) >= 0) && qTitle.IndexOf("Blase", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Niere", StringComparison.OrdinalIgnoreCase) < 0)
                         A = CleanPdfAnswer(dto.StatusQuo?.Body?.Veins);
                     else
                         A = JoinValues(" | ", dto.StatusQuo?.Body?.Veins, dto.StatusQuo?.Body?.Bladder);
                     break;
-                // Same rule as above: "Abnahm"/"Verlust" are checked before "Zunahme", and the
-                // joined value is used only when neither appears.
+                // Same rule as above: a title naming both "Abnahm"/"Verlust" and "Zunahme", or
+                // neither, gets the joined value.
                 case "gen_weight":
-                    if (qTitle.IndexOf("Abnahm", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Verlust", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if ((qTitle.IndexOf("Abnahm", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Verlust", StringComparison.OrdinalIgnoreCase) >= 0) && qTitle.IndexOf("Zunahme", StringComparison.OrdinalIgnoreCase) < 0)
                         A = CleanPdfAnswer(dto.StatusQuo?.BodyDetails?.WeightLoss);
-                    else if (qTitle.IndexOf("Zunahme", StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if (qTitle.IndexOf("Zunahme", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Abnahm", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Verlust", StringComparison.OrdinalIgnoreCase) < 0)
                         A = CleanPdfAnswer(dto.StatusQuo?.BodyDetails?.WeightGain);
                     else
                         A = JoinValues(" | ", dto.StatusQuo?.BodyDetails?.WeightLoss, dto.StatusQuo?.BodyDetails?.WeightGain);
                     break;
-                // Sweat, then temperature, then thirst are checked in that order. Only a title
-                // naming none of them gets all three joined.
+                // A title naming exactly one of sweat, temperature or thirst gets that answer.
+                // Any other title gets all three joined.
                 case "gen_sweat_temp":
-                    if (qTitle.IndexOf("Schweiß", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (qTitle.IndexOf("Schweiß", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Temp", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Durst", StringComparison.OrdinalIgnoreCase) < 0)
                         A = CleanPdfAnswer(dto.StatusQuo?.BodyDetails?.NightSweat);
-                    else if (qTitle.IndexOf("Temp", StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if (qTitle.IndexOf("Temp", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Schweiß", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Durst", StringComparison.OrdinalIgnoreCase) < 0)
                         A = CleanPdfAnswer(dto.StatusQuo?.BodyDetails?.Temp);
-                    else if (qTitle.IndexOf("Durst", StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if (qTitle.IndexOf("Durst", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Schweiß", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Temp", StringComparison.OrdinalIgnoreCase) < 0)
                         A = CleanPdfAnswer(dto.StatusQuo?.BodyDetails?.Thirst);
                     else
                         A = JoinValues(" | ", dto.StatusQuo?.BodyDetails?.NightSweat, dto.StatusQuo?.BodyDetails?.Temp, dto.StatusQuo?.BodyDetails?.Thirst);
@@ -103,12 +103,13 @@ namespace PraxismanagerV2.Services
 
                 case "diet_type": A = CleanPdfAnswer(dto.StatusQuo?.Nutrition?.Type); break;
                 case "diet_info_allergies": A = JoinValues(" | ", dto.StatusQuo?.Nutrition?.Details, dto.StatusQuo?.Nutrition?.Allergies); break;
-                // Water keywords win over "Alkohol". Only the alcohol type is read here, while the
+                // A title naming both water keywords and "Alkohol", or neither, gets the joined
+                // value. Only the alcohol type is read here, while the
                 // title fallback further down also joins amount and frequency.
                 case "diet_water_alcohol":
-                    if (qTitle.IndexOf("Trink", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Wasser", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if ((qTitle.IndexOf("Trink", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Wasser", StringComparison.OrdinalIgnoreCase) >= 0) && qTitle.IndexOf("Alkohol", StringComparison.OrdinalIgnoreCase) < 0)
                         A = CleanPdfAnswer(dto.StatusQuo?.Nutrition?.Water);
-                    else if (qTitle.IndexOf("Alkohol", StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if (qTitle.IndexOf("Alkohol", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Trink", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Wasser", StringComparison.OrdinalIgnoreCase) < 0)
                         A = CleanPdfAnswer(dto.StatusQuo?.Nutrition?.Alcohol?.Type);
                     else
                         A = JoinValues(" | ", dto.StatusQuo?.Nutrition?.Water, dto.StatusQuo?.Nutrition?.Alcohol?.Type);
