@@ -594,7 +594,7 @@ namespace PraxismanagerV2.Services
                             if (pdfFiles.Count > 0)
                             {
                                 var pdfGridList = pdfFiles.ToList();
-                                for (int i = 0; i < pdfGridList.Count; i += 2)
+                                for (int i = 0; i < pdfGridList.Count; i++)
                                 {
                                     // Copies the loop index so that the lambda sees this
                                     // iteration's value even if it runs later.
