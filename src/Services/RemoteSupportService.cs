@@ -372,9 +372,9 @@ namespace PraxismanagerV2.Services
                     {
                         long totalBytes = response.Content.Headers.ContentLength ?? -1L;
                         
-                        // FileMode.Create truncates the existing target as soon as it is opened,
-                        // before any downloaded byte arrives.
-                        using (var fs = new FileStream(file.Item4, FileMode.Create, FileAccess.Write, FileShare.None))
+                        // The download is written to a temporary file beside the target, which
+                        // replaces the target only once every byte has arrived.
+                        using (var fs = new FileStream(file.Item4 + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None))
                         {
                             using (var stream = await response.Content.ReadAsStreamAsync())
                             {
@@ -410,9 +410,10 @@ namespace PraxismanagerV2.Services
                                 }
                                 
                                 OnDownloadProgressChanged?.Invoke(100, fileName);
-                                result += "[OK]\n";
                             }
                         }
+                        File.Move(file.Item4 + ".tmp", file.Item4, true);
+                        result += "[OK]\n";
                     }
                     else 
                     {
