@@ -114,6 +114,7 @@ namespace PraxismanagerV2.Services
                 string json = JsonSerializer.Serialize(settings, _jsonOptions);
                 // The local file is written before any cloud call, so a failed backup or push
                 // leaves the local save in place.
+                Directory.CreateDirectory(Path.GetDirectoryName(activePath)!);
                 await File.WriteAllTextAsync(activePath, json);
                 
                 // Keep the cloud DB updated if in cloud mode (Ultra only feature)
@@ -146,7 +147,8 @@ namespace PraxismanagerV2.Services
             }
             catch
             {
-                // Ignore write errors
+                // Write errors reach the caller
+                throw;
             }
             finally
             {
