@@ -191,7 +191,8 @@ namespace PraxismanagerV2.ViewModels
                 {
                     try
                     {
-                        Directory.CreateDirectory(currentLocalAppData);
+                        Directory.CreateDirectory(Path.Combine(currentLocalAppData, "Database"));
+                        File.Copy(storeDbPath, Path.Combine(currentLocalAppData, "Database", "praxis_datenbank.db"), true);
                         string storeSettingsFile = Path.Combine(storeRoamingPath, AppSession.SettingsFileName);
                         if (File.Exists(storeSettingsFile))
                         {
