@@ -468,9 +468,11 @@ namespace PraxismanagerV2.ViewModels
                     return;
                 }
 
-                // The new password is "ND-" plus 6 upper-case hex digits, for example "ND-3F9A1C".
-                // That gives 16^6, about 16.7 million, possible values.
-                string newPassword = "ND-" + Guid.NewGuid().ToString("N").Substring(0, 6).ToUpper();
+                // The new password is "ND-" plus 24 upper-case hex digits from a cryptographic
+                // random source, which gives 96 bits of entropy.
+                var pwBytes = new byte[12];
+                System.Security.Cryptography.RandomNumberGenerator.Fill(pwBytes);
+                string newPassword = "ND-" + BitConverter.ToString(pwBytes).Replace("-", "");
 
                 var saltBytes = new byte[16];
                 System.Security.Cryptography.RandomNumberGenerator.Fill(saltBytes);
