@@ -357,6 +357,12 @@ namespace PraxismanagerV2.ViewModels
                             return;
                         }
 
+                        if (SelectedUser.Username != GetSettings().LastLoggedInUser)
+                        {
+                            ErrorMessage = "Bitte melde dich einmalig manuell mit deinem Passwort an.";
+                            return;
+                        }
+
                         await ExecuteLoginAsync(bypassPassword: true);
                     }
                 }
@@ -462,7 +468,7 @@ namespace PraxismanagerV2.ViewModels
                     if (await Task.Run(() => TryVerifyPasswordAgainstLatestBackup(pwd)))
                     {
                         // Passwort im Backup gefunden! Hash lokal aktualisieren und Login erlauben
-                        var latestBackup = System.IO.Directory.GetFiles(AppSession.SystemFolder, "*.sqlite")
+                        var latestBackup = System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(_databaseService.GetDatabasePath()!) ?? "", "SolreToBackup_*.sqlite")
                             .OrderByDescending(f => System.IO.File.GetCreationTime(f))
                             .FirstOrDefault();
                         if (latestBackup != null)
@@ -522,7 +528,7 @@ namespace PraxismanagerV2.ViewModels
                         if (TryVerifyPasswordAgainstLatestBackup(Password))
                         {
                             // Passwort im Backup gefunden! Hash in der DB aktualisieren und Login erlauben
-                            var latestBackup = System.IO.Directory.GetFiles(AppSession.SystemFolder, "*.sqlite")
+                            var latestBackup = System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(_databaseService.GetDatabasePath()!) ?? "", "SolreToBackup_*.sqlite")
                                 .OrderByDescending(f => System.IO.File.GetCreationTime(f))
                                 .FirstOrDefault();
                             if (latestBackup != null)
@@ -594,7 +600,10 @@ namespace PraxismanagerV2.ViewModels
                         }
 
                         // Schritt 3: Jetzt erst den Cloud-Download auf einem Hintergrund-Thread ausführen!
-                        await Task.Run(() => _syncService.DownloadAndSyncStammdatenAsync(userInitiated: true, force: false));
+                        if (user.DarfMasterkeyNutzen || confirmDialogResult == true)
+                        {
+                            await Task.Run(() => _syncService.DownloadAndSyncStammdatenAsync(userInitiated: true, force: false));
+                        }
                         settings = GetSettings();
                         foreach (var u in settings.Users)
                         {
@@ -989,6 +998,7 @@ namespace PraxismanagerV2.ViewModels
             }
             catch (Exception ex)
             {
+                IsLoading = false;
                 ErrorMessage = $"Fehler beim Anlegen des Benutzerkontos: {ex.Message}";
             }
             finally
