@@ -42,14 +42,14 @@ public partial class MainViewModel : ObservableObject
     {
         if (chat == null) return;
         var cg = _db.IsSandboxMode
-            ? SandboxSeeder.ChatGroups
+            ? Enumerable.Empty<GroupMessageEntity>()
             : await _db.GetGroupMessagesAsync(chat.TargetId, limit: 100);
 
         // lastRead = letzte Nachricht des genannten Senders (sofern noch vorhanden), sonst letzte Gruppennachricht
         DateTime? lastRead = cg
             .Where(m => m.ChatGroupId == chat.TargetId && m.AuthorName == chat.Title)
             .Select(m => (DateTime?)m.CreatedAt)
-            .FirstOrDefault()
+            .LastOrDefault()
             ?? cg.Where(m => m.ChatGroupId == chat.TargetId).Select(m => (DateTime?)m.CreatedAt).LastOrDefault();
 
         // Only a found timestamp moves the read marker; if the group has no messages, the stored
@@ -585,8 +585,11 @@ public partial class MainViewModel : ObservableObject
             var slot = await _db.TryGetDeletedAppointmentSlotAsync(item.TargetId);
             if (slot != null && await _db.HasConflictingAppointmentAsync(slot.DateTime!.Value, 5, item.TargetId))
                 slot.DateTime = slot.DateTime!.Value.AddDays(1);
-            await _db.SaveAppointmentAsync(slot!);
-            _ = _remoteApi.SyncTerminItemAsync(slot!, ClientChangeDto.ActionSave);
+            if (slot != null)
+            {
+                await _db.SaveAppointmentAsync(slot);
+                _ = _remoteApi.SyncTerminItemAsync(slot, ClientChangeDto.ActionSave);
+            }
         }
         else
         {
