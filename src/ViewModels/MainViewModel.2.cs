@@ -108,6 +108,7 @@ public partial class MainViewModel : ObservableObject
                     {
                         Notifications.Insert(0, new NotificationItem
                         {
+                            Id = mahnKey,
                             Title = title,
                             Message = message,
                             Type = "warning",
@@ -136,6 +137,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     Notifications.Insert(0, new NotificationItem
                     {
+                        Id = expKey,
                         Title = "Ausgaben fällig",
                         Message = dueExpenses.Count == 1 ? $"'{dueExpenses[0].Beschreibung}' ist fällig und wird automatisch verbucht." : $"{dueExpenses.Count} wiederkehrende Ausgaben sind fällig (z.B. '{dueExpenses[0].Beschreibung}').",
                         Type = "warning",
@@ -164,6 +166,7 @@ public partial class MainViewModel : ObservableObject
                     {
                         Notifications.Insert(0, new NotificationItem
                         {
+                            Id = retKey,
                             Title = "Aufbewahrungsfrist (10 Jahre)",
                             Message = $"{oldInv} Rechnungen und {oldCash} Kassenbuch-Buchungen sind aelter als 10 Jahre (vor {cutoff:dd.MM.yyyy}) und koennen aufgeraeumt/archiviert werden.",
                             Type = "info",
