@@ -133,8 +133,8 @@ namespace PraxismanagerV2.ViewModels
                         while (await portalReader.ReadAsync())
                         {
                             var logId = portalReader.GetString(0);
-                            var recordId = portalReader.GetString(1);
-                            var action = portalReader.GetString(2);
+                            var recordId = portalReader.IsDBNull(1) ? "" : portalReader.GetString(1);
+                            var action = portalReader.IsDBNull(2) ? "" : portalReader.GetString(2);
                             var serializedData = portalReader.IsDBNull(3) ? "" : portalReader.GetString(3);
                             var createdAt = portalReader.GetDateTime(4);
                             
