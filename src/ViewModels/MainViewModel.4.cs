@@ -211,7 +211,7 @@ namespace PraxismanagerV2.ViewModels
                 GlobalSearchResults.Clear();
                 // The "1." to "5." prefixes put the categories in that order under an ordinal
                 // string sort.
-                foreach (var r in results.OrderBy(x => x.Category).ThenByDescending(x => x.DateString))
+                foreach (var r in results.OrderBy(x => x.Category).ThenByDescending(x => DateTime.TryParseExact(x.DateString, new[] { "dd.MM.yyyy HH:mm", "dd.MM.yyyy" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? d : DateTime.MinValue))
                 {
                     GlobalSearchResults.Add(r);
                 }
