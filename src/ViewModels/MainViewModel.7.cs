@@ -171,7 +171,8 @@ public partial class MainViewModel : ObservableObject
             bool returnedToUltra = tier == "ULTRA"
                 && (lastTier is "BASE" or "BASIC" or "BASIS" or "PREM" or "PREMIUM"
                     || (!IsUltraWelcomeVisible && !settings.Praxis.UltraCloudMigrationDone))
-                && settings.Praxis.UseCloudDatabase && AppSession.IsMaster;
+                && settings.Praxis.UseCloudDatabase && AppSession.IsMaster
+                && !IsUltraWelcomeVisible;
             // Returning from Basis or Premium triggers this at most once. The migration flag is
             // saved here, and the tier save below makes lastTier equal tier on the next start.
             if (returnedToUltra && !settings.Praxis.UltraCloudMigrationDone)
