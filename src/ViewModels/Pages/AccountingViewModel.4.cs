@@ -120,8 +120,10 @@ namespace PraxismanagerV2.ViewModels.Pages
                         File.Copy(_tempAttachmentFullPath, targetPath, true);
                         abo.AttachmentFile = newFileName;
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        _snackbarService.Show("Beleg blockiert", "Der Anhang konnte nicht gespeichert werden (Evtl. geöffnet?): " + ex.Message, ControlAppearance.Danger, new SymbolIcon(SymbolRegular.ErrorCircle24), TimeSpan.FromSeconds(5));
+                        return;
                     }
                 }
 
@@ -531,8 +533,10 @@ namespace PraxismanagerV2.ViewModels.Pages
 
                     _currentEditRecurringEntity.AttachmentFile = newFileName;
                 }
-                catch
+                catch (Exception ex)
                 {
+                    _snackbarService.Show("Beleg blockiert", "Der Anhang konnte nicht gespeichert werden (Evtl. geöffnet?): " + ex.Message, ControlAppearance.Danger, new SymbolIcon(SymbolRegular.ErrorCircle24), TimeSpan.FromSeconds(5));
+                    return;
                 }
             }
 
