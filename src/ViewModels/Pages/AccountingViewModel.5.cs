@@ -246,6 +246,7 @@ public partial class AccountingViewModel : ObservableObject
             // write them back.
             bool origIsCanceled = model.Invoice.IsCanceled;
             string origReason = model.Invoice.CancellationReason;
+            bool stornoCreated = false;
 
             try
             {
@@ -254,6 +255,7 @@ public partial class AccountingViewModel : ObservableObject
 
                 var (stornoInvoice, stornoItems) = await InvoiceStornoHelper.CreateStornoInvoiceAsync(
                     _databaseService, model.Invoice, stornoPatient, win.Reason);
+                stornoCreated = true;
 
                 // Original items containing marker rows (Ziffer "TERMIN" or a single space) are
                 // split into new draft invoices, one per marker row. Without marker rows, billed
@@ -500,14 +502,19 @@ public partial class AccountingViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                // On any failure the captured flag and reason are restored and persisted, then the
-                // error is shown.
-                model.Invoice.IsCanceled = origIsCanceled;
-                model.Invoice.CancellationReason = origReason;
-                var items = await _databaseService.GetInvoiceItemsAsync(model.Invoice.Id);
-                await _databaseService.SaveInvoiceAsync(model.Invoice, items);
+                // If the failure happened before the reversal invoice was created, the captured
+                // flag and reason are restored and persisted. Then the error is shown.
+                if (!stornoCreated)
+                {
+                    model.Invoice.IsCanceled = origIsCanceled;
+                    model.Invoice.CancellationReason = origReason;
+                    var items = await _databaseService.GetInvoiceItemsAsync(model.Invoice.Id);
+                    await _databaseService.SaveInvoiceAsync(model.Invoice, items);
+                }
 
-                _snackbarService.Show("Fehler beim Storno", $"Aktion wurde rückgängig gemacht. Fehler: {ex.Message}",
+                _snackbarService.Show("Fehler beim Storno", stornoCreated
+                        ? $"Die Stornorechnung wurde gespeichert, ein Folgeschritt ist jedoch fehlgeschlagen. Fehler: {ex.Message}"
+                        : $"Aktion wurde rückgängig gemacht. Fehler: {ex.Message}",
                     ControlAppearance.Danger, new SymbolIcon(SymbolRegular.ErrorCircle24), TimeSpan.FromSeconds(6));
             }
         }
