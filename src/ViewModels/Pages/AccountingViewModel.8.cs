@@ -40,11 +40,11 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         partial void OnSelectedExpenseProfileChanged(StammdatenProfil? value)
         {
-            // Only recalculates once a load has happened. It works on the lists as last loaded and
-            // does not query the database for the new profile.
+            // Only reloads once a load has happened. It queries the database for the new profile
+            // before the totals are recalculated.
             if (value != null && _allLoadedExpenses != null)
             {
-                CalculateTotalsAndApplyFilters();
+                _ = LoadDataAsync();
             }
         }
 
@@ -134,10 +134,10 @@ namespace PraxismanagerV2.ViewModels.Pages
 
         private void CalculateTotalsAndApplyFilters()
         {
-            // Without a selected profile, or before the first load, nothing is totalled and
-            // ApplyFilter is not run from here. The lists loaded for profile-less data then stay
-            // unfiltered by this path.
-            if (SelectedExpenseProfile == null || _allLoadedInvoices == null || _allLoadedExpenses == null || _allLoadedCommissions == null) return;
+            // Before the first load nothing is totalled. Without a selected profile nothing is
+            // totalled either, but ApplyFilter still runs on the loaded lists.
+            if (_allLoadedInvoices == null || _allLoadedExpenses == null || _allLoadedCommissions == null) return;
+            if (SelectedExpenseProfile == null) { ApplyFilter(); return; }
 
             var praxisForKu = _settingsService.GetPracticeSettings();
             int curYear = YEK;
@@ -650,7 +650,9 @@ namespace PraxismanagerV2.ViewModels.Pages
                     Name = NewExpenseName,
                     Amount = parsedAmount,
                     Notes = "",
-                    AttachmentPath = NewExpenseAttachmentPath ?? ""
+                    AttachmentPath = NewExpenseAttachmentPath ?? "",
+                    TaxTreatment = SelectedTaxTreatment,
+                    ReverseChargeTaxRate = SelectedTaxTreatment == TaxTreatments.ReverseCharge ? SelectedReverseChargeRate : null
                 };
 
                 bool writeback = false;
