@@ -287,6 +287,7 @@ public partial class AnamneseInboxViewModel : ObservableObject
         // from the server go only to it, and are skipped if it is missing.
         var generalProfile = FormConfig.FormProfiles.FirstOrDefault(p => string.Equals(p.ProfileKey, "Allgemein", StringComparison.OrdinalIgnoreCase));
 
+        bool loaded = false;
         try
         {
             var content = new FormUrlEncodedContent(new[] {
@@ -298,8 +299,8 @@ public partial class AnamneseInboxViewModel : ObservableObject
             var resJson = await response.Content.ReadAsStringAsync();
 
             // If the request or parsing throws, the empty catch skips the rest of this block, but
-            // the code after it still runs, so the local state at that moment becomes the saved
-            // snapshot.
+            // the code after it still runs; the saved snapshot is only replaced after a complete
+            // load.
             using var doc = JsonDocument.Parse(resJson);
             // Data is read only when "Success" is true; the names "Success" and "Data" must match
             // case exactly.
@@ -422,6 +423,8 @@ public partial class AnamneseInboxViewModel : ObservableObject
                         }
                     }
                 }
+
+                loaded = true;
             }
         }
         catch { }
@@ -446,7 +449,7 @@ public partial class AnamneseInboxViewModel : ObservableObject
         ApplyProfileToFormConfig(SelectedFormProfile ?? generalProfile!);
         // The snapshot is taken last, after ApplyProfileToFormConfig, so values it writes into
         // FormConfig belong to the baseline and are not counted as edits.
-        _lastSavedConfigSnapshot = GetConfigComparisonSnapshot();
+        if (loaded) _lastSavedConfigSnapshot = GetConfigComparisonSnapshot();
         PatientsViewModel.InvalidateAnamneseConfigCache();
         if (SelectedInboxItem is not null) RebuildSelectedInboxDynamicViewAsync(SelectedInboxItem);
     }
