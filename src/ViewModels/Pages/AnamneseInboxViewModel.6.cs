@@ -407,9 +407,25 @@ namespace PraxismanagerV2.ViewModels.Pages
                     new KeyValuePair<string, string>("id", item.FirestoreId)
                 });
 
-                // The response is not checked, so the item is removed locally after any reply that
-                // doesn't throw, including an error status.
-                await _httpClient.PostAsync(_apiBaseUrl, values);
+                // The item is removed locally only when the server reports success. A boolean
+                // "Success" field in the body overrides the HTTP status.
+                var response = await _httpClient.PostAsync(_apiBaseUrl, values);
+                var resJson = await response.Content.ReadAsStringAsync();
+                bool successFlag = response.IsSuccessStatusCode;
+                try
+                {
+                    using var resDoc = JsonDocument.Parse(resJson);
+                    if (resDoc.RootElement.TryGetProperty("Success", out var success))
+                    {
+                        successFlag = success.GetBoolean();
+                    }
+                }
+                catch { }
+                if (!successFlag)
+                {
+                    _snackbar.Show("Fehler", "Löschen auf dem Server fehlgeschlagen.", ControlAppearance.Danger, new SymbolIcon { Symbol = SymbolRegular.ErrorCircle24 }, TimeSpan.FromSeconds(5));
+                    return;
+                }
                 InboxItems.Remove(item);
                 // This clears the selection so the detail view doesn't keep showing a removed
                 // item.
