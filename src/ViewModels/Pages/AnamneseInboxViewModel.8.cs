@@ -376,9 +376,10 @@ namespace PraxismanagerV2.ViewModels.Pages
                         new KeyValuePair<string, string>("token", await AppLicenseManager.GetAnamneseTokenAsync()),
                         new KeyValuePair<string, string>("id", anamnese.FirestoreId)
                     });
-                    // Only an exception leads to the warning. Once the post returns, the entry is
+                    // Only an exception leads to the warning. Once the post succeeds, the entry is
                     // removed from the inbox list.
-                    await _httpClient.PostAsync(_apiBaseUrl, content);
+                    using var deleteResponse = await _httpClient.PostAsync(_apiBaseUrl, content);
+                    deleteResponse.EnsureSuccessStatusCode();
 
                     var itemToRemove = InboxItems.FirstOrDefault(x => x.FirestoreId == anamnese.FirestoreId);
                     if (itemToRemove != null) InboxItems.Remove(itemToRemove);
