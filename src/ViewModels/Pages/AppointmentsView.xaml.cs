@@ -165,11 +165,11 @@ namespace PraxismanagerV2.ViewModels.Pages
             WeekBuffers.Clear();
             AllDayAppointments.Clear();
 
-            // Bounds are inclusive, so an appointment ending exactly at Monday 00:00 of this week
-            // is still taken in.
+            // The end bound is exclusive, so an appointment ending exactly at Monday 00:00 of this
+            // week is left out.
             var weekAppts = allAppts
                 .Where(a => a.Appointment.StartTime <= endOfWeek &&
-                            a.Appointment.EndTime >= startOfWeek)
+                            (a.Appointment.EndTime > startOfWeek || a.Appointment.StartTime >= startOfWeek))
                 .ToList();
 
             var multiDayCandidates = new List<AppointmentDisplayModel>();
@@ -335,7 +335,8 @@ namespace PraxismanagerV2.ViewModels.Pages
 
                 // A multi-day appointment appears on every date it touches. All-day entries sort
                 // first, then by start time.
-                var dayAppts = allAppts.Where(a => a.Appointment.StartTime.Date <= dayDate.Date && a.Appointment.EndTime.Date >= dayDate.Date)
+                var dayAppts = allAppts.Where(a => a.Appointment.StartTime.Date <= dayDate.Date &&
+                                                   (a.Appointment.EndTime.Hour == 0 && a.Appointment.EndTime.Minute == 0 && a.Appointment.EndTime.Date > a.Appointment.StartTime.Date ? a.Appointment.EndTime.Date.AddDays(-1) : a.Appointment.EndTime.Date) >= dayDate.Date)
                                        .OrderBy(a => a.IsAllDay ? 0 : 1)
                                        .ThenBy(a => a.Appointment.StartTime)
                                        .ToList();
