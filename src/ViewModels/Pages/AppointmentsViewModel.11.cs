@@ -292,10 +292,11 @@ namespace PraxismanagerV2.ViewModels.Pages
         public static decimal ParseFlexibleDecimal(string? raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return 0;
-            // Currency text is stripped first; DeCulture is tried before the invariant culture,
-            // and negative results are clamped to 0.
+            // Currency text is stripped first; DeCulture is tried before the invariant culture
+            // unless a dot is the only separator, and negative results are clamped to 0.
             string trimmed = raw.Replace("€", "").Replace("EUR", "", StringComparison.OrdinalIgnoreCase).Trim();
-            if (decimal.TryParse(trimmed, NumberStyles.Any, DeCulture, out decimal v)) return Math.Max(0, v);
+            bool dotIsDecimal = trimmed.Contains('.') && !trimmed.Contains(',');
+            if (!dotIsDecimal && decimal.TryParse(trimmed, NumberStyles.Any, DeCulture, out decimal v)) return Math.Max(0, v);
             if (decimal.TryParse(trimmed, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal v2)) return Math.Max(0, v2);
             return 0;
         }
