@@ -26,6 +26,7 @@ public partial class AppointmentsViewModel : ObservableObject
         // Mehrfachkarte. Dann darf der DB-Eintrag entfernt werden.
         bool isPassCardLinked = false;
         string? passCardIdToRefund = null;
+        Func<Task>? deleteOpenSeriesSiblings = null;
         // Only billed entries are gated. The card id found here is the one credited back after
         // confirmation.
         if (model.Appointment.IsAbgerechnet)
@@ -212,19 +213,22 @@ public partial class AppointmentsViewModel : ObservableObject
                     if (seriesDialog == MessageBoxResult.Cancel || seriesDialog == MessageBoxResult.None)
                         return;
 
-                    // Choosing No deletes the other open series members right here, before the
-                    // final confirmation further down. Declining that confirmation does not bring
-                    // them back. The clicked entry itself continues through the normal delete
-                    // path.
+                    // Choosing No marks the other open series members for deletion. They are
+                    // removed only once the final confirmation further down is accepted. The
+                    // clicked entry itself continues through the normal delete path.
                     if (seriesDialog == MessageBoxResult.No)
                     {
-                        foreach (var sibling in openSeriesSiblings.Where(x => x.Id != model.Appointment.Id))
+                        var clickedId = model.Appointment.Id;
+                        deleteOpenSeriesSiblings = async () =>
                         {
-                            try { await _db.DeleteAppointmentAsync(sibling); } catch { }
-                            // The cache is kept in step with the database, so the refresh and
-                            // later lookups no longer show removed entries.
-                            _allAppointmentEntities.RemoveAll(x => x.Id == sibling.Id);
-                        }
+                            foreach (var sibling in openSeriesSiblings.Where(x => x.Id != clickedId))
+                            {
+                                try { await _db.DeleteAppointmentAsync(sibling); } catch { }
+                                // The cache is kept in step with the database, so the refresh and
+                                // later lookups no longer show removed entries.
+                                _allAppointmentEntities.RemoveAll(x => x.Id == sibling.Id);
+                            }
+                        };
                     }
                 }
             }
@@ -415,6 +419,9 @@ public partial class AppointmentsViewModel : ObservableObject
                     _allAppointmentEntities.RemoveAll(a => a.Id == child.Id);
                 }
             }
+
+            if (deleteOpenSeriesSiblings != null)
+                await deleteOpenSeriesSiblings();
 
             await _db.DeleteAppointmentAsync(model.Appointment);
             _allAppointmentEntities.RemoveAll(a => a.Id == model.Appointment.Id);
