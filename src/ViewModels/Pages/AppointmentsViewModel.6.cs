@@ -339,6 +339,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                                     ControlAppearance.Danger,
                                     new SymbolIcon(SymbolRegular.DismissCircle24),
                                     TimeSpan.FromSeconds(6));
+                                return;
                             }
                         }
                         else
