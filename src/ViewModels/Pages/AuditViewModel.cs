@@ -111,8 +111,9 @@ public partial class AuditViewModel : ObservableObject
         try
         {
             var auditSvc = _auditLogService ?? App.Services?.GetService(typeof(IAuditLogService)) as IAuditLogService;
-            // If no audit service can be resolved, the chain is reported as valid.
-            var isValid = auditSvc == null || await auditSvc.VerifyAuditTrailAsync();
+            // If no audit service can be resolved, the check counts as failed.
+            if (auditSvc == null) throw new InvalidOperationException("Audit-Dienst nicht verfügbar.");
+            var isValid = await auditSvc.VerifyAuditTrailAsync();
 
             IsChainVerified = isValid;
             HasChainCheckResult = true;
