@@ -818,9 +818,11 @@ private void UpdateGreetingAndTitle()
                     DateTime end = start.AddDays(6);
                     filteredBirthdays = filteredBirthdays.Where(p => {
                         int bMonth = p.Geburtstag!.Value.Month;
-                        // The birthday is moved into the current year. DaysInMonth clamps a 29
+                        // The birthday is moved into the year of the week start, or the next year
+                        // if it falls before the start. DaysInMonth clamps a 29
                         // February birthday to the 28th in non-leap years.
-                        DateTime bDate = new DateTime(DateTime.Today.Year, bMonth, Math.Min(p.Geburtstag.Value.Day, DateTime.DaysInMonth(DateTime.Today.Year, bMonth)));
+                        DateTime bDate = new DateTime(start.Year, bMonth, Math.Min(p.Geburtstag.Value.Day, DateTime.DaysInMonth(start.Year, bMonth)));
+                        if (bDate < start) bDate = new DateTime(start.Year + 1, bMonth, Math.Min(p.Geburtstag.Value.Day, DateTime.DaysInMonth(start.Year + 1, bMonth)));
                         return bDate >= start && bDate <= end;
                     }).ToList();
                 }
@@ -830,6 +832,7 @@ private void UpdateGreetingAndTitle()
                     filteredBirthdays = filteredBirthdays.Where(p => {
                         int bMonth = p.Geburtstag!.Value.Month;
                         DateTime bDate = new DateTime(DateTime.Today.Year, bMonth, Math.Min(p.Geburtstag.Value.Day, DateTime.DaysInMonth(DateTime.Today.Year, bMonth)));
+                        if (bDate < DateTime.Today) bDate = new DateTime(DateTime.Today.Year + 1, bMonth, Math.Min(p.Geburtstag.Value.Day, DateTime.DaysInMonth(DateTime.Today.Year + 1, bMonth)));
                         // Both ends are inclusive, so today and the seven following days are
                         // covered.
                         return bDate >= DateTime.Today && bDate <= next7;
