@@ -261,7 +261,7 @@ public partial class InvoicesViewModel : ObservableObject
                         && i.PatientId == pid
                         && !i.IsZurueckgehalten
                         && !i.IsCanceled
-                        && IsSammelrechnungStorniert(i)
+                        && !IsSammelrechnungStorniert(i)
                         && SammelrechnungArtUndLp9.IsForPatient(i.BillingRecipientKind, MainPatient))
             .OrderByDescending(i => i.CreatedAt)
             .FirstOrDefault();
