@@ -33,7 +33,8 @@ namespace PraxismanagerV2.ViewModels.Pages
 
             var invoiceToSave = SelectedInvoice;
             // The date is set before numbering. Its year is also handed to IcdSearch.
-            invoiceToSave.RechnungsDatum = System.DateTime.Today;
+            if (invoiceToSave.IsZurueckgehalten || string.IsNullOrWhiteSpace(invoiceToSave.RechnungsNummer) || invoiceToSave.RechnungsNummer.StartsWith("ENTWURF", StringComparison.OrdinalIgnoreCase))
+                invoiceToSave.RechnungsDatum = System.DateTime.Today;
             IcdSearch.CurrentInvoiceYear = invoiceToSave.RechnungsDatum.Year;
 
             // A number is drawn only for a blank or "ENTWURF…" number, so saving an already
@@ -148,7 +149,11 @@ namespace PraxismanagerV2.ViewModels.Pages
                             GetPraxisSettings());
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    _snackbarService.Show("Fehler", $"Die Karte konnte nicht gespeichert werden: {ex.Message}", ControlAppearance.Danger, new SymbolIcon(SymbolRegular.ErrorCircle24, 14), TimeSpan.FromSeconds(5));
+                    return;
+                }
             }
 
             // Companion-Karte sofort aktualisieren: verbrauchte Karten verschwinden,
