@@ -177,10 +177,6 @@ public partial class InvoicesViewModel : ObservableObject
                         CurrentInvoiceItems.Add(newRi);
                     }
                 }
-
-                // Each draft is deleted as soon as its rows are copied, before the combined
-                // invoice is saved.
-                await _databaseService.DeleteInvoiceAsync(d);
             }
 
             CalculateTotal();
@@ -188,6 +184,10 @@ public partial class InvoicesViewModel : ObservableObject
             // The combined invoice is saved as held, so it stays among the held invoices.
             SelectedInvoice.IsZurueckgehalten = true;
             await SaveInvoiceInternalAsync();
+
+            // The drafts are deleted only after the combined invoice has been saved.
+            foreach (var d in batchDrafts)
+                await _databaseService.DeleteInvoiceAsync(d);
         }
 
         // Reloading after all batches makes HeldInvoices reflect the deleted drafts and the new
