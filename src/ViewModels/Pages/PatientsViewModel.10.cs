@@ -45,6 +45,7 @@ public partial class PatientsViewModel : ObservableObject
             }
 
             bool origIsCanceled = model.Invoice.IsCanceled;
+            bool stornoCreated = false;
             string? origReason = model.Invoice.CancellationReason;
 
             try
@@ -58,6 +59,7 @@ public partial class PatientsViewModel : ObservableObject
                     SelectedPatient!,
                     win.Reason
                 );
+                stornoCreated = true;
 
                 // ── Rechnung als ENTWURF (zurückgehalten) wiederherstellen ──
                 if (origItems.Any(i => i.Ziffer == "TERMIN" || i.Ziffer == " "))
@@ -270,6 +272,15 @@ public partial class PatientsViewModel : ObservableObject
             }
             catch (Exception ex)
             {
+                if (stornoCreated)
+                {
+                    try { await LoadDataAsync(); } catch { }
+                    _snackbarService.Show("Fehler beim Storno",
+                            $"Der Storno-Beleg wurde erstellt, ein Folgeschritt ist jedoch fehlgeschlagen. Fehler: {ex.Message}",
+                             ControlAppearance.Danger, new SymbolIcon(SymbolRegular.ErrorCircle24), TimeSpan.FromSeconds(6));
+                    return;
+                }
+
                 // Rollback UI changes
                 model.Invoice.IsCanceled = origIsCanceled;
                 model.Invoice.CancellationReason = origReason;
