@@ -776,14 +776,26 @@ namespace PraxismanagerV2.ViewModels.Pages
                     patientToCheck.Vorname = patientToCheck.Vorname?.Trim() ?? "";
                     patientToCheck.Nachname = patientToCheck.Nachname?.Trim() ?? "";
                     patientToCheck.ModifiedAt = DateTime.Now;
-                    _databaseService.SavePatientAsync(patientToCheck);
+                    _databaseService.SavePatientAsync(patientToCheck).ContinueWith(t =>
+                    {
+                        if (t.Status != TaskStatus.RanToCompletion)
+                        {
+                            _snackbarService.Show(
+                                "Fehler beim Speichern",
+                                "Patientendaten konnten nicht gespeichert werden.",
+                                ControlAppearance.Danger,
+                                new SymbolIcon(SymbolRegular.ErrorCircle24, 14),
+                                TimeSpan.FromSeconds(5));
+                            return;
+                        }
 
-                    _snackbarService.Show(
-                        "Gespeichert",
-                        "Patientendaten automatisch aktualisiert.",
-                        ControlAppearance.Success,
-                        new SymbolIcon(SymbolRegular.Save24, 14),
-                        TimeSpan.FromSeconds(2));
+                        _snackbarService.Show(
+                            "Gespeichert",
+                            "Patientendaten automatisch aktualisiert.",
+                            ControlAppearance.Success,
+                            new SymbolIcon(SymbolRegular.Save24, 14),
+                            TimeSpan.FromSeconds(2));
+                    }, TaskScheduler.FromCurrentSynchronizationContext());
                 }
                 finally
                 {
