@@ -105,6 +105,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "PraxismanagerV2", "Dokumente")
                 };
 
+                var fileMoveFailed = false;
                 foreach (var root in searchRoots)
                 {
                     try
@@ -152,7 +153,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                             Directory.Delete(sourceDir);
                         }
                     }
-                    catch { }
+                    catch { fileMoveFailed = true; }
                 }
 
                 // 2. Datenbankverknüpfungen aktualisieren und umbenannte Dateien übergeben
@@ -194,7 +195,14 @@ namespace PraxismanagerV2.ViewModels.Pages
                 }
 
                 // 6. Quell-Patient löschen
-                await _databaseService.DeletePatientAsync(sourcePatient);
+                if (fileMoveFailed)
+                {
+                    AppDialog.Show("Einige Dokumente konnten nicht verschoben werden. Die Quellakte wurde deshalb nicht gelöscht.", "Zusammenführen", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                else
+                {
+                    await _databaseService.DeletePatientAsync(sourcePatient);
+                }
 
                 // Ansicht aktualisieren und Ziel-Patienten selektieren
                 await ApplySearchFilterAsync();
