@@ -360,7 +360,7 @@ public partial class PatientsViewModel : ObservableObject, IDisposable
                         ? "Herrn " + (window.LetterStaffName ?? string.Empty)
                         : (window.LetterStaffName ?? string.Empty),
                     string.Equals(SelectedPatientFile.Geschlecht, "männlich", StringComparison.OrdinalIgnoreCase)
-                        ? "Sehr geehrter " + (string.Equals(SelectedPatientFile.LastName, "m", StringComparison.OrdinalIgnoreCase) ? "Herr " : string.Empty) + (SelectedPatientFile.LastName ?? string.Empty)
+                        ? "Sehr geehrter Herr " + (SelectedPatientFile.LastName ?? string.Empty)
                         : "Sehr geehrte Frau " + (SelectedPatientFile.LastName ?? string.Empty),
                     window.LetterClosingText,
                     string.Equals(SelectedPatientFile.Geschlecht, "männlich", StringComparison.OrdinalIgnoreCase)
@@ -1413,7 +1413,8 @@ public partial class PatientsViewModel : ObservableObject, IDisposable
 
         // Switch to NotesView and show the editor
         SetEditorMode(showProcedureCatalog: false);
-        SelectedNoteEditItem = NoteEditItems.LastOrDefault();
+        SelectedNoteEditItem = NoteEditItems.FirstOrDefault(item => ReferenceEquals(item.Note, note) || item.Note.Id == note.Id)
+            ?? NoteEditItems.LastOrDefault();
     }
 
     [RelayCommand]
