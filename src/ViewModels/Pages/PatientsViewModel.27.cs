@@ -106,6 +106,7 @@ namespace PraxismanagerV2.ViewModels.Pages
         private async Task ExportTherapieberichtPdf(PatientNoteEntity? doku)
         {
             if (SelectedPatient == null || doku == null) return;
+            var patient = SelectedPatient;
 
             var selectionViewModel = new SelectDokusForReportViewModel(PatientDokus, doku);
             var selectionWindow = new SelectDokusForReportWindow(selectionViewModel);
@@ -197,10 +198,10 @@ namespace PraxismanagerV2.ViewModels.Pages
                         reportText.AppendLine();
                     }
 
-                    string docsDokumenteFolder = Path.Combine(documentsFolder, "Dokumente", SelectedPatient.Id);
-                    string appDokumenteFolder = Path.Combine(appDataFolder, "Dokumente", SelectedPatient.Id);
-                    string docsBilderFolder = Path.Combine(documentsFolder, "Bilder", SelectedPatient.Id);
-                    string appBilderFolder = Path.Combine(appDataFolder, "Bilder", SelectedPatient.Id);
+                    string docsDokumenteFolder = Path.Combine(documentsFolder, "Dokumente", patient.Id);
+                    string appDokumenteFolder = Path.Combine(appDataFolder, "Dokumente", patient.Id);
+                    string docsBilderFolder = Path.Combine(documentsFolder, "Bilder", patient.Id);
+                    string appBilderFolder = Path.Combine(appDataFolder, "Bilder", patient.Id);
 
                     foreach (var imageRef in entryImages)
                     {
@@ -223,7 +224,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                             Path.Combine(appBilderFolder, fileName)
                         };
 
-                        string localPath = await EnsureDokuImageLocalAsync(SelectedPatient.Id, fileName, candidates, appDokumenteFolder);
+                        string localPath = await EnsureDokuImageLocalAsync(patient.Id, fileName, candidates, appDokumenteFolder);
                         if (string.IsNullOrEmpty(localPath) || !File.Exists(localPath)) continue;
 
                         // The GUID prefix stops equal file names from different entries from
@@ -255,8 +256,8 @@ namespace PraxismanagerV2.ViewModels.Pages
                     string dateStamp = (entry.ZeitraumVon ?? entry.CreatedAt).ToString("yyyyMMdd");
                     var bodyMapFolders = new[]
                     {
-                        Path.Combine(documentsFolder, "BodyMaps", SelectedPatient.Id),
-                        Path.Combine(appDataFolder, "BodyMaps", SelectedPatient.Id)
+                        Path.Combine(documentsFolder, "BodyMaps", patient.Id),
+                        Path.Combine(appDataFolder, "BodyMaps", patient.Id)
                     };
 
                     foreach (var bodyMapFolder in bodyMapFolders)
@@ -309,7 +310,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 {
                     Title = "Therapiebericht als PDF speichern",
                     Filter = "PDF Datei (*.pdf)|*.pdf",
-                    FileName = $"Therapiebericht_{SelectedPatient.Nachname}_{SelectedPatient.Vorname}_{DateTime.Today:yyyy-MM-dd}.pdf"
+                    FileName = $"Therapiebericht_{patient.Nachname}_{patient.Vorname}_{DateTime.Today:yyyy-MM-dd}.pdf"
                 };
 
                 if (dialog.ShowDialog() != true)
@@ -325,7 +326,7 @@ namespace PraxismanagerV2.ViewModels.Pages
 
                 _snackbarService?.Show("Bericht wird erstellt...", "Das PDF wird generiert.", ControlAppearance.Info, new SymbolIcon(ReportGeneratingIcon, 14, false), TimeSpan.FromSeconds(2));
 
-                await _pdfService.GenerateTherapieberichtPdfAsync(SelectedPatient, reportContent, imagePaths.Distinct().ToList(), dialog.FileName);
+                await _pdfService.GenerateTherapieberichtPdfAsync(patient, reportContent, imagePaths.Distinct().ToList(), dialog.FileName);
 
                 try
                 {
