@@ -696,11 +696,17 @@ namespace PraxismanagerV2.ViewModels.Pages
                 // cancelled.
                 _ = CycleNoteTranscriptionMessagesAsync(cts.Token);
 
-                var result = await _dictationService.StopRecordingAndTranscribeAsync();
-                
-                cts.Cancel();
-                IsNoteTranscribing = false;
-                NoteTranscriptionMessage = string.Empty;
+                string? result;
+                try
+                {
+                    result = await _dictationService.StopRecordingAndTranscribeAsync();
+                }
+                finally
+                {
+                    cts.Cancel();
+                    IsNoteTranscribing = false;
+                    NoteTranscriptionMessage = string.Empty;
+                }
 
                 if (!string.IsNullOrWhiteSpace(result))
                 {
