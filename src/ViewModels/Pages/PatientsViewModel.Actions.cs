@@ -375,8 +375,9 @@ public partial class PatientsViewModel
 
             await _databaseService.SavePatientNoteAsync(_currentLabNote);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            PraxismanagerV2.Views.Windows.AppDialog.Show($"Die Labor-Tabelle konnte nicht gespeichert werden:\n\n{ex.Message}", "Fehler beim Speichern", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
