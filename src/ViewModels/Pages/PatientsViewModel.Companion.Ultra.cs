@@ -557,7 +557,7 @@ public partial class PatientsViewModel : ObservableObject
 
         // Archived uploads are dated today, not with the upload's own date.
         int saved = await ArchiveScannedFilesToPatientDocumentsAsync(new[] { localPath }, DateTime.Today);
-        await CompanionRemoteService.DeleteUploadOnServerAsync(upload.UploadId!);
+        if (saved > 0) await CompanionRemoteService.DeleteUploadOnServerAsync(upload.UploadId!);
         await LoadBegleiterDataAsync(SelectedPatient.Id);
 
         // The confirmation appears only when at least one file was stored.
