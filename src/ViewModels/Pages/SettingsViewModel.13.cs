@@ -1073,13 +1073,22 @@ public partial class SettingsViewModel : ObservableObject
                     .Where(s => s.InvoiceNumber != null && s.InvoiceNumber.CompareTo("001872") < 0)
                     .MaxAsync(s => s.InvoiceNumber) ?? string.Empty);
 
-            // Every matched session, and its invoice when one is found, is set to the same
-            // lastValid value computed above.
+            // Each distinct faulty number, in ascending order, gets the next number starting at
+            // lastValid; sessions that shared a number keep sharing the new one.
+            var renumbered = new Dictionary<string, string>();
+            string nextNumber = lastValid;
             foreach (var session in faulty)
             {
+                if (!renumbered.TryGetValue(session.InvoiceNumber!, out var newNumber))
+                {
+                    newNumber = nextNumber;
+                    renumbered[session.InvoiceNumber!] = newNumber;
+                    nextNumber = AppServices.RechnungNrNewFrom(newNumber);
+                }
+
                 if (string.IsNullOrWhiteSpace(session.InvoiceIds))
                 {
-                    session.InvoiceNumber = lastValid;
+                    session.InvoiceNumber = newNumber;
                     continue;
                 }
 
@@ -1088,18 +1097,18 @@ public partial class SettingsViewModel : ObservableObject
 
                 if (invoice == null)
                 {
-                    session.InvoiceNumber = lastValid;
+                    session.InvoiceNumber = newNumber;
                     continue;
                 }
 
-                invoice.InvoiceNumber = lastValid;
-                session.InvoiceNumber = lastValid;
+                invoice.InvoiceNumber = newNumber;
+                session.InvoiceNumber = newNumber;
             }
 
             // There is a single SaveChangesAsync for all sessions and invoices. If it throws, none
             // of the renumbering is stored and only the error snackbar appears.
             await db.SaveChangesAsync();
-            SnackbarManager.Instance.ShowSuccess("Lücke geschlossen", $"{faulty.Count} fehlerhafte Rechnungsnummern wurden auf {lastValid} zurückgesetzt.");
+            SnackbarManager.Instance.ShowSuccess("Lücke geschlossen", $"{faulty.Count} fehlerhafte Rechnungsnummern wurden ab {lastValid} neu vergeben.");
         }
         catch (Exception ex)
         {
