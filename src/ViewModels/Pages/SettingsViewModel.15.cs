@@ -250,9 +250,9 @@ public partial class SettingsViewModel : ObservableObject
                     var rData = System.Text.Json.JsonSerializer.Deserialize<RezeptData>(r.Inhalt ?? "{}");
                     if (rData != null)
                     {
-                        // Prescription files are named by their issue date only.
+                        // Prescription files are named by their issue date and their position in the list.
                         var dateStr = rData.Ausstellungsdatum.ToString("yyyyMMdd");
-                        string rPath = Path.Combine(individualPatientDir, $"Rezept_{dateStr}.pdf");
+                        string rPath = Path.Combine(individualPatientDir, $"Rezept_{dateStr}_{rezepte.IndexOf(r) + 1}.pdf");
                         await pdfService.GenerateRezeptPdfAsync(rData, pat, rPath);
                     }
                 }
@@ -271,7 +271,7 @@ public partial class SettingsViewModel : ObservableObject
                         var dateStr = refDate.ToString("yyyyMMdd");
                         // Spaces in the category are replaced so the file name has none.
                         string safeKat = plan.Kategorie.Replace(" ", "_"); // Leerzeichen ersetzen
-                        string pPath = Path.Combine(individualPatientDir, $"{safeKat}_{dateStr}.pdf");
+                        string pPath = Path.Combine(individualPatientDir, $"{safeKat}_{dateStr}_{plans.IndexOf(plan) + 1}.pdf");
                         await pdfService.GeneratePlanPdfAsync(pData, pat, pPath);
                     }
                 }
