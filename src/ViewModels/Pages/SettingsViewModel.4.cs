@@ -618,7 +618,8 @@ public partial class SettingsViewModel : ObservableObject
             // seen here.
             _ = (_databaseService as PraxismanagerV2.Services.DatabaseService)?.UpdateCloudSettingsBackupAsync(newJson);
 
-            if (Praxis.UseCloudDatabase && AppSession.IsUltra)
+            if (Praxis.UseCloudDatabase && AppSession.IsUltra
+                && (AppSession.CurrentUser?.Role == "Master" || AppSession.Permissions.ManageSettings))
             {
                 _ = PracticeSyncService.PushAsync(settingsModel);
             }
