@@ -81,6 +81,7 @@ public partial class SettingsViewModel : ObservableObject
 
             // 4. Patienten prüfen & alte Notizen löschen
             var allPatients = await _databaseService.GetAllPatientsAsync();
+            var patientsWithOldInvoices = oldInvoices.Select(i => i.PatientId).ToHashSet();
             foreach (var p in allPatients)
             {
                 var notes = await _databaseService.GetNotesForPatientAsync(p.Id);
@@ -98,8 +99,8 @@ public partial class SettingsViewModel : ObservableObject
                 var remainingInvoices = await _databaseService.GetInvoicesForPatientAsync(p.Id);
 
                 // Wenn der Patient (nach Löschen der alten) keine Notizen mehr hat UND keine Rechnungen,
-                // wird der gesamte Patient restlos gelöscht.
-                if (!remainingNotes.Any() && !remainingInvoices.Any())
+                // und nur alte Daten hatte oder selbst alt ist, wird der gesamte Patient restlos gelöscht.
+                if (!remainingNotes.Any() && !remainingInvoices.Any() && (oldNotes.Any() || patientsWithOldInvoices.Contains(p.Id) || p.CreatedAt < cutoffDate))
                 {
                     await _databaseService.DeletePatientAsync(p);
                     deletedPatients++;
