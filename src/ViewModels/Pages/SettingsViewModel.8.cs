@@ -275,6 +275,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             int current = 0;
             if (total == 0)
                 return;
+            var failedNumbers = new List<string>();
 
             foreach (var inv in finalInvoices)
             {
@@ -305,8 +306,12 @@ namespace PraxismanagerV2.ViewModels.Pages
                 }
                 catch (Exception)
                 {
+                    failedNumbers.Add(inv.RechnungsNummer);
                 }
             }
+
+            if (failedNumbers.Count > 0)
+                AppDialog.Show($"Folgende Rechnungs-PDFs konnten nicht erstellt werden und fehlen im Export:\n\n{string.Join(", ", failedNumbers)}", "Rechnungs-PDFs fehlen", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
         }
 
         /// <summary>
