@@ -355,7 +355,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                     // Existenz UND Dateigröße (> 1 KB) prüfen, um 0-Byte-Platzhalter zu erkennen
                     if (!File.Exists(localPlzPath) || new FileInfo(localPlzPath).Length < 1000)
                     {
-                        string url = "https://desktop.solreto.example/app" + Uri.EscapeDataString(plzFileName);
+                        string url = "https://desktop.solreto.example/app/" + Uri.EscapeDataString(plzFileName);
                         // Failures of the CSV download are swallowed on purpose. The counter stays
                         // unchanged and the repair goes on with the next step.
                         try
