@@ -421,18 +421,19 @@ public partial class StatisticsViewModel : ObservableObject
             var customKonto = profAcc.CustomErlosKonto.Trim();
             // A custom account is overridden when it contradicts the exemption text. If the text
             // says § 19 and the custom account is 8100, or the profile is plainly § 4 Nr. 14 and
-            // the custom account is neither 8195 nor 8192, "8195" is returned. Example: text "§ 19
-            // UStG" with custom "8100" gives "8195".
+            // the custom account is neither 8195 nor 8192, the § 19 account is returned ("8195" in
+            // SKR03). Example: text "§ 19 UStG" with custom "8100" gives "8195" in SKR03.
             if (masterIsKl19 && (customKonto == "8100" || (profileIsHeilpraktiker && !profileIsKl19 && customKonto != "8195" && customKonto != "8192")))
             {
-                return "8195";
+                return string.Equals(profAcc.Kontenrahmen, "SKR04", StringComparison.OrdinalIgnoreCase) ? profAcc.ErlosKontoKleinunternehmer19 : "8195";
             }
 
-            // This is the mirror case and returns "8100". It is checked after the § 19 branch, so
-            // a text that matches both § 19 and 14 always ends up with "8195".
+            // This is the mirror case and returns the § 4 Nr. 14 account ("8100" in SKR03). It is
+            // checked after the § 19 branch, so a text that matches both § 19 and 14 always ends
+            // up with the § 19 account.
             if (masterIsHeilpraktiker && (customKonto == "8195" || customKonto == "8192" || (profileIsKl19 && !profileIsHeilpraktiker && customKonto != "8100")))
             {
-                return "8100";
+                return string.Equals(profAcc.Kontenrahmen, "SKR04", StringComparison.OrdinalIgnoreCase) ? profAcc.ErlosKontoSteuerfrei14 : "8100";
             }
 
             return customKonto;
