@@ -172,11 +172,15 @@ public partial class TodosViewModel : ObservableObject
         NewTodoDueDate = todo.DueDate;
         EditingTodoId = todo.Id;
         IsNewTodoPrivate = todo.IsPrivate;
-        // Without a PatientId, the current selection is left as it is. An Id missing from Patients
+        // Without a PatientId, the selection is cleared. An Id missing from Patients
         // sets the selection to null.
         if (!string.IsNullOrEmpty(todo.PatientId))
         {
             SelectedPatientForNewTodo = Patients.FirstOrDefault(p => p.Id == todo.PatientId);
+        }
+        else
+        {
+            SelectedPatientForNewTodo = null;
         }
     }
 
