@@ -49,6 +49,8 @@ public partial class DokuEditorViewModel : ObservableObject
 
     private string _originalSnapshot = string.Empty;
 
+    private readonly HashSet<string> _baselineCloudFiles = new(StringComparer.OrdinalIgnoreCase);
+
     public DokuEditorViewModel(
         PatientNoteEntity doku,
         PatientEntity patient,
@@ -348,6 +350,7 @@ public partial class DokuEditorViewModel : ObservableObject
                     {
                         // This is not awaited: the constructor continues, and images join the list
                         // as they are decrypted.
+                        _baselineCloudFiles.UnionWith(missingCloudFiles);
                         _ = LoadEncryptedOrCloudDokuImagesAsync(missingCloudFiles, appDataDocsFolder);
                     }
                 }
@@ -459,6 +462,13 @@ public partial class DokuEditorViewModel : ObservableObject
             Nachtraege.Remove(en);
         }
 
+        var draftPathBeforeLock = GetAutoDraftFilePath();
+        var wasReadOnly = IsReadOnly;
+        var lockedBefore = Nachtraege.Where(n => n.IsLocked).ToList();
+        var previousInhalt = Doku.Inhalt;
+        var previousZeitraumVon = Doku.ZeitraumVon;
+        var previousModifiedAt = Doku.ModifiedAt;
+
         // Saving always freezes the body and every addendum. After that, further text can only go
         // into new addenda.
         IsReadOnly = true;
@@ -495,7 +505,23 @@ public partial class DokuEditorViewModel : ObservableObject
 
         // The note is stored before any encryption or upload. Failures in the block below are
         // swallowed, so a failed upload never undoes the save.
-        await _databaseService.SavePatientNoteAsync(Doku);
+        try
+        {
+            await _databaseService.SavePatientNoteAsync(Doku);
+        }
+        catch
+        {
+            IsReadOnly = wasReadOnly;
+            OnPropertyChanged(nameof(IsNotReadOnly));
+            foreach (var n in Nachtraege)
+            {
+                n.IsLocked = lockedBefore.Contains(n);
+            }
+            Doku.Inhalt = previousInhalt;
+            Doku.ZeitraumVon = previousZeitraumVon;
+            Doku.ModifiedAt = previousModifiedAt;
+            throw;
+        }
 
         var isUltra = PraxismanagerV2.Core.AppSession.IsUltra;
         if (isUltra && Images != null && Images.Count > 0)
@@ -544,6 +570,16 @@ public partial class DokuEditorViewModel : ObservableObject
         // it again.
         _isSavedToDb = true;
         DeleteAutoRecoveryDraft();
+        try
+        {
+            if (File.Exists(draftPathBeforeLock))
+            {
+                File.Delete(draftPathBeforeLock);
+            }
+        }
+        catch
+        {
+        }
 
         _onSavedCallback?.Invoke(Doku);
 
@@ -578,11 +614,18 @@ public partial class DokuEditorViewModel : ObservableObject
             using var cts = new CancellationTokenSource();
             _ = CycleTranscriptionMessagesAsync(cts.Token);
 
-            string transcribedText = await _dictationService.StopRecordingAndTranscribeAsync();
-            // Cancelling here, before the using block disposes the source, stops the message loop.
-            cts.Cancel();
-            IsTranscribing = false;
-            TranscriptionMessage = string.Empty;
+            string transcribedText;
+            try
+            {
+                transcribedText = await _dictationService.StopRecordingAndTranscribeAsync();
+            }
+            finally
+            {
+                // Cancelling here, before the using block disposes the source, stops the message loop.
+                cts.Cancel();
+                IsTranscribing = false;
+                TranscriptionMessage = string.Empty;
+            }
 
             if (!string.IsNullOrWhiteSpace(transcribedText))
             {
@@ -942,11 +985,16 @@ public partial class DokuEditorViewModel : ObservableObject
                     {
                         if (!Images.Any(p => Path.GetFileName(p).Equals(fName, StringComparison.OrdinalIgnoreCase)))
                         {
+                            var wasUnchanged = !HasUnsavedChanges();
                             Images.Add(finalTemp);
                             // The constructor's snapshot was taken before these background loads,
-                            // so the baseline is reset to keep a decrypted image from showing as
+                            // so for images stored with the note the baseline is reset, while no
+                            // other change is pending, to keep a decrypted image from showing as
                             // an unsaved change.
-                            UpdateSnapshot();
+                            if (_baselineCloudFiles.Remove(fName) && wasUnchanged)
+                            {
+                                UpdateSnapshot();
+                            }
                         }
                     });
                 }
