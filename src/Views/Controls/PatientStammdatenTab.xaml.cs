@@ -108,7 +108,7 @@ namespace PraxismanagerV2.Views.Controls
                 string textToCopy = sb.ToString().TrimEnd();
                 if (!string.IsNullOrWhiteSpace(textToCopy))
                 {
-                    Clipboard.SetText(textToCopy);
+                    try { Clipboard.SetText(textToCopy); } catch { return; }
                     
                     if (sender is Wpf.Ui.Controls.Button btn)
                     {
