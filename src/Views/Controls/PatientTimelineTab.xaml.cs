@@ -102,20 +102,21 @@ namespace PraxismanagerV2.Views.Controls
                 {
                     foreach (var aEvent in anamnese.Events)
                     {
-                        // An event counts as existing when a stored Event equals the Description
+                        string eventText = aEvent.Description;
+                        if (!string.IsNullOrWhiteSpace(aEvent.Notes))
+                            eventText += " (" + aEvent.Notes + ")";
+                        if (!string.IsNullOrWhiteSpace(aEvent.ParentCategory))
+                            eventText += " [" + MapToTimelineCategory(aEvent.ParentCategory) + "]";
+
+                        // An event counts as existing when a stored Event equals the composed text
                         // exactly and the stored year, as a string, equals TimeValue.
-                        bool exists = vm.PatientTimelineEvents.Any(x => x.Event == aEvent.Description && x.CalculatedYear.ToString() == aEvent.TimeValue);
+                        bool exists = vm.PatientTimelineEvents.Any(x => x.Event == eventText && x.CalculatedYear.ToString() == aEvent.TimeValue);
                         if (!exists)
                         {
                             // Import reuses the manual-entry fields: year and text are set first,
                             // then the save command runs once per event. addedCount grows only
                             // when the command could execute.
                             vm.NewTimelineYear = aEvent.TimeValue;
-                            string eventText = aEvent.Description;
-                            if (!string.IsNullOrWhiteSpace(aEvent.Notes))
-                                eventText += " (" + aEvent.Notes + ")";
-                            if (!string.IsNullOrWhiteSpace(aEvent.ParentCategory))
-                                eventText += " [" + MapToTimelineCategory(aEvent.ParentCategory) + "]";
 
                             // For example, Description "Umzug" with Notes "x" and ParentCategory
                             // "Umwelt" gives "Umzug (x) [Toxine / Impfungen / Medikamente]".
