@@ -71,6 +71,9 @@ public partial class SettingsOnlineStatsPanel : UserControl
         // The offset 8 is the length of "Online: ". A title without it, or with nothing after it,
         // becomes "Termin".
         string t = i >= 0 ? a.Titel[(i + 8)..].Trim() : "Termin";
+        // The appointment date after " – " is not part of the service.
+        int dash = t.IndexOf(" – ", StringComparison.Ordinal);
+        if (dash >= 0) t = t[..dash].Trim();
         return string.IsNullOrWhiteSpace(t) ? "Termin" : t;
     }
 
