@@ -86,6 +86,7 @@ namespace PraxismanagerV2.Views.Controls.Settings
                 updateUser.PersonalDesktopSmtpPasswordEnc = Helpers.CloudSecretProtector.Encrypt(
                     tempModel.SmtpPassword,
                     Services.EmailService.ResolvePersonalMailCryptoKey(praxis));
+                updateUser.PersonalSmtpAcceptInvalidCertificate = tempModel.SmtpAcceptInvalidCertificate;
             }
 
             // The record is saved first, then the session user is replaced, then listeners are
