@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -24,17 +25,24 @@ namespace PraxismanagerV2.Views.Pages
                 view.GroupDescriptions.Add(new PropertyGroupDescription("Section"));
             // Scrolling waits for Loaded priority so the new item is laid out first. Otherwise
             // ScrollToEnd stops above the newest message.
-            viewModel.Messages.CollectionChanged += (s, e) =>
-                Dispatcher.BeginInvoke(() => ChatScroll.ScrollToEnd(), DispatcherPriority.Loaded);
+            viewModel.Messages.CollectionChanged += Messages_CollectionChanged;
+        }
+
+        private void Messages_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+        {
+            Dispatcher.BeginInvoke(() => ChatScroll.ScrollToEnd(), DispatcherPriority.Loaded);
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            ((ChatViewModel)DataContext).Messages.CollectionChanged -= Messages_CollectionChanged;
+            ((ChatViewModel)DataContext).Messages.CollectionChanged += Messages_CollectionChanged;
             ((ChatViewModel)DataContext).LoadedCommand.Execute(null);
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            ((ChatViewModel)DataContext).Messages.CollectionChanged -= Messages_CollectionChanged;
             ((ChatViewModel)DataContext).UnloadedCommand.Execute(null);
         }
 
