@@ -458,7 +458,7 @@ public static class ScrollFixes
             if (role == "Blue") return "BlueGrad";
             if (role == "Orange") return "OrangeGrad";
         }
-        else if (b is SolidColorBrush pale && (pale.Color.A > 0 || pale.Opacity > 0))
+        if (b is SolidColorBrush pale && pale.Color.A < 200 && (pale.Color.A > 0 || pale.Opacity > 0))
         {
             // Halbtransparente Background-Tönungen (Hover-Zeilen, Badges, Hinweis-
             // Felder) tragen die Markenfarbe in RGB, nur der Alpha variiert.
