@@ -353,10 +353,10 @@ namespace PraxismanagerV2.Views.Windows
             var selected = _allItems.Where(x => x.IsSelected && x.SelectedAction != BankReconciliationAction.None).ToList();
             if (selected.Count == 0) return;
 
-            // PayInvoice needs either a chosen candidate with an invoice or at least one
+            // PayInvoice needs either a chosen candidate with an invoice or more than one
             // multi-matched invoice. Otherwise nothing is saved and the user is asked to complete
             // the choice.
-            var missingInvoiceItems = selected.Where(x => x.SelectedAction == BankReconciliationAction.PayInvoice && x.SelectedInvoiceCandidate?.InvoiceModel == null && x.MultiMatchedInvoices.Count == 0).ToList();
+            var missingInvoiceItems = selected.Where(x => x.SelectedAction == BankReconciliationAction.PayInvoice && x.SelectedInvoiceCandidate?.InvoiceModel == null && x.MultiMatchedInvoices.Count <= 1).ToList();
             if (missingInvoiceItems.Count > 0)
             {
                 AppDialog.Show($"Bei {missingInvoiceItems.Count} ausgewählten Position(en) ist 'Rechnung als bezahlt buchen' gewählt, aber noch keine offene Rechnung im Dropdown ausgewählt.\n\nBitte wähle dort eine Rechnung aus oder stelle die Aktion auf 'Als Einnahme nachtragen' bzw. 'Ignorieren'.", "Zuordnung unvollständig", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -555,8 +555,8 @@ namespace PraxismanagerV2.Views.Windows
                     }
                 }
 
-                // The state, including fingerprints and learned vendor data, is written once,
-                // after all selected items have been handled.
+                // The state, including fingerprints and learned vendor data, is written after all
+                // selected items have been handled, or in the catch block if a save fails.
                 BankStatementReconciliationService.SaveState(_state);
 
                 var parts = new List<string>();
@@ -597,6 +597,7 @@ namespace PraxismanagerV2.Views.Windows
             }
             catch (Exception ex)
             {
+                try { BankStatementReconciliationService.SaveState(_state); } catch { }
                 AppDialog.Show("Beim Speichern des Abgleichs ist ein Fehler aufgetreten:\n" + ex.Message, "Fehler beim Abgleich", MessageBoxButton.OK, MessageBoxImage.Error);
                 UpdateSummaryFooter();
             }
