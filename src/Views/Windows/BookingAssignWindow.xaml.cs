@@ -212,8 +212,9 @@ namespace PraxismanagerV2.Views.Windows
                     // it; acceptable stays false for it.
                     if (acceptable || emailMatch)
                     {
-                        // Höheren Score bevorzugen; bei gleichen Punkten einen nicht-archivierten Patienten.
-                        if (score > bestScore || (score == bestScore && best != null && best.IsArchived && !p.IsArchived))
+                        // Sichere Treffer vor reinen E-Mail-Hinweisen; sonst höheren Score bevorzugen; bei gleichen Punkten einen nicht-archivierten Patienten.
+                        if ((acceptable && !nameEmailPhoneOrBdMatch) ||
+                            (acceptable == nameEmailPhoneOrBdMatch && (score > bestScore || (score == bestScore && best != null && best.IsArchived && !p.IsArchived))))
                         {
                             best = p;
                             bestScore = score;
