@@ -159,7 +159,14 @@ namespace PraxismanagerV2.Views.Windows
                 var cryptoService = App.Services.GetRequiredService<ICryptoService>();
                 string encKey = cryptoService.RetrieveAndUnprotectDbKey();
                 
-                await PraxismanagerV2.Helpers.FileSecurityHelper.EncryptFileAsync(tempPdfPath, targetAesPath, encKey);
+                try
+                {
+                    await PraxismanagerV2.Helpers.FileSecurityHelper.EncryptFileAsync(tempPdfPath, targetAesPath, encKey);
+                }
+                finally
+                {
+                    try { File.Delete(tempPdfPath); } catch { }
+                }
                 
                 // Inhalt holds the exact encrypted file name in targetDir, including ".aes". It is
                 // the link from the note to the stored file.
