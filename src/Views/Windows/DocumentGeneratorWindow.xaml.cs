@@ -34,6 +34,7 @@ namespace PraxismanagerV2.Views.Windows
         private string _documentContent = "";
         private PracticeSettingsModel _praxisSettings;
         private string _signatureId = "";
+        private bool _checkRunning;
 
         public DocumentGeneratorWindow(PatientEntity patient, DocumentTemplateItem template, IDatabaseService db)
         {
@@ -122,6 +123,9 @@ namespace PraxismanagerV2.Views.Windows
         /// </summary>
         private async Task CheckForSignatureViaApi()
         {
+            // A tick that fires while a check is still awaiting does nothing.
+            if (_checkRunning) return;
+            _checkRunning = true;
             try
             {
                 // The timeout equals the poll interval, so a slow check gives up at about the time
@@ -157,6 +161,7 @@ namespace PraxismanagerV2.Views.Windows
                 }
             }
             catch { }
+            finally { _checkRunning = false; }
         }
 
         private void GenerateQrCode(string url)
