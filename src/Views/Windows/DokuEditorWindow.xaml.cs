@@ -24,6 +24,8 @@ public partial class DokuEditorWindow : Wpf.Ui.Controls.FluentWindow
     private bool _initialMainFocusApplied;
     private bool _isEditorLoaded;
     private System.Windows.Threading.DispatcherTimer? _autoSaveTimer;
+    private bool _customTemplatesLoadFailed;
+    private bool _customTemplatesSaveFailed;
 
     /// <summary>
     /// Each section becomes a bold heading followed by one paragraph per bullet string, inserted as
@@ -1112,8 +1114,9 @@ public partial class DokuEditorWindow : Wpf.Ui.Controls.FluentWindow
     private void LoadCustomTemplates()
     {
         // The list is cleared first, so a missing or unreadable file leaves it empty. Read and
-        // parse errors are swallowed.
+        // parse errors are recorded so that a later save does not overwrite the file.
         CustomTemplates.Clear();
+        _customTemplatesLoadFailed = false;
         try
         {
             string path = GetCustomTemplatesFilePath();
@@ -1124,21 +1127,23 @@ public partial class DokuEditorWindow : Wpf.Ui.Controls.FluentWindow
                 foreach (var t in items.OrderByDescending(x => x.CreatedAt))
                     CustomTemplates.Add(t);
         }
-        catch { }
+        catch { _customTemplatesLoadFailed = true; }
     }
 
     private void SaveCustomTemplates()
     {
+        _customTemplatesSaveFailed = true;
+        if (_customTemplatesLoadFailed) return;
         try
         {
             // The whole collection is written in its current order, which is newest first after an
-            // insert at index 0. Write errors are swallowed, so the in-memory list can differ from
-            // the file.
+            // insert at index 0. Write errors are recorded in _customTemplatesSaveFailed.
             string path = GetCustomTemplatesFilePath();
             string json = JsonSerializer.Serialize(
                 CustomTemplates.ToList(),
                 new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(path, json, System.Text.Encoding.UTF8);
+            _customTemplatesSaveFailed = false;
         }
         catch { }
     }
@@ -1181,6 +1186,16 @@ public partial class DokuEditorWindow : Wpf.Ui.Controls.FluentWindow
         };
         CustomTemplates.Insert(0, newTemplate);
         SaveCustomTemplates();
+        if (_customTemplatesSaveFailed)
+        {
+            CustomTemplates.Remove(newTemplate);
+            AppDialog.Show(
+                "Die Vorlagen-Datei konnte nicht gelesen oder geschrieben werden. Die Vorlage wurde nicht gespeichert.",
+                "Speichern fehlgeschlagen",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Warning);
+            return;
+        }
 
         TxtNewTemplateTitle.Text = string.Empty;
 
