@@ -342,7 +342,8 @@ namespace PraxismanagerV2.Views.Windows
                 else
                 {
                     // Weitere Datei: Ergebnisse in die bestehende Maske übernehmen, vorhandene Werte bleiben erhalten
-                    SaveCurrentActiveDateValues();
+                    // Also with one date, since the new file may add further dates.
+                    SaveCurrentActiveDateValues(evenWithOneDate: true);
 
                     if (!string.IsNullOrWhiteSpace(result.RawExtractedText))
                     {
@@ -504,15 +505,15 @@ namespace PraxismanagerV2.Views.Windows
             return _detectedDates.Select(d => d.Date).Distinct().ToList();
         }
 
-        private void SaveCurrentActiveDateValues()
+        private void SaveCurrentActiveDateValues(bool evenWithOneDate = false)
         {
             if (_activeDate == null) return;
             
             var allDates = GetOrderedDetectedDates();
-            // With one date or none, Value is the only store and ValuesByDate is left as it is.
-            // With several dates, the visible Value is trimmed and written under the active date,
-            // and an emptied cell removes that date from the row.
-            if (allDates.Count <= 1) return;
+            // With one date or none, Value is the only store and ValuesByDate is left as it is,
+            // unless evenWithOneDate is set. Otherwise the visible Value is trimmed and written
+            // under the active date, and an emptied cell removes that date from the row.
+            if (allDates.Count <= 1 && !evenWithOneDate) return;
 
             var activeDate = _activeDate.Value.Date;
             foreach (var item in Items)
