@@ -475,7 +475,7 @@ namespace PraxismanagerV2.Views.Windows
             void dig(string phrase, int minLen = 3)
             {
                 if (string.IsNullOrWhiteSpace(phrase)) return;
-                foreach (Match m in Regex.Matches(phrase, @"[A-Za-zÄÖÜäöüß0-9@\.\-/]{2,}"))
+                foreach (Match m in Regex.Matches(phrase, @"[\p{L}\p{M}0-9@\.\-/]{2,}"))
                 {
                     string w = m.Value.Trim('.', ',', ';', ':', '(', ')', '[', ']', '"', '\'');
                     if (w.Length >= minLen && !IsPreservedLabTermOrReportDate(w))
