@@ -1950,7 +1950,8 @@ namespace PraxismanagerV2.Views.Windows
                     {
                         var card = BuildParameterChartCard(row, visibleCols, showOptimalCol, forExportOrPrint: true);
                         card.Margin = new Thickness(4);
-                        uniformGrid.Children.Add(card);
+                        card.Width = 540d;
+                        uniformGrid.Children.Add(new Viewbox { Stretch = Stretch.Uniform, Child = card });
                     }
 
                     AddFixedPage(uniformGrid);
