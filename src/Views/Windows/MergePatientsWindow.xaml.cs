@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using Wpf.Ui.Controls;
 
 namespace PraxismanagerV2.Views.Windows
@@ -88,11 +89,11 @@ namespace PraxismanagerV2.Views.Windows
 
             // Birthdays are compared as dd.MM.yyyy strings. A missing date becomes "(Leer)", so
             // two missing dates compare equal and are skipped.
-            string s1 = s.Geburtstag?.ToString("dd.MM.yyyy") ?? "(Leer)";
-            string s2 = t.Geburtstag?.ToString("dd.MM.yyyy") ?? "(Leer)";
+            string s1 = s.Geburtstag?.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) ?? "(Leer)";
+            string s2 = t.Geburtstag?.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) ?? "(Leer)";
             AddConflict("Geburtstag", s1, s2, (p, v) => {
                 // "(Leer)" fails to parse, which clears the target's birthday.
-                if (DateTime.TryParse(v, out var dt)) p.Geburtstag = dt; else p.Geburtstag = null;
+                if (DateTime.TryParseExact(v, "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt)) p.Geburtstag = dt; else p.Geburtstag = null;
             });
         }
 
