@@ -308,13 +308,15 @@ namespace PraxismanagerV2.Views.Windows
             var patient = await _databaseService.GetPatientAsync(patientId);
             // An unknown id leaves the previously shown patient on screen.
             if (patient == null) return;
-            _currentPatient = patient;
 
             var notes = await _databaseService.GetNotesForPatientAsync(patientId);
             var meds = await _databaseService.GetMedicationsForPatientAsync(patientId);
             var invoices = await _databaseService.GetInvoicesForPatientAsync(patientId);
             var appointments = await _databaseService.GetAppointmentsForPatientAsync(patientId);
             var allTodos = await _databaseService.GetAllTodosAsync();
+            // A newer selection started while this one was loading; its results take precedence.
+            if (_currentPatientId != patientId) return;
+            _currentPatient = patient;
 
             PopulateHeaderBanner(patient, appointments, highlightedAppointment);
             PopulateFocusAndFinanceCard(patient, notes, invoices);
@@ -723,6 +725,7 @@ namespace PraxismanagerV2.Views.Windows
 
             var labNote = notes.Where(n => n.Kategorie == "Labor").OrderByDescending(n => n.ModifiedAt).FirstOrDefault();
             var abnormalItems = new List<BriefingLabItem>();
+            bool labEvalFailed = false;
 
             if (labNote != null && !string.IsNullOrWhiteSpace(labNote.Inhalt))
             {
@@ -801,7 +804,11 @@ namespace PraxismanagerV2.Views.Windows
                         }
                     }
                 }
-                catch { }
+                catch
+                {
+                    labEvalFailed = true;
+                    abnormalItems.Clear();
+                }
             }
 
             if (abnormalItems.Count > 0)
@@ -817,8 +824,8 @@ namespace PraxismanagerV2.Views.Windows
                 LabOutBadge.Visibility = Visibility.Collapsed;
                 LabSubBadge.Visibility = Visibility.Collapsed;
                 LabTherapistNoteBorder.Visibility = Visibility.Collapsed;
-                LabDateSubText.Text = labNote != null ? "Alle im Zielbereich" : "Kein Befund";
-                NoAbnormalLabsText.Text = labNote != null ? "✓ Alle erfassten Labor- und Vitalwerte liegen im Norm-/Optimalbereich." : "Für diesen Patienten wurden noch keine Labor- oder Vitalwerte erfasst.";
+                LabDateSubText.Text = labEvalFailed ? "Auswertung fehlgeschlagen" : (labNote != null ? "Alle im Zielbereich" : "Kein Befund");
+                NoAbnormalLabsText.Text = labEvalFailed ? "⚠️ Der Laborbefund konnte nicht ausgewertet werden. Bitte die Werte direkt im Labor-Reiter prüfen." : (labNote != null ? "✓ Alle erfassten Labor- und Vitalwerte liegen im Norm-/Optimalbereich." : "Für diesen Patienten wurden noch keine Labor- oder Vitalwerte erfasst.");
                 NoAbnormalLabsText.Visibility = Visibility.Visible;
             }
         }
