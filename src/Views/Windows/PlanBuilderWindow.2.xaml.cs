@@ -18,6 +18,9 @@ namespace PraxismanagerV2.Views.Windows;
 
 public partial class PlanBuilderWindow
 {
+    private bool _medLibLoadFailed;
+    private bool _planKettenLoadFailed;
+
     private PracticeSettingsModel GetPraxisSettings()
     {
         // The settings come from the roaming AppData folder. A missing file or any read or parse
@@ -243,6 +246,7 @@ public partial class PlanBuilderWindow
         BibliothekMedikamente.Clear();
         BibliothekTinkturen.Clear();
         _rawMedikamenteBib.Clear();
+        _medLibLoadFailed = false;
 
         // These are the patient's preparations that have a Vermerk. Library items with the same
         // trimmed name, compared case-insensitively, get the warning flag.
@@ -279,6 +283,8 @@ public partial class PlanBuilderWindow
         }
         catch
         {
+            _medLibLoadFailed = true;
+            AppDialog.Show("Die Medikamentenbibliothek konnte nicht geladen werden. Änderungen daran werden nicht gespeichert.", "Fehler", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         // Both views share SearchFilter. The medication collections are cleared and refilled
@@ -330,7 +336,7 @@ public partial class PlanBuilderWindow
         {
             // The raw list is saved, not the wrapper collections. The patient and medication pages
             // are then told to reload.
-            MedicationLibraryService.SaveLibrary(_rawMedikamenteBib.ToList(), true, true, true);
+            if (!_medLibLoadFailed) MedicationLibraryService.SaveLibrary(_rawMedikamenteBib.ToList(), true, true, true);
             MedicationLibraryService.SaveTherapieLibrary(BibliothekTherapie.ToList(), true, true);
             MedicationLibraryService.SaveHausaufgabenLibrary(BibliothekHausaufgaben.ToList(), true, true);
 
@@ -349,6 +355,7 @@ public partial class PlanBuilderWindow
     private void LadePlanKetten()
     {
         PlanTemplates.Clear();
+        _planKettenLoadFailed = false;
         // A missing file or a parse error leaves the list empty. Templates are shown sorted by
         // name.
         if (File.Exists(_planKettenXml))
@@ -363,7 +370,11 @@ public partial class PlanBuilderWindow
                     PlanTemplates.Add(tpl);
                 }
             }
-            catch { }
+            catch
+            {
+                _planKettenLoadFailed = true;
+                AppDialog.Show("Die Therapieplanketten konnten nicht geladen werden. Änderungen daran werden nicht gespeichert.", "Fehler", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
     }
 
@@ -371,7 +382,7 @@ public partial class PlanBuilderWindow
     {
         // This returns early while a selection swap is running, so the name box and item list
         // never write into the wrong template.
-        if (_isLoadingTemplateSelection) return;
+        if (_isLoadingTemplateSelection || _planKettenLoadFailed) return;
         try
         {
             // Pending editor edits are copied back into the selected template before writing, but
