@@ -259,7 +259,12 @@ namespace PraxismanagerV2.Views.Windows
             }
 
             // The draft is saved first, so the stored note matches the plan being shared.
-            await SaveJsonDraftAsync();
+            try { await SaveJsonDraftAsync(); }
+            catch (Exception ex)
+            {
+                AppDialog.Show("Der Entwurf konnte nicht gespeichert werden:\n" + ex.Message, "Speicherfehler", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             var patVm = App.Services?.GetService<PraxismanagerV2.ViewModels.Pages.PatientsViewModel>();
             // Lab data is attached only when the page's selected patient is this patient.
