@@ -57,7 +57,6 @@ public partial class TreatmentSessionWindow : Wpf.Ui.Controls.FluentWindow
         {
             if (LstQuickSwitchPatients.Items.Count > 0)
             {
-                LstQuickSwitchPatients.SelectedIndex = 0;
                 LstQuickSwitchPatients.Focus();
                 e.Handled = true;
             }
