@@ -8,6 +8,7 @@ using System.Printing;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows;
@@ -118,9 +119,10 @@ public partial class TreatmentSessionWindow
             PatientMedicationEntity med = vm.MedicationEntity;
             med.IsActive = false;
             string stampText = "Abgesetzt am " + DateTime.Today.ToString("dd.MM.yyyy");
-            // The stamp is added only if Vermerk does not already mention "Abgesetzt" anywhere,
-            // ignoring case. Stopping a medication twice keeps the first date rather than stacking
-            // stamps.
+            // An earlier stamp is removed first, so stopping a medication again records the new
+            // date. Otherwise the stamp is added only if Vermerk does not mention "Abgesetzt"
+            // anywhere, ignoring case.
+            med.Vermerk = RemoveDiscontinueStamp(med.Vermerk);
             if (string.IsNullOrWhiteSpace(med.Vermerk))
             {
                 med.Vermerk = stampText;
@@ -157,6 +159,16 @@ public partial class TreatmentSessionWindow
             _pickedLibraryMedItem = null;
             QuickMedSuggestionsBorder.Visibility = Visibility.Collapsed;
             SpickzettelMedEditPanel.Visibility = Visibility.Collapsed;
+        }
+
+        private static string RemoveDiscontinueStamp(string? vermerk)
+        {
+            if (string.IsNullOrEmpty(vermerk))
+            {
+                return vermerk ?? string.Empty;
+            }
+
+            return Regex.Replace(vermerk, @"\s*(·\s*)?Abgesetzt am \d{2}\.\d{2}\.\d{4}", string.Empty).Trim();
         }
 
         private void BtnCancelQuickMed_Click(object sender, RoutedEventArgs e)
@@ -312,6 +324,10 @@ public partial class TreatmentSessionWindow
                     med.Dosierung = dos;
                     med.Bemerkung = bem;
                     med.IsEigenmedikation = ige;
+                    if (!med.IsActive)
+                    {
+                        med.Vermerk = RemoveDiscontinueStamp(med.Vermerk);
+                    }
                     med.VerordnetAm = DateTime.Today;
                     med.IsActive = true;
                     med.EnsureSchemaParsed();
