@@ -81,6 +81,13 @@ namespace PraxismanagerV2.Views.Windows
                         }
                     }
 
+                    int tokenQueryIndex = rawTarget.IndexOf('?');
+                    string requestToken = ExtractQueryParam(tokenQueryIndex >= 0 ? rawTarget.Substring(tokenQueryIndex + 1) : string.Empty, "t");
+                    if (string.IsNullOrWhiteSpace(requestToken) || !string.Equals(requestToken, _mirrorToken, StringComparison.Ordinal))
+                    {
+                        contentLength = 0;
+                    }
+
                     int bodyStart = headerEndIndex + 4;
                     int bodyReadInBuffer = Math.Max(0, totalRead - bodyStart);
                     byte[] bodyBytes = new byte[Math.Max(0, contentLength)];
