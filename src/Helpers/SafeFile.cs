@@ -470,7 +470,7 @@ public static class SafeFile
                 File.WriteAllBytes(fallbackPath, pdfBytes);
                 return fallbackPath;
             }
-            catch (IOException) when (File.Exists(fallbackPath))
+            catch (IOException) when (File.Exists(fallbackPath) && File.ReadAllBytes(fallbackPath).SequenceEqual(pdfBytes))
             {
                 return fallbackPath;
             }
