@@ -177,4 +177,25 @@ public class AppointmentsTests
         Assert.Equal(35.60m, plan.TotalRecommendedFees);
         Assert.Equal(0, plan.ReturnToStart!.DistanceKm);
     }
+
+    // Course options saved with only payment info and automatic invoicing ticked, or only the
+    // practice logo, read back with these options instead of the defaults.
+    [Fact]
+    public void CourseOptions_AutoInvoiceOrLogoAloneSurviveSaveAndReload()
+    {
+        var invoiced = CoursePortalOptionsModel.FromJson(new CoursePortalOptionsModel { ShowPaymentInfo = true, AutoCreateInvoice = true }.ToJson());
+        Assert.True(invoiced.ShouldAutoCreateInvoice);
+        Assert.Equal("aGVsbG8=", CoursePortalOptionsModel.FromJson(new CoursePortalOptionsModel { LogoBase64 = "aGVsbG8=" }.ToJson()).LogoBase64);
+    }
+
+    // New buffer times replace the appointment's buffer tag; the tag that marks its reminder as
+    // sent stays.
+    [Fact]
+    public void BufferTag_ReplacedWhileReminderTagStays()
+    {
+        var notes = PraxismanagerV2.Core.AppointmentBuffers.WithTag("Erstgespräch\n[BUF:5|5]\n[REMIND:2025-03-01 08:00]", 10, 15);
+        Assert.Equal((10, 15), PraxismanagerV2.Core.AppointmentBuffers.Parse(notes));
+        Assert.DoesNotContain("[BUF:5|5]", notes);
+        Assert.Contains("[REMIND:2025-03-01 08:00]", notes);
+    }
 }

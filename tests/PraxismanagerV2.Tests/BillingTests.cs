@@ -168,4 +168,19 @@ public class BillingTests
             CultureInfo.CurrentCulture = saved;
         }
     }
+
+    // An invoice paid off in three instalments posts exactly its VAT: the settlement absorbs the
+    // cents lost in rounding each instalment's share.
+    [Fact]
+    public void RevenueFlows_InstalmentsPostExactlyTheInvoiceVat()
+    {
+        var inv = new InvoiceEntity { SummeBrutto = 119m, SummeMwSt = 19m, ZahlungsDatum = new DateTime(2025, 3, 31) };
+        inv.AddPartialPayment(new DateTime(2025, 1, 31), 39.67m);
+        inv.AddPartialPayment(new DateTime(2025, 2, 28), 39.67m);
+        inv.AddPartialPayment(new DateTime(2025, 3, 31), 39.66m);
+        var flows = inv.GetRevenueFlowsWithTax(0m);
+        Assert.Equal(119m, flows.Sum(f => f.GrossAmount));
+        Assert.Equal(19m, flows.Sum(f => f.TaxAmount));
+        Assert.Equal(100m, flows.Sum(f => f.NetAmount));
+    }
 }
