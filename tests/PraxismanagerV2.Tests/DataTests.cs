@@ -254,4 +254,48 @@ public class DataTests : IDisposable
         Assert.Equal(patient.Nachname, (await reopened.GetPatientAsync(patient.Id))!.Nachname);
         Assert.Contains(await reopened.GetAllAuditLogsAsync(), l => l.RecordId == patient.Id && l.Action == "INSERT");
     }
+
+    // A saved cash book entry whose self-assessed § 13b tax amount changes is corrected by a
+    // reversal and a replacement entry, not overwritten in place.
+    [Fact]
+    public async Task CashbookEntry_ChangedReverseChargeAmount_IsReversedAndReplaced()
+    {
+        UseTempAppData();
+        var db = await OpenLocalAsync();
+        var entry = new CashbookEntryEntity { Datum = DateTime.Today, BelegNummer = "EB-1", Kategorie = "Software", BetragAusgang = 100m, TaxTreatment = "ReverseChargeEU", ReverseChargeTaxRate = 0.19m, ReverseChargeTaxAmount = 19m };
+        await db.SaveCashbookEntryAsync(entry);
+        var originalId = entry.Id;
+
+        entry.ReverseChargeTaxAmount = 7m;
+        await db.SaveCashbookEntryAsync(entry);
+
+        var all = await db.GetAllCashbookEntriesAsync();
+        Assert.Equal(3, all.Count);
+        Assert.Equal(19m, all.Single(e => e.Id == originalId).ReverseChargeTaxAmount);
+        Assert.Equal(-19m, all.Single(DatabaseService.IsCashbookStornoEntry).ReverseChargeTaxAmount);
+        Assert.Equal(7m, all.Single(e => e.Id == entry.Id).ReverseChargeTaxAmount);
+    }
+
+    // A database of the old program version: patients keep their stored Id, so the notes that
+    // refer to it stay with them.
+    [Fact]
+    public async Task OldDatabase_PatientsKeepTheirIds_NotesStayLinked()
+    {
+        var appDir = UseTempAppData();
+        var db = await OpenLocalAsync();
+        string old = Path.Combine(appDir, "alt.db");
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
+        using (var conn = new SQLite.SQLiteConnection(old))
+        {
+            conn.Execute("CREATE TABLE Patients (Id TEXT, Vorname TEXT, Nachname TEXT)");
+            conn.Execute("INSERT INTO Patients VALUES ('p7', 'Anna', 'Muster')");
+            conn.Execute("CREATE TABLE PatientNotes (PatientId TEXT, Kategorie TEXT, Inhalt TEXT, Datum TEXT)");
+            conn.Execute("INSERT INTO PatientNotes VALUES ('p7', 'Behandlung', 'Rückenschmerzen', '')");
+        }
+
+        await new DataMigrationService(db).MigrateFromOldDatabaseAsync(old);
+
+        Assert.Equal("Muster", (await db.GetPatientAsync("p7"))?.Nachname);
+        Assert.Equal("Rückenschmerzen", Assert.Single(await db.GetNotesForPatientAsync("p7")).Inhalt);
+    }
 }
