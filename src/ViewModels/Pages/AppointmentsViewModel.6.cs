@@ -111,12 +111,14 @@ namespace PraxismanagerV2.ViewModels.Pages
                             // 1. Backup Original State
                             bool origIsCanceled = foundInvoice.IsCanceled;
                             string? origReason = foundInvoice.CancellationReason;
+                            bool stornoCreated = false;
 
                             try
                             {
                                 // 2. Create Storno Invoice (also marks the original invoice as Canceled)
                                 var patient = !string.IsNullOrWhiteSpace(foundInvoice.PatientId) ? await _db.GetPatientAsync(foundInvoice.PatientId!) : null;
                                 var (stornoInvoice, stornoItems) = await InvoiceStornoHelper.CreateStornoInvoiceAsync(_db, foundInvoice, patient, win.Reason);
+                                stornoCreated = true;
 
                                 // 3. Reopen Appointments & Restore Drafts
                                 if (foundItems!.Any(i => i.Ziffer == "TERMIN" || i.Ziffer == " "))
@@ -326,16 +328,22 @@ namespace PraxismanagerV2.ViewModels.Pages
                             catch (Exception ex)
                             {
                                 // Restores the cancel flag and reason on the original invoice,
-                                // which the cancellation step sets. The invoice is saved again
-                                // with the items currently stored for it.
-                                foundInvoice.IsCanceled = origIsCanceled;
-                                foundInvoice.CancellationReason = origReason;
-                                var invItems = await _db.GetInvoiceItemsAsync(foundInvoice.Id);
-                                await _db.SaveInvoiceAsync(foundInvoice, invItems);
+                                // which the cancellation step sets, if the failure happened before
+                                // the storno invoice was created. The invoice is saved again with
+                                // the items currently stored for it.
+                                if (!stornoCreated)
+                                {
+                                    foundInvoice.IsCanceled = origIsCanceled;
+                                    foundInvoice.CancellationReason = origReason;
+                                    var invItems = await _db.GetInvoiceItemsAsync(foundInvoice.Id);
+                                    await _db.SaveInvoiceAsync(foundInvoice, invItems);
+                                }
 
                                 _snackbar.Show(
                                     "Fehler beim Storno",
-                                    $"Aktion wurde rückgängig gemacht. Fehler: {ex.Message}",
+                                    stornoCreated
+                                        ? $"Die Stornorechnung wurde gespeichert, ein Folgeschritt ist jedoch fehlgeschlagen. Fehler: {ex.Message}"
+                                        : $"Aktion wurde rückgängig gemacht. Fehler: {ex.Message}",
                                     ControlAppearance.Danger,
                                     new SymbolIcon(SymbolRegular.DismissCircle24),
                                     TimeSpan.FromSeconds(6));
