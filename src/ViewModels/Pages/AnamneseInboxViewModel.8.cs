@@ -377,9 +377,18 @@ namespace PraxismanagerV2.ViewModels.Pages
                         new KeyValuePair<string, string>("id", anamnese.FirestoreId)
                     });
                     // Only an exception leads to the warning. Once the post succeeds, the entry is
-                    // removed from the inbox list.
+                    // removed from the inbox list. A boolean "Success" field in the body that is
+                    // false counts as a failed delete.
                     using var deleteResponse = await _httpClient.PostAsync(_apiBaseUrl, content);
                     deleteResponse.EnsureSuccessStatusCode();
+                    bool deleteSuccess = true;
+                    try
+                    {
+                        using var delDoc = JsonDocument.Parse(await deleteResponse.Content.ReadAsStringAsync());
+                        if (delDoc.RootElement.TryGetProperty("Success", out var delOk)) deleteSuccess = delOk.GetBoolean();
+                    }
+                    catch { }
+                    if (!deleteSuccess) throw new HttpRequestException("Der Server hat das Löschen abgelehnt.");
 
                     var itemToRemove = InboxItems.FirstOrDefault(x => x.FirestoreId == anamnese.FirestoreId);
                     if (itemToRemove != null) InboxItems.Remove(itemToRemove);
