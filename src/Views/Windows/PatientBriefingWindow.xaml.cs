@@ -426,6 +426,9 @@ namespace PraxismanagerV2.Views.Windows
             // Alert window is from 7 days before to 7 days after this year's birthday; outside it
             // the alert is hidden.
             var daysUntil = (birthdayThisYear - today).Days;
+            // Around the turn of the year the nearest birthday lies in the next or the previous year.
+            if (daysUntil < -7) daysUntil = (birthdayThisYear.AddYears(1) - today).Days;
+            else if (daysUntil > 7) daysUntil = (birthdayThisYear.AddYears(-1) - today).Days;
 
             if (daysUntil == 0)
             {
