@@ -198,4 +198,13 @@ public class AppointmentsTests
         Assert.DoesNotContain("[BUF:5|5]", notes);
         Assert.Contains("[REMIND:2025-03-01 08:00]", notes);
     }
+
+    // A portal service or course price is read with a comma or a dot as decimal separator, and
+    // with German thousands separators; the euro sign is dropped.
+    [Fact]
+    public void CoursePrice_DotOrCommaDecimal_ReadAsSameAmount()
+    {
+        Assert.Equal(12.50m, AppointmentsViewModel.ParseFlexibleDecimal("12.50"));
+        Assert.Equal(1234.50m, AppointmentsViewModel.ParseFlexibleDecimal("1.234,50 €"));
+    }
 }

@@ -9,7 +9,8 @@ namespace PraxismanagerV2.Tests;
 /// here: the assembly's [AssemblyAssociatedContentFile] attribute and the [NotMapped] Brush display
 /// properties of PatientNoteEntity (EF Core reads both while building its model), the App class
 /// (derived from Application), and the window and the snackbar icon's base that the documentation
-/// editor's save names. This hands the runtime empty stand-ins for exactly these types.
+/// editor's save names, and the column width the calendar's view model holds. This hands the
+/// runtime empty stand-ins for exactly these types.
 /// Loading a patient's file runs on the UI thread through Application.Current.Dispatcher, and the
 /// document list filters through a collection view: their stand-ins run the callback at once and
 /// hand out no view.
@@ -19,7 +20,7 @@ internal static class WpfTypeStandIns
     private static readonly Dictionary<string, string[]> Types = new()
     {
         ["PresentationCore"] = new[] { "System.Windows.Media.Brush", "System.Windows.Resources.AssemblyAssociatedContentFileAttribute", "System.Windows.Visibility" },
-        ["PresentationFramework"] = new[] { "System.Windows.Application", "System.Windows.Data.CollectionViewSource", "System.Windows.FrameworkElement", "System.Windows.Window" },
+        ["PresentationFramework"] = new[] { "System.Windows.Application", "System.Windows.Data.CollectionViewSource", "System.Windows.FrameworkElement", "System.Windows.GridLength", "System.Windows.Window" },
         ["WindowsBase"] = new[] { "System.Windows.Threading.Dispatcher", "System.Windows.Threading.DispatcherObject", "System.ComponentModel.ICollectionView" },
     };
 
@@ -49,6 +50,12 @@ internal static class WpfTypeStandIns
             if (t == "System.Windows.Visibility")
             {
                 module.DefineEnum(t, TypeAttributes.Public, typeof(int)).CreateType();
+                continue;
+            }
+            // The calendar's column width is a struct field; an empty struct gives it a layout.
+            if (t == "System.Windows.GridLength")
+            {
+                module.DefineType(t, TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, typeof(ValueType)).CreateType();
                 continue;
             }
             bool attribute = t.EndsWith("Attribute");
