@@ -102,6 +102,8 @@ namespace PraxismanagerV2.ViewModels.Pages {
             // "Online: " is 8 characters, so "[x] Online: Massage" yields "Massage". "Termin" is
             // used only when the title has the marker but no space after the colon.
             int idx = x.Titel.IndexOf("Online: ", StringComparison.Ordinal); string service = idx >= 0 ? x.Titel.Substring(idx + 8).Trim() : "Termin";
+            // The appointment date after " – " is not part of the service.
+            int dash = service.IndexOf(" – ", StringComparison.Ordinal); if (dash >= 0) service = service[..dash].Trim();
             serviceCounts.TryGetValue(service, out int sc); serviceCounts[service] = sc + 1;
             var onlineDisplayModel = new AppointmentDisplayModel { AppointmentId = x.Id, Appointment = x, PatientName = pName, PatientEmail = ExtractBookingEmailFromNotes(x.Notizen) };
             AllOnlineBookings.Add(onlineDisplayModel);
