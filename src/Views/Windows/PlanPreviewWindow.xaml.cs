@@ -317,7 +317,12 @@ namespace PraxismanagerV2.Views.Windows
             try
             {
                 // The JSON draft is stored even if the user then cancels the file dialog.
-                await SaveJsonDraftAsync();
+                try { await SaveJsonDraftAsync(); }
+                catch (Exception ex)
+                {
+                    AppDialog.Show("Der Entwurf konnte nicht gespeichert werden:\n" + ex.Message, "Speicherfehler", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
 
                 var safePath = SafeFile.GetWritablePatientDocFolder(_patient.Id);
                 // Plan.Title must be non-null. Invalid file-name characters become "_", so "A/B"
