@@ -298,4 +298,14 @@ public class DataTests : IDisposable
         Assert.Equal("Muster", (await db.GetPatientAsync("p7"))?.Nachname);
         Assert.Equal("Rückenschmerzen", Assert.Single(await db.GetNotesForPatientAsync("p7")).Inhalt);
     }
+
+    [Fact]
+    public void Mt940_SepaTagsInSeparateSubfields_GiveReferenceAndPurpose()
+    {
+        const string mt940 = ":20:STARTUMS\n:25:10020030/1234567890\n:28C:00001/001\n:60F:C260301EUR1000,00\n" +
+                             ":61:2603020302CR85,00NTRFNONREF\n:86:166?00GUTSCHRIFT?20EREF+E2E-4711?21SVWZ+RE-2026-0042 Erika Muster?32Erika Muster\n" +
+                             ":62F:C260302EUR1085,00\n-";
+        var tx = Assert.Single(Mt940StatementParser.Parse(mt940, "auszug.sta").Transactions);
+        Assert.Equal(("E2E-4711", "RE-2026-0042 Erika Muster"), (tx.EndToEndRef, tx.Purpose));
+    }
 }

@@ -90,4 +90,16 @@ public class LabReportScannerTests
         Assert.False(LabReportScannerService.TryConvertLabValue("Albumin", "n.a.", "g/dl", "g/l", out var none));
         Assert.Equal(string.Empty, none);
     }
+
+    [Fact]
+    public void ScannedValuesKeepTheirMagnitude()
+    {
+        // OCR clean-up fixes the label of a known row but keeps the measured value.
+        Assert.Equal("FT4   1,94   ng/dL   0,93 - 1,7", Call("CleanOcrParameterNameArtifacts", "FT4 1,94 ng/dl 0,93 - 1,7"));
+        Assert.StartsWith("FSH   3,8", (string)Call("CleanOcrParameterNameArtifacts", "FSH 3,8 mIU/ml 2 - 12")!);
+        // Milli-units per millilitre are units per litre, not milli-units per litre.
+        Assert.True(LabReportScannerService.TryConvertLabValue("FSH", "5,2", "mIU/ml", "U/l", out var fsh));
+        Assert.Equal("5,2", fsh);
+        Assert.False(LabReportScannerService.AreUnitsEquivalent("mU/ml", "mU/l"));
+    }
 }
