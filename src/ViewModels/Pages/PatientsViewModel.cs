@@ -34,9 +34,9 @@ public partial class PatientsViewModel : ObservableObject
         IReadOnlyList<CustomFieldDto>? preMatchedFields = null)
     {
         // Combined questions pick a part by keywords in the question title, compared
-        // case-insensitively. The first keyword that matches wins. Only a title with none of the
-        // keywords gets all parts joined. Changing a title can therefore change which part is
-        // shown.
+        // case-insensitively. A title naming exactly one part's keywords gets that part. A title
+        // naming several parts, or none, gets all parts joined. Changing a title can therefore
+        // change which part is shown.
         string? fullAnswer = qId switch
         {
             "hauptbeschwerde" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.MainComplaint),
@@ -56,21 +56,21 @@ public partial class PatientsViewModel : ObservableObject
             "childhood_diseases" => dto.StatusQuo?.Childhood?.Diseases is { } d ? JoinNonEmpty(", ", d.ToArray()) : null,
             "childhood_trauma" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Childhood?.Trauma),
             "body_joints" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Body?.Joints),
-            "body_veins_bladder" => qTitle.IndexOf("Blase", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Niere", StringComparison.OrdinalIgnoreCase) >= 0
+            "body_veins_bladder" => (qTitle.IndexOf("Blase", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Niere", StringComparison.OrdinalIgnoreCase) >= 0) && qTitle.IndexOf("Venen", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Beine", StringComparison.OrdinalIgnoreCase) < 0
                 ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.Body?.Bladder)
-                : (qTitle.IndexOf("Venen", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Beine", StringComparison.OrdinalIgnoreCase) >= 0
+                : ((qTitle.IndexOf("Venen", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Beine", StringComparison.OrdinalIgnoreCase) >= 0) && qTitle.IndexOf("Blase", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Niere", StringComparison.OrdinalIgnoreCase) < 0
                     ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.Body?.Veins)
                     : JoinNonEmpty(" | ", dto.StatusQuo?.Body?.Veins, dto.StatusQuo?.Body?.Bladder)),
-            "gen_weight" => qTitle.IndexOf("Abnahm", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Verlust", StringComparison.OrdinalIgnoreCase) >= 0
+            "gen_weight" => (qTitle.IndexOf("Abnahm", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Verlust", StringComparison.OrdinalIgnoreCase) >= 0) && qTitle.IndexOf("Zunahme", StringComparison.OrdinalIgnoreCase) < 0
                 ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.BodyDetails?.WeightLoss)
-                : (qTitle.IndexOf("Zunahme", StringComparison.OrdinalIgnoreCase) >= 0
+                : (qTitle.IndexOf("Zunahme", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Abnahm", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Verlust", StringComparison.OrdinalIgnoreCase) < 0
                     ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.BodyDetails?.WeightGain)
                     : JoinNonEmpty(" | ", dto.StatusQuo?.BodyDetails?.WeightLoss, dto.StatusQuo?.BodyDetails?.WeightGain)),
-            "gen_sweat_temp" => qTitle.IndexOf("Schweiß", StringComparison.OrdinalIgnoreCase) >= 0
+            "gen_sweat_temp" => qTitle.IndexOf("Schweiß", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Temp", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Durst", StringComparison.OrdinalIgnoreCase) < 0
                 ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.BodyDetails?.NightSweat)
-                : (qTitle.IndexOf("Temp", StringComparison.OrdinalIgnoreCase) >= 0
+                : (qTitle.IndexOf("Temp", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Schweiß", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Durst", StringComparison.OrdinalIgnoreCase) < 0
                     ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.BodyDetails?.Temp)
-                    : (qTitle.IndexOf("Durst", StringComparison.OrdinalIgnoreCase) >= 0
+                    : (qTitle.IndexOf("Durst", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Schweiß", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Temp", StringComparison.OrdinalIgnoreCase) < 0
                         ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.BodyDetails?.Thirst)
                         : JoinNonEmpty(" | ", dto.StatusQuo?.BodyDetails?.NightSweat, dto.StatusQuo?.BodyDetails?.Temp, dto.StatusQuo?.BodyDetails?.Thirst))),
             "gyn_cycle" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Gyn?.Cycle),
@@ -81,9 +81,9 @@ public partial class PatientsViewModel : ObservableObject
             "pets_past" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Pets?.PastPets),
             "diet_type" => NullIfEmptyOrPlaceholder(dto.StatusQuo?.Nutrition?.Type),
             "diet_info_allergies" => JoinNonEmpty(" | ", dto.StatusQuo?.Nutrition?.Details, dto.StatusQuo?.Nutrition?.Allergies),
-            "diet_water_alcohol" => qTitle.IndexOf("Trink", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Wasser", StringComparison.OrdinalIgnoreCase) >= 0
+            "diet_water_alcohol" => (qTitle.IndexOf("Trink", StringComparison.OrdinalIgnoreCase) >= 0 || qTitle.IndexOf("Wasser", StringComparison.OrdinalIgnoreCase) >= 0) && qTitle.IndexOf("Alkohol", StringComparison.OrdinalIgnoreCase) < 0
                 ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.Nutrition?.Water)
-                : (qTitle.IndexOf("Alkohol", StringComparison.OrdinalIgnoreCase) >= 0
+                : (qTitle.IndexOf("Alkohol", StringComparison.OrdinalIgnoreCase) >= 0 && qTitle.IndexOf("Trink", StringComparison.OrdinalIgnoreCase) < 0 && qTitle.IndexOf("Wasser", StringComparison.OrdinalIgnoreCase) < 0
                     ? NullIfEmptyOrPlaceholder(dto.StatusQuo?.Nutrition?.Alcohol?.Type)
                     : JoinNonEmpty(" | ", dto.StatusQuo?.Nutrition?.Water, dto.StatusQuo?.Nutrition?.Alcohol?.Type)),
             "diet_freq" => JoinNonEmpty(", ", dto.StatusQuo?.Nutrition?.FreqFruit, dto.StatusQuo?.Nutrition?.FreqVeg, dto.StatusQuo?.Nutrition?.FreqMeat),
