@@ -226,13 +226,14 @@ public partial class PdfGenerationService
                                     ibanClean + "\n" +
                                     "EUR" + amountStr + "\n" +
                                     "\n" +
+                                    "\n" +
                                     remittance + "\n" +
                                     "\n";
 
                                 using (var qrGenerator = new QRCoder.QRCodeGenerator())
                                 {
                                     // Use Err Correction Level M (15%)
-                                    using (var qrData = qrGenerator.CreateQrCode(epcQr, QRCoder.QRCodeGenerator.ECCLevel.M))
+                                    using (var qrData = qrGenerator.CreateQrCode(epcQr, QRCoder.QRCodeGenerator.ECCLevel.M, forceUtf8: true))
                                     {
                                         using (var pngCode = new QRCoder.PngByteQRCode(qrData))
                                         {
