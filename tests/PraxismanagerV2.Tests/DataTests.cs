@@ -308,4 +308,15 @@ public class DataTests : IDisposable
         var tx = Assert.Single(Mt940StatementParser.Parse(mt940, "auszug.sta").Transactions);
         Assert.Equal(("E2E-4711", "RE-2026-0042 Erika Muster"), (tx.EndToEndRef, tx.Purpose));
     }
+
+    // On a fresh install the app data folder does not exist yet; the first save creates it.
+    [Fact]
+    public async Task SettingsFile_FirstSaveCreatesTheFolder()
+    {
+        Directory.Delete(UseTempAppData());
+        var settings = new AppSettingsModel();
+        settings.Praxis.ZahlungszielTage = 21;
+        await new SettingsService().SaveSettingsAsync(settings);
+        Assert.Equal(21, (await new SettingsService().LoadSettingsAsync()).Praxis.ZahlungszielTage);
+    }
 }

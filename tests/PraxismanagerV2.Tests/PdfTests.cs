@@ -216,4 +216,28 @@ public class PdfTests
             Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="), new DateTime(2026, 3, 1, 10, 0, 0), "127.0.0.1", "abc123");
         Assert.True(PageCount(Path.Combine(dir, "vertrag.pdf")) >= 1);
     }
+
+    // A built-in question whose title names two topics prints both answers; a therapy report
+    // lists every attachment.
+    [Fact]
+    public async Task FilledAnamnesis_AndTherapyReport_PrintEveryAnswerAndAttachment()
+    {
+        var dir = TempDir();
+        string Text(string name)
+        {
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, name));
+            return string.Concat(pdf.GetPages().Select(p => p.Text));
+        }
+        var dto = new WebAnamneseDto();
+        dto.StatusQuo.Body.Veins = "Krampfadern";
+        dto.StatusQuo.Body.Bladder = "Blasenschwaeche";
+        await Service().GenerateFilledAnamnesePdfAsync(dto, Path.Combine(dir, "anamnese.pdf"));
+        Assert.Contains("Krampfadern", Text("anamnese.pdf"));
+        Assert.Contains("Blasenschwaeche", Text("anamnese.pdf"));
+
+        var attachments = new List<string> { Path.Combine(dir, "BefundA.pdf"), Path.Combine(dir, "BefundB.pdf") };
+        await Service().GenerateTherapieberichtPdfAsync(new PatientEntity { Vorname = "Erika", Nachname = "Muster" }, "Befund", attachments, Path.Combine(dir, "bericht.pdf"));
+        Assert.Contains("BefundA.pdf", Text("bericht.pdf"));
+        Assert.Contains("BefundB.pdf", Text("bericht.pdf"));
+    }
 }
