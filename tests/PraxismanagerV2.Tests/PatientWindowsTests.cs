@@ -7,8 +7,8 @@ namespace PraxismanagerV2.Tests;
 
 // Report from documentation: the picker lists the notes newest first (showing their text) with the
 // opened one ticked, and hands the ticked ones back in date order, undated ones first. The
-// documentation editor saves text and addenda locked; its drafts and the database live in the app
-// data folder.
+// documentation editor saves text and addenda locked and drops the saved entry's draft; its drafts
+// and the database live in the app data folder.
 [Collection("app data folder")]
 public class PatientWindowsTests
 {
@@ -45,6 +45,7 @@ public class PatientWindowsTests
         editor.AddNachtragCommand.Execute(null);
         editor.Nachtraege[0].Text = "Kontrolle in zwei Wochen";
         Assert.True(editor.HasUnsavedChanges());
+        editor.SaveAutoRecoveryDraft();
         // The command takes the window to close; the test host has no WPF, so it is reached late-bound.
         await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)((dynamic)editor).SaveCommand).ExecuteAsync(null);
 
@@ -55,5 +56,9 @@ public class PatientWindowsTests
         Assert.True(addendum.IsLocked);
         Assert.Equal("Kontrolle in zwei Wochen", addendum.Text);
         Assert.False(reopened.HasUnsavedChanges());
+
+        // The saved entry's draft is gone, so the patient's next new entry starts empty.
+        var next = new DokuEditorViewModel(new PatientNoteEntity { PatientId = patient.Id, Kategorie = "Dokumentation", Inhalt = "{\"Text\":\"\",\"Nachtraege\":[]}" }, patient, null, db, null!, null!, null);
+        Assert.Equal(("", 0), (next.Text, next.Nachtraege.Count));
     }
 }
