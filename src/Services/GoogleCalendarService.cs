@@ -665,7 +665,7 @@ namespace PraxismanagerV2.Services
                 && activeEventIds.Contains(e.Id!));
 
             // Sort by start time
-            allEvents.Sort((a, b) => dtk(a).CompareTo(dtk(b)));
+            allEvents.Sort((a, b) => EventSortKey(a).CompareTo(EventSortKey(b)));
 
             // Single atomic write, so readers never see an empty or partial set.
             _privateEventIds = new HashSet<string>(privateIds);
@@ -899,7 +899,7 @@ namespace PraxismanagerV2.Services
         /// Sort key: the timed start if present, otherwise the parsed all-day date, otherwise
         /// MaxValue so the event sorts last.
         /// </summary>
-        internal static DateTimeOffset dtk(Event ev)
+        internal static DateTimeOffset EventSortKey(Event ev)
         {
             if (ev.Start == null) return DateTimeOffset.MaxValue;
             if (ev.Start.DateTimeDateTimeOffset.HasValue) return ev.Start.DateTimeDateTimeOffset.Value;
