@@ -213,7 +213,7 @@ namespace PraxismanagerV2.Services
         internal static string NormalizeFileName(string fileName) => NormalizeDocKey(fileName);
 
         /// <summary>Die von ParseProfileJson befüllten Snapshot-Listen samt Leseoptionen.</summary>
-        private struct MergeSconvert_result
+        private struct ProfileSnapshotLists
         {
             public System.Text.Json.JsonSerializerOptions jsonOpts;
             public List<AppSettingsModel> localModeSnapshots;
@@ -221,7 +221,7 @@ namespace PraxismanagerV2.Services
         }
 
         /// <summary>Liest ein Einstellungs-JSON und ordnet es den lokalen bzw. übrigen Snapshots zu.</summary>
-        private static void ParseProfileJson(string json, ref MergeSconvert_result result)
+        private static void ParseProfileJson(string json, ref ProfileSnapshotLists result)
         {
             // Blank JSON is ignored. A JSON "null" literal is dropped at the next check.
             if (string.IsNullOrWhiteSpace(json)) return;
