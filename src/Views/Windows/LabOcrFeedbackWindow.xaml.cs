@@ -472,7 +472,7 @@ namespace PraxismanagerV2.Views.Windows
             // Splits a field into runs of at least two letters, digits or @ . - / characters, so
             // an e-mail address or a hyphenated surname stays one token. Runs shorter than minLen
             // after trimming, and words IsPreservedLabTermOrReportDate keeps, are skipped.
-            void dig(string phrase, int minLen = 3)
+            void AddTokens(string phrase, int minLen = 3)
             {
                 if (string.IsNullOrWhiteSpace(phrase)) return;
                 foreach (Match m in Regex.Matches(phrase, @"[\p{L}\p{M}0-9@\.\-/]{2,}"))
@@ -485,17 +485,17 @@ namespace PraxismanagerV2.Views.Windows
 
             if (_patient != null)
             {
-                dig(_patient.Vorname, 2);
-                dig(_patient.Nachname, 2);
-                dig(_patient.Strasse, 3);
-                if (!string.IsNullOrWhiteSpace(_patient.PLZ)) dig(_patient.PLZ, 4);
-                dig(_patient.Ort, 3);
-                dig(_patient.KontaktInfo, 4);
-                dig(_patient.Mobiltelefon, 4);
-                dig(_patient.Email, 4);
-                dig(_patient.Firma, 3);
-                dig(_patient.Hausarzt, 3);
-                dig(_patient.AlternativeInvoiceRecipient, 3);
+                AddTokens(_patient.Vorname, 2);
+                AddTokens(_patient.Nachname, 2);
+                AddTokens(_patient.Strasse, 3);
+                if (!string.IsNullOrWhiteSpace(_patient.PLZ)) AddTokens(_patient.PLZ, 4);
+                AddTokens(_patient.Ort, 3);
+                AddTokens(_patient.KontaktInfo, 4);
+                AddTokens(_patient.Mobiltelefon, 4);
+                AddTokens(_patient.Email, 4);
+                AddTokens(_patient.Firma, 3);
+                AddTokens(_patient.Hausarzt, 3);
+                AddTokens(_patient.AlternativeInvoiceRecipient, 3);
 
                 if (_patient.Geburtstag.HasValue)
                 {
@@ -528,12 +528,12 @@ namespace PraxismanagerV2.Views.Windows
                     using var doc = JsonDocument.Parse(settingsJson);
                     if (doc.RootElement.TryGetProperty("Praxis", out var praxisProp))
                     {
-                        if (praxisProp.TryGetProperty("PraxisName", out var v)) dig(v.GetString(), 3);
-                        if (praxisProp.TryGetProperty("Inhaber", out var v2)) dig(v2.GetString(), 3);
-                        if (praxisProp.TryGetProperty("Strasse", out var v3)) dig(v3.GetString(), 3);
-                        if (praxisProp.TryGetProperty("PlzOrt", out var v4)) dig(v4.GetString(), 3);
-                        if (praxisProp.TryGetProperty("Telefon", out var v5)) dig(v5.GetString(), 4);
-                        if (praxisProp.TryGetProperty("Email", out var v6)) dig(v6.GetString(), 4);
+                        if (praxisProp.TryGetProperty("PraxisName", out var v)) AddTokens(v.GetString(), 3);
+                        if (praxisProp.TryGetProperty("Inhaber", out var v2)) AddTokens(v2.GetString(), 3);
+                        if (praxisProp.TryGetProperty("Strasse", out var v3)) AddTokens(v3.GetString(), 3);
+                        if (praxisProp.TryGetProperty("PlzOrt", out var v4)) AddTokens(v4.GetString(), 3);
+                        if (praxisProp.TryGetProperty("Telefon", out var v5)) AddTokens(v5.GetString(), 4);
+                        if (praxisProp.TryGetProperty("Email", out var v6)) AddTokens(v6.GetString(), 4);
                     }
                 }
             }
