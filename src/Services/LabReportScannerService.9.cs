@@ -430,28 +430,28 @@ namespace PraxismanagerV2.Services
                 }
 
                 // Generischer Tabellenzeilen-Parser
-                if (TryParseGenericLabRow(textAfterOcrFix, addedParams, out var item3, refBeforeValueLayout))
+                if (TryParseGenericLabRow(textAfterOcrFix, addedParams, out var genericItem, refBeforeValueLayout))
                 {
                     // The generic parser can report success without an item; such a line is
                     // skipped.
-                    if (item3 == null) continue;
+                    if (genericItem == null) continue;
                     if (!string.IsNullOrWhiteSpace(rawOptMin) || !string.IsNullOrWhiteSpace(rawOptMax))
                     {
-                        item3.OptMin = rawOptMin;
-                        item3.OptMax = rawOptMax;
+                        genericItem.OptMin = rawOptMin;
+                        genericItem.OptMax = rawOptMax;
                     }
 
                     // Datumsspalten-Werte auch bei generischen Tabellenparametern übernehmen
                     if (lineDateValues.Count > 0)
                     {
-                        item3.ValuesByDate = lineDateValues;
+                        genericItem.ValuesByDate = lineDateValues;
 
                         var latestDate = lineDateOrder.Count > 0 ? lineDateOrder[0] : (newestFirst
                             ? lineDateValues.Keys.OrderByDescending(k => k).First()
                             : lineDateValues.Keys.OrderBy(k => k).First());
                         // Date columns override the value the generic parser read from the row
                         // text.
-                        item3.Value = lineDateValues[latestDate];
+                        genericItem.Value = lineDateValues[latestDate];
 
                         if (lineDateValues.Count > 1 || (lineDateValues.Count == 1 && hasExplicitDateLine))
                         {
@@ -460,15 +460,15 @@ namespace PraxismanagerV2.Services
                                 ? lineDateValues.OrderByDescending(k => k.Key)
                                 : lineDateValues.OrderBy(k => k.Key);
                             string valuesStr = string.Join(" | ", orderedDates.Select(kv => $"{kv.Key:dd.MM.yy}: {kv.Value}"));
-                            item3.SourceLine = textAfterOcrFix + "  [" + valuesStr + "]";
+                            genericItem.SourceLine = textAfterOcrFix + "  [" + valuesStr + "]";
                         }
                     }
-                    item3.RefreshEvaluation();
+                    genericItem.RefreshEvaluation();
 
-                    result.Add(item3);
+                    result.Add(genericItem);
                     // Generic names are recorded too, so a later line with the same name is
                     // treated as a repeat.
-                    addedParams.Add(item3.ParameterName);
+                    addedParams.Add(genericItem.ParameterName);
                     lastParamLineIndex = i;
                 }
             }
