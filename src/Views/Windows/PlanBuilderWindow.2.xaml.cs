@@ -165,10 +165,10 @@ public partial class PlanBuilderWindow
                                 }
                                 if (item.Subtitle.Contains("PZN:"))
                                 {
-                                    string text2 = item.Subtitle.Split('|').FirstOrDefault((string x) => x.Contains("PZN:"));
-                                    if (text2 != null)
+                                    string pznPart = item.Subtitle.Split('|').FirstOrDefault((string x) => x.Contains("PZN:"));
+                                    if (pznPart != null)
                                     {
-                                        item.PZN = text2.Replace("PZN:", "").Trim();
+                                        item.PZN = pznPart.Replace("PZN:", "").Trim();
                                     }
                                 }
                                 item.Subtitle = "";
