@@ -310,20 +310,20 @@ public partial class PatientsViewModel
 
                     if (!string.IsNullOrWhiteSpace(SelectedPatient.Email))
                     {
-                        var result2 = PraxismanagerV2.Views.Windows.AppDialog.Show(
+                        var sendAnswer = PraxismanagerV2.Views.Windows.AppDialog.Show(
                             $"Möchtest du die Sammelrechnung {newInvNum} jetzt direkt per E-Mail an {SelectedPatient.Email} senden?\n\n" +
                             "(Das E-Mail-Fenster öffnet sich mit deiner E-Mail-Vorlage, wo du den Text vor dem Versand noch anpassen kannst)",
                             "Sammelrechnung versenden",
                             System.Windows.MessageBoxButton.YesNo,
                             System.Windows.MessageBoxImage.Question);
 
-                        if (result2 == System.Windows.MessageBoxResult.Yes)
+                        if (sendAnswer == System.Windows.MessageBoxResult.Yes)
                         {
                             // DSGVO-Einwilligung sicherstellen (E-Mail ist personenbezogenes Datum)
-                            if (!await CheckEmailConsentAsync()) result2 = System.Windows.MessageBoxResult.No;
+                            if (!await CheckEmailConsentAsync()) sendAnswer = System.Windows.MessageBoxResult.No;
                         }
 
-                        if (result2 == System.Windows.MessageBoxResult.Yes)
+                        if (sendAnswer == System.Windows.MessageBoxResult.Yes)
                         {
                             var attachmentsList = new List<string> { finalPdfPath };
                             if (hasXml) attachmentsList.Add(xmlPath);
