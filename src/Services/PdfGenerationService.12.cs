@@ -65,7 +65,7 @@ namespace PraxismanagerV2.Services
             {
                 // This column definition must declare the same five columns that xcy labels and
                 // each row fills.
-                table.ColumnsDefinition(PdfGenerationService.cgx.wso ?? (PdfGenerationService.cgx.wso = new Action<TableColumnsDefinitionDescriptor>(PdfGenerationService.cgx.wrf.wwl)));
+                table.ColumnsDefinition(PdfGenerationService.ColumnLayouts.MemberTableColumns ?? (PdfGenerationService.ColumnLayouts.MemberTableColumns = new Action<TableColumnsDefinitionDescriptor>(PdfGenerationService.ColumnLayouts.Instance.DefineMemberTable)));
                 table.Header(this.xcc ?? (this.xcc = new Action<TableCellDescriptor>(this.xcy)));
                 int index = 0;
                 foreach (CourseParticipantPrintRow row in this.xbw.rows)

@@ -14,7 +14,7 @@ namespace PraxismanagerV2.Services
             {
                 // QuestPDF fills cells left to right and wraps by column count. Each row must emit
                 // exactly as many cells as defined here, in header order, or later rows shift.
-                table.ColumnsDefinition(cgx.wrf.wys);
+                table.ColumnsDefinition(ColumnLayouts.Instance.DefineFiveColumnDetail);
                 table.Header(ComposeOpenInvoicesHeader);
 
                 // With no open invoices, only the header is rendered.
@@ -70,7 +70,7 @@ namespace PraxismanagerV2.Services
 
             internal void ComposeCommissionsTable(TableDescriptor table)
             {
-                table.ColumnsDefinition(cgx.wrf.wyt);
+                table.ColumnsDefinition(ColumnLayouts.Instance.DefineSixColumns);
                 table.Header(ComposeCommissionsHeader);
 
                 foreach (CommissionEntity commission in periodCommissions)

@@ -10,17 +10,17 @@ namespace PraxismanagerV2.Services;
 // Closure objects and cached delegates that the split pieces name.
 public partial class PdfGenerationService
 {
-    // Shared lambda holder: one instance (wrf) and the cached column definitions.
-    private sealed class cgx
+    // Shared lambda holder: one shared Instance and the cached column definitions.
+    private sealed class ColumnLayouts
     {
-        public static readonly cgx wrf = new cgx();
-        public static Action<TableColumnsDefinitionDescriptor> wso;
-        public static Action<TableColumnsDefinitionDescriptor> wus;
+        public static readonly ColumnLayouts Instance = new ColumnLayouts();
+        public static Action<TableColumnsDefinitionDescriptor> MemberTableColumns;
+        public static Action<TableColumnsDefinitionDescriptor> ThreeColumns;
 
-        internal void wwl(TableColumnsDefinitionDescriptor c) => DefineMemberTableColumns(c);
-        internal void wyp(TableColumnsDefinitionDescriptor c) => DefineThreeColumnLayout(c);
-        internal void wys(TableColumnsDefinitionDescriptor c) => DefineFiveColumnDetailLayout(c);
-        internal void wyt(TableColumnsDefinitionDescriptor c) => DefineSixColumnLayout(c);
+        internal void DefineMemberTable(TableColumnsDefinitionDescriptor c) => DefineMemberTableColumns(c);
+        internal void DefineThreeColumns(TableColumnsDefinitionDescriptor c) => DefineThreeColumnLayout(c);
+        internal void DefineFiveColumnDetail(TableColumnsDefinitionDescriptor c) => DefineFiveColumnDetailLayout(c);
+        internal void DefineSixColumns(TableColumnsDefinitionDescriptor c) => DefineSixColumnLayout(c);
     }
 
     // One bar pair of the year comparison chart.

@@ -21,7 +21,7 @@ public partial class PdfGenerationService
         {
             // The ??= creates each delegate on first use and then reuses the cached instance on
             // later calls.
-            table.ColumnsDefinition(cgx.wus ??= new System.Action<TableColumnsDefinitionDescriptor>(cgx.wrf.wyp));
+            table.ColumnsDefinition(ColumnLayouts.ThreeColumns ??= new System.Action<TableColumnsDefinitionDescriptor>(ColumnLayouts.Instance.DefineThreeColumns));
             table.Header(xsk ??= new System.Action<TableCellDescriptor>(xuu));
             // Start from the practice-wide VAT mode. A missing value becomes empty so the Contains
             // checks below never see null.
