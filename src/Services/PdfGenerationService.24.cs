@@ -35,7 +35,7 @@ namespace PraxismanagerV2.Services
 
                 col.Item().PaddingBottom(5).Text("3. EÜR Zusammenfassung")
                     .FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor);
-                col.Item().PaddingBottom(10).Table(xut);
+                col.Item().PaddingBottom(10).Table(ComposeJournalTable);
 
                 if (!isPractitionerFiltered)
                 {

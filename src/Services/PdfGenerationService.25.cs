@@ -9,7 +9,7 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
             // The axis is 65pt tall with a 10pt spacer below it. This matches the chart's 65pt bar
             // area and 10pt label row, so the value labels line up with the plot and not with the
             // bar captions.
-            QuestPDF.Fluent.ColumnExtensions.Column(QuestPDF.Fluent.ConstrainedExtensions.Height(yAxis.Item(), 65f, QuestPDF.Infrastructure.Unit.Point), xsa ?? (xsa = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildYAxisLabels)));
+            QuestPDF.Fluent.ColumnExtensions.Column(QuestPDF.Fluent.ConstrainedExtensions.Height(yAxis.Item(), 65f, QuestPDF.Infrastructure.Unit.Point), yAxisLabels ?? (yAxisLabels = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildYAxisLabels)));
             QuestPDF.Fluent.ConstrainedExtensions.Height(yAxis.Item(), 10f, QuestPDF.Infrastructure.Unit.Point);
         }
         internal void BuildYAxisLabels(QuestPDF.Fluent.ColumnDescriptor yCol)
@@ -28,11 +28,11 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
             // The grid goes in a plain layer behind the bars. The primary layer holds the bars and
             // labels and determines the size of the stack.
             QuestPDF.Infrastructure.IContainer item = layers.Layer();
-            System.Action<QuestPDF.Fluent.ColumnDescriptor> obj = xsd;
+            System.Action<QuestPDF.Fluent.ColumnDescriptor> obj = gridBackground;
             object obj2;
             if (obj == null)
             {
-                obj2 = (xsd = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildGridBackground));
+                obj2 = (gridBackground = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildGridBackground));
             }
             else
             {
@@ -40,11 +40,11 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
             }
             QuestPDF.Fluent.ColumnExtensions.Column(item, (System.Action<QuestPDF.Fluent.ColumnDescriptor>)obj2);
             QuestPDF.Infrastructure.IContainer item2 = layers.PrimaryLayer();
-            System.Action<QuestPDF.Fluent.ColumnDescriptor> obj3 = xsg;
+            System.Action<QuestPDF.Fluent.ColumnDescriptor> obj3 = chartForeground;
             object obj4;
             if (obj3 == null)
             {
-                obj4 = (xsg = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildChartForeground));
+                obj4 = (chartForeground = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildChartForeground));
             }
             else
             {
@@ -54,7 +54,7 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
         }
         internal void BuildGridBackground(QuestPDF.Fluent.ColumnDescriptor bg)
         {
-            QuestPDF.Fluent.ColumnExtensions.Column(QuestPDF.Fluent.ConstrainedExtensions.Height(bg.Item(), 65f, QuestPDF.Infrastructure.Unit.Point), xsc ?? (xsc = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildGridLines)));
+            QuestPDF.Fluent.ColumnExtensions.Column(QuestPDF.Fluent.ConstrainedExtensions.Height(bg.Item(), 65f, QuestPDF.Infrastructure.Unit.Point), gridLines ?? (gridLines = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildGridLines)));
         }
         internal void BuildGridLines(QuestPDF.Fluent.ColumnDescriptor bgCol)
         {
@@ -69,11 +69,11 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
         internal void BuildChartForeground(QuestPDF.Fluent.ColumnDescriptor fg)
         {
             QuestPDF.Infrastructure.IContainer item = QuestPDF.Fluent.ConstrainedExtensions.Height(fg.Item(), 65f, QuestPDF.Infrastructure.Unit.Point);
-            System.Action<QuestPDF.Fluent.RowDescriptor> obj = xse;
+            System.Action<QuestPDF.Fluent.RowDescriptor> obj = bars;
             object obj2;
             if (obj == null)
             {
-                obj2 = (xse = new System.Action<QuestPDF.Fluent.RowDescriptor>(BuildBars));
+                obj2 = (bars = new System.Action<QuestPDF.Fluent.RowDescriptor>(BuildBars));
             }
             else
             {
@@ -81,11 +81,11 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
             }
             QuestPDF.Fluent.RowExtensions.Row(item, (System.Action<QuestPDF.Fluent.RowDescriptor>)obj2);
             QuestPDF.Infrastructure.IContainer item2 = QuestPDF.Fluent.ConstrainedExtensions.Height(fg.Item(), 10f, QuestPDF.Infrastructure.Unit.Point);
-            System.Action<QuestPDF.Fluent.RowDescriptor> obj3 = xsf;
+            System.Action<QuestPDF.Fluent.RowDescriptor> obj3 = barLabels;
             object obj4;
             if (obj3 == null)
             {
-                obj4 = (xsf = new System.Action<QuestPDF.Fluent.RowDescriptor>(BuildBarLabels));
+                obj4 = (barLabels = new System.Action<QuestPDF.Fluent.RowDescriptor>(BuildBarLabels));
             }
             else
             {
@@ -97,13 +97,13 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
         {
             foreach (System.ValueTuple<string, decimal, decimal> valueTuple in chart2Data)
             {
-                PdfGenerationService.cjg bar = new PdfGenerationService.cjg();
-                bar.xvi = this;
-                bar.d = valueTuple;
+                PdfGenerationService.YearComparisonBar bar = new PdfGenerationService.YearComparisonBar();
+                bar.builder = this;
+                bar.period = valueTuple;
                 // Each period gets an equal share of the width with 3pt of padding on each side.
-                // Bottom alignment makes bars grow upward from the baseline. A new cjg per item
+                // Bottom alignment makes bars grow upward from the baseline. A new YearComparisonBar per item
                 // keeps each bar bound to its own tuple.
-                QuestPDF.Fluent.RowExtensions.Row(QuestPDF.Fluent.AlignmentExtensions.AlignBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(barRow.RelativeItem(1f), 3f, QuestPDF.Infrastructure.Unit.Point)), new System.Action<QuestPDF.Fluent.RowDescriptor>(bar.xvj));
+                QuestPDF.Fluent.RowExtensions.Row(QuestPDF.Fluent.AlignmentExtensions.AlignBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(barRow.RelativeItem(1f), 3f, QuestPDF.Infrastructure.Unit.Point)), new System.Action<QuestPDF.Fluent.RowDescriptor>(bar.ComposeBar));
             }
         }
         internal void BuildBarLabels(QuestPDF.Fluent.RowDescriptor labelRow)

@@ -24,22 +24,22 @@ public partial class PdfGenerationService
     }
 
     // One bar pair of the year comparison chart.
-    private sealed class cjg
+    private sealed class YearComparisonBar
     {
-        public StatisticsReportBuilder xvi;
-        public (string, decimal, decimal) d;
+        public StatisticsReportBuilder builder;
+        public (string, decimal, decimal) period;
 
-        internal void xvj(RowDescriptor row) => xvi.service.ComposeYearComparisonBars(row, xvi.praxis, d, xvi.roundedMax2);
+        internal void ComposeBar(RowDescriptor row) => builder.service.ComposeYearComparisonBars(row, builder.praxis, period, builder.roundedMax2);
     }
 
     private sealed partial class StatisticsReportBuilder
     {
-        public Action<ColumnDescriptor> xsa, xsc, xsd, xsg;
-        public Action<RowDescriptor> xse, xsf;
-        public Action<TableCellDescriptor> xsk;
-        public Func<StammdatenProfil, bool> xsl;
+        public Action<ColumnDescriptor> yAxisLabels, gridLines, gridBackground, chartForeground;
+        public Action<RowDescriptor> bars, barLabels;
+        public Action<TableCellDescriptor> journalHeader;
+        public Func<StammdatenProfil, bool> isSelectedProfile;
 
-        internal void xuu(TableCellDescriptor h)
+        internal void ComposeJournalHeader(TableCellDescriptor h)
         {
             h.Cell().BorderBottom(1f).BorderColor(colorLine).PaddingBottom(4).Text("POSITION").FontColor(colorTextMuted).SemiBold().FontSize(6.5f);
             h.Cell().BorderBottom(1f).BorderColor(colorLine).PaddingBottom(4).Text("BUCHUNGSHINWEIS").FontColor(colorTextMuted).SemiBold().FontSize(6.5f);

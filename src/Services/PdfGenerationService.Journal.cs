@@ -17,12 +17,12 @@ public partial class PdfGenerationService
         /// hint, amount), so a row with more or fewer cells shifts all later rows out of their
         /// columns.
         /// </summary>
-        internal void xut(TableDescriptor table)
+        internal void ComposeJournalTable(TableDescriptor table)
         {
             // The ??= creates each delegate on first use and then reuses the cached instance on
             // later calls.
             table.ColumnsDefinition(ColumnLayouts.ThreeColumns ??= new System.Action<TableColumnsDefinitionDescriptor>(ColumnLayouts.Instance.DefineThreeColumns));
-            table.Header(xsk ??= new System.Action<TableCellDescriptor>(xuu));
+            table.Header(journalHeader ??= new System.Action<TableCellDescriptor>(ComposeJournalHeader));
             // Start from the practice-wide VAT mode. A missing value becomes empty so the Contains
             // checks below never see null.
             var taxMode = praxis.UmsatzsteuerBefreiung ?? string.Empty;
@@ -30,7 +30,7 @@ public partial class PdfGenerationService
             // practice setting, and so does a profile with a blank value.
             if (profileId != "ALL" && profileId != "MAIN")
             {
-                var prof = praxis.ZusatzProfile?.FirstOrDefault(xsl ??= new System.Func<StammdatenProfil, bool>(IsSelectedProfile));
+                var prof = praxis.ZusatzProfile?.FirstOrDefault(isSelectedProfile ??= new System.Func<StammdatenProfil, bool>(IsSelectedProfile));
                 if (!string.IsNullOrWhiteSpace(prof?.UmsatzsteuerBefreiung))
                 {
                     taxMode = prof.UmsatzsteuerBefreiung;
