@@ -27,30 +27,8 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
         {
             // The grid goes in a plain layer behind the bars. The primary layer holds the bars and
             // labels and determines the size of the stack.
-            QuestPDF.Infrastructure.IContainer item = layers.Layer();
-            System.Action<QuestPDF.Fluent.ColumnDescriptor> obj = gridBackground;
-            object obj2;
-            if (obj == null)
-            {
-                obj2 = (gridBackground = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildGridBackground));
-            }
-            else
-            {
-                obj2 = obj;
-            }
-            QuestPDF.Fluent.ColumnExtensions.Column(item, (System.Action<QuestPDF.Fluent.ColumnDescriptor>)obj2);
-            QuestPDF.Infrastructure.IContainer item2 = layers.PrimaryLayer();
-            System.Action<QuestPDF.Fluent.ColumnDescriptor> obj3 = chartForeground;
-            object obj4;
-            if (obj3 == null)
-            {
-                obj4 = (chartForeground = new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildChartForeground));
-            }
-            else
-            {
-                obj4 = obj3;
-            }
-            QuestPDF.Fluent.ColumnExtensions.Column(item2, (System.Action<QuestPDF.Fluent.ColumnDescriptor>)obj4);
+            QuestPDF.Fluent.ColumnExtensions.Column(layers.Layer(), gridBackground ??= new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildGridBackground));
+            QuestPDF.Fluent.ColumnExtensions.Column(layers.PrimaryLayer(), chartForeground ??= new System.Action<QuestPDF.Fluent.ColumnDescriptor>(BuildChartForeground));
         }
         internal void BuildGridBackground(QuestPDF.Fluent.ColumnDescriptor bg)
         {
@@ -68,30 +46,8 @@ public partial class PdfGenerationService : PraxismanagerV2.Core.Interfaces.IPdf
         }
         internal void BuildChartForeground(QuestPDF.Fluent.ColumnDescriptor fg)
         {
-            QuestPDF.Infrastructure.IContainer item = QuestPDF.Fluent.ConstrainedExtensions.Height(fg.Item(), 65f, QuestPDF.Infrastructure.Unit.Point);
-            System.Action<QuestPDF.Fluent.RowDescriptor> obj = bars;
-            object obj2;
-            if (obj == null)
-            {
-                obj2 = (bars = new System.Action<QuestPDF.Fluent.RowDescriptor>(BuildBars));
-            }
-            else
-            {
-                obj2 = obj;
-            }
-            QuestPDF.Fluent.RowExtensions.Row(item, (System.Action<QuestPDF.Fluent.RowDescriptor>)obj2);
-            QuestPDF.Infrastructure.IContainer item2 = QuestPDF.Fluent.ConstrainedExtensions.Height(fg.Item(), 10f, QuestPDF.Infrastructure.Unit.Point);
-            System.Action<QuestPDF.Fluent.RowDescriptor> obj3 = barLabels;
-            object obj4;
-            if (obj3 == null)
-            {
-                obj4 = (barLabels = new System.Action<QuestPDF.Fluent.RowDescriptor>(BuildBarLabels));
-            }
-            else
-            {
-                obj4 = obj3;
-            }
-            QuestPDF.Fluent.RowExtensions.Row(item2, (System.Action<QuestPDF.Fluent.RowDescriptor>)obj4);
+            QuestPDF.Fluent.RowExtensions.Row(QuestPDF.Fluent.ConstrainedExtensions.Height(fg.Item(), 65f, QuestPDF.Infrastructure.Unit.Point), bars ??= new System.Action<QuestPDF.Fluent.RowDescriptor>(BuildBars));
+            QuestPDF.Fluent.RowExtensions.Row(QuestPDF.Fluent.ConstrainedExtensions.Height(fg.Item(), 10f, QuestPDF.Infrastructure.Unit.Point), barLabels ??= new System.Action<QuestPDF.Fluent.RowDescriptor>(BuildBarLabels));
         }
         internal void BuildBars(QuestPDF.Fluent.RowDescriptor barRow)
         {
