@@ -290,14 +290,14 @@ namespace PraxismanagerV2.Services
                 {
                     foreach (var entry in processedDokus)
                     {
-                        var dokuState = new ciy();
-                        dokuState.xpp = this;
+                        var dokuState = new NotePageScope();
+                        dokuState.merge = this;
                         dokuState.item = entry;
 
                         // A fresh GUID per entry keeps note PDFs in the shared temp folder from
                         // overwriting each other.
                         string dokuPath = Path.Combine(export.tempExtractionDir, $"Doku_{Guid.NewGuid():N}.pdf");
-                        Document.Create(dokuState.xps).GeneratePdf(dokuPath);
+                        Document.Create(dokuState.ComposeNoteDocument).GeneratePdf(dokuPath);
 
                         // Pages can only be copied into another PdfDocument from a document opened
                         // in Import mode.

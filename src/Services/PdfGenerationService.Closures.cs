@@ -52,13 +52,13 @@ public partial class PdfGenerationService
     }
 
     // One note page of the record export.
-    private sealed class ciy
+    private sealed class NotePageScope
     {
-        public PatientenakteMergeContext xpp;
+        public PatientenakteMergeContext merge;
         public (PatientNoteEntity, string, List<string>, List<string>) item;
 
-        internal void xps(IDocumentContainer container) =>
-            container.Page(page => xpp.export.service.ComposeNotePage(page, item, xpp.export.praxis, xpp.export.colorLine, xpp.export.ComposeHeader));
+        internal void ComposeNoteDocument(IDocumentContainer container) =>
+            container.Page(page => merge.export.service.ComposeNotePage(page, item, merge.export.praxis, merge.export.colorLine, merge.export.ComposeHeader));
     }
 
     // Outer scope of the A6 prescription closures (ciq, PracticeAddressBlock).
