@@ -14,11 +14,11 @@ namespace PraxismanagerV2.Services
 {
     public partial class PdfGenerationService
     {
-        private sealed partial class ciq
+        private sealed partial class RezeptLayout
         {
             internal void ComposeRezeptBody(ColumnDescriptor col)
             {
-                col.Item().PaddingBottom(4).Height(60).Layers(xoa.xny);
+                col.Item().PaddingBottom(4).Height(60).Layers(scope.headerLayers);
                 col.Item().PaddingHorizontal(0.2f, Unit.Centimetre).Column(ComposeRezeptPages);
             }
 
@@ -26,10 +26,10 @@ namespace PraxismanagerV2.Services
             {
                 // Trim removes the joining space when one name part is empty, so "" plus "Muster"
                 // gives "Muster".
-                string rpName = (xoa.patient.Vorname + " " + xoa.patient.Nachname).Trim();
+                string rpName = (scope.patient.Vorname + " " + scope.patient.Nachname).Trim();
                 // Each inner list becomes one printed sheet. If the split returns no lists, the
                 // body renders nothing below the top block, not even the patient header.
-                List<List<RezeptItem>> pages = xoa.data.SplitIntoA6Pages(295d);
+                List<List<RezeptItem>> pages = scope.data.SplitIntoA6Pages(295d);
 
                 for (int pIdx = 0; pIdx < pages.Count; pIdx++)
                 {
@@ -39,18 +39,18 @@ namespace PraxismanagerV2.Services
                         innerCol.Item().PageBreak();
                     }
 
-                    innerCol.Item().PaddingBottom(10).BorderBottom(0.5f).BorderColor(xoa.colorLine).PaddingBottom(4).Row(row =>
+                    innerCol.Item().PaddingBottom(10).BorderBottom(0.5f).BorderColor(scope.colorLine).PaddingBottom(4).Row(row =>
                     {
                         row.RelativeItem().Column(c =>
                         {
-                            c.Item().Text("VERORDNUNG FÜR").FontSize(5).FontColor(xoa.colorTextMuted).SemiBold();
+                            c.Item().Text("VERORDNUNG FÜR").FontSize(5).FontColor(scope.colorTextMuted).SemiBold();
                             c.Item().Text(rpName).FontSize(typo.BodySize + 1f).FontFamily(typo.BodyFont).FontColor(typo.BodyColor).SemiBold();
-                            if (xoa.patient.Geburtstag.HasValue)
+                            if (scope.patient.Geburtstag.HasValue)
                             {
-                                c.Item().Text($"* {xoa.patient.Geburtstag.Value:dd.MM.yyyy}").FontSize(6.5f).FontColor(xoa.colorTextMuted);
+                                c.Item().Text($"* {scope.patient.Geburtstag.Value:dd.MM.yyyy}").FontSize(6.5f).FontColor(scope.colorTextMuted);
                             }
                         });
-                        row.AutoItem().AlignRight().Column(xoa.xnz);
+                        row.AutoItem().AlignRight().Column(scope.issueDateColumn);
                     });
 
                     innerCol.Item().PaddingTop(4).Row(rpRow =>
@@ -67,7 +67,7 @@ namespace PraxismanagerV2.Services
                         // sheet.
                         if (pages.Count > 1)
                         {
-                            rpRow.AutoItem().AlignBottom().AlignRight().Text($"Blatt {pIdx + 1} von {pages.Count}").FontSize(6).FontColor(xoa.colorTextMuted);
+                            rpRow.AutoItem().AlignBottom().AlignRight().Text($"Blatt {pIdx + 1} von {pages.Count}").FontSize(6).FontColor(scope.colorTextMuted);
                         }
                     });
 
@@ -86,7 +86,7 @@ namespace PraxismanagerV2.Services
                     // the bottom padding.
                     if (i < itemsList.Count - 1)
                     {
-                        container = container.PaddingBottom(6).BorderBottom(0.5f).BorderColor(xoa.colorLine).PaddingBottom(6);
+                        container = container.PaddingBottom(6).BorderBottom(0.5f).BorderColor(scope.colorLine).PaddingBottom(6);
                     }
                     else
                     {
@@ -94,7 +94,7 @@ namespace PraxismanagerV2.Services
                     }
 
                     string effectiveLink = RezeptItem.ResolveEffectiveLink(item.Link, item.VollstaendigeHinweiseDisplay);
-                    byte[] qrBytes = xoa.data.ShowLinksAsQrCode && !string.IsNullOrWhiteSpace(effectiveLink)
+                    byte[] qrBytes = scope.data.ShowLinksAsQrCode && !string.IsNullOrWhiteSpace(effectiveLink)
                         ? RezeptItem.TryGenerateQrPngBytes(effectiveLink)
                         : null;
                     // Empty or missing PNG bytes count as no QR. The item then prints its link as
@@ -116,7 +116,7 @@ namespace PraxismanagerV2.Services
                                     .SemiBold();
                                 if (!string.IsNullOrWhiteSpace(item.FormMengeDisplay))
                                 {
-                                    c.Item().PaddingTop(1).Text(item.FormMengeDisplay).FontSize(6.5f).FontColor(xoa.colorTextMuted);
+                                    c.Item().PaddingTop(1).Text(item.FormMengeDisplay).FontSize(6.5f).FontColor(scope.colorTextMuted);
                                 }
                                 if (!string.IsNullOrWhiteSpace(item.ZusammensetzungDisplay))
                                 {
@@ -128,7 +128,7 @@ namespace PraxismanagerV2.Services
                             {
                                 if (!string.IsNullOrWhiteSpace(item.PZN))
                                 {
-                                    c.Item().Text("PZN: " + item.PZN).FontSize(5.8f).FontColor(xoa.colorTextMuted).AlignRight();
+                                    c.Item().Text("PZN: " + item.PZN).FontSize(5.8f).FontColor(scope.colorTextMuted).AlignRight();
                                 }
                                 if (!string.IsNullOrWhiteSpace(item.KurzDosierungRechtsDisplay))
                                 {
@@ -150,7 +150,7 @@ namespace PraxismanagerV2.Services
                         }
                         if (!string.IsNullOrWhiteSpace(item.VollstaendigeHinweiseDisplay))
                         {
-                            itemCol.Item().PaddingTop(1.5f).Text(item.VollstaendigeHinweiseDisplay).FontSize(6f).Italic().FontColor(xoa.colorTextMuted);
+                            itemCol.Item().PaddingTop(1.5f).Text(item.VollstaendigeHinweiseDisplay).FontSize(6f).Italic().FontColor(scope.colorTextMuted);
                         }
                         // This is the text fallback for the QR code. It prints when QR output is
                         // off, the link is blank or generation produced no bytes.
@@ -170,10 +170,10 @@ namespace PraxismanagerV2.Services
 
             internal void ComposeSignature(ColumnDescriptor sig)
             {
-                sig.Item().Height(0.5f).Background(xoa.colorLine);
+                sig.Item().Height(0.5f).Background(scope.colorLine);
                 // The footer size minus 1 is held between 5 and 7.5, so a large footer style
                 // cannot crowd the signature line.
-                sig.Item().PaddingTop(2).AlignCenter().Text("Datum, Unterschrift (" + xoa.praxis.Inhaber + ")")
+                sig.Item().PaddingTop(2).AlignCenter().Text("Datum, Unterschrift (" + scope.praxis.Inhaber + ")")
                     .FontFamily(typo.FooterFont)
                     .FontSize(Math.Clamp(typo.FooterSize - 1f, 5f, 7.5f))
                     .FontColor(typo.FooterColor);
@@ -182,7 +182,7 @@ namespace PraxismanagerV2.Services
             internal void ComposePracticeAddress(ColumnDescriptor addrCol)
             {
                 // If no practice name is set, the owner's name is used instead.
-                string name = !string.IsNullOrWhiteSpace(xoa.praxis.PraxisName) ? xoa.praxis.PraxisName : xoa.praxis.Inhaber;
+                string name = !string.IsNullOrWhiteSpace(scope.praxis.PraxisName) ? scope.praxis.PraxisName : scope.praxis.Inhaber;
                 addrCol.Item().AlignCenter().Text(name)
                     .FontFamily(typo.FooterFont)
                     .FontSize(Math.Clamp(typo.FooterSize + 0.5f, 6f, 8.5f))
@@ -192,13 +192,13 @@ namespace PraxismanagerV2.Services
                 // Only non-blank parts are joined, so no separator dangles. When both parts are
                 // blank, the address line is omitted.
                 var addressParts = new List<string>();
-                if (!string.IsNullOrWhiteSpace(xoa.praxis.Strasse))
+                if (!string.IsNullOrWhiteSpace(scope.praxis.Strasse))
                 {
-                    addressParts.Add(xoa.praxis.Strasse);
+                    addressParts.Add(scope.praxis.Strasse);
                 }
-                if (!string.IsNullOrWhiteSpace(xoa.praxis.PlzOrt))
+                if (!string.IsNullOrWhiteSpace(scope.praxis.PlzOrt))
                 {
-                    addressParts.Add(xoa.praxis.PlzOrt);
+                    addressParts.Add(scope.praxis.PlzOrt);
                 }
                 string addressLine = string.Join("  •  ", addressParts);
                 if (!string.IsNullOrWhiteSpace(addressLine))
@@ -212,17 +212,17 @@ namespace PraxismanagerV2.Services
                 // Contact parts follow the same rule as the address: blanks are skipped and an
                 // empty result prints no line.
                 var contactParts = new List<string>();
-                if (!string.IsNullOrWhiteSpace(xoa.praxis.Telefon))
+                if (!string.IsNullOrWhiteSpace(scope.praxis.Telefon))
                 {
-                    contactParts.Add("Tel: " + xoa.praxis.Telefon);
+                    contactParts.Add("Tel: " + scope.praxis.Telefon);
                 }
-                if (!string.IsNullOrWhiteSpace(xoa.praxis.Email))
+                if (!string.IsNullOrWhiteSpace(scope.praxis.Email))
                 {
-                    contactParts.Add(xoa.praxis.Email);
+                    contactParts.Add(scope.praxis.Email);
                 }
-                if (!string.IsNullOrWhiteSpace(xoa.praxis.Webseite))
+                if (!string.IsNullOrWhiteSpace(scope.praxis.Webseite))
                 {
-                    contactParts.Add(xoa.praxis.Webseite);
+                    contactParts.Add(scope.praxis.Webseite);
                 }
                 string contactLine = string.Join("  |  ", contactParts);
                 if (!string.IsNullOrWhiteSpace(contactLine))

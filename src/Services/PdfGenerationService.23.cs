@@ -18,13 +18,13 @@ namespace PraxismanagerV2.Services
             internal void BuildAddressColumn(ColumnDescriptor addrCol)
             {
                 // Falls back to the owner's name when no practice name is set.
-                string practiceName = !string.IsNullOrWhiteSpace(xqn.praxis.PraxisName) ? xqn.praxis.PraxisName : xqn.praxis.Inhaber;
+                string practiceName = !string.IsNullOrWhiteSpace(scope.praxis.PraxisName) ? scope.praxis.PraxisName : scope.praxis.Inhaber;
                 addrCol.Item().AlignCenter().Text(practiceName)
                     .FontFamily(typo.FooterFont).FontSize(typo.FooterSize + 1f).FontColor(typo.TitleColor).SemiBold();
 
                 var addressParts = new List<string>();
-                if (!string.IsNullOrWhiteSpace(xqn.praxis.Strasse)) addressParts.Add(xqn.praxis.Strasse);
-                if (!string.IsNullOrWhiteSpace(xqn.praxis.PlzOrt)) addressParts.Add(xqn.praxis.PlzOrt);
+                if (!string.IsNullOrWhiteSpace(scope.praxis.Strasse)) addressParts.Add(scope.praxis.Strasse);
+                if (!string.IsNullOrWhiteSpace(scope.praxis.PlzOrt)) addressParts.Add(scope.praxis.PlzOrt);
                 // Separators appear only between parts that are present. With neither street nor
                 // city, the line is left out entirely.
                 string addressLine = string.Join("  •  ", addressParts);
@@ -35,9 +35,9 @@ namespace PraxismanagerV2.Services
                 }
 
                 var contactParts = new List<string>();
-                if (!string.IsNullOrWhiteSpace(xqn.praxis.Telefon)) contactParts.Add("Tel: " + xqn.praxis.Telefon);
-                if (!string.IsNullOrWhiteSpace(xqn.praxis.Email)) contactParts.Add(xqn.praxis.Email);
-                if (!string.IsNullOrWhiteSpace(xqn.praxis.Webseite)) contactParts.Add(xqn.praxis.Webseite);
+                if (!string.IsNullOrWhiteSpace(scope.praxis.Telefon)) contactParts.Add("Tel: " + scope.praxis.Telefon);
+                if (!string.IsNullOrWhiteSpace(scope.praxis.Email)) contactParts.Add(scope.praxis.Email);
+                if (!string.IsNullOrWhiteSpace(scope.praxis.Webseite)) contactParts.Add(scope.praxis.Webseite);
                 // The contact line is omitted when phone, email and website are all blank.
                 string contactLine = string.Join("  |  ", contactParts);
                 if (!string.IsNullOrWhiteSpace(contactLine))

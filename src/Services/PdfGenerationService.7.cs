@@ -451,16 +451,16 @@ namespace PraxismanagerV2.Services
         {
             var praxis = praxisProfile ?? GetPraxisSettings();
             var scope = new RezeptPdfScope { service = this, praxis = praxis, patient = patient, data = data, colorLine = "#E2E8F0", colorTextMuted = "#718096" };
-            var rezept = new ciq { xoa = scope, typo = ResolvePdfTypography(praxis, 16f, 10f, 8f, 6.5f) };
+            var rezept = new RezeptLayout { scope = scope, typo = ResolvePdfTypography(praxis, 16f, 10f, 8f, 6.5f) };
             // Top block: the practice logo, or its name when no logo file exists.
-            scope.xny = layers =>
+            scope.headerLayers = layers =>
             {
                 if (!string.IsNullOrWhiteSpace(praxis.LogoPath) && File.Exists(praxis.LogoPath))
                     layers.PrimaryLayer().AlignLeft().Image(praxis.LogoPath).FitArea();
                 else
                     layers.PrimaryLayer().AlignMiddle().Text(praxis.PraxisName).FontFamily(rezept.typo.TitleFont).FontSize(rezept.typo.SubSize).FontColor(rezept.typo.TitleColor).SemiBold();
             };
-            scope.xnz = c => c.Item().AlignRight().Text($"{data.Ausstellungsdatum:dd.MM.yyyy}").FontSize(6.5f).FontColor(scope.colorTextMuted);
+            scope.issueDateColumn = c => c.Item().AlignRight().Text($"{data.Ausstellungsdatum:dd.MM.yyyy}").FontSize(6.5f).FontColor(scope.colorTextMuted);
 
             await Task.Run(() => Document.Create(container => container.Page(page =>
             {

@@ -61,7 +61,7 @@ public partial class PdfGenerationService
             container.Page(page => merge.export.service.ComposeNotePage(page, item, merge.export.praxis, merge.export.colorLine, merge.export.ComposeHeader));
     }
 
-    // Outer scope of the A6 prescription closures (ciq, PracticeAddressBlock).
+    // Outer scope of the A6 prescription closures (RezeptLayout, PracticeAddressBlock).
     private sealed class RezeptPdfScope
     {
         public PdfGenerationService service;
@@ -70,19 +70,19 @@ public partial class PdfGenerationService
         public RezeptData data;
         public string colorLine;
         public string colorTextMuted;
-        public Action<LayersDescriptor> xny;
-        public Action<ColumnDescriptor> xnz;
+        public Action<LayersDescriptor> headerLayers;
+        public Action<ColumnDescriptor> issueDateColumn;
     }
 
-    private sealed partial class ciq
+    private sealed partial class RezeptLayout
     {
-        public RezeptPdfScope xoa;
+        public RezeptPdfScope scope;
         public PdfTypography typo;
     }
 
     private sealed partial class PracticeAddressBlock
     {
-        public RezeptPdfScope xqn;
+        public RezeptPdfScope scope;
         public PdfTypography typo;
     }
 
