@@ -26,9 +26,9 @@ namespace PraxismanagerV2.Services
             return Task.Run(() =>
             {
                 var praxis = GetPraxisSettings();
-                var sheet = new chb
+                var sheet = new CourseSheetBuilder
                 {
-                    xbw = new CourseSheetScope { xbu = this, course = course, rows = rows },
+                    scope = new CourseSheetScope { service = this, course = course, rows = rows },
                     typo = ResolvePdfTypography(praxis),
                     livePraxis = praxis,
                     effectivePraxis = praxis,
@@ -44,7 +44,7 @@ namespace PraxismanagerV2.Services
                     paidCount = rows.Count(IsPaid),
                     extraBlankRows = course.MaxParticipants > rows.Count ? course.MaxParticipants - rows.Count : 0
                 };
-                Document.Create(container => container.Page(sheet.xda)).GeneratePdf(targetPath);
+                Document.Create(container => container.Page(sheet.ComposeSignatureSheetPage)).GeneratePdf(targetPath);
             });
         }
 

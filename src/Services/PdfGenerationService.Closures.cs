@@ -95,65 +95,65 @@ public partial class PdfGenerationService
         public string colorTextMuted;
     }
 
-    // Outer scope of the course sheet closures (chb).
+    // Outer scope of the course sheet closures (CourseSheetBuilder).
     private sealed class CourseSheetScope
     {
-        public PdfGenerationService xbu;
+        public PdfGenerationService service;
         public AppointmentEntity course;
         public List<CourseParticipantPrintRow> rows;
     }
 
     // A header cell collector passed by reference.
-    private struct chc
+    private struct HeaderCells
     {
         public TableCellDescriptor header;
     }
 
     // One participant row of the course sheet.
-    private sealed class chd
+    private sealed class ParticipantNameCell
     {
-        public chb xdk;
+        public CourseSheetBuilder sheet;
         public CourseParticipantPrintRow r;
 
-        internal void xdl(ColumnDescriptor c)
+        internal void ComposeNameColumn(ColumnDescriptor c)
         {
-            c.Item().Text(r.Name).FontSize(8.5f).FontColor(xdk.colorTextMain).SemiBold();
+            c.Item().Text(r.Name).FontSize(8.5f).FontColor(sheet.colorTextMain).SemiBold();
             if (!string.IsNullOrWhiteSpace(r.Contact))
-                c.Item().Text(r.Contact).FontSize(7.2f).FontColor(xdk.colorTextMuted);
+                c.Item().Text(r.Contact).FontSize(7.2f).FontColor(sheet.colorTextMuted);
         }
     }
 
-    private sealed partial class chb
+    private sealed partial class CourseSheetBuilder
     {
-        public CourseSheetScope xbw;
+        public CourseSheetScope scope;
         public PdfTypography typo;
         public PracticeSettingsModel livePraxis;
         public PracticeSettingsModel effectivePraxis;
         public string accent, colorLine, colorTextMain, colorTextMuted;
         public string dateLabel, locationDisplay, capacityText;
         public int paidCount, extraBlankRows;
-        public Action<ColumnDescriptor> xbz, xca, xch, xci, xcj, xcn;
-        public Action<RowDescriptor> xcb, xck;
-        public Action<TableCellDescriptor> xcc;
-        public Action<TableDescriptor> xcd, xcm;
-        public Func<TextStyle, TextStyle> xcg;
+        public Action<ColumnDescriptor> placeAndDate, paymentSummary, header, signaturePlaceAndDate, signatureCount, signatureSheetBody;
+        public Action<RowDescriptor> summaryRow, signatureSummaryRow;
+        public Action<TableCellDescriptor> participantTableHeader;
+        public Action<TableDescriptor> participantTable, signatureTable;
+        public Func<TextStyle, TextStyle> defaultTextStyle;
 
         // Signature sheet summary box: place and date on the left, participant count on the right.
-        internal void xdf(ColumnDescriptor c)
+        internal void ComposeSignaturePlaceAndDate(ColumnDescriptor c)
         {
             c.Item().Text("VERANSTALTUNGSORT & TERMIN").FontSize(7.5f).FontColor(colorTextMuted).SemiBold();
             c.Item().PaddingTop(2f, Unit.Point).Text(locationDisplay).FontSize(8.5f).FontColor(colorTextMain).SemiBold();
             c.Item().PaddingTop(2f, Unit.Point).Text("Termin: " + dateLabel).FontSize(8f).FontColor(colorTextMuted);
         }
 
-        internal void xdg(ColumnDescriptor c)
+        internal void ComposeSignatureCount(ColumnDescriptor c)
         {
             c.Item().AlignRight().Text("TEILNEHMENDE").FontSize(7.5f).FontColor(colorTextMuted).SemiBold();
             c.Item().AlignRight().PaddingTop(2f, Unit.Point).Text(capacityText).FontSize(typo.SubSize).FontFamily(typo.SubFont).FontColor(typo.SubColor).SemiBold();
         }
 
         // Signature table: number, participant, attendance box and a signature field per row.
-        internal void xdh(TableDescriptor table)
+        internal void ComposeSignatureTable(TableDescriptor table)
         {
             table.ColumnsDefinition(c => { c.ConstantColumn(26f); c.RelativeColumn(2.8f); c.ConstantColumn(44f); c.RelativeColumn(2.4f); });
             table.Header(h =>
@@ -161,14 +161,14 @@ public partial class PdfGenerationService
                 foreach (var label in new[] { "Nr.", "Teilnehmer & Kontakt", "Anw.", "Unterschrift" })
                     h.Cell().Background(accent).PaddingVertical(6f, Unit.Point).PaddingHorizontal(6f, Unit.Point).Text(label).FontSize(8f).FontColor(Colors.White).SemiBold();
             });
-            int count = xbw.rows.Count + extraBlankRows;
+            int count = scope.rows.Count + extraBlankRows;
             for (int i = 0; i < count; i++)
             {
-                var row = i < xbw.rows.Count ? xbw.rows[i] : null;
+                var row = i < scope.rows.Count ? scope.rows[i] : null;
                 string background = i % 2 == 1 ? "#FAFBF9" : "#FFFFFF";
                 table.Cell().Background(background).BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).PaddingVertical(9f, Unit.Point).AlignCenter().Text($"{row?.Index ?? i + 1}").FontSize(8f).FontColor(colorTextMuted);
                 var nameCell = table.Cell().Background(background).BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).PaddingVertical(6f, Unit.Point).PaddingHorizontal(6f, Unit.Point);
-                if (row != null) nameCell.Column(new chd { xdk = this, r = row }.xdl); else nameCell.Text("");
+                if (row != null) nameCell.Column(new ParticipantNameCell { sheet = this, r = row }.ComposeNameColumn); else nameCell.Text("");
                 table.Cell().Background(background).BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).AlignCenter().AlignMiddle().Text("☐").FontSize(9f).FontColor(colorTextMuted);
                 table.Cell().Background(background).BorderBottom(0.5f, Unit.Point).BorderColor(colorLine).Text("");
             }
