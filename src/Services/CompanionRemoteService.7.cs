@@ -8,9 +8,9 @@ namespace PraxismanagerV2.Services;
 
 public static partial class CompanionRemoteService
 {
-    private sealed partial class brj
+    private sealed partial class SummaryPdfLayout
     {
-        internal void shf(global::QuestPDF.Fluent.ColumnDescriptor c)
+        internal void ComposeTitleColumn(global::QuestPDF.Fluent.ColumnDescriptor c)
         {
             c.Item().Text("THERAPIE-BEGLEITER · AUSWERTUNG & ZUSAMMENFASSUNG").FontSize(8.5f).Bold().FontColor(primaryColor)
                 .LetterSpacing(0.05f);
@@ -18,7 +18,7 @@ public static partial class CompanionRemoteService
             c.Item().PaddingTop(2f).Text("Patient: " + report.PatientName + "   ·   Zeitraum: " + report.PeriodText).FontSize(9.5f).FontColor(colorTextMuted);
         }
 
-        internal void shg(global::QuestPDF.Fluent.ColumnDescriptor c)
+        internal void ComposePracticeColumn(global::QuestPDF.Fluent.ColumnDescriptor c)
         {
             c.Item().AlignRight().Text(praxis.PraxisName).FontSize(10.5f).SemiBold().FontColor(primaryColor);
             // The owner line prints only when set, so the practice name stands alone otherwise.
@@ -28,12 +28,12 @@ public static partial class CompanionRemoteService
             }
         }
 
-        internal void shh(global::QuestPDF.Fluent.ColumnDescriptor col)
+        internal void ComposeContent(global::QuestPDF.Fluent.ColumnDescriptor col)
         {
             // Each section's delegate is created on first use and kept in its field, so later
             // calls reuse the same instance. Sections print in fixed order: key figures first,
             // then headings 1 to 4.
-            col.Item().PaddingBottom(14f).Row(sgo ?? (sgo = new Action<RowDescriptor>(BuildKpiRow)));
+            col.Item().PaddingBottom(14f).Row(kpiRow ?? (kpiRow = new Action<RowDescriptor>(BuildKpiRow)));
             col.Item().PaddingBottom(6f).Text("1. Befindlichkeits- & Symptomverlauf („Wie geht's dir heute?“)").FontSize(11.5f).Bold().FontColor(primaryColor);
             // Unlike sections 2 to 4, an empty symptom list prints only the heading, with no
             // placeholder text.
