@@ -31,7 +31,7 @@ namespace PraxismanagerV2.ViewModels
         {
             if (settings?.Praxis == null) return;
 
-            // --- AP98 Fix A3/R15: Umsatzsteuer-Befreiung korrekt zurückmappen -----
+            // --- Umsatzsteuer-Befreiung korrekt zurückmappen -----
             var befreiung = settings.Praxis.UmsatzsteuerBefreiung ?? string.Empty;
             // "Kleinunternehmer" is tested first, then "Keine Befreiung". Any other text,
             // including empty, maps to Heilpraktiker, so exactly one of the three flags is true
@@ -64,7 +64,7 @@ namespace PraxismanagerV2.ViewModels
             SetupIban       = settings.Praxis.Iban       ?? string.Empty;
             SetupBank       = settings.Praxis.Bank       ?? string.Empty;
 
-            // --- AP98 Fix A2/R12/R13: Zweiter Geschäftszweig befüllen -------------
+            // --- Zweiter Geschäftszweig befüllen -------------
             if (settings.Praxis.ZusatzProfile != null && settings.Praxis.ZusatzProfile.Count > 0)
             {
                 var z = settings.Praxis.ZusatzProfile[0];
@@ -205,7 +205,7 @@ namespace PraxismanagerV2.ViewModels
 
             if (FirstStartStep == 1)
             {
-                // AP98 Fix A8/R18: Wenn bereits ein Ultra-User existiert, ist "Überspringen" nicht erlaubt
+                // Wenn bereits ein Ultra-User existiert, ist "Überspringen" nicht erlaubt
                 if (SetupHasExistingUltraUsers)
                     return;
                 FirstStartStep = SetupSkipPracticeSteps ? 4 : 2;
@@ -218,7 +218,7 @@ namespace PraxismanagerV2.ViewModels
                 FirstStartStep = 4;
                 return;
             }
-            // Schritt 4 = "Backup-Speicherort": zwingend (kein leerer Pfad) — AP78
+            // Schritt 4 = "Backup-Speicherort": zwingend (kein leerer Pfad)
             if (FirstStartStep == 4)
             {
                 // An empty backup path is replaced by the default folder, so a skip never leaves
@@ -236,7 +236,7 @@ namespace PraxismanagerV2.ViewModels
             }
         }
 
-        // AP61b/AP98 Navigation: Fehlerfall beim Weiterschalten darf NICHT geschluckt werden —
+        // Navigation: Fehlerfall beim Weiterschalten darf NICHT geschluckt werden —
         // sonst wirkt der Klick "unwirksam".
         [RelayCommand]
         private async Task NextSetupStepAsync()
@@ -366,7 +366,7 @@ namespace PraxismanagerV2.ViewModels
                     return;
                 }
 
-                // AP98 Fix A12/R21: Wenn Zweiter Geschäftszweig aktiv, Pflichtfelder prüfen
+                // Wenn Zweiter Geschäftszweig aktiv, Pflichtfelder prüfen
                 if (SetupHasSecondProfile)
                 {
                     if (string.IsNullOrWhiteSpace(SetupProfile2Name) || string.IsNullOrWhiteSpace(SetupProfile2Prefix))
@@ -424,7 +424,7 @@ namespace PraxismanagerV2.ViewModels
         }
 
         /// <summary>
-        /// AP62: Schritt-Chip-Klick im Ersteinrichtungs-Banner.
+        /// Schritt-Chip-Klick im Ersteinrichtungs-Banner.
         /// Ziel-Schritt: 1 Anmeldung · 2 Praxis-Stammdaten · 3 Kontakt & Bank · 4 Backup · 5 E-Mail
         ///
         /// Regeln:
@@ -473,7 +473,7 @@ namespace PraxismanagerV2.ViewModels
             // the step 2 and step 4 checks in the Next handler.
             if (SetupUltraUserVerified && !SetupSkipPracticeSteps)
             {
-                // AP98.g: Ultra-User-Flow ohne Einstellungs-Skip → Nutzer darf frei nach vorn klicken.
+                // Ultra-User-Flow ohne Einstellungs-Skip → Nutzer darf frei nach vorn klicken.
                 ErrorMessage = string.Empty;
                 SuccessMessage = string.Empty;
                 FirstStartStep = targetStep;
@@ -523,7 +523,7 @@ namespace PraxismanagerV2.ViewModels
                 // the copy.
                 var safePath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "PraxismanagerV2", $"praxis_logo_{DateTime.Now:yyyyMMddHHmmss}{ext}");
                 System.IO.File.Copy(dlg.FileName, safePath, true);
-                // AP63.c: Alte Logo-Kopien sofort aufräumen. Nur das aktuell im Setup ausgewählte Logo behalten.
+                // Alte Logo-Kopien sofort aufräumen. Nur das aktuell im Setup ausgewählte Logo behalten.
                 try
                 {
                     // Every other praxis_logo file in the folder is deleted, including one
@@ -577,7 +577,7 @@ namespace PraxismanagerV2.ViewModels
             }
         }
 
-        // AP60e: Öffnet das Hilfe-Fenster zum Gmail-App-Passwort.
+        // Öffnet das Hilfe-Fenster zum Gmail-App-Passwort.
         [RelayCommand]
         private void OpenAppPasswordHelp()
         {
@@ -654,7 +654,7 @@ namespace PraxismanagerV2.ViewModels
         {
             try
             {
-                // AP70.j: Server-Kopie loeschen, damit kein anderer PC mehr mit dieser Verbindung synchronisiert (Doppel-Sync).
+                // Server-Kopie loeschen, damit kein anderer PC mehr mit dieser Verbindung synchronisiert (Doppel-Sync).
                 // Fehlertolerant, blockiert die lokale Trennung nicht (auch wenn der Server nicht erreichbar ist).
                 if (!string.IsNullOrWhiteSpace(SetupLicenseKey))
                     PraxismanagerV2.Services.GoogleServerSync.RemoveAsync(SetupLicenseKey);
@@ -679,7 +679,7 @@ namespace PraxismanagerV2.ViewModels
             ErrorMessage = string.Empty;
             SuccessMessage = string.Empty;
 
-            // AP98.j: Wenn Microsoft 365 aktuell aktiv ist, bevorzuge es für den Test
+            // Wenn Microsoft 365 aktuell aktiv ist, bevorzuge es für den Test
             if (SetupMicrosoftConnected && SetupEnableMicrosoftEmail)
             {
                 IsLoading = true;
