@@ -41,7 +41,7 @@ namespace PraxismanagerV2.Services
             ApplyProfileData(praxis, invoice);
             PraxismanagerV2.Helpers.InvoiceSnapshotHelper.ApplySnapshotToSettings(praxis, invoice);
 
-            // 🚨 BUGFIX 1: Nimm nur echte medizinische Leistungen, keine Termine oder leeren Zeilen!
+            // 🚨 Nimm nur echte medizinische Leistungen, keine Termine oder leeren Zeilen!
             var billableItems = items.Where(i => i.Ziffer != "TERMIN" && i.Ziffer != " " && i.Ziffer != "  " && i.Ziffer != "ADD_BUTTON").ToList();
 
             // ✅ 4. Entkopplung: Snapshot-Daten verwenden!
@@ -87,7 +87,7 @@ namespace PraxismanagerV2.Services
             {
                 var sb = new StringBuilder();
 
-                // 🚨 BUGFIX 3: Invariant-kultureller Output
+                // 🚨 Invariant-kultureller Output
                 var ci = CultureInfo.InvariantCulture;
                 // These are UNTDID 1001 document type codes: 380 is a commercial invoice and 381 a
                 // credit note. Only Zahlart "Storno" produces 381.

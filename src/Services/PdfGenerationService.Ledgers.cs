@@ -75,7 +75,7 @@ public partial class PdfGenerationService : IPdfGenerationService
         }
 
         // ---------------------------------------------------------------------
-        // Phase 3A – Premium anwenden (SSOT aus PraxisSettings.PdfTypography*)
+        // Premium anwenden (SSOT aus PraxisSettings.PdfTypography*)
         // ---------------------------------------------------------------------
         const float defaultTitle = 16f;
         const float defaultSub = 11f;
@@ -190,7 +190,7 @@ public partial class PdfGenerationService : IPdfGenerationService
             || string.Equals(praxis.LicenseTier, "PREMIUM", StringComparison.OrdinalIgnoreCase);
 
         // ---------------------------------------------------------------------
-        // Phase 3A – Premium anwenden (SSOT: PraxisSettings.PdfTypography*)
+        // Premium anwenden (SSOT: PraxisSettings.PdfTypography*)
         // ---------------------------------------------------------------------
         const float defaultTitle = 14f;
         const float defaultSub   = 11f;
@@ -246,7 +246,7 @@ public partial class PdfGenerationService : IPdfGenerationService
         bool hasSms          = isUltra && praxis.AutoReminderSmsEnabled; // E-Mail-Erinnerungen sind für alle Tarife; SMS nur Ultra
 
         // ---------------------------------------------------------------------
-        // Phase 3A – Premium anwenden (SSOT: PraxisSettings.PdfTypography*)
+        // Premium anwenden (SSOT: PraxisSettings.PdfTypography*)
         // ---------------------------------------------------------------------
         const float defaultTitle = 14f;
         const float defaultSub   = 12f;
