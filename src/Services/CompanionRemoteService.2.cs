@@ -295,7 +295,7 @@ namespace PraxismanagerV2.Services
         public List<string> DiaryCategories { get; set; } = CompanionRemoteService.GetDefaultDiaryCategories();
         public List<CompanionPlanItemDto> Items { get; set; } = new List<CompanionPlanItemDto>();
 
-        // Phase 4 erweiterungen
+        // Erweiterungen
         public List<CompanionPassCardDto> PassCards { get; set; } = new List<CompanionPassCardDto>();
         public List<CompanionOpenInvoiceDto> OpenInvoices { get; set; } = new List<CompanionOpenInvoiceDto>();
         public List<CompanionOpenInvoiceDto> PastInvoices { get; set; } = new List<CompanionOpenInvoiceDto>();
@@ -306,7 +306,7 @@ namespace PraxismanagerV2.Services
         public string PayPalMeName { get; set; } = string.Empty;
         public string PatientId { get; set; } = string.Empty;
 
-        // Phase 6: Online Booking & Termin-Kalender
+        // Online Booking & Termin-Kalender
         public string BookingUrl { get; set; } = string.Empty;
         /// <summary>
         /// This has no default, so it stays null when the JSON leaves it out.
