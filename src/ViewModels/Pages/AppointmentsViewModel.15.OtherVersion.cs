@@ -1031,7 +1031,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 }
             }
 
-            // SHIP FIX (rollback fallout): if the local write fails afterwards (Error 9),
+            // Rollback fallout: if the local write fails afterwards (Error 9),
             // the created Google event is deleted again above (rollback). Rebind the
             // assembled local records to "LOCAL" + ExternalId = null, otherwise Google and
             // mirror store disagree beyond the organizer-only rollback limit.
@@ -1046,7 +1046,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 }
                 else
                 {
-                    // New: the ID taken from Google is worthless (SHIP FIX).
+                    // New: the ID taken from Google is worthless.
                     appointment.KalenderExternalId = "LOCAL";
                     appointment.GoogleCalendarId = null;
                     appointment.SourceCalendarId = null;

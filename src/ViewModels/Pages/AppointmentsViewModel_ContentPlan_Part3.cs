@@ -19,7 +19,7 @@ using PraxismanagerV2.Helpers;
 namespace PraxismanagerV2.ViewModels.Pages
 {
     /// <summary>
-    /// Part3 – editieren/verschieben/speichern von Terminen.
+    /// Editieren/verschieben/speichern von Terminen.
     /// </summary>
     public partial class AppointmentsViewModel
     {
