@@ -1,6 +1,6 @@
 namespace PraxismanagerV2.ViewModels.Pages
 {
-    // Types that the invoice editor state in InvoicesViewModel.13.cs names; it holds them only.
+    // Types that the invoice editor state in InvoicesViewModel.EditorState.cs names; it holds them only.
     public enum InvoiceType
     {
         Rechnung
