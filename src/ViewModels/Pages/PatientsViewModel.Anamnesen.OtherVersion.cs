@@ -16,7 +16,7 @@ namespace PraxismanagerV2.ViewModels.Pages
 {
     // Another version of the form-configuration fetch (an API service, server-target and
     // permission helpers the program does not have). It stays out of the build; the config is
-    // fetched by EnsureCategoriesLoadedAsync (PatientsViewModel.28.cs).
+    // fetched by EnsureCategoriesLoadedAsync (PatientsViewModel.PdfExport.cs).
     public partial class PatientsViewModel
     {
         /// <summary>
