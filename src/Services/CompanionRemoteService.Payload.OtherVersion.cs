@@ -8,7 +8,7 @@ using PraxismanagerV2.Core.Models;
 
 namespace PraxismanagerV2.Services
 {
-    // Moved out of CompanionRemoteService.4.cs unchanged: pass cards, invoices and appointments
+    // Moved out of CompanionRemoteService.CreateAndInvoiceSync.cs unchanged: pass cards, invoices and appointments
     // for the companion payload in another version of its schema (PackageId, PassTitle, ...).
     // TryStartRemoteSyncAsync and EnrichPayloadWithAppointmentsAsync do these jobs for the
     // payload the program sends, and CreateOrUpdateAsync hands on to them. Kept out of the build.
