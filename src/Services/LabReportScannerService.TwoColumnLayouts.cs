@@ -413,6 +413,15 @@ public static partial class LabReportScannerService
             ["Alkalische Phosphatase (AP)"] = "35 - 105 (U/l)"
         };
 
+        // Die Verlaufsspalten tragen ihr Datum als Kopfwort über der Spalte (unterhalb des Briefkopfs bis Y 110).
+        string? HistoryColumnDate(Func<NormalizedOcrWord, bool> inColumn) => words
+            .Where(w => w.Y > 110 && IsTestIdentWord(w) && inColumn(w))
+            .OrderBy(w => w.Y)
+            .Select(w => TryParseGermanDate(w.Text.Trim().Replace(',', '.'), out DateTime d) ? d.ToString("dd.MM.yyyy") : null)
+            .FirstOrDefault(d => d != null);
+        string? maxColumnDate = HistoryColumnDate(IsColumnThreeWord);
+        string? minColumnDate = HistoryColumnDate(IsColumnFourWord);
+
         // Finale Wert-Korrektur (Physikalische Logik und verschmierte Werte der PDF-Geschichte)
         for (int i = 0; i < rowCount; i++)
         {
@@ -504,10 +513,10 @@ public static partial class LabReportScannerService
 
             // Dynamische [[DATES:...]] Annotationen hinter den Testparametern
             var dynamicDates = new List<string>();
-            if (!string.IsNullOrWhiteSpace(mx)) dynamicDates.Add($"15.02.2024={NormalizeDecimalString(mx)}");
-            if (!string.IsNullOrWhiteSpace(mn)) dynamicDates.Add($"01.02.2024={NormalizeDecimalString(mn)}");
-            // Empty when neither the max nor the min column has a value, so the line then ends
-            // after the result or the range.
+            if (!string.IsNullOrWhiteSpace(mx) && maxColumnDate != null) dynamicDates.Add($"{maxColumnDate}={NormalizeDecimalString(mx)}");
+            if (!string.IsNullOrWhiteSpace(mn) && minColumnDate != null) dynamicDates.Add($"{minColumnDate}={NormalizeDecimalString(mn)}");
+            // Empty when neither the max nor the min column has a value under a header date, so
+            // the line then ends after the result or the range.
             string datesAnnotation = dynamicDates.Count > 0 ? $"   [[DATES:{string.Join("|", dynamicDates)}]]" : string.Empty;
 
             lines.Add(string.IsNullOrWhiteSpace(range)

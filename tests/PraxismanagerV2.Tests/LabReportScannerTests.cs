@@ -69,6 +69,16 @@ public class LabReportScannerTests
     }
 
     [Fact]
+    public void HistoryColumnsTakeTheDatesOfTheirHeader()
+    {
+        // Identifier-code report: result, then two earlier results under their dates in the header.
+        var lines = (List<string>)Call("BuildTwoLineTestIdentTableLines", Words(
+            ("Untersuchung", 60, 145, 90), ("10.03.2025", 520, 145, 60), ("03.03.2025", 760, 145, 60), ("12.01.2025", 880, 145, 60),
+            ("KREA", 60, 300, 40), ("0,8", 520, 300, 25), ("0,7", 760, 300, 25), ("0,75", 880, 300, 30)))!;
+        Assert.Equal("Kreatinin   0,8   0.57 - 0.9 (mg/dl)   [[DATES:03.03.2025=0,7|12.01.2025=0,75]]", Assert.Single(lines));
+    }
+
+    [Fact]
     public void ValueUnitAndRangeRules()
     {
         // A value below the detection limit keeps its comparator; the second bound is the range.
