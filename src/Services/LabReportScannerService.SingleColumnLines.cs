@@ -617,7 +617,7 @@ namespace PraxismanagerV2.Services
                         // becomes "3 - 10 (".
                         normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b(\d+)\s+[iIl|][0Oo](?=\s*\(|\b)", "$1 - 10");
                         normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b11[.,]5\s*[-–—]?\s*[I1l][sS5][.,]?[sS5]\b", "11.5 - 15.5");
-                        normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b[sS5][0Oo]\s*[-–—]\s*100\b", "80 - 100");
+                        normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b[sS][0Oo]\s*[-–—]\s*100\b", "80 - 100");
                         normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b[tI1l][sS5][0Oo]\s*[-–—]\s*400\b", "150 - 400");
                         normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b[I1l][sS5]\s*[-–—]\s*150\b", "15 - 150");
                         normStr = System.Text.RegularExpressions.Regex.Replace(normStr, @"\b6[.,]44\s*\(\s*(?:%|96)\s*\)", "5.44 (%)");

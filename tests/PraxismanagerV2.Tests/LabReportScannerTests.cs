@@ -79,6 +79,16 @@ public class LabReportScannerTests
     }
 
     [Fact]
+    public void GridRowKeepsItsNormRange()
+    {
+        // Grid report: test name, norm range, and the value under the report date.
+        var lines = (List<string>)Call("BuildSingleColumnLines", Words(
+            ("Testbezeichnung", 60, 200, 110), ("Normwerte", 400, 200, 70), ("15.02.24", 600, 200, 55),
+            ("Kreatinin", 60, 260, 70), ("50 - 100", 400, 260, 60), ("72", 610, 260, 20)), false)!;
+        Assert.Contains("Kreatinin   72   50 - 100", lines);
+    }
+
+    [Fact]
     public void ValueUnitAndRangeRules()
     {
         // A value below the detection limit keeps its comparator; the second bound is the range.
