@@ -103,6 +103,13 @@ public class LabReportScannerTests
     }
 
     [Fact]
+    public void UnitGluedToTheValueLeavesItsDigits()
+    {
+        // "41U/l": the 1 belongs to the value, not to a misread "IU/l".
+        Assert.Equal("41 ", Call("StripUnitsFromText", "41U/l"));
+    }
+
+    [Fact]
     public void ConvertsBetweenUnits()
     {
         Assert.True(LabReportScannerService.TryConvertLabValue("Albumin", "4,2", "g/dl", "g/l", out var gl));
