@@ -223,42 +223,47 @@ namespace PraxismanagerV2.Services
                                 // split the remaining width in proportion to their weights.
                                 t.ColumnsDefinition(cols =>
                                 {
-                                    cols.ConstantColumn(22);     // #
-                                    cols.RelativeColumn(1.8f);   // ZIFFER / CODE
-                                    cols.RelativeColumn(4.6f);   // LEISTUNG
-                                    cols.ConstantColumn(34);     // MENGE
-                                    cols.RelativeColumn(1.5f);   // Ø PREIS (BETRAG)
-                                    cols.RelativeColumn(1.6f);   // UMSATZ (SUMME)
-                                    cols.RelativeColumn(1.5f);   // ANTEIL %
-                                    cols.ConstantColumn(26);     // ABC
+                                    cols.ConstantColumn(26);     // NR.
+                                    cols.RelativeColumn(2.8f);   // TEILNEHMER & KONTAKT
+                                    cols.RelativeColumn(2.4f);   // ZAHLUNGSSTATUS
+                                    cols.ConstantColumn(44);     // ANW.
+                                    cols.ConstantColumn(95);     // VERMERK
                                 });
 
                                 t.Header(th =>
                                 {
-                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text("#").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
-                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text("ZIFFER").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
-                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text("LEISTUNG / BEHANDLUNG").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
-                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignRight().Text("MENGE").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
-                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignRight().Text("Ø PREIS").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
-                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignRight().Text("UMSATZ").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
-                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignRight().Text("ANTEIL").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
-                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignCenter().Text("ABC").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
+                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignCenter().Text("NR.").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
+                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text("TEILNEHMER & KONTAKT").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
+                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text("ZAHLUNGSSTATUS / BELEG").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
+                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignCenter().Text("ANW.").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
+                                    th.Cell().BorderBottom(1).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text("VERMERK").SemiBold().FontSize(6.8f).FontColor(colorTextMuted);
                                 });
 
                                 // Gefüllte Zeilen
                                 foreach (var p in rows)
                                 {
                                     // All rows are printed, in list order. Each
-                                    // row must add exactly eight cells in column order; one
+                                    // row must add exactly five cells in column order; one
                                     // missing or extra cell shifts every following cell.
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text($"{p.Rank}.").FontSize(7.2f).FontColor(colorTextMuted);
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text(p.Ziffer).SemiBold().FontSize(7.2f);
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text(p.ServiceName).FontSize(7.2f);
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignRight().Text($"{p.TotalQuantity:N1}x").FontSize(7.2f);
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignRight().Text(CurrencyFormatter(p.AveragePrice)).FontSize(7.2f);
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignRight().Text(CurrencyFormatter(p.TotalRevenue)).SemiBold().FontSize(7.2f);
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignRight().Text(PercentFormatter(p.ShareOfRevenuePercent)).FontSize(7).FontColor(colorTextMuted);
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignCenter().Text(p.AbcClass).Bold().FontSize(7.2f);
+                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignCenter().Text($"{p.Index}").FontSize(7.2f).FontColor(colorTextMuted);
+                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Column(nameCol =>
+                                    {
+                                        nameCol.Item().Text(p.Name).SemiBold().FontSize(7.2f);
+                                        if (!string.IsNullOrWhiteSpace(p.Contact)) nameCol.Item().Text(p.Contact).FontSize(6.8f).FontColor(colorTextMuted);
+                                    });
+                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text(p.PaymentStatus).SemiBold().FontSize(7.2f).FontColor(p.IsPaid ? "#166534" : "#B45309");
+                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignCenter().Text(string.Equals(p.Attendance, "Ja", StringComparison.OrdinalIgnoreCase) ? "☑ Ja" : "☐").FontSize(7.2f);
+                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text(p.Notes ?? string.Empty).FontSize(7).FontColor(colorTextMuted);
+                                }
+
+                                // Leere Scan-Zeilen, nach den Teilnehmern weitergezählt
+                                for (int i = 0; i < extraBlankRows; i++)
+                                {
+                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(6, Unit.Point).AlignCenter().Text($"{rows.Count + i + 1}").FontSize(7.2f).FontColor(colorTextMuted);
+                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(6, Unit.Point).Text("");
+                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(6, Unit.Point).Text("");
+                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(6, Unit.Point).AlignCenter().Text("☐").FontSize(7.2f).FontColor(colorTextMuted);
+                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(6, Unit.Point).Text("");
                                 }
                             });
 
