@@ -249,7 +249,7 @@ namespace PraxismanagerV2.Services
                                             // for example, baseline 2 and latest 4 give 0.6 at all
                                             // five points.
                                             double[] pts = Enumerable.Repeat((sym.FirstScore + sym.LatestScore) / 2.0 / 5.0, 5).ToArray();
-                                            string lineCol = sym.LatestScore < sym.FirstScore ? "#84CC16" : (sym.LatestScore > sym.FirstScore ? "#F59E0B" : "#9CA3AF");
+                                            string lineCol = sym.LatestScore > sym.FirstScore ? "#84CC16" : (sym.LatestScore < sym.FirstScore ? "#F59E0B" : "#9CA3AF");
 
                                             table.Cell().BorderBottom(1, Unit.Point).BorderColor(colorLine).PaddingVertical(3).Height(22).Canvas((ctx, size) =>
                                             {
