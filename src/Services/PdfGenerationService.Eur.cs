@@ -159,9 +159,9 @@ namespace PraxismanagerV2.Services
             var periodFlows = allInvoices
                 .SelectMany(i => 
                 {
-                    // The dunning fee is passed into the flows only from reminder level 3 on and
-                    // only if it has not been waived.
-                    decimal fee = i.ReminderLevel >= 3 && !i.IsMahngebuehrErlassen ? praxis.Mahngebuehr : 0m;
+                    // The dunning fee is passed into the flows only from the configured reminder
+                    // level (MahngebuehrAbStufe) on and only if it has not been waived.
+                    decimal fee = i.ReminderLevel >= praxis.MahngebuehrAbStufe && !i.IsMahngebuehrErlassen ? praxis.Mahngebuehr : 0m;
                     return i.GetRevenueFlowsWithTax(fee).Select(f => (Invoice: i, PaymentDate: f.Item1, PaidAmount: f.Item2, NetRevenue: f.Item3, VatCollected: f.Item4));
                 })
                 .Where(x => x.PaymentDate >= startDate && x.PaymentDate <= endDate)

@@ -133,6 +133,23 @@ public class PdfTests
         Assert.True(PageCount(Path.Combine(dir, "rab.pdf")) >= 1);
     }
 
+    // A reminder fee counts as revenue from the practice's fee level on (MahngebuehrAbStufe, 2 by
+    // default), as in the other revenue figures: an invoice at level 2 paid with its 5 € fee
+    // brings 85 €.
+    [Fact]
+    public async Task Eur_CountsTheDunningFeeFromTheConfiguredLevel()
+    {
+        var dir = TempDir();
+        var (invoice, _, _) = Invoice();
+        invoice.ReminderLevel = 2;
+        invoice.ZahlungsDatum = new DateTime(2026, 3, 5);
+        invoice.BetragBezahlt = 85m;
+        await Service().GenerateEurPdfAsync(new DateTime(2026, 1, 1), new DateTime(2026, 12, 31), new() { invoice }, new(), new(), new(), Path.Combine(dir, "euer.pdf"));
+
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, "euer.pdf"));
+        Assert.Contains(85m.ToString("N2"), string.Concat(pdf.GetPages().Select(p => p.Text)));
+    }
+
     [Fact]
     public async Task BusinessAnalysis_Prescription_Plan_PassCard_AndCourseList()
     {
