@@ -339,9 +339,9 @@ namespace PraxismanagerV2.Services
             int steps2 = (int)(roundedMax2 / stepSize2);
 
             // The fiscal-year wording is used only when both dates fall in the same year, the
-            // start is on day 1 and the end is 31 December. Otherwise the exact dd.MM.yyyy range
+            // start is 1 January and the end is 31 December. Otherwise the exact dd.MM.yyyy range
             // is printed.
-            string periodText = startDate.Year == endDate.Year && startDate.Day == 1 && endDate.Day == 31 && endDate.Month == 12
+            string periodText = startDate.Year == endDate.Year && startDate.Month == 1 && startDate.Day == 1 && endDate.Day == 31 && endDate.Month == 12
                 ? $"Geschäftsjahr {startDate.Year}"
                 : $"{startDate:dd.MM.yyyy} - {endDate:dd.MM.yyyy}";
 

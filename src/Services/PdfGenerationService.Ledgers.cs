@@ -120,7 +120,7 @@ public partial class PdfGenerationService : IPdfGenerationService
 
         // A full calendar year such as 01.01.2024–31.12.2024 prints "Geschäftsjahr 2024".
         // Otherwise the range prints as "dd.MM.yyyy - dd.MM.yyyy".
-        string periodText = startDate.Year == endDate.Year && startDate.Day == 1 && endDate.Day == 31 && endDate.Month == 12
+        string periodText = startDate.Year == endDate.Year && startDate.Month == 1 && startDate.Day == 1 && endDate.Day == 31 && endDate.Month == 12
             ? $"Geschäftsjahr {startDate.Year}"
             : $"{startDate:dd.MM.yyyy} - {endDate:dd.MM.yyyy}";
 

@@ -150,6 +150,26 @@ public class PdfTests
         Assert.Contains(85m.ToString("N2"), string.Concat(pdf.GetPages().Select(p => p.Text)));
     }
 
+    // Only 1 January to 31 December is a fiscal year; the second half-year prints its dates.
+    [Fact]
+    public async Task InvoiceLedgerAndEur_PrintAPartYearAsItsDates()
+    {
+        var dir = TempDir();
+        var (invoice, _, _) = Invoice();
+        string Text(string name)
+        {
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, name));
+            return string.Concat(pdf.GetPages().Select(p => p.Text));
+        }
+        await Service().GenerateRechnungsausgangsbuchPdfAsync(new DateTime(2026, 7, 1), new DateTime(2026, 12, 31), new() { invoice }, new(), Path.Combine(dir, "rab.pdf"));
+        await Service().GenerateEurPdfAsync(new DateTime(2026, 7, 1), new DateTime(2026, 12, 31), new() { invoice }, new(), new(), new(), Path.Combine(dir, "euer.pdf"));
+        foreach (var name in new[] { "rab.pdf", "euer.pdf" })
+        {
+            Assert.Contains("01.07.2026", Text(name));
+            Assert.DoesNotContain("Geschäftsjahr", Text(name));
+        }
+    }
+
     [Fact]
     public async Task BusinessAnalysis_Prescription_Plan_PassCard_AndCourseList()
     {
