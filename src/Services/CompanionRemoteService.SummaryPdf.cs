@@ -213,7 +213,7 @@ namespace PraxismanagerV2.Services
                             {
                                 col.Item().BorderTop(0.5f, Unit.Point).BorderColor(colorLine).PaddingTop(8).Column(c =>
                                 {
-                                    c.Item().Text("Befindlichkeits- & Symptomverlauf (Skala 1-5, höher ist besser)").SemiBold().FontSize(10).FontColor(primaryColor).FontFamily(fontModern);
+                                    c.Item().Text("Befindlichkeits- & Symptomverlauf (Skala 1-10, höher ist besser)").SemiBold().FontSize(10).FontColor(primaryColor).FontFamily(fontModern);
                                     c.Item().Table(table =>
                                     {
                                         static IContainer cellStyle(IContainer container)
@@ -244,11 +244,11 @@ namespace PraxismanagerV2.Services
                                         {
                                             table.Cell().BorderBottom(1, Unit.Point).BorderColor(colorLine).PaddingVertical(3).Text(sym.CategoryName).FontSize(9).SemiBold().FontFamily(fontModern);
 
-                                            // Scores are on a 1–5 scale. The midpoint of baseline
+                                            // Scores are on a 1–10 scale. The midpoint of baseline
                                             // and latest is scaled to 0–1 and repeated five times;
-                                            // for example, baseline 2 and latest 4 give 0.6 at all
+                                            // for example, baseline 4 and latest 8 give 0.6 at all
                                             // five points.
-                                            double[] pts = Enumerable.Repeat((sym.FirstScore + sym.LatestScore) / 2.0 / 5.0, 5).ToArray();
+                                            double[] pts = Enumerable.Repeat((sym.FirstScore + sym.LatestScore) / 2.0 / 10.0, 5).ToArray();
                                             string lineCol = sym.LatestScore > sym.FirstScore ? "#84CC16" : (sym.LatestScore < sym.FirstScore ? "#F59E0B" : "#9CA3AF");
 
                                             table.Cell().BorderBottom(1, Unit.Point).BorderColor(colorLine).PaddingVertical(3).Height(22).Canvas((ctx, size) =>
