@@ -278,7 +278,8 @@ public partial class DocumentMigrationWindow : FluentWindow
                             {
                                 try
                                 {
-                                    if (new FileInfo(encryptedPath).Length > 16L)
+                                    // Nur eine vollständige Kopie hat genau IV (16) + aufgefüllte AES-Blöcke.
+                                    if (new FileInfo(encryptedPath).Length == 16L + (new FileInfo(file2).Length / 16 + 1) * 16)
                                     {
                                         // Verschlüsselte Kopie ist vollständig → Original löschen
                                         File.Delete(file2);
