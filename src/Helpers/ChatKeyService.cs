@@ -88,13 +88,13 @@ namespace PraxismanagerV2.Helpers
         /// <summary>
         /// Packt den aktuell freigegebenen Schlüssel mit dem neuen Passwort ein
         /// (beim Anlegen neuer Master-Benutzer). Ist der Chat gesperrt, wird der
-        /// bestehende Wert zurückgegeben.
+        /// bestehende Wert mit dem alten Passwort geöffnet, sonst zurückgegeben.
         /// </summary>
-        public static string WrapForPassword(string newPassword, string existing)
+        public static string WrapForPassword(string newPassword, string existing, string? oldPassword = null)
         {
             // SharedKey is null while locked or after Initialize, so in those states the existing
-            // value is kept instead of a new wrap.
-            var key = ChatCrypto.SharedKey;
+            // wrap is opened with the old password, or kept when that fails.
+            var key = ChatCrypto.SharedKey ?? (oldPassword != null ? Unwrap(existing, oldPassword) : null);
             if (key == null || string.IsNullOrEmpty(newPassword))
                 return existing ?? string.Empty;
             return Wrap(key, newPassword);

@@ -43,6 +43,17 @@ public class CoreHelpersTests
         Assert.Equal("klar", ChatCrypto.Encrypt("klar"));
     }
 
+    // A user whose chat stayed locked changes the own password: the stored wrap is opened with the
+    // old password and sealed for the new one, so the next sign-in still unlocks the chat.
+    [Fact]
+    public void ChatKey_OwnPasswordChangedWhileLocked_OpensWithNewPassword()
+    {
+        ChatCrypto.Lock();
+        byte[] key = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+        string rewrapped = ChatKeyService.WrapForPassword("neu", ChatKeyService.Wrap(key, "alt"), "alt");
+        Assert.Equal(key, ChatKeyService.Unwrap(rewrapped, "neu"));
+    }
+
     [Fact]
     public void PayPalLink_MailGetsCheckout_HandleGetsPayPalMe()
     {

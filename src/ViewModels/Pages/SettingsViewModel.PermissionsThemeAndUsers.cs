@@ -156,7 +156,7 @@ namespace PraxismanagerV2.ViewModels.Pages
             // Re-wrap the stored chat key with the new password-derived key,
             // otherwise future sign-ins could not unwrap the existing key.
             CurrentUser.ChatKeyWrapped = PraxismanagerV2.Helpers.ChatKeyService.WrapForPassword(
-                MyProfileNewPassword, CurrentUser.ChatKeyWrapped);
+                MyProfileNewPassword, CurrentUser.ChatKeyWrapped, MyProfileOldPassword);
 
             // The fields are cleared and success is shown only after the save completes.
             await _databaseService.SaveUserAsync(CurrentUser);

@@ -766,7 +766,7 @@ namespace PraxismanagerV2.ViewModels.Windows
                     System.Security.Cryptography.RandomNumberGenerator.Fill(salt);
                     target.PasswordSalt = Convert.ToBase64String(salt);
                     target.PasswordHash = cryptoSvc.HashPasswordWithArgon2(NewPassword, salt);
-                    target.ChatKeyWrapped = ChatKeyService.WrapForPassword(NewPassword, target.ChatKeyWrapped);
+                    target.ChatKeyWrapped = ChatKeyService.WrapForPassword(NewPassword, target.ChatKeyWrapped, OldPassword);
                 }
 
                 // The session user is replaced only after a successful save. Observers are then
