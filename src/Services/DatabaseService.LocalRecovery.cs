@@ -369,9 +369,8 @@ namespace PraxismanagerV2.Services
             var missing = new List<T>();
             foreach (var item in localItems)
             {
-                // A row counts as missing unless the cloud context reports its entry as Unchanged.
-                var state = cloudCtx.Entry(item).State;
-                if (state == EntityState.Unchanged) continue;
+                // A row counts as missing unless the cloud database holds a row with its key.
+                if (await cloudCtx.Entry(item).GetDatabaseValuesAsync() != null) continue;
                 missing.Add(item);
             }
             if (apply)

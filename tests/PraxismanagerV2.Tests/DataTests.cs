@@ -299,6 +299,30 @@ public class DataTests : IDisposable
         Assert.Equal("Rückenschmerzen", Assert.Single(await db.GetNotesForPatientAsync("p7")).Inhalt);
     }
 
+    // The local-to-cloud check counts only the local rows that the cloud database lacks; a row
+    // already there is not reported missing.
+    [Fact]
+    public async Task CloudRestoreCheck_CountsOnlyRowsMissingInTheCloud()
+    {
+        var appDir = UseTempAppData();
+        using var localConn = new SqliteConnection($"Data Source={Path.Combine(appDir, "lokal.db")}");
+        using var cloudConn = new SqliteConnection($"Data Source={Path.Combine(appDir, "cloud.db")}");
+        using var local = new PraxisDbContext(localConn);
+        using var cloud = new PraxisDbContext(cloudConn);
+        local.Database.EnsureCreated();
+        cloud.Database.EnsureCreated();
+        var shared = new PatientEntity { Vorname = "Erika", Nachname = "Muster" };
+        local.Patients.AddRange(shared, new PatientEntity { Vorname = "Max", Nachname = "Beispiel" });
+        cloud.Patients.Add(new PatientEntity { Id = shared.Id, Vorname = "Erika", Nachname = "Muster" });
+        await local.SaveChangesAsync();
+        await cloud.SaveChangesAsync();
+        cloud.ChangeTracker.Clear();
+
+        var sync = typeof(DatabaseService).GetMethod("SyncMissingAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .MakeGenericMethod(typeof(PatientEntity));
+        Assert.Equal(1, await (Task<int>)sync.Invoke(null, new object[] { local.Patients, cloud.Patients, cloud, false })!);
+    }
+
     [Fact]
     public void Mt940_SepaTagsInSeparateSubfields_GiveReferenceAndPurpose()
     {
