@@ -306,8 +306,14 @@ public partial class PlanBuilderWindow : FluentWindow
         btnCancel.Click += (s, e) => win.Close();
         btnSave.Click += (s, e) =>
         {
-            // The edited item is changed in place. The list holds this same object, so no
-            // replacement is needed.
+            // A new item is appended to the plan first: an information item when started from
+            // the info tab, else a default plan item. The edited item is changed in place. The
+            // list holds this same object, so no replacement is needed.
+            if (itemToEdit == null)
+            {
+                itemToEdit = isInfo ? new PlanItem { ItemType = "Information" } : new PlanItem();
+                AktuellerPlan.Add(itemToEdit);
+            }
             if (itemToEdit != null)
             {
                 itemToEdit.Kategorie = txtKat.Text;
