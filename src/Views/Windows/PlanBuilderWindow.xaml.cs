@@ -104,8 +104,8 @@ namespace PraxismanagerV2.Views.Windows
 
         public PlanBuilderWindow(PatientEntity patient, PatientNoteEntity existingPlan, IDatabaseService db, IEnumerable<PatientMedicationEntity> passedMeds = null)
         {
-            // Stays true until InitialisiereDatenAsync finishes, so filling AktuellerPlan and the
-            // text boxes during loading is not counted as an unsaved change.
+            // Stays true while InitialisiereDatenAsync fills AktuellerPlan and the text boxes, so
+            // loading is not counted as an unsaved change.
             _isInitializing = true;
             InitializeComponent();
 
@@ -371,6 +371,10 @@ namespace PraxismanagerV2.Views.Windows
                     LadeBestehendenPlan();
                 }
 
+                // The disk content is shown now, so edits made while the sync calls below are
+                // awaited count as unsaved changes.
+                _isInitializing = false;
+
                 var meds = await _db.GetMedicationsForPatientAsync(_patient.Id);
                 if (meds != null) _patientMeds = meds.ToList();
 
@@ -381,12 +385,15 @@ namespace PraxismanagerV2.Views.Windows
                 await SyncPlanKettenAndSettingsWithServerAsync();
 
                 // 3. Refresh UI from disk AFTER all sync is done (so downloaded changes actually appear)
+                _isInitializing = true;
                 LadeBibliotheken();
                 LadePlanKetten();
+                _isInitializing = false;
 
                 // 4. Verlauf laden
                 await LadeVerlaufAsync();
 
+                _isInitializing = true;
                 // Wenn kein expliziter Plan übergeben wurde, lade den neuesten aus dem Verlauf (frisch nach Sync)
                 if (_behandlungsNote == null && AktuellerPlan.Count == 0 && !_hasUnsavedChanges && VerlaufItems.Count > 0 && VerlaufItems[0].Note != null)
                 {
@@ -397,7 +404,7 @@ namespace PraxismanagerV2.Views.Windows
                 {
                     LadeBestehendenPlan();
                 }
-                else if (_behandlungsNote == null && AktuellerPlan.Count == 0)
+                else if (_behandlungsNote == null && AktuellerPlan.Count == 0 && !_hasUnsavedChanges)
                 {
                     LadeBestehendenPlan();
                 }
