@@ -2046,13 +2046,12 @@ public static class MedicationLibraryService
             string markerFile = Path.Combine(appData, ".medlib_recovered_v1");
 
             var currentHaus = LoadHausaufgabenLibrary();
-            // The scan is skipped only when the marker exists and there are more than three
-            // Hausaufgaben. The default library has exactly three. With the defaults or fewer
-            // items, the full scan runs again on every process start, even after a completed
-            // recovery.
-            if (File.Exists(markerFile) && currentHaus.Count > 3)
+            // The scan is skipped once the marker exists. A library still holding only the three
+            // default Hausaufgaben is no sign of loss, and a repeated scan would merge the .bak
+            // files and backups again and so restore items the user has deleted since.
+            if (File.Exists(markerFile))
             {
-                return; // Fully recovered and user has modified library beyond 3 basic items
+                return; // Fully recovered
             }
 
             var currentTherapie = LoadTherapieLibrary();
