@@ -1512,10 +1512,7 @@ public partial class PatientsViewModel : ObservableObject, IDisposable
             body = note.Content ?? string.Empty;
         }
 
-        // The body must be read before this point, because the record and every file copy are
-        // removed next.
-        await App.Database.DeletePatientDocumentAsync(note.Id);
-
+        // The body must be read before this point, because every file copy is removed next.
         if (!string.IsNullOrWhiteSpace(filePath))
         {
             PatientDocumentFileService.TryDeleteAllDocumentCopies(filePath);
@@ -1551,6 +1548,10 @@ public partial class PatientsViewModel : ObservableObject, IDisposable
                 debugPatNo);
             }
         }
+
+        // The record is removed last, so the note saved above with the trimmed text does not
+        // outlive the delete.
+        await App.Database.DeletePatientDocumentAsync(note.Id);
     }
 
     // ── Phase A: Document tab system ──────────────────────────────────────────
