@@ -166,7 +166,8 @@ namespace PraxismanagerV2.ViewModels
 
         private async Task InitializeAsync()
         {
-            if (IsFirstStart)
+            // IsFirstStart steht hier noch auf dem Standardwert true; den ersten Start zeigen die gespeicherten Einstellungen.
+            if (GetSettings().IsFirstStart)
             {
                 InitializeLoginScreenAsync();
                 return;
