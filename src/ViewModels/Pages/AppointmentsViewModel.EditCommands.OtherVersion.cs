@@ -449,6 +449,8 @@ namespace PraxismanagerV2.ViewModels.Pages
             appointment.ProposedNewTime = string.Equals(NewApptStatus, "Diskutieren", StringComparison.OrdinalIgnoreCase) ? NewApptProposedNewTime : null;
             
             appointment.GoogleCalendarId = SelectedGoogleCalendarId;
+            // The room before the edit, for the move check below.
+            var previousRoomId = appointment.RoomId;
             appointment.RoomId = NewApptRoomId;
             appointment.OwnerUserId = NewApptOwnerUserId;
 
@@ -490,7 +492,7 @@ namespace PraxismanagerV2.ViewModels.Pages
                 }
 
                 // Detect room change
-                if (appointment.RoomId != NewApptRoomId)
+                if ((previousRoomId ?? string.Empty) != (NewApptRoomId ?? string.Empty))
                 {
                     needsMove = true;
                 }
