@@ -408,11 +408,11 @@ namespace PraxismanagerV2.ViewModels.Pages
                 {
                     var code = selected.Key;
                     // A quantity that is zero, negative or unparsable falls back to 1.
-                    if (double.TryParse(txtGebuehMenge.Text?.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var menge) && menge <= 0)
+                    if (double.TryParse((txtGebuehMenge.Text ?? string.Empty).Replace(",", ".").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var menge) && menge <= 0)
                     {
                         menge = 1;
                     }
-                    else if (!double.TryParse(txtGebuehMenge.Text?.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out menge))
+                    else if (!double.TryParse((txtGebuehMenge.Text ?? string.Empty).Replace(",", ".").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out menge))
                     {
                         menge = 1;
                     }
