@@ -255,16 +255,6 @@ namespace PraxismanagerV2.Services
                                     t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).AlignCenter().Text(string.Equals(p.Attendance, "Ja", StringComparison.OrdinalIgnoreCase) ? "☑ Ja" : "☐").FontSize(7.2f);
                                     t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(2, Unit.Point).Text(p.Notes ?? string.Empty).FontSize(7).FontColor(colorTextMuted);
                                 }
-
-                                // Leere Scan-Zeilen, nach den Teilnehmern weitergezählt
-                                for (int i = 0; i < extraBlankRows; i++)
-                                {
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(6, Unit.Point).AlignCenter().Text($"{rows.Count + i + 1}").FontSize(7.2f).FontColor(colorTextMuted);
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(6, Unit.Point).Text("");
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(6, Unit.Point).Text("");
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(6, Unit.Point).AlignCenter().Text("☐").FontSize(7.2f).FontColor(colorTextMuted);
-                                    t.Cell().BorderBottom(0.5f).BorderColor(colorLine).PaddingVertical(6, Unit.Point).Text("");
-                                }
                             });
 
                             // Platz-Feld
