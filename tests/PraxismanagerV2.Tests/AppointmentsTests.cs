@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using PraxismanagerV2.Core.Models;
 using PraxismanagerV2.Helpers;
 using PraxismanagerV2.Services;
@@ -44,6 +46,28 @@ public class AppointmentsTests
         Assert.Equal(new[] { "Kontrolle", "Akupunktur" }, week.Select(a => a.Titel));
         Assert.Equal(monday.AddDays(4).AddHours(15).AddMinutes(45), week[1].EndTime);
         Assert.Equal(3, (await db.GetAllAppointmentsAsync()).Count);
+    }
+
+    // Two all-day appointments with the same title on Monday and Tuesday show as one bar over
+    // both days in the week view; each stored appointment keeps its own end.
+    [Fact]
+    public void WeekView_AdjacentAllDaySameTitle_OneBarEntitiesKeepTheirEnd()
+    {
+        var vm = (AppointmentsViewModel)RuntimeHelpers.GetUninitializedObject(typeof(AppointmentsViewModel));
+        foreach (var f in typeof(AppointmentsViewModel).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+            if (f.GetValue(vm) == null && f.FieldType.IsGenericType && f.FieldType.GetConstructor(Type.EmptyTypes) != null)
+                f.SetValue(vm, Activator.CreateInstance(f.FieldType));
+        var monday = new DateTime(2026, 3, 2);
+        vm.CurrentWeekDate = monday;
+        AppointmentDisplayModel AllDay(int day) => new() { IsAllDay = true, Appointment = new AppointmentEntity
+            { Titel = "Urlaub", StartTime = monday.AddDays(day), EndTime = monday.AddDays(day + 1).AddSeconds(-1) } };
+        var (mon, tue) = (AllDay(0), AllDay(1));
+
+        typeof(AppointmentsViewModel).GetMethod("BuildWeekView", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(vm, new object[] { new List<AppointmentDisplayModel> { mon, tue } });
+
+        Assert.Equal(2, Assert.Single(vm.AllDayAppointments).ColumnSpan);
+        Assert.Equal(monday.AddDays(1).AddSeconds(-1), mon.Appointment.EndTime);
     }
 
     // The HOLI page shows its content only once the disclaimer was accepted, and the acceptance

@@ -20,7 +20,7 @@ internal static class WpfTypeStandIns
     private static readonly Dictionary<string, string[]> Types = new()
     {
         ["PresentationCore"] = new[] { "System.Windows.Media.Brush", "System.Windows.Resources.AssemblyAssociatedContentFileAttribute", "System.Windows.Visibility" },
-        ["PresentationFramework"] = new[] { "System.Windows.Application", "System.Windows.Data.CollectionViewSource", "System.Windows.FrameworkElement", "System.Windows.GridLength", "System.Windows.Window" },
+        ["PresentationFramework"] = new[] { "System.Windows.Application", "System.Windows.Data.CollectionViewSource", "System.Windows.FrameworkElement", "System.Windows.GridLength", "System.Windows.Thickness", "System.Windows.Window" },
         ["WindowsBase"] = new[] { "System.Windows.Threading.Dispatcher", "System.Windows.Threading.DispatcherObject", "System.ComponentModel.ICollectionView" },
     };
 
@@ -52,8 +52,9 @@ internal static class WpfTypeStandIns
                 module.DefineEnum(t, TypeAttributes.Public, typeof(int)).CreateType();
                 continue;
             }
-            // The calendar's column width is a struct field; an empty struct gives it a layout.
-            if (t == "System.Windows.GridLength")
+            // The calendar's column width and its cards' margin are struct fields; an empty struct
+            // gives each a layout.
+            if (t is "System.Windows.GridLength" or "System.Windows.Thickness")
             {
                 module.DefineType(t, TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, typeof(ValueType)).CreateType();
                 continue;

@@ -251,10 +251,6 @@ namespace PraxismanagerV2.ViewModels.Pages
                     // Merge: Span bis zum spätesten Ende verlängern
                     int mergedEnd = Math.Max(existing.WeekColumn + existing.ColumnSpan, appt.WeekColumn + appt.ColumnSpan);
                     existing.ColumnSpan = mergedEnd - existing.WeekColumn;
-
-                    // Echtes Ende übernehmen, falls später
-                    if (appt.Appointment.EndTime > existing.Appointment.EndTime)
-                        existing.Appointment.EndTime = appt.Appointment.EndTime;
                 }
                 else
                 {
