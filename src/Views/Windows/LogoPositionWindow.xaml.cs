@@ -141,8 +141,10 @@ namespace PraxismanagerV2.Views.Windows
             _origRezLogoX = CurrentLogoOffsetRezeptX;
             _origRezLogoY = CurrentLogoOffsetRezeptY;
 
-            // This is set before the new logo loads. LoadImageSafely then sets the width and
-            // applies the max-scale clamp for that logo.
+            // This is set before the new logo loads, with the previous logo cleared so the slider
+            // handler neither clamps against it nor stores into this profile. LoadImageSafely then
+            // sets the width and applies the max-scale clamp for the new logo.
+            DragLogoImage.Source = null;
             SliderScale.Value = _isRezept ? _origScaleRez : _origScale;
 
             LoadImageSafely();
