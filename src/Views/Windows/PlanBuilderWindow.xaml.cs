@@ -488,7 +488,13 @@ namespace PraxismanagerV2.Views.Windows
                 popupVerlauf.IsOpen = false;
                 if (AppDialog.Show($"Möchtest du '{histItem.WasDisplay}' vom {histItem.DatumDisplay} wirklich löschen?", "Eintrag löschen", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
-                    await _db.DeletePatientNoteAsync(histItem.Note);
+                    try { await _db.DeletePatientNoteAsync(histItem.Note); }
+                    catch (Exception ex)
+                    {
+                        AppDialog.Show($"Der Eintrag konnte nicht gelöscht werden:\n\n{ex.Message}", "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
+                        popupVerlauf.IsOpen = true;
+                        return;
+                    }
                     // Drops the reference when the deleted note is the one being edited, so
                     // ExistingNoteId no longer reports a deleted id.
                     if (_behandlungsNote != null && _behandlungsNote.Id == histItem.Note.Id)
