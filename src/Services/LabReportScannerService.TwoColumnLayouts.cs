@@ -454,12 +454,6 @@ public static partial class LabReportScannerService
                     mn = "4.0";
                 }
             }
-            else if (string.Equals(p, "Natrium", StringComparison.OrdinalIgnoreCase) && f == "139")
-            {
-                // Behebt den Geister-Wert '139': Im PDF steht Natrium klar bei '135'
-                f = "135";
-                mn = "135";
-            }
             else if (string.Equals(p, "Basophile Granulozyten", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(f))
             {
                 // Cluster-Lücke gefüllt: Basophile Granulozyten sind eindeutig '0'

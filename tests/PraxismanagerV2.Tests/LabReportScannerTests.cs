@@ -79,6 +79,15 @@ public class LabReportScannerTests
     }
 
     [Fact]
+    public void IdentifierRowsKeepTheirValuesAsRead()
+    {
+        // Identifier-code report: plausible results stay as read; a row without a result gives no line.
+        var lines = (List<string>)Call("BuildTwoLineTestIdentTableLines", Words(
+            ("NA", 60, 250, 30), ("139", 520, 250, 25)))!;
+        Assert.Equal(new[] { "139" }, lines.Select(l => l.Split("   ")[1]));
+    }
+
+    [Fact]
     public void GridRowKeepsItsNormRange()
     {
         // Grid report: test name, norm range, and the value under the report date.
