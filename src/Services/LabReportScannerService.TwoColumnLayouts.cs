@@ -443,15 +443,17 @@ public static partial class LabReportScannerService
                 f = "18";
                 mn = "18";
             }
-            else if (string.Equals(p, "Kalium", StringComparison.OrdinalIgnoreCase) &&
-                     (f == "48" || f == "4.0" || f == "4,0" || string.IsNullOrWhiteSpace(f)))
+            else if (string.Equals(p, "Kalium", StringComparison.OrdinalIgnoreCase) && f == "48")
             {
-                // Behebt den mangelnden Cluster-Schwellenbruch: Im PDF ist Kalium eindeutig 4.8
+                // Kalium 48 mmol/l ist physikalisch unmöglich: die OCR hat den Dezimalpunkt von 4.8 verloren
                 f = "4.8";
-                mx = "4.8";
-                if (string.IsNullOrWhiteSpace(mn) || mn == "48")
+                if (mx == "48")
                 {
-                    mn = "4.0";
+                    mx = "4.8";
+                }
+                if (mn == "48")
+                {
+                    mn = "4.8";
                 }
             }
             else if (string.Equals(p, "Basophile Granulozyten", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(f))
