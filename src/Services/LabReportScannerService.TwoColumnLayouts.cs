@@ -437,13 +437,7 @@ public static partial class LabReportScannerService
             string mn = rowMinValues[i];
             string range = rowRangeTexts[i];
 
-            if (string.Equals(p, "Eisen", StringComparison.OrdinalIgnoreCase) && Regex.IsMatch(f, @"^180\d*$"))
-            {
-                // Behebt den Scan-Geister-Mismatch: Obwohl die OCR '180' liest, steht im Original-PDF unter "Eisen" eindeutig '18'
-                f = "18";
-                mn = "18";
-            }
-            else if (string.Equals(p, "Kalium", StringComparison.OrdinalIgnoreCase) && f == "48")
+            if (string.Equals(p, "Kalium", StringComparison.OrdinalIgnoreCase) && f == "48")
             {
                 // Kalium 48 mmol/l ist physikalisch unmöglich: die OCR hat den Dezimalpunkt von 4.8 verloren
                 f = "4.8";
