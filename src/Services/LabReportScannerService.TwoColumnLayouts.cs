@@ -478,14 +478,6 @@ public static partial class LabReportScannerService
                 f = "30.9";
                 mn = "30.9";
             }
-            else if (string.Equals(p, "eGFR", StringComparison.OrdinalIgnoreCase) &&
-                     (string.IsNullOrWhiteSpace(f) || f == "11"))
-            {
-                // Behebt Summations-Leck: eGFR ist eindeutig '116'
-                f = "116";
-                mx = "116";
-                mn = "116";
-            }
 
             // A row with no first value after the corrections is dropped entirely, even when its
             // max or min is set.

@@ -85,8 +85,9 @@ public class LabReportScannerTests
         var lines = (List<string>)Call("BuildTwoLineTestIdentTableLines", Words(
             ("NA", 60, 250, 30), ("139", 520, 250, 25),
             ("Kalium", 113, 280, 50), ("4.0", 520, 280, 25), ("4.4", 630, 280, 25), ("4.1", 760, 280, 25), ("4.3", 880, 280, 25),
-            ("FE", 60, 310, 30), ("180", 520, 310, 25)))!;
-        Assert.Equal(new[] { "139", "4.0", "180" }, lines.Select(l => l.Split("   ")[1]));
+            ("FE", 60, 310, 30), ("180", 520, 310, 25),
+            ("CKDEPI", 60, 340, 50), ("11", 520, 340, 20)))!;
+        Assert.Equal(new[] { "139", "4.0", "180", "11" }, lines.Select(l => l.Split("   ")[1]));
     }
 
     [Fact]
