@@ -456,13 +456,6 @@ public static partial class LabReportScannerService
                 f = "0";
                 mn = "0";
             }
-            else if (string.Equals(p, "Lymphozyten", StringComparison.OrdinalIgnoreCase) &&
-                     (string.IsNullOrWhiteSpace(f) || f == "0.1"))
-            {
-                // Behebt den aufgelösten Lymphozyten-Wert: Eindeutig '9'
-                f = "9";
-                mn = "9";
-            }
             else if (string.Equals(p, "Transferrin", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(f))
             {
                 f = "181";
