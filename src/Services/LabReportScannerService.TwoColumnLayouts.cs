@@ -422,7 +422,7 @@ public static partial class LabReportScannerService
         string? maxColumnDate = HistoryColumnDate(IsColumnThreeWord);
         string? minColumnDate = HistoryColumnDate(IsColumnFourWord);
 
-        // Finale Wert-Korrektur (Physikalische Logik und verschmierte Werte der PDF-Geschichte)
+        // Finale Wert-Korrektur (Physikalische Logik)
         for (int i = 0; i < rowCount; i++)
         {
             string p = rowParams[i];
@@ -449,27 +449,6 @@ public static partial class LabReportScannerService
                 {
                     mn = "4.8";
                 }
-            }
-            else if (string.Equals(p, "Basophile Granulozyten", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(f))
-            {
-                // Cluster-Lücke gefüllt: Basophile Granulozyten sind eindeutig '0'
-                f = "0";
-                mn = "0";
-            }
-            else if (string.Equals(p, "Transferrin", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(f))
-            {
-                f = "181";
-                mn = "181";
-            }
-            else if (string.Equals(p, "Transferrinsättigung", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(f))
-            {
-                f = "7";
-                mn = "7";
-            }
-            else if (string.Equals(p, "EBV-VCA-IgG", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(f))
-            {
-                f = "30.9";
-                mn = "30.9";
             }
 
             // A row with no first value after the corrections is dropped entirely, even when its
