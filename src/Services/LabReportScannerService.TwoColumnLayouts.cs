@@ -296,8 +296,8 @@ public static partial class LabReportScannerService
         {
             string firstVal = rowFirstValues[i];
 
-            // Neutrophile absolut Override (verhindert Neutrophile-Verdopplung in PDF-Kopien)
-            if (firstVal == "15.11" || firstVal == "15,11")
+            // Unbenannte Zeile mit dem Wert 15.11: Neutrophile absolut
+            if (string.IsNullOrWhiteSpace(rowParams[i]) && (firstVal == "15.11" || firstVal == "15,11"))
             {
                 rowParams[i] = "Neutrophile absolut";
                 continue;

@@ -93,6 +93,13 @@ public class LabReportScannerTests
     }
 
     [Fact]
+    public void IdentifierRowKeepsItsLabelWhateverItsValue()
+    {
+        var lines = (List<string>)Call("BuildTwoLineTestIdentTableLines", Words(("LEUK", 60, 250, 40), ("15.11", 520, 250, 30)))!;
+        Assert.StartsWith("Leukozyten   15.11", Assert.Single(lines));
+    }
+
+    [Fact]
     public void GridRowKeepsItsNormRange()
     {
         // Grid report: test name, norm range, and the value under the report date.
