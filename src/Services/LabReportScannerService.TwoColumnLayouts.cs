@@ -286,8 +286,8 @@ public static partial class LabReportScannerService
             rowMinValues[i] = ExtractFirstColumnValueFromTestIdentRow(deduplicatedFeedWords.Where(IsColumnFourWord).ToList());
 
             var rangeWords = DeduplicateRowWords(rowNumWords[i]);
-            // The range text joins the deduplicated words with spaces in their list order. It is
-            // replaced later when the parameter has an entry in parameterUnits.
+            // The range text joins the deduplicated words with spaces in their list order. When it is
+            // empty, it is filled in later if the parameter has an entry in parameterUnits.
             rowRangeTexts[i] = string.Join(" ", rangeWords.Select(w => w.Text)).Trim();
         }
 
@@ -458,9 +458,9 @@ public static partial class LabReportScannerService
                 continue;
             }
 
-            // A parameter listed in parameterUnits always has its OCR range text replaced by the
-            // fixed range and unit. The lookup ignores case.
-            if (parameterUnits.TryGetValue(p, out string? unit))
+            // A parameter listed in parameterUnits gets the fixed range and unit only when no
+            // range text was read in its row. The lookup ignores case.
+            if (string.IsNullOrWhiteSpace(range) && parameterUnits.TryGetValue(p, out string? unit))
             {
                 range = unit;
             }

@@ -100,6 +100,14 @@ public class LabReportScannerTests
     }
 
     [Fact]
+    public void IdentifierRowKeepsItsPrintedRange()
+    {
+        var lines = (List<string>)Call("BuildTwoLineTestIdentTableLines", Words(
+            ("NA", 60, 250, 30), ("mmol/l", 330, 250, 40), ("135", 400, 250, 25), ("-", 430, 250, 5), ("145", 440, 250, 25), ("140", 520, 250, 25)))!;
+        Assert.Equal("Natrium   140   mmol/l 135 - 145", Assert.Single(lines));
+    }
+
+    [Fact]
     public void GridRowKeepsItsNormRange()
     {
         // Grid report: test name, norm range, and the value under the report date.
