@@ -319,6 +319,9 @@ namespace PraxismanagerV2.ViewModels
             }
         }
 
+        // Set only while a login that Windows Hello confirmed runs; a typed password never sets it.
+        private bool _helloVerified;
+
         [RelayCommand]
         private async Task LoginWithWindowsHelloAsync()
         {
@@ -338,7 +341,9 @@ namespace PraxismanagerV2.ViewModels
             if (result == HelloAuthResult.Success)
             {
                 Password = "hello_authenticated";
-                await ExecuteLoginAsync();
+                _helloVerified = true;
+                await ExecuteLoginAsync(bypassPassword: true);
+                _helloVerified = false;
             }
             else if (result == HelloAuthResult.KeyNotFound)
             {
@@ -415,7 +420,7 @@ namespace PraxismanagerV2.ViewModels
                         inputCheck = "";
                     }
 
-                    if (inputCheck.Length < 4)
+                    if (inputCheck.Length < 4 && !_helloVerified)
                     {
                         ErrorMessage = "Dein Passwort muss aus mindestens 4 Zeichen bestehen.";
                         return;
@@ -450,7 +455,7 @@ namespace PraxismanagerV2.ViewModels
                 bool matchesLegacyMaster = !string.IsNullOrEmpty(SelectedUser.PasswordSalt) && CryptoHelper.HashPassword(inputPassword, SelectedUser.PasswordSalt) == SelectedUser.MasterPasswordHash;
                 bool matchesLegacyUser = !string.IsNullOrEmpty(SelectedUser.PasswordSalt) && !string.IsNullOrEmpty(SelectedUser.PasswordHash) && CryptoHelper.HashPassword(inputPassword, SelectedUser.PasswordSalt) == SelectedUser.PasswordHash;
 
-                if (matchesMasterHash || matchesUserHash || matchesLegacyMaster || matchesLegacyUser)
+                if (_helloVerified || matchesMasterHash || matchesUserHash || matchesLegacyMaster || matchesLegacyUser)
                 {
                     // If hashes matched via fallback, save the new ASCII hash immediately to DB
                     if (!matchesMasterHash && !bypassPassword)
@@ -459,7 +464,7 @@ namespace PraxismanagerV2.ViewModels
                         SelectedUser.PasswordHash = inputHash;
                         await _databaseService.SaveUserAsync(SelectedUser);
                     }
-                    else if (InputValidationHelper.IsAsciiString(inputPassword) && inputHash != storedHash)
+                    else if (!_helloVerified && InputValidationHelper.IsAsciiString(inputPassword) && inputHash != storedHash)
                     {
                         string newHash = CryptoHelper.HashPasswordAscii(inputPassword);
                         SelectedUser.MasterPasswordHash = newHash;
@@ -540,7 +545,7 @@ namespace PraxismanagerV2.ViewModels
                     // Fallback: If ASCII hashing fails, try the legacy Unicode hashing (with PasswordSalt)
                     bool matchesUserHash = !string.IsNullOrEmpty(storedHash) && inputHash == storedHash;
                     bool matchesLegacyUserHash = !string.IsNullOrEmpty(SelectedUser.PasswordSalt) && !string.IsNullOrEmpty(storedHash) && CryptoHelper.HashPassword(inputPassword, SelectedUser.PasswordSalt) == storedHash;
-                    bool bypassMatched = matchesUserHash || matchesLegacyUserHash;
+                    bool bypassMatched = _helloVerified || matchesUserHash || matchesLegacyUserHash;
 
                     if (!bypassMatched && SelectedUser.Username == "master")
                     {
@@ -562,7 +567,7 @@ namespace PraxismanagerV2.ViewModels
                             SelectedUser.MasterPasswordHash = inputHash;
                             await _databaseService.SaveUserAsync(SelectedUser);
                         }
-                        else if (InputValidationHelper.IsAsciiString(inputPassword) && inputHash != storedHash)
+                        else if (!_helloVerified && InputValidationHelper.IsAsciiString(inputPassword) && inputHash != storedHash)
                         {
                             string newHash = CryptoHelper.HashPasswordAscii(inputPassword);
                             SelectedUser.PasswordHash = newHash;
@@ -585,7 +590,7 @@ namespace PraxismanagerV2.ViewModels
                 string inputHash = CryptoHelper.HashPasswordAscii(inputPw);
                 string storedUserHash = SelectedUser.PasswordHash ?? "";
 
-                bool pwMatch = inputHash == storedUserHash;
+                bool pwMatch = _helloVerified || inputHash == storedUserHash;
                 if (!pwMatch && !string.IsNullOrEmpty(SelectedUser.PasswordSalt))
                 {
                     string oldHash = CryptoHelper.HashPassword(inputPw, SelectedUser.PasswordSalt);
@@ -810,7 +815,7 @@ namespace PraxismanagerV2.ViewModels
 
                 string dbKeyToUse = IsDemoMode
                     ? "demo_sandbox_key"
-                    : (IsMasterKeyNeeded ? Password : _cryptoService.RetrieveAndUnprotectDbKey());
+                    : (IsMasterKeyNeeded && Password != "hello_authenticated" ? Password : _cryptoService.RetrieveAndUnprotectDbKey());
 
                 // Bei Bedarf zuerst das Sicherheits-Update der Dokumente als eigenen Schritt ausführen.
                 if (!IsDemoMode && Views.Windows.DocumentMigrationWindow.NeedsMigration())
