@@ -348,7 +348,7 @@ namespace PraxismanagerV2.ViewModels
                             return;
                         }
                         Password = key;
-                        await ExecuteLoginAsync(bypassPassword: false);
+                        await ExecuteLoginAsync(bypassPassword: true);
                     }
                     else
                     {
@@ -464,7 +464,7 @@ namespace PraxismanagerV2.ViewModels
                 var salt = Convert.FromBase64String(settings.MasterKeySalt!);
                 var hash = await Task.Run(() => _cryptoService.HashPasswordWithArgon2(pwd, salt));
                 
-                if (hash != settings.MasterManagerHash)
+                if (!bypassPassword && hash != settings.MasterManagerHash)
                 {
                     if (await Task.Run(() => TryVerifyPasswordAgainstLatestBackup(pwd)))
                     {
