@@ -204,6 +204,11 @@ namespace PraxismanagerV2.Services
                 catch { }
             }
             catch { }
+            finally
+            {
+                // Foreign-key checks are on again on every way out, early returns included.
+                try { using var fkOnCmd = _sqliteConnection.CreateCommand(); fkOnCmd.CommandText = "PRAGMA foreign_keys = ON;"; await fkOnCmd.ExecuteNonQueryAsync(); } catch { }
+            }
         }
 
         /// <summary>

@@ -323,6 +323,26 @@ public class DataTests : IDisposable
         Assert.Equal(1, await (Task<int>)sync.Invoke(null, new object[] { local.Patients, cloud.Patients, cloud, false })!);
     }
 
+    // Merging a pre-cloud-download backup into a local database that has patients turns the
+    // foreign-key checks off for the merge; they are on again once the database is open.
+    [Fact]
+    public async Task LocalRecovery_TurnsForeignKeysBackOn()
+    {
+        var appDir = UseTempAppData();
+        var db = await OpenLocalAsync();
+        await db.SavePatientAsync(new PatientEntity { Vorname = "Erika", Nachname = "Muster" });
+        await db.CloseDatabaseAsync();
+        var file = Path.Combine(appDir, "Database", "praxis_datenbank.db");
+        File.Copy(file, file + ".vor_cloud_download_1.bak");
+
+        db = await OpenLocalAsync();
+        var conn = (SqliteConnection)typeof(DatabaseService).GetField("_sqliteConnection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(db)!;
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "PRAGMA foreign_keys;";
+        Assert.Equal(1L, (long)cmd.ExecuteScalar()!);
+        await db.CloseDatabaseAsync();
+    }
+
     [Fact]
     public void Mt940_SepaTagsInSeparateSubfields_GiveReferenceAndPurpose()
     {
