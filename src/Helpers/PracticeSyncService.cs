@@ -541,6 +541,10 @@ namespace PraxismanagerV2.Helpers
         {
             if (isMaster && p != null && IsReturningFromLocalTier(p.LastKnownTier))
             {
+                // As in the overload above, the cloud row is pulled and merged first; the master's own values win where both are set.
+                var cloudCopy = new PracticeSettingsModel { UseCloudDatabase = p.UseCloudDatabase, CloudConnectionString = p.CloudConnectionString, LicenseKey = p.LicenseKey };
+                if (await PullAsync(cloudCopy))
+                    p = SettingsMergeHelper.Merge(new AppSettingsModel { Praxis = p, HasCompletedOnboarding = true }, new AppSettingsModel { Praxis = cloudCopy }).Praxis;
                 await PushAsync(p);
                 return true;
             }

@@ -343,6 +343,33 @@ public class DataTests : IDisposable
         await db.CloseDatabaseAsync();
     }
 
+    // A master returning from a local tier merges the cloud row before pushing its own
+    // settings, so what another device stored there is kept.
+    [Fact]
+    public async Task SyncOnLogin_MasterBackFromLocalTier_KeepsTheCloudRowsSettings()
+    {
+        var conn = Environment.GetEnvironmentVariable("PRAXIS_TEST_PG");
+        if (string.IsNullOrWhiteSpace(conn)) return; // no server configured
+        UseTempAppData();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        PracticeSettingsModel Cloud() => new() { UseCloudDatabase = true, CloudConnectionString = conn };
+        var other = Cloud();
+        other.PraxisName = "Praxis " + tag;
+        other.Telefon = "0301234-" + tag;
+        other.Locations = new List<PracticeLocation> { new() { Name = "Filiale " + tag } };
+        Assert.True(await PraxismanagerV2.Helpers.PracticeSyncService.PushAsync(other));
+
+        var master = Cloud();
+        master.PraxisName = "Praxis " + tag;
+        master.LastKnownTier = "PREMIUM";
+        await PraxismanagerV2.Helpers.PracticeSyncService.SyncOnLoginAsync(master, true);
+
+        var pulled = Cloud();
+        Assert.True(await PraxismanagerV2.Helpers.PracticeSyncService.PullAsync(pulled));
+        Assert.Equal("0301234-" + tag, pulled.Telefon);
+        Assert.Contains(pulled.Locations, l => l.Name == "Filiale " + tag);
+    }
+
     [Fact]
     public void Mt940_SepaTagsInSeparateSubfields_GiveReferenceAndPurpose()
     {
