@@ -362,8 +362,9 @@ namespace PraxismanagerV2.ViewModels.Pages
         [RelayCommand]
         private async Task StornoAsync(InvoiceDisplayModel? invoice)
         {
-            // Reminders cannot be cancelled; every other document type can.
-            if (invoice == null || invoice.Invoice == null || invoice.Invoice.DokumentArt == "Mahnung") return;
+            // Reminders cannot be cancelled, nor can a cancelled document or its counter-document;
+            // every other document type can.
+            if (invoice == null || invoice.Invoice == null || invoice.Invoice.DokumentArt == "Mahnung" || invoice.Invoice.Zahlart == InvoicePaymentState.Storno) return;
 
             string label = invoice.Invoice.DokumentArt switch
             {
@@ -386,11 +387,22 @@ namespace PraxismanagerV2.ViewModels.Pages
             var res = await w.ShowDialogAsync();
             if (res == Wpf.Ui.Controls.MessageBoxResult.Primary)
             {
-                // The cancellation rewrites the same record in place. The paid amount is set to
-                // zero and the status to Storno.
+                // The original keeps its amounts and gets the status Storno. A counter-document
+                // with the negated amounts refers to it, so together they count zero in the totals.
                 invoice.Invoice.Zahlart = InvoicePaymentState.Storno;
-                invoice.Invoice.BetragBezahlt = 0m;
                 await DatabaseManager.Database.SaveAsync(invoice.Invoice);
+                await DatabaseManager.Database.SaveAsync(new InvoiceEntity
+                {
+                    DokumentArt = invoice.Invoice.DokumentArt,
+                    KundenId = invoice.Invoice.KundenId,
+                    ProfilId = invoice.Invoice.ProfilId,
+                    Datum = DateTime.Today,
+                    Zahlart = InvoicePaymentState.Storno,
+                    StornoReferenceId = invoice.Invoice.Id,
+                    BetragNetto = -invoice.Invoice.BetragNetto,
+                    SummeMwSt = -invoice.Invoice.SummeMwSt,
+                    BetragBezahlt = -invoice.Invoice.BetragBezahlt
+                });
                 await LoadDataAsync();
 
                 // Sent after the reload, so listeners see the saved state. A null customer id is
