@@ -207,7 +207,15 @@ namespace PraxismanagerV2.Services
             finally
             {
                 // Foreign-key checks are on again on every way out, early returns included.
-                try { using var fkOnCmd = _sqliteConnection.CreateCommand(); fkOnCmd.CommandText = "PRAGMA foreign_keys = ON;"; await fkOnCmd.ExecuteNonQueryAsync(); } catch { }
+                try
+                {
+                    using (var fkOnCmd = _sqliteConnection.CreateCommand())
+                    {
+                        fkOnCmd.CommandText = "PRAGMA foreign_keys = ON;";
+                        await fkOnCmd.ExecuteNonQueryAsync();
+                    }
+                }
+                catch { }
             }
         }
 
